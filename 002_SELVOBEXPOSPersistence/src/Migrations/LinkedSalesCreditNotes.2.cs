@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace SELVOBEX.POS.Persistence.Migrations;
+
+public partial class LinkedSalesCreditNotes : Migration
+{
+}

@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using SELVOBEX.POS.Persistence;
+
+#nullable disable
+
+namespace SELVOBEX.POS.Persistence.Migrations;
+
+[DbContext(typeof(PosDbContext))]
+[Migration("20261016003019_LinkedSalesDebitNotes")]
+public partial class LinkedSalesDebitNotes : Migration;

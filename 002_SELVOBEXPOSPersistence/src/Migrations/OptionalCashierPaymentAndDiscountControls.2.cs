@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace SELVOBEX.POS.Persistence.Migrations
+{
+    [DbContext(typeof(PosDbContext))]
+    [Migration("20261027094637_OptionalCashierPaymentAndDiscountControls")]
+    public partial class OptionalCashierPaymentAndDiscountControls : Migration
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+
+namespace SELVOBEX.POS.Persistence.Migrations;
+
+internal partial class PosDbContextModelSnapshot : ModelSnapshot
+{
+}

@@ -1,0 +1,9 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace SELVOBEX.POS.Persistence.Migrations;
+
+public partial class ProductAdditionalUnits : Migration
+{
+}

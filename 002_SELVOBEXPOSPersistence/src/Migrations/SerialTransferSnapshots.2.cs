@@ -1,0 +1,5 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace SELVOBEX.POS.Persistence.Migrations;
+
+public partial class SerialTransferSnapshots : Migration { }

@@ -1,0 +1,73 @@
+/*
+ * Reads the journal lines dated in a range whose entry refers to a voucher, a voucher reversal, or
+ * a cash-shift or shift-variance record, and turns each line into a movement with its document
+ * number. Lines are fetched first. Their reference ids are then grouped by kind, so each source
+ * table is queried once. The numbers are joined in memory, and the result is sorted by date.
+ */
+using Microsoft.EntityFrameworkCore;
+using SELVOBEX.POS.Application.Identity;
+using SELVOBEX.POS.Domain.Common;
+using SELVOBEX.POS.Domain.Finance;
+using SELVOBEX.POS.Domain.Shifts;
+using SELVOBEX.POS.Persistence;
+
+namespace SELVOBEX.POS.Persistence.Services;
+
+/// <summary>One cash movement of the operating-expense ledger.</summary>
+public sealed record OperatingExpenseMovement(
+    DateTime DateUtc, string Number, string Description, decimal Amount);
+
+/// <summary>
+/// The operating-expense ledger: the vouchers, their reversals, and the
+/// cash-shift entries, ordered by date.
+/// </summary>
+public static class OperatingExpenseLedger
+{
+    public static async Task<IReadOnlyList<OperatingExpenseMovement>> ReadAsync(
+        PosDbContext db, DateTime from, DateTime to, Guid? employee = null,
+        OperationSourceFilter? source = null, CancellationToken ct = default)
+    {
+        // Both date bounds are inclusive. Each journal line becomes its own movement, so an entry
+        // with two lines appears twice. Amount adds debit and credit, e.g. debit 50 and credit 0
+        // gives 50.
+        var lines = await db.JournalLines.AsNoTracking()
+            .Where(l => l.Entry.EntryDateUtc >= from && l.Entry.EntryDateUtc <= to
+                        && (l.Entry.ReferenceType == "Voucher"
+                            || l.Entry.ReferenceType == "VoucherReversal"
+                            || l.Entry.ReferenceType.StartsWith("CashShift")
+                            || l.Entry.ReferenceType.StartsWith("ShiftVariance")))
+            .Select(l => new
+            {
+                l.Entry.EntryDateUtc, l.Entry.ReferenceType, l.Entry.ReferenceId,
+                l.Entry.Description,
+                Amount = l.Debit + l.Credit,
+            })
+            .ToListAsync(ct);
+        var voucherIds = lines.Where(e => e.ReferenceType == "Voucher").Select(e => e.ReferenceId).Distinct().ToArray();
+        var reversalIds = lines.Where(e => e.ReferenceType == "VoucherReversal").Select(e => e.ReferenceId).Distinct().ToArray();
+        // Uses the same prefixes as the query, with ordinal comparison because this filter runs in
+        // memory.
+        var shiftIds = lines.Where(e => e.ReferenceType.StartsWith("CashShift", StringComparison.Ordinal)
+                                        || e.ReferenceType.StartsWith("ShiftVariance", StringComparison.Ordinal))
+            .Select(e => e.ReferenceId).Distinct().ToArray();
+        // Each lookup maps id to number for one reference kind, querying only the ids collected
+        // above.
+        var vouchers = await db.Vouchers.AsNoTracking().Where(v => voucherIds.Contains(v.Id))
+            .ToDictionaryAsync(v => v.Id, v => v.Number, ct);
+        var reversals = await db.VoucherReversals.AsNoTracking().Where(v => reversalIds.Contains(v.Id))
+            .ToDictionaryAsync(v => v.Id, v => v.Number, ct);
+        var shifts = await db.CashShifts.AsNoTracking().Where(s => shiftIds.Contains(s.Id))
+            .ToDictionaryAsync(s => s.Id, s => s.Number, ct);
+        // A voucher or reversal with no match shows "—". A shift with no match shows the first
+        // eight characters of its id. A null description falls back to the reference type.
+        return lines
+            .Select(e => new OperatingExpenseMovement(
+                e.EntryDateUtc,
+                e.ReferenceType == "Voucher" ? vouchers.GetValueOrDefault(e.ReferenceId, "—")
+                    : e.ReferenceType == "VoucherReversal" ? reversals.GetValueOrDefault(e.ReferenceId, "—")
+                    : shifts.GetValueOrDefault(e.ReferenceId, e.ReferenceId.ToString()[..8]),
+                e.Description ?? e.ReferenceType, e.Amount))
+            .OrderBy(x => x.DateUtc)
+            .ToList();
+    }
+}

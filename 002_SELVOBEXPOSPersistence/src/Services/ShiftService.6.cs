@@ -1,0 +1,141 @@
+/*
+ * Builds the running summary of an open cash shift, while a closed shift is mapped as it stands.
+ * For an open shift it collects takings per payment method, voucher totals for the shift's account
+ * net of reversals, and manual journal entries from opening until now. It then works out the
+ * expected cash, bank and payable balances. When the shift has a saved account policy, those three
+ * balances are replaced by the balances that policy yields. All queries go through the shared
+ * context `fey`, with `to` fixed once so every query sees the same cut-off.
+ */
+using Microsoft.EntityFrameworkCore;
+using SELVOBEX.POS.Application.Cash;
+using SELVOBEX.POS.Application.Exceptions;
+using SELVOBEX.POS.Application.Sales;
+using SELVOBEX.POS.Application.Shifts;
+using SELVOBEX.POS.Domain.Common;
+using SELVOBEX.POS.Domain.Finance;
+using SELVOBEX.POS.Domain.Sales;
+using SELVOBEX.POS.Domain.Shifts;
+
+namespace SELVOBEX.POS.Persistence.Services;
+
+public sealed partial class ShiftService : IShiftService
+{
+    public async Task<ShiftSummary> ComputeSummaryAsync(CashShift x, CancellationToken ct)
+    {
+        // A closed shift skips every query below and is returned through Map.
+        if (x.Status == CashShiftStatus.Closed)
+            return Map(x);
+
+        var from = x.OpenedAtUtc;
+        var to = DateTime.UtcNow;
+        // A shift counts as central if it is a central shift or has a saved policy; this widens
+        // the manual journal filter to entries by any user instead of only the shift's user.
+        var central = await IsCentralShiftAsync(x.Id, ct)
+            || await fey.ShiftAccountPolicies.AnyAsync(p => p.ShiftId == x.Id, ct);
+
+        var debits = await fey.SalesDebitNotes.AsNoTracking()
+            .Where(p => p.CashShiftId == x.Id)
+            .Select(p => p.PaymentsJson)
+            .ToListAsync(ct);
+        var debitPayments = debits
+            .SelectMany(p => System.Text.Json.JsonSerializer.Deserialize<List<SalePaymentInput>>(p) ?? new())
+            .ToList();
+        var movement = ShiftMovement.Query(fey, x, to, central);
+        var cash = await TenderSplitAsync(PaymentMethod.Cash);
+        var visa = await TenderSplitAsync(PaymentMethod.Visa);
+        var check = await TenderSplitAsync(PaymentMethod.Check);
+        _ = await AccountIdAsync(AccountType.Bank, ct);
+        _ = await AccountIdAsync(AccountType.Vendor, ct);
+        var vouchers = await ShiftVoucherScope.QueryAsync(fey, x, to, ct);
+        var vouchersList = await vouchers
+            .Where(v => v.AccountId == x.AccountId)
+            .Select(v => new { v.Id, v.Type, v.Amount })
+            .ToListAsync(ct);
+        // Only vouchers on the shift's own account are totalled, split by type; any other type is
+        // ignored.
+        var vIn = vouchersList.Where(v => v.Type == VoucherType.Receipt).Sum(v => v.Amount);
+        var vOut = vouchersList.Where(v => v.Type == VoucherType.Payment).Sum(v => v.Amount);
+        var vDn = vouchersList.Where(v => v.Type == VoucherType.DebitNote).Sum(v => v.Amount);
+        var manual = await fey.AccountEntries
+            .Where(e => (central || e.CreatedById == x.UserId) && e.AccountId == x.AccountId
+                && e.EntryDateUtc >= from && e.EntryDateUtc <= to
+                && e.Type == AccountEntryType.ManualJournal)
+            .Select(e => e.Amount)
+            .ToListAsync(ct);
+        // Manual amounts are summed and negated, so entries of -50 and 20 give a total of 30.
+        var manualTotal = -manual.Sum();
+        // Ledger movements that point at voucher reversals supply reversal ids; the query stays
+        // deferred and is used inside the Contains below.
+        var correctionIds = movement
+            .Where(e => e.AccountId == x.AccountId && e.ReferenceType == "VoucherReversal")
+            .Select(e => e.ReferenceId);
+        var revSplit = await fey.VoucherReversals
+            .AsNoTracking()
+            .Where(r => correctionIds.Contains(r.Id))
+            .Select(r => new
+            {
+                r.Voucher.Type,
+                r.Voucher.Amount
+            })
+            .ToListAsync(ct);
+        // Each reversed voucher is taken off the total of its own type, so receipts of 500 with a
+        // reversed 200 receipt leave 300.
+        vIn -= revSplit.Where(r => r.Type == VoucherType.Receipt).Sum(r => r.Amount);
+        vOut -= revSplit.Where(r => r.Type == VoucherType.Payment).Sum(r => r.Amount);
+        vDn -= revSplit.Where(r => r.Type == VoucherType.DebitNote).Sum(r => r.Amount);
+        // SingleOrDefaultAsync throws if one shift has more than one opening count; with no count
+        // or a null book balance, OpeningCash is used.
+        var closeBal = await fey.ShiftOpeningCounts
+            .AsNoTracking()
+            .Where(c => c.ShiftId == x.Id)
+            .Select(c => c.BookBalance)
+            .SingleOrDefaultAsync(ct);
+        var bookAtClose = closeBal ?? x.OpeningCash;
+        var pCash = bookAtClose + await AccountMovementAsync(x.AccountId);
+        var pBank = await BalanceForAsync(AccountType.Bank);
+        var pPay = await BalanceForAsync(AccountType.Vendor);
+
+        var savedPolicy = await fey.ShiftAccountPolicies.AsNoTracking()
+            .SingleOrDefaultAsync(p => p.ShiftId == x.Id, ct);
+        // Single needs exactly one cash balance in the policy or it throws; bank and vendor
+        // balances may span several accounts and sum to 0 when there are none.
+        if (savedPolicy is not null)
+        {
+            var balances = await PolicyBalancesAsync(x, savedPolicy, ct);
+            pCash = balances.Single(b => b.Type == AccountType.Cash).Expected;
+            var bank = balances.Where(b => b.Type == AccountType.Bank);
+            pBank = bank.Sum(b => b.Expected);
+            var vendor = balances.Where(b => b.Type == AccountType.Vendor);
+            pPay = vendor.Sum(b => b.Expected);
+        }
+
+        // The summary is always built as open, with no close time and zeros in the slots that are
+        // only filled at close.
+        return new ShiftSummary(
+            x.Id,
+            ShiftNumberDisplay.Short(x.Number),
+            x.OpenedAtUtc,
+            null,
+            true,
+            x.OpeningCash,
+            cash,
+            visa,
+            check,
+            vIn,
+            vOut,
+            vDn,
+            manualTotal,
+            pCash,
+            0m,
+            0m,
+            pBank,
+            0m,
+            0m,
+            pPay,
+            0m,
+            0m,
+            IsClosed: false,
+            ClosedAtUtc: null,
+            x.Notes);
+    }
+}

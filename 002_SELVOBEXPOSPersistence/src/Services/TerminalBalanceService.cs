@@ -1,0 +1,44 @@
+/*
+ * Builds the list of accounts that one caller sees on a terminal. With no remote device, every
+ * account is returned. Otherwise, the device's cash account is resolved from all devices, and the
+ * actor's binding is fetched when an actor is given. The accounts are then filtered by the bound
+ * cash, card and bank ids, or, without a binding, by the device's cash drawer plus all bank and
+ * wallet accounts.
+ */
+using Microsoft.EntityFrameworkCore;
+using SELVOBEX.POS.Application.Finance;
+using SELVOBEX.POS.Application.Identity;
+using SELVOBEX.POS.Domain.Finance;
+
+namespace SELVOBEX.POS.Persistence.Services;
+
+/// <summary>
+/// Per-user, per-device balance. An employee with bound accounts sees only those; otherwise the
+/// terminal's cash drawer and the bank and wallet accounts.
+/// </summary>
+public sealed class TerminalBalanceService : ITerminalBalanceService
+{
+    private readonly PosDbContext db;
+
+    public TerminalBalanceService(PosDbContext db) => this.db = db;
+
+    public async Task<TerminalBalanceSnapshot> ReadAsync(
+        OperationSourceFilter source, Guid actor, CancellationToken ct = default)
+    {
+        if (source.RemoteDeviceId is null)
+            return new TerminalBalanceSnapshot(await db.Accounts.AllAsync(ct));
+
+        var devices = await db.Devices.ToListAsync(ct);
+        var remote = OperationSource.For(devices, source.RemoteDeviceId);
+
+        EmployeeAccountBinding? binding = null;
+        // A default Guid actor skips the binding lookup, so the terminal-wide set applies.
+        if (actor != default)
+            binding = await db.EmployeeAccounts.FindAsync([actor], ct);
+
+        var all = await db.Accounts.AllAsync(ct);
+        return new TerminalBalanceSnapshot(all.Where(x => binding is null
+            ? x.Id == remote.CashAccountId || x.Type is AccountType.Bank or AccountType.Wallet
+            : x.Id == binding.CashAccountId || x.Id == binding.CardAccountId || x.Id == binding.BankAccountId).ToList());
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SELVOBEX.POS.Application.Catalog;
+
+/// <summary>One dated lot to write into <c>stock_expiry</c> (spec 4-2-1 §9).</summary>
+public sealed record StockExpiryInput(
+    Guid ProductId,
+    DateTime ExpiryDate,
+    decimal Quantity,
+    Guid? PurchaseInvoiceId = null,
+    string? Note = null);

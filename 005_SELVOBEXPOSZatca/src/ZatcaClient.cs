@@ -1,0 +1,1 @@
+namespace SELVOBEX.POS.Zatca;

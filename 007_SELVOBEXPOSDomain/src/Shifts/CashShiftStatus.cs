@@ -1,0 +1,13 @@
+/*
+ * Numbered cashier shift states: open or closed.
+ */
+using SELVOBEX.POS.Domain.Common;
+
+namespace SELVOBEX.POS.Domain.Shifts;
+
+/// <summary>Status of a cashier's shift: still taking sales, or closed and reconciled.</summary>
+public enum CashShiftStatus
+{
+	Open = 0,
+	Closed = 1,
+}
