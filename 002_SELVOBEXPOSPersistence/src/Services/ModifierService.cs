@@ -8,7 +8,6 @@
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Domain.Catalog;
-using SELVOBEX.POS.Domain.Security;
 
 namespace SELVOBEX.POS.Persistence.Services;
 using SELVOBEX.POS.Domain.Common;

@@ -15,7 +15,6 @@ using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Domain.Shifts;
-using SELVOBEX.POS.Persistence.Persistence;
 
 namespace SELVOBEX.POS.Persistence.Services;
 

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Sales;
-using SELVOBEX.POS.Domain.Accounting;
 using SELVOBEX.POS.Domain.Auditing;
 using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Inventory;

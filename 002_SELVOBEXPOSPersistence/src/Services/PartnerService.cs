@@ -10,7 +10,6 @@
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Domain.Finance;
-using SELVOBEX.POS.Domain.Foundation;
 using SELVOBEX.POS.Domain.Partners;
 using System.Text.RegularExpressions;
 

@@ -12,7 +12,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using SELVOBEX.POS.Application.Finance;
-using SELVOBEX.POS.Domain.Auth;
 using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Domain.Common;
 using SELVOBEX.POS.Domain.Finance;

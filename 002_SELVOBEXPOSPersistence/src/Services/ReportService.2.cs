@@ -8,16 +8,13 @@
  * when too many match. The static helpers at the end map enum or string codes to bilingual labels.
  */
 using Microsoft.EntityFrameworkCore;
-using SELVOBEX.POS.Application.Common;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Domain.Common;
 using SELVOBEX.POS.Domain.Identity;
 using SELVOBEX.POS.Domain.Inventory;
 using SELVOBEX.POS.Domain.Purchases;
-using SELVOBEX.POS.Domain.Registration;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Domain.Shifts;
-using SELVOBEX.POS.Persistence.Data;
 
 namespace SELVOBEX.POS.Persistence.Services;
 

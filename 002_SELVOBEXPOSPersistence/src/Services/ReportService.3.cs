@@ -7,9 +7,6 @@
  * only ids.
  */
 using Microsoft.EntityFrameworkCore;
-using SELVOBEX.POS.Application.Common;
-using SELVOBEX.POS.Application.Inventory;
-using SELVOBEX.POS.Application.Licensing;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Shifts;
 using SELVOBEX.POS.Domain.Common;

@@ -8,15 +8,12 @@
  * when the report kind needs it.
  */
 using SELVOBEX.POS.Application.Reports;
-using SELVOBEX.POS.Domain.Reports;
 using SELVOBEX.POS.Application.Identity;
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Domain.Common;
-using SELVOBEX.POS.Domain.Enums;
 using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Partners;
-using SELVOBEX.POS.Domain.Products;
 using SELVOBEX.POS.Domain.Purchases;
 using SELVOBEX.POS.Domain.Sales;
 using System.Globalization;

@@ -10,7 +10,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Abstractions;
-using SELVOBEX.POS.Application.Common;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Sales;
@@ -18,7 +17,6 @@ using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Inventory;
 using SELVOBEX.POS.Domain.Partners;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Persistence.Services.Reporting;
 
 namespace SELVOBEX.POS.Persistence.Services;
 public sealed partial class ReportService(PosDbContext db, ICurrentUser? currentUser = null) : IReportService

@@ -3,8 +3,6 @@
  * returning an empty list at the first failure, before any provider row is read.
  */
 using Microsoft.EntityFrameworkCore;
-using SELVOBEX.POS.Application.Common;
-using SELVOBEX.POS.Application.Persistence;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Domain.Common;

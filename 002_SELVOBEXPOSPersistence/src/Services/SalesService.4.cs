@@ -1,10 +1,6 @@
 using Microsoft.EntityFrameworkCore;
-using SELVOBEX.POS.Application.Common;
-using SELVOBEX.POS.Application.Licensing;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Common;
-using SELVOBEX.POS.Domain.Common.ValueObjects;
-using SELVOBEX.POS.Domain.Customers;
 using SELVOBEX.POS.Domain.Identity;
 namespace SELVOBEX.POS.Persistence.Services;
 public sealed partial class SalesService : ISalesService, IEarlierSaleService, IInstallmentSales

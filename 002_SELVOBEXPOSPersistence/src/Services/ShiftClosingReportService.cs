@@ -14,7 +14,6 @@ using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Shifts;
 using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Shifts;
-using SELVOBEX.POS.Persistence.Storage;
 
 namespace SELVOBEX.POS.Persistence.Services;
 

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Shifts;
 using SELVOBEX.POS.Domain.Common;
 using SELVOBEX.POS.Domain.Shifts;
-using SELVOBEX.POS.Persistence.Context;
 
 namespace SELVOBEX.POS.Persistence.Services;
 

@@ -7,8 +7,6 @@
  * context `fey`, with `to` fixed once so every query sees the same cut-off.
  */
 using Microsoft.EntityFrameworkCore;
-using SELVOBEX.POS.Application.Cash;
-using SELVOBEX.POS.Application.Exceptions;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Shifts;
 using SELVOBEX.POS.Domain.Common;

@@ -9,19 +9,14 @@
  */
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
-using SELVOBEX.POS.Application.Employees;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Shifts;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Common;
 using SELVOBEX.POS.Domain.Finance;
-using SELVOBEX.POS.Domain.Employees;
-using SELVOBEX.POS.Domain.Purchasing;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Domain.Settings;
 using SELVOBEX.POS.Domain.Shifts;
-using SELVOBEX.POS.Persistence.DbContexts;
-using SELVOBEX.POS.Persistence.Interfaces;
 
 namespace SELVOBEX.POS.Persistence.Services;
 

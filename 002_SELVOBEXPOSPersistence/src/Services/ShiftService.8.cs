@@ -7,12 +7,8 @@
 using System.Linq.Expressions;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using SELVOBEX.POS.Application.Common;
-using SELVOBEX.POS.Application.Inventory;
 using SELVOBEX.POS.Application.Shifts;
 using SELVOBEX.POS.Domain.Common;
-using SELVOBEX.POS.Domain.Documents;
-using SELVOBEX.POS.Domain.Enums;
 using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Shifts;
 

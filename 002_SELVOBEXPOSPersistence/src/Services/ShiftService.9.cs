@@ -8,15 +8,12 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using SELVOBEX.POS.Application.Common;
-using SELVOBEX.POS.Application.Observability;
 using SELVOBEX.POS.Application.Settings;
 using SELVOBEX.POS.Application.Shifts;
 using SELVOBEX.POS.Domain.Common;
 using SELVOBEX.POS.Domain.Purchases;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Domain.Shifts;
-using SELVOBEX.POS.Persistence.Accounting;
 
 namespace SELVOBEX.POS.Persistence.Services;
 

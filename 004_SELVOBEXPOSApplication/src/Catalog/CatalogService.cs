@@ -2,9 +2,6 @@
  * Immutable records that carry catalog values between layers; positional properties give value
  * equality, and the init-only extras stay outside the constructors.
  */
-using SELVOBEX.POS.Domain.Entities;
-using SELVOBEX.POS.Domain.Enums;
-using SELVOBEX.POS.Domain.Interfaces;
 
 namespace SELVOBEX.POS.Application.Catalog;
 

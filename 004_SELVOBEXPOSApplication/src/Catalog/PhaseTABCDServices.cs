@@ -2,10 +2,6 @@
  * Declares immutable positional records with value equality and no behavior; the promotion input
  * and item records differ only in whether Id may be null.
  */
-using SELVOBEX.POS.Domain.Entities;
-using SELVOBEX.POS.Domain.Enums;
-using SELVOBEX.POS.Domain.Interfaces;
-using SELVOBEX.POS.Domain.ValueObjects;
 
 namespace SELVOBEX.POS.Application.Catalog;
 

@@ -6,7 +6,6 @@
  */
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using SELVOBEX.POS.Application.Common;
 using SELVOBEX.POS.Domain.Catalog;
 
 namespace SELVOBEX.POS.Application.Catalog;

@@ -3,8 +3,6 @@
  * records, they compare by content, and nothing here checks amounts or dates.
  */
 using Microsoft.Extensions.DependencyInjection;
-using SELVOBEX.POS.Domain.Repositories;
-using SELVOBEX.POS.Domain.ValueObjects;
 
 namespace SELVOBEX.POS.Application.Finance;
 

@@ -2,10 +2,7 @@
  * Immutable records that carry finance values between screens and services, plus the enum that
  * selects a finance screen; only the inventory status computes anything.
  */
-using SELVOBEX.POS.Application.ApplicationServices.Contracts;
 using SELVOBEX.POS.Application.Catalog;
-using SELVOBEX.POS.Domain.Entities;
-using SELVOBEX.POS.Domain.Enums;
 
 namespace SELVOBEX.POS.Application.Finance;
 

@@ -6,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 
 using SELVOBEX.POS.Domain;
 
-using DomainInvoiceType = SELVOBEX.POS.Domain.InvoiceType;
 
 namespace SELVOBEX.POS.Application.Finance;
 

@@ -19,7 +19,7 @@ public interface IPartnerService
         int pageSize,
         CancellationToken cancellationToken = default);
 
-    Task<PartnerInput> GetAsync(bool customer, Guid id, CancellationToken cancellationToken = default);
+    Task<PartnerInput?> GetAsync(bool customer, Guid id, CancellationToken cancellationToken = default);
 
     Task<Guid> SaveCustomerAsync(
         PartnerInput input,

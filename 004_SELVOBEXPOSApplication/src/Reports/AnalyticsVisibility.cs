@@ -3,11 +3,8 @@
  * totals, each row's metrics and the previous-period metrics all go through one shared stripping
  * step, and every other field is copied as it was.
  */
-using SELVOBEX.POS.Application.Security;
 using SELVOBEX.POS.Domain.Catalog;
-using SELVOBEX.POS.Domain.Documents;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Domain.Security;
 
 namespace SELVOBEX.POS.Application.Reports;
 

@@ -3,12 +3,7 @@
  * substring matches on their Type text, so every surface that shows these figures uses one
  * calculation.
  */
-using SELVOBEX.POS.Application.Security;
-using SELVOBEX.POS.Domain.Attendance;
 using SELVOBEX.POS.Domain.Catalog;
-using SELVOBEX.POS.Domain.Documents;
-using SELVOBEX.POS.Domain.People;
-using SELVOBEX.POS.Domain.Security;
 
 namespace SELVOBEX.POS.Application.Reports;
 

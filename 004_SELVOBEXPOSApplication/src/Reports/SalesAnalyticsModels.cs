@@ -2,7 +2,6 @@
  * Immutable records for a sales analytics report: keyed rows with metrics, per-method payment
  * amounts, and a result that groups the filter, totals, rows, payments and warnings.
  */
-using SELVOBEX.POS.Domain.Aggregates.Sales;
 
 namespace SELVOBEX.POS.Application.Reports;
 

@@ -21,7 +21,7 @@ public sealed record CompleteSaleInput(
     string? Notes,
     // The points the cashier redeemed on this sale.
     int RedeemPoints = 0,
-    TaxInvoiceType InvoiceType = TaxInvoiceType.ConsumidorFinal,
+    TaxInvoiceType InvoiceType = TaxInvoiceType.Simplified,
     Guid? RequestId = null,
     // The supply date of the sale, when given.
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]

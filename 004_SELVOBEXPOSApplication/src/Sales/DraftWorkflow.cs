@@ -2,9 +2,7 @@
  * Defines the immutable records a sales draft travels in: the input used to create one and the
  * summary returned when it is listed.
  */
-using SELVOBEX.POS.Domain.Accounting;
 using SELVOBEX.POS.Domain.Common;
-using SELVOBEX.POS.Domain.Customers;
 using SELVOBEX.POS.Domain.Inventory;
 using SELVOBEX.POS.Domain.Sales;
 

@@ -1,4 +1,3 @@
-using SELVOBEX.POS.Application.Inventory;
 
 namespace SELVOBEX.POS.Application.Sales;
 

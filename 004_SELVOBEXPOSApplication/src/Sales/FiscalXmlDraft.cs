@@ -1,4 +1,3 @@
-using SELVOBEX.POS.Application.Security;
 
 namespace SELVOBEX.POS.Application.Sales;
 

@@ -4,15 +4,7 @@
  * payment summary string.
  */
 using System.Text.Json;
-using SELVOBEX.POS.Application.Documents;
-using SELVOBEX.POS.Application.Pos;
-using SELVOBEX.POS.Application.Promotions;
-using SELVOBEX.POS.Application.Security;
-using SELVOBEX.POS.Application.Taxes;
 using SELVOBEX.POS.Domain.Common;
-using SELVOBEX.POS.Domain.Invoices;
-using SELVOBEX.POS.Domain.Operations;
-using SELVOBEX.POS.Domain.Products;
 
 namespace SELVOBEX.POS.Application.Sales;
 

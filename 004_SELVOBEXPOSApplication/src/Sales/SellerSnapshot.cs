@@ -4,8 +4,6 @@
  */
 using System.Security.Cryptography;
 using System.Text.Json;
-using SELVOBEX.POS.Application.Common;
-using SELVOBEX.POS.Domain.Accounting;
 using SELVOBEX.POS.Domain.Common;
 using SELVOBEX.POS.Domain.Sales;
 

@@ -4,9 +4,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Extensions.DependencyInjection;
-using SELVOBEX.POS.Domain.Store;
-using SELVOBEX.POS.Domain.Store.Core;
-using SELVOBEX.POS.Domain.Store.Store;
 
 namespace SELVOBEX.POS.Application.Service;
 

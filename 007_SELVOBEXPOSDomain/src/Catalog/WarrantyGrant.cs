@@ -39,7 +39,7 @@ public sealed class WarrantyGrant : AuditableEntity
         // Only templates that start at the sale get dates now, with the time part dropped. A sale
         // on the 10th with 12 months ends on the 10th of the same month a year later. Other start
         // kinds leave both dates null.
-        StartsOn = template.Start == WarrantyStart.Sale ? saleLocalDate.Date : null;
+        StartsOn = template.Start == WarrantyStart.SaleDate ? saleLocalDate.Date : null;
         EndsOn = StartsOn?.AddMonths(Months);
     }
 }

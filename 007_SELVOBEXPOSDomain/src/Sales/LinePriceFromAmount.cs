@@ -2,6 +2,8 @@
  * Backs out a unit price from a line amount the user typed. It then multiplies that price back to
  * show which line total it really yields and how far that total is from the request.
  */
+using SELVOBEX.POS.Domain.Common;
+
 namespace SELVOBEX.POS.Domain.Sales;
 
 /// Derives the unit price from a requested line amount, kept at six decimals,
