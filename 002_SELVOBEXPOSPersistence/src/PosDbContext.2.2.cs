@@ -115,8 +115,8 @@ public sealed partial class PosDbContext
                     .Where(x => x.ProductId == product.Id)
                     .Max(x => (long?)x.Sequence) + 1 ?? 1,
                 Kind = isCreate
-                    ? InventoryCostEventKind.OpeningBalance
-                    : InventoryCostEventKind.Reclassification,
+                    ? InventoryCostEventKind.Opening
+                    : InventoryCostEventKind.UnclassifiedCostChange,
                 QuantityBefore = quantityBefore,
                 QuantityAfter = product.CurrentQuantity,
                 CostBefore = costBefore,

@@ -10,13 +10,9 @@ using System.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Storage;
-using SELVOBEX.POS.Domain.Audit;
 using SELVOBEX.POS.Domain.Common;
-using SELVOBEX.POS.Domain.Items;
-using SELVOBEX.POS.Domain.Expenses;
 using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Identity;
-using SELVOBEX.POS.Domain.Items;
 using SELVOBEX.POS.Domain.Partners;
 using SELVOBEX.POS.Domain.Purchases;
 using SELVOBEX.POS.Domain.Sales;
@@ -41,26 +37,19 @@ public sealed partial class PosDbContext : DbContext
     {
         modelBuilder.Entity<T>(entity =>
         {
-            // Every partner type passed in maps to the same table, so shared columns are
+            // Each partner type keeps its own table (Customers, Suppliers), so shared columns are
             // configured identically on each call.
-            entity.ToTable("Partners");
-            entity.Property(x => x.Code).HasMaxLength(50).IsRequired();
-            entity.Property(x => x.Name).HasMaxLength(250).IsRequired();
-            entity.Property(x => x.TradeName).HasMaxLength(250);
-            entity.Property(x => x.TaxNumber).HasMaxLength(20);
-            entity.Property(x => x.Phone).HasMaxLength(50);
-            entity.Property(x => x.Email).HasMaxLength(250);
-            entity.Property(x => x.AddressLine1).HasMaxLength(250);
-            entity.Property(x => x.City).HasMaxLength(80);
-            entity.Property(x => x.PostalCode).HasMaxLength(20);
-            entity.Property(x => x.Notes).HasMaxLength(1000);
+            entity.ToTable(typeof(T).Name + "s");
+            entity.Property(x => x.Number).HasMaxLength(20).IsRequired();
+            entity.Property(x => x.Name).HasMaxLength(200).IsRequired();
             entity.Property(x => x.IsActive);
             entity.Property(x => x.IsDeleted);
             Money(entity, x => x.OpeningBalance);
             Money(entity, x => x.CurrentBalance);
-            // The filter limits uniqueness to rows not soft-deleted, so a deleted partner's code
-            // can be reused.
-            entity.HasIndex(x => x.Code).IsUnique().HasFilter("IsDeleted = 0");
+            // A partner number stays unique even after the partner is soft-deleted.
+            entity.HasIndex(x => x.Number).IsUnique();
+            entity.HasIndex(x => x.Name);
+            entity.HasIndex(x => x.Mobile);
         });
         // Only the customer type has a credit limit, so the precision is applied only when
         // configuring that type.
@@ -133,8 +122,8 @@ public sealed partial class PosDbContext : DbContext
         EnforceFiscalDeletionProtection();
         // The fiscal deletion check above runs even while initializing or when no license status
         // source is set; the license checks below do not.
-        if (Initializing || evh is null) return;
-        var license = evh.GetStatus();
+        if (Initializing || _licenses is null) return;
+        var license = _licenses.GetStatus();
         if (license.Status == Licensing.Models.LicenseStatus.Trial)
         {
             ChangeTracker.DetectChanges();
@@ -223,7 +212,7 @@ public sealed partial class PosDbContext : DbContext
     /// Returns a settlement scope only when the license status reports settlement; otherwise null,
     /// which a using statement accepts.
     /// </summary>
-    internal IDisposable? SettlementIfEnded() => evh?.GetStatus().Settlement == true ? BeginSettlement() : null;
+    internal IDisposable? SettlementIfEnded() => _licenses?.GetStatus().Settlement == true ? BeginSettlement() : null;
 
     public override int SaveChanges(bool acceptAllChangesOnSuccess)
     {

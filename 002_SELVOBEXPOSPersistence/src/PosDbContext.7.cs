@@ -10,13 +10,9 @@
 using SELVOBEX.POS.Domain.Catalog;
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Domain.Common;
-using SELVOBEX.POS.Domain.Customers;
 using SELVOBEX.POS.Domain.Inventory;
-using SELVOBEX.POS.Domain.Operations;
 using SELVOBEX.POS.Domain.Purchases;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Domain.Suppliers;
-using SELVOBEX.POS.Domain.Security;
 using SELVOBEX.POS.Persistence;
 
 namespace SELVOBEX.POS.Persistence;
@@ -88,7 +84,7 @@ public sealed partial class PosDbContext : DbContext
             // Stored in-store serials are merged with every tracked local serial of the product.
             // DistinctBy drops duplicates by Id, and the second State filter drops local serials
             // whose tracked state is no longer AvailableInStore.
-            var known = ProductSerials.Where(x => x.ProductId == id && x.State == ProductSerialState.AvailableInStore).ToList().Concat(ProductSerials.Local.Where(x => x.ProductId == id)).DistinctBy(x => x.Id).Where(x => x.State == ProductSerialState.AvailableInStore).ToArray();
+            var known = ProductSerials.Where(x => x.ProductId == id && x.State == ProductSerialState.Available).ToList().Concat(ProductSerials.Local.Where(x => x.ProductId == id)).DistinctBy(x => x.Id).Where(x => x.State == ProductSerialState.Available).ToArray();
             // Turning tracking off is rejected while any in-store serial remains.
             if (!product.TracksSerialNumbers) { if (known.Length > 0) throw new InvalidOperationException("للصنف أجهزة مسجلة؛ لا يوقف التتبع قبل تسوية حركتها / Registered devices still require tracking"); continue; }
             if (Entry(product).State == EntityState.Modified && Entry(product).Property(x => x.UnitId).IsModified)

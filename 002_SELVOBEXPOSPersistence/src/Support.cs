@@ -92,10 +92,10 @@ public static class PerpetualInventory
 
     private static readonly Dictionary<Guid, (string Number, string Name, AccountType Type)> Definitions = new()
     {
-        [InventoryAccountId] = ("1301", "المخزون", AccountType.CurrentAsset),
-        [CostOfSalesAccountId] = ("5301", "تكلفة البضاعة المباعة", AccountType.CostOfSales),
-        [OpeningAccountId] = ("3101", "رصيد مخزون افتتاحي", AccountType.CurrentAsset),
-        [DifferencesAccountId] = ("5302", "فروقات جرد وتسوية المخزون", AccountType.CostOfSales),
+        [InventoryAccountId] = ("1301", "المخزون", AccountType.Asset),
+        [CostOfSalesAccountId] = ("5301", "تكلفة البضاعة المباعة", AccountType.Expense),
+        [OpeningAccountId] = ("3101", "رصيد مخزون افتتاحي", AccountType.Asset),
+        [DifferencesAccountId] = ("5302", "فروقات جرد وتسوية المخزون", AccountType.Expense),
     };
 
     /// <summary>
@@ -182,7 +182,7 @@ public static class PerpetualInventory
         {
             Account = account,
             AccountId = account.Id,
-            Type = FinancialEntryType.StockClosing,
+            Type = FinancialEntryType.Adjustment,
             Amount = amount,
             BalanceBefore = before,
             BalanceAfter = account.Balance,

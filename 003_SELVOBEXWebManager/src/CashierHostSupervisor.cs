@@ -8,7 +8,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Identity;
-using SELVOBEX.POS.Application.Security;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Settings;
 using SELVOBEX.POS.Licensing;

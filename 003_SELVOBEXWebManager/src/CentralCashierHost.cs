@@ -726,18 +726,12 @@ public sealed class CentralCashierHost : IAsyncDisposable
             throw new ArgumentException("طلب التشغيل فارغ / Empty operation request");
         // Only methods listed in CentralRpc.All can be called; any other name gives 403 before the
         // body's arguments are bound.
-        var method = CentralRpc.All.FirstOrDefault(x => x.Name == request.Method) ??
+        var method = CentralRpc.All.FirstOrDefault(x => x.Service == request.Service && x.Method.Name == request.Method) ??
             throw new UnauthorizedAccessException("الطلب ليس ضمن عقد الكاشير المعتمد / Operation is outside the cashier contract");
         // Writes and non-public methods need a client request id, except CancelAsync, so the
         // operation can later be looked up or matched on retry.
-        if ((method.Write || !method.Public) && method.Method.Name != "CancelAsync" && request.RequestId is null)
+        if (method.Write && method.Method.Name != "CancelAsync" && request.RequestId is null)
             throw new ArgumentException("عملية الكتابة تحتاج رقم طلب ثابتًا / Write operation requires a stable request ID");
-        var arguments = CentralRpc.Arguments(method, request.Arguments, HostModelBinder.Bind);
-        // A bound argument array ending in a CancellationToken is refused; cancelling goes through
-        // the shared cancellation operation instead.
-        if (method.Method.Name.EndsWith("Async", StringComparison.Ordinal) && arguments.Length > 0 &&
-            arguments[^1] is CancellationToken)
-            throw new UnauthorizedAccessException("إلغاء العمليات أصبح موحدًا عبر طلب الإلغاء / Use the shared cancellation operation");
         var ct = context.RequestAborted;
         await databaseGate.WaitAsync(ct);
         try
@@ -746,6 +740,10 @@ public sealed class CentralCashierHost : IAsyncDisposable
             var authenticated = await SessionAsync(context, scope.ServiceProvider, false, ct);
             var user = scope.ServiceProvider.GetRequiredService<ICurrentUser>();
             var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
+            // The JSON arguments are bound once the caller is known: actor and user id parameters
+            // take the signed-in user's id, and cancellation tokens this request's token, so a
+            // client can neither act for another user nor send a token of its own.
+            var arguments = CentralRpc.Decode(method, request.Arguments, authenticated.User.Id, authenticated.Terminal.DeviceId, ct);
             // Installment contracts also need the database's CashierInstallmentContractV1 flag,
             // otherwise 403.
             if (method.Contract == typeof(IInstallmentSales) || method.Contract == typeof(IInstallmentRefunds))
@@ -763,9 +761,9 @@ public sealed class CentralCashierHost : IAsyncDisposable
             // Records the terminal, user and method as the origin of whatever this call writes;
             // ValidateArgumentsAsync and VisibleResultAsync later query OperationOrigins by
             // terminal.
-            OperationOrigin.Set(new OperationOrigin(
-                "CentralCashier", authenticated.Terminal.Id, authenticated.Terminal.Name,
-                authenticated.User.Id, authenticated.User.UserName, request.Method));
+            using var origin = OperationSourceScope.Begin(new OperationSource(
+                databasePath, authenticated.Terminal.Id, authenticated.Terminal.BranchId, authenticated.Terminal.CashAccountId,
+                authenticated.Terminal.Name, authenticated.Terminal.Branch.Name, authenticated.User.Id, Remote: true));
             // Resolved from the request scope, so the service shares this request's PosDbContext
             // and signed-in user.
             var service = scope.ServiceProvider.GetRequiredService(method.Contract);
@@ -781,7 +779,7 @@ public sealed class CentralCashierHost : IAsyncDisposable
             // Serializes with the method's declared ResultType, so only that contract's properties
             // are sent even if the runtime object is more derived.
             var json = JsonSerializer.SerializeToElement(value, method.ResultType, CentralRpc.Json);
-            await context.Response.WriteAsJsonAsync(new CentralOperationState(request.RequestId, false, json), CentralRpc.Json, ct);
+            await context.Response.WriteAsJsonAsync(new CentralOperationState(request.RequestId ?? Guid.Empty, false, json), CentralRpc.Json, ct);
         }
         finally { databaseGate.Release(); }
     }
@@ -930,8 +928,8 @@ public sealed class CentralCashierHost : IAsyncDisposable
         // Without reports.profit, profit-based sorting is replaced by item sorting, so row order
         // does not reveal profit ranking.
         if (method.Contract == typeof(ISalesAnalyticsService) && arguments![0] is SalesAnalyticsFilter filter && !user.HasPermission("reports.profit") &&
-            filter.Sort is AnalyticsSort.ProfitHighest or AnalyticsSort.ProfitLowest)
-            arguments[0] = filter with { Sort = AnalyticsSort.Items };
+            filter.Sort is AnalyticsSort.HighestProfit or AnalyticsSort.LowestProfit)
+            arguments[0] = filter with { Sort = AnalyticsSort.MostQuantity };
         // Without products.manage, the usage argument is forced to "SALE" whatever the terminal
         // sent.
         if (method.Contract == typeof(IProductService) && method.Method.Name == "SearchAsync" &&

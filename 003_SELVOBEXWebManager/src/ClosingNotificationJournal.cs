@@ -17,12 +17,12 @@ public sealed class ClosingNotificationJournal(string path)
     /// <summary>The consistency journal of a company, next to its database.</summary>
     public static string CompanyPath(string root) => Path.Combine(root, "data", "consistency-closing-journal.db");
 
-    public string Path { get; } = System.IO.Path.GetFullPath(path);
-    public bool Exists => File.Exists(Path);
+    public string FilePath { get; } = Path.GetFullPath(path);
+    public bool Exists => File.Exists(FilePath);
 
     SqliteConnection Open(bool create) => new(new SqliteConnectionStringBuilder
     {
-        DataSource = Path,
+        DataSource = FilePath,
         Mode = create ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
         Pooling = false,
         DefaultTimeout = 5
@@ -61,7 +61,7 @@ public sealed class ClosingNotificationJournal(string path)
     /// </summary>
     public async Task InitializeAsync(IEnumerable<Guid> reported, CancellationToken ct = default)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         await using var db = Open(true);
         await db.OpenAsync(ct);
         await SchemaAsync(db, ct);

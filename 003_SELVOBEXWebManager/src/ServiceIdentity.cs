@@ -22,7 +22,7 @@ public sealed record CashierServiceIdentity(string Root, string Folder, string N
     {
         var full = ServiceKeys.Root(root);
         var key = ServiceKeys.Key(full);
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SELVOBEX-Cashier", key);
+        var folder = Path.Combine(ServiceKeys.Base("SELVOBEX-Cashier"), key);
         return new(full, folder, Prefix + key, Path.Combine(full, "data", "smcopos.db"), Path.Combine(folder, "status.json"));
     }
 }
@@ -35,13 +35,20 @@ public sealed record WebServiceIdentity(string Root, string Folder, string Name,
     {
         var full = ServiceKeys.Root(root);
         var key = ServiceKeys.Key(full);
-        return new(full, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SELVOBEX-WebManager", key),
+        return new(full, Path.Combine(ServiceKeys.Base("SELVOBEX-WebManager"), key),
             Prefix + key, Path.Combine(full, "data", "smcopos.db"));
     }
 }
 
 internal static class ServiceKeys
 {
+    /// <summary>
+    /// Set only for tests and console runs: replaces the common application-data folder that
+    /// holds the service folders.
+    /// </summary>
+    public const string BaseVariable = "SELVOBEX_SERVICE_DATA";
+    internal static string Base(string kind) => Path.Combine(
+        Environment.GetEnvironmentVariable(BaseVariable) is { Length: > 0 } custom ? Path.GetFullPath(custom) : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), kind);
     /// <summary>Full path without a trailing separator, so "C:\x\" and "C:\x" name one service.</summary>
     internal static string Root(string root) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
     /// <summary>The first 16 hex characters (64 bits) of SHA-256 over the upper-cased full path.</summary>

@@ -121,7 +121,7 @@ public sealed partial class WebManagerHost : IAsyncDisposable
             // RemoteHost when one is set. Unknown authorities are allowed, so a self-issued trust
             // certificate passes. A rejected certificate is disposed before the throw.
             if (!cert.HasPrivateKey || cert.NotAfter.ToUniversalTime() <= DateTime.UtcNow || cert.NotBefore.ToUniversalTime() > DateTime.UtcNow ||
-                !cert.MatchesHostname(options.HostName, allowWildcard: false, allowUnknownCertificateAuthority: true) || options.RemoteHost is { } remote && !cert.MatchesHostname(remote, false, true))
+                !cert.MatchesHostname(options.HostName, allowWildcards: false, allowCommonName: true) || options.RemoteHost is { } remote && !cert.MatchesHostname(remote, false, true))
             { cert.Dispose(); throw new InvalidOperationException("الشهادة لا تطابق جميع عناوين الاتصال أو انتهت صلاحيتها / Certificate does not cover the configured hosts or has expired"); }
         }
 
@@ -333,8 +333,8 @@ public sealed partial class WebManagerHost : IAsyncDisposable
             try { filter = ParseFilter(context.Request.Query); } catch (ArgumentException) { return Results.BadRequest(new { error = "راجع فلاتر التقرير." }); }
             // Without reports.profit, profit sorts are replaced by SalesDescending, so the row
             // order cannot reveal profit rankings. Profit values are then removed from the result.
-            if (!user.HasPermission("reports.profit") && filter.Sort is SELVOBEX.POS.Application.Reports.AnalyticsSort.ProfitDescending or SELVOBEX.POS.Application.Reports.AnalyticsSort.ProfitAscending)
-                filter = filter with { Sort = SELVOBEX.POS.Application.Reports.AnalyticsSort.SalesDescending };
+            if (!user.HasPermission("reports.profit") && filter.Sort is SELVOBEX.POS.Application.Reports.AnalyticsSort.HighestProfit or SELVOBEX.POS.Application.Reports.AnalyticsSort.LowestProfit)
+                filter = filter with { Sort = SELVOBEX.POS.Application.Reports.AnalyticsSort.HighestSales };
             var result = await analytics.RunAsync(filter, context.RequestAborted);
             if (!user.HasPermission("reports.profit")) result = SELVOBEX.POS.Application.Reports.AnalyticsVisibility.WithoutProfit(result);
             return Results.Json(result);
@@ -448,10 +448,10 @@ public sealed partial class WebManagerHost : IAsyncDisposable
                 var filter = new SELVOBEX.POS.Application.Reports.SalesAnalyticsFilter(
                     SELVOBEX.POS.Application.Reports.BusinessPeriod.Local(shift.OpenedAtUtc).Date,
                     SELVOBEX.POS.Application.Reports.BusinessPeriod.Local(DateTime.UtcNow).Date,
-                    SELVOBEX.POS.Application.Reports.AnalyticsGroup.Invoice,
-                    SELVOBEX.POS.Application.Reports.AnalyticsSort.ProfitDescending,
+                    SELVOBEX.POS.Application.Reports.AnalyticsGroup.Employee,
+                    SELVOBEX.POS.Application.Reports.AnalyticsSort.HighestProfit,
                     null, null, null,
-                    SELVOBEX.POS.Application.Reports.EmployeeAttribution.Creator,
+                    SELVOBEX.POS.Application.Reports.EmployeeAttribution.Cashier,
                     null,
                     ShiftId: shift.Id);
                 var result = await analytics.RunAsync(filter, context.RequestAborted);
@@ -567,11 +567,11 @@ public sealed partial class WebManagerHost : IAsyncDisposable
         // text "true".
         if (flag.Length > 0 && !bool.TryParse(flag, out _)) throw new ArgumentException();
         return new SELVOBEX.POS.Application.Reports.SalesAnalyticsFilter(from, to,
-            Enum("group", SELVOBEX.POS.Application.Reports.AnalyticsGroup.Invoice),
-            Enum("sort", SELVOBEX.POS.Application.Reports.AnalyticsSort.SalesDescending),
+            Enum("group", SELVOBEX.POS.Application.Reports.AnalyticsGroup.Employee),
+            Enum("sort", SELVOBEX.POS.Application.Reports.AnalyticsSort.HighestSales),
             Id("employee"), Id("product"), Id("category"),
-            Enum("attribution", SELVOBEX.POS.Application.Reports.EmployeeAttribution.Creator),
-            search, Compare: flag == "true");
+            Enum("attribution", SELVOBEX.POS.Application.Reports.EmployeeAttribution.Cashier),
+            search, ComparePrevious: flag == "true");
     }
     private static string? DecodeBarcode(byte[] bytes)
     {

@@ -7,8 +7,6 @@
  */
 using System.Collections.Generic;
 using System.Windows.Media;
-using SELVOBEX.POS.Application.Receipts;
-using SELVOBEX.POS.Domain.Models;
 
 namespace SELVOBEX.POS.Desktop;
 

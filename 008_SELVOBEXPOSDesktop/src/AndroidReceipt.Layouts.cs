@@ -8,8 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using SELVOBEX.POS.Application.Receipts;
-using SELVOBEX.POS.Domain.Models;
 
 namespace SELVOBEX.POS.Desktop;
 

@@ -20,7 +20,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using SELVOBEX.POS.Application.Settings;
-using SELVOBEX.POS.Domain.Entities;
 using SELVOBEX.POS.Infrastructure.Central;
 using SELVOBEX.POS.Persistence;
 using AppPaths = SELVOBEX.POS.Desktop.AppPaths;

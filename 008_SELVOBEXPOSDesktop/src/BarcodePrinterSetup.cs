@@ -8,7 +8,6 @@ using System.IO;
 using System.Text.Json;
 using System.Windows;
 using SELVOBEX.POS.Application.Abstractions;
-using SELVOBEX.POS.Application.Changes;
 using SELVOBEX.POS.Application.Settings;
 using SELVOBEX.POS.Domain.Catalog;
 

@@ -13,7 +13,6 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using SELVOBEX.POS.Persistence;
 using SELVOBEX.POS.Persistence.Services;
-using SELVOBEX.POS.Domain.Administration;
 using SELVOBEX.POS.Licensing.Companies;
 namespace SELVOBEX.POS.Desktop;
 internal static class CompanyBackupRecovery

@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SELVOBEX.POS.Domain.Inventory;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Domain.Administration;
 using QRCoder;
 
 namespace SELVOBEX.POS.Desktop;

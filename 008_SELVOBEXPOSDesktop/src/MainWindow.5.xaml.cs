@@ -17,12 +17,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
-using SELVOBEX.POS.App;
-using SELVOBEX.POS.Desktop.Desktop;
-using SELVOBEX.POS.Infrastructure.Catalog;
-using SELVOBEX.POS.Infrastructure.Desktop;
-using SELVOBEX.POS.Infrastructure.Maintenance;
-using SELVOBEX.POS.Infrastructure.Users;
 
 namespace SELVOBEX.POS.Desktop
 {

@@ -19,7 +19,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using SELVOBEX.POS.Application.Catalog;
-using SELVOBEX.POS.Desktop.Localization;
 using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Persistence.Services;
 

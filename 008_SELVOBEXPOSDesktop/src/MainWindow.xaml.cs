@@ -14,15 +14,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using SELVOBEX.POS.Application.Accounting;
 using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Application.Partners;
-using SELVOBEX.POS.Application.Pricing;
-using SELVOBEX.POS.Application.Purchasing;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Settings;
-using SELVOBEX.POS.Application.Warehouses;
-using SELVOBEX.POS.Infrastructure.Printing;
 
 namespace SELVOBEX.POS.Desktop;
 public partial class PosWindow

@@ -31,8 +31,6 @@ using SELVOBEX.POS.Application.Abstractions;
 using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Settings;
-using SELVOBEX.POS.Application.Inventory;
-using SELVOBEX.POS.Desktop.Controls;
 using QRCoder;
 
 namespace SELVOBEX.POS.Desktop;

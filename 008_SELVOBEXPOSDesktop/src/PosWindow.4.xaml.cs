@@ -31,11 +31,6 @@ using SELVOBEX.POS.Application;
 using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Purchases;
 using SELVOBEX.POS.Application.Sales;
-using SELVOBEX.POS.Desktop.Hardware;
-using SELVOBEX.POS.Domain.Entities;
-using SELVOBEX.POS.Domain.Enums;
-using SELVOBEX.POS.Domain.Documents;
-using SELVOBEX.POS.Persistence.Admin;
 using SELVOBEX.POS.Zatca;
 using ZatcaEngine = SELVOBEX.POS.Zatca.Services.ZatcaService;
 

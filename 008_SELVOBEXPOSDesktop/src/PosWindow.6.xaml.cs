@@ -25,12 +25,9 @@ using System.Globalization;
 using System.Text.Json;
 
 using SELVOBEX.POS.Application.Catalog;
-using SELVOBEX.POS.Application.Printing;
 using SELVOBEX.POS.Application;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Settings;
-using SELVOBEX.POS.Application.Reporting;
-using SELVOBEX.POS.Application.Licensing;
 using SELVOBEX.POS.Desktop;
 using SELVOBEX.POS.Zatca;
 using SELVOBEX.POS.Application.Abstractions;

@@ -7,7 +7,6 @@
  * locks the window while payment runs. Any change to `_cart`, `_redeemPoints` or `_loyalty` is
  * followed by `Recalculate` so the totals stay current.
  */
-using SELVOBEX.POS.Application.Accounting;
 using SELVOBEX.POS.Application.Abstractions;
 using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Application.Partners;
@@ -15,7 +14,6 @@ using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Service;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Domain.Printing;
 using SELVOBEX.POS.Desktop;
 using SELVOBEX.POS.Licensing;
 using Microsoft.Extensions.DependencyInjection;

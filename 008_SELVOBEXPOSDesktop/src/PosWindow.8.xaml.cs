@@ -11,20 +11,10 @@
  */
 using Microsoft.Data.Sqlite;
 using SELVOBEX.POS.Application.Abstractions;
-using SELVOBEX.POS.Application.Accounting;
 using SELVOBEX.POS.Application.Catalog;
-using SELVOBEX.POS.Application.Common;
-using SELVOBEX.POS.Application.Customers;
-using SELVOBEX.POS.Application.PriceLists;
-using SELVOBEX.POS.Application.Receipts;
 using SELVOBEX.POS.Application.Sales;
-using SELVOBEX.POS.Domain.Accounting;
 using SELVOBEX.POS.Domain.Catalog;
-using SELVOBEX.POS.Domain.Customers;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Domain.Security;
-using SELVOBEX.POS.Infrastructure.Printing;
-using SELVOBEX.POS.Infrastructure.Customers;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;

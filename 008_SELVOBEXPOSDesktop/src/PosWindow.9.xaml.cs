@@ -21,7 +21,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using SELVOBEX.POS.Application.Authentication;
-using SELVOBEX.POS.Application.Cashier;
 using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Catalog;

@@ -8,11 +8,7 @@
  * the search text no longer equals the term the popup was built for.
  */
 using SELVOBEX.POS.Application.Catalog;
-using SELVOBEX.POS.Application.Customers;
 using SELVOBEX.POS.Application.Sales;
-using SELVOBEX.POS.Domain.Enums;
-using SELVOBEX.POS.Domain.Entities;
-using SELVOBEX.POS.Infrastructure.Repositories;
 using System.Data;
 using System.IO;
 using System.Linq;

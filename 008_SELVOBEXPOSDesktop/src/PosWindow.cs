@@ -21,12 +21,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using SELVOBEX.POS.Application.Auth;
 using SELVOBEX.POS.Application.Catalog;
-using SELVOBEX.POS.Application.Common;
 using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Sales;
-using SELVOBEX.POS.Application.Security;
 using SELVOBEX.POS.Domain.Sales;
 
 namespace SELVOBEX.POS.Desktop;

@@ -28,17 +28,14 @@ using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Service;
 using SELVOBEX.POS.Application.Settings;
-using SELVOBEX.POS.Desktop.Operations;
 using Microsoft.Win32;
 using SELVOBEX.POS.Application.Shifts;
-using SELVOBEX.POS.Application.Taxation;
 using SELVOBEX.POS.Domain;
 using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Domain.Partners;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Domain.Service;
 using SELVOBEX.POS.Domain.Settings;
-using SELVOBEX.POS.Desktop.Support;
 using SELVOBEX.POS.Licensing;
 using ApplicationSettings = SELVOBEX.POS.Application.Settings;
 

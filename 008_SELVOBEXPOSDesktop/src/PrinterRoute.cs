@@ -5,8 +5,6 @@
 using System.Text.Json;
 using System.Text.Encodings;
 using Microsoft.Extensions.DependencyInjection;
-using SELVOBEX.POS.Application.Interfaces;
-using SELVOBEX.POS.Domain.Entities;
 using SELVOBEX.POS.Persistence;
 
 namespace SELVOBEX.POS.Desktop;

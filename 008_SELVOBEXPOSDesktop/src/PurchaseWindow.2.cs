@@ -17,7 +17,6 @@ using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Purchases;
-using SELVOBEX.POS.Application.Security;
 using SELVOBEX.POS.Application.Settings;
 using SELVOBEX.POS.Domain.Finance;
 using Mode = SELVOBEX.POS.Domain.Sales.PaymentMethod;

@@ -12,7 +12,6 @@ using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Reports;
-using SELVOBEX.POS.Application.Security;
 using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Domain.Partners;
 using SELVOBEX.POS.Domain.Sales;

@@ -26,14 +26,10 @@ using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Purchases;
 using SELVOBEX.POS.Application.Settings;
-using SELVOBEX.POS.Desktop.ViewModels;
 using SELVOBEX.POS.Domain.Catalog;
 
 using SELVOBEX.POS.Application.Sales;
-using SELVOBEX.POS.Desktop.Controls;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Desktop.Security;
-using SELVOBEX.POS.Desktop.Storage;
 
 using SELVOBEX.POS.Domain.Purchases;
 

@@ -9,8 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using SELVOBEX.POS.Application.Interfaces;
-using SELVOBEX.POS.Desktop.Helpers;
 using Microsoft.Win32;
 
 namespace SELVOBEX.POS.Desktop;

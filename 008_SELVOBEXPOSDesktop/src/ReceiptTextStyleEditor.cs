@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using Microsoft.Win32;
 using SELVOBEX.POS.Application.Authentication;
-using SELVOBEX.POS.Application.Printing;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Settings;

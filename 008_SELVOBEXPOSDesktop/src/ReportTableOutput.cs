@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
-using SELVOBEX.POS.Application.Exports;
 
 namespace SELVOBEX.POS.Desktop;
 

@@ -8,21 +8,12 @@
  * password through FollowupRecoveryPassword before calling FollowupFiles.
  */
 using Microsoft.Win32;
-using SELVOBEX.POS.Application.Common;
-using SELVOBEX.POS.Application.Customers;
 using SELVOBEX.POS.Application.Finance;
-using SELVOBEX.POS.Application.Inventory;
-using SELVOBEX.POS.Application.Inventory.Purchasing;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Settings;
-using SELVOBEX.POS.Domain.Customers;
-using SELVOBEX.POS.Domain.Customers.Debts;
 using SELVOBEX.POS.Domain.Inventory;
-using SELVOBEX.POS.Domain.Inventory.Purchasing;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Domain.Sales.Coupons;
-using SELVOBEX.POS.Domain.Shared;
 using System;
 using System.IO;
 using System.Linq;

@@ -22,8 +22,6 @@ using System.Windows.Media;
 using SELVOBEX.POS.Application.Abstractions;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Settings;
-using SELVOBEX.POS.Domain.Entities;
-using SELVOBEX.POS.Domain.Enums;
 using SELVOBEX.POS.Licensing.Services;
 using MessageBox = System.Windows.MessageBox;
 using Binding = System.Windows.Data.Binding;

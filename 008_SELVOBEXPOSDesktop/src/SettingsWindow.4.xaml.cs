@@ -15,15 +15,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using SELVOBEX.POS.Application.Common;
-using SELVOBEX.POS.Application.Compliance;
 using SELVOBEX.POS.Application.Finance;
-using SELVOBEX.POS.Application.Inventory;
 using SELVOBEX.POS.Application.Sales;
-using SELVOBEX.POS.Application.System;
 using SELVOBEX.POS.Domain.Common;
-using SELVOBEX.POS.Domain.System;
-using SELVOBEX.POS.Infrastructure.Realtime;
 using SELVOBEX.POS.Persistence;
 using SELVOBEX.WebManager;
 

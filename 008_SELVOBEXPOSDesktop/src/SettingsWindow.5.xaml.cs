@@ -17,8 +17,6 @@ using System.Windows.Controls;
 using SELVOBEX.POS.Application.Abstractions;
 using SELVOBEX.POS.Infrastructure.Delivery;
 using SELVOBEX.POS.Licensing.Companies;
-using SELVOBEX.POS.Persistence.Sqlite;
-using SELVOBEX.POS.Persistence.Sqlite.Data;
 
 namespace SELVOBEX.POS.Desktop;
 

@@ -19,7 +19,6 @@ using Microsoft.Extensions.DependencyInjection;
 using SELVOBEX.POS.Application.Abstractions;
 using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Application.Finance;
-using SELVOBEX.POS.Domain.Security;
 using SELVOBEX.POS.Licensing;
 using SELVOBEX.POS.Zatca;
 

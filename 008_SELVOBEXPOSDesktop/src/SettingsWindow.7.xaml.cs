@@ -6,9 +6,6 @@
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using SELVOBEX.POS.Application;
-using SELVOBEX.POS.Application.Printing;
-using SELVOBEX.POS.Application.Receipts;
-using SELVOBEX.POS.Domain.Entities;
 namespace SELVOBEX.POS.Desktop;
 public partial class SettingsWindow
 {

@@ -7,16 +7,6 @@
  * warning, and the success path accepts the new baseline before telling the user.
  */
 using SELVOBEX.POS.Application.Settings;
-using SELVOBEX.POS.Application.Tasks;
-using SELVOBEX.POS.Application.Reporting;
-using SELVOBEX.POS.Desktop.Integrations;
-using SELVOBEX.POS.Desktop.Services;
-using SELVOBEX.POS.Desktop.Modules;
-using SELVOBEX.POS.Desktop.Modules.People;
-using SELVOBEX.POS.Desktop.Modules.Setup;
-using SELVOBEX.POS.Desktop.Modules.System;
-using SELVOBEX.POS.Desktop.Modules.Tools;
-using SELVOBEX.POS.Application.Data;
 using SELVOBEX.POS.Persistence;
 using System.Windows;
 using System.Windows.Controls;

@@ -15,7 +15,6 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SELVOBEX.POS.Licensing;
-using SELVOBEX.POS.Capabilities;
 
 namespace SELVOBEX.POS.Desktop;
 

@@ -16,9 +16,7 @@ using SELVOBEX.POS.Application.Abstractions;
 using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Settings;
-using SELVOBEX.POS.Application.System;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Infrastructure.System;
 
 namespace SELVOBEX.POS.Desktop;
 

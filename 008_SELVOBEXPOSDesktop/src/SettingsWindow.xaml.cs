@@ -14,13 +14,9 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using SELVOBEX.POS.Application.Abstractions;
-using SELVOBEX.POS.Application.Printing;
 using SELVOBEX.POS.Application.Settings;
 using SELVOBEX.POS.Licensing.Services;
-using SELVOBEX.POS.Domain.Licensing;
-using SELVOBEX.POS.Persistence.Backup;
 using SELVOBEX.POS.Application.Updates;
-using SELVOBEX.POS.Application.Customers;
 using SELVOBEX.POS.Application.Finance;
 
 namespace SELVOBEX.POS.Desktop;

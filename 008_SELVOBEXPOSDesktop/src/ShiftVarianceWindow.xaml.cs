@@ -21,7 +21,6 @@ using Microsoft.Extensions.DependencyInjection;
 using SELVOBEX.POS.Application.Abstractions;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Shifts;
-using SELVOBEX.POS.Desktop.Services;
 
 namespace SELVOBEX.POS.Desktop;
 

@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Identity;
 using SELVOBEX.POS.Application.Reports;
-using SELVOBEX.POS.Application.Roles;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Sales;

@@ -449,7 +449,7 @@ public sealed class ApplicationSettingsService(PosDbContext db) : IApplicationSe
         // level: reading the mode concurrently could miss an invoice
         // that landed between the read and the write (torn phase record).
         await using var lease = key == "Fiscal.Mode"
-            ? await SELVOBEX.POS.Persistence.Services.AtomicWrite.BeginAtomicAsync(db, cancellationToken)
+            ? await SELVOBEX.POS.Persistence.AtomicWrite.BeginAtomicAsync(db, cancellationToken)
             : null;
 
         // Review hardening (2026-06): one transaction, every boundary.

@@ -26,30 +26,28 @@ public sealed class BarcodePurchaseSource(PosDbContext db, ICurrentUser user) : 
     public async Task<IReadOnlyList<DocumentSummary>> SearchAsync(string? search, CancellationToken ct = default)
     {
         await RequireAsync(ct);
-        // Soft-deleted invoices and receipt reversals never appear in search results.
-        var q = db.PurchaseInvoices
-            .Where(x => !x.IsDeleted && x.InvoiceKind != PurchaseInvoiceKind.ReceiptReversal);
+        // Soft-deleted invoices never appear in search results.
+        var q = db.PurchaseInvoices.AsNoTracking()
+            .Where(x => !x.IsDeleted);
         if (!string.IsNullOrWhiteSpace(search))
         {
             // Trimmed text is matched as a substring of the document number, vendor invoice number
             // or notes, and a blank search applies no filter.
             var needle = search.Trim();
-            q = q.Where(x => (x.DocumentNumber != null && x.DocumentNumber.Contains(needle))
-                || (x.VendorInvoiceNumber != null && x.VendorInvoiceNumber.Contains(needle))
+            q = q.Where(x => x.InvoiceNumber.Contains(needle)
+                || (x.SupplierInvoiceNumber != null && x.SupplierInvoiceNumber.Contains(needle))
                 || (x.Notes != null && x.Notes.Contains(needle)));
         }
-        // Only the user's claims decide whether amounts are shown; otherwise the net payable is
-        // replaced by asterisks.
-        var money = user.HasPermission(PermissionKeys.MoneyView);
-        // Results come newest invoice date first, then newest creation, capped at 200; the last
-        // field is true when any live payment or applied student transfer exists.
-        return await q.OrderByDescending(x => x.InvoiceDate).ThenByDescending(x => x.CreatedAt)
-            .Select(x => new DocumentSummary(x.Id, x.DocumentNumber, x.InvoiceDate,
-                money ? x.NetPayable.ToString() : "******", null,
-                x.Status.ToString(),
-                x.Supplier != null ? x.Supplier.Name : null,
-                null,
-                x.PaymentOperations.Any(o => !o.IsDeleted) || x.AppliedStudentTransferOperations.Any())).Take(200).ToListAsync(ct);
+        // Only the user's claims decide whether amounts are shown; otherwise the total, paid and
+        // due amounts are returned as zero.
+        var money = user.HasPermission("products.purchasePrice.view");
+        // Results come newest invoice date first, then newest creation, capped at 200.
+        return await q.OrderByDescending(x => x.InvoiceDateUtc).ThenByDescending(x => x.CreatedAtUtc)
+            .Select(x => new DocumentSummary(x.Id, true, x.InvoiceNumber, x.InvoiceDateUtc,
+                x.Supplier != null ? x.Supplier.Name : "-",
+                money ? x.GrandTotal : 0m,
+                money ? x.PaidTotal : 0m,
+                money ? x.DueTotal : 0m)).Take(200).ToListAsync(ct);
     }
 
     public async Task<IReadOnlyDictionary<Guid, decimal>> LinesAsync(Guid invoiceId, CancellationToken ct = default)

@@ -8,7 +8,6 @@
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Reports;
-using SELVOBEX.POS.Persistence.Data;
 
 namespace SELVOBEX.POS.Persistence.Services;
 

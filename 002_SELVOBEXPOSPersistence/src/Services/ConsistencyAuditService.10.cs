@@ -6,11 +6,8 @@
  * that disagree run an extra query to build the per-warehouse detail text.
  */
 using Microsoft.EntityFrameworkCore;
-using SELVOBEX.POS.Application.Interfaces.Sales;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Domain.Documents;
-using SELVOBEX.POS.Persistence.Data;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
@@ -65,7 +62,7 @@ public sealed partial class ConsistencyAuditService
             "رصيد الصنف ومستودعاته / Item stock and its warehouses",
             "رصيد الصنف = مجموع أرصدته في المستودعات / Item quantity = sum of its warehouse balances",
             products.Count,
-            ConsistencySeverity.Suspect,
+            ConsistencySeverity.Error,
             products
                 .Where(p => byProduct.TryGetValue(p.Id, out var total) && total != p.CurrentQuantity)
                 .Select(p =>
@@ -78,8 +75,7 @@ public sealed partial class ConsistencyAuditService
                     // warehouse holding it, one detail line each.
                     var balanceDetails = this.db.WarehouseBalances.AsNoTracking()
                         .Where(db => db.ProductId == p.Id)
-                        .Include(db => db.Warehouse)
-                        .Select(db => new BalanceDetails(db.Warehouse.NameAr, db.Warehouse.NameEn, db.Warehouse.Code, db.Quantity))
+                        .Join(this.db.Warehouses, db => db.WarehouseId, w => w.Id, (db, w) => new BalanceDetails(w.NameAr, w.NameEn, w.Code, db.Quantity))
                         .ToList();
 
                     var dbDetails = new List<string>();
@@ -94,10 +90,13 @@ public sealed partial class ConsistencyAuditService
                     int dtCount = balanceDetails.Count;
 
                     return new ConsistencyFinding(
-                        Reference: p.ProductNumber,
-                        Summary: $"رصيد الصنف «{p.NameAr}» = {p.CurrentQuantity:N2} بينما مجموع مستودعاته = {total:N2}",
-                        Expected: $"{total:N2} (مجموع رصيد الصنف في {dtCount} مستودع)\n" + string.Join("\n", dbDetails),
-                        Actual: $"{p.CurrentQuantity:N2}"
+                        Code: "STOCK-WAREHOUSES",
+                        Severity: ConsistencySeverity.Error,
+                        Kind: Item,
+                        Subject: p.ProductNumber,
+                        Detail: $"رصيد الصنف «{p.NameAr}» = {p.CurrentQuantity:N2} بينما مجموع مستودعاته = {total:N2}"
+                            + $"\nالمتوقع / Expected: {total:N2} (مجموع رصيد الصنف في {dtCount} مستودع)\n" + string.Join("\n", dbDetails)
+                            + $"\nالمسجل / Actual: {p.CurrentQuantity:N2}"
                     );
                 })
                 .ToList());
@@ -125,7 +124,7 @@ public sealed partial class ConsistencyAuditService
             "رصيد المستودع وحركاته / Warehouse balance and its movements",
             "رصيد الصنف في المستودع = مجموع حركاته فيه / Warehouse balance = sum of its movements",
             pairs.Count,
-            ConsistencySeverity.Suspect,
+            ConsistencySeverity.Error,
             pairs
                 .Where(pair =>
                 {
@@ -146,8 +145,7 @@ public sealed partial class ConsistencyAuditService
                     // the pair exists only in movements.
                     var balanceDetails = this.db.WarehouseBalances.AsNoTracking()
                         .Where(db => db.WarehouseId == pair.WarehouseId && db.ProductId == pair.ProductId)
-                        .Include(db => db.Warehouse)
-                        .Select(db => new BalanceDetails(db.Warehouse.NameAr, db.Warehouse.NameEn, db.Warehouse.Code, db.Quantity))
+                        .Join(this.db.Warehouses, db => db.WarehouseId, w => w.Id, (db, w) => new BalanceDetails(w.NameAr, w.NameEn, w.Code, db.Quantity))
                         .FirstOrDefault();
 
                     // Without a balance row the finding uses a fixed Arabic label and zero
@@ -162,10 +160,13 @@ public sealed partial class ConsistencyAuditService
                     // The reference is the first eight characters of the warehouse id's string
                     // form.
                     return new ConsistencyFinding(
-                        Reference: pair.WarehouseId.ToString()[..8],
-                        Summary: $"المستودع «{warehouseName}»: رصيد الصنف {inBalance:N2} بينما مجموع حركاته {inMoves:N2}",
-                        Expected: $"{inMoves:N2} (مجموع حركات الصنف في هذا المستودع)",
-                        Actual: $"رصيد مسجل: {inBalance:N2}"
+                        Code: "STOCK-MOVEMENTS",
+                        Severity: ConsistencySeverity.Error,
+                        Kind: Item,
+                        Subject: pair.WarehouseId.ToString()[..8],
+                        Detail: $"المستودع «{warehouseName}»: رصيد الصنف {inBalance:N2} بينما مجموع حركاته {inMoves:N2}"
+                            + $"\nالمتوقع / Expected: {inMoves:N2} (مجموع حركات الصنف في هذا المستودع)"
+                            + $"\nرصيد مسجل / Recorded: {inBalance:N2}"
                     );
                 })
                 .ToList());

@@ -75,9 +75,9 @@ public sealed partial class ConsistencyAuditService
         result.Add("LEDGER-ACCOUNT", "رصيد كل حساب / Each account balance", "رصيد الحساب = مجموع قيوده / Account balance = sum of its entries", accounts.Count, ConsistencySeverity.Error, balances);
 
         // (3) Each document's own entries must net to zero across their two sides. Only non-normal
-        //     entries and the opening-balance and employee cash opening postings take part.
+        //     transfer entries and the opening-balance and employee cash opening postings take part.
         var documents = entries
-            .Where(x => x.Type != FinancialEntryType.Normal
+            .Where(x => x.Type is FinancialEntryType.TransferOut or FinancialEntryType.TransferIn
                 || x.ReferenceType == "OpeningBalancePosting"
                 || x.ReferenceType == "OpeningBalanceCorrection"
                 || x.ReferenceType == "EmployeeCashOpening")

@@ -26,7 +26,7 @@ public sealed partial class ConsistencyAuditService
     /// OpeningBalance. A duplicate (Kind, TargetId) pair makes ToDictionaryAsync throw before any
     /// check runs.
     /// </summary>
-    public async Task Add(Collector result, CancellationToken ct)
+    private async Task Add(Collector result, CancellationToken ct)
     {
         // ---------------------------------------------------------------
         // The JOURNAL adopted every opening balance (-> 3201, PosAccounting).
@@ -52,9 +52,9 @@ public sealed partial class ConsistencyAuditService
         await CompareWithAccount(result, "RECEIVABLES", "ذمم العملاء / Customer receivables",
             "مجموع (رصيد العميل − افتتاحيه) = رصيد 1201 / Sum of customer balances less openings = account 1201", "1201",
             1m, customers.Select(c => (c.CurrentBalance, adopted.TryGetValue(
-                new { Kind = "partner", TargetId = c.Id }, out var ocust) ? ocust : c.OpeningBalance)).ToList(), ct);
+                new { Kind = "Customer", TargetId = c.Id }, out var ocust) ? ocust : c.OpeningBalance)).ToList(), ct);
 
-        // Suppliers are looked up with the same "partner" kind as customers. A factor of −1 is
+        // Suppliers are looked up with their own "Supplier" kind. A factor of −1 is
         // passed because the label equates the supplier sum with the negated 2101 balance.
         var suppliers = await db.Suppliers.AsNoTracking().IgnoreQueryFilters()
             .Select(x => new { x.Id, x.CurrentBalance, x.OpeningBalance }).ToListAsync(ct);
@@ -63,7 +63,7 @@ public sealed partial class ConsistencyAuditService
         await CompareWithAccount(result, "PAYABLES", "ذمم الموردين / Supplier payables",
             "مجموع (رصيد المورد − افتتاحيه) = سالب رصيد 2101 / Sum of supplier balances less openings = −account 2101", "2101",
             -1m, suppliers.Select(s => (s.CurrentBalance, adopted.TryGetValue(
-                new { Kind = "partner", TargetId = s.Id }, out var osup) ? osup : s.OpeningBalance)).ToList(), ct);
+                new { Kind = "Supplier", TargetId = s.Id }, out var osup) ? osup : s.OpeningBalance)).ToList(), ct);
 
         // inventory control: total perpetual stock value = the inventory account. The
         // ACCOUNT (1301) is a queryable entity while the VALUE is a raw SUM, so they can
@@ -89,11 +89,11 @@ public sealed partial class ConsistencyAuditService
             // an account of 950 reports −50.
             result.Add("INVENTORY", "حساب المخزون / Inventory account",
                 "مجموع (الكمية × متوسط التكلفة) لكل صنف = رصيد حساب المخزون / Sum of quantity × average cost = inventory account", 1,
-                ConsistencySeverity.OutOfBalance,
+                ConsistencySeverity.Error,
                 stockValue == acctBalance
                     ? Array.Empty<ConsistencyFinding>()
                     : new[] {
-                        new ConsistencyFinding("INVENTORY", ConsistencySeverity.OutOfBalance, "حساب رقابة / Control account", acctNo,
+                        new ConsistencyFinding("INVENTORY", ConsistencySeverity.Error, "حساب رقابة / Control account", acctNo,
                             $"قيمة المخزون {Money(stockValue)} ورصيد حساب {acctNo} {Money(acctBalance)}؛ الفرق {Money(acctBalance - stockValue)} / Stock value {Money(stockValue)} but account {acctNo} shows {Money(acctBalance)}; difference {Money(acctBalance - stockValue)}") });
         }
     }

@@ -10,7 +10,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Domain.Purchases;
-using SELVOBEX.POS.Persistence.Data;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
@@ -110,7 +109,7 @@ public sealed partial class ConsistencyAuditService
             {
                 invoiceFindings.Add(new ConsistencyFinding(
                     "PURCHASE-TOTALS",
-                    ConsistencySeverity.Notice,
+                    ConsistencySeverity.Warning,
                     DocumentKind("PurchaseInvoice"),
                     invoice.InvoiceNumber,
                     string.Join("؛ ", issues) + " / " + string.Join("; ", english),
@@ -124,7 +123,7 @@ public sealed partial class ConsistencyAuditService
             "مجاميع فواتير الشراء / Purchase invoice totals",
             "رأس الفاتورة = سطورها، والمدفوع + الآجل = الإجمالي، وتكلفة السطر + ضريبته المستردة = قيمته / Header = lines; paid + due = total; line cost + recoverable VAT = line",
             invoices.Count,
-            ConsistencySeverity.Notice,
+            ConsistencySeverity.Warning,
             invoiceFindings);
 
         var rawReturns = await db.PurchaseReturnRecords.AsNoTracking()
@@ -213,7 +212,7 @@ public sealed partial class ConsistencyAuditService
 
             if (issues.Count > 0)
             {
-                returnFindings.Add(new ConsistencyFinding("PURCHASE-RETURNS", ConsistencySeverity.Notice, DocumentKind("PurchaseReturn"), row.Number, string.Join("؛ ", issues) + " / " + string.Join("; ", english), row.CreatedAtUtc));
+                returnFindings.Add(new ConsistencyFinding("PURCHASE-RETURNS", ConsistencySeverity.Warning, DocumentKind("PurchaseReturn"), row.Number, string.Join("؛ ", issues) + " / " + string.Join("; ", english), row.CreatedAtUtc));
             }
         }
 
@@ -224,7 +223,7 @@ public sealed partial class ConsistencyAuditService
         {
             returnFindings.Add(new ConsistencyFinding(
                 "PURCHASE-RETURNS",
-                ConsistencySeverity.Notice,
+                ConsistencySeverity.Warning,
                 DocumentKind("PurchaseInvoice"),
                 invoices.FirstOrDefault(x => x.Id == invoice.Key)?.InvoiceNumber ?? invoice.Key.ToString()[..8],
                 $"مجموع مرتجعاتها {Money(invoice.Sum(x => x.GrandTotal))} يتجاوز إجماليها {Money(grand.GetValueOrDefault(invoice.Key))} / Its returns total {Money(invoice.Sum(x => x.GrandTotal))}, more than the invoice {Money(grand.GetValueOrDefault(invoice.Key))}",
@@ -238,7 +237,7 @@ public sealed partial class ConsistencyAuditService
             "مرتجعات المشتريات / Purchase returns",
             "الصافي + الضريبة = الإجمالي = المسترد + تخفيض الآجل = التكلفة + الضريبة المستردة، والأسطر = الرأس، ولا تتجاوز المرتجعات الفاتورة / Net + VAT = total = refund + due reduction = cost + recoverable VAT; lines = header; returns never exceed the invoice",
             rawReturns.Count,
-            ConsistencySeverity.Notice,
+            ConsistencySeverity.Warning,
             returnFindings);
     }
 }

@@ -20,7 +20,7 @@ public sealed partial class ConsistencyAuditService
     {
         // — sales invoice triple-entry: header ⇄ lines ⇄ payments —-
         var invoices = await db.SalesInvoices.AsNoTracking()
-            .Where(x => x.Status == SalesInvoiceStatus.Final)
+            .Where(x => x.Status == SalesInvoiceStatus.Completed)
             .Select(x => new
             {
                 x.Id,
@@ -135,23 +135,23 @@ public sealed partial class ConsistencyAuditService
             // The detail joins the Arabic messages with the Arabic semicolon and the English ones
             // with "; ", and a " / " separates the two halves.
             findings.Add(new ConsistencyFinding(
-                CheckCode: "SALES-TOTALS",
-                Severity: ConsistencySeverity.Blocker,
-                DocumentType: DocumentKind("SalesInvoice"),
-                DocumentRef: inv.InvoiceNumber,
+                Code: "SALES-TOTALS",
+                Severity: ConsistencySeverity.Error,
+                Kind: DocumentKind("SalesInvoice"),
+                Subject: inv.InvoiceNumber,
                 Detail: string.Join("؛ ", arabic) + " / " + string.Join("; ", english),
-                DocumentDateUtc: inv.InvoiceDateUtc));
+                DateUtc: inv.InvoiceDateUtc));
         }
 
         // The record count covers every final invoice examined, not only the failing ones. The
         // result is added even when the findings list is empty.
         result.Add(
             code: "SALES-TOTALS",
-            name: "مجاميع فواتير البيع / Sales invoice totals",
-            scope: "رأس الفاتورة = سطورها = طرق دفعها، والمدفوع + الآجل = الإجمالي / " +
+            title: "مجاميع فواتير البيع / Sales invoice totals",
+            rule: "رأس الفاتورة = سطورها = طرق دفعها، والمدفوع + الآجل = الإجمالي / " +
                    "Header = lines = payments; paid + due = total",
-            records: invoices.Count,
-            severity: ConsistencySeverity.Blocker,
+            examined: invoices.Count,
+            severity: ConsistencySeverity.Error,
             findings);
     }
 }

@@ -33,7 +33,7 @@ public sealed partial class ConsistencyAuditService
 
     public const int MaxFindingsPerCheck = 50;
     private static readonly FiscalSubmissionState[] Final =
-        [FiscalSubmissionState.Accepted, FiscalSubmissionState.AcceptedWithWarnings, FiscalSubmissionState.ManuallyApproved];
+        [FiscalSubmissionState.Cleared, FiscalSubmissionState.Reported, FiscalSubmissionState.PhaseOneArchived];
     private const string Account = "حساب / Account";
     private const string Item = "صنف / Item";
     private const string TaxDocument = "مستند ضريبي / Tax document";
@@ -201,18 +201,18 @@ public sealed partial class ConsistencyAuditService
             foreach (var pair in await query(ids).ConfigureAwait(false)) labels[(type, pair.Key)] = pair.Value;
         }
         await Load("SalesInvoice", ids => db.SalesInvoices.AsNoTracking().Where(x => ids.Contains(x.Id))
-            .ToDictionaryAsync(x => x.Id, x => x.Number, ct));
+            .ToDictionaryAsync(x => x.Id, x => x.InvoiceNumber, ct));
         await Load("SalesCreditNote", ids => db.SalesCreditNotes.AsNoTracking().Where(x => ids.Contains(x.Id))
             .ToDictionaryAsync(x => x.Id, x => x.Number, ct));
         await Load("SalesDebitNote", ids => db.SalesDebitNotes.AsNoTracking().Where(x => ids.Contains(x.Id))
             .ToDictionaryAsync(x => x.Id, x => x.Number, ct));
         await Load("PurchaseInvoice", ids => db.PurchaseInvoices.AsNoTracking().Where(x => ids.Contains(x.Id))
-            .ToDictionaryAsync(x => x.Id, x => x.Number, ct));
+            .ToDictionaryAsync(x => x.Id, x => x.InvoiceNumber, ct));
         await Load("Voucher", ids => db.Vouchers.AsNoTracking().Where(x => ids.Contains(x.Id))
             .ToDictionaryAsync(x => x.Id, x => x.Number, ct));
         // Reversals are labelled by their reversal number.
         await Load("VoucherReversal", ids => db.VoucherReversals.AsNoTracking().Where(x => ids.Contains(x.Id))
-            .ToDictionaryAsync(x => x.Id, x => x.ReversalNumber, ct));
+            .ToDictionaryAsync(x => x.Id, x => x.Number, ct));
         await Load("AccountTransfer", ids => db.AccountTransfers.AsNoTracking().Where(x => ids.Contains(x.Id))
             .ToDictionaryAsync(x => x.Id, x => x.Number, ct));
         return labels;

@@ -23,7 +23,7 @@ public sealed partial class DocumentService : IDocumentService
         {
             return;
         }
-        Product product = await dbContext.Products.SingleAsync(x => x.Id == productId);
+        Product product = await db.Products.SingleAsync(x => x.Id == productId);
         decimal quantityBefore = product.CurrentQuantity;
         // For example, quantity 3 with delta -5 gives -2 and throws, while delta -3 gives 0 and
         // passes.
@@ -32,10 +32,10 @@ public sealed partial class DocumentService : IDocumentService
             throw new InvalidOperationException("المخزون لا يكفي للصنف " + product.NameAr + ".");
         }
         product.CurrentQuantity += delta;
-        product.UpdatedById = currentUser.UserId;
-        // A null warehouse posts to Warehouse.MainId, and a return is always typed Return whatever
-        // the sign of delta.
-        dbContext.InventoryMovements.Add(new InventoryMovement
+        product.UpdatedById = user.UserId;
+        // A null warehouse posts to Warehouse.MainId, and a return is always typed as a purchase or
+        // sales return, after the reference, whatever the sign of delta.
+        db.InventoryMovements.Add(new InventoryMovement
         {
             PostingWarehouseId = warehouseId ?? Warehouse.MainId,
             AllowNegativeWarehouseStock = allowNegative,
@@ -44,12 +44,12 @@ public sealed partial class DocumentService : IDocumentService
             BalanceBefore = quantityBefore,
             BalanceAfter = product.CurrentQuantity,
             Type = isReturn
-                ? InventoryMovementType.Return
-                : delta > decimal.Zero ? InventoryMovementType.AdjustmentIn : InventoryMovementType.AdjustmentOut,
+                ? reference == "PurchaseInvoice" ? InventoryMovementType.PurchaseReturn : InventoryMovementType.SalesReturn
+                : delta > decimal.Zero ? InventoryMovementType.PositiveAdjustment : InventoryMovementType.NegativeAdjustment,
             ReferenceType = reference,
             ReferenceId = id,
             Notes = reason,
-            CreatedById = currentUser.UserId
+            CreatedById = user.UserId
         });
     }
 
@@ -60,11 +60,11 @@ public sealed partial class DocumentService : IDocumentService
         {
             return;
         }
-        FinancialAccount account = await dbContext.FinancialAccounts.SingleAsync(x => x.Id == accountId);
+        FinancialAccount account = await db.FinancialAccounts.SingleAsync(x => x.Id == accountId);
         // A negative amount takes money out, so CashGuard is passed its positive value.
         if (amount < decimal.Zero)
         {
-            await CashGuard.RequireAvailableAsync(dbContext, account, -amount, CancellationToken.None);
+            await CashGuard.RequireAvailableAsync(db, account, -amount, CancellationToken.None);
         }
         bool cashAccount = account.Type is AccountType.Cash or AccountType.Bank or AccountType.Wallet;
         // For example, balance 100 with amount -150 gives -50 and throws when deleting.
@@ -74,7 +74,7 @@ public sealed partial class DocumentService : IDocumentService
         }
         decimal balanceBefore = account.Balance;
         account.Balance += amount;
-        dbContext.AccountEntries.Add(new AccountEntry
+        db.AccountEntries.Add(new AccountEntry
         {
             AccountId = account.Id,
             Type = FinancialEntryType.Adjustment,
@@ -84,7 +84,7 @@ public sealed partial class DocumentService : IDocumentService
             ReferenceType = reference,
             ReferenceId = id,
             Description = $"{(isReturn ? "مرتجع" : "تعديل")} {before.Header.Number}: {reason}",
-            CreatedById = currentUser.UserId
+            CreatedById = user.UserId
         });
     }
 }

@@ -23,7 +23,7 @@ public sealed partial class DocumentService : IDocumentService
         // The readable set filters the reversal lookup, so a reversal of an unreadable voucher
         // falls through and is reported as unavailable.
         var readable = await ReadableVouchersAsync();
-        var reversal = await posDb.VoucherReversals.AsNoTracking()
+        var reversal = await db.VoucherReversals.AsNoTracking()
             .SingleOrDefaultAsync(x => x.Id == id && readable.Any(v => v.Id == x.VoucherId));
         if (reversal is not null)
         {
@@ -32,9 +32,9 @@ public sealed partial class DocumentService : IDocumentService
             var original = await GetVoucherAsync(reversal.VoucherId);
             // A closing correction for this reversal replaces the account name; IgnoreQueryFilters
             // still finds accounts hidden by filters.
-            var counterAccountName = await posDb.VoucherClosingCorrections.AsNoTracking()
+            var counterAccountName = await db.VoucherClosingCorrections.AsNoTracking()
                 .Where(c => c.ReversalId == id)
-                .Join(posDb.FinancialAccounts.IgnoreQueryFilters(), c => c.EffectiveAccountId, a => a.Id,
+                .Join(db.FinancialAccounts.IgnoreQueryFilters(), c => c.EffectiveAccountId, a => a.Id,
                     (c, a) => a.Name)
                 .SingleOrDefaultAsync();
             // For example, a receipt of 500 becomes "عكس قبض" for -500, and its Reference is the
@@ -59,7 +59,7 @@ public sealed partial class DocumentService : IDocumentService
             .AsNoTracking().SingleOrDefaultAsync(x => x.Id == id)
             ?? throw new UnauthorizedAccessException("السند غير متاح أو لا توجد صلاحية لعرضه / Voucher is unavailable or you cannot view it");
 
-        var userId = currentUser.UserId ?? throw new UnauthorizedAccessException("سجل الدخول لعرض السند / Sign in to view the voucher");
+        var userId = user.UserId ?? throw new UnauthorizedAccessException("سجل الدخول لعرض السند / Sign in to view the voucher");
         var feature = v.Type switch
         {
             VoucherType.Receipt => "vouchers.receipt.create",
@@ -68,12 +68,12 @@ public sealed partial class DocumentService : IDocumentService
         };
         // A voucher whose counter account number is "3103" can also be viewed with
         // finance.ownerDraw.create.
-        var allowed = (currentUser.HasPermission("vouchers.create")
-                && await PermissionQueries.HasPermissionAsync(posDb, userId, "vouchers.create"))
-            || (currentUser.HasPermission(feature) && await PermissionQueries.HasPermissionAsync(posDb, userId, feature))
+        var allowed = (user.HasPermission("vouchers.create")
+                && await PermissionQueries.HasPermissionAsync(db, userId, "vouchers.create"))
+            || (user.HasPermission(feature) && await PermissionQueries.HasPermissionAsync(db, userId, feature))
             || (v.CounterAccount?.Number == "3103"
-                && currentUser.HasPermission("finance.ownerDraw.create")
-                && await PermissionQueries.HasPermissionAsync(posDb, userId, "finance.ownerDraw.create"));
+                && user.HasPermission("finance.ownerDraw.create")
+                && await PermissionQueries.HasPermissionAsync(db, userId, "finance.ownerDraw.create"));
         if (!allowed)
             throw new UnauthorizedAccessException("ليست لديك صلاحية عرض هذا النوع من السندات / No permission to view this voucher type");
 
@@ -84,6 +84,6 @@ public sealed partial class DocumentService : IDocumentService
             v.Type == VoucherType.Receipt ? "قبض" : v.Type == VoucherType.Payment ? "دفع" : "مصروف",
             v.Customer?.Name ?? v.Supplier?.Name ?? v.PartyName ?? "—", v.Account.Name,
             v.CounterAccount?.Name ?? "—", v.Amount, v.Description, v.ExternalReference,
-            v.IsVoided || await posDb.VoucherReversals.AnyAsync(x => x.VoucherId == v.Id));
+            v.IsVoided || await db.VoucherReversals.AnyAsync(x => x.VoucherId == v.Id));
     }
 }

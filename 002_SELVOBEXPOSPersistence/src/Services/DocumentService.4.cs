@@ -13,7 +13,7 @@ public sealed partial class DocumentService : IDocumentService
 {
     private async Task<IQueryable<Voucher>> ReadableVouchersAsync()
     {
-        var actor = session.UserId ?? throw new UnauthorizedAccessException("Sign in to view vouchers");
+        var actor = user.UserId ?? throw new UnauthorizedAccessException("Sign in to view vouchers");
         // An inactive or deleted user yields no codes and so reaches the no-permission exception
         // below.
         var current = await db.UserRoles

@@ -24,11 +24,11 @@ using SELVOBEX.POS.Domain.Partners;
 using SELVOBEX.POS.Domain.Purchases;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Domain.Settings;
-using SELVOBEX.POS.Persistence.Data;
+using SELVOBEX.POS.Application.Abstractions;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
-public sealed partial class DocumentService(PosDbContext db, DeviceContext device, ICurrentUser user, AccountResolver accounts) : IDocumentService
+public sealed partial class DocumentService : IDocumentService
 {
     public async Task EditAsync(Guid id, bool isReturn, string reason, bool deleting, bool purchase, IReadOnlyList<DocumentChange> changes, Guid? refundAccountId)
     {
@@ -74,15 +74,15 @@ public sealed partial class DocumentService(PosDbContext db, DeviceContext devic
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable);
         try
         {
-        if (deleting) await CleanupPolicy.Require(db, device, user, permission);
+        if (deleting) await CleanupPolicy.Require(db, licenses, user, permission);
         // Purchases allow negative stock only when the setting value is "true", compared
         // case-insensitively. Sales defer to the per-user StockPolicy.
         bool allowNegative = purchase ? await db.AppSettings.AnyAsync(x => x.Key == "Inventory.AllowNegativeStock" && x.Value.ToLower()=="true") : await StockPolicy.MaySellUnavailableAsync(db, user.UserId);
         string reference = purchase ? "PurchaseInvoice" : "SalesInvoice";
         // Both local helpers capture allowNegative, the reference type and the invoice id, so
         // every posting below is tagged to this invoice.
-        Task ChangeStockAsync(Guid productId, decimal quantity, Guid? warehouseId) => db.ApplyStockChangeAsync(productId, quantity, warehouseId, allowNegative);
-        Task PostAccountAsync(Guid accountId, decimal change) => db.ApplyAccountChangeAsync(accountId, change, reference, id);
+        Task ChangeStockAsync(Guid productId, decimal quantity, Guid? warehouseId) => AdjustStockAsync(id, isReturn, reason, reference, allowNegative, productId, quantity, warehouseId);
+        Task PostAccountAsync(Guid accountId, decimal change) => AdjustAccountAsync(id, before, isReturn, deleting, reason, reference, accountId, change);
         // totals and quantities are keyed by line id and hold the recomputed values.
         // accountBalances collects, per payment account type, how much sales payment is being
         // taken back.
@@ -118,7 +118,7 @@ public sealed partial class DocumentService(PosDbContext db, DeviceContext devic
         {
             PurchaseInvoice invoice = await db.PurchaseInvoices.Include(x => x.Lines).Include(x => x.Supplier).SingleAsync(x => x.Id == id);
             // The system cash supplier may not end up owing more than before.
-            if (oldDue > invoice.DueTotal && await CashPartyGuard.IsCashAsync(db, false, invoice.Supplier)) throw new InvalidOperationException("المورد النقدي الافتراضي لا يقبل آجلًا جديدًا / The system cash supplier cannot incur new credit");
+            if (oldDue > invoice.DueTotal && await CashPartyGuard.IsCashAsync(db, false, invoice.Supplier, default)) throw new InvalidOperationException("المورد النقدي الافتراضي لا يقبل آجلًا جديدًا / The system cash supplier cannot incur new credit");
             Dictionary<Guid, Product> products = await db.Products.Where(x => invoice.Lines.Select(l => l.ProductId).Contains(x.Id)).ToDictionaryAsync(x => x.Id);
             // Quantity and cost are captured before any stock change, so the cost ledger can later
             // compare them with the post-change quantity.
@@ -148,7 +148,7 @@ public sealed partial class DocumentService(PosDbContext db, DeviceContext devic
                 // One cost correction runs per product. It passes the pre-change quantity and
                 // cost, the quantity moved by the stock changes above, and the summed cost delta.
                 var ledger = new InventoryCostLedger(db);
-                await ledger.CorrectAsync(p, oldQuantity, oldCost, p.CurrentQuantity - oldQuantity, deltas[p.Id], isReturn ? InventoryCostEventKind.ReturnCost : InventoryCostEventKind.EditCost, "PurchaseInvoice", invoice.Id, user.UserId!.Value, invoice.InvoiceNumber + " — " + reason);
+                await ledger.CorrectAsync(p, oldQuantity, oldCost, p.CurrentQuantity - oldQuantity, deltas[p.Id], isReturn ? InventoryCostEventKind.PurchaseReturn : InventoryCostEventKind.PurchaseCorrection, "PurchaseInvoice", invoice.Id, user.UserId!.Value, invoice.InvoiceNumber + " — " + reason);
             }
             if (isReturn && refundAccountId != null) advanceAdded = Math.Max(0, invoice.DueTotal - oldDue - Math.Max(0, invoice.Supplier.CurrentBalance));
             // The supplier balance moves by the change in due. For example, a previous due of 300
@@ -162,7 +162,7 @@ public sealed partial class DocumentService(PosDbContext db, DeviceContext devic
             SalesInvoice invoice = await db.SalesInvoices.Include(x => x.Lines).Include(x => x.Customer).Include(x => x.Payments).SingleAsync(x => x.Id == id);
             // A walk-in sale, with no customer, cannot gain a due amount, and the system cash
             // customer cannot gain more due than before.
-            if (oldDue > invoice.DueTotal && invoice.Customer is not null && await CashPartyGuard.IsCashAsync(db, true, invoice.Customer)) throw new InvalidOperationException("العميل النقدي الافتراضي لا يقبل آجلًا جديدًا / The system cash customer cannot incur new credit");
+            if (oldDue > invoice.DueTotal && invoice.Customer is not null && await CashPartyGuard.IsCashAsync(db, true, invoice.Customer, default)) throw new InvalidOperationException("العميل النقدي الافتراضي لا يقبل آجلًا جديدًا / The system cash customer cannot incur new credit");
             if (oldDue > 0 && invoice.Customer is null) throw new InvalidOperationException("زيادة قيمة فاتورة نقدية تتطلب تحصيل الفرق. عدّل الفاتورة إلى قيمة لا تتجاوز المدفوع أو استخدم فاتورة جديدة للفرق.");
             // The credit limit applies only when it is above zero. For example, balance 500, limit
             // 600 and a due increase of 150 give 650, which throws.
@@ -180,16 +180,16 @@ public sealed partial class DocumentService(PosDbContext db, DeviceContext devic
                 // Returned goods are received at the line's unit cost times the removed quantity,
                 // rounded. Extra quantity sold extends the sale's cost at the same unit cost.
                 if (changedBase > 0)
-                    await new InventoryCostLedger(db).ReceiveAsync(p, oldQ, oldCost, changedBase, InventoryAverageCost.Round(l.UnitCost * (q - old)), InventoryCostEventKind.InvoiceItemRemoved, "SalesInvoice", invoice.Id, user.UserId!.Value, default, invoice.InvoiceNumber);
+                    await new InventoryCostLedger(db).ReceiveAsync(p, oldQ, oldCost, changedBase, InventoryAverageCost.Round(l.UnitCost * (q - old)), InventoryCostEventKind.SalesCorrection, "SalesInvoice", invoice.Id, user.UserId!.Value, default, invoice.InvoiceNumber);
                 else if (changedBase < 0)
                     await new InventoryCostLedger(db).ExtendSaleAsync(p, oldQ, oldCost, l.UnitCost * (old - q), invoice.Id, user.UserId!.Value, invoice.InvoiceNumber + " — " + reason);
                 l.Quantity = old; l.UnitPrice = c.Price; l.DiscountAmount = t.Discount; l.TaxAmount = t.Tax; l.LineTotal = t.Total;
             }
             // Non-credit payments are taken in the order of their Method value and each is cut so
             // that their running total fits oldPaid. The amount cut is tallied per account type,
-            // with Cash and Bank mapped directly and anything else treated as POS.
+            // with Cash and Transfer mapped to Cash and Bank and anything else treated as Card.
             decimal required = oldPaid; List<SalesPayment> reductions = invoice.Payments.Where(x => x.Method != PaymentMethod.Credit).OrderBy(x => x.Method).ToList();
-            foreach (SalesPayment property in reductions) { decimal old = property.Amount; property.Amount = Math.Min(property.Amount, required); required -= property.Amount; AccountType type = property.Method == PaymentMethod.Cash ? AccountType.Cash : property.Method == PaymentMethod.Bank ? AccountType.Bank : AccountType.POS; accountBalances[type]=accountBalances.GetValueOrDefault(type)+old-property.Amount; }
+            foreach (SalesPayment property in reductions) { decimal old = property.Amount; property.Amount = Math.Min(property.Amount, required); required -= property.Amount; AccountType type = property.Method == PaymentMethod.Cash ? AccountType.Cash : property.Method == PaymentMethod.Transfer ? AccountType.Bank : AccountType.Card; accountBalances[type]=accountBalances.GetValueOrDefault(type)+old-property.Amount; }
             SalesPayment? credit = invoice.Payments.FirstOrDefault(x => x.Method == PaymentMethod.Credit);
             // The credit payment is set to the new due. It is added only when missing and the due
             // is positive, and an existing one is kept even at zero.
@@ -202,12 +202,12 @@ public sealed partial class DocumentService(PosDbContext db, DeviceContext devic
         // amount is the money to hand back: what was paid before minus what stays paid.
         decimal amount = before.Header.Paid - oldPaid + advanceAdded;
         // A refund account is accepted only for purchase returns and only when it is an active,
-        // undeleted cash, bank or POS account. Any positive amount is then posted there in full.
-        if(refundAccountId!=null){Guid chosen=refundAccountId.Value;if(!purchase||!isReturn)throw new ArgumentException("اختيار حساب الاسترداد متاح لمرتجع المشتريات فقط / Refund account is only for purchase returns");FinancialAccount? account=await db.FinancialAccounts.SingleOrDefaultAsync(x=>x.Id==chosen&&x.IsActive&&!x.IsDeleted&&(x.Type==AccountType.Cash||x.Type==AccountType.Bank||x.Type==AccountType.POS));if(account==null)throw new InvalidOperationException("حساب الاسترداد غير متاح / Refund account is unavailable");if(amount>0){await PostAccountAsync(account.Id,amount);amount=0;}}
-        // The refund is spread over the cash, bank and POS accounts originally posted for this
+        // undeleted cash, bank or card account. Any positive amount is then posted there in full.
+        if(refundAccountId!=null){Guid chosen=refundAccountId.Value;if(!purchase||!isReturn)throw new ArgumentException("اختيار حساب الاسترداد متاح لمرتجع المشتريات فقط / Refund account is only for purchase returns");FinancialAccount? account=await db.FinancialAccounts.SingleOrDefaultAsync(x=>x.Id==chosen&&x.IsActive&&!x.IsDeleted&&(x.Type==AccountType.Cash||x.Type==AccountType.Bank||x.Type==AccountType.Card));if(account==null)throw new InvalidOperationException("حساب الاسترداد غير متاح / Refund account is unavailable");if(amount>0){await PostAccountAsync(account.Id,amount);amount=0;}}
+        // The refund is spread over the cash, bank and card accounts originally posted for this
         // invoice. Each account takes at most the absolute sum of its entries, purchases post
         // positive amounts and sales post negative ones.
-        foreach (var group in entries.Where(x => x.Account.Type is AccountType.Cash or AccountType.Bank or AccountType.POS).GroupBy(x => x.AccountId))
+        foreach (var group in entries.Where(x => x.Account.Type is AccountType.Cash or AccountType.Bank or AccountType.Card).GroupBy(x => x.AccountId))
         {
             var type = group.First().Account.Type;
             decimal sums = purchase ? amount : accountBalances.GetValueOrDefault(type);
@@ -267,7 +267,7 @@ public sealed partial class DocumentService(PosDbContext db, DeviceContext devic
             // status, and the audit log records the snapshot, the reason and the machine name.
             SoftDeletableEntity archived = purchase ? await db.PurchaseInvoices.SingleAsync(x => x.Id == id) : await db.SalesInvoices.SingleAsync(x => x.Id == id);
             archived.IsDeleted = true; archived.DeletedAtUtc = DateTime.UtcNow; archived.DeletedById = user.UserId;
-            if (archived is SalesInvoice deletedSalesInvoice) deletedSalesInvoice.Status = SalesInvoiceStatus.Deleted;
+            if (archived is SalesInvoice deletedSalesInvoice) deletedSalesInvoice.Status = SalesInvoiceStatus.Voided;
             db.AuditLogs.Add(new AuditLog { UserId = user.UserId, Action = "ArchiveNonTaxInvoice", EntityName = purchase ? "PurchaseInvoice" : "SalesInvoice", EntityId = id.ToString(), OldValuesJson = JsonSerializer.Serialize(before), NewValuesJson = JsonSerializer.Serialize(new { Reason = reason, Archived = true, EffectsReversed = true }), DeviceName = Environment.MachineName, CreatedById = user.UserId });
         }
         // All tracked changes are saved in a single call and committed together, so either every

@@ -10,9 +10,7 @@ using SELVOBEX.POS.Domain.Inventory;
 using SELVOBEX.POS.Domain.Purchases;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Domain.Shifts;
-using SELVOBEX.POS.Domain.Organizations;
 using SELVOBEX.POS.Domain.Settings;
-using SELVOBEX.POS.Domain.Users;
 using SELVOBEX.POS.Licensing.Services;
 using static SELVOBEX.POS.Domain.Sales.InvoiceCalculator;
 namespace SELVOBEX.POS.Persistence.Services;
@@ -30,23 +28,20 @@ public sealed partial class DocumentService(PosDbContext db, ICurrentUser user, 
         if (purchase)
         {
             var query = from x in db.PurchaseInvoices.AsNoTracking() where term == ""
-                        || x.Number.ToLower().StartsWith(term)
+                        || x.InvoiceNumber.ToLower().StartsWith(term)
                         || (x.SupplierInvoiceNumber!=null && x.SupplierInvoiceNumber.ToLower().StartsWith(term))
                         || db.Suppliers.Any(s=>s.Id==x.SupplierId && s.Name.ToLower().StartsWith(term))
-                        || db.Shifts.Any(s=>s.Id==x.ShiftId && s.Number.ToLower().StartsWith(term))
-                        || db.CashBoxes.Any(c=>c.Id==x.CashBoxId && c.Name.ToLower().StartsWith(term))
-                        || db.PurchaseInvoiceLines.Any(l=>l.InvoiceId==x.Id && (db.Products.Any(p=>p.Id==l.ProductId && (p.SearchName.StartsWith(term)||p.Code.ToLower().StartsWith(term)||(p.Barcode!=null && p.Barcode.ToLower().StartsWith(term)||p.Id.ToString().ToLower().StartsWith(term)))) || db.ProductSerials.Any(s=>s.InvoicePurchaseLineId==l.Id && s.Number.ToLower().StartsWith(term))))
+                        || db.PurchaseInvoiceLines.Any(l=>l.PurchaseInvoiceId==x.Id && (db.Products.Any(p=>p.Id==l.ProductId && (p.NameAr.ToLower().StartsWith(term)||p.ProductNumber.ToLower().StartsWith(term)||(p.Barcode!=null && p.Barcode.ToLower().StartsWith(term)||p.Id.ToString().ToLower().StartsWith(term)))) || db.ProductSerials.Any(s=>s.PurchaseLineId==l.Id && s.Number.ToLower().StartsWith(term))))
                         select new {x,s=db.Suppliers.Where(a=>a.Id==x.SupplierId).Select(a=>a.Name).SingleOrDefault()??"-"};
-            return await query.OrderByDescending(x=>x.x.InvoiceDate).Take(700).Select(x=>new DocumentSummary(x.x.Id,true,x.x.Number,x.x.InvoiceDate,x.s,x.x.TotalAmount,x.x.TotalAmount-x.x.PaidAmount,zero,x.x.SupplierInvoiceNumber)).ToArrayAsync();
+            return await query.OrderByDescending(x=>x.x.InvoiceDateUtc).Take(700).Select(x=>new DocumentSummary(x.x.Id,true,x.x.InvoiceNumber,x.x.InvoiceDateUtc,x.s,x.x.GrandTotal,x.x.PaidTotal,x.x.DueTotal)).ToArrayAsync();
         }
         var sales = from x in db.SalesInvoices.AsNoTracking() where term == ""
-                    || x.Number.ToLower().StartsWith(term)
+                    || x.InvoiceNumber.ToLower().StartsWith(term)
                     || db.Customers.Any(c=>c.Id==x.CustomerId && c.Name.ToLower().StartsWith(term))
-                    || db.Shifts.Any(s=>s.Id==x.ShiftId && s.Number.ToLower().StartsWith(term))
-                    || db.CashBoxes.Any(c=>c.Id==x.CashBoxId && c.Name.ToLower().StartsWith(term))
-                    || db.SalesInvoiceLines.Any(l=>l.InvoiceId==x.Id && (db.Products.Any(p=>p.Id==l.ProductId && (p.SearchName.StartsWith(term)||p.Code.ToLower().StartsWith(term)||(p.Barcode!=null && p.Barcode.ToLower().StartsWith(term)||p.Id.ToString().ToLower().StartsWith(term)))) || db.ProductSerials.Any(s=>s.SalesInvoiceId==x.Id && s.SalesInvoiceLineId==l.Id && s.Number.ToLower().StartsWith(term))))
+                    || db.CashShifts.Any(s=>s.Id==x.CashShiftId && s.Number.ToLower().StartsWith(term))
+                    || db.SalesInvoiceLines.Any(l=>l.SalesInvoiceId==x.Id && (db.Products.Any(p=>p.Id==l.ProductId && (p.NameAr.ToLower().StartsWith(term)||p.ProductNumber.ToLower().StartsWith(term)||(p.Barcode!=null && p.Barcode.ToLower().StartsWith(term)||p.Id.ToString().ToLower().StartsWith(term)))) || db.ProductSerials.Any(s=>s.SaleLineId==l.Id && s.Number.ToLower().StartsWith(term))))
                     select new {x,n=db.Customers.Where(a=>a.Id==x.CustomerId).Select(a=>a.Name).SingleOrDefault()??"-"};
-        return await sales.OrderByDescending(x=>x.x.InvoiceDate).Take(700).Select(x=>new DocumentSummary(x.x.Id,false,x.x.Number,x.x.InvoiceDate,x.n,x.x.TotalAmount,x.x.TotalAmount-x.x.PaidAmount,zero)).ToArrayAsync();
+        return await sales.OrderByDescending(x=>x.x.InvoiceDateUtc).Take(700).Select(x=>new DocumentSummary(x.x.Id,false,x.x.InvoiceNumber,x.x.InvoiceDateUtc,x.n,x.x.GrandTotal,x.x.PaidTotal,x.x.DueTotal)).ToArrayAsync();
     }
     public async Task<DocumentDetails> GetAsync(bool purchase, Guid id)
     {
@@ -55,13 +50,13 @@ public sealed partial class DocumentService(PosDbContext db, ICurrentUser user, 
         {
             var i = await db.PurchaseInvoices.SingleAsync(x=>x.Id==id);
             var party = await db.Suppliers.Where(x=>x.Id==i.SupplierId).Select(x=>x.Name).SingleOrDefaultAsync() ?? "-";
-            var lines = from l in db.PurchaseInvoiceLines where l.InvoiceId==id join p in db.Products on l.ProductId equals p.Id select new DocumentLine(l.Id,p.Name,l.Quantity,l.UnitCost,l.Discount,l.TaxRate,l.Tax,l.Total){UnitSnapshot=p.DefaultUnitName,TracksSerialNumbers=p.TracksSerialNumbers,SerialNumbers=db.ProductSerials.Where(s=>s.InvoicePurchaseLineId==l.Id).OrderBy(s=>s.Number).Select(s=>s.Number).ToArray()};
-            return new(new DocumentSummary(i.Id,true,i.Number,i.InvoiceDate,party,i.TotalAmount,i.TotalAmount-i.PaidAmount,0m, i.SupplierInvoiceNumber),await lines.ToArrayAsync(),i.Notes,i.Subtotal,i.DiscountAmount,i.TaxAmount, i.SupplierInvoiceNumber);
+            var lines = from l in db.PurchaseInvoiceLines where l.PurchaseInvoiceId==id join p in db.Products on l.ProductId equals p.Id select new {Line=new DocumentLine(l.Id,p.NameAr,l.Quantity,l.UnitPrice,l.DiscountAmount,l.TaxRate,l.TaxAmount,l.LineTotal){TracksSerialNumbers=p.TracksSerialNumbers,SerialNumbers=db.ProductSerials.Where(s=>s.PurchaseLineId==l.Id).OrderBy(s=>s.Number).Select(s=>s.Number).ToArray()},l.UnitSnapshotJson,l.ProductId};
+            return new(new DocumentSummary(i.Id,true,i.InvoiceNumber,i.InvoiceDateUtc,party,i.GrandTotal,i.PaidTotal,i.DueTotal),(await lines.ToArrayAsync()).Select(x=>x.Line with{UnitSnapshot=ProductUnitService.ReadSnapshot(x.UnitSnapshotJson,x.ProductId)}).ToArray(),i.Notes??"",i.Subtotal,i.DiscountTotal,i.TaxTotal, i.SupplierInvoiceNumber);
         }
         var s = await db.SalesInvoices.SingleAsync(x=>x.Id==id);
         var name = await db.Customers.Where(x=>x.Id==s.CustomerId).Select(x=>x.Name).SingleOrDefaultAsync() ?? "-";
-        var sales = from l in db.SalesInvoiceLines where l.InvoiceId==id join p in db.Products on l.ProductId equals p.Id select new DocumentLine(l.Id,p.Name,l.Quantity,l.UnitPrice,l.Discount,l.TaxRate,l.Tax,l.Total){UnitSnapshot=p.DefaultUnitName,TracksSerialNumbers=p.TracksSerialNumbers,SerialNumbers=db.ProductSerials.Where(x=>x.SalesInvoiceId==id && x.SalesInvoiceLineId==l.Id).OrderBy(x=>x.Number).Select(x=>x.Number).ToArray()};
-        return new(new DocumentSummary(s.Id,false,s.Number,s.InvoiceDate,name,s.TotalAmount,s.TotalAmount-s.PaidAmount,0m),await sales.ToArrayAsync(),s.Notes,s.Subtotal,s.DiscountAmount,s.TaxAmount);
+        var sales = from l in db.SalesInvoiceLines where l.SalesInvoiceId==id join p in db.Products on l.ProductId equals p.Id select new {Line=new DocumentLine(l.Id,l.ProductName,l.Quantity,l.UnitPrice,l.DiscountAmount,l.TaxRate,l.TaxAmount,l.LineTotal){TracksSerialNumbers=p.TracksSerialNumbers,SerialNumbers=db.ProductSerials.Where(x=>x.SaleLineId==l.Id).OrderBy(x=>x.Number).Select(x=>x.Number).ToArray()},l.UnitSnapshotJson,l.ProductId};
+        return new(new DocumentSummary(s.Id,false,s.InvoiceNumber,s.InvoiceDateUtc,name,s.GrandTotal,s.PaidTotal,s.DueTotal),(await sales.ToArrayAsync()).Select(x=>x.Line with{UnitSnapshot=ProductUnitService.ReadSnapshot(x.UnitSnapshotJson,x.ProductId)}).ToArray(),s.Notes??"",s.Subtotal,s.DiscountTotal,s.TaxTotal);
     }
 
     public async Task DeleteAsync(bool purchase, Guid id, string reason)
@@ -72,10 +67,13 @@ public sealed partial class DocumentService(PosDbContext db, ICurrentUser user, 
         var creator = purchase ? await db.PurchaseInvoices.Where(x=>x.Id==id).Select(x=>x.CreatedById).SingleAsync() : await db.SalesInvoices.Where(x=>x.Id==id).Select(x=>x.CreatedById).SingleAsync();
         if (await db.CashShifts.AnyAsync(x=>x.UserId==creator && x.Status==CashShiftStatus.Closed && x.OpenedAtUtc <= before.Header.Date && x.ClosedAtUtc >= before.Header.Date)) throw new InvalidOperationException("الفاتورة ضمن مناوبة مقفلة؛ استخدم المرتجع / Document belongs to a closed shift; use a return");
         var changes = before.Lines.Select(x=>new DocumentChange(x.Id,0,x.Price,0)).ToList();
-        await UpdateCoreAsync(purchase,id,changes,reason,false,null,true);
+        await EditAsync(id,false,reason,true,purchase,changes,null);
     }
 
-    public Task UpdateAsync(bool purchase,Guid id,IReadOnlyList<DocumentChange> changes,string reason,bool isReturn,Guid? refundAccountId=null)=>UpdateCoreAsync(purchase,id,changes,reason,isReturn,refundAccountId,false);
+    public Task UpdateAsync(bool purchase,Guid id,IReadOnlyList<DocumentChange> changes,string reason,bool isReturn,Guid? refundAccountId=null)=>EditAsync(id,isReturn,reason,false,purchase,changes,refundAccountId);
+#if DOCUMENT_UPDATE_CORE_V1
+    // Earlier variant of EditAsync (DocumentService.5.cs), written against another data model
+    // (organization/business-profile scopes, return-line tables, outbox sync); kept for reference.
     private async Task UpdateCoreAsync(bool purchase,Guid id,IReadOnlyList<DocumentChange> changes,string reason,bool isReturn,Guid? refundAccountId,bool deleting)
     {
         await CleanupPolicy.Require(db,licenses,user,deleting?(purchase?"purchases.delete":"sales.delete"):isReturn?(purchase?"purchases.return":"sales.return"):(purchase?"purchases.edit":"sales.edit"));
@@ -260,6 +258,8 @@ public sealed partial class DocumentService(PosDbContext db, ICurrentUser user, 
         await ZatcaSourceService.ExecuteSerializableAsync(db,save);
     }
 
+#endif
+
     public async Task<IReadOnlyList<PurchaseReturnPrint>> GetPurchaseReturnsAsync(Guid id)
     {
         await RequireReadAsync("purchases.view");
@@ -302,38 +302,61 @@ public sealed partial class DocumentService(PosDbContext db, ICurrentUser user, 
         return result.OrderByDescending(x=>x.Date).ToArray();
     }
     public async Task<IReadOnlyList<LedgerRow>> AccountStatementAsync(Guid id){await RequireReadAsync("accounts.manage");var rows=await db.AccountEntries.AsNoTracking().Where(x=>x.AccountId==id).OrderBy(x=>x.EntryDateUtc).ThenBy(x=>x.CreatedAtUtc).ThenBy(x=>x.Id).ToListAsync(); decimal run=0; return rows.Select(x=>{run+=x.Amount;return new LedgerRow(BusinessPeriod.Local(x.EntryDateUtc),x.ReferenceId.ToString()[..8],"حركة حساب",x.Description??"",Math.Max(x.Amount,0),Math.Max(-x.Amount,0),run,null,null);}).ToList();}
-    public async Task<IReadOnlyList<LedgerRow>> PartnerStatementAsync(bool supplier,Guid id){await RequireReadAsync(supplier?"purchases.manage":"sales.manage");var account=supplier?await db.Suppliers.Where(x=>x.Id==id).Select(x=>x.AccountId).SingleAsync():await db.Customers.Where(x=>x.Id==id).Select(x=>x.AccountId).SingleAsync();var rows=await AccountStatementAsync(account);if(supplier){var entries=await db.OpeningBalancePostings.Where(x=>x.SupplierId==id).ToListAsync();foreach(var e in entries)if(rows.All(x=>!x.Number.Contains(e.Id.ToString()[..8]))&&await db.PurchaseInvoices.AnyAsync(x=>x.Number==$"OB-P-{e.Id:N}"&&x.Id==e.ReferenceId)){var row=BuildSupplierOpeningStatementRow(e) with{Balance=rows.Count==0?0:rows[^1].Balance+(e.SignedAmount>0?e.Amount:0)};rows=[.. rows,..new[]{row}];}}else{var customerExists=await db.Customers.AsNoTracking().AnyAsync(x=>x.Id==id);if(!customerExists)return [];var entries=await db.OpeningBalancePostings.Where(x=>x.CustomerId==id).ToListAsync();foreach(var entry in entries)if(rows.All(x=>!x.Number.Contains(entry.Id.ToString()[..8]))&&await db.SalesInvoices.AnyAsync(x=>x.Number==$"OB-S-{entry.Id:N}"&&x.Id==entry.ReferenceId)){var row=BuildCustomerOpeningStatementRow(entry) with{Balance=rows.Count==0?0:rows[^1].Balance+(entry.SignedAmount>0?entry.Amount:0)};rows=[.. rows,..new[]{row}];}}return rows;}
-    public async Task<VoucherDetails?> GetVoucherAsync(Guid id)=>(await VouchersAsync()).Where(x=>x.Id==id).Select(x=>new VoucherDetails(x.Id,x.Number,x.Date,x.Kind,x.Type,x.Amount,x.PartyName,db.Accounts.Single(a=>a.Id==x.FromAccountId).Name,db.Accounts.Single(a=>a.Id==x.ToAccountId).Name,x.Reference,x.Notes)).SingleOrDefault();
-    public async Task<VoucherDetails?> GetVoucherByNumberAsync(string number)=>(await VouchersAsync()).Where(x=>x.Number==number).Select(x=>new VoucherDetails(x.Id,x.Number,x.Date,x.Kind,x.Type,x.Amount,x.PartyName,db.Accounts.Single(a=>a.Id==x.FromAccountId).Name,db.Accounts.Single(a=>a.Id==x.ToAccountId).Name,x.Reference,x.Notes)).SingleOrDefault();
+    public async Task<IReadOnlyList<LedgerRow>> PartnerStatementAsync(bool supplier,Guid id)
+    {
+        await RequireReadAsync(supplier?"purchases.manage":"sales.manage");
+        // Each row is signed towards what the partner owes us (customer) or what we owe the
+        // partner (supplier): invoices and openings raise it, payments, returns and notes lower it.
+        var rows=new List<(DateTime Date,string Number,string Type,string Description,decimal Raise,decimal Lower,Guid? DocumentId,string? Kind)>();
+        var reversed=db.VoucherReversals.Select(r=>r.VoucherId);
+        if(supplier)
+        {
+            if(!await db.Suppliers.AsNoTracking().AnyAsync(x=>x.Id==id))return [];
+            foreach(var e in await db.OpeningBalancePostings.AsNoTracking().Where(x=>x.Kind=="Supplier"&&x.TargetId==id).ToListAsync())rows.Add(BuildSupplierOpeningStatementRow(e));
+            foreach(var i in await db.PurchaseInvoices.AsNoTracking().Where(x=>x.SupplierId==id&&!x.IsDeleted).ToListAsync())
+                rows.Add((i.InvoiceDateUtc,i.InvoiceNumber,"فاتورة شراء / Purchase invoice",i.SupplierInvoiceNumber??"",i.GrandTotal,i.GrandTotal-i.DueTotal,i.Id,"PurchaseInvoice"));
+            foreach(var r in await db.PurchaseReturnRecords.AsNoTracking().Where(x=>db.PurchaseInvoices.Any(i=>i.Id==x.PurchaseInvoiceId&&i.SupplierId==id)).ToListAsync())
+                rows.Add((r.CreatedAtUtc,r.Number,"مرتجع شراء / Purchase return",r.Reason,0m,r.DueReduction,r.Id,"PurchaseReturn"));
+            foreach(var v in await db.Vouchers.AsNoTracking().Where(x=>x.SupplierId==id&&!x.IsVoided&&!reversed.Contains(x.Id)).ToListAsync())
+                rows.Add((v.VoucherDateUtc,v.Number,v.Type==VoucherType.Payment?"سند دفع / Payment":"سند قبض / Receipt",v.Description,v.Type==VoucherType.Receipt?v.Amount:0m,v.Type==VoucherType.Payment?v.Amount:0m,v.Id,"Voucher"));
+        }
+        else
+        {
+            var customerExists=await db.Customers.AsNoTracking().AnyAsync(x=>x.Id==id);if(!customerExists)return [];
+            foreach(var entry in await db.OpeningBalancePostings.AsNoTracking().Where(x=>x.Kind=="Customer"&&x.TargetId==id).ToListAsync())rows.Add(BuildCustomerOpeningStatementRow(entry));
+            foreach(var i in await db.SalesInvoices.AsNoTracking().Where(x=>x.CustomerId==id&&x.Status!=SalesInvoiceStatus.Voided&&x.Status!=SalesInvoiceStatus.Held).ToListAsync())
+                rows.Add((i.InvoiceDateUtc,i.InvoiceNumber,"فاتورة بيع / Sales invoice",i.Notes??"",i.GrandTotal,i.GrandTotal-i.DueTotal,i.Id,"SalesInvoice"));
+            foreach(var c in await db.SalesCreditNotes.AsNoTracking().Where(x=>x.SalesInvoice.CustomerId==id).ToListAsync())
+                rows.Add((c.CreatedAtUtc,c.Number,"إشعار دائن / Credit note",c.Reason,0m,c.DueReduction,c.Id,"SalesCreditNote"));
+            foreach(var d in await db.SalesDebitNotes.AsNoTracking().Where(x=>db.SalesInvoices.Any(i=>i.Id==x.SalesInvoiceId&&i.CustomerId==id)).ToListAsync())
+                rows.Add((d.CreatedAtUtc,d.Number,"إشعار مدين / Debit note",d.Reason,d.DueTotal,0m,d.Id,"SalesDebitNote"));
+            foreach(var v in await db.Vouchers.AsNoTracking().Where(x=>x.CustomerId==id&&!x.IsVoided&&!reversed.Contains(x.Id)).ToListAsync())
+                rows.Add((v.VoucherDateUtc,v.Number,v.Type==VoucherType.Receipt?"سند قبض / Receipt":"سند دفع / Payment",v.Description,v.Type==VoucherType.Payment?v.Amount:0m,v.Type==VoucherType.Receipt?v.Amount:0m,v.Id,"Voucher"));
+        }
+        decimal run=0;
+        return rows.OrderBy(x=>x.Date).ThenBy(x=>x.Number).Select(x=>{run+=x.Raise-x.Lower;return new LedgerRow(BusinessPeriod.Local(x.Date),x.Number,x.Type,x.Description,supplier?x.Lower:x.Raise,supplier?x.Raise:x.Lower,run,x.DocumentId,x.Kind);}).ToList();
+    }
+    /// <summary>A customer opening raises what the customer owes; a negative one is an advance.</summary>
+    private static (DateTime Date,string Number,string Type,string Description,decimal Raise,decimal Lower,Guid? DocumentId,string? Kind) BuildCustomerOpeningStatementRow(OpeningBalancePosting entry)
+        =>(entry.EffectiveAtUtc,"OB-"+entry.Id.ToString("N")[..8],"رصيد افتتاحي / Opening balance",entry.Reason,Math.Max(entry.Amount,0),Math.Max(-entry.Amount,0),entry.Id,"OpeningBalancePosting");
+    /// <summary>A supplier opening raises what we owe the supplier; a negative one is an advance paid.</summary>
+    private static (DateTime Date,string Number,string Type,string Description,decimal Raise,decimal Lower,Guid? DocumentId,string? Kind) BuildSupplierOpeningStatementRow(OpeningBalancePosting e)
+        =>(e.EffectiveAtUtc,"OB-"+e.Id.ToString("N")[..8],"رصيد افتتاحي / Opening balance",e.Reason,Math.Max(e.Amount,0),Math.Max(-e.Amount,0),e.Id,"OpeningBalancePosting");
     public async Task<IReadOnlyList<VoucherSearchItem>> SearchVoucherReferencesAsync(string term, CancellationToken ct = default)
     {
         term=term.Trim(); if(term.Length<3) return [];
-        var who = await db.Set<AppUser>().AsNoTracking().Where(x=>x.FullName.Contains(term)||x.Username.Contains(term)).Select(x=>(Guid?)x.Id).ToArrayAsync(ct);
-        var trial = await db.JournalLines.Where(x=>x.SourceService=="TrialBalance"&&x.Description!.Contains(term)).Select(x => new
-        {
-            x.CreatedAtUtc,
-            x.DebitAmount,
-            x.CreditAmount,
-            x.Description,
-            BalanceSide = x.SourceDocumentType == "TrialBalanceOpening" ? (int?)x.SourceDocumentId : null
-        }).OrderByDescending(x => x.CreatedAtUtc).Take(10).ToArrayAsync(ct);
-        var legalEntity = await db.LegalEntities.AsNoTracking().Where(x=>x.PartyName.Contains(term)||x.ForeignPartyName!.Contains(term)).OrderByDescending(x=>x.CreatedAtUtc).Take(10).ToArrayAsync(ct);
-        var cash = await db.AccountEntries.Where(x=>x.ReferenceType=="CashFlowStatementOpening"||((x.ReferenceType=="cashflow_forecast"||x.ReferenceType=="UnexpectedOutflow")&&(x.Description!.Contains(term)||(who.Length>0&&who.Contains(x.PostedById)))))
-            .Select(x=>new{x.ReferenceType,x.ReferenceId,x.EntryDateUtc,x.Amount,x.Description,x.CreatedByName,x.PostedById}).OrderByDescending(x=>x.EntryDateUtc).Take(10).ToArrayAsync(ct);
-        var stock = await db.InventoryOperations.AsNoTracking().Include(x=>x.Product).Where(x=>x.Reference!=null&&x.Reference.Contains(term)&&x.ReferenceId!=null&&(x.ReferenceType=="InventoryStocktake"||x.ReferenceType=="InventoryTransfer"))
-            .Select(x=>new{x.ReferenceType,ReferenceId=x.ReferenceId!.Value,x.TimestampUtc,x.Product.Code,x.Product.Name,UserName=x.CreatedByName,x.PostedById}).Take(10).ToArrayAsync(ct);
-        return [.. trial.Select(x=>{var create=x.BalanceSide!=null;return new VoucherSearchItem("TrialBalanceCorrection",create?"TrialBalanceCreate":"TrialBalanceOpening",create?int.MinValue:(int)x.CreditAmount,x.CreatedAtUtc,x.Description,"TB"+(int)x.DebitAmount,create?1:11);}),
-        ..legalEntity.Select(x=>new VoucherSearchItem("LegalEntityStatement","LegalEntityClosing",((Guid)x.SourceDocumentId!).GetHashCode(),x.CreatedAtUtc,x.PartyName+" / "+x.ForeignPartyName,Enum.GetName(x.StatementKind)!,11)),
-        ..cash.Select(x=>new VoucherSearchItem(x.ReferenceType=="CashFlowStatementOpening"?"CashFlowStatementOpening":x.ReferenceType=="UnexpectedOutflow"?"UnexpectedCashflowCorrection":"CashflowForecastCorrection",x.ReferenceType=="CashFlowStatementOpening"?"Opening":x.ReferenceType=="UnexpectedOutflow"?"Matched":"Adjustment",-(int)x.ReferenceId.GetHashCode(),x.EntryDateUtc,x.Description,$"{x.Amount} / {x.CreatedByName}",x.ReferenceType=="CashFlowStatementOpening"?1:11)),
-        ..stock.Select(x=>new VoucherSearchItem("LockedInventoryTrace",x.ReferenceType=="InventoryStocktake"?"Stocktake":"Transfer",-x.ReferenceId.GetHashCode(),x.TimestampUtc,x.Code+" "+x.Name,x.UserName,x.PostedById==null?1:11))];
-    }
-    private async Task<IQueryable<Voucher>> ReadableVouchersAsync()
-    {
-        var query = db.Vouchers.AsNoTracking().Where(VoucherPolicy.IsListed);
-        if (await PermissionQueries.HasPermissionAsync(db,user.UserId!.Value,"vouchers.manage")) return query;
-        if (!user.HasPermission("vouchers.view")) throw new UnauthorizedAccessException("ليست لديك الصلاحية المطلوبة.");
-        return query
-            .Where(x=>x.CreatedById==user.UserId)
-            .Where(x=>x.AuthorizationRequestId==null||db.ManagerApprovalAttempts.Any(a=>a.RequestId==x.AuthorizationRequestId&&a.AttemptedById==user.UserId&&((a.Action==ManagerApprovalAction.Approved&&(a.FailureCount==0||a.SecurityEpoch==user.SecurityEpoch))||a.Action==ManagerApprovalAction.Cancelled)));
+        // Only vouchers the user may read are searched, by number, party, description or external
+        // reference; a reversal matches by its own number or reason and shows the negated amount.
+        var readable = await ReadableVouchersAsync();
+        var vouchers = await readable.AsNoTracking()
+            .Where(x=>x.Number.Contains(term)||(x.PartyName!=null&&x.PartyName.Contains(term))||x.Description.Contains(term)||(x.ExternalReference!=null&&x.ExternalReference.Contains(term))
+                ||(x.Customer!=null&&x.Customer.Name.Contains(term))||(x.Supplier!=null&&x.Supplier.Name.Contains(term)))
+            .OrderByDescending(x=>x.VoucherDateUtc).Take(50)
+            .Select(x=>new VoucherSearchItem(x.Id,x.Number,x.VoucherDateUtc,x.Amount,x.ExternalReference)).ToListAsync(ct);
+        var reversals = await db.VoucherReversals.AsNoTracking()
+            .Where(r=>readable.Any(v=>v.Id==r.VoucherId)&&(r.Number.Contains(term)||r.Reason.Contains(term)))
+            .OrderByDescending(r=>r.CreatedAtUtc).Take(50)
+            .Select(r=>new VoucherSearchItem(r.Id,r.Number,r.CreatedAtUtc,-r.Voucher!.Amount,r.Voucher.Number)).ToListAsync(ct);
+        return [.. vouchers.Concat(reversals).OrderByDescending(x=>x.DateUtc).Take(50)];
     }
 }

@@ -68,19 +68,18 @@ internal static class EmployeeAccountAccess
 
     internal static async Task ValidateAsync(PosDbContext db, EmployeeAccountBinding b, CancellationToken ct)
     {
-        var ids = new[] { b.CashAccountId, b.BankAccountId, b.CardAccountId }
+        var ids = new Guid?[] { b.CashAccountId, b.BankAccountId, b.CardAccountId, b.CardSettlementAccountId }
             .Where(x => x.HasValue).Select(x => x!.Value).Distinct().ToArray();
         var accounts = await db.FinancialAccounts.AsNoTracking().Where(a => ids.Contains(a.Id))
             .ToDictionaryAsync(a => a.Id, ct);
         bool r(Guid id, AccountType t) => accounts.TryGetValue(id, out var a) && a.Type == t;
-        // The cash account must be Cash-typed, and exactly one Bank account or Clearing card
-        // account must be set; an assigned terminal must also exist. For example, cash plus bank
-        // passes, but bank and card together, or neither, throws.
+        // The cash account must be Cash-typed and the card account Card-typed; a bank account,
+        // when set, must be Bank-typed and a card settlement account Card or Bank; an assigned
+        // terminal must also exist. For example, a card account of type Bank throws.
         if (!r(b.CashAccountId, AccountType.Cash) ||
             b.BankAccountId is { } x && !r(x, AccountType.Bank) ||
-            b.CardAccountId is { } c && !r(c, AccountType.Clearing) ||
-            b.BankAccountId is null && b.CardAccountId is null ||
-            b.BankAccountId.HasValue && b.CardAccountId.HasValue ||
+            !r(b.CardAccountId, AccountType.Card) ||
+            b.CardSettlementAccountId is { } c && !(r(c, AccountType.Card) || r(c, AccountType.Bank)) ||
             b.TerminalId is { } t2 && !await db.CashierTerminals.AnyAsync(x => x.Id == t2, ct))
             throw new InvalidOperationException(
                 "حسابات المستخدم غير متوافقة مع حسابات الكاشير الحالية / Employee accounts no longer match this cashier");

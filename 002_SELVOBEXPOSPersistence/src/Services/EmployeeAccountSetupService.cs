@@ -328,19 +328,19 @@ public sealed partial class EmployeeAccountSetupService(PosDbContext db, Applica
                 var capital = await _db.FinancialAccounts.SingleOrDefaultAsync(a => a.Number == "3102", ct);
                 if (capital is null)
                 {
-                    capital = new FinancialAccount { Number = "3102", Name = "رأس مال افتتاح الصناديق", Type = AccountType.Capital, IsSystem = true, ShowOnDashboard = false, CreatedById = actor };
+                    capital = new FinancialAccount { Number = "3102", Name = "رأس مال افتتاح الصناديق", Type = AccountType.Equity, IsSystem = true, ShowOnDashboard = false, CreatedById = actor };
                     _db.FinancialAccounts.Add(capital);
                 }
-                // A pre-existing account with that number that is inactive, deleted or not Capital
+                // A pre-existing account with that number that is inactive, deleted or not Equity
                 // aborts the posting.
-                if (!capital.IsActive || capital.IsDeleted || capital.Type != AccountType.Capital)
+                if (!capital.IsActive || capital.IsDeleted || capital.Type != AccountType.Equity)
                     throw new InvalidOperationException("حساب افتتاح الصناديق غير صالح / Invalid cash opening capital account");
                 CashOverShort.Entry(_db, cash, amount, "EmployeeCashOpening", record.Id, reason, actor);
                 CashOverShort.Entry(_db, capital, -amount, "EmployeeCashOpening", record.Id, reason, actor);
                 // After both entries are created, every locally tracked entry referencing this
-                // record has its Type overwritten to Debit.
+                // record has its Type overwritten to OpeningBalance.
                 foreach (var entry in _db.AccountEntries.Local.Where(e => e.ReferenceType == "EmployeeCashOpening" && e.ReferenceId == record.Id))
-                    entry.Type = FinancialEntryType.Debit;
+                    entry.Type = FinancialEntryType.OpeningBalance;
             }
             return true;
         }, ct);
@@ -360,13 +360,13 @@ public sealed partial class EmployeeAccountSetupService(PosDbContext db, Applica
             if (parent is null) { if (old is not null) _db.FinancialAccountParents.Remove(old); return true; }
             var accounts = await _db.FinancialAccounts.AsNoTracking().Where(a => (a.Id == child || a.Id == parent) && a.IsActive && !a.IsDeleted).ToDictionaryAsync(a => a.Id, ct);
             // Both accounts must be active and undeleted, so a count other than 2 means one is
-            // missing. Cash may sit only under Cash, Bank only under Bank, and CardClearing under
-            // Bank or CardClearing; any other child type is rejected.
+            // missing. Cash may sit only under Cash, Bank only under Bank, and Card under Bank or
+            // Card; any other child type is rejected.
             if (accounts.Count != 2 || accounts[child].Type switch
             {
                 AccountType.Cash => accounts[parent.Value].Type != AccountType.Cash,
                 AccountType.Bank => accounts[parent.Value].Type != AccountType.Bank,
-                AccountType.CardClearing => accounts[parent.Value].Type is not (AccountType.Bank or AccountType.CardClearing),
+                AccountType.Card => accounts[parent.Value].Type is not (AccountType.Bank or AccountType.Card),
                 _ => true
             })
                 throw new ArgumentException("اربط الحسابات النقدية والمتجانسة فقط؛ الشبكة يمكن تنظيمها تحت البنك / Use compatible monetary accounts; card clearing may be grouped under a bank");

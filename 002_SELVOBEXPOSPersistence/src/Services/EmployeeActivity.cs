@@ -161,7 +161,7 @@ public static class EmployeeActivity
         // Only posted invoices are counted. The cashier is the creator, and the customer name, if
         // any, becomes the details.
         var invoices = await db.SalesInvoices.AsNoTracking()
-            .Where(x => x.Status == SalesInvoiceStatus.Posted && x.InvoiceDateUtc >= from && x.InvoiceDateUtc < to
+            .Where(x => x.Status == SalesInvoiceStatus.Completed && x.InvoiceDateUtc >= from && x.InvoiceDateUtc < to
                         && (employee == null || x.CreatedById == employee))
             .Select(x => new { x.Id, x.InvoiceNumber, x.InvoiceDateUtc, x.GrandTotal, x.CreatedById, Customer = x.Customer != null ? x.Customer.Name : null })
             .ToListAsync(ct);

@@ -43,4 +43,23 @@ public sealed partial class EmployeeDeviceAccessService(PosDbContext db, Applica
         return policy.Enabled ? policy : null;
     }
 
+    /// <summary>
+    /// Stores the policy as JSON under the employee's key. The employee must be an active user and
+    /// every listed terminal an active cashier terminal; the list is kept without repeats. Saving a
+    /// disabled policy keeps the row, so PolicyAsync reads it back as no policy.
+    /// </summary>
+    public async Task SaveAsync(Guid employee, EmployeeDeviceAccess access, Guid actor, CancellationToken ct = default)
+    {
+        await AuthorizeAsync(actor, ct);
+        if(!await db.Users.AnyAsync(x => x.Id == employee && x.IsActive && !x.IsDeleted, ct)) throw new InvalidOperationException("اختر مستخدمًا فعالًا / Select an active user");
+        var terminals = (access.TerminalIds ?? Array.Empty<Guid>()).Distinct().ToArray();
+        if(access.Enabled && terminals.Length == 0) throw new ArgumentException("اختر جهازًا واحدًا على الأقل / Select at least one device");
+        if(await db.CashierTerminals.CountAsync(x => terminals.Contains(x.Id) && x.IsActive, ct) != terminals.Length) throw new InvalidOperationException("أحد الأجهزة غير متاح / One of the devices is unavailable");
+        var key = Key(employee);
+        var row = await db.AppSettings.SingleOrDefaultAsync(x => x.Key == key, ct);
+        if(row is null) { row = new SELVOBEX.POS.Domain.Settings.AppSetting { Key = key, CreatedById = actor }; db.AppSettings.Add(row); }
+        row.Value = JsonSerializer.Serialize(new Finance.EmployeeDeviceAccess(access.Enabled, terminals));
+        row.UpdatedById = actor;
+        await db.SaveChangesAsync(ct);
+    }
 }

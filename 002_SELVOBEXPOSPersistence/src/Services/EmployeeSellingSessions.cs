@@ -14,7 +14,6 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SELVOBEX.POS.Application.Identity;
-using SELVOBEX.POS.Domain.Shared;
 using SELVOBEX.POS.Domain.Settings;
 
 namespace SELVOBEX.POS.Persistence.Services;
@@ -100,8 +99,7 @@ public static class EmployeeSellingSessions
         // On conflict the row keeps its Id and creation columns; only Value and the update columns
         // change.
         await db.Database.ExecuteSqlInterpolatedAsync(
-            $"INSERT INTO AppSettings (Id,Key,Value,CreatedAtUtc,CreatedById) VALUES ({id},{key},{raw},{now},{actor}) " +
-            "ON CONFLICT(Key) DO UPDATE SET Value=excluded.Value,UpdatedAtUtc=excluded.CreatedAtUtc,UpdatedById=excluded.CreatedById", ct);
+            $"INSERT INTO AppSettings (Id,Key,Value,CreatedAtUtc,CreatedById) VALUES ({id},{key},{raw},{now},{actor}) ON CONFLICT(Key) DO UPDATE SET Value=excluded.Value,UpdatedAtUtc=excluded.CreatedAtUtc,UpdatedById=excluded.CreatedById", ct);
         await tx.CommitAsync(ct);
         return true;
     }

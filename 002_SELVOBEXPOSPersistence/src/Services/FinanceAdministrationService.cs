@@ -10,7 +10,6 @@
  */
 using System.Globalization;
 using System.Text.Json;
-using SELVOBEX.POS.Application.Common.Exceptions;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Reports;

@@ -16,11 +16,11 @@ public sealed partial class FinancialControlService : AppFinancialControlService
     /// <summary>Imports a bank or card statement unless its period overlaps an active one; reimporting a cancelled identical file restores it.</summary>
     private async Task<Guid> ImportStatementCoreAsync(Guid accountId, DateTime start, DateTime end, decimal opening, decimal closing, string sourceSha, string sha, List<BankStatementLine> lines, Guid actor, CancellationToken ct)
     {
-        if (!await _db.FinancialAccounts.AnyAsync(x => x.Id == accountId && x.IsActive && (x.Type == FinancialAccountType.Bank || x.Type == FinancialAccountType.Card), ct)) throw new InvalidOperationException("اختر حساب بنك أو شبكة نشطًا / Select an active bank or card account");
+        if (!await db.FinancialAccounts.AnyAsync(x => x.Id == accountId && x.IsActive && (x.Type == FinancialAccountType.Bank || x.Type == FinancialAccountType.Card), ct)) throw new InvalidOperationException("اختر حساب بنك أو شبكة نشطًا / Select an active bank or card account");
         // Loads every reconciliation event, not only this account's, because both Cancelled and
         // the restore lookup below read from it.
-        var history = await _db.BankReconciliationEvents.AsNoTracking().ToListAsync(ct);
-        var current = await _db.BankStatements.AsNoTracking().Where(x => x.AccountId == accountId).ToListAsync(ct);
+        var history = await db.BankReconciliationEvents.AsNoTracking().ToListAsync(ct);
+        var current = await db.BankStatements.AsNoTracking().Where(x => x.AccountId == accountId).ToListAsync(ct);
         // The periods are treated as half-open, so touching periods pass: an existing Jan 1–Feb 1
         // statement against a new Feb 1–Mar 1 fails EndUtc > start. Statements for which Cancelled
         // returns true are skipped.
@@ -32,14 +32,14 @@ public sealed partial class FinancialControlService : AppFinancialControlService
             // Single throws unless exactly one Cancel event for this statement has no event
             // reversing it.
             var cancel = history.Single(x => x.StatementId == same.Id && x.Action == "Cancel" && !history.Any(r => r.ReversesId == x.Id));
-            _db.BankReconciliationEvents.Add(new BankReconciliationEvent { StatementId = same.Id, Action = "Restore", ReversesId = cancel.Id, Reason = "Reimport of the same reviewed draft", CreatedById = actor });
+            db.BankReconciliationEvents.Add(new BankReconciliationEvent { StatementId = same.Id, Action = "Restore", ReversesId = cancel.Id, Reason = "Reimport of the same reviewed draft", CreatedById = actor });
             return same.Id;
         }
         var statement = new BankStatement { AccountId = accountId, StartUtc = start, EndUtc = end, OpeningBalance = opening, ClosingBalance = closing, ImportSha256 = sha, CreatedById = actor };
-        _db.BankStatements.Add(statement);
+        db.BankStatements.Add(statement);
         // This assigns StatementId on the caller's line objects themselves.
-        foreach (var line in lines) { line.StatementId = statement.Id; _db.BankStatementLines.Add(line); }
-        _db.BankReconciliationEvents.Add(new BankReconciliationEvent { StatementId = statement.Id, Action = "Import", Reason = "CSV import with balance validation", SnapshotJson = JsonSerializer.Serialize(new { SourceSha256 = sourceSha, Rows = lines.Count }), CreatedById = actor });
+        foreach (var line in lines) { line.StatementId = statement.Id; db.BankStatementLines.Add(line); }
+        db.BankReconciliationEvents.Add(new BankReconciliationEvent { StatementId = statement.Id, Action = "Import", Reason = "CSV import with balance validation", SnapshotJson = JsonSerializer.Serialize(new { SourceSha256 = sourceSha, Rows = lines.Count }), CreatedById = actor });
         return statement.Id;
     }
 }

@@ -12,7 +12,6 @@ using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Partners;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Licensing;
-using SELVOBEX.POS.Persistence.Migration;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
@@ -23,12 +22,12 @@ public sealed partial class FinancialControlService : IFinancialControlService
 		await Require("finance.aging.view", ct);
 		IReadOnlyList<InvoiceDebt> debts = await Debts(purchase, ct);
 		IReadOnlyList<SettlementAllocation> allocations = await EffectiveAllocations(purchase, ct);
-		List<InvoiceDueTerm> terms = await fai.InvoiceDueTerms.AsNoTracking().Where(x => x.Purchase == purchase).ToListAsync(ct);
-		List<Domain.Finance.Voucher> advances = await fai.Vouchers.AsNoTracking()
-			.Where(x => !x.IsVoided && !fai.VoucherReversals.Any(r => r.VoucherId == x.Id) && ((purchase && x.Type == VoucherType.Payment && x.SupplierId != null) || (!purchase && x.Type == VoucherType.Receipt && x.CustomerId != null))).ToListAsync(ct);
+		List<InvoiceDueTerm> terms = await db.InvoiceDueTerms.AsNoTracking().Where(x => x.Purchase == purchase).ToListAsync(ct);
+		List<Domain.Finance.Voucher> advances = await db.Vouchers.AsNoTracking()
+			.Where(x => !x.IsVoided && !db.VoucherReversals.Any(r => r.VoucherId == x.Id) && ((purchase && x.Type == VoucherType.Payment && x.SupplierId != null) || (!purchase && x.Type == VoucherType.Receipt && x.CustomerId != null))).ToListAsync(ct);
 		List<ig<Guid, string, decimal>> partners = purchase
-			? await fai.Suppliers.AsNoTracking().Select(x => new ig<Guid, string, decimal>(x.Id, x.Name, x.CurrentBalance)).ToListAsync(ct)
-			: await fai.Customers.AsNoTracking().Select(x => new ig<Guid, string, decimal>(x.Id, x.Name, x.CurrentBalance)).ToListAsync(ct);
+			? await db.Suppliers.AsNoTracking().Select(x => new ig<Guid, string, decimal>(x.Id, x.Name, x.CurrentBalance)).ToListAsync(ct)
+			: await db.Customers.AsNoTracking().Select(x => new ig<Guid, string, decimal>(x.Id, x.Name, x.CurrentBalance)).ToListAsync(ct);
 		List<AgingLine> lines = new();
 		List<AgingPartner> sums = new();
 		DateTime today = BusinessPeriod.Local(Now).Date;

@@ -6,7 +6,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Finance;
-using SELVOBEX.POS.Domain.Enums;
 using SELVOBEX.POS.Domain.Finance;
 
 namespace SELVOBEX.POS.Persistence.Services;
@@ -16,7 +15,7 @@ public sealed partial class FinancialControlService : IFinancialControlService
     public async Task<IReadOnlyList<BankAccountChoice>> GetBankAccountsAsync(CancellationToken ct = default)
     {
         await Require("finance.bank.view", ct);
-        return await fai.FinancialAccounts
+        return await db.FinancialAccounts
             .AsNoTracking()
             .Where(x => x.IsActive && (x.Type == FinancialAccountType.Bank || x.Type == FinancialAccountType.Cash))
             .OrderBy(x => x.Name)
@@ -29,10 +28,10 @@ public sealed partial class FinancialControlService : IFinancialControlService
         await Require("finance.bank.view", ct);
         // Loads every reconciliation event once, so each statement view is built from the same
         // in-memory list rather than one query per statement.
-        var events = await fai.BankReconciliationEvents.AsNoTracking().ToListAsync(ct);
-        var statements = await fai.BankStatements
+        var events = await db.BankReconciliationEvents.AsNoTracking().ToListAsync(ct);
+        var statements = await db.BankStatements
             .AsNoTracking()
-            .Join(fai.FinancialAccounts.AsNoTracking(), statement => statement.AccountId, account => account.Id, (statement, account) => new { statement, account })
+            .Join(db.FinancialAccounts.AsNoTracking(), statement => statement.AccountId, account => account.Id, (statement, account) => new { statement, account })
             .OrderByDescending(x => x.statement.EndUtc)
             .Select(x => new { Statement = x.statement, Name = x.account.Name })
             .ToListAsync(ct);
@@ -43,8 +42,8 @@ public sealed partial class FinancialControlService : IFinancialControlService
     {
         // The voucher join drops allocations with no matching voucher as well as voided ones, and
         // the purchase flag picks the purchase or sale side.
-        return await (from allocation in fai.SettlementAllocations.AsNoTracking()
-                      join voucher in fai.Vouchers.AsNoTracking() on allocation.VoucherId equals voucher.Id
+        return await (from allocation in db.SettlementAllocations.AsNoTracking()
+                      join voucher in db.Vouchers.AsNoTracking() on allocation.VoucherId equals voucher.Id
                       where allocation.Purchase == purchase && !voucher.IsVoided
                       select allocation)
             .ToListAsync(ct);

@@ -15,7 +15,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.VisualBasic.FileIO;
 using SELVOBEX.POS.Application.Abstractions;
-using SELVOBEX.POS.Application.Common;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Domain.Finance;
@@ -23,7 +22,7 @@ using SELVOBEX.POS.Licensing.Services;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
-public sealed partial class FinancialControlService(PosDbContext db, ICurrentUser currentUser, ILicenseService license, TimeProvider time) : IFinancialControlService
+public sealed partial class FinancialControlService : IFinancialControlService
 {
     public const string EnabledKey = "Finance.ControlsEnabled";
 
@@ -105,7 +104,7 @@ public sealed partial class FinancialControlService(PosDbContext db, ICurrentUse
     /// </summary>
     public async Task SetDueAsync(bool purchase, Guid invoiceId, DateTime? dueLocalDate, string reason, CancellationToken ct = default)
     {
-        var actor = await Require("finance.aging.manage", ct); LicenseAccess.Require(license); reason = Reason(reason);
+        var actor = await Require("finance.aging.manage", ct); LicenseAccess.Require(licenses); reason = Reason(reason);
         await Atomic(async () =>
         {
             // Only the calendar date is kept; BusinessPeriod.Utc turns that local midnight into
@@ -129,7 +128,7 @@ public sealed partial class FinancialControlService(PosDbContext db, ICurrentUse
     /// </summary>
     public async Task AllocateAsync(bool purchase, Guid voucherId, Guid invoiceId, decimal amount, string reason, CancellationToken ct = default)
     {
-        var actor = await Require("finance.aging.manage", ct); LicenseAccess.Require(license); reason = Reason(reason); Money(amount);
+        var actor = await Require("finance.aging.manage", ct); LicenseAccess.Require(licenses); reason = Reason(reason); Money(amount);
         await Atomic(async () =>
         {
             var debts = await Debts(purchase, ct);
@@ -159,7 +158,7 @@ public sealed partial class FinancialControlService(PosDbContext db, ICurrentUse
     /// </summary>
     public async Task ReverseAllocationAsync(Guid id, string reason, CancellationToken ct = default)
     {
-        var actor = await Require("finance.aging.manage", ct); LicenseAccess.Require(license); reason = Reason(reason);
+        var actor = await Require("finance.aging.manage", ct); LicenseAccess.Require(licenses); reason = Reason(reason);
         await Atomic(async () =>
         {
             var source = await db.SettlementAllocations.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id, ct) ?? throw new KeyNotFoundException();
@@ -215,7 +214,7 @@ public sealed partial class FinancialControlService(PosDbContext db, ICurrentUse
     /// </summary>
     public async Task<IReadOnlyList<BankAccountChoice>> BankAccountsAsync(CancellationToken ct = default)
     {
-        await Require("finance.bank.read", ct); LicenseAccess.Require(license);
+        await Require("finance.bank.read", ct); LicenseAccess.Require(licenses);
         return await db.FinancialAccounts.AsNoTracking().Where(x => x.IsActive && x.Kind != AccountKind.Cash).OrderBy(x => x.NameArabic).Select(x => new BankAccountChoice(x.Id, x.Code, x.NameArabic, x.NameEnglish)).ToArrayAsync(ct);
     }
 
@@ -226,7 +225,7 @@ public sealed partial class FinancialControlService(PosDbContext db, ICurrentUse
     /// </summary>
     public async Task<IReadOnlyList<StatementView>> StatementsAsync(CancellationToken ct = default)
     {
-        await Require("finance.bank.read", ct); LicenseAccess.Require(license);
+        await Require("finance.bank.read", ct); LicenseAccess.Require(licenses);
         var statements = await db.BankStatements.AsNoTracking().OrderByDescending(x => x.ThroughUtc).ToListAsync(ct);
         var events = await db.BankReconciliationEvents.AsNoTracking().ToListAsync(ct);
         var finalized = events.Where(x => x.Action == "Finalize" && !events.Any(r => r.ReversesId == x.Id)).ToDictionary(x => x.StatementId, x => x.CreatedAtUtc.AddHours(3));
@@ -240,7 +239,7 @@ public sealed partial class FinancialControlService(PosDbContext db, ICurrentUse
     /// </summary>
     public async Task<Guid> ImportStatementAsync(Guid accountId, DateTime fromLocalDate, DateTime throughLocalDate, decimal opening, decimal closing, byte[] csv, CancellationToken ct = default)
     {
-        var actor = await Require("finance.bank.reconcile", ct); LicenseAccess.Require(license); Money(opening, false); Money(closing, false);
+        var actor = await Require("finance.bank.reconcile", ct); LicenseAccess.Require(licenses); Money(opening, false); Money(closing, false);
         // The end bound is midnight after the through date and is exclusive. Example: 1 March
         // through 31 March covers [1 March, 1 April).
         var start = BusinessPeriod.Utc(fromLocalDate.Date); var end = BusinessPeriod.Utc(throughLocalDate.Date.AddDays(1));
@@ -294,7 +293,7 @@ public sealed partial class FinancialControlService(PosDbContext db, ICurrentUse
     /// </summary>
     public async Task<StatementDetails> StatementAsync(Guid id, DateTime entriesFromLocal, DateTime entriesThroughLocal, string? search, CancellationToken ct = default)
     {
-        await Require("finance.bank.read", ct); LicenseAccess.Require(license);
+        await Require("finance.bank.read", ct); LicenseAccess.Require(licenses);
         var statement = await db.BankStatements.AsNoTracking().AsSplitQuery().SingleOrDefaultAsync(x => x.Id == id, ct) ?? throw new KeyNotFoundException("كشف البنك غير موجود / Bank statement not found");
         var events = await db.BankReconciliationEvents.AsNoTracking().Where(x => x.StatementId == id).OrderBy(x => x.CreatedAtUtc).ToListAsync(ct);
         // Entries already used by live matches are excluded from candidates, so one entry cannot
@@ -349,7 +348,7 @@ public sealed partial class FinancialControlService(PosDbContext db, ICurrentUse
     /// </summary>
     public async Task MatchAsync(Guid statementId, Guid lineId, IReadOnlyList<Guid> entries, string reason, CancellationToken ct = default)
     {
-        var actor = await Require("finance.bank.reconcile", ct); LicenseAccess.Require(license); reason = Reason(reason);
+        var actor = await Require("finance.bank.reconcile", ct); LicenseAccess.Require(licenses); reason = Reason(reason);
         // One to 1000 distinct entries are accepted.
         if (entries.Count is < 1 or > 1000 || entries.Distinct().Count() != entries.Count) throw new ArgumentException("اختر حركات دفترية دون تكرار / Select distinct ledger entries");
         await Atomic(async () =>
@@ -379,7 +378,7 @@ public sealed partial class FinancialControlService(PosDbContext db, ICurrentUse
     /// </summary>
     public async Task UnmatchAsync(Guid matchId, string reason, CancellationToken ct = default)
     {
-        var actor = await Require("finance.bank.reconcile", ct); LicenseAccess.Require(license); reason = Reason(reason);
+        var actor = await Require("finance.bank.reconcile", ct); LicenseAccess.Require(licenses); reason = Reason(reason);
         await Atomic(async () =>
         {
             var source = await db.BankReconciliationEvents.AsNoTracking().SingleAsync(x => x.Id == matchId && x.Action == "Match", ct);

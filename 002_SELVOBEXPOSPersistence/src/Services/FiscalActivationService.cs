@@ -231,14 +231,15 @@ public sealed class FiscalActivationService(
         // retired unit are counted.
         var current = currentRow ?? "";
         // Left as a query rather than a list, so EF Core turns Contains into a subquery inside the
-        // single COUNT. Documents that are Reported or NotApplicable are excluded.
+        // single COUNT. Documents that are reported, cleared or phase-one archives are excluded.
         var retired = _db.FiscalUnitTransitions.Select(x => x.FromUnitId);
         // If the company is ever moved back to a unit it replaced, those documents belong
         // to it again and are not counted.
         return await _db.FiscalDocuments.CountAsync(x =>
             retired.Contains(x.EgsId) && x.EgsId != current
-            && x.State != FiscalDocumentState.NotApplicable
-            && x.State != FiscalDocumentState.Reported, ct);
+            && x.State != FiscalSubmissionState.PhaseOneArchived
+            && x.State != FiscalSubmissionState.Reported
+            && x.State != FiscalSubmissionState.Cleared, ct);
     }
 
     /// <summary>

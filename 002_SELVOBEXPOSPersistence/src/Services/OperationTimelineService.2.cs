@@ -10,14 +10,15 @@
 using System.Data.Common;
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using SELVOBEX.POS.Application.Reports;
-using SELVOBEX.POS.Application.Authorization;
+using SELVOBEX.POS.Application.Abstractions;
 using SELVOBEX.POS.Domain.Identity;
 using SELVOBEX.POS.Domain.Sales;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
-public sealed partial class OperationTimelineService(PosDbContext db, ICurrentSession session) : IOperationTimeline, IOperationTimelineMoney
+public sealed partial class OperationTimelineService(PosDbContext db, ICurrentUser session) : IOperationTimeline, IOperationTimelineMoney
 {
     /// <summary>
     /// Shared by the timeline interfaces: account and payment narrow rows to those present in the

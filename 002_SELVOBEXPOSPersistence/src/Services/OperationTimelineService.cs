@@ -23,14 +23,8 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
     /// keep only entry type 7 or account types 3 and 4, and purchases keep entry type 6 likewise.
     /// </summary>
     private const string MoneyScopeSql = ", money_scope(Kind,Id,AccountId,Method) AS (\n  SELECT e.Kind,e.Id,a.AccountId,CASE f.Type WHEN 0 THEN 0 WHEN 2 THEN 1 WHEN 1 THEN 2 ELSE 3 END\n  FROM events e JOIN AccountEntries a ON a.ReferenceId=e.Id COLLATE NOCASE\n  JOIN FinancialAccounts f ON f.Id=a.AccountId\n  WHERE f.Type IN(0,1,2,3,4) AND CAST(a.Amount AS NUMERIC)<>0\n  AND e.Kind IN('SALE','SALE_RETURN','DEBIT','PURCHASE','PURCHASE_RETURN','RECEIPT','PAYMENT','EXPENSE','VOUCHER_CANCEL','TRANSFER')\n  AND (e.Kind<>'SALE' OR a.Type=7 OR f.Type IN(3,4))\n  AND (e.Kind<>'PURCHASE' OR a.Type=6 OR f.Type IN(3,4))\n  UNION ALL\n  SELECT CASE WHEN r.CreditNoteId IS NULL THEN 'SALE' ELSE 'SALE_RETURN' END,\n         COALESCE(r.CreditNoteId,r.InvoiceId),p.ReceivableAccountId,4\n  FROM InstallmentReceivables r JOIN InstallmentProviders p ON p.Id=r.ProviderId\n  UNION ALL\n  SELECT 'TRANSFER_CANCEL',r.Id,a.AccountId,CASE f.Type WHEN 0 THEN 0 WHEN 2 THEN 1 WHEN 1 THEN 2 ELSE 3 END\n  FROM TransferReversals r JOIN AccountEntries a ON a.ReferenceId=r.ReversingTransferId COLLATE NOCASE AND a.ReferenceType='AccountTransfer'\n  JOIN FinancialAccounts f ON f.Id=a.AccountId WHERE f.Type IN(0,1,2)\n  UNION ALL\n  SELECT e.Kind,e.Id,s.AccountId,0 FROM events e JOIN CashShifts s ON s.Id=e.Id COLLATE NOCASE WHERE e.Kind IN('SHIFT_OPEN','SHIFT_CLOSE')\n  UNION ALL\n  SELECT e.Kind,e.Id,a.AccountId,CASE f.Type WHEN 0 THEN 0 WHEN 2 THEN 1 WHEN 1 THEN 2 ELSE 3 END\n  FROM events e JOIN DocumentRevisions r ON r.Id=e.Id COLLATE NOCASE\n  JOIN AccountEntries a ON a.ReferenceId=r.DocumentId COLLATE NOCASE AND a.CreatedAtUtc=r.CreatedAtUtc\n  JOIN FinancialAccounts f ON f.Id=a.AccountId WHERE e.Kind IN('REVISION','LEGACY_RETURN') AND f.Type IN(0,1,2,3,4) AND CAST(a.Amount AS NUMERIC)<>0\n  UNION ALL\n  SELECT 'SHIFT_SETTLE',s.Id,s.AccountId,CASE f.Type WHEN 0 THEN 0 WHEN 2 THEN 1 ELSE 2 END FROM ShiftVarianceSettlements s JOIN FinancialAccounts f ON f.Id=s.AccountId COLLATE NOCASE WHERE f.Type IN(0,1,2)\n)";
-    private readonly PosDbContext _db;
-    private readonly ICurrentUser _user;
-
-    public OperationTimelineService(PosDbContext db, ICurrentUser user)
-    {
-        _db = db;
-        _user = user;
-    }
+    private readonly PosDbContext _db = db;
+    private readonly ICurrentUser _user = session;
 
     public async Task<OperationTimelineDocument?> DocumentAsync(string kind, Guid id, CancellationToken ct = default)
     {

@@ -229,7 +229,7 @@ public sealed class PartnerService : IPartnerService
                 a => a.Number == (isCustomer ? "1201" : "2101") && a.IsActive && !a.IsDeleted, cancellationToken);
             FinancialAccount equity = await FinanceAdministrationService.SystemAccount(
                 Db, "3104", "حقوق ملكية — أرصدة افتتاحية / Opening balance equity",
-                AccountType.Equity, userId, cancellationToken);
+                AccountType.Other, userId, cancellationToken);
             OpeningBalancePosting posting = new()
             {
                 Kind = isCustomer ? "Customer" : "Supplier",
@@ -253,7 +253,7 @@ public sealed class PartnerService : IPartnerService
                 // one for this account and posting and marks it as an opening. If none matches,
                 // Last throws.
                 Db.AccountEntries.Local.Last(e => e.AccountId == account.Id
-                    && e.ReferenceId == posting.Id).Type = FinancialEntryType.Opening;
+                    && e.ReferenceId == posting.Id).Type = FinancialEntryType.OpeningBalance;
             }
             // The current balance starts at the signed opening exactly as entered, for suppliers
             // as well as customers.

@@ -252,7 +252,7 @@ public sealed class ProductModelService(PosDbContext db, ICurrentUser user, ICre
         // The account of the actor's open shift becomes the refund account for the credit note.
         var shiftId = await db.CashShifts.AsNoTracking()
             .Where(x => x.UserId == actor && x.Status == CashShiftStatus.Open)
-            .Select(x => x.AccountId).FirstOrDefaultAsync(ct);
+            .Select(x => (Guid?)x.AccountId).FirstOrDefaultAsync(ct);
         if (shiftId is not { } shift)
             throw new InvalidOperationException("افتح المناوبة أولًا؛ الاستبدال يرد المبلغ إلى صندوقك. / Open your shift first; the exchange refunds into your drawer.");
 

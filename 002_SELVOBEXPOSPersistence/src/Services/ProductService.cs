@@ -194,7 +194,7 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
                 // ArgumentException from that reservation is recorded as the number, a colon and
                 // the message, and only that row is left unchanged; any other exception aborts the
                 // whole batch.
-                try { numbering.ReserveBarcode(row.Barcode, null, retainScanWitness: true); }
+                try { numbering.ReserveBarcode(row.Barcode, null); }
                 catch (ArgumentException ex) { errors.Add(row.Number + ": " + ex.Message); continue; }
                 product.Barcode = row.Barcode;
                 product.UpdatedById = userId;
@@ -485,7 +485,7 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
         // review. Example: a review at 7 and an opening at 9 give true; an opening at 5 alone
         // gives false.
         var lastOpeningAfter = await events.Where(x => x.Sequence > lastReview
-            && (x.ProvisionalOpening || x.Kind == InventoryCostEventKind.OpeningStock))
+            && (x.ProvisionalOpening || x.Kind == InventoryCostEventKind.Opening))
             .AnyAsync(ct);
         var anyCostEvent = await events.AnyAsync(ct);
         // Stock that never produced a cost event has no reviewed opening cost.
@@ -500,8 +500,8 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
         // The token combines product id, quantity, cost and the latest event sequence, or 0 when
         // there are no events. SaveAsync passes it back to ValidateReviewAsync before a
         // revaluation.
-        result.ReviewToken = InventoryCostLedger.ReviewToken(id, product.CurrentQuantity, product.Cost,
-            recent.FirstOrDefault()?.Sequence ?? 0);
+        result = result with { ReviewToken = InventoryCostLedger.ReviewToken(id, product.CurrentQuantity, product.Cost,
+            recent.FirstOrDefault()?.Sequence ?? 0) };
         // Only a transaction opened here is committed; an outer transaction stays with its owner.
         if (transaction is not null) await transaction.CommitAsync(ct);
         return result;
@@ -615,7 +615,7 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
                 db.InventoryMovements.Add(new InventoryMovement
                 {
                     PostingWarehouseId = product.OpeningWarehouseId,
-                    ProductId = product.Id, Type = InventoryMovementType.InitialStock,
+                    ProductId = product.Id, Type = InventoryMovementType.OpeningBalance,
                     QuantityChange = input.OpeningQuantity, BalanceBefore = 0,
                     BalanceAfter = input.OpeningQuantity, ReferenceType = "Product",
                     ReferenceId = product.Id, CreatedById = userId
@@ -675,7 +675,7 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
             product.Barcode = input.Barcode.Trim();
             // The item's own id is passed to the reservation, and uniqueness is checked before
             // anything is saved.
-            numbering.ReserveBarcode(product.Barcode, input.Id, retainScanWitness: false);
+            numbering.ReserveBarcode(product.Barcode, input.Id);
         }
         else if (input.Id is null && input.GenerateBarcode)
         {
@@ -853,7 +853,7 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
             PostingWarehouseId = location,
             AllowNegativeWarehouseStock = allowNegative,
             ProductId = product.Id,
-            Type = change > 0 ? InventoryMovementType.AdjustmentIn : InventoryMovementType.AdjustmentOut,
+            Type = change > 0 ? InventoryMovementType.PositiveAdjustment : InventoryMovementType.NegativeAdjustment,
             QuantityChange = change, BalanceBefore = before, BalanceAfter = product.CurrentQuantity,
             ReferenceType = "StockAdjustment", Notes = input.Notes.Trim(),
             CreatedById = userId
@@ -937,7 +937,7 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
                     barcode = row.Barcode.Trim();
                     // Barcode reservation failures propagate, so one colliding code rolls back
                     // every row.
-                    numbering.ReserveBarcode(barcode, null, retainScanWitness: false);
+                    numbering.ReserveBarcode(barcode, null);
                 }
                 else if (input.AutoBarcode) barcode = numbering.NextBarcode();
                 // Cost and purchase price both take the entered price as is, with no tax-inclusion
@@ -957,7 +957,7 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
                 if (row.Quantity > 0)
                     db.Add(new InventoryMovement
                     {
-                        ProductId = product.Id, Type = InventoryMovementType.InitialStock,
+                        ProductId = product.Id, Type = InventoryMovementType.OpeningBalance,
                         QuantityChange = row.Quantity, BalanceBefore = 0, BalanceAfter = row.Quantity,
                         ReferenceType = "Product", ReferenceId = product.Id,
                         CreatedById = userId, Notes = "إضافة سريعة / Quick entry",
@@ -979,5 +979,22 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
             db.ChangeTracker.Clear();
             throw;
         }
+    }
+
+    /// <summary>
+    /// Whether the whole catalogue, inactive items included but not deleted ones, already holds
+    /// the typed term as an item number, SKU, barcode (the item's, a unit's or an extra one) or
+    /// exact name, ignoring case. Screens ask this before offering to create a missing item.
+    /// </summary>
+    public async Task<bool> HasCatalogMatchAsync(string query, CancellationToken cancellationToken = default)
+    {
+        var term = query?.Trim() ?? "";
+        if (term.Length == 0) return false;
+        var upper = term.ToUpperInvariant();
+        return await db.Products.AsNoTracking().AnyAsync(x => x.ProductNumber.ToUpper() == upper
+                || (x.Sku != null && x.Sku.ToUpper() == upper) || (x.Barcode != null && x.Barcode.ToUpper() == upper)
+                || x.NameAr.ToUpper() == upper || (x.NameEn != null && x.NameEn.ToUpper() == upper), cancellationToken)
+            || await db.ProductUnitOptions.AsNoTracking().AnyAsync(x => x.Barcode != null && x.Barcode.ToUpper() == upper, cancellationToken)
+            || await db.ProductBarcodes.AsNoTracking().AnyAsync(x => x.Barcode.ToUpper() == upper, cancellationToken);
     }
 }

@@ -228,7 +228,7 @@ public sealed class ProductSpreadsheetService : IProductSpreadsheetService
                     {
                         Product = p,
                         Type = isNew ? SELVOBEX.POS.Domain.Inventory.InventoryMovementType.OpeningBalance
-                            : exactQty > oldQty ? SELVOBEX.POS.Domain.Inventory.InventoryMovementType.CountIn : SELVOBEX.POS.Domain.Inventory.InventoryMovementType.CountOut,
+                            : exactQty > oldQty ? SELVOBEX.POS.Domain.Inventory.InventoryMovementType.PositiveAdjustment : SELVOBEX.POS.Domain.Inventory.InventoryMovementType.NegativeAdjustment,
                         QuantityChange = exactQty - oldQty, BalanceBefore = oldQty, BalanceAfter = exactQty,
                         ReferenceType = "ExcelImport", Notes = "استيراد الأصناف من Excel", CreatedById = userId
                     });
@@ -422,7 +422,7 @@ public sealed class ProductSpreadsheetService : IProductSpreadsheetService
                 AddUnit(baseUnit, 1m, p.Barcode, p.SalePrice, p.IsActive && !p.IsDeleted, true);
             // Options whose unit was not loaded are skipped instead of failing the export.
             foreach (var option in options.Where(x => x.ProductId == p.Id && units.ContainsKey(x.UnitId)))
-                AddUnit(units[option.UnitId], option.Factor, option.Barcode, option.Price, option.IsActive, false);
+                AddUnit(units[option.UnitId], option.BaseFactor, option.Barcode, option.SalePrice, option.IsActive, false);
         }
         // The item sheet is written first, so import reads it as sheet1 by default; a null tax
         // rate is written as 0.

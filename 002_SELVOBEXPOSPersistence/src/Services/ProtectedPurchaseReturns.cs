@@ -96,7 +96,7 @@ internal sealed class ProtectedPurchaseReturns(PosDbContext db)
                         var serial = await db.ProductSerials.SingleOrDefaultAsync(x => x.NormalizedNumber == normalized);
                         // The serial must exist, match the product and warehouse, and be in stock.
                         // If it is tied to a purchase line, that line must be this source line.
-                        if (serial == null || serial.ProductId != product.Id || serial.WarehouseId != warehouse || serial.State != ProductSerialState.InStock || serial.PurchaseLineId is { } serialPurchaseLineId && serialPurchaseLineId != source.Id) { throw new InvalidOperationException("الجهاز غير متاح أو لا يخص مصدر الشراء المحدد: " + serialNumber); }
+                        if (serial == null || serial.ProductId != product.Id || serial.WarehouseId != warehouse || serial.State != ProductSerialState.Available || serial.PurchaseLineId is { } serialPurchaseLineId && serialPurchaseLineId != source.Id) { throw new InvalidOperationException("الجهاز غير متاح أو لا يخص مصدر الشراء المحدد: " + serialNumber); }
                         // Serials not recorded on the source line count as unassigned.
                         if (!previousSerials.Contains(serialNumber)) { unassignedReturn++; }
                         selectedSerials.Add(serial);
@@ -106,10 +106,10 @@ internal sealed class ProtectedPurchaseReturns(PosDbContext db)
                     // serials recorded and 1 earlier unassigned unit, at most 3 may be unassigned
                     // now.
                     if (unassignedReturn > source.Quantity * unitFactor - previousSerials.Count - previous.Sum(x => x.UnassignedOriginQuantity)) { throw new InvalidOperationException("اختر الأجهزة المسجلة من أصل الشراء / Select the original purchased devices"); }
-                    var placeholders = await db.ProductSerials.Where(x => x.ProductId == product.Id && x.WarehouseId == warehouse && x.State == ProductSerialState.InStock).ToListAsync();
+                    var placeholders = await db.ProductSerials.Where(x => x.ProductId == product.Id && x.WarehouseId == warehouse && x.State == ProductSerialState.Available).ToListAsync();
                     // Database rows are merged with tracked entities and deduplicated by id before
                     // counting the in-stock ones.
-                    int selectablePlaceholders = placeholders.Concat(db.ProductSerials.Local.Where(x => x.ProductId == product.Id && x.WarehouseId == warehouse)).DistinctBy(x => x.Id).Count(x => x.State == ProductSerialState.InStock);
+                    int selectablePlaceholders = placeholders.Concat(db.ProductSerials.Local.Where(x => x.ProductId == product.Id && x.WarehouseId == warehouse)).DistinctBy(x => x.Id).Count(x => x.State == ProductSerialState.Available);
                     // Units returned without a chosen serial must fit within physical stock minus
                     // selectable serials. With physical 8, 5 in-stock serials and 4 returned with
                     // 1 selected, 3 ≤ 3 passes.

@@ -45,7 +45,7 @@ public static class PurchaseSuggestions
         // Base quantity that actually left the shelf over the period.
         var demand = (await db.InventoryMovements.AsNoTracking()
                 .Where(m => m.MovementDateUtc >= from && m.MovementDateUtc <= now
-                         && (m.Type == MovementType.SaleOut || m.Type == MovementType.CustomerReturnIn))
+                         && (m.Type == InventoryMovementType.Sale || m.Type == InventoryMovementType.SalesReturn))
                 .GroupBy(m => m.ProductId)
                 .Select(g => new { ProductId = g.Key, Change = g.Sum(m => m.QuantityChange) })
                 .ToListAsync(ct))
@@ -54,7 +54,7 @@ public static class PurchaseSuggestions
         // Units already ordered but not yet received, keyed to BASE units so
         // the subtraction holds even with a non-1 purchase factor.
         var incomingLines = (await db.PurchaseRequests.AsNoTracking()
-                .Where(r => r.Status == PurchaseRequestStatus.Approved)
+                .Where(r => r.Status == DraftStatus.Open)
                 .Select(r => r.LinesJson).ToListAsync(ct))
             .SelectMany(json => JsonSerializer.Deserialize<List<DraftLine>>(json) ?? throw new InvalidDataException("Invalid purchase request"));
         // The factor is 1 when a line has no unit snapshot, so 5 boxes with factor 12 count as 60

@@ -11,6 +11,7 @@
  */
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
+using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Application.Service;
 using SELVOBEX.POS.Domain.Catalog;
@@ -796,7 +797,7 @@ public sealed partial class RepairOrderService(PosDbContext db) : IRepairOrderSe
         // Searches everything when asked, or when no configured category exists.
         if (allItems || names.Count == 0)
         {
-            found.AddRange(await service.SearchAsync(query.Trim(), page: 1, pageSize: 30, ct: ct));
+            found.AddRange(await service.SearchAsync(query.Trim(), page: 1, pageSize: 30, cancellationToken: ct));
         }
         else
         {
@@ -805,7 +806,7 @@ public sealed partial class RepairOrderService(PosDbContext db) : IRepairOrderSe
             foreach (var category in names)
             {
                 found.AddRange(await service.SearchAsync(
-                    query.Trim(), page: 1, pageSize: 30, categoryId: category.Id, ct: ct));
+                    query.Trim(), page: 1, pageSize: 30, categoryId: category.Id, cancellationToken: ct));
                 // Stops asking further categories once 30 candidates are collected.
                 if (found.Count >= 30)
                 {
@@ -876,7 +877,7 @@ public sealed partial class RepairOrderService(PosDbContext db) : IRepairOrderSe
         // Parts are billed by their frozen product number, quantity and unit price, in the order
         // they were added.
         var lines = parts.Select(x => new RepairBillingLine(
-            x.ProductNumber, x.Quantity, x.UnitPrice, FromLabour: false)).ToList();
+            x.ProductNumber, x.Quantity, x.UnitPrice, Labour: false)).ToList();
         // Labour becomes one line of quantity 1 at the order's amount. Example: parts 2 at 15.00
         // plus labour 40.00 give the part line and a SRV-REPAIR line of 1 at 40.00.
         if (order.LabourAmount > 0)
@@ -885,7 +886,7 @@ public sealed partial class RepairOrderService(PosDbContext db) : IRepairOrderSe
             // database even though it returns only a bill.
             await EnsureLabourProductAsync(actor, ct);
             lines.Add(new RepairBillingLine(
-                LabourProductNumber, 1, order.LabourAmount, FromLabour: true));
+                LabourProductNumber, 1, order.LabourAmount, Labour: true));
         }
         return new RepairBilling(order.Id, order.Number, order.CustomerId, order.CustomerName, lines);
     }
@@ -1024,5 +1025,72 @@ public sealed partial class RepairOrderService(PosDbContext db) : IRepairOrderSe
             throw new ArgumentException(ar + " مطلوب. / " + en + " is required.");
         }
         return Cut(value, max)!;
+    }
+
+    /// <summary>
+    /// The repair-commission report over delivered orders closed in the local-date window. Holders
+    /// of repairs.reports.view see every technician (optionally one); a technician without it sees
+    /// only their own jobs (OwnOnly). Part costs come from the items' current average cost and are
+    /// left out (null, and no profit) when Repairs.ShowPartCost is "false" or the reader may not
+    /// see profit. The commission is the frozen percent of the frozen base: labour, the whole
+    /// revenue, or the profit (labour when no cost is known); a cancelled one reads as zero with
+    /// its amount shown as cancelled.
+    /// </summary>
+    public async Task<RepairReport> ReportAsync(RepairReportFilter filter, Guid actor, CancellationToken ct = default)
+    {
+        var all = await PermissionQueries.HasPermissionAsync(db, actor, "repairs.reports.view", ct);
+        if (!all) await PermissionQueries.RequirePermissionAsync(db, actor, "repairs.work", ct);
+        if (filter.To.Date < filter.From.Date) throw new ArgumentException("تاريخ النهاية قبل البداية. / The end date is before the start date.");
+        var from = BusinessPeriod.Utc(filter.From.Date);
+        var to = BusinessPeriod.Utc(filter.To.Date.AddDays(1));
+        Guid? technician = all ? filter.TechnicianId : actor;
+        var orders = await db.RepairOrders.AsNoTracking()
+            .Where(x => x.Status == RepairStatus.Delivered && x.ClosedAtUtc >= from && x.ClosedAtUtc < to
+                && (technician == null || x.TechnicianId == technician))
+            .OrderBy(x => x.ClosedAtUtc).ToListAsync(ct);
+        var ids = orders.Select(x => x.Id).ToList();
+        var parts = await db.RepairOrderParts.AsNoTracking().Where(x => ids.Contains(x.RepairOrderId)).ToListAsync(ct);
+        var productIds = parts.Select(x => x.ProductId).Distinct().ToList();
+        var showCost = !await db.AppSettings.AsNoTracking().AnyAsync(x => x.Key == "Repairs.ShowPartCost" && x.Value == "false", ct)
+            && await PermissionQueries.HasPermissionAsync(db, actor, "reports.profit", ct);
+        var costs = showCost
+            ? await db.Products.AsNoTracking().Where(x => productIds.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.Cost, ct)
+            : new Dictionary<Guid, decimal>();
+        var reworkIds = orders.Where(x => x.ReworkOfId != null).Select(x => x.ReworkOfId!.Value).Distinct().ToList();
+        var reworkNumbers = await db.RepairOrders.AsNoTracking().Where(x => reworkIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.Number, ct);
+        var returns = await db.RepairOrders.AsNoTracking().Where(x => x.ReworkOfId != null && ids.Contains(x.ReworkOfId.Value))
+            .GroupBy(x => x.ReworkOfId!.Value).Select(g => new { g.Key, Count = g.Count() }).ToDictionaryAsync(x => x.Key, x => x.Count, ct);
+        var technicianIds = orders.Where(x => x.TechnicianId != null).Select(x => x.TechnicianId!.Value).Distinct().ToList();
+        var names = await db.Users.IgnoreQueryFilters().AsNoTracking().Where(x => technicianIds.Contains(x.Id))
+            .ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
+
+        var rows = orders.Select(order =>
+        {
+            var own = parts.Where(x => x.RepairOrderId == order.Id).ToList();
+            var revenue = Money(order.LabourAmount + own.Sum(x => x.Quantity * x.UnitPrice));
+            decimal? partsCost = showCost ? Money(own.Sum(x => x.Quantity * costs.GetValueOrDefault(x.ProductId))) : null;
+            decimal? profit = partsCost is { } cost ? revenue - cost : null;
+            var basis = order.CommissionBase switch
+            {
+                RepairCommissionBase.Total => revenue,
+                RepairCommissionBase.Profit => profit ?? order.LabourAmount,
+                _ => order.LabourAmount,
+            };
+            var commission = Money(Math.Max(0m, basis) * order.CommissionPercent / 100m);
+            var cancelled = order.CommissionCancelledAtUtc is not null;
+            var name = order.TechnicianId is { } id ? names.GetValueOrDefault(id, order.Technician ?? "—") : "—";
+            return new RepairReportRow(order.Id, order.Number, order.ClosedAtUtc!.Value, order.CustomerName, order.Device,
+                order.TechnicianId, name, order.SalesInvoiceId, order.SalesInvoiceNumber ?? "", revenue, order.LabourAmount,
+                partsCost, profit, order.CommissionPercent, order.CommissionBase ?? RepairCommissionBase.Labour,
+                cancelled ? 0m : commission, cancelled, order.CommissionCancelReason ?? "", cancelled ? commission : 0m,
+                order.ReworkOfId is not null, order.ReworkOfId is { } original ? reworkNumbers.GetValueOrDefault(original, "") : "",
+                returns.GetValueOrDefault(order.Id));
+        }).ToList();
+        var summaries = rows.GroupBy(x => new { x.TechnicianId, x.Technician }).Select(g => new RepairTechnicianSummary(
+            g.Key.TechnicianId, g.Key.Technician, g.Count(), g.Count(x => x.Rework), g.Sum(x => x.ReturnsUnderWarranty),
+            g.Sum(x => x.Revenue), showCost ? g.Sum(x => x.PartsCost ?? 0m) : null, showCost ? g.Sum(x => x.Profit ?? 0m) : null,
+            g.Sum(x => x.Commission), g.Sum(x => x.CancelledCommission))).OrderByDescending(x => x.Revenue).ToList();
+        return new RepairReport(summaries, rows, !all);
     }
 }

@@ -24,13 +24,13 @@ internal sealed class ReportBreakdowns
     }
 
     internal Task<ReportResult> TopProductsAsync(ReportFilter filter, CancellationToken ct) =>
-        Project(filter, AnalyticsGroup.Product, AnalyticsSort.Revenue, ct);
+        Project(filter, AnalyticsGroup.Product, AnalyticsSort.HighestSales, ct);
 
     internal Task<ReportResult> ByCategoryAsync(ReportFilter filter, CancellationToken ct) =>
-        Project(filter, AnalyticsGroup.Category, AnalyticsSort.Value, ct);
+        Project(filter, AnalyticsGroup.Category, AnalyticsSort.HighestSales, ct);
 
     internal Task<ReportResult> ByEmployeeAsync(ReportFilter filter, CancellationToken ct) =>
-        Project(filter, AnalyticsGroup.Employee, AnalyticsSort.Value, ct);
+        Project(filter, AnalyticsGroup.Employee, AnalyticsSort.HighestSales, ct);
 
     private async Task<ReportResult> Project(
         ReportFilter filter, AnalyticsGroup group, AnalyticsSort sort, CancellationToken ct)
@@ -67,12 +67,12 @@ internal sealed class ReportBreakdowns
             group == AnalyticsGroup.Employee ? x.Metrics.InvoiceCount : x.Metrics.Quantity,
             x.Metrics.Total,
             "",
-            NetSales: x.Metrics.NetSales,
+            Net: x.Metrics.NetSales,
             Tax: x.Metrics.Tax,
             // No cost snapshot ⇒ no fabricated gross (full margin) — unknown profit, not 100 percent.
             GrossProfit: x.Metrics.GrossProfit is { } profit ? profit : 0,
             EmployeeId: x.EmployeeId,
-            HasProfit: x.Metrics.GrossProfit is not null) { DocumentId = group == AnalyticsGroup.Product ? x.ProductId : null, DocumentKind = group == AnalyticsGroup.Product && x.ProductId is not null ? "Product" : null }).ToList();
+            ProfitAvailable: x.Metrics.GrossProfit is not null) { DocumentId = group == AnalyticsGroup.Product ? x.ProductId : null, DocumentKind = group == AnalyticsGroup.Product && x.ProductId is not null ? "Product" : null }).ToList();
         // Search runs after ranking, so a filtered top-sellers list keeps its original ranks, for
         // example showing only ranks 2 and 5.
         rows = Search(rows, filter);

@@ -18,7 +18,7 @@ using SELVOBEX.POS.Domain.Shifts;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
-public sealed partial class ReportService(PosDbContext db) : IReportService
+public sealed partial class ReportService : IReportService
 {
     /// <summary>
     /// Builds one combined listing from up to four sources: sales invoices with debit notes,

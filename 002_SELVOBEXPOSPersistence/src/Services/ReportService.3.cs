@@ -20,7 +20,7 @@ using SELVOBEX.POS.Domain.Settings;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
-public sealed class ReportService(ApplicationDbContext db) : IReportService
+public sealed partial class ReportService : IReportService
 {
  /// <summary>
  /// Query filters are bypassed and soft-deleted users are then excluded explicitly, so the result

@@ -33,8 +33,8 @@ public sealed partial class ReportService : IReportService
         var result = await RunCoreAsync(filter, ct);
 
         // Row-level audit trail of the report run.
-        await EmployeeActivity.RecordReportAsync(_db,
-            _currentUser?.UserId ?? _db.OperationSource?.UserId,
+        await EmployeeActivity.RecordReportAsync(db,
+            currentUser?.UserId ?? db.OperationSource?.UserId,
             filter.Kind.ToString(), $"{filter.From:yyyy-MM-dd} → {filter.To:yyyy-MM-dd}", ct);
         // The tax summary aggregates ALL issued documents — a fiscal-state filter would make
         // its totals silently incomplete, so say so (invoices still honour the filter).
@@ -69,8 +69,8 @@ public sealed partial class ReportService : IReportService
         var endUtc = BusinessPeriod.Utc(filter.To.Date.AddDays(1));
         // The period is a server-side query predicate; the source scope is applied
         // to the return records before the join with their purchase invoices.
-        var q = from r in OperationSourceQueries.FromSource(_db.PurchaseReturnRecords, _db, filter.Source).AsNoTracking()
-                join p in _db.PurchaseInvoices on r.PurchaseInvoiceId equals p.Id
+        var q = from r in OperationSourceQueries.FromSource(db.PurchaseReturnRecords, db, filter.Source).AsNoTracking()
+                join p in db.PurchaseInvoices on r.PurchaseInvoiceId equals p.Id
                 where r.CreatedAtUtc >= startUtc && r.CreatedAtUtc < endUtc
                 select new { Return = r, Invoice = p };
         if (filter.EmployeeId is { } actor)
@@ -82,7 +82,7 @@ public sealed partial class ReportService : IReportService
         var rows = await q.Select(x => new { x.Return, x.Invoice.Supplier!.Name }).ToListAsync(ct);
         // Users hidden by global query filters are still loaded, so their names still appear. A
         // null or unknown creator shows as an empty string.
-        var names = await _db.Users.IgnoreQueryFilters().ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
+        var names = await db.Users.IgnoreQueryFilters().ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
         // Column order is reason, supplier (a dash when null), return type, invariant-format time,
         // creator name. InvoiceId holds the return's own Id.
         return rows.Select(x => new ReportRow

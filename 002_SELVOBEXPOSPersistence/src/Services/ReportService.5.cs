@@ -18,7 +18,7 @@ using SELVOBEX.POS.Domain.Shifts;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
-public sealed partial class ReportService(FiscalExecutiveLedger fel) : IReportService
+public sealed partial class ReportService : IReportService
 {
     public async Task<ReportResult> QueryAsync(ReportFilter filter, CancellationToken ct = default)
     {
@@ -30,7 +30,7 @@ public sealed partial class ReportService(FiscalExecutiveLedger fel) : IReportSe
         // collection below; the switch default covers PaymentMethodPerformance.
         if (filter.Kind is ReportKind.TopProducts or ReportKind.CategoryPerformance or ReportKind.EmployeePerformance or ReportKind.PaymentMethodPerformance)
         {
-            var b = new ReportBreakdowns(fel);
+            var b = new ReportBreakdowns(db);
             return filter.Kind switch { ReportKind.TopProducts => await b.TopProductsAsync(filter, ct), ReportKind.CategoryPerformance => await b.ByCategoryAsync(filter, ct), ReportKind.EmployeePerformance => await b.ByEmployeeAsync(filter, ct), _ => await b.PaymentMethodsAsync(filter, ct) };
         }
         if (filter.Kind is ReportKind.TotalSalesByClient or ReportKind.TotalSalesBySeller) return await SummaryAsync(filter, ct);
@@ -39,33 +39,33 @@ public sealed partial class ReportService(FiscalExecutiveLedger fel) : IReportSe
         var from = BusinessPeriod.Utc(filter.From.Date); var to = BusinessPeriod.Utc(filter.To.Date.AddDays(1));
         // Query filters are ignored so creators of every row resolve to a display name; a user
         // still missing falls back to the raw user ID.
-        var users = await fel.Users.IgnoreQueryFilters().ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
+        var users = await db.Users.IgnoreQueryFilters().ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
         var rows = new List<ReportRow>();
         // Cost is quantity times unit cost less the cost discount per line; profit strips tax from
         // net, but when drop tax is scoped to lines that tax stays in. For example, net 115, tax
         // 15 and line-scoped drop tax 5 gives 105, and a cost of 60 leaves 45.
-        if (filter.Kind is ReportKind.All or ReportKind.Sales) rows.AddRange((await OperationSourceQueries.FromSource(fel.SalesInvoices, fel, filter.Source).AsNoTracking().Include(x => x.Customer).Include(x => x.Lines).AsSplitQuery().Where(x => x.InvoiceDateUtc >= from && x.InvoiceDateUtc < to).ToListAsync(ct)).Select(x => new ReportRow(x.Id, x.InvoiceDateUtc, FiscalExecutiveReporting.SalesKind(x, fel.Branding), x.InvoiceNumber, x.Customer?.Name ?? "عميل نقدي/Cash", ReportService.T(x.TotalAmount), ReportService.T(x.NetAmount), ReportService.T(x.TaxAmount), x.Lines.Sum(l => (l.Quantity * l.UnitCost) - l.CostDiscount), ReportService.T((x.NetAmount - (x.TaxAmount - (x.VehicleDropTaxScope == SalesVehicleDropTaxScope.Lines ? x.VehicleDropTax : 0m))) - x.Lines.Sum(l => (l.Quantity * l.UnitCost) - l.CostDiscount)), users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.Status.ToString(), x.SalesChannel, PlaceLabel.For(x.PlaceRefId, fel.Branding.BranchId))));
-        if (filter.Kind is ReportKind.All or ReportKind.Purchases) rows.AddRange((await OperationSourceQueries.FromSource(fel.PurchaseInvoices, fel, filter.Source).AsNoTracking().Include(x => x.Supplier).Where(x => x.InvoiceDateUtc >= from && x.InvoiceDateUtc < to).ToListAsync(ct)).Select(x => new ReportRow(x.Id, x.InvoiceDateUtc, "Purchase", x.InvoiceNumber, x.Supplier?.Name ?? "مورد نقدي/Cash", ReportService.T(x.TotalAmount), ReportService.T(x.NetAmount), ReportService.T(x.TaxAmount), 0, ReportService.T(x.NetAmount - x.TaxAmount), users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.Status.ToString(), null, PlaceLabel.For(x.PlaceRefId, fel.Branding.BranchId))));
+        if (filter.Kind is ReportKind.All or ReportKind.Sales) rows.AddRange((await OperationSourceQueries.FromSource(db.SalesInvoices, db, filter.Source).AsNoTracking().Include(x => x.Customer).Include(x => x.Lines).AsSplitQuery().Where(x => x.InvoiceDateUtc >= from && x.InvoiceDateUtc < to).ToListAsync(ct)).Select(x => new ReportRow(x.Id, x.InvoiceDateUtc, FiscalExecutiveReporting.SalesKind(x, db.Branding), x.InvoiceNumber, x.Customer?.Name ?? "عميل نقدي/Cash", ReportService.T(x.TotalAmount), ReportService.T(x.NetAmount), ReportService.T(x.TaxAmount), x.Lines.Sum(l => (l.Quantity * l.UnitCost) - l.CostDiscount), ReportService.T((x.NetAmount - (x.TaxAmount - (x.VehicleDropTaxScope == SalesVehicleDropTaxScope.Lines ? x.VehicleDropTax : 0m))) - x.Lines.Sum(l => (l.Quantity * l.UnitCost) - l.CostDiscount)), users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.Status.ToString(), x.SalesChannel, PlaceLabel.For(x.PlaceRefId, db.Branding.BranchId))));
+        if (filter.Kind is ReportKind.All or ReportKind.Purchases) rows.AddRange((await OperationSourceQueries.FromSource(db.PurchaseInvoices, db, filter.Source).AsNoTracking().Include(x => x.Supplier).Where(x => x.InvoiceDateUtc >= from && x.InvoiceDateUtc < to).ToListAsync(ct)).Select(x => new ReportRow(x.Id, x.InvoiceDateUtc, "Purchase", x.InvoiceNumber, x.Supplier?.Name ?? "مورد نقدي/Cash", ReportService.T(x.TotalAmount), ReportService.T(x.NetAmount), ReportService.T(x.TaxAmount), 0, ReportService.T(x.NetAmount - x.TaxAmount), users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.Status.ToString(), null, PlaceLabel.For(x.PlaceRefId, db.Branding.BranchId))));
         if (filter.Kind is ReportKind.All or ReportKind.Purchases) rows.AddRange(await PurchaseReturnRowsAsync(filter, false, ct));
-        if (filter.Kind is ReportKind.All or ReportKind.Inventory) rows.AddRange((await OperationSourceQueries.FromSource(fel.InventoryMovements, fel, filter.Source).AsNoTracking().Include(x => x.Product).Where(x => x.MovementDateUtc >= from && x.MovementDateUtc < to).ToListAsync(ct)).Select(x => new ReportRow(x.Id, x.MovementDateUtc, "Inventory", x.ReferenceNumber, $"{x.Product?.Name}:{x.Product?.Code}", ReportService.T(MoneyValue.Round(x.ResultingBalance)), 0, 0, 0, 0, users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.MovementType.ToString(), null, PlaceLabel.For(x.StockSourceRefId, fel.Branding.BranchId))));
+        if (filter.Kind is ReportKind.All or ReportKind.Inventory) rows.AddRange((await OperationSourceQueries.FromSource(db.InventoryMovements, db, filter.Source).AsNoTracking().Include(x => x.Product).Where(x => x.MovementDateUtc >= from && x.MovementDateUtc < to).ToListAsync(ct)).Select(x => new ReportRow(x.Id, x.MovementDateUtc, "Inventory", x.ReferenceNumber, $"{x.Product?.Name}:{x.Product?.Code}", ReportService.T(MoneyValue.Round(x.ResultingBalance)), 0, 0, 0, 0, users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.MovementType.ToString(), null, PlaceLabel.For(x.StockSourceRefId, db.Branding.BranchId))));
         // Net for a voucher is the sum of its allocations, so an unallocated voucher shows its
         // amount with zero net.
-        if (filter.Kind is ReportKind.All or ReportKind.Vouchers) rows.AddRange((await OperationSourceQueries.FromSource(fel.Vouchers, fel, filter.Source).AsNoTracking().Include(x => x.Customer).Include(x => x.Supplier).Where(x => x.VoucherDateUtc >= from && x.VoucherDateUtc < to).ToListAsync(ct)).Select(x => new ReportRow(x.Id, x.VoucherDateUtc, x.VoucherDirection.ToString() + ":" + x.VoucherKind, x.Number, x.Customer?.Name ?? x.Supplier?.Name ?? "", ReportService.T(x.Amount), ReportService.T(x.Allocations.Sum(a => a.AmountAllocated)), 0, 0, 0, users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.Status.ToString(), null, PlaceLabel.For(x.RegisterRefId, fel.Branding.BranchId))));
-        if (filter.Kind is ReportKind.All or ReportKind.Vouchers) rows.AddRange((await OperationSourceQueries.FromSource(fel.VoucherReversals, fel, filter.Source).AsNoTracking().Include(x => x.Voucher).ThenInclude(x => x!.Customer).Include(x => x.Voucher).ThenInclude(x => x!.Supplier).Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < to).ToListAsync(ct)).Select(x => new ReportRow(x.Id, x.CreatedAtUtc, "VoucherReversal", $"{x.Voucher!.Number}-R", x.Voucher.Customer?.Name ?? x.Voucher.Supplier?.Name ?? "", ReportService.T(x.Amount), 0, 0, 0, 0, users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), "Reversal", null, null)));
+        if (filter.Kind is ReportKind.All or ReportKind.Vouchers) rows.AddRange((await OperationSourceQueries.FromSource(db.Vouchers, db, filter.Source).AsNoTracking().Include(x => x.Customer).Include(x => x.Supplier).Where(x => x.VoucherDateUtc >= from && x.VoucherDateUtc < to).ToListAsync(ct)).Select(x => new ReportRow(x.Id, x.VoucherDateUtc, x.VoucherDirection.ToString() + ":" + x.VoucherKind, x.Number, x.Customer?.Name ?? x.Supplier?.Name ?? "", ReportService.T(x.Amount), ReportService.T(x.Allocations.Sum(a => a.AmountAllocated)), 0, 0, 0, users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.Status.ToString(), null, PlaceLabel.For(x.RegisterRefId, db.Branding.BranchId))));
+        if (filter.Kind is ReportKind.All or ReportKind.Vouchers) rows.AddRange((await OperationSourceQueries.FromSource(db.VoucherReversals, db, filter.Source).AsNoTracking().Include(x => x.Voucher).ThenInclude(x => x!.Customer).Include(x => x.Voucher).ThenInclude(x => x!.Supplier).Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < to).ToListAsync(ct)).Select(x => new ReportRow(x.Id, x.CreatedAtUtc, "VoucherReversal", $"{x.Voucher!.Number}-R", x.Voucher.Customer?.Name ?? x.Voucher.Supplier?.Name ?? "", ReportService.T(x.Amount), 0, 0, 0, 0, users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), "Reversal", null, null)));
         if (filter.Kind is ReportKind.All or ReportKind.Shifts)
         {
-            var shifts = await OperationSourceQueries.FromSource(fel.CashShifts, fel, filter.Source).AsNoTracking().Where(x => x.OpenedAtUtc >= from && x.OpenedAtUtc < to).ToListAsync(ct);
+            var shifts = await OperationSourceQueries.FromSource(db.CashShifts, db, filter.Source).AsNoTracking().Where(x => x.OpenedAtUtc >= from && x.OpenedAtUtc < to).ToListAsync(ct);
             var live = new Dictionary<Guid, ShiftSummary>();
             // Open shifts are refreshed through ShiftService so their current shift number is
             // shown; closed shifts keep the stored number.
-            foreach (var shift in shifts.Where(x => x.Status == CashShiftStatus.Open)) live[shift.Id] = await new ShiftService(fel).RefreshAsync(shift.Id, ct);
-            rows.AddRange(shifts.Select(s => new ReportRow(s.Id, s.OpenedAtUtc, "Shift", ShiftNumberDisplay.Short((s.Status == CashShiftStatus.Open && live.TryGetValue(s.Id, out var ls) ? ls.ShiftNumber : s.ShiftNumber)), s.RegisterName, 0, 0, 0, 0, 0, users.TryGetValue(s.CreatedByUserId, out var u) ? u : s.CreatedByUserId.ToString(), s.Status.ToString(), null, PlaceLabel.For(s.RegisterRefId, fel.Branding.BranchId))));
+            foreach (var shift in shifts.Where(x => x.Status == CashShiftStatus.Open)) live[shift.Id] = await new ShiftService(db).RefreshAsync(shift.Id, ct);
+            rows.AddRange(shifts.Select(s => new ReportRow(s.Id, s.OpenedAtUtc, "Shift", ShiftNumberDisplay.Short((s.Status == CashShiftStatus.Open && live.TryGetValue(s.Id, out var ls) ? ls.ShiftNumber : s.ShiftNumber)), s.RegisterName, 0, 0, 0, 0, 0, users.TryGetValue(s.CreatedByUserId, out var u) ? u : s.CreatedByUserId.ToString(), s.Status.ToString(), null, PlaceLabel.For(s.RegisterRefId, db.Branding.BranchId))));
         }
         if (filter.Kind is ReportKind.All or ReportKind.Sales or ReportKind.Purchases)
         {
             // With All, revisions of both kinds load; otherwise only purchase or only sales
             // revisions load, matching the requested kind.
-            var revisions = await fel.DocumentRevisions.AsNoTracking().Where(x => filter.Kind == ReportKind.All || (filter.Kind == ReportKind.Purchases ? x.Purchase : !x.Purchase)).ToListAsync(ct);
+            var revisions = await db.DocumentRevisions.AsNoTracking().Where(x => filter.Kind == ReportKind.All || (filter.Kind == ReportKind.Purchases ? x.Purchase : !x.Purchase)).ToListAsync(ct);
             var taxChanges = revisions.ToDictionary(x => x.Id, RevisionTax);
             // Revisions are grouped by document number so several amendments to one document are
             // netted into a single correction of its row.
@@ -84,36 +84,36 @@ public sealed partial class ReportService(FiscalExecutiveLedger fel) : IReportSe
             }
             // Separate amendment rows are listed only when the source filter is active and lets
             // the revision through; otherwise the list is empty and none are added.
-            var visible = filter.Source?.Active == true ? await OperationSourceQueries.FromSource(fel.DocumentRevisions, fel, filter.Source).Select(x => x.Id).ToListAsync(ct) : [];
+            var visible = filter.Source?.Active == true ? await OperationSourceQueries.FromSource(db.DocumentRevisions, db, filter.Source).Select(x => x.Id).ToListAsync(ct) : [];
             rows.AddRange(revisions.Where(x => visible.Contains(x.Id)).Select(x => new ReportRow(x.Id, x.CapturedAtUtc, x.Purchase ? "تعديل شراء" : "تعديل بيع", x.Number, x.PartyName, ReportService.T(Signed(x.TotalChange)), ReportService.T(Signed(x.NetChange)), ReportService.T(Signed(x.TaxChange)), 0, 0, users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), "AMENDMENT", null, null)));
         }
         if (filter.Kind is ReportKind.All or ReportKind.Sales)
         {
-            var credits = await OperationSourceQueries.FromSource(fel.SalesCreditNotes, fel, filter.Source).AsNoTracking().Include(x => x.SalesInvoice).ThenInclude(x => x!.Customer).Include(x => x.Lines).AsSplitQuery().Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < to).ToListAsync(ct);
+            var credits = await OperationSourceQueries.FromSource(db.SalesCreditNotes, db, filter.Source).AsNoTracking().Include(x => x.SalesInvoice).ThenInclude(x => x!.Customer).Include(x => x.Lines).AsSplitQuery().Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < to).ToListAsync(ct);
             // Original invoice line IDs are collected once so their unit costs load in a single
             // query instead of one per credit note.
             var returnedLines = credits.SelectMany(x => x.Lines).Select(x => x.SourceLineId).Distinct().ToList();
-            var returnCosts = await fel.SalesInvoiceLines.AsNoTracking().Where(x => returnedLines.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.UnitCost, ct);
+            var returnCosts = await db.SalesInvoiceLines.AsNoTracking().Where(x => returnedLines.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.UnitCost, ct);
             // Amounts are negated so returns reduce totals, while profit is computed from positive
             // values: net 57.5, tax 7.5 and two returned units costing 20 each give 50 − 40 = 10.
             // A source line with no cost found counts as zero cost.
-            rows.AddRange(credits.Select(x => new ReportRow(x.Id, x.CreatedAtUtc, "SalesReturn", x.Number, x.SalesInvoice?.Customer?.Name ?? "", ReportService.T(-x.TotalAmount), ReportService.T(-x.NetAmount), ReportService.T(-x.TaxAmount), 0, ReportService.T((x.NetAmount - x.TaxAmount) - x.Lines.Sum(l => returnCosts.GetValueOrDefault(l.SourceLineId) * l.Quantity)), users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.Status.ToString(), null, PlaceLabel.For(x.PlaceRefId, fel.Branding.BranchId))));
+            rows.AddRange(credits.Select(x => new ReportRow(x.Id, x.CreatedAtUtc, "SalesReturn", x.Number, x.SalesInvoice?.Customer?.Name ?? "", ReportService.T(-x.TotalAmount), ReportService.T(-x.NetAmount), ReportService.T(-x.TaxAmount), 0, ReportService.T((x.NetAmount - x.TaxAmount) - x.Lines.Sum(l => returnCosts.GetValueOrDefault(l.SourceLineId) * l.Quantity)), users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.Status.ToString(), null, PlaceLabel.For(x.PlaceRefId, db.Branding.BranchId))));
         }
         if (filter.Kind is ReportKind.All or ReportKind.Sales)
         {
             var debits = await DebitsAsync(filter, ct);
             // A debit note's amount is its taxable amount plus VAT, with no cost or profit.
-            rows.AddRange(debits.Select(x => new ReportRow(x.Id, x.CreatedAtUtc, "SalesDebitNote", x.Number, x.SalesInvoice?.Customer?.Name ?? "", ReportService.T(x.TaxableAmount + x.VatAmount), ReportService.T(x.TaxableAmount), ReportService.T(x.VatAmount), 0, 0, users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.Status.ToString(), null, PlaceLabel.For(x.PlaceRefId, fel.Branding.BranchId))));
+            rows.AddRange(debits.Select(x => new ReportRow(x.Id, x.CreatedAtUtc, "SalesDebitNote", x.Number, x.SalesInvoice?.Customer?.Name ?? "", ReportService.T(x.TaxableAmount + x.VatAmount), ReportService.T(x.TaxableAmount), ReportService.T(x.VatAmount), 0, 0, users.TryGetValue(x.CreatedByUserId, out var u) ? u : x.CreatedByUserId.ToString(), x.Status.ToString(), null, PlaceLabel.For(x.PlaceRefId, db.Branding.BranchId))));
             // Fiscal status is attached only when sales are part of the report, after every row
             // has been collected.
-            rows = await new FiscalStatusReader(fel).AnnotateReportAsync(rows, ct);
+            rows = await new FiscalStatusReader(db).AnnotateReportAsync(rows, ct);
         }
         // Null, empty or "ALL" means no fiscal filter; any other value keeps only rows whose
         // annotated state matches exactly.
         if (filter.FiscalState is not (null or "" or "ALL")) rows = [.. rows.Where(x => x.FiscalState == filter.FiscalState)];
         // A row stays only when the audit trail holds an entry for its ID performed by the chosen
         // employee, independent of who created it.
-        if (filter.EmployeeId is { } emp) rows = [.. rows.Where(r => fel.AuditTrail.Any(a => a.EntityId == r.Id && a.PerformedByUserId == emp))];
+        if (filter.EmployeeId is { } emp) rows = [.. rows.Where(r => db.AuditTrail.Any(a => a.EntityId == r.Id && a.PerformedByUserId == emp))];
         // The search text is shortened the same way shift numbers are displayed, then matched
         // case-insensitively against the joined text fields of each row.
         if (!string.IsNullOrWhiteSpace(filter.Search)) { var q = SELVOBEX.POS.Domain.Shifts.ShiftNumberDisplay.Short(filter.Search.Trim()); rows = [.. rows.Where(x => $"{x.Number} {x.Type} {x.Party} {x.Employee} {x.Description} {x.Status}".Contains(q, StringComparison.OrdinalIgnoreCase))]; }

@@ -269,7 +269,7 @@ public sealed partial class ReportService(PosDbContext db, ICurrentUser? current
     /// <summary>
     /// Each inventory movement type gets its own label, and unknown types get a generic one.
     /// </summary>
-    private static string MovementName(InventoryMovementType type) => type switch { InventoryMovementType.Sale => "بيع مخزون", InventoryMovementType.Purchase => "شراء مخزون", InventoryMovementType.SalesReturn => "مرتجع بيع", InventoryMovementType.PurchaseReturn => "مرتجع شراء", InventoryMovementType.OpeningStock => "رصيد افتتاحي", InventoryMovementType.AdjustmentIn => "تسوية زيادة", InventoryMovementType.AdjustmentOut => "تسوية نقص", _ => "حركة مخزون" };
+    private static string MovementName(InventoryMovementType type) => type switch { InventoryMovementType.Sale => "بيع مخزون", InventoryMovementType.Purchase => "شراء مخزون", InventoryMovementType.SalesReturn => "مرتجع بيع", InventoryMovementType.PurchaseReturn => "مرتجع شراء", InventoryMovementType.OpeningBalance => "رصيد افتتاحي", InventoryMovementType.PositiveAdjustment => "تسوية زيادة", InventoryMovementType.NegativeAdjustment => "تسوية نقص", _ => "حركة مخزون" };
     private async Task<IReadOnlyList<ReportRow>> PurchaseReturnRowsAsync(ReportFilter filter, bool summary, CancellationToken ct)
     {
         var from = BusinessPeriod.Utc(filter.From.Date);

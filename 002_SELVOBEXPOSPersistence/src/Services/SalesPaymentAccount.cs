@@ -24,8 +24,8 @@ internal static class SalesPaymentAccount
         var type = method switch
         {
             PaymentMethod.Cash => AccountType.Cash,
-            PaymentMethod.Bank => AccountType.Bank,
-            PaymentMethod.Card => AccountType.CardClearing,
+            PaymentMethod.Transfer => AccountType.Bank,
+            PaymentMethod.Card => AccountType.Card,
             _ => throw new ArgumentException("Invalid payment method")
         };
         Guid? selected = method == PaymentMethod.Cash ? cashAccountId : null;
@@ -35,7 +35,7 @@ internal static class SalesPaymentAccount
         if (binding is not null)
         {
             selected = method == PaymentMethod.Cash ? binding.CashAccountId
-                : method == PaymentMethod.Bank ? binding.BankAccountId : binding.CardAccountId;
+                : method == PaymentMethod.Transfer ? binding.BankAccountId : binding.CardAccountId;
             // A binding that lacks an account for this method is an error; it does not fall back
             // to the default account.
             if (selected is null)
@@ -44,7 +44,7 @@ internal static class SalesPaymentAccount
                     "اربط حساب التحويل للمستخدم من تهيئة الحسابات / Assign a transfer account for this user");
             }
         }
-        else if (method is PaymentMethod.Card or PaymentMethod.Bank)
+        else if (method is PaymentMethod.Card or PaymentMethod.Transfer)
         {
             var source = Application.Identity.OperationSourceScope.ForDatabase(
                 db.Database.GetDbConnection().DataSource);

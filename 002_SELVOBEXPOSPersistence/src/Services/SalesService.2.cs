@@ -22,15 +22,15 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
     {
         // The || chain stops at the first failing check, so later checks are awaited only when
         // earlier ones pass.
-        if (!await PermissionQueries.HasPermissionAsync(fep, actor, "sales.create", ct)
-            || !await PermissionQueries.HasPermissionAsync(fep, actor, "installments.sell", ct)
-            || !await InstallmentPolicy.EligibleAsync(fep, ct))
+        if (!await PermissionQueries.HasPermissionAsync(db, actor, "sales.create", ct)
+            || !await PermissionQueries.HasPermissionAsync(db, actor, "installments.sell", ct)
+            || !await InstallmentPolicy.EligibleAsync(db, ct))
         {
             return [];
         }
         // Runs without change tracking; an enabled provider still drops out when its receivable
         // account is inactive.
-        return await fep.InstallmentProviders.AsNoTracking()
+        return await db.InstallmentProviders.AsNoTracking()
             .Where(p => p.Enabled && p.ReceivableAccount.IsActive)
             .OrderBy(p => p.Name)
             .Select(p => new InstallmentProviderChoice(p.Id, p.Name))

@@ -45,26 +45,26 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
     /// </summary>
     private async Task<CompletedSale> CompleteSaleAsync(Guid userId, CompleteSaleInput input, EarlierEntry? earlier, InstallmentTender? installment, CancellationToken cancellationToken)
     {
-        LicenseAccess.Require(_license);
+        LicenseAccess.Require(licenses);
         // Permission and shape checks run before the atomic write opens, so a refused request
         // starts no transaction.
-        if (!await PermissionQueries.HasPermissionAsync(_db, userId, "sales.create", cancellationToken))
+        if (!await PermissionQueries.HasPermissionAsync(db, userId, "sales.create", cancellationToken))
             throw new UnauthorizedAccessException("No sales permission / ليست لديك صلاحية البيع");
         if (input.Lines.Count == 0)
             throw new ArgumentException("الفاتورة لا تحتوي على أصناف.");
-        if (input.QuickPayment && !await PermissionQueries.HasPermissionAsync(_db, userId, "sales.quickPay", cancellationToken))
+        if (input.QuickPayment && !await PermissionQueries.HasPermissionAsync(db, userId, "sales.quickPay", cancellationToken))
             throw new UnauthorizedAccessException("الدفع المباشر يتطلب صلاحية / Direct payment requires permission");
         // Requests whose operation source is remote never get an open supervisor discount
         // approval, so a discount without "sales.discount" fails for them at once.
-        var discountApproval = _db.OperationSource?.Remote == true
+        var discountApproval = db.OperationSource?.Remote == true
             ? null
-            : await SupervisorApprovalService.OpenDiscountAsync(_db, userId, cancellationToken);
+            : await SupervisorApprovalService.OpenDiscountAsync(db, userId, cancellationToken);
         var discountApproved = false;
         // Quote conversions skip this check because their discounts must equal the quote's saved
         // discounts, which the quote comparison below enforces.
         if (input.QuoteId is null && input.Lines.Any(x => x.DiscountAmount > 0))
         {
-            if (!await PermissionQueries.HasPermissionAsync(_db, userId, "sales.discount", cancellationToken))
+            if (!await PermissionQueries.HasPermissionAsync(db, userId, "sales.discount", cancellationToken))
             {
                 // With an open approval the discount is let through here; its total is checked
                 // against the approval limit after the line loop, once the discounts have been
@@ -87,10 +87,10 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         // Credit sales need both a chosen customer and the credit permission, because the due
         // amount is added to that customer's balance.
         if (input.Payments.Any(x => x.Method == PaymentMethod.Credit) && input.CustomerId is null) throw new ArgumentException("يجب اختيار عميل للبيع الآجل.");
-        if (input.Payments.Any(x => x.Method == PaymentMethod.Credit) && !await PermissionQueries.HasPermissionAsync(_db, userId, "sales.credit", cancellationToken)) throw new UnauthorizedAccessException("البيع بالآجل يتطلب صلاحية «البيع بالآجل للعملاء». / Selling on credit needs the credit sales permission.");
+        if (input.Payments.Any(x => x.Method == PaymentMethod.Credit) && !await PermissionQueries.HasPermissionAsync(db, userId, "sales.credit", cancellationToken)) throw new UnauthorizedAccessException("البيع بالآجل يتطلب صلاحية «البيع بالآجل للعملاء». / Selling on credit needs the credit sales permission.");
         // Every change from here on belongs to one atomic write that either commits as a whole or
         // is rolled back in the catch block.
-        await using var atomic = await AtomicWrite.BeginAtomicAsync(_db, cancellationToken);
+        await using var atomic = await AtomicWrite.BeginAtomicAsync(db, cancellationToken);
         try
         {
         // The 2000-character cap is checked on the untrimmed memo, although the stored memo is
@@ -110,7 +110,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         // creator match; otherwise the request id counts as reused.
         if (input.RequestId is { } requestId)
         {
-            var existing = await _db.SalesInvoices.AsNoTracking().SingleOrDefaultAsync(x => x.Id == requestId, cancellationToken);
+            var existing = await db.SalesInvoices.AsNoTracking().SingleOrDefaultAsync(x => x.Id == requestId, cancellationToken);
             if (existing is not null)
             {
                 if (existing.RequestHash != requestHash || existing.CreatedById != userId)
@@ -125,7 +125,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         // Converted just before saving.
         if (input.QuoteId is { } quoteId)
         {
-            sourceQuote = await _db.SalesQuotes.SingleOrDefaultAsync(x => x.Id == quoteId, cancellationToken)
+            sourceQuote = await db.SalesQuotes.SingleOrDefaultAsync(x => x.Id == quoteId, cancellationToken)
                 ?? throw new InvalidOperationException("عرض السعر غير موجود / Quote not found");
             if (sourceQuote.Status != DraftStatus.Saved)
                 throw new InvalidOperationException("عرض السعر حُوّل أو أُلغي من قبل / Quote already converted or cancelled");
@@ -139,10 +139,10 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         // query filters ignored. For example, a stored 40 with 99 invoices becomes 99, the check
         // passes, and this sale moves it to 100, which blocks the next one. The increment is saved
         // only with the sale, so a rolled-back sale does not use up a trial slot.
-        if (_license?.GetStatus().Status == LicenseStatus.Trial)
+        if (licenses?.GetStatus().Status == LicenseStatus.Trial)
         {
-            var commercialTrialSequence = await _db.DocumentSequences.SingleAsync(x => x.Name == "CommercialTrialSales", cancellationToken);
-            var commercialTrialSales = await _db.SalesInvoices.IgnoreQueryFilters().LongCountAsync(cancellationToken);
+            var commercialTrialSequence = await db.DocumentSequences.SingleAsync(x => x.Name == "CommercialTrialSales", cancellationToken);
+            var commercialTrialSales = await db.SalesInvoices.IgnoreQueryFilters().LongCountAsync(cancellationToken);
             commercialTrialSequence.CurrentValue = Math.Max(commercialTrialSequence.CurrentValue, commercialTrialSales);
             if (commercialTrialSequence.CurrentValue >= 100)
                 throw new InvalidOperationException($"انتهت تجربة {100} فاتورة؛ فعّل الاشتراك لإصدار فاتورة جديدة. / Trial limit reached.");
@@ -153,40 +153,40 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         {
             // An explicit customer must exist and be active and not deleted. Without one, the sale
             // proceeds with no customer, which also turns off points handling.
-            customer = await _db.Customers.SingleOrDefaultAsync(x => x.Id == explicitCustomerId && x.IsActive && !x.IsDeleted, cancellationToken)
+            customer = await db.Customers.SingleOrDefaultAsync(x => x.Id == explicitCustomerId && x.IsActive && !x.IsDeleted, cancellationToken)
                 ?? throw new InvalidOperationException("العميل المحدد غير موجود أو غير فعال.");
         }
         if (customer is not null && input.Payments.Any(x => x.Method == PaymentMethod.Credit)
-            && await CashPartyGuard.IsCashAsync(_db, true, customer, cancellationToken))
+            && await CashPartyGuard.IsCashAsync(db, true, customer, cancellationToken))
             throw new InvalidOperationException("العميل النقدي الافتراضي لا يقبل البيع الآجل / The system cash customer cannot buy on credit");
         // Lines that repeat a product share one id in productIds. A count mismatch therefore means
         // some product is missing, deleted or inactive.
         var productIds = input.Lines.Select(x => x.ProductId).Distinct().ToList();
-        var products = await _db.Products.Include(x => x.Unit).Where(x => productIds.Contains(x.Id) && !x.IsDeleted && x.IsActive).ToDictionaryAsync(x => x.Id, cancellationToken);
+        var products = await db.Products.Include(x => x.Unit).Where(x => productIds.Contains(x.Id) && !x.IsDeleted && x.IsActive).ToDictionaryAsync(x => x.Id, cancellationToken);
         if (products.Count != productIds.Count) throw new InvalidOperationException("أحد الأصناف غير موجود أو غير فعال.");
-        var taxEnabled = await _db.AppSettings.Where(x => x.Key == "Tax.Enabled").Select(x => x.Value).SingleOrDefaultAsync(cancellationToken);
+        var taxEnabled = await db.AppSettings.Where(x => x.Key == "Tax.Enabled").Select(x => x.Value).SingleOrDefaultAsync(cancellationToken);
         // Tax stays on unless Tax.Enabled parses to false; a missing or unparsable value counts as
         // on.
         var taxOn = !bool.TryParse(taxEnabled, out var parsedTaxOn) || parsedTaxOn;
         // A missing Fiscal.Mode is treated as "Disabled". Any other mode requires the license
         // check that is passed true.
-        var fiscalMode = await _db.AppSettings.Where(x => x.Key == "Fiscal.Mode").Select(x => x.Value).SingleOrDefaultAsync(cancellationToken) ?? "Disabled";
+        var fiscalMode = await db.AppSettings.Where(x => x.Key == "Fiscal.Mode").Select(x => x.Value).SingleOrDefaultAsync(cancellationToken) ?? "Disabled";
         if (fiscalMode != "Disabled")
-            LicenseAccess.Require(_license, true);
+            LicenseAccess.Require(licenses, true);
         // Once fiscal archiving has ever been activated, or any fiscal document exists, selling
         // with the mode set back to Disabled is refused.
-        if (fiscalMode == "Disabled" && (await _db.AppSettings.AnyAsync(x => x.Key == "Fiscal.EverActivated" && x.Value == "true", cancellationToken)
-            || await _db.FiscalDocuments.IgnoreQueryFilters().AnyAsync(cancellationToken)))
+        if (fiscalMode == "Disabled" && (await db.AppSettings.AnyAsync(x => x.Key == "Fiscal.EverActivated" && x.Value == "true", cancellationToken)
+            || await db.FiscalDocuments.IgnoreQueryFilters().AnyAsync(cancellationToken)))
             throw new InvalidOperationException("سبق تفعيل الأرشفة الضريبية؛ أعد تفعيل وضع الإصدار قبل البيع / Fiscal archiving was previously enabled; restore the issuance mode before selling");
-        var allowUnavailableStock = await StockPolicy.MaySellUnavailableAsync(_db, userId, cancellationToken);
-        var repairLabourProductId = await RepairOrderService.LabourProductIdAsync(_db, cancellationToken);
+        var allowUnavailableStock = await StockPolicy.MaySellUnavailableAsync(db, userId, cancellationToken);
+        var repairLabourProductId = await RepairOrderService.LabourProductIdAsync(db, cancellationToken);
         // Prices count as tax-inclusive only when tax is on and Tax.PricesIncludeTax exists and
         // parses to true.
-        var taxPricesIncludeTax = taxOn && await _db.AppSettings.AsNoTracking().Where(x => x.Key == "Tax.PricesIncludeTax")
+        var taxPricesIncludeTax = taxOn && await db.AppSettings.AsNoTracking().Where(x => x.Key == "Tax.PricesIncludeTax")
             .Select(x => x.Value).SingleOrDefaultAsync(cancellationToken) is { } pricesInclude && bool.TryParse(pricesInclude, out var parsedPricesIncludeTax) && parsedPricesIncludeTax;
         // Tax.DefaultRate must exist because SingleAsync throws otherwise. An unparsable value
         // falls back to 15.
-        var defaultTaxText = await _db.AppSettings.Where(x => x.Key == "Tax.DefaultRate").Select(x => x.Value).SingleAsync(cancellationToken);
+        var defaultTaxText = await db.AppSettings.Where(x => x.Key == "Tax.DefaultRate").Select(x => x.Value).SingleAsync(cancellationToken);
         var defaultTaxRate = decimal.TryParse(defaultTaxText, out var parsedTax) ? parsedTax : 15m;
         // RequestHash is stored only when a RequestId exists, since only such requests can be
         // replayed. SupplyDate defaults to the business-local date of now.
@@ -219,19 +219,19 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         // The display name is copied onto the invoice.
         var employeeId = input.SalesEmployeeId ?? userId;
         if (employeeId != userId)
-            await PermissionQueries.RequirePermissionAsync(_db, userId, "sales.assignEmployee", cancellationToken);
-        if (!await PermissionQueries.HasPermissionAsync(_db, employeeId, "sales.create", cancellationToken))
+            await PermissionQueries.RequirePermissionAsync(db, userId, "sales.assignEmployee", cancellationToken);
+        if (!await PermissionQueries.HasPermissionAsync(db, employeeId, "sales.create", cancellationToken))
             throw new UnauthorizedAccessException("موظف البيع غير فعال أو ليست لديه صلاحية البيع. / Sales employee is inactive or has no sales permission.");
         invoice.SalesEmployeeId = employeeId;
-        invoice.SalesEmployeeName = await _db.Users.Where(x => x.Id == employeeId).Select(x => x.DisplayName).SingleAsync(cancellationToken);
+        invoice.SalesEmployeeName = await db.Users.Where(x => x.Id == employeeId).Select(x => x.DisplayName).SingleAsync(cancellationToken);
         // Order type and dining label each need their own permission. Either one also needs a
         // company activity type that allows dining.
-        if (input.OrderType is not null && !await PermissionQueries.HasPermissionAsync(_db, userId, "sales.orderType", cancellationToken)) throw new UnauthorizedAccessException("نوع الطلب يتطلب صلاحية / Order type requires permission");
-        if (!string.IsNullOrWhiteSpace(input.DiningLabel) && !await PermissionQueries.HasPermissionAsync(_db, userId, "sales.diningLabel", cancellationToken))
+        if (input.OrderType is not null && !await PermissionQueries.HasPermissionAsync(db, userId, "sales.orderType", cancellationToken)) throw new UnauthorizedAccessException("نوع الطلب يتطلب صلاحية / Order type requires permission");
+        if (!string.IsNullOrWhiteSpace(input.DiningLabel) && !await PermissionQueries.HasPermissionAsync(db, userId, "sales.diningLabel", cancellationToken))
             throw new UnauthorizedAccessException("رقم الطاولة يتطلب صلاحية / Table number requires permission");
         if (input.OrderType is not null || !string.IsNullOrWhiteSpace(input.DiningLabel))
         {
-            var activity = await _db.AppSettings.AsNoTracking()
+            var activity = await db.AppSettings.AsNoTracking()
                 .Where(x => x.Key == "Company.ActivityType").Select(x => x.Value).SingleOrDefaultAsync(cancellationToken);
             if (!BusinessActivity.AllowsDining(activity))
                 throw new InvalidOperationException("نشاط المنشأة محل؛ أعد فتح شاشة البيع لإخفاء المحلي والسفري والطاولات. / Shop activity does not use dining options; reopen the sales screen.");
@@ -243,14 +243,14 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         // الوردية المفتوحة لهذا المستخدم تُحدِّد الصندوق الموحَّد الذي تُرحَّل إليه المبيعات
         // (الصندوق الموحَّد): كل موظف له صندوق مخصَّص، والمبيعات النقدية تُقيَّد على هذا الصندوق
         // لا على الحساب النقدي المشترك للإدارة.
-        var shift = await _db.CashShifts.SingleOrDefaultAsync(x => x.UserId == userId && x.Status == CashShiftStatus.Open, cancellationToken);
+        var shift = await db.CashShifts.SingleOrDefaultAsync(x => x.UserId == userId && x.Status == CashShiftStatus.Open, cancellationToken);
         // The shift found here may be null. The guards and CashForSaleAsync receive it as it is
         // and settle which cash account this sale uses.
-        await CentralPostingGuard.RequireShiftAsync(_db, userId, shift, cancellationToken);
-        await EmployeeSalePayments.RequireAsync(_db, userId, shift, input.Payments, cancellationToken);
-        var cashAccountId = await EmployeeAccountAccess.CashForSaleAsync(_db, userId, shift, cancellationToken);
+        await CentralPostingGuard.RequireShiftAsync(db, userId, shift, cancellationToken);
+        await EmployeeSalePayments.RequireAsync(db, userId, shift, input.Payments, cancellationToken);
+        var cashAccountId = await EmployeeAccountAccess.CashForSaleAsync(db, userId, shift, cancellationToken);
         // Whatever account was resolved must be an active, non-deleted account of type Cash.
-        if (!await _db.FinancialAccounts.AnyAsync(x => x.Id == cashAccountId && x.Type == FinancialAccountType.Cash && x.IsActive && !x.IsDeleted, cancellationToken))
+        if (!await db.FinancialAccounts.AnyAsync(x => x.Id == cashAccountId && x.Type == FinancialAccountType.Cash && x.IsActive && !x.IsDeleted, cancellationToken))
             throw new InvalidOperationException("صندوق المناوبة غير فعال؛ راجع المدير. / The shift cash account is inactive; contact the administrator.");
         if (shift is not null)
         {
@@ -259,7 +259,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             // the first order 1.
             if (shift.OrderSequence == 0)
             {
-                var orderStart = await _db.AppSettings.Where(x => x.Key == "Shift.OrderStart").Select(x => x.Value).SingleOrDefaultAsync(cancellationToken);
+                var orderStart = await db.AppSettings.Where(x => x.Key == "Shift.OrderStart").Select(x => x.Value).SingleOrDefaultAsync(cancellationToken);
                 shift.OrderSequence = int.TryParse(orderStart, out var parsedStart) && parsedStart > 0 ? parsedStart - 1 : 0;
             }
             invoice.CashShiftId = shift.Id;
@@ -269,9 +269,9 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         // instant.
         var now = DateTime.UtcNow;
         // عروض نشطة ضمن الفترة الزمنية؛ يُطبَّق على كل صنف العرض المطابق ذو الخصم الأكبر.
-        var offers = await _db.Promotions.AsNoTracking().Where(x => !x.IsDeleted && x.IsActive
+        var offers = await db.Promotions.AsNoTracking().Where(x => !x.IsDeleted && x.IsActive
             && x.StartsUtc <= now && x.EndsUtc > now).ToListAsync(cancellationToken);
-        var loyalty = await new MarketingService(_db).GetLoyaltyAsync(input.CustomerId, cancellationToken);
+        var loyalty = await new MarketingService(db).GetLoyaltyAsync(input.CustomerId, cancellationToken);
         // Negative points are rejected. Positive points need loyalty enabled, a customer and
         // enough balance; zero passes without further checks.
         if (input.RedeemPoints < 0 || (input.RedeemPoints > 0
@@ -297,9 +297,9 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             // product was loaded.
             var product = products[item.ProductId];
             // مستودع الخط من مواصفاته؛ الموظف المحصور يُجبر على مستودعه.
-            var scope = await EmployeeWarehouseScope.ResolveAsync(_db, userId, item.WarehouseId, cancellationToken);
+            var scope = await EmployeeWarehouseScope.ResolveAsync(db, userId, item.WarehouseId, cancellationToken);
             var warehouseId = scope;
-            var warehouseOpen = await _db.Warehouses.AsNoTracking().AnyAsync(
+            var warehouseOpen = await db.Warehouses.AsNoTracking().AnyAsync(
                 x => x.Id == warehouseId && x.IsActive, cancellationToken);
             if (!warehouseOpen)
                 throw new InvalidOperationException("مستودع البيع غير فعال أو غير موجود / Sale warehouse is missing or inactive");
@@ -307,7 +307,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             // RequireCurrentFactor then compares the unit with the factor the client expected.
             var unit = item.UnitId is null
                 ? new ProductUnitSnapshot(product.Id, product.UnitId, product.Unit.NameAr, product.Unit.StandardCode, 1m) { ProductCode = product.ProductNumber }
-                : await new ProductUnitService(_db).ResolveAsync(product, item.UnitId, cancellationToken);
+                : await new ProductUnitService(db).ResolveAsync(product, item.UnitId, cancellationToken);
             ProductUnitService.RequireCurrentFactor(item.ExpectedUnitFactor, unit);
             // baseQty, in base units, drives every stock check, serial draw and movement.
             // item.Quantity stays in the chosen unit for pricing.
@@ -316,7 +316,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             // option. It only serves to detect a changed price and is replaced once the line is
             // priced.
             var unitPrice = item.UnitId is { } selectedUnit && selectedUnit != product.UnitId
-                ? await _db.ProductUnitOptions.AsNoTracking().Where(x => x.ProductId == product.Id
+                ? await db.ProductUnitOptions.AsNoTracking().Where(x => x.ProductId == product.Id
                     && x.UnitId == selectedUnit && x.IsActive).Select(x => x.SalePrice).SingleAsync(cancellationToken)
                 : product.SalePrice;
             // When converting a quote, the draft's stored unit snapshot must agree with the unit
@@ -334,7 +334,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
                     throw new ArgumentException("ملصق الميزان يستخدم الوحدة الأساسية فقط / Scale labels use the base unit only");
                 if (!product.IsScaleProduct)
                     throw new ArgumentException("ملصق الميزان يتطلب صنفًا من النوع ميزاني / Scale labels require a scale item");
-                var profileText = await _db.AppSettings.AsNoTracking()
+                var profileText = await db.AppSettings.AsNoTracking()
                     .Where(x => x.Key == "Scale.BarcodeProfile").Select(x => x.Value).SingleOrDefaultAsync(cancellationToken);
                 var profile = JsonSerializer.Deserialize<ScaleBarcodeProfile>(profileText ?? "{}") ?? new ScaleBarcodeProfile();
                 var decoded = profile.Decode(item.ScaleBarcode);
@@ -351,14 +351,14 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             }
             else if (input.QuoteId is null && item.UnitPrice != unitPrice && product.Id != repairLabourProductId)
             {
-                if (!await PermissionQueries.HasPermissionAsync(_db, userId, "sales.changePrice", cancellationToken))
+                if (!await PermissionQueries.HasPermissionAsync(db, userId, "sales.changePrice", cancellationToken))
                     throw new UnauthorizedAccessException("No price change permission / ليست لديك صلاحية تغيير السعر");
             }
             // Stock comes from the warehouse balance. Without a balance row, the main warehouse
             // falls back to the product's total quantity and other warehouses count as zero. Both
             // the total and the warehouse figure must cover baseQty, unless unavailable stock is
             // allowed or the product is repair labour.
-            var storedStock = await _db.WarehouseBalances.AsNoTracking()
+            var storedStock = await db.WarehouseBalances.AsNoTracking()
                 .Where(x => x.ProductId == product.Id && x.WarehouseId == warehouseId)
                 .Select(x => (decimal?)x.Quantity).SingleOrDefaultAsync(cancellationToken);
             var availableQty = storedStock ?? (warehouseId == Warehouse.MainId ? product.CurrentQuantity : 0m);
@@ -381,7 +381,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             // Chosen modifier ids must be distinct and belong to this product's active modifiers.
             // Groups are keyed by Arabic group name, and the Required and SingleChoice flags are
             // read from each group's first row.
-            var available = await _db.ProductModifiers.AsNoTracking().Where(x => x.ProductId == product.Id && !x.IsDeleted && x.IsActive).ToListAsync(cancellationToken);
+            var available = await db.ProductModifiers.AsNoTracking().Where(x => x.ProductId == product.Id && !x.IsDeleted && x.IsActive).ToListAsync(cancellationToken);
             var ids = item.ModifierIds ?? [];
             if (ids.Distinct().Count() != ids.Count || ids.Any(id => available.All(x => x.Id != id))) throw new ArgumentException("خيارات الصنف غير صحيحة.");
             var chosenModifiers = available.Where(x => ids.Contains(x.Id)).ToList();
@@ -460,7 +460,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
                 LineTotal = costed.Total,
                 CreatedById = userId
             };
-            (var serialNumbers, var valuedLayerBase, var valuedUnits) = await new SerialInventoryService(_db)
+            (var serialNumbers, var valuedLayerBase, var valuedUnits) = await new SerialInventoryService(db)
                 .SellWithCostAsync(product, warehouseId, baseQty, item.SerialNumbers, invoice.Id, line.Id, userId, cancellationToken);
             line.SerialNumbersJson = serialNumbers;
             invoice.Lines.Add(line);
@@ -469,7 +469,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             var previousQty = product.CurrentQuantity;
             product.CurrentQuantity -= baseQty;
             product.UpdatedById = userId;
-            _db.InventoryMovements.Add(new InventoryMovement
+            db.InventoryMovements.Add(new InventoryMovement
             {
                 PostingWarehouseId = warehouseId,
                 AllowNegativeWarehouseStock = allowUnavailableStock || product.Id == repairLabourProductId,
@@ -493,8 +493,8 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
                 if (truthTotal != InventoryAverageCost.Round(baseQty * averageCost))
                 {
                     line.UnitCost = InventoryAverageCost.Round(truthTotal / line.Quantity);
-                    await new InventoryCostLedger(_db).CorrectAsync(product, previousQty,
-                        averageCost, -baseQty, -truthTotal, InventoryCostEventKind.ManualAdjustment,
+                    await new InventoryCostLedger(db).CorrectAsync(product, previousQty,
+                        averageCost, -baseQty, -truthTotal, InventoryCostEventKind.SpecificCostSale,
                         nameof(SalesInvoice), invoice.Id, userId,
                         "بيع أجهزة بتكلفة شرائها / Devices sold at their own cost: " + string.Join(", ", SerialNumber.Read(serialNumbers)),
                         cancellationToken);
@@ -509,7 +509,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         // declared gross against the discount total, and its result says whether an approval was
         // consumed.
         if (!discountApproved)
-            discountApproved = await SalesDiscountLimit.RequireAsync(_db, userId, declaredGross, discountTotal, cancellationToken, discountApproval);
+            discountApproved = await SalesDiscountLimit.RequireAsync(db, userId, declaredGross, discountTotal, cancellationToken, discountApproval);
         // A consumed approval is stamped with the time and this invoice's id.
         if (discountApproved)
         {
@@ -558,11 +558,11 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             if (payment.Method == PaymentMethod.Credit) continue;
             // The shift cash account is passed so the resolver can use it. Each balance change is
             // logged with its before and after values.
-            var account = await SalesPaymentAccount.ResolveAsync(_db, payment.Method, cashAccountId, cancellationToken, userId);
+            var account = await SalesPaymentAccount.ResolveAsync(db, payment.Method, cashAccountId, cancellationToken, userId);
             var previous = account.Balance;
             account.Balance += payment.Amount;
             account.UpdatedById = userId;
-            _db.AccountEntries.Add(new AccountEntry
+            db.AccountEntries.Add(new AccountEntry
             {
                 AccountId = account.Id, Type = FinancialEntryType.Sale, Amount = payment.Amount,
                 BalanceBefore = previous, BalanceAfter = account.Balance,
@@ -579,21 +579,21 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         var cardPayment = input.Payments.Where(p => p.Method == PaymentMethod.Pos).Sum(p => p.Amount);
         if (cardPayment > 0)
         {
-            var pos = await SalesPaymentAccount.ResolveAsync(_db, PaymentMethod.Pos,
+            var pos = await SalesPaymentAccount.ResolveAsync(db, PaymentMethod.Pos,
                 cashAccountId, cancellationToken, userId);
-            await CardFeePosting.ApplyAsync(_db, nameof(SalesInvoice), invoice.Id,
+            await CardFeePosting.ApplyAsync(db, nameof(SalesInvoice), invoice.Id,
                 pos.Id, invoice.CashShiftId, cardPayment, userId, cancellationToken);
         }
         // The due amount raises account number 1201, which must exist and be active.
         if (invoice.DueTotal > 0)
         {
-            var receivables = await _db.FinancialAccounts.SingleOrDefaultAsync(
+            var receivables = await db.FinancialAccounts.SingleOrDefaultAsync(
                 x => x.Number == "1201" && x.IsActive && !x.IsDeleted, cancellationToken)
                 ?? throw new InvalidOperationException("حساب ذمم العملاء غير موجود أو غير فعال.");
             var previous = receivables.Balance;
             receivables.Balance += invoice.DueTotal;
             receivables.UpdatedById = userId;
-            _db.AccountEntries.Add(new AccountEntry
+            db.AccountEntries.Add(new AccountEntry
             {
                 AccountId = receivables.Id, Type = FinancialEntryType.CreditSale, Amount = invoice.DueTotal,
                 BalanceBefore = previous, BalanceAfter = receivables.Balance,
@@ -604,12 +604,12 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
 
         // Revenue is posted as a negative balance movement of Subtotal minus DiscountTotal, which
         // excludes tax, matching RevenueExcludesTax.
-        var revenue = await _db.FinancialAccounts.SingleOrDefaultAsync(x => x.Number == "4101" && x.IsActive && !x.IsDeleted, cancellationToken)
+        var revenue = await db.FinancialAccounts.SingleOrDefaultAsync(x => x.Number == "4101" && x.IsActive && !x.IsDeleted, cancellationToken)
             ?? throw new InvalidOperationException("حساب إيرادات المبيعات غير موجود أو غير فعال.");
         var revenueBefore = revenue.Balance;
         revenue.Balance -= invoice.Subtotal - invoice.DiscountTotal;
         revenue.UpdatedById = userId;
-        _db.AccountEntries.Add(new AccountEntry
+        db.AccountEntries.Add(new AccountEntry
         {
             AccountId = revenue.Id, Type = FinancialEntryType.SalesRevenue, Amount = -(invoice.Subtotal - invoice.DiscountTotal),
             BalanceBefore = revenueBefore, BalanceAfter = revenue.Balance,
@@ -621,10 +621,10 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         // SingleAsync throws if the VAT-OUT account is missing.
         if (invoice.TaxTotal != 0m)
         {
-            var vat = await _db.FinancialAccounts.SingleAsync(x => x.Number == "VAT-OUT" && x.IsActive && !x.IsDeleted, cancellationToken);
+            var vat = await db.FinancialAccounts.SingleAsync(x => x.Number == "VAT-OUT" && x.IsActive && !x.IsDeleted, cancellationToken);
             var outputVatBefore = vat.Balance;
             vat.Balance -= invoice.TaxTotal;
-            _db.AccountEntries.Add(new AccountEntry
+            db.AccountEntries.Add(new AccountEntry
             {
                 AccountId = vat.Id, Type = FinancialEntryType.SalesRevenue, Amount = -invoice.TaxTotal,
                 BalanceBefore = outputVatBefore, BalanceAfter = vat.Balance,
@@ -643,16 +643,16 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             if (input.RedeemPoints > 0)
             {
                 customer.LoyaltyPoints -= input.RedeemPoints;
-                _db.LoyaltyEntries.Add(new LoyaltyEntry { CustomerId = customer.Id, ReferenceId = invoice.Id, Kind = "Redeem", Points = -input.RedeemPoints, BalanceAfter = customer.LoyaltyPoints, Description = invoice.InvoiceNumber, CreatedById = userId });
+                db.LoyaltyEntries.Add(new LoyaltyEntry { CustomerId = customer.Id, ReferenceId = invoice.Id, Kind = "Redeem", Points = -input.RedeemPoints, BalanceAfter = customer.LoyaltyPoints, Description = invoice.InvoiceNumber, CreatedById = userId });
             }
             invoice.PointsEarned = (int)Math.Floor((invoice.Subtotal - invoice.DiscountTotal) / loyalty.SpendPerPoint);
             customer.LoyaltyPoints += invoice.PointsEarned;
             if (invoice.PointsEarned > 0)
-                _db.LoyaltyEntries.Add(new LoyaltyEntry { CustomerId = customer.Id, ReferenceId = invoice.Id, Kind = "Earn", Points = invoice.PointsEarned, BalanceAfter = customer.LoyaltyPoints, Description = invoice.InvoiceNumber, CreatedById = userId });
+                db.LoyaltyEntries.Add(new LoyaltyEntry { CustomerId = customer.Id, ReferenceId = invoice.Id, Kind = "Earn", Points = invoice.PointsEarned, BalanceAfter = customer.LoyaltyPoints, Description = invoice.InvoiceNumber, CreatedById = userId });
         }
 
         // أرشفة ضريبية قبل الحفظ لتُحفظ مع الفاتورة في عملية واحدة.
-        await new FiscalService(_db, _license, _zatca).ArchiveAsync(invoice, input.InvoiceType, userId, cancellationToken, installmentPayment);
+        await new FiscalService(db, licenses, units).ArchiveAsync(invoice, input.InvoiceType, userId, cancellationToken, installmentPayment);
         // The quote is marked Converted in the same write, so a rollback leaves it Saved and
         // convertible again.
         if (quoteLines is not null)
@@ -664,8 +664,8 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         }
         // The invoice is added last. The single SaveChangesAsync stores it together with every
         // tracked change, and only then is the write committed.
-        _db.SalesInvoices.Add(invoice);
-        await _db.SaveChangesAsync(cancellationToken);
+        db.SalesInvoices.Add(invoice);
+        await db.SaveChangesAsync(cancellationToken);
         await atomic.CommitAsync(cancellationToken);
         return new CompletedSale(invoice.Id, invoice.InvoiceNumber, invoice.GrandTotal, invoice.PaidTotal, invoice.DueTotal);
         }
@@ -674,7 +674,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             // Clearing the tracker drops half-built invoices and changed balances, so a later save
             // on the same context cannot pick them up.
             await atomic.RollbackAsync(cancellationToken);
-            _db.ChangeTracker.Clear();
+            db.ChangeTracker.Clear();
             throw;
         }
     }

@@ -18,7 +18,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
     {
         // Credit-note and debit-note documents are excluded, and the highest InvoiceCounter wins
         // when several match.
-        var document = await dbContext.FiscalDocuments.AsNoTracking()
+        var document = await db.FiscalDocuments.AsNoTracking()
             .Where(x => x.SalesInvoiceId == invoiceId && x.SalesCreditNoteId == null && x.SalesDebitNoteId == null)
             .OrderByDescending(x => x.InvoiceCounter).FirstOrDefaultAsync(cancellationToken);
         if (document is not null)
@@ -32,32 +32,32 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
                 ?? throw new InvalidOperationException("Invalid fiscal archive");
             // The instalment cashier check runs before any archived instalment receipt is
             // returned.
-            if (receipt.Payments.Any(x => x.Method == PaymentMethod.Installment)) InstallmentPolicy.RequireCashierSupport(dbContext);
-            return await SerialVisibility.ReceiptAsync(dbContext, WithClearance(receipt, document), serials, cancellationToken);
+            if (receipt.Payments.Any(x => x.Method == PaymentMethod.Installment)) InstallmentPolicy.RequireCashierSupport(db);
+            return await SerialVisibility.ReceiptAsync(db, WithClearance(receipt, document), currentUser, cancellationToken);
         }
         // SingleAsync throws when the invoice does not exist, so this path never yields null
         // itself.
-        var invoice = await dbContext.SalesInvoices.AsNoTracking().Include(x => x.Customer).Include(x => x.Lines)
+        var invoice = await db.SalesInvoices.AsNoTracking().Include(x => x.Customer).Include(x => x.Lines)
             .Include(x => x.Payments).SingleAsync(x => x.Id == invoiceId, cancellationToken);
         var payments = invoice.Payments.Select(x => new SalePaymentInput(x.Method, x.Amount, x.Reference)).ToList();
         // Receivables already linked to a credit note are skipped, and more than one remaining
         // match throws.
-        var installment = await dbContext.InstallmentReceivables.AsNoTracking()
+        var installment = await db.InstallmentReceivables.AsNoTracking()
             .Where(x => x.InvoiceId == invoiceId && x.CreditNoteId == null)
             .Select(x => new { x.Gross, Name = x.Provider.Name, x.ProviderReference })
             .SingleOrDefaultAsync(cancellationToken);
         if (installment != null)
         {
-            InstallmentPolicy.RequireCashierSupport(dbContext);
+            InstallmentPolicy.RequireCashierSupport(db);
             payments.Add(new SalePaymentInput(PaymentMethod.Installment, installment.Gross, InstallmentPaymentReference.Format(installment.Name, installment.ProviderReference)));
         }
         // Falls back to the creator's display name, with global query filters ignored; it throws
         // when no user matches, including when CreatedById is null.
         var cashier = invoice.SalesEmployeeName
-            ?? await dbContext.Users.IgnoreQueryFilters().Where(x => (Guid?)x.Id == invoice.CreatedById).Select(x => x.DisplayName).SingleAsync(cancellationToken);
+            ?? await db.Users.IgnoreQueryFilters().Where(x => (Guid?)x.Id == invoice.CreatedById).Select(x => x.DisplayName).SingleAsync(cancellationToken);
         var receiptResult = new SaleReceipt(invoice.InvoiceNumber, invoice.InvoiceDateUtc, invoice.Customer?.Name, cashier,
             invoice.Lines.Select(InvoiceLineDisplay.Receipt).ToList(),
             invoice.Subtotal, invoice.DiscountTotal, invoice.TaxTotal, invoice.GrandTotal, payments, invoice.Notes, invoice.OrderNumber, OrderType: invoice.OrderType, DiningLabel: invoice.DiningLabel);
-        return await SerialVisibility.ReceiptAsync(dbContext, receiptResult, serials, cancellationToken);
+        return await SerialVisibility.ReceiptAsync(db, receiptResult, currentUser, cancellationToken);
     }
 }

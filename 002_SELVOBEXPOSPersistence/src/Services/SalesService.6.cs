@@ -81,7 +81,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         // The serial lookup needs a non-blank query, a signed-in session user, and that user
         // holding the serial-view permission.
         if (!string.IsNullOrWhiteSpace(query)
-            && session?.UserId is Guid userId
+            && currentUser?.UserId is Guid userId
             && await PermissionQueries.HasPermissionAsync(db, userId, "products.serial.view", cancellationToken))
         {
             // A query that Normalize rejects with ArgumentException is not usable as a serial, so

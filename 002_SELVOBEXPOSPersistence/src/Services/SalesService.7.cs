@@ -22,7 +22,7 @@ namespace SELVOBEX.POS.Persistence.Services;
 
 public sealed partial class SalesService : SELVOBEX.POS.Application.Sales.ISalesService, IEarlierSaleService, IInstallmentSales
 {
-    public async Task RecordEarlierAsync(Guid actor, EarlierEntry entry, CompleteSaleInput input, CancellationToken ct = default)
+    private async Task ValidateEarlierAsync(EarlierEntry entry, CompleteSaleInput input, Guid actor, CancellationToken ct = default)
     {
         if (!await CanRecordAsync(actor, ct))
             throw new UnauthorizedAccessException("تسجيل البيع السابق يتطلب صلاحية على الجهاز الرئيسي ومنشأة دون ربط المرحلة الثانية. / A prior sale requires permission on the main device and no Phase 2 integration.");
@@ -39,7 +39,7 @@ public sealed partial class SalesService : SELVOBEX.POS.Application.Sales.ISales
         var saleDateUtc = BusinessPeriod.Utc(entry.Date.ToDateTime(TimeOnly.MinValue));
         // A period counts as closed when a Close event's half-open window [StartUtc, EndUtc)
         // contains the sale instant and no later event names it in ReopensId.
-        var closedPeriod = await fep.AccountingPeriodEvents.AsNoTracking().AnyAsync(p => p.Action == "Close" && p.StartUtc <= saleDateUtc && saleDateUtc < p.EndUtc && !fep.AccountingPeriodEvents.Any(r => r.ReopensId == p.Id), ct);
+        var closedPeriod = await db.AccountingPeriodEvents.AsNoTracking().AnyAsync(p => p.Action == "Close" && p.StartUtc <= saleDateUtc && saleDateUtc < p.EndUtc && !db.AccountingPeriodEvents.Any(r => r.ReopensId == p.Id), ct);
         if (closedPeriod) throw new InvalidOperationException("تاريخ البيع ضمن فترة محاسبية مقفلة. / The sale date falls in a closed accounting period.");
     }
 }

@@ -138,17 +138,18 @@ public sealed class ShelfLabelService(PosDbContext db, ICurrentUser user) : IShe
                 .ToListAsync(ct);
 
             // These are all the product's extra units for this chunk, loaded in a single query.
-            var units = await db.ProductUnits.AsNoTracking()
-                .Where(x => chunk.Contains(x.ProductId))
-                .Select(x => new
+            var units = await (from x in db.ProductUnitOptions.AsNoTracking()
+                                where chunk.Contains(x.ProductId)
+                                join u in db.Units.AsNoTracking() on x.UnitId equals u.Id
+                                select new
                 {
                     x.ProductId,
                     x.UnitId,
-                    BaseFactor = x.Factor,
+                    BaseFactor = x.BaseFactor,
                     x.Barcode,
-                    x.SellingPrice,
-                    Unit = x.Unit.Name,
-                    UnitEn = x.Unit.NameEn,
+                    SellingPrice = x.SalePrice,
+                    Unit = u.NameAr,
+                    UnitEn = u.NameEn,
                 })
                 .ToListAsync(ct);
 
@@ -172,9 +173,8 @@ public sealed class ShelfLabelService(PosDbContext db, ICurrentUser user) : IShe
                     Name: p.Name,
                     NameEn: p.NameEn,
                     UnitId: null,
-                    Unit: p.Unit,
-                    UnitEn: p.UnitEn,
-                    FactorToBase: 1m,
+                    UnitName: p.Unit,
+                    UnitNameEn: p.UnitEn,
                     Barcode: p.Barcode,
                     Price: p.Price,
                     IsTaxable: p.Taxable,
@@ -188,8 +188,7 @@ public sealed class ShelfLabelService(PosDbContext db, ICurrentUser user) : IShe
                     items.Add(item with
                     {
                         UnitId = pack.UnitId,
-                        Unit = pack.Unit, UnitEn = pack.UnitEn,
-                        FactorToBase = pack.BaseFactor,
+                        UnitName = pack.Unit, UnitNameEn = pack.UnitEn,
                         Barcode = string.IsNullOrWhiteSpace(pack.Barcode) ? p.Barcode : pack.Barcode,
                         Price = pack.SellingPrice,
                     });

@@ -17,22 +17,22 @@ public sealed partial class ShiftService : IShiftService
     {
         // SingleAsync throws when no shift has this id, so an unknown id fails instead of giving
         // an empty list.
-        var shift = await _db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);
-        var sales = await _db.SalesInvoices
+        var shift = await db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);
+        var sales = await db.SalesInvoices
 .AsNoTracking()
 .Include(x => x.Payments)
-.Where(x => x.CashShiftId == shiftId && x.Status == SalesInvoiceStatus.Finalized)
+.Where(x => x.CashShiftId == shiftId && x.Status == SalesInvoiceStatus.Completed)
 .ToListAsync(ct);
         // An open shift has no close time, so its window runs up to now.
         var end = shift.ClosedAtUtc ?? DateTime.UtcNow;
         // Credit notes booked on this shift count, as do unbooked ones whose invoice is also
         // unbooked and was created by the shift's user within the window.
-        var returns = await _db.SalesCreditNotes
+        var returns = await db.SalesCreditNotes
 .AsNoTracking()
 .Include(x => x.SalesInvoice)
 .Where(x => x.CashShiftId == shiftId || x.CashShiftId == null && x.SalesInvoice.CashShiftId == null && x.SalesInvoice.CreatedById == shift.UserId && x.SalesInvoice.CreatedAtUtc >= shift.OpenedAtUtc && x.SalesInvoice.CreatedAtUtc <= end)
 .ToListAsync(ct);
-        var increases = await _db.SalesDebitNotes
+        var increases = await db.SalesDebitNotes
 .AsNoTracking()
 .Include(x => x.SalesInvoice)
 .Where(x => x.CashShiftId == shiftId)
@@ -44,12 +44,12 @@ public sealed partial class ShiftService : IShiftService
 .Distinct()
 .ToList();
         // Query filters are ignored so that names still resolve for users those filters hide.
-        var users = await _db.Users
+        var users = await db.Users
 .IgnoreQueryFilters()
 .Where(x => ids.Contains(x.Id))
 .ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
         // Returns are priced with VAT added to the invoice sales total, so 100 at a VAT rate of 16
         // counts as 116.
-        return ids.Select(id => new ShiftEmployeeSales { UserId = id, EmployeeName = users.TryGetValue(id, out var name) ? name : (id == Guid.Empty ? "" : id.ToString()), SalesCount = sales.Count(x => x.SalesEmployeeId == id || x.SalesEmployeeId == null && x.CreatedById == id), ReturnCount = returns.Count(x => (x.SalesInvoice.SalesEmployeeId ?? x.SalesInvoice.CreatedById) == id), NetSales = sales.Where(x => x.SalesEmployeeId == id || x.SalesEmployeeId == null && x.CreatedById == id).Sum(x => x.GrandTotal) - returns.Where(x => (x.SalesInvoice.SalesEmployeeId ?? x.SalesInvoice.CreatedById) == id).Sum(x => x.InvoiceSalesTotal * (1 + x.SalesInvoice.VatRate / 100)) + increases.Where(x => (x.SalesInvoice.SalesEmployeeId ?? x.SalesInvoice.CreatedById) == id).Sum(x => x.FinancialTotal) }).OrderByDescending(x => x.NetSales).ToList();
+        return ids.Select(id => CalculateEmployeeSales(id, sales, returns, increases, users)).OrderByDescending(x => x.NetSales).ToList();
     }
 }

@@ -16,8 +16,8 @@ public sealed partial class ShiftService : IShiftService
 {
     private IQueryable<CashShift> RecentQuery()
     {
-        var query = fey.CashShifts.AsNoTracking();
-        var source = fey.OperationSource;
+        var query = db.CashShifts.AsNoTracking();
+        var source = db.OperationSource;
         // Local sources, or remote ones without a user, see every shift. Otherwise a shift shows
         // if it belongs to the actor and sits on the current drawer, on a drawer bound to them
         // while employee accounts are enabled, or was created from this terminal.
@@ -25,9 +25,9 @@ public sealed partial class ShiftService : IShiftService
             // الموظف يرى مناوبات صندوقه الحالي وأي مناوبة مفتوحة/سابقة له حتى لو تغيّر الصندوق.
             // مستخدم الجهاز الرئيسي المستقل يبقى عند صندوقه الحالي فقط (SD-100).
             query = query.Where(x => x.UserId == actor && (x.AccountId == source.CashAccountId
-                || (fey.AppSettings.Any(s => s.Key == "Finance.EmployeeAccounts.Enabled" && s.Value == "true")
-                    && fey.EmployeeAccountBindings.Any(b => b.UserId == actor && b.CashAccountId == x.AccountId))
-                || fey.OperationOrigins.Any(o => o.EntityType == nameof(CashShift) && o.EntityId == x.Id && o.TerminalId == source.TerminalId)));
+                || (db.AppSettings.Any(s => s.Key == "Finance.EmployeeAccounts.Enabled" && s.Value == "true")
+                    && db.EmployeeAccountBindings.Any(b => b.UserId == actor && b.CashAccountId == x.AccountId))
+                || db.OperationOrigins.Any(o => o.EntityType == nameof(CashShift) && o.EntityId == x.Id && o.TerminalId == source.TerminalId)));
         return query;
     }
 

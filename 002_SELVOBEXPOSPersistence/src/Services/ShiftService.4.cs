@@ -1,5 +1,5 @@
 /*
- * Reads cash shifts from the fey context, posts reconciliation adjustments and issues shift
+ * Reads cash shifts from the db context, posts reconciliation adjustments and issues shift
  * numbers. Listing queries share one clamp of 1 to 200 rows, newest opening first. The label
  * methods check the "shifts.manage" permission before reading anything. An adjustment first looks
  * up the active account of a type, then posts through CashOverShort.
@@ -47,7 +47,7 @@ public sealed partial class ShiftService : IShiftService
         Guid userId, int count = 50, CancellationToken ct = default)
     {
         // 004D-R9: الرقم داخل سياج الإدارة لكل قارئ.
-        await PermissionQueries.RequirePermissionAsync(fey, userId, "shifts.manage", ct);
+        await PermissionQueries.RequirePermissionAsync(db, userId, "shifts.manage", ct);
         // Ordering and taking happen before labels are read, so the labels cover the same clamped
         // window of newest shifts.
         var source = RecentQuery()
@@ -61,10 +61,10 @@ public sealed partial class ShiftService : IShiftService
     public async Task<IReadOnlyDictionary<Guid, string[]>> GetRegisterLabelsAsync(
         Guid userId, Guid[] shiftIds, CancellationToken ct = default)
     {
-        await PermissionQueries.RequirePermissionAsync(fey, userId, "shifts.manage", ct);
+        await PermissionQueries.RequirePermissionAsync(db, userId, "shifts.manage", ct);
         // Bypasses RecentQuery, so there is no ordering or row limit; only the given ids decide
         // which shifts are read. An empty id array matches no shift.
-        var source = fey.CashShifts.AsNoTracking()
+        var source = db.CashShifts.AsNoTracking()
             .Where(x => shiftIds.Contains(x.Id));
         return await ReadHistoryLabelsAsync(source, ct);
     }
@@ -73,7 +73,7 @@ public sealed partial class ShiftService : IShiftService
     /// True when any origin row records this shift's id under the entity type "CashShift".
     /// </summary>
     private Task<bool> IsCentralShiftAsync(Guid id, CancellationToken ct)
-        => fey.OperationOrigins.AsNoTracking()
+        => db.OperationOrigins.AsNoTracking()
             .AnyAsync(x => x.EntityType == "CashShift" && x.EntityId == id, ct);
 
     /// <summary>
@@ -81,7 +81,7 @@ public sealed partial class ShiftService : IShiftService
     /// when none exists.
     /// </summary>
     private async Task<Guid?> AccountIdAsync(AccountType type, CancellationToken ct)
-        => await fey.FinancialAccounts
+        => await db.FinancialAccounts
             .Where(x => x.Type == type && x.IsActive && !x.IsDeleted)
             .OrderBy(x => x.Number)
             .Select(x => (Guid?)x.Id)
@@ -105,7 +105,7 @@ public sealed partial class ShiftService : IShiftService
     /// </summary>
     private Task AddAdjustmentAsync(
         Guid accountId, decimal amount, CashShift shift, string label, CancellationToken ct)
-        => CashOverShort.PostAsync(fey, accountId, amount, "CashShiftReconciliation", shift.Id,
+        => CashOverShort.PostAsync(db, accountId, amount, "CashShiftReconciliation", shift.Id,
             "مطابقة " + label + " للمناوبة " + shift.Number, shift.UserId, ct);
 
     /// <summary>
@@ -128,6 +128,6 @@ public sealed partial class ShiftService : IShiftService
     /// "SHF-" sequence.
     /// </summary>
     private Task<string> NextNumberAsync(CancellationToken ct)
-        => SequentialDocumentNumbers.NextAsync(fey, "CashShift", "SHF-",
-            fey.CashShifts.IgnoreQueryFilters().Select(s => s.Number), ct, 0L);
+        => SequentialDocumentNumbers.NextAsync(db, "CashShift", "SHF-",
+            db.CashShifts.IgnoreQueryFilters().Select(s => s.Number), ct, 0L);
 }

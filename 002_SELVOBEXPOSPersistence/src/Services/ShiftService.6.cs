@@ -4,7 +4,7 @@
  * net of reversals, and manual journal entries from opening until now. It then works out the
  * expected cash, bank and payable balances. When the shift has a saved account policy, those three
  * balances are replaced by the balances that policy yields. All queries go through the shared
- * context `fey`, with `to` fixed once so every query sees the same cut-off.
+ * context `db`, with `to` fixed once so every query sees the same cut-off.
  */
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Sales;
@@ -29,22 +29,22 @@ public sealed partial class ShiftService : IShiftService
         // A shift counts as central if it is a central shift or has a saved policy; this widens
         // the manual journal filter to entries by any user instead of only the shift's user.
         var central = await IsCentralShiftAsync(x.Id, ct)
-            || await fey.ShiftAccountPolicies.AnyAsync(p => p.ShiftId == x.Id, ct);
+            || await db.ShiftAccountPolicies.AnyAsync(p => p.ShiftId == x.Id, ct);
 
-        var debits = await fey.SalesDebitNotes.AsNoTracking()
+        var debits = await db.SalesDebitNotes.AsNoTracking()
             .Where(p => p.CashShiftId == x.Id)
             .Select(p => p.PaymentsJson)
             .ToListAsync(ct);
         var debitPayments = debits
             .SelectMany(p => System.Text.Json.JsonSerializer.Deserialize<List<SalePaymentInput>>(p) ?? new())
             .ToList();
-        var movement = ShiftMovement.Query(fey, x, to, central);
+        var movement = ShiftMovement.Query(db, x, to, central);
         var cash = await TenderSplitAsync(PaymentMethod.Cash);
         var visa = await TenderSplitAsync(PaymentMethod.Visa);
         var check = await TenderSplitAsync(PaymentMethod.Check);
         _ = await AccountIdAsync(AccountType.Bank, ct);
         _ = await AccountIdAsync(AccountType.Vendor, ct);
-        var vouchers = await ShiftVoucherScope.QueryAsync(fey, x, to, ct);
+        var vouchers = await ShiftVoucherScope.QueryAsync(db, x, to, ct);
         var vouchersList = await vouchers
             .Where(v => v.AccountId == x.AccountId)
             .Select(v => new { v.Id, v.Type, v.Amount })
@@ -54,7 +54,7 @@ public sealed partial class ShiftService : IShiftService
         var vIn = vouchersList.Where(v => v.Type == VoucherType.Receipt).Sum(v => v.Amount);
         var vOut = vouchersList.Where(v => v.Type == VoucherType.Payment).Sum(v => v.Amount);
         var vDn = vouchersList.Where(v => v.Type == VoucherType.DebitNote).Sum(v => v.Amount);
-        var manual = await fey.AccountEntries
+        var manual = await db.AccountEntries
             .Where(e => (central || e.CreatedById == x.UserId) && e.AccountId == x.AccountId
                 && e.EntryDateUtc >= from && e.EntryDateUtc <= to
                 && e.Type == AccountEntryType.ManualJournal)
@@ -67,7 +67,7 @@ public sealed partial class ShiftService : IShiftService
         var correctionIds = movement
             .Where(e => e.AccountId == x.AccountId && e.ReferenceType == "VoucherReversal")
             .Select(e => e.ReferenceId);
-        var revSplit = await fey.VoucherReversals
+        var revSplit = await db.VoucherReversals
             .AsNoTracking()
             .Where(r => correctionIds.Contains(r.Id))
             .Select(r => new
@@ -83,7 +83,7 @@ public sealed partial class ShiftService : IShiftService
         vDn -= revSplit.Where(r => r.Type == VoucherType.DebitNote).Sum(r => r.Amount);
         // SingleOrDefaultAsync throws if one shift has more than one opening count; with no count
         // or a null book balance, OpeningCash is used.
-        var closeBal = await fey.ShiftOpeningCounts
+        var closeBal = await db.ShiftOpeningCounts
             .AsNoTracking()
             .Where(c => c.ShiftId == x.Id)
             .Select(c => c.BookBalance)
@@ -93,7 +93,7 @@ public sealed partial class ShiftService : IShiftService
         var pBank = await BalanceForAsync(AccountType.Bank);
         var pPay = await BalanceForAsync(AccountType.Vendor);
 
-        var savedPolicy = await fey.ShiftAccountPolicies.AsNoTracking()
+        var savedPolicy = await db.ShiftAccountPolicies.AsNoTracking()
             .SingleOrDefaultAsync(p => p.ShiftId == x.Id, ct);
         // Single needs exactly one cash balance in the policy or it throws; bank and vendor
         // balances may span several accounts and sum to 0 when there are none.

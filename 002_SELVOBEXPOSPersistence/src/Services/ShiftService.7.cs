@@ -36,26 +36,26 @@ public sealed partial class ShiftService : IShiftService
             foreach (var counted in actualAccounts.Values)
                 CurrencyAmount.RequirePrecision(counted, "countedAccount");
 
-        using var _ = _db.SettlementIfEnded();
+        using var _ = db.SettlementIfEnded();
         if (actualCash < 0) throw new ArgumentException("النقد المعدود لا يمكن أن يكون سالبًا / Counted cash cannot be negative");
 
         // Every read and write from here to the final save shares this transaction, and the catch
         // block relies on it to undo added settings and adjustments.
-        await using var atomic = await _db.BeginAtomicAsync(ct);
+        await using var atomic = await db.BeginAtomicAsync(ct);
         try
         {
             // SingleAsync throws when no shift has this id; that exception lands in the catch
             // block and the transaction rolls back.
-            var shift = await _db.CashShifts.SingleAsync(x => x.Id == shiftId, ct);
+            var shift = await db.CashShifts.SingleAsync(x => x.Id == shiftId, ct);
             if (shift.Status != CashShiftStatus.Open) throw new InvalidOperationException("المناوبة مقفلة مسبقًا.");
             // With no manager supplied, the shift owner is closing the shift and must hold the
             // shift-management permission, and when that user has a device policy their current
             // selling session is checked too; a supplied manager skips both checks.
             if (manager is null)
             {
-                await _db.RequirePermissionAsync(shift.UserId, "shifts.manage", ct);
-                var device = await EmployeeDeviceAccessService.PolicyAsync(_db, shift.UserId, ct);
-                if (device is not null) await EmployeeSellingSessions.AssertCurrentAsync(_db, shift.UserId, ct);
+                await db.RequirePermissionAsync(shift.UserId, "shifts.manage", ct);
+                var device = await EmployeeDeviceAccessService.PolicyAsync(db, shift.UserId, ct);
+                if (device is not null) await EmployeeSellingSessions.AssertCurrentAsync(db, shift.UserId, ct);
             }
 
             // Freeze the provider list first: a sales screen left open can add a provider while us
@@ -73,7 +73,7 @@ public sealed partial class ShiftService : IShiftService
                 // the value the user counted; when there are no current providers, nothing is
                 // saved.
                 if (current.Count > 0)
-                    _db.AppSettings.Add(new AppSetting { Key = CountsKey(shiftId), Value = JsonSerializer.Serialize(
+                    db.AppSettings.Add(new AppSetting { Key = CountsKey(shiftId), Value = JsonSerializer.Serialize(
                         current.Select(l => l with { Counted = providers[l.Id] })), CreatedById = manager ?? shift.UserId });
             }
 
@@ -81,7 +81,7 @@ public sealed partial class ShiftService : IShiftService
             // totals overwrite the sales, receipts, payments, expenses and purchase figures stored
             // on the shift.
             var summary = await CalculateAsync(shift, ct);
-            var policy = await _db.ShiftAccountPolicies.AsNoTracking().SingleOrDefaultAsync(p => p.ShiftId == shiftId, ct);
+            var policy = await db.ShiftAccountPolicies.AsNoTracking().SingleOrDefaultAsync(p => p.ShiftId == shiftId, ct);
             // A policy without a bank account has nowhere to put transfer takings, so any nonzero
             // counted transfer is rejected.
             if (policy is not null && policy.BankAccountId is null && actualTransfer != 0)
@@ -139,18 +139,18 @@ public sealed partial class ShiftService : IShiftService
                 // Under a policy, the settled amount is the expected card total less the fees on
                 // the policy's card account, so a counted card difference does not change it:
                 // expected 1000 with fees of 15 and 10 settles 975.
-                var fees = await _db.CardFeeCharges.AsNoTracking().Where(f => f.ShiftId == shift.Id && f.AccountId == policy.CardAccountId).Select(f=>f.Fee).ToListAsync(ct);
+                var fees = await db.CardFeeCharges.AsNoTracking().Where(f => f.ShiftId == shift.Id && f.AccountId == policy.CardAccountId).Select(f=>f.Fee).ToListAsync(ct);
                 var normalPortion = summary.ExpectedCard - fees.Sum();
                 await SweepCardAsync(shift, policy, normalPortion, ct);
-                await CardToBankPolicy.ApplyAsync(_db, shift, policy.CardSettlementAccountId, normalPortion, ct);
+                await CardToBankPolicy.ApplyAsync(db, shift, policy.CardSettlementAccountId, normalPortion, ct);
             }
             else foreach (var card in ledgerAccounts.Where(a => a.Type == AccountType.Card))
             {
                 // Without a policy, each card account settles its actual figure less its own fees,
                 // so counted differences do flow into the settlement.
-                var fees = await _db.CardFeeCharges.AsNoTracking().Where(f => f.ShiftId == shift.Id && f.AccountId == card.Id).Select(f => f.Fee).ToListAsync(ct);
+                var fees = await db.CardFeeCharges.AsNoTracking().Where(f => f.ShiftId == shift.Id && f.AccountId == card.Id).Select(f => f.Fee).ToListAsync(ct);
                 var normal = card.Actual - fees.Sum();
-                await CardToBankPolicy.ApplyAsync(_db, shift, card.Id, normal, ct);
+                await CardToBankPolicy.ApplyAsync(db, shift, card.Id, normal, ct);
             }
             shift.Status = CashShiftStatus.Closed; shift.ClosedAtUtc = DateTime.UtcNow;
             shift.IsReconciled = true;
@@ -164,7 +164,7 @@ public sealed partial class ShiftService : IShiftService
             shift.UpdatedById = manager ?? shift.UserId;
             // The save comes before the commit, so all pending changes are written inside the
             // transaction.
-            await _db.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
             await atomic.CommitAsync(ct);
             return Map(shift);
         }
@@ -174,7 +174,7 @@ public sealed partial class ShiftService : IShiftService
             // close, and ExceptionDispatchInfo rethrows the original exception with its stack
             // trace intact.
             await atomic.RollbackAsync(ct);
-            _db.ChangeTracker.Clear();
+            db.ChangeTracker.Clear();
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception).Throw();
             throw;
         }

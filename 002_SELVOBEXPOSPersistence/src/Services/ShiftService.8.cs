@@ -19,25 +19,25 @@ public sealed partial class ShiftService : IShiftService
     public async Task<IReadOnlyList<ShiftAccountBalance>> CalculateBalancesAsync(Guid shiftId, CancellationToken ct)
     {
         // SingleAsync throws when no shift has this id.
-        var shift = await _db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);
+        var shift = await db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);
         // A closed shift with no saved JSON falls through and is recalculated live.
         if (shift.Status == CashShiftStatus.Closed && !string.IsNullOrWhiteSpace(shift.AccountReconciliationJson))
             return JsonSerializer.Deserialize<List<ShiftAccountBalance>>(shift.AccountReconciliationJson) ?? [];
 
-        var policy = await _db.ShiftAccountPolicies.AsNoTracking().SingleOrDefaultAsync(p => p.ShiftId == shiftId, ct);
+        var policy = await db.ShiftAccountPolicies.AsNoTracking().SingleOrDefaultAsync(p => p.ShiftId == shiftId, ct);
         if (policy is not null)
             return await PolicyBalancesAsync(shift, policy, ct);
         var to = shift.ClosedAtUtc ?? DateTime.UtcNow;
         var central = await IsCentralShiftAsync(shift.Id, ct);
         // The nullable cast makes a missing opening count yield null, so the shift's OpeningCash
         // is used instead.
-        var cashOpening = await _db.ShiftOpeningCounts.Where(c => c.ShiftId == shift.Id).Select(c => (Nullable<decimal>)c.BookBalance).SingleOrDefaultAsync(ct) ?? shift.OpeningCash;
-        var entries = await ShiftMovement.Query(_db, shift, to, central).AsNoTracking()
+        var cashOpening = await db.ShiftOpeningCounts.Where(c => c.ShiftId == shift.Id).Select(c => (Nullable<decimal>)c.BookBalance).SingleOrDefaultAsync(ct) ?? shift.OpeningCash;
+        var entries = await ShiftMovement.Query(db, shift, to, central).AsNoTracking()
             .Select(x => new { x.AccountId, x.Amount }).ToListAsync(ct);
         var used = entries.Select(x => x.AccountId).Distinct().ToList();
         // The shift's own account is always included, and inactive cash or bank accounts stay in
         // only if they have movements.
-        var accounts = await _db.FinancialAccounts.AsNoTracking()
+        var accounts = await db.FinancialAccounts.AsNoTracking()
             .Where(x => x.Id == shift.AccountId || ((x.Type == AccountType.Cash || x.Type == AccountType.Bank) && (x.IsActive || used.Contains(x.Id))))
             .OrderBy(x => x.Type).ThenBy(x => x.Number).ToListAsync(ct);
         return accounts.Select(a =>

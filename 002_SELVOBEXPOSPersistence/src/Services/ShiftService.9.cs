@@ -23,13 +23,13 @@ namespace SELVOBEX.POS.Persistence.Services;
         {
             // The permission check runs before any data is read, so an unauthorized actor gets no
             // partial work.
-            await PermissionQueries.RequirePermissionAsync(_db, actor, "shifts.closingBalances", ct);
+            await PermissionQueries.RequirePermissionAsync(db, actor, "shifts.closingBalances", ct);
             // ترتيب العرض الزمني فقط؛ لا تغيير في ترحيل الذمم
             var lines = await GetClosingLinesAsync(shiftId, actor, true, ct);
             // Single throws unless the requested line appears exactly once among the shift's
             // closing lines, which rejects lines that do not belong to this shift.
             var providerLine = lines.Single(x => x.LineId == lineId);
-            var shift = await _db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);
+            var shift = await db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);
 
             var events = new List<ClosingEvent>();
             // Provider lines and non-cash accounts other than the shift's own account always start
@@ -41,7 +41,7 @@ namespace SELVOBEX.POS.Persistence.Services;
                 var movements = ProviderMovements(shiftId).Where(x => x.ProviderId == lineId);
                 events.AddRange(await movements.Select(x => new ClosingEvent(
                     x.CreatedAtUtc,
-                    x.CreditNoteId == null ? x.Invoice.InvoiceNumber : _db.SalesCreditNotes.Where(n => n.Id == x.CreditNoteId).Select(n => n.Number).First(),
+                    x.CreditNoteId == null ? x.Invoice.InvoiceNumber : db.SalesCreditNotes.Where(n => n.Id == x.CreditNoteId).Select(n => n.Number).First(),
                     x.ProviderReference,
                     (decimal?)x.Gross,
                     null,
@@ -50,38 +50,38 @@ namespace SELVOBEX.POS.Persistence.Services;
                 // The query stays unexecuted and is composed into the next query, so fees come
                 // only from settlements that have an allocation pointing at one of this provider's
                 // movements.
-                var settlements = _db.InstallmentAllocations.Where(a => movements.Any(m => m.Id == a.ReceivableId)).Select(a => a.SettlementId);
-                events.AddRange(await _db.InstallmentSettlements.Where(x => settlements.Contains(x.Id)).Select(x => new ClosingEvent(x.CreatedAtUtc, x.StatementReference, "رسوم كشف التسوية المرتبط / Linked settlement fee", (decimal?)x.Fee, null, "Fee", x.Id)).ToListAsync(ct));
+                var settlements = db.InstallmentAllocations.Where(a => movements.Any(m => m.Id == a.ReceivableId)).Select(a => a.SettlementId);
+                events.AddRange(await db.InstallmentSettlements.Where(x => settlements.Contains(x.Id)).Select(x => new ClosingEvent(x.CreatedAtUtc, x.StatementReference, "رسوم كشف التسوية المرتبط / Linked settlement fee", (decimal?)x.Fee, null, "Fee", x.Id)).ToListAsync(ct));
             }
             else
             {
-                var policy = await _db.ShiftAccountPolicies.AsNoTracking().SingleOrDefaultAsync(x => x.ShiftId == shiftId, ct);
+                var policy = await db.ShiftAccountPolicies.AsNoTracking().SingleOrDefaultAsync(x => x.ShiftId == shiftId, ct);
                 if (lineId == shift.AccountId)
                 {
                     // Opening balance precedence for the shift's own account: the policy's cash
                     // opening book, then the opening count's book balance, then the shift's
                     // opening cash.
-                    balance = policy is null ? (await _db.ShiftOpeningCounts.Where(x => x.ShiftId == shiftId).Select(x => (decimal?)x.BookBalance).SingleOrDefaultAsync(ct)) ?? shift.OpeningCash : policy.CashOpeningBook;
+                    balance = policy is null ? (await db.ShiftOpeningCounts.Where(x => x.ShiftId == shiftId).Select(x => (decimal?)x.BookBalance).SingleOrDefaultAsync(ct)) ?? shift.OpeningCash : policy.CashOpeningBook;
                 }
                 var isCentralShift = policy is not null || await IsCentralShiftAsync(shiftId, ct);
                 // The card account is passed only when it differs from the settlement account;
                 // with no policy both are null, so null is passed.
-                var nonCash = ShiftMovement.Query(_db, shift, shift.ClosedAtUtc ?? DateTime.UtcNow, isCentralShift, policy?.CardAccountId == policy?.CardSettlementAccountId ? null : policy?.CardAccountId)
+                var nonCash = ShiftMovement.Query(db, shift, shift.ClosedAtUtc ?? DateTime.UtcNow, isCentralShift, policy?.CardAccountId == policy?.CardSettlementAccountId ? null : policy?.CardAccountId)
                     .Where(e => e.AccountId == lineId && e.ReferenceType != "CashShiftReconciliation");
                 events.AddRange(await nonCash.Select(e => new ClosingEvent(
                     e.EntryDateUtc,
-                    _db.AccountTransfers.Where(t => t.Id == e.ReferenceId).Select(t => t.Number).FirstOrDefault()
-                        ?? _db.Vouchers.Where(v => v.Id == e.ReferenceId).Select(v => v.Number).FirstOrDefault()
-                        ?? _db.SalesInvoices.Where(i => i.Id == e.ReferenceId).Select(i => i.InvoiceNumber).FirstOrDefault()
-                        ?? _db.SalesCreditNotes.Where(n => n.Id == e.ReferenceId).Select(n => n.Number).FirstOrDefault()
-                        ?? _db.PurchaseInvoices.Where(i => i.Id == e.ReferenceId).Select(i => i.InvoiceNumber).FirstOrDefault()
+                    db.AccountTransfers.Where(t => t.Id == e.ReferenceId).Select(t => t.Number).FirstOrDefault()
+                        ?? db.Vouchers.Where(v => v.Id == e.ReferenceId).Select(v => v.Number).FirstOrDefault()
+                        ?? db.SalesInvoices.Where(i => i.Id == e.ReferenceId).Select(i => i.InvoiceNumber).FirstOrDefault()
+                        ?? db.SalesCreditNotes.Where(n => n.Id == e.ReferenceId).Select(n => n.Number).FirstOrDefault()
+                        ?? db.PurchaseInvoices.Where(i => i.Id == e.ReferenceId).Select(i => i.InvoiceNumber).FirstOrDefault()
                         ?? e.ReferenceType,
                     e.Description ?? e.ReferenceType,
                     (decimal?)e.Amount,
                     null,
-                    _db.Vouchers.Any(v => v.Id == e.ReferenceId) ? "VOUCHER" : (e.ReferenceType == "SalesInvoice" ? "Invoice" : (e.ReferenceType == "SalesCreditNote" ? "CreditNote" : (e.ReferenceType == "PurchaseInvoice" ? "Purchase" : e.ReferenceType))),
+                    db.Vouchers.Any(v => v.Id == e.ReferenceId) ? "VOUCHER" : (e.ReferenceType == "SalesInvoice" ? "Invoice" : (e.ReferenceType == "SalesCreditNote" ? "CreditNote" : (e.ReferenceType == "PurchaseInvoice" ? "Purchase" : e.ReferenceType))),
                     e.ReferenceId)).ToListAsync(ct));
-                var feeQuery = _db.CardFeeCharges.Where(f => f.ShiftId == shiftId && f.AccountId == lineId);
+                var feeQuery = db.CardFeeCharges.Where(f => f.ShiftId == shiftId && f.AccountId == lineId);
                 events.AddRange(await feeQuery.Select(f => new ClosingEvent(f.CreatedAtUtc, f.DocumentType, "رسوم الشبكة / Card fee", (decimal?)f.Fee, null, "Fee", f.DocumentId)).ToListAsync(ct));
             }
 

@@ -362,20 +362,6 @@ public sealed partial class ShiftService : IShiftService
                 ?? throw new ArgumentNullException(nameof(accounts)), null, providers ?? throw new ArgumentNullException(nameof(providers)));
 
     /// <inheritdoc/>
-    public async Task<IReadOnlyList<ShiftEmployeeSales>> GetEmployeeSalesAsync(Guid shiftId, CancellationToken ct = default)
-    {
-        // SingleAsync throws for an unknown shift instead of returning an empty list.
-        var shift = await db.CashShifts.AsNoTracking().SingleAsync(s => s.Id == shiftId, ct);
-        // Only posted invoices count. The name falls back through FullName, UserName, Email and
-        // the creator id, and a fixed placeholder is used when no creator is loaded.
-        return await db.SalesInvoices.AsNoTracking().Where(i => i.CashShiftId == shift.Id && i.IsPosted)
-            .OrderBy(i => i.CreatedAtUtc)
-            .Select(i => new ShiftEmployeeSales(i.Id, i.SerialNumber, i.FinalTotal.Amount, i.CreatedById ?? i.CreatedBy!.Id,
-                i.CreatedBy == null ? "غير معروف" : (i.CreatedBy.FullName ?? i.CreatedBy.UserName ?? i.CreatedBy.Email ?? i.CreatedById.ToString()!)))
-            .ToListAsync(ct);
-    }
-
-    /// <inheritdoc/>
     public async Task<ShiftSummary?> GetCurrentAsync(Guid userId, CancellationToken ct = default)
     {
         // Matches a shift of this user with no close time; no ordering is applied to choose among

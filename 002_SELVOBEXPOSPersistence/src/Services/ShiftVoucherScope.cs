@@ -64,7 +64,7 @@ internal static class ShiftVoucherScope
             && !settlements.Contains(v.Id)
             && v.VoucherDateUtc >= shift.OpenedAtUtc
             && v.VoucherDateUtc <= through
-            && (v.Account.Type == Domain.Accounting.AccountType.Cash
+            && (v.Account.Type == Domain.Finance.AccountType.Cash
                 ? v.AccountId == shift.AccountId
                     && (drawerWide || v.CreatedById == shift.UserId)
                 : (ownedCard != null && v.AccountId == ownedCard)

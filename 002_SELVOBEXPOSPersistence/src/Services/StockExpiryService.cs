@@ -26,6 +26,19 @@ public sealed partial class StockExpiryService(PosDbContext db, ICurrentUser use
                 "تسجيل الصلاحية يتطلب إدارة المشتريات أو الأصناف. / Recording expiry needs purchase or item management.");
     }
 
+    /// <summary>
+    /// Reads need a signed-in user holding purchase or item viewing rights in the session; the
+    /// check is synchronous because the session already carries the permissions.
+    /// </summary>
+    private void RequireView()
+    {
+        if (user.UserId is null) throw new UnauthorizedAccessException("يلزم تسجيل الدخول / Sign-in required");
+        if (!user.HasPermission("purchases.view") && !user.HasPermission("products.view")
+            && !user.HasPermission("purchases.manage") && !user.HasPermission("products.manage"))
+            throw new UnauthorizedAccessException(
+                "عرض الصلاحية يتطلب عرض المشتريات أو الأصناف. / Viewing expiry needs purchase or item view rights.");
+    }
+
     /// <summary>Sqlite DateTime does not order mixed offsets; keep the civil day only.</summary>
     private static DateTime Day(DateTime value) => DateTime.SpecifyKind(value.Date, DateTimeKind.Unspecified);
 

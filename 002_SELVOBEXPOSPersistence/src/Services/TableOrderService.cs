@@ -60,7 +60,7 @@ public sealed class TableOrderService(PosDbContext db) : ITableOrderService
         return row is null ? null : await ViewAsync(row, ct);
     }
 
-    public async Task<(TableOrderView Order, KitchenTicket Changes)> SaveAsync(
+    public async Task<(TableOrderView Order, KitchenTicket Ticket)> SaveAsync(
         string table, int guests, IReadOnlyList<TableOrderLine> lines, decimal total,
         string? notes, Guid actor, CancellationToken ct = default)
     {

@@ -37,7 +37,7 @@ public static class TodayPulseQuery
         // filtered by creation time only.
         var (start, end) = Today();
         return (
-            db.SalesInvoices.AsNoTracking().Where(x => x.Status == DocumentStatus.Posted && x.InvoiceDateUtc >= start && x.InvoiceDateUtc < end),
+            db.SalesInvoices.AsNoTracking().Where(x => x.Status == SalesInvoiceStatus.Completed && x.InvoiceDateUtc >= start && x.InvoiceDateUtc < end),
             db.SalesDebitNotes.AsNoTracking().Where(x => x.CreatedAtUtc >= start && x.CreatedAtUtc < end),
             db.SalesCreditNotes.AsNoTracking().Where(x => x.CreatedAtUtc >= start && x.CreatedAtUtc < end));
     }

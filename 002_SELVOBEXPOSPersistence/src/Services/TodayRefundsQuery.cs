@@ -38,7 +38,7 @@ public static class TodayRefundsQuery
         // recorded.
         var payments = await db.SalesPayments.AsNoTracking()
             .Where(x => x.Method == PaymentMethod.Transfer
-                     && x.SalesInvoice.Status == SalesInvoiceStatus.Approved
+                     && x.SalesInvoice.Status == SalesInvoiceStatus.Completed
                      && x.SalesInvoice.InvoiceDateUtc >= start && x.SalesInvoice.InvoiceDateUtc < end)
             .Select(x => x.Amount).ToListAsync(ct);
 

@@ -214,4 +214,88 @@ public sealed partial class VoucherCorrectionService(PosDbContext db, ICurrentUs
         // kept.
         return new ClosingPlan(r.Shift, r.Channel, treatment, effective, r.PostedVarianceAccountId, active);
     }
+
+    // The one reversal path behind ReverseAsync, CancelForEditAsync and ReverseClosedAsync. It checks
+    // the permission (vouchers.edit when cancelling for an edit, vouchers.reverse otherwise) and the
+    // reason, then inside one atomic write records a numbered VoucherReversal and posts the mirror of
+    // the voucher's two legs, moving party balances back. A voucher inside a closed shift needs a
+    // closing treatment: COUNT_CORRECTION corrects that closing's expected figure, MONEY_NOW moves the
+    // money through the account and open shift chosen by ClosingPlanAsync. Either way a
+    // VoucherClosingCorrection row ties the reversal to the closed shift.
+    private async Task<string> ReverseCoreAsync(Guid voucherId, string reason, Guid actor, string? treatment,
+        CancellationToken ct, bool editing = false)
+    {
+        await PermissionQueries.RequirePermissionAsync(db, actor, editing ? "vouchers.edit" : "vouchers.reverse", ct);
+        reason = (reason ?? "").Trim();
+        if (reason.Length is < 3 or > 240 || reason.Any(char.IsControl))
+            throw new ArgumentException("اكتب سببًا واضحًا من 3 إلى 240 حرفًا في سطر واحد / Enter a clear single-line reason of 3 to 240 characters");
+        // A save inside the lease would commit unrelated tracked edits, so they are refused.
+        if (db.ChangeTracker.HasChanges()) throw new InvalidOperationException("Save pending changes first");
+        await using var tx = await AtomicWrite.BeginAtomicAsync(db, ct);
+        try
+        {
+            var voucher = await db.Vouchers.SingleAsync(v => v.Id == voucherId, ct);
+            if (voucher.IsVoided || await db.VoucherReversals.AnyAsync(r => r.VoucherId == voucherId, ct))
+                throw new InvalidOperationException("السند معكوس سابقًا / The voucher is already reversed");
+            ClosingPlan? plan = null;
+            if (treatment is not null) plan = await ClosingPlanAsync(voucher, treatment, actor, ct);
+            else if ((await CoveredShiftsAsync(voucher, ct)).Any(s => s.Status == CashShiftStatus.Closed))
+                throw new InvalidOperationException("السند ضمن وردية مقفلة؛ استخدم تصحيح الإقفال / The voucher falls in a closed shift; use a closing correction");
+
+            // The money leg goes back through the plan's account for MONEY_NOW, otherwise through
+            // the voucher's own account. Receipts are undone by taking the amount out again.
+            var moneyAccountId = plan is { Treatment: "MONEY_NOW" } ? plan.EffectiveAccountId : voucher.AccountId;
+            var money = await db.FinancialAccounts.SingleAsync(a => a.Id == moneyAccountId, ct);
+            var counter = voucher.CounterAccountId is { } counterId
+                ? await db.FinancialAccounts.SingleAsync(a => a.Id == counterId, ct) : null;
+            var impact = voucher.Type == VoucherType.Receipt ? voucher.Amount : -voucher.Amount;
+            if (impact > 0) await CashGuard.RequireAvailableAsync(db, money, impact, ct);
+            else if (counter is not null) await CashGuard.RequireAvailableAsync(db, counter, -impact, ct);
+
+            var reversal = new VoucherReversal
+            {
+                VoucherId = voucher.Id, Reason = reason, CreatedById = actor,
+                Number = await SequentialDocumentNumbers.NextAsync(db, "VoucherReversal", "VR-",
+                    db.VoucherReversals.IgnoreQueryFilters().Select(x => x.Number), ct),
+            };
+            db.VoucherReversals.Add(reversal);
+            var description = $"عكس السند {voucher.Number}: {reason} / Reversal of {voucher.Number}";
+            CashOverShort.Entry(db, money, -impact, "VoucherReversal", reversal.Id, description, actor);
+            if (counter is not null) CashOverShort.Entry(db, counter, impact, "VoucherReversal", reversal.Id, description, actor);
+            // Party balances move back by the amount the voucher moved them.
+            if (voucher.CustomerId is { } customerId)
+            {
+                var customer = await db.Customers.SingleAsync(c => c.Id == customerId, ct);
+                customer.CurrentBalance += voucher.Type == VoucherType.Receipt ? voucher.Amount : -voucher.Amount;
+                customer.UpdatedById = actor;
+            }
+            if (voucher.SupplierId is { } supplierId)
+            {
+                var supplier = await db.Suppliers.SingleAsync(s => s.Id == supplierId, ct);
+                supplier.CurrentBalance += voucher.Type == VoucherType.Receipt ? -voucher.Amount : voucher.Amount;
+                supplier.UpdatedById = actor;
+            }
+            if (plan is not null)
+                db.VoucherClosingCorrections.Add(new VoucherClosingCorrection
+                {
+                    VoucherId = voucher.Id, ReversalId = reversal.Id, ShiftId = plan.Shift.Id,
+                    OriginalAccountId = voucher.AccountId, EffectiveAccountId = plan.EffectiveAccountId,
+                    PostedVarianceAccountId = plan.PostedVarianceAccountId, AppliedOpenShiftId = plan.OpenShiftId,
+                    Channel = plan.Channel, Treatment = plan.Treatment,
+                    // Reversing a receipt lowers what the closing should have held by its amount.
+                    ExpectedCorrection = plan.Treatment == "COUNT_CORRECTION" ? impact : 0m,
+                    CreatedById = actor,
+                });
+            EmployeeActivity.Add(db, actor, editing ? "VoucherCancelledForEdit" : "VoucherReversed", voucher.Number, reason);
+            await db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
+            return reversal.Number;
+        }
+        catch
+        {
+            await tx.RollbackAsync(CancellationToken.None);
+            db.ChangeTracker.Clear();
+            throw;
+        }
+    }
 }

@@ -31,7 +31,7 @@ public static class FollowupDocuments
     public static async Task<IReadOnlyList<FollowupDocumentReference>> IndexAsync(
         PosDbContext db,
         FollowupPrincipal user,
-        IReadOnlyDictionary<string, FollowupReport> reports,
+        IReadOnlyDictionary<string, FollowupReportDefinition> reports,
         CancellationToken ct)
     {
         var rows = await reports[ReportCatalog.LedgerId].BuildAsync(db, user);

@@ -22,7 +22,7 @@ using SELVOBEX.POS.Persistence.Services;
 namespace SELVOBEX.WebManager.Followup;
 
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-public sealed class FollowupRunner
+public sealed partial class FollowupRunner
 {
     /// <summary>
     /// Install root: the database is always at data/smcopos.db under it, and follow-up files sit

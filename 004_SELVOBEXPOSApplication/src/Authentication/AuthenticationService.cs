@@ -66,7 +66,7 @@ public sealed class AuthenticationService : IAuthenticationService
         // the sign-in happens.
         await _users.RecordSuccessfulLoginAsync(user.Id,cancellationToken);
         _currentUser.SignIn(user.Id, user.DisplayName, user.MustChangePassword ? new HashSet<string>() : permissions);
-        return new AuthenticationResult(true, MustChangePassword: user.MustChangePassword, UserName: user.DisplayName);
+        return new AuthenticationResult(true, null, MustChangePassword: user.MustChangePassword, DisplayName: user.DisplayName);
     }
 
     // تغيير كلمة المرور من الموظف نفسه (يتطلب كلمة المرور الحالية)

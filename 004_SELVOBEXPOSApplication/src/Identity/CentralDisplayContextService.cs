@@ -8,13 +8,13 @@ namespace SELVOBEX.POS.Application.Identity;
 public sealed record CentralFiscalInfo(
     string? Mode,
     string? Environment,
-    string UnitId,
-    FiscalUnitSeller? Seller,
-    bool SupportsSimplified,
-    bool SupportsStandard,
-    string? CertificateFingerprint,
-    DateTime? CertificateNotAfterUtc,
-    bool ProductionAllowed);
+    string UnitId = "",
+    FiscalUnitSeller? Seller = null,
+    bool SupportsSimplified = false,
+    bool SupportsStandard = false,
+    string? CertificateFingerprint = null,
+    DateTime? CertificateNotAfterUtc = null,
+    bool ProductionAllowed = false);
 
 /// <summary>
 /// Entitlement vindo do central: estado, funcionalidades, validade, plano,

@@ -20,7 +20,7 @@ public sealed record CentralPasswordChange(string Token, string OldPassword, str
 /// Datos que devuelve el servidor central tras un login exitoso por LAN.
 /// </summary>
 public sealed record CentralLoginReply(
-    CentralSession Session,
+    CentralSession? Session,
     bool MustChangePassword = false,
     string? PasswordChangeToken = null);
 

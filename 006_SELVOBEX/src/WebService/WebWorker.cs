@@ -29,7 +29,7 @@ internal sealed class WebWorker(ServiceProfile profile) : BackgroundService
     /// Passed together with PublicKey.Retired as the candidate verification keys, so an activation
     /// file signed with any of them can validate.
     /// </summary>
-    private const string ProductionKey = "-----BEGIN PUBLIC KEY-----\r\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEAx75vmufZdBCGI0oq8H8M\r\nvbsJVTT9aVCUvu3BtVCp5hUj9dLj5nTFC1966l3Biu+CxfzQ3sL6AeD+pm9IPGYi\r\nJk1vzYXy54WZ+dSmOw5oGZakOPUAP5c/4jDQD6x6lURpvQp7oXOJ0pj3THuQKRg3\r\nExHYxIYveu9cZgHt2oKhcSgcVc+rT7DqJ9OhjBrGPNg9DYIGrFxn1KRT1OoFVtEw\r\n5V+g2MyHavXKA0UG8Ntef0lR0wMvdTZ5bF7akX/mTATi/0SWNZW2mOzc8hglIL6S\r\nvMYLSdxoL1B1QOnj41rVPRpM0Q81hhKseh0fvkF99b8/jhHXky1TNJyzE80rzIqG\r\nfXRKJmsSbrdVKJlTGDijehUzmCkk2Bw+pimylPAOmgVJH7kc5pzM0/0zYk2KkSCk\r\nkNAVVR5i03ec9gRghgXL2pGq7AjKw1DIQRWMtw3VnSEqKBqphy3HKbT/WFKE3/hU\r\niF8lRShJjzSeCIZ5I+g8ixrU98lOjpqW+JxRcibrWBbJAgMBAAE=\r\n-----END PUBLIC KEY-----";
+    internal const string ProductionKey = "-----BEGIN PUBLIC KEY-----\r\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEAx75vmufZdBCGI0oq8H8M\r\nvbsJVTT9aVCUvu3BtVCp5hUj9dLj5nTFC1966l3Biu+CxfzQ3sL6AeD+pm9IPGYi\r\nJk1vzYXy54WZ+dSmOw5oGZakOPUAP5c/4jDQD6x6lURpvQp7oXOJ0pj3THuQKRg3\r\nExHYxIYveu9cZgHt2oKhcSgcVc+rT7DqJ9OhjBrGPNg9DYIGrFxn1KRT1OoFVtEw\r\n5V+g2MyHavXKA0UG8Ntef0lR0wMvdTZ5bF7akX/mTATi/0SWNZW2mOzc8hglIL6S\r\nvMYLSdxoL1B1QOnj41rVPRpM0Q81hhKseh0fvkF99b8/jhHXky1TNJyzE80rzIqG\r\nfXRKJmsSbrdVKJlTGDijehUzmCkk2Bw+pimylPAOmgVJH7kc5pzM0/0zYk2KkSCk\r\nkNAVVR5i03ec9gRghgXL2pGq7AjKw1DIQRWMtw3VnSEqKBqphy3HKbT/WFKE3/hU\r\niF8lRShJjzSeCIZ5I+g8ixrU98lOjpqW+JxRcibrWBbJAgMBAAE=\r\n-----END PUBLIC KEY-----";
 
     private ServiceProfile _profile = profile;
     /// <summary>
@@ -53,11 +53,11 @@ internal sealed class WebWorker(ServiceProfile profile) : BackgroundService
                 var path = Path.Combine(location.Root, "license", $"activation.lic{attempt}");
                 if (!File.Exists(path) || new FileInfo(path).Length > 16 * 1024) continue;
                 var raw = File.ReadAllText(path);
-                var current = ActivationCodeCodec.Validate(raw, new[] { ProductionKey }.Concat(PublicKey.Retired), _device.Value, DateTime.UtcNow);
+                var current = ActivationCodeCodec.Validate(raw, new[] { ProductionKey }.Concat(SELVOBEX.POS.Licensing.PublicKey.Retired), _device.Value, DateTime.UtcNow);
                 // A device mismatch gets one retry with the legacy device id before the result is
                 // judged.
                 if (current.Status == LicenseStatus.DeviceMismatch)
-                    current = ActivationCodeCodec.Validate(raw, new[] { ProductionKey }.Concat(PublicKey.Retired), _legacy.Value, DateTime.UtcNow);
+                    current = ActivationCodeCodec.Validate(raw, new[] { ProductionKey }.Concat(SELVOBEX.POS.Licensing.PublicKey.Retired), _legacy.Value, DateTime.UtcNow);
                 if (attempt == ".pending" && current.Status != LicenseStatus.Valid) continue;
                 // An expired licence still inside the grace window is reported as
                 // SubscriptionDegraded rather than Expired. For example, a licence expiring at

@@ -16,7 +16,7 @@ public static class EmployeeAccountPolicy
 	public const string CashOpeningReference = "EmployeeCashOpening";
 }
 
-/// <summary>The kind of an account: cash, bank, card, customer, supplier, expense, or other.</summary>
+/// <summary>The kind of an account: cash, bank, card, customer, supplier, expense, other, equity, asset or wallet.</summary>
 public enum AccountType
 {
 	Cash = 0,
@@ -26,6 +26,25 @@ public enum AccountType
 	Supplier = 4,
 	Expense = 5,
 	Other = 6,
+	/// <summary>Owner's equity: opening-balance equity, capital and owner drawings.</summary>
+	Equity = 7,
+	/// <summary>Other assets, such as installment-provider receivables.</summary>
+	Asset = 8,
+	/// <summary>An e-wallet account that receives and pays money like a bank.</summary>
+	Wallet = 9,
+}
+
+/// <summary>
+/// Account kinds by the names some services use; each is an AccountType value (installment
+/// receivables are Asset accounts).
+/// </summary>
+public static class FinancialAccountType
+{
+	public const AccountType Cash = AccountType.Cash;
+	public const AccountType Bank = AccountType.Bank;
+	public const AccountType Card = AccountType.Card;
+	public const AccountType Wallet = AccountType.Wallet;
+	public const AccountType InstallmentsReceivable = AccountType.Asset;
 }
 
 /// <summary>The nature of a financial entry: opening balances, vouchers, and transfers.</summary>

@@ -21,6 +21,7 @@ public enum PaymentMethod
 	Transfer = 2,
 	Credit = 3,
 	Installment = 4,
+	Wallet = 5,
 }
 
 /// <summary>Current state of a sales invoice's own lifecycle.</summary>

@@ -10,4 +10,6 @@ public enum CashShiftStatus
 {
 	Open = 0,
 	Closed = 1,
+	/// Closed by reconciliation after its user or device was gone, not by the cashier.
+	OrphanReconciled = 2,
 }

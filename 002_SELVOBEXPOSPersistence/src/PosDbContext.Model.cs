@@ -1,0 +1,414 @@
+/*
+ * Builds the model of the point-of-sale context and holds the save steps the save overrides name
+ * but no other piece defines. OnModelCreating applies the column lengths, precisions, keys,
+ * indexes and restrict-delete links of the core tables (as recorded by the migrations' target
+ * model), then every Configure* group of the other pieces. HasWarehousePostings tells the save
+ * whether stock postings are pending; PreparePerpetualInventory books the value change of posted
+ * stock on the system stock accounts while perpetual inventory is on; EnforceFinancialControls
+ * refuses any change dated inside a closed accounting period.
+ */
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
+using SELVOBEX.POS.Domain.Auditing;
+using SELVOBEX.POS.Domain.Catalog;
+using SELVOBEX.POS.Domain.Common;
+using SELVOBEX.POS.Domain.Finance;
+using SELVOBEX.POS.Domain.Identity;
+using SELVOBEX.POS.Domain.Inventory;
+using SELVOBEX.POS.Domain.Partners;
+using SELVOBEX.POS.Domain.Purchases;
+using SELVOBEX.POS.Domain.Sales;
+using SELVOBEX.POS.Domain.Settings;
+using SELVOBEX.POS.Domain.Shifts;
+
+namespace SELVOBEX.POS.Persistence;
+
+public sealed partial class PosDbContext
+{
+    protected override void OnModelCreating(ModelBuilder model)
+    {
+        base.OnModelCreating(model);
+        ConfigureCore(model);
+        ConfigurePartner<Customer>(model);
+        ConfigurePartner<Supplier>(model);
+        ConfigureUnitOptions(model);
+        ConfigureInventoryCosts(model);
+        ConfigureEmployeeAccounts(model);
+        ConfigureFinanceSetup(model);
+        ConfigureFinancialControls(model);
+        ConfigureFitments(model);
+        ConfigureInstallments(model);
+        ConfigureProductPriceChanges(model);
+        ConfigureProductBarcodes(model);
+        ConfigureProductModels(model);
+        ConfigureRemoteCatalog(model);
+        ConfigureRepairs(model);
+        ConfigureWorkstations(model);
+        // Links found by convention would cascade; every stored document must outlive a deleted
+        // parent row, so they restrict like the configured ones (the cost history keeps its
+        // explicit cascade).
+        foreach (var key in model.Model.GetEntityTypes().SelectMany(x => x.GetForeignKeys()))
+            if (key.DeleteBehavior == DeleteBehavior.Cascade && key.DeclaringEntityType.ClrType != typeof(InventoryCostEvent))
+                key.DeleteBehavior = DeleteBehavior.Restrict;
+    }
+
+    /// <summary>Additional sale units; matches the table made by ProductAdditionalUnits.</summary>
+    private static void ConfigureUnitOptions(ModelBuilder model) =>
+        model.Entity<ProductUnitOption>(e =>
+        {
+            e.Property(x => x.BaseFactor).HasPrecision(28, 12);
+            e.Property(x => x.SalePrice).HasPrecision(18, 4);
+            e.Property(x => x.Barcode).UseCollation("NOCASE");
+            e.HasIndex(x => x.Barcode).IsUnique().HasFilter("Barcode IS NOT NULL AND Barcode <> ''");
+            e.HasIndex(x => new { x.ProductId, x.UnitId }).IsUnique();
+            e.HasOne<Product>().WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne<Unit>().WithMany().HasForeignKey(x => x.UnitId).OnDelete(DeleteBehavior.Restrict);
+        });
+
+    private static void ConfigureCore(ModelBuilder model)
+    {
+        model.Entity<AuditLog>(e =>
+        {
+            e.HasIndex(x => x.CreatedAtUtc);
+            e.HasIndex(x => new { x.EntityName, x.EntityId });
+        });
+        model.Entity<Category>(e =>
+        {
+            e.Property(x => x.NameAr).HasMaxLength(150);
+            e.HasIndex(x => x.NameAr).IsUnique();
+        });
+        model.Entity<Product>(e =>
+        {
+            e.Property(x => x.Barcode).HasMaxLength(64);
+            e.Property(x => x.Cost).HasPrecision(18, 4);
+            e.Property(x => x.CurrentQuantity).HasPrecision(18, 4);
+            e.Property(x => x.NameAr).HasMaxLength(250);
+            e.Property(x => x.ProductNumber).HasMaxLength(20);
+            e.Property(x => x.PurchasePrice).HasPrecision(18, 4);
+            e.Property(x => x.ReorderLevel).HasPrecision(18, 4);
+            e.Property(x => x.SalePrice).HasPrecision(18, 4);
+            e.Property(x => x.Sku).HasMaxLength(64);
+            e.HasIndex(x => x.Barcode).IsUnique().HasFilter("Barcode IS NOT NULL");
+            e.HasIndex(x => x.CategoryId);
+            e.HasIndex(x => x.NameAr);
+            e.HasIndex(x => x.ProductNumber).IsUnique();
+            e.HasIndex(x => x.Sku).IsUnique().HasFilter("Sku IS NOT NULL");
+            e.HasIndex(x => x.UnitId);
+            e.HasOne(x => x.Category).WithMany(x => x.Products).HasForeignKey(x => x.CategoryId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne(x => x.Unit).WithMany(x => x.Products).HasForeignKey(x => x.UnitId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<ProductModifier>(e =>
+        {
+            e.Property(x => x.Price).HasPrecision(18, 4);
+            e.HasIndex(x => new { x.ProductId, x.IsActive });
+            e.HasOne(x => x.Product).WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<Promotion>(e =>
+        {
+            e.Property(x => x.Value).HasPrecision(18, 4);
+            e.HasIndex(x => new { x.StartsUtc, x.EndsUtc, x.IsActive });
+        });
+        model.Entity<Unit>(e =>
+        {
+            e.Property(x => x.NameAr).HasMaxLength(80);
+            e.Property(x => x.Symbol).HasMaxLength(20);
+            e.HasIndex(x => x.NameAr).IsUnique();
+        });
+        model.Entity<DocumentSequence>(e =>
+        {
+            e.HasKey(x => x.Name);
+            e.Property(x => x.Name).HasMaxLength(50);
+        });
+        model.Entity<AccountEntry>(e =>
+        {
+            e.Property(x => x.Amount).HasPrecision(18, 4);
+            e.Property(x => x.BalanceAfter).HasPrecision(18, 4);
+            e.Property(x => x.BalanceBefore).HasPrecision(18, 4);
+            e.HasIndex(x => new { x.AccountId, x.EntryDateUtc });
+            e.HasOne(x => x.Account).WithMany().HasForeignKey(x => x.AccountId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<AccountTransfer>(e =>
+        {
+            e.Property(x => x.Amount).HasPrecision(18, 4);
+            e.HasIndex(x => x.FromAccountId);
+            e.HasIndex(x => x.Number).IsUnique();
+            e.HasIndex(x => x.ToAccountId);
+            e.HasIndex(x => x.TransferDateUtc);
+            e.HasOne(x => x.FromAccount).WithMany().HasForeignKey(x => x.FromAccountId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne(x => x.ToAccount).WithMany().HasForeignKey(x => x.ToAccountId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<DocumentRevision>(e =>
+        {
+        });
+        model.Entity<FinancialAccount>(e =>
+        {
+            e.Property(x => x.Balance).HasPrecision(18, 4);
+            e.Property(x => x.Name).HasMaxLength(150);
+            e.Property(x => x.Number).HasMaxLength(30);
+            e.HasIndex(x => x.Name);
+            e.HasIndex(x => x.Number).IsUnique();
+        });
+        model.Entity<Voucher>(e =>
+        {
+            e.Property(x => x.Amount).HasPrecision(18, 4);
+            e.HasIndex(x => x.AccountId);
+            e.HasIndex(x => x.CounterAccountId);
+            e.HasIndex(x => x.CustomerId);
+            e.HasIndex(x => x.Number).IsUnique();
+            e.HasIndex(x => x.SupplierId);
+            e.HasIndex(x => x.VoucherDateUtc);
+            e.HasOne(x => x.Account).WithMany().HasForeignKey(x => x.AccountId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne(x => x.CounterAccount).WithMany().HasForeignKey(x => x.CounterAccountId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne(x => x.Customer).WithMany().HasForeignKey(x => x.CustomerId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne(x => x.Supplier).WithMany().HasForeignKey(x => x.SupplierId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<Permission>(e =>
+        {
+            e.Property(x => x.Code).HasMaxLength(100);
+            e.Property(x => x.Module).HasMaxLength(64);
+            e.HasIndex(x => x.Code).IsUnique();
+        });
+        model.Entity<Role>(e =>
+        {
+            e.Property(x => x.DisplayNameAr).HasMaxLength(100);
+            e.Property(x => x.Name).HasMaxLength(64);
+            e.HasIndex(x => x.Name).IsUnique();
+        });
+        model.Entity<RolePermission>(e =>
+        {
+            e.HasKey(x => new { x.RoleId, x.PermissionId });
+            e.HasIndex(x => x.PermissionId);
+            e.HasOne(x => x.Permission).WithMany(x => x.RolePermissions).HasForeignKey(x => x.PermissionId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne(x => x.Role).WithMany(x => x.RolePermissions).HasForeignKey(x => x.RoleId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<User>(e =>
+        {
+            e.Property(x => x.DisplayName).HasMaxLength(150);
+            e.Property(x => x.UserName).HasMaxLength(64);
+            e.HasIndex(x => x.UserName).IsUnique();
+        });
+        model.Entity<UserRole>(e =>
+        {
+            e.HasKey(x => new { x.UserId, x.RoleId });
+            e.HasIndex(x => x.RoleId);
+            e.HasOne(x => x.Role).WithMany(x => x.UserRoles).HasForeignKey(x => x.RoleId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne(x => x.User).WithMany(x => x.UserRoles).HasForeignKey(x => x.UserId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<InventoryMovement>(e =>
+        {
+            e.Property(x => x.BalanceAfter).HasPrecision(18, 4);
+            e.Property(x => x.BalanceBefore).HasPrecision(18, 4);
+            e.Property(x => x.QuantityChange).HasPrecision(18, 4);
+            e.HasIndex(x => new { x.ProductId, x.MovementDateUtc });
+            e.HasIndex(x => new { x.ReferenceType, x.ReferenceId });
+            e.HasOne(x => x.Product).WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<Customer>(e =>
+        {
+            e.Property(x => x.CreditLimit).HasPrecision(18, 4);
+            e.Property(x => x.CurrentBalance).HasPrecision(18, 4);
+            e.Property(x => x.Name).HasMaxLength(200);
+            e.Property(x => x.Number).HasMaxLength(20);
+            e.Property(x => x.OpeningBalance).HasPrecision(18, 4);
+            e.HasIndex(x => x.Mobile);
+            e.HasIndex(x => x.Name);
+            e.HasIndex(x => x.Number).IsUnique();
+        });
+        model.Entity<LoyaltyEntry>(e =>
+        {
+            e.HasIndex(x => new { x.CustomerId, x.CreatedAtUtc });
+            e.HasIndex(x => new { x.ReferenceId, x.Kind }).IsUnique();
+            e.HasOne(x => x.Customer).WithMany().HasForeignKey(x => x.CustomerId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<Supplier>(e =>
+        {
+            e.Property(x => x.CurrentBalance).HasPrecision(18, 4);
+            e.Property(x => x.Name).HasMaxLength(200);
+            e.Property(x => x.Number).HasMaxLength(20);
+            e.Property(x => x.OpeningBalance).HasPrecision(18, 4);
+            e.HasIndex(x => x.Mobile);
+            e.HasIndex(x => x.Name);
+            e.HasIndex(x => x.Number).IsUnique();
+        });
+        model.Entity<PurchaseInvoice>(e =>
+        {
+            e.Property(x => x.DiscountTotal).HasPrecision(18, 4);
+            e.Property(x => x.DueTotal).HasPrecision(18, 4);
+            e.Property(x => x.GrandTotal).HasPrecision(18, 4);
+            e.Property(x => x.PaidTotal).HasPrecision(18, 4);
+            e.Property(x => x.Subtotal).HasPrecision(18, 4);
+            e.Property(x => x.TaxTotal).HasPrecision(18, 4);
+            e.HasIndex(x => x.InvoiceDateUtc);
+            e.HasIndex(x => x.InvoiceNumber).IsUnique();
+            e.HasIndex(x => x.SupplierId);
+            e.HasOne(x => x.Supplier).WithMany().HasForeignKey(x => x.SupplierId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<PurchaseInvoiceLine>(e =>
+        {
+            e.Property(x => x.DiscountAmount).HasPrecision(18, 4);
+            e.Property(x => x.LineTotal).HasPrecision(18, 4);
+            e.Property(x => x.Quantity).HasPrecision(18, 4);
+            e.Property(x => x.TaxAmount).HasPrecision(18, 4);
+            e.Property(x => x.TaxRate).HasPrecision(18, 4);
+            e.Property(x => x.UnitPrice).HasPrecision(18, 4);
+            e.HasIndex(x => x.ProductId);
+            e.HasIndex(x => x.PurchaseInvoiceId);
+            e.HasOne(x => x.Product).WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne(x => x.PurchaseInvoice).WithMany(x => x.Lines).HasForeignKey(x => x.PurchaseInvoiceId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<FiscalAlert>(e =>
+        {
+            e.HasKey(x => x.Key);
+            e.Property(x => x.Key).HasMaxLength(200);
+            e.HasIndex(x => x.ResolvedAtUtc);
+        });
+        model.Entity<FiscalCorrection>(e =>
+        {
+            e.HasIndex(x => x.RejectedDocumentId).IsUnique();
+            e.HasIndex(x => x.ReplacementDocumentId).IsUnique();
+            e.HasIndex(x => new { x.RootDocumentId, x.Attempt }).IsUnique();
+        });
+        model.Entity<FiscalDocument>(e =>
+        {
+            e.HasIndex(x => x.ReplacesDocumentId).IsUnique().HasFilter("\"ReplacesDocumentId\" IS NOT NULL");
+            e.HasIndex(x => x.SalesCreditNoteId).IsUnique().HasFilter("\"SalesCreditNoteId\" IS NOT NULL AND \"ReplacesDocumentId\" IS NULL");
+            e.HasIndex(x => x.SalesDebitNoteId).IsUnique().HasFilter("\"SalesDebitNoteId\" IS NOT NULL AND \"ReplacesDocumentId\" IS NULL");
+            e.HasIndex(x => x.SalesInvoiceId).IsUnique().HasFilter("\"SalesCreditNoteId\" IS NULL AND \"SalesDebitNoteId\" IS NULL AND \"ReplacesDocumentId\" IS NULL");
+            e.HasIndex(x => x.Uuid).IsUnique();
+            e.HasIndex(x => new { x.EgsId, x.InvoiceCounter }).IsUnique();
+            e.HasIndex(x => new { x.State, x.NextAttemptUtc });
+            e.HasOne(x => x.SalesInvoice).WithMany().HasForeignKey(x => x.SalesInvoiceId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<FiscalSubmissionAttempt>(e =>
+        {
+            e.HasIndex(x => x.FiscalDocumentId);
+            e.HasOne(x => x.FiscalDocument).WithMany().HasForeignKey(x => x.FiscalDocumentId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<FiscalUnitTransition>(e =>
+        {
+            e.HasIndex(x => x.FromUnitId).IsUnique();
+            e.HasIndex(x => x.ToUnitId).IsUnique();
+        });
+        model.Entity<PurchaseRequest>(e =>
+        {
+            e.Property(x => x.DiscountTotal).HasPrecision(18, 2);
+            e.Property(x => x.GrandTotal).HasPrecision(18, 2);
+            e.Property(x => x.Subtotal).HasPrecision(18, 2);
+            e.Property(x => x.TaxTotal).HasPrecision(18, 2);
+            e.HasIndex(x => x.Number).IsUnique();
+            e.HasIndex(x => x.Status);
+        });
+        model.Entity<SalesCreditNote>(e =>
+        {
+            e.Property(x => x.GrandTotal).HasPrecision(18, 4);
+            e.Property(x => x.NetTotal).HasPrecision(18, 4);
+            e.Property(x => x.TaxTotal).HasPrecision(18, 4);
+            e.HasIndex(x => x.Number).IsUnique();
+            e.HasIndex(x => x.SalesInvoiceId);
+            e.HasIndex(x => x.SourceDebitNoteId).IsUnique().HasFilter("\"SourceDebitNoteId\" IS NOT NULL");
+            e.HasOne(x => x.SalesInvoice).WithMany().HasForeignKey(x => x.SalesInvoiceId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<SalesCreditNoteLine>(e =>
+        {
+            e.Property(x => x.NetAmount).HasPrecision(18, 4);
+            e.Property(x => x.Quantity).HasPrecision(18, 4);
+            e.Property(x => x.TaxAmount).HasPrecision(18, 4);
+            e.HasIndex(x => x.CreditNoteId);
+            e.HasIndex(x => x.SourceLineId);
+            e.HasOne(x => x.CreditNote).WithMany(x => x.Lines).HasForeignKey(x => x.CreditNoteId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<SalesDebitNote>(e =>
+        {
+            e.Property(x => x.DueTotal).HasPrecision(18, 4);
+            e.Property(x => x.GrandTotal).HasPrecision(18, 4);
+            e.Property(x => x.NetTotal).HasPrecision(18, 4);
+            e.Property(x => x.PaidTotal).HasPrecision(18, 4);
+            e.Property(x => x.TaxTotal).HasPrecision(18, 4);
+            e.HasIndex(x => x.Number).IsUnique();
+            e.HasIndex(x => x.SalesInvoiceId);
+            e.HasOne(x => x.SalesInvoice).WithMany().HasForeignKey(x => x.SalesInvoiceId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<SalesInvoice>(e =>
+        {
+            e.Property(x => x.DiscountTotal).HasPrecision(18, 4);
+            e.Property(x => x.DueTotal).HasPrecision(18, 4);
+            e.Property(x => x.GrandTotal).HasPrecision(18, 4);
+            e.Property(x => x.InvoiceNumber).HasMaxLength(30);
+            e.Property(x => x.PaidTotal).HasPrecision(18, 4);
+            e.Property(x => x.Subtotal).HasPrecision(18, 4);
+            e.Property(x => x.TaxTotal).HasPrecision(18, 4);
+            e.HasIndex(x => x.CustomerId);
+            e.HasIndex(x => x.InvoiceDateUtc);
+            e.HasIndex(x => x.InvoiceNumber).IsUnique();
+            e.HasOne(x => x.Customer).WithMany().HasForeignKey(x => x.CustomerId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<SalesInvoiceLine>(e =>
+        {
+            e.Property(x => x.DiscountAmount).HasPrecision(18, 4);
+            e.Property(x => x.LineTotal).HasPrecision(18, 4);
+            e.Property(x => x.Quantity).HasPrecision(18, 4);
+            e.Property(x => x.TaxAmount).HasPrecision(18, 4);
+            e.Property(x => x.TaxRate).HasPrecision(18, 4);
+            e.Property(x => x.UnitCost).HasPrecision(18, 4);
+            e.Property(x => x.UnitPrice).HasPrecision(18, 4);
+            e.HasIndex(x => x.ProductId);
+            e.HasIndex(x => x.SalesInvoiceId);
+            e.HasOne(x => x.Product).WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne(x => x.SalesInvoice).WithMany(x => x.Lines).HasForeignKey(x => x.SalesInvoiceId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<SalesPayment>(e =>
+        {
+            e.Property(x => x.Amount).HasPrecision(18, 4);
+            e.HasIndex(x => x.SalesInvoiceId);
+            e.HasOne(x => x.SalesInvoice).WithMany(x => x.Payments).HasForeignKey(x => x.SalesInvoiceId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<SalesQuote>(e =>
+        {
+            e.Property(x => x.DiscountTotal).HasPrecision(18, 2);
+            e.Property(x => x.GrandTotal).HasPrecision(18, 2);
+            e.Property(x => x.Subtotal).HasPrecision(18, 2);
+            e.Property(x => x.TaxTotal).HasPrecision(18, 2);
+            e.HasIndex(x => x.Number).IsUnique();
+            e.HasIndex(x => x.Status);
+        });
+        model.Entity<AppSetting>(e =>
+        {
+            e.Property(x => x.Key).HasMaxLength(100);
+            e.HasIndex(x => x.Key).IsUnique();
+        });
+        model.Entity<DeviceSetting>(e =>
+        {
+            e.HasIndex(x => x.DeviceId).IsUnique();
+        });
+        model.Entity<KeyboardShortcut>(e =>
+        {
+            e.Property(x => x.ActionCode).HasMaxLength(100);
+            e.Property(x => x.Gesture).HasMaxLength(50);
+            e.Property(x => x.Scope).HasMaxLength(50);
+            e.HasIndex(x => x.ActionCode).IsUnique();
+        });
+        model.Entity<CashShift>(e =>
+        {
+            e.Property(x => x.ActualCard).HasPrecision(18, 4);
+            e.Property(x => x.ActualCash).HasPrecision(18, 4);
+            e.Property(x => x.ActualTransfer).HasPrecision(18, 4);
+            e.Property(x => x.CardDifference).HasPrecision(18, 4);
+            e.Property(x => x.CardSales).HasPrecision(18, 4);
+            e.Property(x => x.CashPurchases).HasPrecision(18, 4);
+            e.Property(x => x.CashSales).HasPrecision(18, 4);
+            e.Property(x => x.Difference).HasPrecision(18, 4);
+            e.Property(x => x.ExpectedCard).HasPrecision(18, 4);
+            e.Property(x => x.ExpectedCash).HasPrecision(18, 4);
+            e.Property(x => x.ExpectedTransfer).HasPrecision(18, 4);
+            e.Property(x => x.Expenses).HasPrecision(18, 4);
+            e.Property(x => x.OpeningCash).HasPrecision(18, 4);
+            e.Property(x => x.Payments).HasPrecision(18, 4);
+            e.Property(x => x.Receipts).HasPrecision(18, 4);
+            e.Property(x => x.TransferDifference).HasPrecision(18, 4);
+            e.Property(x => x.TransferSales).HasPrecision(18, 4);
+            e.HasIndex(x => x.Number).IsUnique();
+            e.HasIndex(x => x.OpenedAtUtc);
+            e.HasIndex(x => new { x.UserId, x.Status });
+        });
+    }
+}

@@ -1,0 +1,127 @@
+/*
+ * The catalogue of permission codes: each code with its Arabic display name, the constants the
+ * services check, and the codes that stay opt-in even for the Administrator role (they change how
+ * money, stock or history behave, so an administrator grants them knowingly).
+ */
+namespace SELVOBEX.POS.Domain.Identity;
+
+public static class PermissionCodes
+{
+    public const string SalesCreate = "sales.create";
+    public const string SalesHistoryView = "sales.history.view";
+    public const string UsersManage = "users.manage";
+    public const string InstallmentsSell = "installments.sell";
+
+    /// Code → Arabic display name, in the order the permission screens list them.
+    public static readonly IReadOnlyDictionary<string, string> All = new Dictionary<string, string>
+    {
+        ["dashboard.balances"] = "عرض الأرصدة في لوحة التحكم",
+        ["pos.searchVisibility"] = "إظهار بحث الأصناف في نقطة البيع",
+        [SalesCreate] = "إنشاء فاتورة بيع",
+        ["sales.edit"] = "تعديل فاتورة بيع",
+        ["sales.delete"] = "حذف فاتورة بيع",
+        ["sales.manage"] = "إدارة المبيعات",
+        ["sales.return"] = "مرتجع مبيعات",
+        ["sales.credit"] = "إشعار دائن للمبيعات",
+        ["sales.debit"] = "إشعار مدين للمبيعات",
+        ["sales.discount"] = "منح خصم",
+        ["sales.changePrice"] = "تغيير سعر البيع",
+        ["sales.quickPay"] = "الدفع السريع",
+        ["sales.orderType"] = "اختيار نوع الطلب",
+        ["sales.diningLabel"] = "تسمية الطاولة",
+        ["sales.assignEmployee"] = "نسبة البيع إلى موظف",
+        ["sales.exchangeVariant"] = "استبدال المقاس أو اللون",
+        ["sales.outOfStock"] = "البيع بدون رصيد",
+        ["sales.recordEarlier"] = "تسجيل بيع بتاريخ سابق",
+        ["sales.screenLayout"] = "تخصيص شاشة البيع",
+        ["sales.showLastPurchase"] = "عرض آخر سعر شراء عند البيع",
+        [SalesHistoryView] = "عرض سجل المبيعات",
+        ["sales.quotes.create"] = "إنشاء عرض سعر",
+        ["sales.quotes.view"] = "عرض عروض الأسعار",
+        ["sales.serial.use"] = "بيع الأرقام التسلسلية",
+        ["purchases.view"] = "عرض المشتريات",
+        ["purchases.manage"] = "إدارة المشتريات",
+        ["purchases.edit"] = "تعديل فاتورة شراء",
+        ["purchases.delete"] = "حذف فاتورة شراء",
+        ["purchases.return"] = "مرتجع مشتريات",
+        ["purchases.credit"] = "الشراء الآجل",
+        ["products.view"] = "عرض الأصناف",
+        ["products.create"] = "إضافة صنف",
+        ["products.edit"] = "تعديل صنف",
+        ["products.manage"] = "إدارة الأصناف",
+        ["products.adjustStock"] = "تسوية المخزون",
+        ["products.adjustStockCost"] = "تسوية تكلفة المخزون",
+        ["products.movement.view"] = "عرض حركة الصنف",
+        ["products.purchasePrice.view"] = "عرض سعر الشراء",
+        ["products.barcodeGenerate"] = "توليد الباركود",
+        ["products.barcode.importPurchase"] = "طباعة باركود من فاتورة شراء",
+        ["products.serial.view"] = "عرض الأرقام التسلسلية",
+        ["products.serial.manage"] = "إدارة الأرقام التسلسلية",
+        ["categories.manage"] = "إدارة الأقسام",
+        ["customers.manage"] = "إدارة العملاء",
+        ["suppliers.manage"] = "إدارة الموردين",
+        ["vouchers.view"] = "عرض السندات",
+        ["vouchers.create"] = "إنشاء سند",
+        ["vouchers.edit"] = "تعديل سند",
+        ["vouchers.manage"] = "إدارة السندات",
+        ["vouchers.receipt.create"] = "سند قبض",
+        ["vouchers.payment.create"] = "سند صرف",
+        ["vouchers.expense.create"] = "سند مصروف",
+        ["vouchers.reverse"] = "عكس سند",
+        ["vouchers.correctClosing"] = "تصحيح سند بعد إقفال الوردية",
+        ["financial.editVoucher"] = "تعديل السندات المالية",
+        ["financial.editTransfer"] = "تعديل التحويلات المالية",
+        ["transfers.create"] = "تحويل بين الحسابات",
+        ["transfers.edit"] = "تعديل تحويل",
+        ["accounts.manage"] = "إدارة الحسابات المالية",
+        ["accounts.opening.manage"] = "إدارة الأرصدة الافتتاحية",
+        ["accounts.employee.manage"] = "إدارة حسابات الموظفين",
+        ["accounts.additional.use"] = "استخدام الخزنة الإضافية",
+        ["finance.aging.view"] = "عرض أعمار الذمم",
+        ["finance.aging.read"] = "قراءة أعمار الذمم",
+        ["finance.aging.manage"] = "إدارة آجال الفواتير",
+        ["finance.bank.view"] = "عرض كشوف البنك",
+        ["finance.bank.read"] = "قراءة كشوف البنك",
+        ["finance.bank.reconcile"] = "التسوية البنكية",
+        ["finance.bank.reopen"] = "إعادة فتح تسوية بنكية",
+        ["finance.period.view"] = "عرض الفترات المحاسبية",
+        ["finance.period.close"] = "إقفال فترة",
+        ["finance.period.reopen"] = "إعادة فتح فترة",
+        ["finance.cardFees.enable"] = "تفعيل رسوم البطاقات",
+        ["finance.cardFees.rate"] = "تعديل نسبة رسوم البطاقات",
+        ["finance.ownerDraw.create"] = "مسحوبات المالك",
+        ["installments.sale"] = "عرض مبيعات التقسيط",
+        [InstallmentsSell] = "البيع بالتقسيط",
+        ["installments.settle"] = "تسوية مزود التقسيط",
+        ["installments.refund"] = "مرتجع التقسيط",
+        ["installments.manage"] = "إدارة مزودي التقسيط",
+        ["shifts.manage"] = "إدارة الورديات",
+        ["shifts.closingBalances"] = "عرض أرصدة الإقفال",
+        ["reports.view"] = "عرض التقارير",
+        ["reports.profit"] = "تقارير الأرباح",
+        ["reports.operations.timeline"] = "سجل العمليات",
+        ["repairs.receive"] = "استلام أجهزة الصيانة",
+        ["repairs.work"] = "تنفيذ الصيانة",
+        ["repairs.technicians.manage"] = "إدارة الفنيين",
+        ["repairs.policy.manage"] = "إعدادات الصيانة",
+        ["repairs.reports.view"] = "تقارير الصيانة",
+        ["reminders.manage"] = "إدارة التذكيرات",
+        ["reminders.supervise"] = "تذكيرات الموظفين",
+        [UsersManage] = "إدارة المستخدمين",
+        ["roles.manage"] = "إدارة الأدوار والصلاحيات",
+        ["settings.manage"] = "إدارة الإعدادات",
+        ["backup.importData"] = "استيراد البيانات",
+        ["cashiers.connection.manage"] = "إدارة ربط الكاشيرات",
+        ["web.access"] = "الدخول إلى لوحة الويب",
+        ["web.manage"] = "إدارة لوحة الويب",
+        ["web.productsAdd"] = "إضافة أصناف من الويب",
+        ["web.stockAdjust"] = "تسوية المخزون من الويب",
+    };
+
+    /// Codes the Administrator role holds only when granted explicitly.
+    public static readonly IReadOnlySet<string> ExplicitOptIns = new HashSet<string>(StringComparer.Ordinal)
+    {
+        "sales.outOfStock", "sales.recordEarlier", "vouchers.correctClosing", "accounts.additional.use",
+        "shifts.closingBalances", "reminders.supervise", "finance.ownerDraw.create",
+    };
+}
