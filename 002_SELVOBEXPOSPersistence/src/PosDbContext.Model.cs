@@ -32,6 +32,7 @@ public sealed partial class PosDbContext
         ConfigurePartner<Customer>(model);
         ConfigurePartner<Supplier>(model);
         ConfigureUnitOptions(model);
+        ConfigureWarehouses(model);
         ConfigureInventoryCosts(model);
         ConfigureEmployeeAccounts(model);
         ConfigureFinanceSetup(model);
@@ -52,6 +53,83 @@ public sealed partial class PosDbContext
                 key.DeleteBehavior = DeleteBehavior.Restrict;
     }
 
+    public DbSet<WarrantyTemplate> WarrantyTemplates => Set<WarrantyTemplate>();
+    public DbSet<ProductWarrantyOption> ProductWarrantyOptions => Set<ProductWarrantyOption>();
+    public DbSet<WarrantyGrant> WarrantyGrants => Set<WarrantyGrant>();
+    public DbSet<SupervisorApproval> SupervisorApprovals => Set<SupervisorApproval>();
+    public DbSet<StockExpiryBatch> StockExpiryBatches => Set<StockExpiryBatch>();
+    public DbSet<TableOrder> TableOrders => Set<TableOrder>();
+
+    /// <summary>
+    /// True when the save adds inventory movements, adds products, or changes a product's
+    /// quantity: the cases PrepareWarehousePostings turns into warehouse postings.
+    /// </summary>
+    private bool HasWarehousePostings()
+    {
+        ChangeTracker.DetectChanges();
+        return ChangeTracker.Entries<InventoryMovement>().Any(x => x.State == EntityState.Added)
+            || ChangeTracker.Entries<Product>().Any(x => x.State == EntityState.Added
+                || (x.State == EntityState.Modified && x.Property(p => p.CurrentQuantity).IsModified));
+    }
+
+    /// <summary>
+    /// While perpetual inventory is on, each product moved in this save books the change of its
+    /// stock value (quantity × cost, before and after) on the inventory account, against the
+    /// account its movements' cause names. Purchases have no counter-account here: the purchase
+    /// posting carries the other side. For example, selling 2 of an item costing 5 posts -10 to
+    /// inventory and +10 to cost of sales.
+    /// </summary>
+    private void PreparePerpetualInventory()
+    {
+        if (Initializing) return;
+        var movements = ChangeTracker.Entries<InventoryMovement>().Where(x => x.State == EntityState.Added)
+            .Select(x => x.Entity).ToArray();
+        if (movements.Length == 0 || !PerpetualInventory.IsActive(this)) return;
+        var now = DateTime.UtcNow;
+        foreach (var group in movements.GroupBy(x => x.ProductId))
+        {
+            var product = Products.Local.SingleOrDefault(x => x.Id == group.Key) ?? Products.Single(x => x.Id == group.Key);
+            var entry = Entry(product);
+            var created = entry.State == EntityState.Added;
+            var before = PerpetualInventory.Value(
+                created ? 0m : entry.OriginalValues.GetValue<decimal>(nameof(Product.CurrentQuantity)),
+                created ? 0m : entry.OriginalValues.GetValue<decimal>(nameof(Product.Cost)));
+            var delta = PerpetualInventory.Value(product.CurrentQuantity, product.Cost) - before;
+            if (delta == 0m) continue;
+            // Movements of one cause book against that cause; a mix counts as differences.
+            var causes = group.Select(CauseFor).Distinct().ToArray();
+            var cause = causes.Length == 1 ? causes[0] : StockCause.Differences;
+            var actor = group.First().CreatedById;
+            var inventory = PerpetualInventory.Account(this, PerpetualInventory.InventoryAccountId, actor);
+            PerpetualInventory.Post(this, inventory, delta, group.First().Id, DescriptionFor(cause), actor, now);
+            var counterpart = CounterpartFor(cause);
+            if (counterpart != Guid.Empty)
+                PerpetualInventory.Post(this, PerpetualInventory.Account(this, counterpart, actor), -delta,
+                    group.First().Id, DescriptionFor(cause), actor, now);
+        }
+    }
+
+    /// <summary>
+    /// Refuses the save when any added, changed or deleted financial row (or the document a line
+    /// belongs to) is dated inside a closed accounting period: a Close event with no Reopen event
+    /// pointing at it, covering StartUtc up to but not including EndUtc.
+    /// </summary>
+    private void EnforceFinancialControls()
+    {
+        if (Initializing) return;
+        var changed = ChangeTracker.Entries()
+            .Where(x => x.State is EntityState.Added or EntityState.Modified or EntityState.Deleted).ToArray();
+        if (changed.Length == 0) return;
+        var closed = AccountingPeriodEvents.AsNoTracking()
+            .Where(c => c.Action == "Close" && !AccountingPeriodEvents.Any(r => r.ReopensId == c.Id))
+            .Select(c => new { c.StartUtc, c.EndUtc }).ToArray();
+        if (closed.Length == 0) return;
+        foreach (var entry in changed)
+            foreach (var date in FinancialDates(entry))
+                if (closed.Any(c => date >= c.StartUtc && date < c.EndUtc))
+                    throw new InvalidOperationException("الفترة المحاسبية مقفلة / Accounting period is closed");
+    }
+
     /// <summary>Additional sale units; matches the table made by ProductAdditionalUnits.</summary>
     private static void ConfigureUnitOptions(ModelBuilder model) =>
         model.Entity<ProductUnitOption>(e =>
@@ -64,6 +142,56 @@ public sealed partial class PosDbContext
             e.HasOne<Product>().WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
             e.HasOne<Unit>().WithMany().HasForeignKey(x => x.UnitId).OnDelete(DeleteBehavior.Restrict);
         });
+
+    /// <summary>
+    /// Warehouse stock: one balance row per warehouse and product, movements that post each
+    /// inventory movement at most once, and numbered transfers with their lines.
+    /// </summary>
+    private static void ConfigureWarehouses(ModelBuilder model)
+    {
+        model.Entity<Warehouse>(e =>
+        {
+            e.Property(x => x.Code).HasMaxLength(20);
+            e.Property(x => x.NameAr).HasMaxLength(150);
+            e.Property(x => x.NameEn).HasMaxLength(150);
+            e.HasIndex(x => x.Code).IsUnique();
+        });
+        model.Entity<WarehouseBalance>(e =>
+        {
+            e.HasKey(x => new { x.WarehouseId, x.ProductId });
+            e.Property(x => x.Quantity).HasPrecision(18, 4);
+            e.HasIndex(x => x.ProductId);
+            e.HasOne<Warehouse>().WithMany().HasForeignKey(x => x.WarehouseId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne<Product>().WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<WarehouseMovement>(e =>
+        {
+            foreach (var name in new[] { nameof(WarehouseMovement.QuantityChange), nameof(WarehouseMovement.BalanceBefore), nameof(WarehouseMovement.BalanceAfter) })
+                e.Property<decimal>(name).HasPrecision(18, 4);
+            e.Property(x => x.ReferenceType).HasMaxLength(64);
+            e.HasIndex(x => new { x.WarehouseId, x.ProductId, x.CreatedAtUtc });
+            e.HasIndex(x => x.InventoryMovementId).IsUnique().HasFilter("InventoryMovementId IS NOT NULL");
+            e.HasIndex(x => x.TransferLineId);
+            e.HasOne<Warehouse>().WithMany().HasForeignKey(x => x.WarehouseId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne<Product>().WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<WarehouseTransfer>(e =>
+        {
+            e.Property(x => x.Number).HasMaxLength(40);
+            e.Property(x => x.Reason).HasMaxLength(500);
+            e.HasIndex(x => x.Number).IsUnique();
+            e.HasOne<Warehouse>().WithMany().HasForeignKey(x => x.FromWarehouseId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne<Warehouse>().WithMany().HasForeignKey(x => x.ToWarehouseId).OnDelete(DeleteBehavior.Restrict);
+        });
+        model.Entity<WarehouseTransferLine>(e =>
+        {
+            e.Property(x => x.Quantity).HasPrecision(18, 4);
+            e.Property(x => x.BaseQuantity).HasPrecision(18, 4);
+            e.HasIndex(x => new { x.TransferId, x.Position }).IsUnique();
+            e.HasOne(x => x.Transfer).WithMany(x => x.Lines).HasForeignKey(x => x.TransferId).OnDelete(DeleteBehavior.Restrict);
+            e.HasOne<Product>().WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
+        });
+    }
 
     private static void ConfigureCore(ModelBuilder model)
     {

@@ -94,7 +94,7 @@ public static class PerpetualInventory
     {
         [InventoryAccountId] = ("1301", "المخزون", AccountType.Asset),
         [CostOfSalesAccountId] = ("5301", "تكلفة البضاعة المباعة", AccountType.Expense),
-        [OpeningAccountId] = ("3101", "رصيد مخزون افتتاحي", AccountType.Asset),
+        [OpeningAccountId] = ("3101", "رصيد مخزون افتتاحي", AccountType.Equity),
         [DifferencesAccountId] = ("5302", "فروقات جرد وتسوية المخزون", AccountType.Expense),
     };
 

@@ -6,5 +6,5 @@ internal static partial class AndroidReceipt
 {
     private enum Align { Start, Center, End }
 
-    private enum Decoration { None, Box, Lines, Rule, Heavy, Double, Dashed }
+    private enum Decoration { None, Box, Lines, Rule, Heavy, Double, Dashed, Separator, DoubleBox, Top, Bottom, Band }
 }

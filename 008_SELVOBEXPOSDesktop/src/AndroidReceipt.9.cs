@@ -14,12 +14,26 @@ namespace SELVOBEX.POS.Desktop;
 
 internal static partial class AndroidReceipt
 {
-    private sealed partial record Row(string Text, double Size, bool Bold, Align Align,
-        Decoration Decoration, IReadOnlyList<Cell>? Cells = null, bool Shaded = false,
-        string? Qr = null, bool CellBorders = false, string? Key = null,
-        string? Image = null, double ImageWidth = 0, string? Role = null,
-        bool Inverted = false, int? Frame = null,
-        IReadOnlyList<Part>? Parts = null, bool Dotted = false);
+    private sealed partial record Row
+    {
+        public string Text { get; init; }
+        public double Size { get; init; }
+        public bool Bold { get; init; }
+        public Align Align { get; init; }
+        public Decoration Decoration { get; init; }
+        public IReadOnlyList<Cell>? Cells { get; init; }
+        public bool Shaded { get; init; }
+        public string? Qr { get; init; }
+        public bool CellBorders { get; init; }
+        public string? Key { get; init; }
+        public string? Image { get; init; }
+        public double ImageWidth { get; init; }
+        public string? Role { get; init; }
+        public bool Inverted { get; init; }
+        public int? Frame { get; init; }
+        public IReadOnlyList<Part>? Parts { get; init; }
+        public bool Dotted { get; init; }
+    }
 
     private sealed record Item(
         string Name,

@@ -92,7 +92,7 @@ internal static class AppUpdater
     /// an empty cart blocks. On a remote client the central cashier window never blocks, and a POS
     /// window blocks only while its current sale has lines.
     /// </summary>
-    internal static bool Busy(Window? caller) => Application.Current.Windows
+    internal static bool Busy(Window? caller) => System.Windows.Application.Current.Windows
         .Cast<Window>().Any(w => w.IsVisible && w is not MainWindow && w != caller && w is not UpdatePromptWindow
             && (CentralClientRuntime.IsRemote
                 ? w is not CentralCashierWindow && (w is not PosWindow pos || pos.CurrentSaleLines().Count != 0)
@@ -126,7 +126,7 @@ internal static class AppUpdater
         var script = $"Wait-Process -Id {pid} -ErrorAction SilentlyContinue; Start-Process -FilePath '{path}' -ArgumentList '/VERYSILENT','/SUPPRESSMSGBOXES','/NORESTART','/RELAUNCH=1' -Verb RunAs";
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("powershell.exe", "-NoProfile -WindowStyle Hidden -Command \"" + script + "\"") { UseShellExecute = false, CreateNoWindow = true });
         // Shutdown lets the waiting PowerShell process continue to the installer.
-        Application.Current.Shutdown();
+        System.Windows.Application.Current.Shutdown();
     }
 
     internal static string CompanionArchive(string folder)

@@ -22,7 +22,7 @@ internal static class ApplicationLifetime
     // window, so closing it does not shut the application down.
     internal static void ReturnToLogin(Window previous, Window login)
     {
-        var application = Application.Current;
+        var application = System.Windows.Application.Current;
         application.MainWindow = login;
         application.ShutdownMode = ShutdownMode.OnMainWindowClose;
         login.Show();

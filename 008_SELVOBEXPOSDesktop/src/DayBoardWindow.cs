@@ -145,7 +145,7 @@ sealed class DayBoardWindow : Window
                 $"الإجمالي: {t.Invoices:N0} فاتورة — المبيعات {t.Sales:N2} − المرتجعات {t.Returns:N2} = الصافي {t.Net:N2} ⃁   •   نقدي {t.Cash:N2}   شبكة {t.Card:N2}   تحويل {t.Transfer:N2}   آجل {t.Credit:N2}",
                 $"Total: {t.Invoices:N0} invoices — sales {t.Sales:N2} − returns {t.Returns:N2} = net {t.Net:N2} ⃁   •   cash {t.Cash:N2}   card {t.Card:N2}   transfer {t.Transfer:N2}   credit {t.Credit:N2}");
             // Resets the colour, because an earlier failed reload may have left the error brush.
-            _total.Foreground = (System.Windows.Media.Brush)Application.Current.FindResource("PrimaryDarkBrush");
+            _total.Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("PrimaryDarkBrush");
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

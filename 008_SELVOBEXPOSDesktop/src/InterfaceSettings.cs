@@ -72,7 +72,7 @@ internal static class InterfaceSettings
     {
         // Unknown values are stored as Normal, and that normalized name is what gets saved.
         Size = size is "Small" or "Large" ? size : "Normal";
-        var app = Application.Current.Resources;
+        var app = System.Windows.Application.Current.Resources;
         var values = DesktopMetrics;
         for (var i = 0; i < MetricKeys.Length; i++) app[MetricKeys[i]] = values[i];
         // The table font is one point below body size, never under 12: Normal 14 gives 13, Small

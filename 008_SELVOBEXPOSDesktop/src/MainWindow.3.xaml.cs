@@ -18,7 +18,6 @@ using System.Net.Http;
 using SELVOBEX.POS.Application.Identity;
 using System.Text.Json;
 using SELVOBEX.POS.Domain.Identity;
-using DomainNotificationSeverity = SELVOBEX.POS.Domain.Notifications.NotificationSeverity;
 using System.Threading.Tasks;
 using SELVOBEX.POS.Infrastructure;
 using SELVOBEX.POS.Application.Catalog;

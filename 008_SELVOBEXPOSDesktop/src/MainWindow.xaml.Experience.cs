@@ -23,7 +23,6 @@ using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Persistence.Services;
-using PosDocument = SELVOBEX.POS.Domain.Documents.POSDocument;
 namespace SELVOBEX.POS.Desktop;
 
 public partial class MainWindow
@@ -202,7 +201,7 @@ public partial class MainWindow
     /// <summary>
     /// Flips between Arabic and English and persists the choice.
     /// </summary>
-    private void Language_Click(object sender, RoutedEventArgs e)=>UiLanguage.Apply(!UiLanguage.English,persist:true);
+    private void Language_Click(object sender, RoutedEventArgs e)=>UiLanguage.Apply(!UiLanguage.English,save:true);
     private void OpenSelvobexApps_Click(object sender, RoutedEventArgs e)
         =>new SelvobexAppsWindow{Owner=this}.ShowDialog();
     private void ApplyDrawer()

@@ -222,7 +222,7 @@ public static class NumericTouchInput
         panel.Children.Add(grid);
         var border = new Border
         {
-            Background = Brushes.White, BorderBrush = (Brush)Application.Current.Resources["PrimaryBrush"],
+            Background = Brushes.White, BorderBrush = (Brush)System.Windows.Application.Current.Resources["PrimaryBrush"],
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(14), Padding = new Thickness(10), Width = 264, Child = panel
         };
         _popup = new Popup

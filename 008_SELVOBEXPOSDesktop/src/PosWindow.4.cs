@@ -446,5 +446,4 @@ public partial class PosWindow
         }
     }
 
-    private sealed partial record DisplaySize(double NameSize, double RowScale);
 }

@@ -20,8 +20,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using static SELVOBEX.POS.Desktop.OrderTiming;
-using static SELVOBEX.POS.Desktop.PosLayout;
 
 namespace SELVOBEX.POS.Desktop;
 

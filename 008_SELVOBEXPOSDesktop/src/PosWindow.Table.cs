@@ -550,6 +550,6 @@ public partial class PosWindow
     /// Hands the table options file name, and a path under the prefs folder of BackupManager.Root,
     /// to PresentationProfile.PersonalFile.
     /// </summary>
-    private static string TableOptionsPath => Presentation.PresentationProfile.PersonalFile(
+    private static string TableOptionsPath => PresentationProfile.PersonalFile(
         "pos-table.json", System.IO.Path.Combine(BackupManager.Root, "prefs", "pos-table.json"));
 }

@@ -19,7 +19,7 @@ internal sealed class SaleCompletionWindow : Window
         Title = UiLanguage.T("تم حفظ الفاتورة", "Invoice saved"); Width = 570; Height = 370; WindowStartupLocation = WindowStartupLocation.CenterOwner; ResizeMode = ResizeMode.NoResize;
         var root = new StackPanel { Margin = new Thickness(26) };
         Content = root;
-        root.Children.Add(new VisualIcon { Kind = "receipt", Width = 42, Height = 42, Stroke = (Brush)Application.Current.Resources["PrimaryBrush"], HorizontalAlignment = HorizontalAlignment.Center });
+        root.Children.Add(new VisualIcon { Kind = "receipt", Width = 42, Height = 42, Stroke = (Brush)System.Windows.Application.Current.Resources["PrimaryBrush"], HorizontalAlignment = HorizontalAlignment.Center });
         root.Children.Add(new TextBlock { Text = Title, Style = (Style)FindResource("Ui.Heading"), FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 16, 0, 8) });
         root.Children.Add(new TextBlock { Text = $"{receipt.InvoiceNumber}\n{receipt.GrandTotal:N2} ⃁", Style = (Style)FindResource("Ui.Metric"), TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, 0, 14) });
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap };

@@ -75,7 +75,7 @@ internal static class ScreenLayoutSettings
 
     internal static void Refresh()
     {
-        var app = Application.Current;
+        var app = System.Windows.Application.Current;
         if (app is null) return;
         foreach (var window in app.Windows) RefreshWindow((Window)window);
     }
@@ -170,7 +170,7 @@ internal static class ScreenLayoutSettings
                 if (touchMetrics is not null) {
                     basis = touchMetrics[index];
                 } else {
-                    if (Application.Current.TryFindResource(key) is not double desktopBasis) continue;
+                    if (System.Windows.Application.Current.TryFindResource(key) is not double desktopBasis) continue;
                     basis = desktopBasis;
                 }
                 // The minimum limits shrinking but never goes above the basis. Example: basis 14

@@ -16,7 +16,7 @@ internal static class TouchPresentation
     {
         Enabled = enabled;
         NumericTouchInput.Enabled = enabled;
-        Application.Current.Resources["Navigation.ScrollVisibility"] = ScrollBarVisibility.Auto;
+        System.Windows.Application.Current.Resources["Navigation.ScrollVisibility"] = ScrollBarVisibility.Auto;
         InterfaceSettings.Apply(InterfaceSettings.Size, false);
     }
 }

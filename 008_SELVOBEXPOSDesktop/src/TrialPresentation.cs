@@ -254,6 +254,25 @@ static class UiLanguage
         // string is returned.
         return i < 0 ? bilingual : English ? bilingual[(i + 3)..] : bilingual[..i];
     }
+    /// <summary>The language of a printed sample or document.</summary>
+    internal enum Mode { Arabic, English, Bilingual }
+    internal static System.Windows.FlowDirection Direction => English ? System.Windows.FlowDirection.LeftToRight : System.Windows.FlowDirection.RightToLeft;
+    /// <summary>Caption of order and batch-operation messages.</summary>
+    internal static string Orders => T("العمليات", "Operations");
+    /// <summary>The localized text, or the original one when no translation is given.</summary>
+    internal static string Format(string original, string localized) => string.IsNullOrWhiteSpace(localized) ? original : localized;
+    /// <summary>The message of an error in the current language ("Arabic / English" messages are split).</summary>
+    internal static string Error(Exception exception) => Pick(exception.Message);
+    /// <summary>Switches between Arabic and English and saves the choice; false when the switch failed.</summary>
+    internal static bool Toggle()
+    {
+        try { Apply(!English, save: true); return true; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(Pick(exception.Message), T("تنبيه", "Notice"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+    }
     internal static void Initialize()
     {
         bool english = false;

@@ -252,7 +252,7 @@ public sealed class ApplicationSettingsService(PosDbContext db) : IApplicationSe
             // Turning tracking off is refused while any serial is in the InStock state. Turning it
             // on, and the other two keys, only need a valid boolean.
             if (key == "Serial.Enabled" && !serialValue &&
-                await db.ProductSerials.AnyAsync(x => x.State == SELVOBEX.POS.Domain.Catalog.SerialState.InStock, cancellationToken))
+                await db.ProductSerials.AnyAsync(x => x.State == SELVOBEX.POS.Domain.Catalog.ProductSerialState.Available, cancellationToken))
             {
                 throw new InvalidOperationException("توجد أجهزة متاحة مسجلة؛ يبقى التتبع فعالًا لحماية تطابقها / Registered devices still require tracking");
             }

@@ -28,7 +28,7 @@ public static class CardFeeLedger
     public static async Task<IReadOnlyList<CardFeeMovement>> ReadAsync(PosDbContext db, DateTime from, DateTime to, Guid? employee = null, OperationSourceFilter? source = null, CancellationToken ct = default)
     {
         var query = db.AccountEntries.FromSource(db, source).AsNoTracking()
-            .Where(e => e.ReferenceType == CardFeePosting.Reference && e.Account.Type == AccountType.CardPayment && e.EntryDateUtc >= from && e.EntryDateUtc < to);
+            .Where(e => e.ReferenceType == CardFeePosting.Reference && e.Account.Type == AccountType.Card && e.EntryDateUtc >= from && e.EntryDateUtc < to);
         if (employee is { } actor) query = query.Where(e => e.CreatedById == actor);
         // Ordering happens in memory after projection.
         return (await query.Select(e => new { e.EntryDateUtc, e.Amount }).ToListAsync(ct))
@@ -107,7 +107,7 @@ internal static class CardFeePosting
             || await db.CardFeeCharges.AnyAsync(x => x.DocumentType == documentType && x.DocumentId == documentId && x.AccountId == accountId, ct))
             throw new InvalidOperationException("رسوم العملية مسجلة مسبقًا / Card fee already posted");
         var account = await db.FinancialAccounts.SingleAsync(a => a.Id == accountId && a.IsActive && !a.IsDeleted, ct);
-        if (account.Type != AccountType.CardPayment) throw new InvalidOperationException("Invalid card settlement account");
+        if (account.Type != AccountType.Card) throw new InvalidOperationException("Invalid card settlement account");
         // 125.50 at 0.8 gives 1.004, which rounds to 1.00. 78.125 gives 0.625, which rounds to
         // 0.63.
         var fee = decimal.Round(cardAmount * options.RatePercent / 100m, 2, MidpointRounding.AwayFromZero);

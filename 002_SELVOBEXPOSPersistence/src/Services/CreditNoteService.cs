@@ -210,10 +210,10 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
                 // cost uses the same cumulative-minus-prior rounding as the amounts.
                 var before = product.CurrentQuantity; var oldAverageCost = product.Cost; product.CurrentQuantity += restock;
                 var costRestore = InventoryAverageCost.Round(line.UnitCost * (priorlyReturned + returnedQuantity)) - InventoryAverageCost.Round(line.UnitCost * priorlyReturned);
-                await new InventoryCostLedger(db).ReceiveAsync(product, before, oldAverageCost, restock, costRestore, InventoryCostEventKind.SaleReturn, "SalesCreditNote", note.Id, userId, ct, note.Number);
+                await new InventoryCostLedger(db).ReceiveAsync(product, before, oldAverageCost, restock, costRestore, InventoryCostEventKind.SalesReturn, "SalesCreditNote", note.Id, userId, ct, note.Number);
                 // Stock comes back to the warehouse the line was sold from, or to the main
                 // warehouse when the line has none.
-                db.InventoryMovements.Add(new InventoryMovement { PostingWarehouseId = line.WarehouseId ?? Warehouse.MainId, ProductId = product.Id, Type = InventoryMovementType.SaleReturn, QuantityChange = restock, BalanceBefore = before, BalanceAfter = product.CurrentQuantity, ReferenceType = "SalesCreditNote", ReferenceId = note.Id, Notes = note.Reason, CreatedById = userId });
+                db.InventoryMovements.Add(new InventoryMovement { PostingWarehouseId = line.WarehouseId ?? Warehouse.MainId, ProductId = product.Id, Type = InventoryMovementType.SalesReturn, QuantityChange = restock, BalanceBefore = before, BalanceAfter = product.CurrentQuantity, ReferenceType = "SalesCreditNote", ReferenceId = note.Id, Notes = note.Reason, CreatedById = userId });
                 // The discount share is also cumulative minus prior. The prior part is recomputed
                 // from the quantities rather than read from earlier notes.
                 var lineDiscount = Math.Round(line.DiscountAmount * ratio, 2, MidpointRounding.AwayFromZero) - Math.Round(line.DiscountAmount * priorlyReturned / line.Quantity, 2, MidpointRounding.AwayFromZero);
@@ -269,7 +269,7 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
                 if (confirmation!.Amount != remaining || note.DueReduction != 0)
                     throw new InvalidOperationException($"المبلغ المعتمد من المزود يجب أن يطابق قيمة المرتجع {remaining:N2}");
                 await Movement(capture.Provider.ReceivableAccountId, -remaining);
-                payments.Add(new SalePaymentInput(PaymentMethod.InstallmentProvider, remaining,
+                payments.Add(new SalePaymentInput(PaymentMethod.Installment, remaining,
                     SELVOBEX.POS.Application.Sales.InstallmentPaymentReference.Format(capture.Provider.Name, reference.Reference)));
                 remaining = 0;
             }
@@ -288,7 +288,7 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
                 if (remaining > 0)
                 {
                     await Movement(selectedAccount.Id, -remaining);
-                    payments.Add(new SalePaymentInput(selectedAccount.Type == AccountType.Cash ? PaymentMethod.Cash : selectedAccount.Type == AccountType.Bank ? PaymentMethod.BankTransfer : PaymentMethod.Card, remaining, note.Number));
+                    payments.Add(new SalePaymentInput(selectedAccount.Type == AccountType.Cash ? PaymentMethod.Cash : selectedAccount.Type == AccountType.Bank ? PaymentMethod.Transfer : PaymentMethod.Card, remaining, note.Number));
                     remaining = 0;
                 }
             }
@@ -300,14 +300,14 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
                 .ToList();
             // Wallet partial payments are never refunded here. The remaining tenders are grouped
             // by method and tried in enum order, each up to what it still has available.
-            foreach (var payment in invoice.Payments.Where(x => x.Method != PaymentMethod.WalletPartial)
+            foreach (var payment in invoice.Payments.Where(x => x.Method != PaymentMethod.Wallet)
                                               .GroupBy(x => x.Method).OrderBy(x => x.Key))
             {
                 var reversed = Math.Min(remaining, Math.Max(0, payment.Sum(x => x.Amount)
                     - priorRefundPayments.Where(x => x.Method == payment.Key).Sum(x => x.Amount)));
                 if (reversed == 0) continue;
                 // Every method other than Cash and BankTransfer is matched to Card accounts.
-                var type = payment.Key == PaymentMethod.Cash ? AccountType.Cash : payment.Key == PaymentMethod.BankTransfer ? AccountType.Bank : AccountType.Card;
+                var type = payment.Key == PaymentMethod.Cash ? AccountType.Cash : payment.Key == PaymentMethod.Transfer ? AccountType.Bank : AccountType.Card;
                 // The original account is the first positive sale entry of that account type.
                 // FirstAsync throws when none exists, which rolls back the note.
                 var originalAccount = await db.AccountEntries.Where(x => x.ReferenceType == "SalesInvoice"
@@ -367,14 +367,14 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
             // The subtotal adds each line's discount back to its net amount, so it is the amount
             // before discount.
             var receipt2 = new SaleReceipt(note.Number, documentDate, customerName, actor, receiptLines, receiptLines.Sum(x => x.Total - x.Tax + x.Discount), receiptLines.Sum(x => x.Discount), note.TaxTotal, note.GrandTotal, payments,
-                $"إشعار دائن / Credit note — {invoice.InvoiceNumber}: {reason}", DocumentType: "CreditNote", CorrectsOriginalNumber: invoice.InvoiceNumber,
+                $"إشعار دائن / Credit note — {invoice.InvoiceNumber}: {reason}", DocumentKind: "CreditNote", OriginalInvoiceNumber: invoice.InvoiceNumber,
                 Fiscal: fiscalSnapshot);
             // Under Phase2 the stored receipt is the sealed snapshot returned by the signer, not
             // the plain serialization.
             note.ReceiptJson = fiscalSigner == null ? JsonSerializer.Serialize(receipt2)
                 : (await FiscalPhaseTwo.SealAsync(db, fiscalSigner, receipt2, invoiceId, note.Id, userId, ct)).ReceiptSnapshotJson;
             // A Phase1 note is archived locally. The shared FiscalCounter sequence is created if
-            // absent and then incremented, and the state is set to ready for submission with a
+            // absent and then incremented, and the state is set to the phase-one archive with a
             // SHA-256 of the receipt JSON.
             if (fiscalSigner == null && fiscalSnapshot != null)
             {
@@ -383,7 +383,7 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
                 db.FiscalDocuments.Add(new FiscalDocument {
                     SalesInvoiceId = invoiceId, SalesCreditNoteId = note.Id, Uuid = fiscalSnapshot.Uuid,
                     DocumentNumber = note.Number, DocumentKind = "CreditNote", InvoiceType = fiscalSnapshot.Type,
-                    InvoiceCounter = ++counter.CurrentValue, State = FiscalSubmissionState.ReadyForSubmission,
+                    InvoiceCounter = ++counter.CurrentValue, State = FiscalSubmissionState.PhaseOneArchived,
                     QrPayload = fiscalSnapshot.QrPayload, EgsId = "Local-Phase1", Environment = "Phase1",
                     SellerSnapshotJson = JsonSerializer.Serialize(fiscalSnapshot.Seller),
                     ReceiptSnapshotJson = note.ReceiptJson,
@@ -415,7 +415,7 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
                 var account = await db.FinancialAccounts.SingleAsync(x => x.Id == id, ct);
                 if (amount < 0) await CashGuard.RequireAvailableAsync(db, account, -amount, ct);
                 var before = account.Balance; account.Balance += amount;
-                db.AccountEntries.Add(new AccountEntry { AccountId = id, Type = FinancialEntryType.CreditNote,
+                db.AccountEntries.Add(new AccountEntry { AccountId = id, Type = FinancialEntryType.SalePayment,
                     Amount = amount, BalanceBefore = before, BalanceAfter = account.Balance, ReferenceType = "SalesCreditNote",
                     ReferenceId = note.Id, Description = note.Number + ": " + note.Reason, CreatedById = userId });
             }
@@ -443,7 +443,7 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
             .Where(x => x.Id == noteId).Select(x => x.ReceiptJson).SingleAsync(ct);
         var receipt = JsonSerializer.Deserialize<SaleReceipt>(receiptJson)
             ?? throw new InvalidOperationException("Invalid credit note");
-        if (receipt.Payments.Any(x => x.Method == PaymentMethod.InstallmentProvider))
+        if (receipt.Payments.Any(x => x.Method == PaymentMethod.Installment))
             InstallmentPolicy.RequireCashierSupport(db);
         return await SerialVisibility.ReceiptAsync(db, archive == null ? receipt : SalesService.WithClearance(receipt, archive), currentUser, ct);
     }

@@ -85,7 +85,7 @@ public sealed partial class DataTransferService : IDataTransfer
         if(selection.Stock&&products.Any(p=>p.CurrentQuantity<0m))throw new InvalidOperationException("المصدر يتضمن مخزونًا سالبًا؛ صححه قبل نقل الأرصدة / Resolve negative source stock before importing opening quantities");
         // Unselected parts report zero, and the stock figure is the sum of current quantities over
         // non-deleted products.
-        return new(sha,identity,settings.GetValueOrDefault("Company.Name",""),products.Count,selection.Customers?await source.Customers.CountAsync(p=>!p.IsDeleted,ct):0,selection.Suppliers?await source.Suppliers.CountAsync(p=>!p.IsDeleted,ct):0,selection.Stock?products.Sum(p=>p.CurrentQuantity):0m,selection.AvailableSerials?await source.ProductSerials.CountAsync(s=>s.State==SerialState.Available,ct):0);
+        return new(sha,identity,settings.GetValueOrDefault("Company.Name",""),products.Count,selection.Customers?await source.Customers.CountAsync(p=>!p.IsDeleted,ct):0,selection.Suppliers?await source.Suppliers.CountAsync(p=>!p.IsDeleted,ct):0,selection.Stock?products.Sum(p=>p.CurrentQuantity):0m,selection.AvailableSerials?await source.ProductSerials.CountAsync(s=>s.State==ProductSerialState.Available,ct):0);
     }
 
     public async Task<DataTransferResult> ImportAsync(string stagedDatabase, string expectedSha256, DataTransferSelection selection, Guid actor, CancellationToken ct=default)

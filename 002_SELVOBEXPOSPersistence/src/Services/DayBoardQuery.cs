@@ -29,10 +29,10 @@ public static class DayBoardQuery
         // The window is half-open and ends the day after ToLocal, so the last chosen day is
         // counted in full; for example, From and To on the same date cover exactly that one day.
         var start = BusinessPeriod.Utc(filter.FromLocal.Date); var end = BusinessPeriod.Utc(filter.ToLocal.Date.AddDays(1));
-        // Only invoices with Status 1 are read, and the user falls back to the creator when no
+        // Only completed invoices (status 1) are read, and the user falls back to the creator when no
         // sales employee is set.
         var invoices = await db.SalesInvoices.AsNoTracking()
-            .Where(x => x.Status == 1 && x.InvoiceDateUtc >= start && x.InvoiceDateUtc < end)
+            .Where(x => x.Status == SalesInvoiceStatus.Completed && x.InvoiceDateUtc >= start && x.InvoiceDateUtc < end)
             .Select(x => new { x.Id, x.GrandTotal, User = x.SalesEmployeeId ?? x.CreatedById,
                 Payments = x.Payments.Select(p => new { p.Method, p.Amount }).ToList() }).ToListAsync(ct);
         // Notes are windowed by creation time and take their user from the linked invoice.
@@ -60,11 +60,11 @@ public static class DayBoardQuery
             var o = byEntity.GetValueOrDefault(i.Id);
             var paid = i.Payments.Sum(p => p.Amount);
             decimal Pay(PaymentMethod m) => i.Payments.Where(x => x.Method == m).Sum(x => x.Amount);
-            // The last value adds credit-note payments to any unpaid balance, floored at zero: a
+            // The last value adds on-account payments to any unpaid balance, floored at zero: a
             // total of 100 with 70 paid adds 30.
             rows.Add((o?.TerminalId.ToString() ?? NoDevice, o?.TerminalName ?? "", o?.BranchName ?? "", o?.BranchId, o?.TerminalId, i.User, 1, i.GrandTotal, 0m,
-                Pay(PaymentMethod.Cash), Pay(PaymentMethod.Card), Pay(PaymentMethod.Credit),
-                Pay(PaymentMethod.CreditNote) + Math.Max(0m, i.GrandTotal - paid)));
+                Pay(PaymentMethod.Cash), Pay(PaymentMethod.Card), Pay(PaymentMethod.Transfer),
+                Pay(PaymentMethod.Credit) + Math.Max(0m, i.GrandTotal - paid)));
         }
         foreach (var note in notes)
         {
@@ -72,8 +72,8 @@ public static class DayBoardQuery
             // A null deserialization result becomes an empty list.
             var pays = JsonSerializer.Deserialize<List<SalePaymentInput>>(note.PaymentsJson) ?? [];
             rows.Add((o?.TerminalId.ToString() ?? NoDevice, o?.TerminalName ?? "", o?.BranchName ?? "", o?.BranchId, o?.TerminalId, note.User, 0, note.GrandTotal, 0m,
-                PayN(pays, PaymentMethod.Cash), PayN(pays, PaymentMethod.Card), PayN(pays, PaymentMethod.Credit),
-                PayN(pays, PaymentMethod.CreditNote) + Math.Max(0m, note.GrandTotal - pays.Sum(p => p.Amount))));
+                PayN(pays, PaymentMethod.Cash), PayN(pays, PaymentMethod.Card), PayN(pays, PaymentMethod.Transfer),
+                PayN(pays, PaymentMethod.Credit) + Math.Max(0m, note.GrandTotal - pays.Sum(p => p.Amount))));
         }
         foreach (var c in credits)
         {
@@ -81,7 +81,7 @@ public static class DayBoardQuery
             // A null refund JSON is read as an empty list, and the refund amounts are negated.
             var pays = JsonSerializer.Deserialize<List<SalePaymentInput>>(c.RefundPaymentsJson ?? "[]") ?? [];
             rows.Add((o?.TerminalId.ToString() ?? NoDevice, o?.TerminalName ?? "", o?.BranchName ?? "", o?.BranchId, o?.TerminalId, c.User, 0, 0m, c.GrandTotal,
-                -PayN(pays, PaymentMethod.Cash), -PayN(pays, PaymentMethod.Card), -PayN(pays, PaymentMethod.Credit),
+                -PayN(pays, PaymentMethod.Cash), -PayN(pays, PaymentMethod.Card), -PayN(pays, PaymentMethod.Transfer),
                 -(c.GrandTotal - pays.Sum(r => r.Amount))));
         }
 

@@ -54,11 +54,11 @@ public sealed class DocumentPresentation : IDocumentPresentation
         if (row.RefundTotal > 0 && row.RefundAccountId is { } account)
         {
             var type = await _db.FinancialAccounts.Where(x => x.Id == account).Select(x => x.Type).SingleAsync();
-            payments.Add(new(type switch { Domain.Finance.AccountType.Cash => PaymentMethod.Cash, Domain.Finance.AccountType.Bank => PaymentMethod.BankTransfer, Domain.Finance.AccountType.Wallet => PaymentMethod.Wallet, _ => throw new InvalidOperationException("Invalid refund account") }, row.RefundTotal, null));
+            payments.Add(new(type switch { Domain.Finance.AccountType.Cash => PaymentMethod.Cash, Domain.Finance.AccountType.Bank => PaymentMethod.Transfer, Domain.Finance.AccountType.Wallet => PaymentMethod.Wallet, _ => throw new InvalidOperationException("Invalid refund account") }, row.RefundTotal, null));
         }
         // Due reduction adds a second entry, so a return refunding 30 and taking 20 off the due
         // yields two payments.
-        if (row.DueReduction > 0) payments.Add(new(PaymentMethod.DueReduction, row.DueReduction, null));
+        if (row.DueReduction > 0) payments.Add(new(PaymentMethod.Credit, row.DueReduction, null));
         return payments;
     }
 }

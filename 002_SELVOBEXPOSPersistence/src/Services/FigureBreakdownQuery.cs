@@ -282,8 +282,8 @@ public static class FigureBreakdownQuery
                 ref_.Kind is not null ? ref_.Party : "",
                 Name(users, x.CreatedById), x.Amount,
                 ref_.Kind is not null ? x.ReferenceId : null, x.Description,
-                ref_.Kind is not null ? ref_.ParentId : null, Running: running,
-                ActionLabel: labels.GetValueOrDefault(x.ReferenceId)));
+                ref_.Kind is not null ? ref_.ParentId : null, BalanceAfter: running,
+                KindText: labels.GetValueOrDefault(x.ReferenceId)));
         }
 
         // Running is computed in entry order (= time order); the list shows newest

@@ -383,7 +383,7 @@ public sealed class FinanceAdministrationService(PosDbContext db) : IFinanceAdmi
         return new CardFeeSummary(revenue, charges.Sum(x => x.Fee), revenue - charges.Sum(x => x.Fee));
     }
     /// <summary>
-    /// Lists individual card-fee charges in the same inclusive date range, newest entry date first.
+    /// Lists individual card-fee charges in the same inclusive date range, newest first.
     /// </summary>
     public async Task<IReadOnlyList<CardFeeDetail>> CardFeeDetailsAsync(DateTime fromLocalDate, DateTime throughLocalDate,
         Guid actor, CancellationToken ct = default)
@@ -402,9 +402,20 @@ public sealed class FinanceAdministrationService(PosDbContext db) : IFinanceAdmi
             return [];
         if (totalRows > 4000)
             throw new ConflictException("يحتوي التقرير على أكثر من 4000 سطر. حدد مدة أقصر. / This report has more than 4000 rows. Select a shorter period.");
-        return await charges.OrderByDescending(x => x.EntryDateUtc)
-            .Select(x => new CardFeeDetail(x.Id, x.SaleKind, x.SalesInvoiceId, x.VoucherId, x.Number, x.PartyName,
-                x.CardKind, x.CardAmount, x.FeeRatePercent, x.Fee, x.NetAmount, x.EntryDateUtc)).ToListAsync(ct);
+        var rows = await charges.OrderByDescending(x => x.CreatedAtUtc)
+            .Select(x => new
+            {
+                x.CreatedAtUtc,
+                Number = x.DocumentType == "SalesInvoice"
+                    ? db.SalesInvoices.Where(s => s.Id == x.DocumentId).Select(s => s.InvoiceNumber).FirstOrDefault()
+                    : db.Vouchers.Where(v => v.Id == x.DocumentId).Select(v => v.Number).FirstOrDefault(),
+                Account = db.FinancialAccounts.Where(a => a.Id == x.AccountId).Select(a => a.Name).FirstOrDefault(),
+                Employee = db.Users.Where(u => u.Id == x.CreatedById).Select(u => u.DisplayName).FirstOrDefault(),
+                x.CardAmount, x.RatePercent, x.Fee
+            }).ToListAsync(ct);
+        // The net is what reaches the account after the fee: 1000 at 2% gives a fee of 20 and 980.
+        return rows.Select(x => new CardFeeDetail(BusinessPeriod.Local(x.CreatedAtUtc), x.Number ?? "—", x.Account ?? "—",
+            x.Employee ?? "—", x.CardAmount, x.RatePercent, x.Fee, x.CardAmount - x.Fee)).ToList();
     }
     /// <summary>
     /// Pays an owner drawing out of a cash or bank account into the equity account numbered 3103
@@ -446,7 +457,7 @@ public sealed class FinanceAdministrationService(PosDbContext db) : IFinanceAdmi
             {
                 CashOverShort.Entry(db, target, entryAmount, "Voucher", voucher.Id, voucher.Description, actor);
                 var entry = db.AccountEntries.Local.Last(e => e.AccountId == target.Id && e.ReferenceId == voucher.Id);
-                entry.Type = FinancialEntryType.Voucher; entry.EntryDateUtc = instant;
+                entry.Type = FinancialEntryType.Payment; entry.EntryDateUtc = instant;
             }
             return voucher.Number;
         }, ct);

@@ -222,7 +222,7 @@ public sealed class FinanceService : IFinanceService
         var startUtc = Application.Reports.BusinessPeriod.Utc(start);
         var endUtc = Application.Reports.BusinessPeriod.Utc(end);
         // Same active-invoice semantics as sales totals: drafts and voided invoices are excluded.
-        var sales = await _db.SalesInvoices.Where(x => x.Status == Domain.Sales.SalesInvoiceStatus.Active
+        var sales = await _db.SalesInvoices.Where(x => x.Status == Domain.Sales.SalesInvoiceStatus.Completed
             && x.InvoiceDateUtc >= startUtc && x.InvoiceDateUtc < endUtc).Select(x => x.GrandTotal).ToListAsync(cancellationToken);
         // Debit notes are loaded whole because both their totals and their payment JSON are used;
         // they are dated by CreatedAtUtc and carry no status filter.
@@ -232,14 +232,14 @@ public sealed class FinanceService : IFinanceService
         // The sales figure adds debit-note totals to active invoice totals, while salesCount below
         // counts only active invoices.
         var todaySales = sales.Sum() + debitNotes.Sum(x => x.GrandTotal);
-        var salesCount = await _db.SalesInvoices.CountAsync(x => x.Status == Domain.Sales.SalesInvoiceStatus.Active
+        var salesCount = await _db.SalesInvoices.CountAsync(x => x.Status == Domain.Sales.SalesInvoiceStatus.Completed
             && x.InvoiceDateUtc >= startUtc && x.InvoiceDateUtc < endUtc, cancellationToken);
         // Cash and card payments count only on active invoices dated today, so a payment is
         // grouped by its invoice's date rather than its own.
-        var payments = await _db.SalesPayments.Where(x => x.SalesInvoice!.Status == Domain.Sales.SalesInvoiceStatus.Active
+        var payments = await _db.SalesPayments.Where(x => x.SalesInvoice!.Status == Domain.Sales.SalesInvoiceStatus.Completed
             && x.SalesInvoice.InvoiceDateUtc >= startUtc && x.SalesInvoice.InvoiceDateUtc < endUtc
             && x.Method == Domain.Sales.PaymentMethod.Cash).Select(x => x.Amount).ToListAsync(cancellationToken);
-        var network = await _db.SalesPayments.Where(x => x.SalesInvoice!.Status == Domain.Sales.SalesInvoiceStatus.Active
+        var network = await _db.SalesPayments.Where(x => x.SalesInvoice!.Status == Domain.Sales.SalesInvoiceStatus.Completed
             && x.SalesInvoice.InvoiceDateUtc >= startUtc && x.SalesInvoice.InvoiceDateUtc < endUtc
             && x.Method == Domain.Sales.PaymentMethod.Card).Select(x => x.Amount).ToListAsync(cancellationToken);
         // Each debit note's PaymentsJson is a list of SalePaymentInput. A JSON null becomes an
@@ -280,7 +280,7 @@ public sealed class FinanceService : IFinanceService
             // Analytics runs for today only (start to start) grouped by hour; any exception here
             // switches to the line-based fallback below.
             var analytics = await new SalesAnalyticsService(_db).RunAsync(
-                new Application.Reports.SalesAnalyticsFilter(start, start, Application.Reports.AnalyticsGroup.Hour),
+                new Application.Reports.SalesAnalyticsFilter(start, start, Application.Reports.AnalyticsGroup.Day),
                 cancellationToken);
             // A missing cost is treated as zero.
             cost = analytics.Totals.Cost ?? 0m;
@@ -296,7 +296,7 @@ public sealed class FinanceService : IFinanceService
         catch
         {
             // Fallback: derive the figures directly from today's active invoice lines.
-            var lines = await _db.SalesInvoiceLines.AsNoTracking().Where(x => x.SalesInvoice!.Status == Domain.Sales.SalesInvoiceStatus.Active
+            var lines = await _db.SalesInvoiceLines.AsNoTracking().Where(x => x.SalesInvoice!.Status == Domain.Sales.SalesInvoiceStatus.Completed
                 && x.SalesInvoice.InvoiceDateUtc >= startUtc && x.SalesInvoice.InvoiceDateUtc < endUtc)
                 .Select(x => new { Net = x.LineTotal - x.TaxAmount, Cost = x.UnitCost * x.Quantity, x.TaxAmount, x.DiscountAmount })
                 .ToListAsync(cancellationToken);
@@ -425,7 +425,7 @@ public sealed class FinanceService : IFinanceService
             // party-control account's opening belongs to its customer or supplier,
             // and cash is never opened negative.
             if (input.OpeningBalance != 0m
-                && (input.Type is not (AccountType.Cash or AccountType.Bank or AccountType.Network)
+                && (input.Type is not (AccountType.Cash or AccountType.Bank or AccountType.Card)
                     || (input.Type == AccountType.Cash && input.OpeningBalance < 0m)))
                 throw new InvalidOperationException(
                     "أرصدة الذمم تُدخل من افتتاح العميل أو المورد، والنقد لا يكون سالبًا / Enter party openings against the party; cash cannot be negative");
@@ -697,7 +697,7 @@ public sealed class FinanceService : IFinanceService
                 "سند المورد يُرحَّل على حساب ذمم الموردين 2101 مع اختيار المورد. / A supplier voucher posts to payables 2101 with the supplier selected.");
         // Moving money between one's own cash, bank and network accounts is a transfer, not a
         // voucher — a voucher's counter account is revenue/expense/party/equity.
-        if (counter.Type is AccountType.Cash or AccountType.Bank or AccountType.Network)
+        if (counter.Type is AccountType.Cash or AccountType.Bank or AccountType.Card)
             throw new InvalidOperationException(
                 "نقل المال بين الصندوق والبنك والشبكة يكون من «تحويل بين الحسابات»، لا بسند. / Moving money between cash, bank and card accounts is a transfer, not a voucher.");
         // Expense vouchers must post to an expense-type counter, and the next check keeps parties
@@ -730,7 +730,7 @@ public sealed class FinanceService : IFinanceService
                 // In tax mode the receipt must name the customer, post to 1201 and collect into a
                 // cash, bank or card account.
                 if (isCustomerVoucher is false || counter.Number != "1201"
-                    || account.Type is not AccountType.Cash and not AccountType.Bank and not AccountType.Network)
+                    || account.Type is not AccountType.Cash and not AccountType.Bank and not AccountType.Card)
                     throw new InvalidOperationException(
                         "اختر العميل وحساب التحصيل النقدي أو البنك أو الشبكة وذمم العملاء 1201. / Select the customer, a cash/bank/card collection account and receivables 1201.");
                 // A negative balance counts as zero due. Example: a balance of 80 allows receipts
@@ -757,7 +757,7 @@ public sealed class FinanceService : IFinanceService
                 || (customer is not null && input.Type != VoucherType.Receipt)
                 || (supplier is not null && input.Type != VoucherType.Payment)
                 || counter.Number != (customer is not null ? "1201" : "2101")
-                || account.Type is not AccountType.Cash and not AccountType.Bank and not AccountType.Network)
+                || account.Type is not AccountType.Cash and not AccountType.Bank and not AccountType.Card)
                 throw new InvalidOperationException(
                     "السند من صفحة الأرصدة لتسوية المستحق فقط؛ لا تتجاوز الرصيد أو تسجل دفعة مقدمة هنا / This action only settles outstanding balances; advances are not supported here");
         }
@@ -803,7 +803,7 @@ public sealed class FinanceService : IFinanceService
 
         // The entry type follows the voucher type, and both legs share it.
         var entryType = input.Type == Domain.Finance.VoucherType.Receipt
-            ? FinancialEntryType.Income
+            ? FinancialEntryType.Receipt
             : input.Type == Domain.Finance.VoucherType.Expense
                 ? FinancialEntryType.Expense
                 : FinancialEntryType.Payment;
@@ -832,7 +832,7 @@ public sealed class FinanceService : IFinanceService
         // A customer receipt collected by card books its fee against the open shift,
         // preferring a shift whose card account policy matches this account.
         if (input.Type == Domain.Finance.VoucherType.Receipt && customer is not null
-            && account.Type == AccountType.Network)
+            && account.Type == AccountType.Card)
         {
             // Candidate shifts are open ones that belong to this user or whose policy names this
             // card account with a separate settlement account. The ordering puts policy matches
@@ -887,7 +887,7 @@ public sealed class FinanceService : IFinanceService
             throw new InvalidOperationException("حسابا ذمم العملاء والموردين لا يُحوَّل منهما أو إليهما؛ استخدم سند قبض أو صرف مع الطرف. / Receivable and payable control accounts move only with their party (receipt or payment voucher).");
         // Runs after the 1201/2101 check, so those accounts get the party-specific message; every
         // other non-money account is refused here.
-        if (accounts.Values.Any(x => x.Type is not AccountType.Cash and not AccountType.Bank and not AccountType.Network))
+        if (accounts.Values.Any(x => x.Type is not AccountType.Cash and not AccountType.Bank and not AccountType.Card))
             throw new InvalidOperationException("التحويل متاح فقط بين الحسابات النقدية والبنك والشبكة / Transfers are limited to cash, bank and card accounts");
         // Only the source account's availability is checked, since the destination only gains.
         await CashGuard.RequireAvailableAsync(_db, accounts[input.FromAccountId], input.Amount, cancellationToken);
@@ -903,12 +903,12 @@ public sealed class FinanceService : IFinanceService
             CreatedById = userId
         };
         _db.AccountTransfers.Add(transfer);
-        // The source leg is a Transfer entry of -amount and the destination leg a Reversal entry
-        // of +amount, both pointing at the transfer id. Example: moving 200 from cash at 500 to
-        // bank at 100 leaves both at 300.
-        Apply(accounts[input.FromAccountId], FinancialEntryType.Transfer,
+        // The source leg is a TransferOut entry of -amount and the destination leg a TransferIn
+        // entry of +amount, both pointing at the transfer id. Example: moving 200 from cash at 500
+        // to bank at 100 leaves both at 300.
+        Apply(accounts[input.FromAccountId], FinancialEntryType.TransferOut,
             -input.Amount, "AccountTransfer", transfer.Id, input.Notes, userId);
-        Apply(accounts[input.ToAccountId], FinancialEntryType.Reversal,
+        Apply(accounts[input.ToAccountId], FinancialEntryType.TransferIn,
             input.Amount, "AccountTransfer", transfer.Id, input.Notes, userId);
         await _db.SaveChangesAsync(cancellationToken);
         await atomic.CommitAsync(cancellationToken);
@@ -985,7 +985,7 @@ public sealed class FinanceService : IFinanceService
     {
         var prefix = type switch
         {
-            AccountType.Cash => "1001-", AccountType.Bank => "1002-", AccountType.Network => "1003-",
+            AccountType.Cash => "1001-", AccountType.Bank => "1002-", AccountType.Card => "1003-",
             AccountType.Customer => "1201-", AccountType.Supplier => "2101-", AccountType.Expense => "5101-",
             AccountType.Equity => "9000-",
             _ => throw new ArgumentOutOfRangeException(nameof(type))

@@ -30,11 +30,11 @@ Task<bool> Closed(Guid? creator,DateTime date,CancellationToken ct)=>db.CashShif
 public async Task<bool> CanEditVoucherAsync(Guid id,Guid actor,CancellationToken ct=default){
 await Require(actor,false,ct);
 var v=await db.Vouchers.AsNoTracking().SingleAsync(x=>x.Id==id,ct);
-// Editable only if the voucher is in no cancellation as original or reversal, and no invoice
+// Editable only if the voucher has no reversal, and no invoice
 // payment refers to it by number, by id or by cancel reference. It also needs at least one
 // unreversed allocation and no reversing allocation, its creator's shift for that date must not be
 // closed, it must have a counter account, and it must be a Receipt or Payment.
-return !await db.VoucherCancellations.AnyAsync(x=>x.VoucherId==id||x.ReversingVoucherId==id,ct)&&await db.InvoicePayments.AllAsync(x=>x.Reference!="Voucher:"+v.Number,ct)&&await db.InvoicePayments.AllAsync(x=>x.Reference!=id.ToString(),ct)&&await db.InvoicePayments.AllAsync(x=>x.Reference!="VoucherCancel:"+id,ct)&&await db.SettlementAllocations.AnyAsync(x=>x.VoucherId==id&&!x.ReversesId.HasValue,ct)&&!await db.SettlementAllocations.AnyAsync(x=>x.VoucherId==id&&x.ReversesId!=null,ct)&&!await Closed(v.CreatedById,v.VoucherDateUtc,ct)&&v.CounterAccountId!=null&&(v.Type==SELVOBEX.POS.Domain.Finance.VoucherType.Receipt||v.Type==SELVOBEX.POS.Domain.Finance.VoucherType.Payment);
+return !await db.VoucherReversals.AnyAsync(x=>x.VoucherId==id,ct)&&await db.SalesPayments.AllAsync(x=>x.Reference!="Voucher:"+v.Number,ct)&&await db.SalesPayments.AllAsync(x=>x.Reference!=id.ToString(),ct)&&await db.SalesPayments.AllAsync(x=>x.Reference!="VoucherCancel:"+id,ct)&&await db.SettlementAllocations.AnyAsync(x=>x.VoucherId==id&&!x.ReversesId.HasValue,ct)&&!await db.SettlementAllocations.AnyAsync(x=>x.VoucherId==id&&x.ReversesId!=null,ct)&&!await Closed(v.CreatedById,v.VoucherDateUtc,ct)&&v.CounterAccountId!=null&&(v.Type==SELVOBEX.POS.Domain.Finance.VoucherType.Receipt||v.Type==SELVOBEX.POS.Domain.Finance.VoucherType.Payment);
 }
 public async Task<bool> CanEditTransferAsync(Guid id,Guid actor,CancellationToken ct=default)
 {

@@ -2,7 +2,7 @@
  * Submits a fiscal unit's open documents to the tax authority one per call, lowest invoice counter
  * first, behind three locks: a per-database in-process semaphore, a cross-process file lock that
  * makes other processes answer BUSY, and the central write gate, which is held only around
- * database work. SendNextAsync moves a document from Prepared or ReviewAccepted to Sending and
+ * database work. SendNextAsync moves a document from pending (or retry-authorized) to Sending and
  * saves that before the network call, so after a crash the next call finds Sending and turns it
  * into Unknown instead of resending. Every step is logged as a FiscalSubmissionAttempt row, and
  * those rows later set the backoff count and the check of a rejection that follows a 500/504.
@@ -108,8 +108,9 @@ public sealed class FiscalDispatcher
                 }
                 // Another writer may have moved the document on after it was selected; any other
                 // state is left untouched and reported as UNKNOWN, which stops the queue.
-                if (document.State is not (FiscalSubmissionState.Prepared
-                    or FiscalSubmissionState.ReviewAccepted))
+                if (document.State is not (FiscalSubmissionState.PendingClearance
+                    or FiscalSubmissionState.PendingReporting or FiscalSubmissionState.RetryPending
+                    or FiscalSubmissionState.RetryAuthorized))
                     return "UNKNOWN";
                 // A deferred document stays first in counter order, so an unexpired wait also
                 // holds back every later document and strict counter order is kept.
@@ -141,7 +142,7 @@ public sealed class FiscalDispatcher
                 // type selects the clearance or the reporting URL below.
                 if (envelope.Standard != standard)
                     throw new InvalidOperationException("Document type differs");
-                // Keeps Prepared or ReviewAccepted, so that a not-sent or deferred try can put the
+                // Keeps the pending or retry-authorized state, so that a not-sent or deferred try can put the
                 // document back into the same state.
                 var waiting = document.State;
                 // Sending is saved while the gate is still held and before the request goes out;
@@ -297,11 +298,13 @@ public sealed class FiscalDispatcher
         // exception, not only the lowest-counter one; the ordering only decides which one is
         // found.
         var document = await db.FiscalDocuments
-            .Where(x => x.UnitId == unitId
-                && (x.State == FiscalSubmissionState.Prepared
+            .Where(x => x.EgsId == unitId
+                && (x.State == FiscalSubmissionState.PendingClearance
+                    || x.State == FiscalSubmissionState.PendingReporting
+                    || x.State == FiscalSubmissionState.RetryPending
                     || x.State == FiscalSubmissionState.Sending
-                    || x.State == FiscalSubmissionState.ReviewAccepted)
-                && (x.CopyPdfBase64 == null || x.CopyCode == null))
+                    || x.State == FiscalSubmissionState.RetryAuthorized)
+                && (x.SignedXml == null || x.QrPayload == ""))
             .OrderBy(x => x.InvoiceCounter)
             .FirstOrDefaultAsync(ct);
         if (document is not null)
@@ -311,10 +314,12 @@ public sealed class FiscalDispatcher
         // Runs only when every open document has both copy fields; a null result becomes EMPTY in
         // SendNextAsync.
         return await db.FiscalDocuments
-            .Where(x => x.UnitId == unitId
-                && (x.State == FiscalSubmissionState.Prepared
+            .Where(x => x.EgsId == unitId
+                && (x.State == FiscalSubmissionState.PendingClearance
+                    || x.State == FiscalSubmissionState.PendingReporting
+                    || x.State == FiscalSubmissionState.RetryPending
                     || x.State == FiscalSubmissionState.Sending
-                    || x.State == FiscalSubmissionState.ReviewAccepted))
+                    || x.State == FiscalSubmissionState.RetryAuthorized))
             .OrderBy(x => x.InvoiceCounter)
             .FirstOrDefaultAsync(ct);
     }
@@ -357,9 +362,9 @@ public sealed class FiscalDispatcher
         if (document.State != FiscalSubmissionState.Unknown)
             throw new InvalidOperationException(
                 "المراجعة للمستند مجهول النتيجة فقط / Review applies to unknown results only");
-        // ReviewAccepted puts the document back into the open set at its counter position with no
+        // RetryAuthorized puts the document back into the open set at its counter position with no
         // wait, so the next SendNextAsync sends it at once.
-        document.State = FiscalSubmissionState.ReviewAccepted;
+        document.State = FiscalSubmissionState.RetryAuthorized;
         document.NextAttemptUtc = null;
         Event(document, "REVIEWED", 0, new { review = reason.Trim() }, userId);
         await db.SaveChangesAsync(ct);

@@ -33,15 +33,16 @@ public sealed partial class FiscalMonitorService
     /// </summary>
     private static readonly FiscalSubmissionState[] Accepted =
     [
-        FiscalSubmissionState.Accepted,
-        FiscalSubmissionState.AcceptedWithWarnings,
-        FiscalSubmissionState.ReportedLocally,
+        FiscalSubmissionState.Cleared,
+        FiscalSubmissionState.Reported,
+        FiscalSubmissionState.PhaseOneArchived,
     ];
 
     private static readonly FiscalSubmissionState[] Waiting =
     [
-        FiscalSubmissionState.PendingSubmission,
-        FiscalSubmissionState.SubmissionError,
+        FiscalSubmissionState.PendingClearance,
+        FiscalSubmissionState.PendingReporting,
+        FiscalSubmissionState.RetryPending,
     ];
 
     /// <summary>

@@ -114,7 +114,7 @@ internal static class FiscalPhaseTwo
             SignedXml = sealedResult.SignedXml, QrPayload = sealedResult.QrPayload,
             SellerSnapshotJson = JsonSerializer.Serialize(fiscal.Seller), ReceiptSnapshotJson = freshJson,
             SnapshotSha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(freshJson))),
-            State = FiscalSubmissionState.Sealed,
+            State = fiscal.Type == TaxInvoiceType.Standard ? FiscalSubmissionState.PendingClearance : FiscalSubmissionState.PendingReporting,
             ReportByUtc = DateTime.SpecifyKind(receipt.InvoiceDateUtc, DateTimeKind.Utc).AddHours(24),
             Environment = unit.Environment, CreatedById = userId
         };

@@ -173,7 +173,8 @@ public sealed class FiscalService : IFiscalSettingsService
         // Validates the stored company data as a Phase2 setup; an issue is skipped when its Arabic
         // text already appears inside an earlier message, which avoids duplicates.
         foreach (var issue in FiscalSetupValidation.Validate(new FiscalSetupInput(
-            "Phase2", setup)))
+            "Phase2", setup, DateTime.TryParseExact(settings.GetValueOrDefault("Fiscal.IntegrationDueDate"),
+                "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var integrationDue) ? integrationDue : null)))
         {
             if (!issues.Any(x => x.Contains(issue.Arabic, StringComparison.Ordinal)))
                 issues.Add($"{issue.Arabic} / {issue.English}");
@@ -246,7 +247,9 @@ public sealed class FiscalService : IFiscalSettingsService
         var seller = new SellerSnapshot(Company("Name"), Company("NameEn"), Company("TaxNumber"),
             Company("CommercialRegistration"),
             Company("Address"), Company("Street"), Company("Building"), Company("District"),
-            Company("City"), Company("PostalCode"));
+            Company("City"), Company("PostalCode"), "SA",
+            string.IsNullOrWhiteSpace(Company("IdentifierScheme")) ? "CRN" : Company("IdentifierScheme"),
+            string.IsNullOrWhiteSpace(Company("Identifier")) ? null : Company("Identifier"));
         // A standard invoice needs a customer with a non-blank Address; the customer name itself
         // is not checked here.
         if (type == TaxInvoiceType.Standard &&
@@ -302,7 +305,7 @@ public sealed class FiscalService : IFiscalSettingsService
         var document = new FiscalDocument
         {
             SalesInvoiceId = invoice.Id, DocumentNumber = invoice.InvoiceNumber,
-            InvoiceType = type, EgsId = "Local-Phase1", State = FiscalSubmissionState.Pending,
+            InvoiceType = type, EgsId = "Local-Phase1", State = FiscalSubmissionState.PhaseOneArchived,
             CreatedById = userId,
             Environment = "Phase1"
         };
@@ -329,7 +332,7 @@ public sealed class FiscalService : IFiscalSettingsService
             new FiscalReceipt(type, document.QrPayload, seller, buyer?.VatNumber,
                 invoice.Customer?.Address, document.Uuid, buyer, invoice.SupplyDate,
                 invoice.IsExport),
-            orderType: invoice.OrderType, diningLabel: invoice.DiningLabel);
+            OrderType: invoice.OrderType, DiningLabel: invoice.DiningLabel);
         document.SellerSnapshotJson = JsonSerializer.Serialize(seller);
         document.ReceiptSnapshotJson = JsonSerializer.Serialize(receipt);
         // Hashes the exact JSON string that is stored, as uppercase hex; re-serialising the
@@ -349,9 +352,9 @@ public sealed class FiscalService : IFiscalSettingsService
         // Checked before the unit is opened, so an export misuse fails without touching the unit.
         if (invoice.IsExport && type == TaxInvoiceType.Simplified)
             throw new InvalidOperationException("التصدير يتطلب الفاتورة القياسية للشركات / Export requires a standard invoice");
-        // Opens a unit for this invoice type with allowRetry enabled, unlike the readiness probe;
+        // Opens a unit for this invoice type for a new document, unlike the readiness probe;
         // it is disposed when the method returns.
-        using var unit = FiscalPhaseTwo.OpenUnit(settings, units, type, allowRetry: true);
+        using var unit = FiscalPhaseTwo.OpenUnit(settings, units, type, newDocument: true);
         // Because && binds tighter than ||, this rejects a missing customer or a customer whose
         // Address and Street are both blank; either one is enough.
         if (type == TaxInvoiceType.Standard &&
@@ -387,9 +390,9 @@ public sealed class FiscalService : IFiscalSettingsService
             invoice.GrandTotal, payments, invoice.Notes, invoice.OrderNumber,
             new FiscalReceipt(type, "", seller, buyer?.VatNumber, buyer?.Address,
                 Guid.NewGuid(), buyer, invoice.SupplyDate, invoice.IsExport),
-            orderType: invoice.OrderType, diningLabel: invoice.DiningLabel);
+            OrderType: invoice.OrderType, DiningLabel: invoice.DiningLabel);
         // Unlike Phase 1, the document comes back from SealAsync rather than being built and added
         // here.
-        return await FiscalPhaseTwo.SealAsync(db, unit, receipt, invoice.Id, userId: userId, ct: ct);
+        return await FiscalPhaseTwo.SealAsync(db, unit!, receipt, invoice.Id, creditNoteId: null, userId: userId, ct: ct);
     }
 }

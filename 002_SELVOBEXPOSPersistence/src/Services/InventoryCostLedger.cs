@@ -105,8 +105,8 @@ internal static async Task<decimal> RealizedVarianceAsync(PosDbContext db,
         db.InventoryCostEvents.Add(new InventoryCostEvent
         {
             ProductId = product.Id, Sequence = 1,
-            Kind = newlyTracked ? InventoryCostEventKind.OpeningReceived
-                : InventoryCostEventKind.OpeningReviewRequired,
+            Kind = newlyTracked ? InventoryCostEventKind.Opening
+                : InventoryCostEventKind.LegacyOpening,
             QuantityBefore = 0m, QuantityAfter = quantity,
             CostBefore = 0m, CostAfter = cost,
             ValueBefore = 0m,
@@ -208,7 +208,7 @@ internal static async Task<decimal> RealizedVarianceAsync(PosDbContext db,
         db.InventoryCostEvents.Add(new InventoryCostEvent
         {
             ProductId = product.Id, Sequence = await NextSequenceAsync(product.Id, ct),
-            Kind = InventoryCostEventKind.OpeningReviewed,
+            Kind = InventoryCostEventKind.ManualRevaluation,
             QuantityBefore = product.CurrentQuantity, QuantityAfter = product.CurrentQuantity,
             CostBefore = before, CostAfter = product.Cost,
             ValueBefore = oldValue, ValueAfter = newValue,
@@ -235,7 +235,7 @@ internal static async Task<decimal> RealizedVarianceAsync(PosDbContext db,
         var change = new AverageCostChange(beforeQuantity, product.CurrentQuantity,
             beforeCost, beforeCost, beforeValue, previousCost, -extra,
             InventoryAverageCost.Round(beforeValue - extra - previousCost));
-        await ApplyAsync(product, change, InventoryCostEventKind.SaleExtended,
+        await ApplyAsync(product, change, InventoryCostEventKind.SalesCorrection,
             "SalesInvoice", referenceId, actor, reason, ct);
     }
 
@@ -266,7 +266,7 @@ internal static async Task<decimal> RealizedVarianceAsync(PosDbContext db,
         db.InventoryCostEvents.Add(new InventoryCostEvent
         {
             ProductId = product.Id, Sequence = await NextSequenceAsync(product.Id, ct),
-            Kind = InventoryCostEventKind.OpeningReviewed,
+            Kind = InventoryCostEventKind.ManualRevaluation,
             QuantityBefore = beforeQuantity, QuantityAfter = product.CurrentQuantity,
             CostBefore = beforeCost, CostAfter = product.Cost,
             ValueBefore = beforeValue, ValueAfter = value,
@@ -308,7 +308,7 @@ internal static async Task<decimal> RealizedVarianceAsync(PosDbContext db,
         // two entries sum to zero.
         Apply(variance, amount, costEvent, db, actor);
         var offset = await EnsureControlAccountAsync(OffsetAccountId, "AVG-ADJ",
-            "مقابل تسوية تقييم المخزون", AccountType.CostAdjustment, actor, ct);
+            "مقابل تسوية تقييم المخزون", AccountType.Other, actor, ct);
         Apply(offset, -amount, costEvent, db, actor);
     }
 

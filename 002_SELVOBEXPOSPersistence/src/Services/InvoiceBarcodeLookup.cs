@@ -87,15 +87,15 @@ internal static class InvoiceBarcodeLookup
             .Select(p => new { p.Id, p.Barcode, p.ProductNumber })
             .ToListAsync(ct);
 
-        // Deleted unit barcodes and deleted extra barcodes are excluded, but the product query
-        // itself does not filter on deletion.
-        var units = await db.ProductUnits
-            .Where(pu => !pu.IsDeleted && ids.Contains(pu.ProductId))
+        // Inactive unit barcodes are excluded, but the product query itself does not filter on
+        // deletion.
+        var units = await db.ProductUnitOptions
+            .Where(pu => pu.IsActive && pu.Barcode != null && ids.Contains(pu.ProductId))
             .Select(pu => new { pu.ProductId, pu.Barcode })
             .ToListAsync(ct);
 
         var extras = await db.ProductBarcodes
-            .Where(pb => !pb.IsDeleted && ids.Contains(pb.ProductId))
+            .Where(pb => ids.Contains(pb.ProductId))
             .Select(pb => new { pb.ProductId, pb.Barcode })
             .ToListAsync(ct);
 

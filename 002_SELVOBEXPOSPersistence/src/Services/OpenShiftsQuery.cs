@@ -19,7 +19,7 @@ public static class OpenShiftsQuery
 {
     public static async Task<IReadOnlyList<OpenShiftLabel>> ListAsync(PosDbContext db, CancellationToken ct = default)
     {
-        var open = await db.Shifts.AsNoTracking().Where(s => !s.IsDeleted && s.Status == ShiftStatus.Open)
+        var open = await db.CashShifts.AsNoTracking().Where(s => s.Status == ShiftStatus.Open)
             .Select(s => new { s.Id, s.UserId, s.OpenedAtUtc, s.Number }).ToListAsync(ct);
         var users = open.Select(s => s.UserId).Distinct().ToArray();
         var names = await db.Users.AsNoTracking().Where(u => users.Contains(u.Id))

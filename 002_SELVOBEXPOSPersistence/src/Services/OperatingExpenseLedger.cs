@@ -27,20 +27,21 @@ public static class OperatingExpenseLedger
         PosDbContext db, DateTime from, DateTime to, Guid? employee = null,
         OperationSourceFilter? source = null, CancellationToken ct = default)
     {
-        // Both date bounds are inclusive. Each journal line becomes its own movement, so an entry
-        // with two lines appears twice. Amount adds debit and credit, e.g. debit 50 and credit 0
-        // gives 50.
-        var lines = await db.JournalLines.AsNoTracking()
-            .Where(l => l.Entry.EntryDateUtc >= from && l.Entry.EntryDateUtc <= to
-                        && (l.Entry.ReferenceType == "Voucher"
-                            || l.Entry.ReferenceType == "VoucherReversal"
-                            || l.Entry.ReferenceType.StartsWith("CashShift")
-                            || l.Entry.ReferenceType.StartsWith("ShiftVariance")))
+        // Both date bounds are inclusive. Each ledger entry on an expense account becomes its own
+        // movement, so a document that posts to two expense accounts appears twice; the amount
+        // keeps the entry's sign, so an expense of 50 gives 50 and its reversal -50.
+        var lines = await db.AccountEntries.AsNoTracking()
+            .Where(l => l.Account.Type == AccountType.Expense
+                        && l.EntryDateUtc >= from && l.EntryDateUtc <= to
+                        && (l.ReferenceType == "Voucher"
+                            || l.ReferenceType == "VoucherReversal"
+                            || l.ReferenceType.StartsWith("CashShift")
+                            || l.ReferenceType.StartsWith("ShiftVariance")))
             .Select(l => new
             {
-                l.Entry.EntryDateUtc, l.Entry.ReferenceType, l.Entry.ReferenceId,
-                l.Entry.Description,
-                Amount = l.Debit + l.Credit,
+                l.EntryDateUtc, l.ReferenceType, l.ReferenceId,
+                l.Description,
+                l.Amount,
             })
             .ToListAsync(ct);
         var voucherIds = lines.Where(e => e.ReferenceType == "Voucher").Select(e => e.ReferenceId).Distinct().ToArray();

@@ -42,4 +42,14 @@ internal static class PermissionQueries
     internal static Task<bool> IsTechnicianAsync(PosDbContext db, Guid userId, CancellationToken ct) =>
         db.RepairTechnicians.AnyAsync(t => t.UserId == userId && t.IsActive
             && db.Users.Any(u => u.Id == userId && u.IsActive && !u.IsDeleted), ct);
+
+    /// <summary>The permission that reveals item costs (purchase prices) on documents.</summary>
+    internal const string ProductsCost = "products.purchasePrice.view";
+
+    /// <summary>
+    /// Whether the signed-in session is an administrator's: only the Administrator role holds both
+    /// the user and the role management rights by default.
+    /// </summary>
+    internal static bool IsAdministrator(Application.Abstractions.ICurrentUser user) =>
+        user.UserId is not null && user.HasPermission("users.manage") && user.HasPermission("roles.manage");
 }

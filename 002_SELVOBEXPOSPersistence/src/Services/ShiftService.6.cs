@@ -18,7 +18,7 @@ namespace SELVOBEX.POS.Persistence.Services;
 
 public sealed partial class ShiftService : IShiftService
 {
-    public async Task<ShiftSummary> ComputeSummaryAsync(CashShift x, CancellationToken ct)
+    private async Task<ShiftSummary> CalculateAsync(CashShift x, CancellationToken ct)
     {
         // A closed shift skips every query below and is returned through Map.
         if (x.Status == CashShiftStatus.Closed)

@@ -16,7 +16,7 @@ namespace SELVOBEX.POS.Persistence.Services;
 
 public sealed partial class ShiftService : IShiftService
 {
-    public async Task<IReadOnlyList<ShiftAccountBalance>> CalculateBalancesAsync(Guid shiftId, CancellationToken ct)
+    public async Task<IReadOnlyList<ShiftAccountBalance>> GetAccountBalancesAsync(Guid shiftId, CancellationToken ct = default)
     {
         // SingleAsync throws when no shift has this id.
         var shift = await db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);

@@ -35,6 +35,9 @@ public sealed record OperationSourceFilter(
     /// here rejects combining it with a branch or terminal.
     /// </summary>
     public bool Active => BranchId.HasValue || TerminalId.HasValue || UnattributedOnly;
+
+    /// <summary>The inactive filter: operations from every branch and terminal.</summary>
+    public static OperationSourceFilter All { get; } = new();
 }
 
 /// <summary>

@@ -14,6 +14,8 @@ public sealed class DocumentRevision : AuditableEntity
     /// True for a purchase invoice, false for a sales invoice.
     public bool Purchase { get; set; }
     public bool IsReturn { get; set; }
+    /// The return document's own number; null on edits.
+    public string? ReturnNumber { get; set; }
     public string Reason { get; set; } = string.Empty;
     public string BeforeJson { get; set; } = "{}";
     public string AfterJson { get; set; } = "{}";

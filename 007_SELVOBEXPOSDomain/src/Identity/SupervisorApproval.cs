@@ -1,7 +1,7 @@
 /*
  * A supervisor's one-time approval for a user to exceed their own limit (Kind "SalesDiscount":
  * Limit is the approved discount amount). It expires at ExpiresAtUtc and is spent when UsedAtUtc
- * is set.
+ * is set, with the document it was used on.
  */
 using SELVOBEX.POS.Domain.Common;
 
@@ -16,4 +16,6 @@ public sealed class SupervisorApproval : AuditableEntity
     public string? Reason { get; set; }
     public DateTime ExpiresAtUtc { get; set; }
     public DateTime? UsedAtUtc { get; set; }
+    /// The document the approval was spent on.
+    public Guid? UsedDocumentId { get; set; }
 }

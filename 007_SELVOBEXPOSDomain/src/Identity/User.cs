@@ -16,8 +16,8 @@ public sealed class User : SoftDeletableEntity
     public bool IsActive { get; set; } = true;
     public bool MustChangePassword { get; set; }
     public DateTime? LastLoginAtUtc { get; set; }
-    /// Highest discount, as a percent of the invoice, this user may grant alone.
-    public decimal MaxDiscountPercent { get; set; }
+    /// Highest discount, as a percent of the invoice, this user may grant alone; null = no ceiling.
+    public decimal? MaxDiscountPercent { get; set; }
     public Guid? WarehouseId { get; set; }
     public ICollection<UserRole> UserRoles { get; set; } = new List<UserRole>();
 }

@@ -41,6 +41,8 @@ public sealed class CashierTerminal
 /// Keyed by (EntityType, EntityId); rows are immutable once stored.
 public sealed class OperationOrigin
 {
+    /// EntityType of a cash shift's origin row.
+    public const string ShiftEntity = "CashShift";
     public string EntityType { get; set; } = string.Empty;
     public Guid EntityId { get; set; }
     public Guid TerminalId { get; set; }

@@ -3,7 +3,7 @@
  * discount, tax, grand, paid, due). The tax basis is recorded per invoice: whether entered prices
  * included VAT and which share of input VAT is recoverable; each line then keeps its recoverable
  * tax and the amount that went into inventory cost. SupplierVatSnapshot keeps the supplier's VAT
- * number as it stood when the invoice was saved.
+ * number as it stood when the invoice was saved. A deleted invoice is archived (soft-deleted).
  */
 using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Domain.Common;
@@ -11,7 +11,7 @@ using SELVOBEX.POS.Domain.Partners;
 
 namespace SELVOBEX.POS.Domain.Purchases;
 
-public sealed class PurchaseInvoice : AuditableEntity
+public sealed class PurchaseInvoice : SoftDeletableEntity
 {
     public string InvoiceNumber { get; set; } = string.Empty;
     public string? SupplierInvoiceNumber { get; set; }

@@ -31,7 +31,8 @@ public static class TaxPolicy
         ["VATEX-SA-EDU"] = ("Z", "Private education to citizen"),
         ["VATEX-SA-HEA"] = ("Z", "Private healthcare to citizen"),
         ["VATEX-SA-MLTRY"] = ("Z", "Supply of qualified military goods"),
-        [OutOfScopeCode] = ("O", "Reason is free text, to be provided by the taxpayer on case to case basis"),
+        // The authority leaves the out-of-scope text free; this is the default shown.
+        [OutOfScopeCode] = ("O", "Not subject to VAT"),
     };
 
     /// A null category means rate > 0 is standard (S) and rate 0 is out of scope (O). For Z, E

@@ -37,6 +37,7 @@ public sealed class RepairOrder : AuditableEntity
     public decimal CommissionPercent { get; set; }
     public string? CommissionBase { get; set; }
     public DateTime? CommissionCancelledAtUtc { get; set; }
+    public Guid? CommissionCancelledById { get; set; }
     public string? CommissionCancelReason { get; set; }
 }
 
