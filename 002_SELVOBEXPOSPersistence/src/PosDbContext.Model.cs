@@ -45,6 +45,8 @@ public sealed partial class PosDbContext
         ConfigureRemoteCatalog(model);
         ConfigureRepairs(model);
         ConfigureWorkstations(model);
+        // Optional discount ceiling in percent (OptionalCashierPaymentAndDiscountControls).
+        model.Entity<User>().Property(x => x.MaxDiscountPercent).HasPrecision(5, 2);
         // Links found by convention would cascade; every stored document must outlive a deleted
         // parent row, so they restrict like the configured ones (the cost history keeps its
         // explicit cascade).

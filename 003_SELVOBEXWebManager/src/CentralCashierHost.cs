@@ -1059,7 +1059,7 @@ public sealed class CentralCashierHost : IAsyncDisposable
         if (!await db.AppSettings.AsNoTracking().AnyAsync(s =>
             s.Key == "Finance.EmployeeAccounts.Enabled" && s.Value == "true", ct)) return fallback;
         return await db.EmployeeAccountBindings.AsNoTracking().Where(b => b.UserId == actor)
-            .Select(b => b.CashAccountId).SingleOrDefaultAsync(ct) ?? fallback;
+            .Select(b => (Guid?)b.CashAccountId).SingleOrDefaultAsync(ct) ?? fallback;
     }
 
     /// <summary>

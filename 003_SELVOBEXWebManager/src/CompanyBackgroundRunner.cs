@@ -302,7 +302,7 @@ public sealed class CompanyBackgroundRunner(string root, ILicenseService license
                 "Provision the consistency baseline from the desktop first");
         var batch = await journal.GetOrStageAsync(await ClosedAsync(ct), ct);
         if (batch is null) return;
-        var audit = await ConsistencyAuditService.RunAsync(Database,
+        var audit = await ConsistencyAuditService.ExecuteAsync(Database,
             settings.ReportUserId!.Value, ct);
         var report = new StringBuilder(settings.English
             ? "SELVOBEX data consistency after closing: " : "فحص سلامة بيانات SELVOBEX بعد الإقفال: ");

@@ -267,7 +267,7 @@ public partial class ActivationWindow : Window
     {
         // Status is re-read on every call, so each path shows the current licence.
         var result = licenses.GetStatus();
-        LicenseSummaryHost.Content = LicenseSummaryView.Create(result, compact: false);
+        LicenseSummaryHost.Content = LicenseSummaryView.Create(result, inherited: false);
         LicenseDetails.Visibility = result.License is not null && result.Status != LicenseStatus.NotActivated
             ? Visibility.Visible : Visibility.Collapsed;
         LicenseStateText.Text = result.Status switch

@@ -380,7 +380,7 @@ public partial class App : System.Windows.Application
             BackupManager.RecordVersion(version);
             TrialPresentation.Install();
             // A failed startup backup shows a message, but startup continues.
-            try { BackupManager.Automatic(); }
+            try { BackupManager.Automatic(startup: true); }
             catch (Exception exception) { System.Windows.MessageBox.Show(
                 "تعذر النسخ الاحتياطي عند التشغيل: " + exception.Message); }
             StartPeriodicBackup();
@@ -521,7 +521,7 @@ public partial class App : System.Windows.Application
                 // The final backup runs only in local mode and only when a scope was built. Its
                 // error is kept and shown after the background work returns, on the UI thread.
                 if (_scope is not null && !wasRemote)
-                    BackupManager.Automatic(attemptRecovery: false);
+                    BackupManager.Automatic(startup: false);
             }
             catch (Exception exception)
             {
@@ -620,7 +620,7 @@ public partial class App : System.Windows.Application
             try
             {
                 string folder = BackupManager.Load().Folder;
-                _periodicBackupTask = Task.Run(() => BackupManager.CreateArchive(folder, null, verifyBeforeFinalizing: true));
+                _periodicBackupTask = Task.Run(() => BackupManager.CreateArchive(folder, null, recordAndPrune: true));
                 await _periodicBackupTask;
             }
             catch (Exception exception)

@@ -233,7 +233,7 @@ public partial class BarcodePrintWindow : Window
 
         if (_suggestions is null)
         {
-            var (outer, list) = PurchaseResultTable.Create(FlowDirection, "LabelSuggestionList", offerAdd: true);
+            var (outer, list) = PurchaseResultTable.Create(FlowDirection, "LabelSuggestionList", true);
             _suggestionList = list; list.PreviewMouseLeftButtonUp += (_, _) => AddSuggestion();
             _suggestions = new() { Child = outer, PlacementTarget = SearchBox, Placement = Controls.Primitives.PlacementMode.Bottom, StaysOpen = false };
         }

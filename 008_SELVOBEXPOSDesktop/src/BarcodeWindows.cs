@@ -143,9 +143,49 @@ internal sealed class BarcodeAllProductsWindow : Window
     /// <summary>
     /// Stays empty until a Confirm call passes both the total and the emptiness checks.
     /// </summary>
-    internal IReadOnlyList<(ProductListItem Product, int Labels)> Chosen { get; private set; } = [];
+    internal IReadOnlyList<(ProductListItem Product, int Copies)> Chosen { get; private set; } = [];
 
     internal ObservableCollection<Row> Rows => _rows;
+
+    /// <summary>
+    /// Builds the picker in code: search and category filters over a grid of every active product
+    /// with a tick and a copy count per row; the products load when the window opens.
+    /// </summary>
+    internal BarcodeAllProductsWindow(IProductService products)
+    {
+        _products = products;
+        Title = UiLanguage.T("ملصقات من كل الأصناف", "Labels from all items");
+        Width = 900; Height = 640; MinWidth = 600; MinHeight = 400;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        FlowDirection = UiLanguage.English ? FlowDirection.LeftToRight : FlowDirection.RightToLeft;
+        var panel = new DockPanel { Margin = new Thickness(14) }; Content = panel;
+        var top = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) }; DockPanel.SetDock(top, Dock.Top); panel.Children.Add(top);
+        _search = new TextBox { Name = "LabelProductSearchBox", Width = 260, Margin = new Thickness(0, 0, 8, 0) };
+        _search.TextChanged += Filter_Changed; _search.PreviewKeyDown += Search_KeyDown;
+        _category = new ComboBox { DisplayMemberPath = nameof(CategoryChoice.Name), SelectedValuePath = nameof(CategoryChoice.Id), Width = 200, Margin = new Thickness(0, 0, 8, 0) };
+        _category.SelectionChanged += Category_Changed;
+        _count = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+        top.Children.Add(new TextBlock { Text = UiLanguage.T("بحث", "Search"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
+        top.Children.Add(_search); top.Children.Add(_category); top.Children.Add(_count);
+        var footer = new DockPanel { Margin = new Thickness(0, 8, 0, 0) }; DockPanel.SetDock(footer, Dock.Bottom); panel.Children.Add(footer);
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal }; DockPanel.SetDock(buttons, Dock.Right); footer.Children.Add(buttons);
+        var ok = new Button { Name = "LabelProductsOkButton", Content = UiLanguage.T("إضافة للملصقات", "Add to labels"), IsDefault = true, Padding = new Thickness(14, 4, 14, 4) };
+        ok.Click += Ok_Click; buttons.Children.Add(ok);
+        buttons.Children.Add(new Button { Content = UiLanguage.T("إلغاء", "Cancel"), IsCancel = true, Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(8, 0, 0, 0) });
+        _picked = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap }; footer.Children.Add(_picked);
+        _grid = new DataGrid { Name = "LabelProductsGrid", AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false, SelectionMode = DataGridSelectionMode.Single };
+        _grid.Columns.Add(new DataGridCheckBoxColumn { Header = UiLanguage.T("تحديد", "Pick"), Binding = new System.Windows.Data.Binding(nameof(Row.Picked)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = 60 });
+        _grid.Columns.Add(new DataGridTextColumn { Header = UiLanguage.T("الرقم", "Code"), Binding = new System.Windows.Data.Binding(nameof(Row.Code)), IsReadOnly = true, Width = 110 });
+        _grid.Columns.Add(new DataGridTextColumn { Header = UiLanguage.T("الصنف", "Item"), Binding = new System.Windows.Data.Binding(nameof(Row.Name)), IsReadOnly = true, Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        _grid.Columns.Add(new DataGridTextColumn { Header = UiLanguage.T("السعر", "Price"), Binding = new System.Windows.Data.Binding(nameof(Row.Price)) { StringFormat = "N2" }, IsReadOnly = true, Width = 90 });
+        _grid.Columns.Add(new DataGridTextColumn { Header = UiLanguage.T("عدد الملصقات", "Labels"), Binding = new System.Windows.Data.Binding(nameof(Row.Copies)) { ValidatesOnExceptions = true }, Width = 100 });
+        panel.Children.Add(_grid);
+        _view = System.Windows.Data.CollectionViewSource.GetDefaultView(_rows);
+        _view.Filter = Matches;
+        _grid.ItemsSource = _view;
+        Loading = Task.CompletedTask;
+        Loaded += Window_Loaded;
+    }
 
     internal Task Loading { get; private set; }
 
@@ -253,7 +293,7 @@ internal sealed class BarcodeAllProductsWindow : Window
             $"Items: {_rows.Count(Matches):N0}");
     }
 
-    internal IReadOnlyList<(ProductListItem Product, int Labels)> Confirm()
+    internal IReadOnlyList<(ProductListItem Product, int Copies)> Confirm()
     {
         // A copy count typed straight into the grid cell is still an open edit until it is
         // committed. Without this, clicking the button right after typing a number could hand

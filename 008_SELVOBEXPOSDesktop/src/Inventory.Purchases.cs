@@ -203,7 +203,7 @@ public partial class PurchaseWindow
 	                {
 	                    if (!int.TryParse(days.Text, out var v) || v is < 1 or > 365)
 	                        throw new ValidationException(UiLanguage.T("أدخل مدة بين 1 و365 يومًا", "Enter 1-365 days"));
-	                    await settings.SetAsync(key, v.ToString(CultureInfo.InvariantCulture));
+	                    await settings.SetAsync(key, v.ToString(CultureInfo.InvariantCulture), actor);
 	                };
 	            }
 	            var add = new Button { Content = UiLanguage.T("إضافة المحدد للطلب", "Add selected to order") };
@@ -224,10 +224,11 @@ public partial class PurchaseWindow
 	            {
 	                if (!int.TryParse(days.Text, out var v) || v is < 1 or > 365)
 	                    throw new ValidationException(UiLanguage.T("أدخل مدة بين 1 و365 يومًا", "Enter 1-365 days"));
-	                var inventory = AppServices.Get<IStockService>();
-	                grid.ItemsSource = await inventory.GetPurchaseSuggestionsAsync(v, actor, _purchaseWarehouse.WarehouseId); grid.SelectedIndex = grid.Items.Count == 0 ? -1 : 0;
+	                grid.ItemsSource = await PurchaseSuggestions.ReadAsync(AppServices.Get<Persistence.PosDbContext>(), actor, v, DateTime.UtcNow); grid.SelectedIndex = grid.Items.Count == 0 ? -1 : 0;
 	            }
-	            grid.SelectionChanged += (_, _) => reason.Text = (grid.SelectedItem as PurchaseSuggestion)?.Reason ?? "";
+	            grid.SelectionChanged += (_, _) => reason.Text = grid.SelectedItem is PurchaseSuggestion s ? UiLanguage.T(
+	                $"بيع {s.Sold:0.###} في 30 يومًا، المتاح {s.Stock:0.###}، تحت الطلب {s.Incoming:0.###}، حد الطلب {s.Minimum:0.###}؛ المقترح {s.Quantity:0.###}.",
+	                $"Sold {s.Sold:0.###} in 30 days, on hand {s.Stock:0.###}, on order {s.Incoming:0.###}, minimum {s.Minimum:0.###}; suggested {s.Quantity:0.###}.") : "";
 	            var dialog = new Window { Title = UiLanguage.T("اقتراحات الشراء للمنشأة بالوحدة الأساسية", "Company purchase suggestions in base units"), Content = layout, FlowDirection = FlowDirection, Owner = this, Width = 760, Height = 480, WindowStartupLocation = WindowStartupLocation.CenterOwner };
 	            // Every edit of the day box reloads; an invalid or failing load shows a warning
 	            // and keeps the dialog open.

@@ -354,7 +354,7 @@ public partial class LoginWindow : Window
             // A remote till opens the central cashier window. Otherwise a read-only trial opens
             // the archive window, and anything else opens `MainWindow` from the service provider.
             var shell = CentralClientRuntime.IsRemote
-                ? (Window)new CentralCashierWindow()
+                ? (Window)new CentralCashierWindow(CentralClientRuntime.Client!.Session!)
                 : TrialPresentation.ReadOnly
                     ? new TrialArchiveWindow()
                     : _services.GetRequiredService<MainWindow>();

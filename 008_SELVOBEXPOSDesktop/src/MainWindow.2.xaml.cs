@@ -49,7 +49,7 @@ public partial class MainWindow : Window
     private (double Width, string Name, bool ScreenChanged, bool MonitorChanged)? _dashboardScreenSizing;
     private Button? _employeeActivityNav, _expiryNav;
     private DateTime _expiryCountedUtc;
-    private readonly List<(Border Card, PaymentMethod Method)> _methodTiles = [];
+    private readonly List<(Border Tile, PaymentMethod Method)> _methodTiles = [];
     private Button? _fitmentNav, _modelsNav;
     private TextBlock? _dayBoardStrip;
     private const double NavigationSidebarWidth = 300;

@@ -194,8 +194,8 @@ public partial class MainWindow : Window
             // focusable.
             tile.KeyDown += (_, e) => { if ((e.Key is Key.Enter or Key.Space) && FigureDrawers.CanExplainMethod) { FigureDrawers.ShowTodayMethod(this, method); e.Handled = true; } };
         }
-        DashboardAccounts.MouseUp += DashboardAccounts_MouseUp;
-        DashboardAccounts.KeyDown += DashboardAccounts_KeyDown;
+        DashboardAccounts.MouseUp += DashboardAccount_MouseUp;
+        DashboardAccounts.KeyDown += DashboardAccount_KeyDown;
     }
     private void RefreshFigureDrillHints()
     {
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
         _modelsNav.Click += (_,_)=>{ if(ProductModelsWindow.Allowed(_currentUser)) new ProductModelsWindow { Owner=this }.ShowDialog(); };
         var storeItems = ((Panel)StoreGroup.Content).Children;
         storeItems.Insert(Math.Min(1, storeItems.Count), _modelsNav);
-        UiLanguage.Changed+=RelabelModelsNav; Closed+=(_,_)=>UiLanguage.Changed-=RelabelModelsNav;
+        UiLanguage.Changed+=ApplyModelsNavText; Closed+=(_,_)=>UiLanguage.Changed-=ApplyModelsNavText;
     }
     private void PrioritizeHomeActions()
     {
@@ -292,6 +292,6 @@ public partial class MainWindow : Window
         // permission set on the button.
         _employeeActivityNav.Click += (_,_)=>{ if(EmployeeActivityWindow.Allowed(_currentUser)) new EmployeeActivityWindow { Owner=this }.ShowDialog(); };
         ((Panel)MoneyGroup.Content).Children.Add(_employeeActivityNav);
-        UiLanguage.Changed+=RelabelEmployeeActivityNav; Closed+=(_,_)=>UiLanguage.Changed-=RelabelEmployeeActivityNav;
+        UiLanguage.Changed+=ApplyEmployeeActivityNavText; Closed+=(_,_)=>UiLanguage.Changed-=ApplyEmployeeActivityNavText;
     }
 }

@@ -50,9 +50,13 @@ namespace SELVOBEX.POS.Desktop
 		/// </summary>
 		public void InitializeComponent()
 		{
-			static Button CommandButton(string text, RoutedEventHandler click)
+			Button CommandButton(string text, RoutedEventHandler click, string? name = null, string? tag = null)
 			{
 				var button = new Button { Content = text, Margin = new Thickness(2) };
+				// Side entries carry the Name that OrganizeNavigation places them by, and page
+				// buttons the Tag that Navigate routes by.
+				if (name is not null) { button.Name = name; button.Style = (Style)FindResource("SideButton"); }
+				if (tag is not null) button.Tag = tag;
 				button.Click += click;
 				return button;
 			}
@@ -65,6 +69,16 @@ namespace SELVOBEX.POS.Desktop
 					panel.Children.Add(item);
 				}
 				return new Expander { Header = header, IsExpanded = true, Content = panel };
+			}
+
+			// A dashboard tile: the Tag is its block key, and the icon and caption sit in a
+			// StackPanel, the shape the tile faces in MainWindow.3 are rebuilt from.
+			Button QuickButton(string key, string icon, string ar, string en, RoutedEventHandler click)
+			{
+				var button = new Button { Name = key.Replace("quick.", "Quick") + "Button", Tag = key, Uid = key, Style = (Style)FindResource("QuickAction"),
+					Content = new StackPanel { Children = { new VisualIcon { Kind = icon }, new TextBlock { Text = UiLanguage.T(ar, en) } } } };
+				button.Click += click;
+				return button;
 			}
 
 			static TextBlock Label(string ar, string en) => new TextBlock { Text = UiLanguage.T(ar, en) };
@@ -87,25 +101,25 @@ namespace SELVOBEX.POS.Desktop
 			LicenseStateText = new TextBlock { TextWrapping = TextWrapping.Wrap };
 
 			SalesGroup = Group(UiLanguage.T("المبيعات", "Sales"));
-			ProductsNav = CommandButton(UiLanguage.T("الأصناف", "Products"), Navigation_Click);
-			CategoriesNav = CommandButton(UiLanguage.T("التصنيفات", "Categories"), OpenCatalog_Click);
-			SalesHistoryNav = CommandButton(UiLanguage.T("سجل المبيعات", "Sales history"), OpenSalesHistory_Click);
-			PurchasesNav = CommandButton(UiLanguage.T("المشتريات", "Purchases"), OpenPurchases_Click);
-			CustomersNav = CommandButton(UiLanguage.T("العملاء", "Customers"), Navigation_Click);
-			SuppliersNav = CommandButton(UiLanguage.T("الموردون", "Suppliers"), Navigation_Click);
+			ProductsNav = CommandButton(UiLanguage.T("الأصناف", "Products"), Navigation_Click, "ProductsNav", "products");
+			CategoriesNav = CommandButton(UiLanguage.T("التصنيفات", "Categories"), OpenCatalog_Click, "CategoriesNav");
+			SalesHistoryNav = CommandButton(UiLanguage.T("سجل المبيعات", "Sales history"), OpenSalesHistory_Click, "SalesHistoryNav");
+			PurchasesNav = CommandButton(UiLanguage.T("المشتريات", "Purchases"), OpenPurchases_Click, "PurchasesNav");
+			CustomersNav = CommandButton(UiLanguage.T("العملاء", "Customers"), Navigation_Click, "CustomersNav", "customers");
+			SuppliersNav = CommandButton(UiLanguage.T("الموردون", "Suppliers"), Navigation_Click, "SuppliersNav", "suppliers");
 			StoreGroup = Group(UiLanguage.T("المتجر", "Store"), ProductsNav, CategoriesNav, SalesHistoryNav, PurchasesNav, CustomersNav, SuppliersNav);
-			FinanceNav = CommandButton(UiLanguage.T("المالية", "Finance"), OpenFinance_Click);
-			ShiftsNav = CommandButton(UiLanguage.T("الورديات", "Shifts"), OpenShifts_Click);
-			ReportsNav = CommandButton(UiLanguage.T("التقارير", "Reports"), OpenReports_Click);
-			FiscalMonitorNav = CommandButton(UiLanguage.T("مراقبة الفوترة", "Fiscal monitor"), OpenFiscalMonitor_Click);
+			FinanceNav = CommandButton(UiLanguage.T("المالية", "Finance"), OpenFinance_Click, "FinanceNav");
+			ShiftsNav = CommandButton(UiLanguage.T("الورديات", "Shifts"), OpenShifts_Click, "ShiftsNav");
+			ReportsNav = CommandButton(UiLanguage.T("التقارير", "Reports"), OpenReports_Click, "ReportsNav");
+			FiscalMonitorNav = CommandButton(UiLanguage.T("مراقبة الفوترة", "Fiscal monitor"), OpenFiscalMonitor_Click, "FiscalMonitorNav");
 			MoneyGroup = Group(UiLanguage.T("المال", "Money"), FinanceNav, ShiftsNav, ReportsNav, FiscalMonitorNav);
 			ReportsGroup = Group(UiLanguage.T("التقارير", "Reports"));
-			UsersNav = CommandButton(UiLanguage.T("المستخدمون", "Users"), OpenUsers_Click);
-			SettingsNav = CommandButton(UiLanguage.T("الإعدادات", "Settings"), OpenSettings_Click);
-			SupportNav = CommandButton(UiLanguage.T("الدعم", "Support"), OpenSupport_Click);
+			UsersNav = CommandButton(UiLanguage.T("المستخدمون", "Users"), OpenUsers_Click, "UsersNav");
+			SettingsNav = CommandButton(UiLanguage.T("الإعدادات", "Settings"), OpenSettings_Click, "SettingsNav");
+			SupportNav = CommandButton(UiLanguage.T("الدعم", "Support"), OpenSupport_Click, "SupportNav");
 			SystemGroup = Group(UiLanguage.T("النظام", "System"), UsersNav, SettingsNav, SupportNav);
-			SelvobexAppsNav = CommandButton(UiLanguage.T("التطبيقات", "Apps"), OpenSelvobexApps_Click);
-			LanguageNav = CommandButton(UiLanguage.T("English", "العربية"), Language_Click);
+			SelvobexAppsNav = CommandButton(UiLanguage.T("التطبيقات", "Apps"), OpenSelvobexApps_Click, "SelvobexAppsNav");
+			LanguageNav = CommandButton(UiLanguage.T("English", "العربية"), Language_Click, "LanguageNav");
 			ServicesGroup = Group(UiLanguage.T("الخدمات", "Services"), SelvobexAppsNav, LanguageNav);
 
 			NavigationScroll = new ScrollViewer
@@ -115,8 +129,8 @@ namespace SELVOBEX.POS.Desktop
 				{
 					Children =
 					{
-						CommandButton(UiLanguage.T("نقطة البيع", "Point of sale"), OpenPos_Click),
-						CommandButton(UiLanguage.T("الرئيسية", "Home"), Navigation_Click),
+						CommandButton(UiLanguage.T("نقطة البيع", "Point of sale"), OpenPos_Click, "PosNav"),
+						CommandButton(UiLanguage.T("الرئيسية", "Home"), Navigation_Click, "HomeNav", "dashboard"),
 						SalesGroup,
 						StoreGroup,
 						MoneyGroup,
@@ -185,16 +199,16 @@ namespace SELVOBEX.POS.Desktop
 				Columns = 5,
 				Children =
 				{
-					CommandButton(UiLanguage.T("نقطة البيع", "Point of sale"), OpenPos_Click),
-					CommandButton(UiLanguage.T("المشتريات", "Purchases"), OpenPurchases_Click),
-					CommandButton(UiLanguage.T("المالية", "Finance"), OpenFinance_Click),
-					CommandButton(UiLanguage.T("الأصناف", "Products"), Navigation_Click),
-					CommandButton(UiLanguage.T("الورديات", "Shifts"), OpenShifts_Click),
-					CommandButton(UiLanguage.T("التقارير", "Reports"), OpenReports_Click),
-					CommandButton(UiLanguage.T("الإعدادات", "Settings"), OpenSettings_Click),
-					CommandButton(UiLanguage.T("سند قبض", "Receipt voucher"), OpenVoucherReceipt_Click),
-					CommandButton(UiLanguage.T("سند صرف", "Payment voucher"), OpenVoucherPayment_Click),
-					CommandButton(UiLanguage.T("مصروف", "Expense"), OpenVoucherExpense_Click),
+					QuickButton("quick.sales", "cart", "نقطة البيع", "Point of sale", OpenPos_Click),
+					QuickButton("quick.purchases", "receipt", "المشتريات", "Purchases", OpenPurchases_Click),
+					QuickButton("quick.finance", "money", "المالية", "Finance", OpenFinance_Click),
+					QuickButton("quick.products", "box", "الأصناف", "Products", async (_, _) => await NavigateAsync("products")),
+					QuickButton("quick.shifts", "clock", "الورديات", "Shifts", OpenShifts_Click),
+					QuickButton("quick.reports", "chart", "التقارير", "Reports", OpenReports_Click),
+					QuickButton("quick.settings", "settings", "الإعدادات", "Settings", OpenSettings_Click),
+					QuickButton("quick.receipt", "receipt", "سند قبض", "Receipt voucher", OpenVoucherReceipt_Click),
+					QuickButton("quick.payment", "money", "سند صرف", "Payment voucher", OpenVoucherPayment_Click),
+					QuickButton("quick.expense", "money", "مصروف", "Expense", OpenVoucherExpense_Click),
 				},
 			};
 			QuickActionsSurface = new Border { Padding = new Thickness(8), Child = QuickActionsGrid };

@@ -70,7 +70,7 @@ public partial class MainWindow
                 OrganizeNavigation();
                 // The count is refreshed on every activation; this handler is attached only once
                 // because of the null check above.
-                Activated += async (_, _) => await CountExpiryAsync();
+                Activated += async (_, _) => await CountExpiryAsync(false);
                 Action onLanguageChanged = () =>
                 {
                     _expiryNav.Content = UiLanguage.T("قرب انتهاء الصلاحية", "Near expiry");

@@ -37,6 +37,13 @@ public partial class MainWindow
         public string Number { get => jhk; init => jhk = value; }
         public string Detail { get => jhl; init => jhl = value; }
         internal AccountType Type { get => jhm; init => jhm = value; }
+        // The backing fields start from the positional parameters, so the properties above
+        // replace the generated ones without losing the values passed in.
+        private string jhi = Name;
+        private decimal jhj = Balance;
+        private string jhk = Number;
+        private string jhl = Detail;
+        private AccountType jhm;
     }
 
     /// <summary>

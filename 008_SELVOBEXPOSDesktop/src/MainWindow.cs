@@ -126,6 +126,7 @@ public partial class MainWindow
         var buttons = groups.SelectMany(g => ((Panel)g.Content).Children.OfType<Button>())
             .Concat(ungrouped.Children.OfType<Button>()).Where(b => b.Name.Length > 0)
             .ToDictionary(b => b.Name);
+        void Place(Expander target, params string[] names) => MoveNavButtons(target, names, buttons);
         // The buttons added by the install methods in this file (PriceCheckNav, ShelfLabelsNav,
         // RepairsNav, WarrantyNav, OperationTimelineNav) exist only if those methods ran before
         // this collection was built.
@@ -257,10 +258,10 @@ public partial class MainWindow
         // «طباعة» المنتجات مشغّل محلي فقط: الملقّم لا يطبع.
         if (!CentralClientRuntime.IsRemote) storeItems.Insert(Math.Min(2, storeItems.Count), _shelfLabelsNav);
 
-        // ApplyNavigationLanguage is expected to refresh these captions, since each Content above
+        // ApplyRetailNavText is expected to refresh these captions, since each Content above
         // is set only once.
-        UiLanguage.Changed += ApplyNavigationLanguage;
-        Closed += (_, _) => UiLanguage.Changed -= ApplyNavigationLanguage;
+        UiLanguage.Changed += ApplyRetailNavText;
+        Closed += (_, _) => UiLanguage.Changed -= ApplyRetailNavText;
     }
 
     private void OpenPriceCheck()
@@ -310,8 +311,8 @@ public partial class MainWindow
         items.Insert(insertAt, _warrantyNav);
         items.Insert(insertAt, _repairsNav);
 
-        UiLanguage.Changed += ApplyServiceLanguage;
-        Closed += (_, _) => UiLanguage.Changed -= ApplyServiceLanguage;
+        UiLanguage.Changed += ApplyServiceNavText;
+        Closed += (_, _) => UiLanguage.Changed -= ApplyServiceNavText;
     }
 
     // ===== وضع اليوم: شريط الحالة ولوحة الإحصاءات =====
@@ -369,6 +370,8 @@ public partial class MainWindow
         _pulse.KeyDown += (_, e) => { if (e.Key is System.Windows.Input.Key.Enter or System.Windows.Input.Key.Space) { OpenOperationTimeline(); e.Handled = true; } };
         // LastPulse may be null here, for example before the first read or after a failure.
         _pulse.SizeChanged += (_, _) => DrawBars(LastPulse);                // يتكيّف مع عرض النافذة
+        var texts = new PulseHandlers { owner = this, parts = parts, cells = cells, title = title, barsTitle = barsTitle, legend = legend, topTitle = topTitle };
+        void ApplyPulseLanguage() => texts.ApplyTexts();
         ApplyPulseLanguage();
         UiLanguage.Changed += ApplyPulseLanguage;
         Closed += (_, _) => UiLanguage.Changed -= ApplyPulseLanguage;

@@ -71,13 +71,13 @@ public partial class MainWindow
     {
         // Each call pairs a figure with an availability check, the drawer to open, and an Arabic
         // and an English tip. Sales, returns and invoice count share the sales check.
-        Drill(TodaySalesText,()=>FigureDrawers.CanExplainMethod,()=>FigureDrawers.ShowTodaySales(this),"انقر لعرض فواتير اليوم ومرتجعاته","Click for today's invoices and returns");
-        Drill(TodayReturnsText,()=>FigureDrawers.CanExplainMethod,()=>FigureDrawers.ShowTodaySales(this,true),"انقر لعرض مرتجعات اليوم وفواتيرها الأصلية","Click for today's returns and their invoices");
-        Drill(InvoiceCountText,()=>FigureDrawers.CanExplainMethod,()=>FigureDrawers.ShowTodaySales(this),"انقر لعرض فواتير اليوم","Click for today's invoices");
-        Drill(TodayPurchasesText,()=>FigureDrawers.CanExplainPurchases,()=>FigureDrawers.ShowTodayPurchases(this),"انقر لعرض مشتريات اليوم ومرتجعاتها","Click for today's purchases and returns");
-        Drill(PurchaseInvoiceCountText,()=>FigureDrawers.CanExplainPurchases,()=>FigureDrawers.ShowTodayPurchases(this),"انقر لعرض فواتير الشراء اليوم","Click for today's purchase invoices");
-        Drill(TodayExpensesText,()=>FigureDrawers.CanExplainExpenses,()=>FigureDrawers.ShowTodayExpenses(this),"انقر لعرض مصروفات اليوم","Click for today's expenses");
-        Drill(LowStockText,()=>FigureDrawers.CanExplainStock,()=>FigureDrawers.ShowLowStock(this),"انقر لعرض الأصناف المنخفضة","Click for the low-stock items");
+        AddTileDrill(TodaySalesText,()=>FigureDrawers.CanExplainMethod,()=>FigureDrawers.ShowTodaySales(this),"انقر لعرض فواتير اليوم ومرتجعاته","Click for today's invoices and returns");
+        AddTileDrill(TodayReturnsText,()=>FigureDrawers.CanExplainMethod,()=>FigureDrawers.ShowTodaySales(this,true),"انقر لعرض مرتجعات اليوم وفواتيرها الأصلية","Click for today's returns and their invoices");
+        AddTileDrill(InvoiceCountText,()=>FigureDrawers.CanExplainMethod,()=>FigureDrawers.ShowTodaySales(this),"انقر لعرض فواتير اليوم","Click for today's invoices");
+        AddTileDrill(TodayPurchasesText,()=>FigureDrawers.CanExplainPurchases,()=>FigureDrawers.ShowTodayPurchases(this),"انقر لعرض مشتريات اليوم ومرتجعاتها","Click for today's purchases and returns");
+        AddTileDrill(PurchaseInvoiceCountText,()=>FigureDrawers.CanExplainPurchases,()=>FigureDrawers.ShowTodayPurchases(this),"انقر لعرض فواتير الشراء اليوم","Click for today's purchase invoices");
+        AddTileDrill(TodayExpensesText,()=>FigureDrawers.CanExplainExpenses,()=>FigureDrawers.ShowTodayExpenses(this),"انقر لعرض مصروفات اليوم","Click for today's expenses");
+        AddTileDrill(LowStockText,()=>FigureDrawers.CanExplainStock,()=>FigureDrawers.ShowLowStock(this),"انقر لعرض الأصناف المنخفضة","Click for the low-stock items");
         // Hover handlers go on every border card in the metrics panel, whether or not it has a
         // drill.
         foreach(var card in DashboardMetrics.Children.OfType<Border>())

@@ -4,6 +4,7 @@
  * or says nothing matched and may offer an Add button. The popup is built once and reused; it
  * closes when the window is deactivated or closed.
  */
+using System.Windows.Controls.Primitives;
 using SELVOBEX.POS.Application.Catalog;
 
 namespace SELVOBEX.POS.Desktop;

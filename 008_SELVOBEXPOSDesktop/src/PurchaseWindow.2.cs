@@ -117,7 +117,7 @@ public partial class PurchaseWindow
         // The current mode is kept across the rebuild, with Cash used when nothing is selected.
         var current=_paymentMethod.SelectedValue is Mode m?m:Mode.Cash;
         bool allowCredit=_user.HasPermission("purchases.credit")&&SupplierBox.SelectedItem is PartnerListItem supplier&&!supplier.IsSystemCash;
-        _paymentMethod.ItemsSource=new[]{new PaymentOption(Mode.Cash,UiLanguage.T("نقدي","Cash")),new PaymentOption(Mode.Card,UiLanguage.T("شبكة","Card")),new PaymentOption(Mode.BankTransfer,UiLanguage.T("تحويل/بنك","Transfer / Bank")),new PaymentOption(Mode.Credit,UiLanguage.T("شراء بالآجل","Credit purchase"))}.Where(x=>x.Value!=Mode.Credit|allowCredit).ToArray();
+        _paymentMethod.ItemsSource=new[]{new PaymentOption(Mode.Cash,UiLanguage.T("نقدي","Cash")),new PaymentOption(Mode.Card,UiLanguage.T("شبكة","Card")),new PaymentOption(Mode.Transfer,UiLanguage.T("تحويل/بنك","Transfer / Bank")),new PaymentOption(Mode.Credit,UiLanguage.T("شراء بالآجل","Credit purchase"))}.Where(x=>x.Value!=Mode.Credit|allowCredit).ToArray();
         // If Credit was selected but is no longer allowed, the selection falls back to Cash.
         _paymentMethod.SelectedValue=current==Mode.Credit&&!allowCredit?Mode.Cash:current;
     }

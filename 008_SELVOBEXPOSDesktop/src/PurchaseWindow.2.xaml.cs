@@ -311,7 +311,7 @@ namespace SELVOBEX.POS.Desktop
                 // Each product is looked up singly, limited to purchase movement and the purchase
                 // warehouse, so a product not available there counts as missing.
                 var product = (await _products.SearchAsync(null, page: 1, pageSize: 1,
-                    productId: line.ProductId, movementType: "PURCHASE",
+                    productId: line.ProductId, usage: "PURCHASE",
                     warehouseId: _purchaseWarehouse.WarehouseId)).SingleOrDefault();
                 var selected = product is null ? null
                     : ProductUnitSelection.ForPurchase(product, line.UnitId ?? product.BaseUnitId);
@@ -359,7 +359,7 @@ namespace SELVOBEX.POS.Desktop
                 UiLanguage.T(edit ? "تعديل الطلب" : "استلام", edit ? "Edit request" : "Receive"),
                 MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
                 return;
-            var input = await AppServices.Get<IDraftDocumentService>().LoadDraftAsync(request.Id);
+            var input = request;
             // Remaining quantity is the ordered quantity minus whatever the grid rows already
             // carry for that request line index.
             decimal remainingFor(int index) => input.Lines[index].Quantity - _lines
@@ -399,22 +399,22 @@ namespace SELVOBEX.POS.Desktop
                 throw new InvalidOperationException(UiLanguage.T("لا توجد أصناف متبقية في هذا الطلب.", "This request has no remaining items."));
             // The saved supplier is selected only when the request has one and it differs from the
             // current one.
-            if (input.SupplierId is { } savedSupplier && _supplierId != savedSupplier)
+            if (input.PartnerId is { } savedSupplier && _supplierId != savedSupplier)
                 SupplierBox.SelectedValue = savedSupplier;
             // Fetches all purchasable products for the warehouse in one call and matches each
             // request line by id.
             var products = await _products.SearchAsync(null, page: 1, pageSize: 100_000,
-                movementType: "PURCHASE", warehouseId: _purchaseWarehouse.WarehouseId);
+                usage: "PURCHASE", warehouseId: _purchaseWarehouse.WarehouseId);
             foreach (var kv in quantities)
             {
                 var draftLine = input.Lines[kv.Key];
                 var product = products.SingleOrDefault(p => p.Id == draftLine.ProductId);
                 var selected = product is null ? null
-                    : ProductUnitSelection.ForPurchase(product, draftLine.UnitId ?? product.BaseUnitId);
+                    : ProductUnitSelection.ForPurchase(product, draftLine.UnitSnapshot?.UnitId ?? product.BaseUnitId);
                 // Unlike reorder, an unavailable product or a changed unit here stops the load
                 // with an error that gives the 1-based line number.
-                if (product is null || !product.IsActive || draftLine.UnitId is not null
-                    && (selected?.UnitId != draftLine.UnitId || selected?.BaseFactor != draftLine.BaseFactor))
+                if (product is null || !product.IsActive || draftLine.UnitSnapshot is not null
+                    && (selected?.UnitId != draftLine.UnitSnapshot.UnitId || selected?.BaseFactor != draftLine.UnitSnapshot.BaseFactor))
                     throw new InvalidOperationException(UiLanguage.T(
                         $"لا يمكن استلام السطر {kv.Key + 1}؛ الصنف غير متاح أو تغيرت وحدته.",
                         $"Line {kv.Key + 1} cannot be received; the item is unavailable or its unit changed."));

@@ -154,7 +154,7 @@ public partial class PurchaseWindow
             var results = new List<ProductListItem>();
             for (var page = 1; ; page++)
             {
-                var next = await _products.SearchAsync(term, page, count, ct, warehouseId: _purchaseWarehouse.WarehouseId, usageContext: "PURCHASE");
+                var next = await _products.SearchAsync(term, page, count, ct, warehouseId: _purchaseWarehouse.WarehouseId, usage: "PURCHASE");
                 results.AddRange(next);
                 if (count != 200 || string.IsNullOrWhiteSpace(term) || next.Count < count) break;
                 ct.ThrowIfCancellationRequested();

@@ -19,7 +19,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using SELVOBEX.WebManager;
 
 namespace SELVOBEX.POS.Desktop;
 

@@ -23,12 +23,11 @@ using Microsoft.EntityFrameworkCore;
 namespace SELVOBEX.POS.Desktop;
 public partial class PurchaseWindow : Window
 {
-    private sealed record PurchaseTableOptions(bool Code = true, bool Barcode = true);
     private void PaymentChanged(object s, SelectionChangedEventArgs e)
     {
         // Debt means nothing is paid now, so the paid box and account picker are disabled, the
         // account list is emptied and the suggestion becomes 0.
-        var debt = _paymentMethod.SelectedValue is PaymentMethod m && m == PaymentMethod.Debt;
+        var debt = _paymentMethod.SelectedValue is PaymentMethod m && m == PaymentMethod.Credit;
         PaidBox.IsEnabled = PaymentAccountBox.IsEnabled = !debt;
         // Cash maps to Cash accounts and Card to Card accounts; any other value, including no
         // selection, falls through to Bank.
@@ -42,7 +41,7 @@ public partial class PurchaseWindow : Window
         _suggestedPaid = debt ? 0m : _lines.Sum(x => x.Total);
         PaidBox.Text = _suggestedPaid.ToString("0.00");
     }
-    private async void Loaded(object s, RoutedEventArgs e)
+    private async void PurchaseWindow_Loaded(object s, RoutedEventArgs e)
     {
         var settings = AppServices.Get<SELVOBEX.POS.Application.Settings.IApplicationSettingsService>();
         // A missing or unparseable setting leaves the current tax flag and default rate untouched.

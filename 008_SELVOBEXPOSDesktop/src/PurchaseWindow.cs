@@ -31,18 +31,11 @@ using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Sales;
 
-using SELVOBEX.POS.Domain.Purchases;
 
 namespace SELVOBEX.POS.Desktop;
 
 public partial class PurchaseWindow
 {
-    /// <summary>
-    /// Result of the payment dialog. Method may be null. `Save_Click` copies all three values into
-    /// the hidden method, account and paid controls.
-    /// </summary>
-    internal sealed record PurchasePaymentChoice(SELVOBEX.POS.Domain.Sales.PaymentMethod? Method, System.Guid AccountId, decimal Paid);
-
     /// <summary>
     /// Switches between full and compact layout on size changes. Captions and docking are rewired
     /// only when the compact state flips, but the sizing refresh runs on every call.
@@ -132,8 +125,8 @@ public partial class PurchaseWindow
         AddActionAsync(actions, "إعادة طباعة الفاتورة", "Reprint invoice", "print",
             _user.HasPermission("purchases.view"), async () =>
             {
-                var copy = await InvoicePrint.GetReceiptAsync(result.InvoiceId);
-                if (copy != null) PrintingService.PrintReceipt(copy, UiLanguage.T(" - نسخة", " - Copy"));
+                var copy = await AppServices.Get<IDocumentService>().GetAsync(true, result.InvoiceId);
+                if (copy != null) await PurchaseReceiptPrinting.PrintAsync(copy, this, false);
             });
         // Label printing needs all three permissions. It receives the product and quantity pairs
         // passed in by the caller.
@@ -351,10 +344,8 @@ public partial class PurchaseWindow
         if (result is ProductEditor.SimpleCreationResult simple)
         {
             var creator = new SimpleProductCreator(
-                AppServices.Provider.GetRequiredService<IUnitOfWork>(),
                 service,
-                AppServices.Provider.GetRequiredService<ICurrentUser>(),
-                AppServices.Provider.GetRequiredService<INumberSequenceService>());
+                AppServices.Provider.GetRequiredService<ICurrentUser>());
             try
             {
                 productId = (await creator.CreateSimpleWithPurchaseQuantityAsync(simple.Creation)).ProductId;
@@ -375,13 +366,13 @@ public partial class PurchaseWindow
         // Replaces `_found` with a fresh search for the same term. The product is added only if
         // that search returns exactly the new id. Otherwise it stays saved but is not placed on
         // the invoice.
-        _found = await service.SearchAsync(
-            new ProductSearchRequest(term, null, _barcode, 1));
+        _found = await service.SearchAsync(null, 1, 1, productId: productId, usage: "PURCHASE",
+            warehouseId: _purchaseWarehouse.WarehouseId);
         if (_found.Count != 1 || _found[0].Id != productId)
             throw new InvalidOperationException(UiLanguage.T(
                 "تعذر العثور على الصنف الجديد في المشتريات.",
                 "The new product could not be found for the purchase."));
-        AddProduct(_found[0]);
+        await AddAsync(_found[0]);
         // In barcode mode, focus returns to the scan box for the next item.
         if (_barcode)
             BarcodeBox.Focus();

@@ -34,7 +34,7 @@ public partial class PurchaseWindow
     /// Loaded in InstallPurchaseCodeColumns, replaced on every menu toggle and written back by
     /// SavePurchaseTableOptions.
     /// </summary>
-    PurchaseTableOptions _purchaseTableOptions;
+    PurchaseTableOptions _purchaseTableOptions = new();
     /// <summary>
     /// RefreshCompactPurchaseSizing does nothing while this is false.
     /// </summary>
@@ -78,8 +78,8 @@ public partial class PurchaseWindow
     internal DataGridTextColumn? PurchaseCodeColumn { get; private set; }
     internal DataGridTextColumn? PurchaseBarcodeColumn { get; private set; }
 
-    readonly PurchaseEntryPlaceholder _purchaseEntry;
-    readonly System.Collections.ObjectModel.ObservableCollection<object> _purchaseTableRows;
+    readonly PurchaseEntryPlaceholder _purchaseEntry = new();
+    readonly System.Collections.ObjectModel.ObservableCollection<object> _purchaseTableRows = [];
 
     /// <summary>
     /// Has a single permit, so only one caller at a time can hold it.
@@ -106,7 +106,7 @@ public partial class PurchaseWindow
     decimal _defaultTax;
 
     // Who actually paid, and how.
-    readonly ComboBox _paymentMethod;
+    readonly ComboBox _paymentMethod = new() { Name = "PurchasePaymentMethodBox", DisplayMemberPath = "Name", SelectedValuePath = "Value" };
     IReadOnlyList<AccountItem> _paymentAccounts = [];
     decimal _suggestedPaid;
 
@@ -352,12 +352,12 @@ public partial class PurchaseWindow
         // starts unchecked, so a true option raises Checked, which also writes the file.
         void AddOption(string key, string ar, string en, Func<PurchaseTableOptions, bool> get, Func<PurchaseTableOptions, bool, PurchaseTableOptions> set)
         {
-            var caption = AppServices.Loc.T(key, ar, en);
-            var item = new MenuItem { Header = caption, IsCheckable = true };
+            var caption = UiLanguage.T(ar, en);
+            var item = new MenuItem { Name = key, Header = caption, IsCheckable = true };
             item.Checked += (_, _) => { _purchaseTableOptions = set(_purchaseTableOptions, true); ApplyPurchaseTableOptions(); SavePurchaseTableOptions(); };
             item.Unchecked += (_, _) => { _purchaseTableOptions = set(_purchaseTableOptions, false); ApplyPurchaseTableOptions(); SavePurchaseTableOptions(); };
             // The table can be created before localization strings are applied.
-            menu.Opened += (_, _) => { item.IsChecked = get(_purchaseTableOptions); item.Header = AppServices.Loc.T(key, ar, en); };
+            menu.Opened += (_, _) => { item.IsChecked = get(_purchaseTableOptions); item.Header = UiLanguage.T(ar, en); };
             menu.Items.Add(item);
         }
     }

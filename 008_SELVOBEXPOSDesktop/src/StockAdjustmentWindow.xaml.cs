@@ -20,7 +20,7 @@ public partial class StockAdjustmentWindow : Window
 {
     private readonly IProductService _products;
     private readonly ICurrentUser _currentUser;
-    private readonly WarehouseSelector _warehouse = new(forProduct: false);
+    private readonly WarehouseSelector _warehouse = new(allowAll: false);
     private ProductListItem? _product;
     /// <summary>
     /// True only while AdjustStockAsync is running. The Closing handler and the selector's

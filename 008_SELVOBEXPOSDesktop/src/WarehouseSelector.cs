@@ -99,7 +99,7 @@ public sealed class WarehouseSelector : Button
     /// yields 0.
     /// </summary>
     internal static async Task<decimal> QuantityAsync(Guid productId, Guid? location) =>
-        (await AppServices.Get<IProductService>().SearchAsync(null, 1, 1, productId: productId, location: "WAREHOUSE", locationId: location)).SingleOrDefault()?.CurrentQuantity ?? 0;
+        (await AppServices.Get<IProductService>().SearchAsync(null, 1, 1, productId: productId, usage: "WAREHOUSE", warehouseId: location)).SingleOrDefault()?.CurrentQuantity ?? 0;
     private void Add(Guid? id, string name, ContextMenu menu)
     {
         // Nullable ids compare equal when both are null, so the all-warehouses item is checked

@@ -24,7 +24,7 @@ namespace SELVOBEX.POS.Persistence.Migrations
                 name: "MaxDiscountPercent",
                 table: "Users",
                 type: "TEXT",
-                nullable: false,
+                nullable: true,
                 precision: 5,
                 scale: 2);
 

@@ -13,7 +13,7 @@ namespace SELVOBEX.POS.Persistence.Migrations;
 
 [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(PosDbContext))]
 [global::Microsoft.EntityFrameworkCore.Migrations.Migration("20261018192713_ProductAdditionalUnits")]
-public class ProductAdditionalUnits : Migration
+public partial class ProductAdditionalUnits : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {

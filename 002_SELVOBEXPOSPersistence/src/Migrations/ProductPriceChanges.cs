@@ -12,5 +12,38 @@ namespace SELVOBEX.POS.Persistence.Migrations
     [Migration("20261110125055_ProductPriceChanges")]
     public partial class ProductPriceChanges : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "ProductPriceChanges",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    UnitId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    OldPrice = table.Column<decimal>(type: "TEXT", precision: 18, scale: 4, nullable: false),
+                    NewPrice = table.Column<decimal>(type: "TEXT", precision: 18, scale: 4, nullable: false),
+                    CreatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    CreatedById = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedById = table.Column<Guid>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductPriceChanges", x => x.Id);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductPriceChanges_CreatedAtUtc_ProductId",
+                table: "ProductPriceChanges",
+                columns: new[] { "CreatedAtUtc", "ProductId" });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_ProductPriceChanges_ProductId",
+                table: "ProductPriceChanges",
+                column: "ProductId");
+        }
+
     }
 }

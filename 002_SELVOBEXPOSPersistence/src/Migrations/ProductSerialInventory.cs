@@ -10,6 +10,70 @@ namespace SELVOBEX.POS.Persistence.Migrations
 {
     public partial class ProductSerialInventory : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "ProductSerials",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    WarehouseId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Number = table.Column<string>(type: "TEXT", nullable: false),
+                    NormalizedNumber = table.Column<string>(type: "TEXT", nullable: false),
+                    State = table.Column<int>(type: "INTEGER", nullable: false),
+                    PurchaseLineId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    SaleLineId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    AcquisitionCost = table.Column<decimal>(type: "TEXT", nullable: false),
+                    CreatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    CreatedById = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedById = table.Column<Guid>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductSerials", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "ProductSerialEvents",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                    SerialId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ProductId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    WarehouseId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Kind = table.Column<string>(type: "TEXT", nullable: false),
+                    ReferenceId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    ReferenceLineId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    AcquisitionCost = table.Column<decimal>(type: "TEXT", nullable: false),
+                    CreatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    UpdatedAtUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    CreatedById = table.Column<Guid>(type: "TEXT", nullable: true),
+                    UpdatedById = table.Column<Guid>(type: "TEXT", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ProductSerialEvents", x => x.Id);
+                });
+
+            migrationBuilder.AddColumn<bool>(
+                name: "TracksSerialNumbers",
+                table: "Products",
+                type: "INTEGER", nullable: false, defaultValue: false);
+
+            migrationBuilder.AddColumn<string>(
+                name: "SerialNumbersJson",
+                table: "SalesInvoiceLines",
+                type: "TEXT", nullable: true);
+
+            migrationBuilder.AddColumn<string>(
+                name: "SerialNumbersJson",
+                table: "PurchaseInvoiceLines",
+                type: "TEXT", nullable: true);
+        }
+
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.DropTable("ProductSerialEvents", null);

@@ -15,6 +15,24 @@ namespace SELVOBEX.POS.Persistence.Migrations;
 [Migration("20261027170844_TerminalPresence")]
 public partial class TerminalPresence : Migration
 {
+    /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.CreateTable(
+            name: "TerminalPresences",
+            columns: table => new
+            {
+                TerminalId = table.Column<Guid>(type: "TEXT", nullable: false),
+                LastSeenUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                ClientVersion = table.Column<string>(type: "TEXT", maxLength: 32, nullable: true),
+                Address = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_TerminalPresences", x => x.TerminalId);
+            });
+    }
+
     /// <summary>
     /// EF Core creates migrations by reflection, so a public parameterless constructor must exist.
     /// </summary>

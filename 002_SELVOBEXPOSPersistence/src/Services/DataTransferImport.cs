@@ -46,7 +46,7 @@ public sealed partial class DataTransferService
                     ? (await source.ProductSerials.AsNoTracking().Where(s => s.State == ProductSerialState.Available).ToListAsync(ct)).ToLookup(s => s.ProductId)
                     : Enumerable.Empty<ProductSerial>().ToLookup(s => s.ProductId);
                 var categoryIds = new Dictionary<Guid, Guid>(); var unitIds = new Dictionary<Guid, Guid>();
-                foreach (var sp in await source.Products.AsNoTracking().Where(p => !p.IsDeleted).OrderBy(p => p.ProductNumber).ToListAsync(ct))
+                foreach (var sp in await source.Products.Where(p => !p.IsDeleted).OrderBy(p => p.ProductNumber).ToListAsync(ct))
                 {
                     if (mapped.ContainsKey(("Product", sp.Id))
                         || await _db.Products.IgnoreQueryFilters().AnyAsync(p => p.ProductNumber == sp.ProductNumber || (sp.Barcode != null && p.Barcode == sp.Barcode), ct))
@@ -79,7 +79,7 @@ public sealed partial class DataTransferService
             async Task<int> Parties<T>(IQueryable<T> from, DbSet<T> into, string kind) where T : BusinessPartner, new()
             {
                 int count = 0;
-                foreach (var sp in await from.AsNoTracking().Where(p => !p.IsDeleted).OrderBy(p => p.Number).ToListAsync(ct))
+                foreach (var sp in await from.Where(p => !p.IsDeleted).OrderBy(p => p.Number).ToListAsync(ct))
                 {
                     if (mapped.ContainsKey((kind, sp.Id)) || await into.IgnoreQueryFilters().AnyAsync(p => p.Number == sp.Number, ct)) { skipped++; continue; }
                     var party = Copy(source.Entry(sp).CurrentValues, new T(), actor);
@@ -106,16 +106,17 @@ public sealed partial class DataTransferService
         }
     }
 
-    /// <summary>Copies the source row's values onto a new entity under a new id and this actor.</summary>
+    /// <summary>
+    /// Copies the source row's values onto a new entity under a new id and this actor. The target
+    /// is added first, so its own generated id is kept and shadow values are accepted.
+    /// </summary>
     private T Copy<T>(PropertyValues values, T target, Guid actor) where T : class
     {
+        var entry = _db.Add(target);
         var copy = values.Clone();
-        var entry = _db.Entry(target);
-        var id = (Guid)entry.Property("Id").CurrentValue!;
+        foreach (var (name, value) in new (string, object?)[] { ("Id", entry.Property("Id").CurrentValue), ("CreatedById", actor), ("UpdatedById", null), ("CreatedAtUtc", DateTime.UtcNow), ("UpdatedAtUtc", null) })
+            if (copy.Properties.Any(p => p.Name == name)) copy[name] = value;
         entry.CurrentValues.SetValues(copy);
-        entry.Property("Id").CurrentValue = id == Guid.Empty ? Guid.NewGuid() : id;
-        foreach (var (name, value) in new (string, object?)[] { ("CreatedById", actor), ("UpdatedById", null), ("CreatedAtUtc", DateTime.UtcNow), ("UpdatedAtUtc", null) })
-            if (entry.Metadata.FindProperty(name) is not null) entry.Property(name).CurrentValue = value;
         return target;
     }
 

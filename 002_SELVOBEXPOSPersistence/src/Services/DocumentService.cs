@@ -359,4 +359,90 @@ public sealed partial class DocumentService(PosDbContext db, ICurrentUser user, 
             .Select(r=>new VoucherSearchItem(r.Id,r.Number,r.CreatedAtUtc,-r.Voucher!.Amount,r.Voucher.Number)).ToListAsync(ct);
         return [.. vouchers.Concat(reversals).OrderByDescending(x=>x.DateUtc).Take(50)];
     }
+#if DOCUMENT_SERVICE_V1
+    // Earlier bodies of the members above (the voucher readers now live in DocumentService.3.cs and
+    // .4.cs), written against invoice and ledger columns the model does not have; kept for reference.
+    public async Task<IReadOnlyList<DocumentSummary>> SearchAsync(bool purchase, string search)
+    {
+        await RequireReadAsync(purchase ? "purchases.manage" : "sales.manage");
+        static string key(string value) => value.Trim().ToLowerInvariant();
+        string term = key(search);
+        const decimal zero = 0m;
+        if (purchase)
+        {
+            var query = from x in db.PurchaseInvoices.AsNoTracking() where term == ""
+                        || x.Number.ToLower().StartsWith(term)
+                        || (x.SupplierInvoiceNumber!=null && x.SupplierInvoiceNumber.ToLower().StartsWith(term))
+                        || db.Suppliers.Any(s=>s.Id==x.SupplierId && s.Name.ToLower().StartsWith(term))
+                        || db.Shifts.Any(s=>s.Id==x.ShiftId && s.Number.ToLower().StartsWith(term))
+                        || db.CashBoxes.Any(c=>c.Id==x.CashBoxId && c.Name.ToLower().StartsWith(term))
+                        || db.PurchaseInvoiceLines.Any(l=>l.InvoiceId==x.Id && (db.Products.Any(p=>p.Id==l.ProductId && (p.SearchName.StartsWith(term)||p.Code.ToLower().StartsWith(term)||(p.Barcode!=null && p.Barcode.ToLower().StartsWith(term)||p.Id.ToString().ToLower().StartsWith(term)))) || db.ProductSerials.Any(s=>s.InvoicePurchaseLineId==l.Id && s.Number.ToLower().StartsWith(term))))
+                        select new {x,s=db.Suppliers.Where(a=>a.Id==x.SupplierId).Select(a=>a.Name).SingleOrDefault()??"-"};
+            return await query.OrderByDescending(x=>x.x.InvoiceDate).Take(700).Select(x=>new DocumentSummary(x.x.Id,true,x.x.Number,x.x.InvoiceDate,x.s,x.x.TotalAmount,x.x.TotalAmount-x.x.PaidAmount,zero,x.x.SupplierInvoiceNumber)).ToArrayAsync();
+        }
+        var sales = from x in db.SalesInvoices.AsNoTracking() where term == ""
+                    || x.Number.ToLower().StartsWith(term)
+                    || db.Customers.Any(c=>c.Id==x.CustomerId && c.Name.ToLower().StartsWith(term))
+                    || db.Shifts.Any(s=>s.Id==x.ShiftId && s.Number.ToLower().StartsWith(term))
+                    || db.CashBoxes.Any(c=>c.Id==x.CashBoxId && c.Name.ToLower().StartsWith(term))
+                    || db.SalesInvoiceLines.Any(l=>l.InvoiceId==x.Id && (db.Products.Any(p=>p.Id==l.ProductId && (p.SearchName.StartsWith(term)||p.Code.ToLower().StartsWith(term)||(p.Barcode!=null && p.Barcode.ToLower().StartsWith(term)||p.Id.ToString().ToLower().StartsWith(term)))) || db.ProductSerials.Any(s=>s.SalesInvoiceId==x.Id && s.SalesInvoiceLineId==l.Id && s.Number.ToLower().StartsWith(term))))
+                    select new {x,n=db.Customers.Where(a=>a.Id==x.CustomerId).Select(a=>a.Name).SingleOrDefault()??"-"};
+        return await sales.OrderByDescending(x=>x.x.InvoiceDate).Take(700).Select(x=>new DocumentSummary(x.x.Id,false,x.x.Number,x.x.InvoiceDate,x.n,x.x.TotalAmount,x.x.TotalAmount-x.x.PaidAmount,zero)).ToArrayAsync();
+    }
+
+    public async Task<DocumentDetails> GetAsync(bool purchase, Guid id)
+    {
+        await RequireReadAsync(purchase ? "purchases.manage" : "sales.manage");
+        if (purchase)
+        {
+            var i = await db.PurchaseInvoices.SingleAsync(x=>x.Id==id);
+            var party = await db.Suppliers.Where(x=>x.Id==i.SupplierId).Select(x=>x.Name).SingleOrDefaultAsync() ?? "-";
+            var lines = from l in db.PurchaseInvoiceLines where l.InvoiceId==id join p in db.Products on l.ProductId equals p.Id select new DocumentLine(l.Id,p.Name,l.Quantity,l.UnitCost,l.Discount,l.TaxRate,l.Tax,l.Total){UnitSnapshot=p.DefaultUnitName,TracksSerialNumbers=p.TracksSerialNumbers,SerialNumbers=db.ProductSerials.Where(s=>s.InvoicePurchaseLineId==l.Id).OrderBy(s=>s.Number).Select(s=>s.Number).ToArray()};
+            return new(new DocumentSummary(i.Id,true,i.Number,i.InvoiceDate,party,i.TotalAmount,i.TotalAmount-i.PaidAmount,0m, i.SupplierInvoiceNumber),await lines.ToArrayAsync(),i.Notes,i.Subtotal,i.DiscountAmount,i.TaxAmount, i.SupplierInvoiceNumber);
+        }
+        var s = await db.SalesInvoices.SingleAsync(x=>x.Id==id);
+        var name = await db.Customers.Where(x=>x.Id==s.CustomerId).Select(x=>x.Name).SingleOrDefaultAsync() ?? "-";
+        var sales = from l in db.SalesInvoiceLines where l.InvoiceId==id join p in db.Products on l.ProductId equals p.Id select new DocumentLine(l.Id,p.Name,l.Quantity,l.UnitPrice,l.Discount,l.TaxRate,l.Tax,l.Total){UnitSnapshot=p.DefaultUnitName,TracksSerialNumbers=p.TracksSerialNumbers,SerialNumbers=db.ProductSerials.Where(x=>x.SalesInvoiceId==id && x.SalesInvoiceLineId==l.Id).OrderBy(x=>x.Number).Select(x=>x.Number).ToArray()};
+        return new(new DocumentSummary(s.Id,false,s.Number,s.InvoiceDate,name,s.TotalAmount,s.TotalAmount-s.PaidAmount,0m),await sales.ToArrayAsync(),s.Notes,s.Subtotal,s.DiscountAmount,s.TaxAmount);
+    }
+
+    public async Task<IReadOnlyList<LedgerRow>> PartnerStatementAsync(bool supplier,Guid id){await RequireReadAsync(supplier?"purchases.manage":"sales.manage");var account=supplier?await db.Suppliers.Where(x=>x.Id==id).Select(x=>x.AccountId).SingleAsync():await db.Customers.Where(x=>x.Id==id).Select(x=>x.AccountId).SingleAsync();var rows=await AccountStatementAsync(account);if(supplier){var entries=await db.OpeningBalancePostings.Where(x=>x.SupplierId==id).ToListAsync();foreach(var e in entries)if(rows.All(x=>!x.Number.Contains(e.Id.ToString()[..8]))&&await db.PurchaseInvoices.AnyAsync(x=>x.Number==$"OB-P-{e.Id:N}"&&x.Id==e.ReferenceId)){var row=BuildSupplierOpeningStatementRow(e) with{Balance=rows.Count==0?0:rows[^1].Balance+(e.SignedAmount>0?e.Amount:0)};rows=[.. rows,..new[]{row}];}}else{var customerExists=await db.Customers.AsNoTracking().AnyAsync(x=>x.Id==id);if(!customerExists)return [];var entries=await db.OpeningBalancePostings.Where(x=>x.CustomerId==id).ToListAsync();foreach(var entry in entries)if(rows.All(x=>!x.Number.Contains(entry.Id.ToString()[..8]))&&await db.SalesInvoices.AnyAsync(x=>x.Number==$"OB-S-{entry.Id:N}"&&x.Id==entry.ReferenceId)){var row=BuildCustomerOpeningStatementRow(entry) with{Balance=rows.Count==0?0:rows[^1].Balance+(entry.SignedAmount>0?entry.Amount:0)};rows=[.. rows,..new[]{row}];}}return rows;}
+
+    public async Task<VoucherDetails?> GetVoucherAsync(Guid id)=>(await VouchersAsync()).Where(x=>x.Id==id).Select(x=>new VoucherDetails(x.Id,x.Number,x.Date,x.Kind,x.Type,x.Amount,x.PartyName,db.Accounts.Single(a=>a.Id==x.FromAccountId).Name,db.Accounts.Single(a=>a.Id==x.ToAccountId).Name,x.Reference,x.Notes)).SingleOrDefault();
+
+    public async Task<VoucherDetails?> GetVoucherByNumberAsync(string number)=>(await VouchersAsync()).Where(x=>x.Number==number).Select(x=>new VoucherDetails(x.Id,x.Number,x.Date,x.Kind,x.Type,x.Amount,x.PartyName,db.Accounts.Single(a=>a.Id==x.FromAccountId).Name,db.Accounts.Single(a=>a.Id==x.ToAccountId).Name,x.Reference,x.Notes)).SingleOrDefault();
+
+    public async Task<IReadOnlyList<VoucherSearchItem>> SearchVoucherReferencesAsync(string term, CancellationToken ct = default)
+    {
+        term=term.Trim(); if(term.Length<3) return [];
+        var who = await db.Set<AppUser>().AsNoTracking().Where(x=>x.FullName.Contains(term)||x.Username.Contains(term)).Select(x=>(Guid?)x.Id).ToArrayAsync(ct);
+        var trial = await db.JournalLines.Where(x=>x.SourceService=="TrialBalance"&&x.Description!.Contains(term)).Select(x => new
+        {
+            x.CreatedAtUtc,
+            x.DebitAmount,
+            x.CreditAmount,
+            x.Description,
+            BalanceSide = x.SourceDocumentType == "TrialBalanceOpening" ? (int?)x.SourceDocumentId : null
+        }).OrderByDescending(x => x.CreatedAtUtc).Take(10).ToArrayAsync(ct);
+        var legalEntity = await db.LegalEntities.AsNoTracking().Where(x=>x.PartyName.Contains(term)||x.ForeignPartyName!.Contains(term)).OrderByDescending(x=>x.CreatedAtUtc).Take(10).ToArrayAsync(ct);
+        var cash = await db.AccountEntries.Where(x=>x.ReferenceType=="CashFlowStatementOpening"||((x.ReferenceType=="cashflow_forecast"||x.ReferenceType=="UnexpectedOutflow")&&(x.Description!.Contains(term)||(who.Length>0&&who.Contains(x.PostedById)))))
+            .Select(x=>new{x.ReferenceType,x.ReferenceId,x.EntryDateUtc,x.Amount,x.Description,x.CreatedByName,x.PostedById}).OrderByDescending(x=>x.EntryDateUtc).Take(10).ToArrayAsync(ct);
+        var stock = await db.InventoryOperations.AsNoTracking().Include(x=>x.Product).Where(x=>x.Reference!=null&&x.Reference.Contains(term)&&x.ReferenceId!=null&&(x.ReferenceType=="InventoryStocktake"||x.ReferenceType=="InventoryTransfer"))
+            .Select(x=>new{x.ReferenceType,ReferenceId=x.ReferenceId!.Value,x.TimestampUtc,x.Product.Code,x.Product.Name,UserName=x.CreatedByName,x.PostedById}).Take(10).ToArrayAsync(ct);
+        return [.. trial.Select(x=>{var create=x.BalanceSide!=null;return new VoucherSearchItem("TrialBalanceCorrection",create?"TrialBalanceCreate":"TrialBalanceOpening",create?int.MinValue:(int)x.CreditAmount,x.CreatedAtUtc,x.Description,"TB"+(int)x.DebitAmount,create?1:11);}),
+        ..legalEntity.Select(x=>new VoucherSearchItem("LegalEntityStatement","LegalEntityClosing",((Guid)x.SourceDocumentId!).GetHashCode(),x.CreatedAtUtc,x.PartyName+" / "+x.ForeignPartyName,Enum.GetName(x.StatementKind)!,11)),
+        ..cash.Select(x=>new VoucherSearchItem(x.ReferenceType=="CashFlowStatementOpening"?"CashFlowStatementOpening":x.ReferenceType=="UnexpectedOutflow"?"UnexpectedCashflowCorrection":"CashflowForecastCorrection",x.ReferenceType=="CashFlowStatementOpening"?"Opening":x.ReferenceType=="UnexpectedOutflow"?"Matched":"Adjustment",-(int)x.ReferenceId.GetHashCode(),x.EntryDateUtc,x.Description,$"{x.Amount} / {x.CreatedByName}",x.ReferenceType=="CashFlowStatementOpening"?1:11)),
+        ..stock.Select(x=>new VoucherSearchItem("LockedInventoryTrace",x.ReferenceType=="InventoryStocktake"?"Stocktake":"Transfer",-x.ReferenceId.GetHashCode(),x.TimestampUtc,x.Code+" "+x.Name,x.UserName,x.PostedById==null?1:11))];
+    }
+
+    private async Task<IQueryable<Voucher>> ReadableVouchersAsync()
+    {
+        var query = db.Vouchers.AsNoTracking().Where(VoucherPolicy.IsListed);
+        if (await PermissionQueries.HasPermissionAsync(db,user.UserId!.Value,"vouchers.manage")) return query;
+        if (!user.HasPermission("vouchers.view")) throw new UnauthorizedAccessException("ليست لديك الصلاحية المطلوبة.");
+        return query
+            .Where(x=>x.CreatedById==user.UserId)
+            .Where(x=>x.AuthorizationRequestId==null||db.ManagerApprovalAttempts.Any(a=>a.RequestId==x.AuthorizationRequestId&&a.AttemptedById==user.UserId&&((a.Action==ManagerApprovalAction.Approved&&(a.FailureCount==0||a.SecurityEpoch==user.SecurityEpoch))||a.Action==ManagerApprovalAction.Cancelled)));
+    }
+#endif
 }

@@ -270,6 +270,9 @@ public sealed partial class FinancialControlService(
         }, ct);
     }
 
+#if BANK_RECONCILIATION_TOLERANCE_V1
+    // Earlier variant of FinalizeStatementAsync (FinancialControlStatements.cs), written against a
+    // statement model with tolerance modes, bonus ratios and external sales; kept for reference.
     public async Task FinalizeStatementAsync(
         Guid id, string reason, CancellationToken ct = default) {
         var actor = await Require("finance.bank.reconcile", ct);
@@ -482,6 +485,8 @@ public sealed partial class FinancialControlService(
         }, ct);
     }
 
+#endif
+
     /// <summary>
     /// Appends a Reopen event that reverses the one Finalize event not yet reversed. The statement
     /// is refused as not finalised when none exists, and SingleOrDefault throws when two exist.
@@ -503,6 +508,9 @@ public sealed partial class FinancialControlService(
         }, ct);
     }
 
+#if BANK_RECONCILIATION_TOLERANCE_V1
+    // Earlier variant of CancelStatementAsync (FinancialControlStatements.cs), written against a
+    // statement status column; kept for reference.
     public async Task CancelStatementAsync(
         Guid id, string reason, CancellationToken ct = default) {
         var actor = await Require("finance.bank.reconcile", ct);
@@ -531,6 +539,8 @@ public sealed partial class FinancialControlService(
             return true;
         }, ct);
     }
+
+#endif
 
     /// <summary>
     /// Row shape holding one invoice's partner, number, date and amount due.

@@ -16,7 +16,7 @@ public sealed partial class FinancialControlService : AppFinancialControlService
     /// <summary>Imports a bank or card statement unless its period overlaps an active one; reimporting a cancelled identical file restores it.</summary>
     private async Task<Guid> ImportStatementCoreAsync(Guid accountId, DateTime start, DateTime end, decimal opening, decimal closing, string sourceSha, string sha, List<BankStatementLine> lines, Guid actor, CancellationToken ct)
     {
-        if (!await db.FinancialAccounts.AnyAsync(x => x.Id == accountId && x.IsActive && (x.Type == FinancialAccountType.Bank || x.Type == FinancialAccountType.Card), ct)) throw new InvalidOperationException("اختر حساب بنك أو شبكة نشطًا / Select an active bank or card account");
+        if (!await db.FinancialAccounts.AnyAsync(x => x.Id == accountId && x.IsActive && (x.Type == AccountType.Bank || x.Type == AccountType.Card), ct)) throw new InvalidOperationException("اختر حساب بنك أو شبكة نشطًا / Select an active bank or card account");
         // Loads every reconciliation event, not only this account's, because both Cancelled and
         // the restore lookup below read from it.
         var history = await db.BankReconciliationEvents.AsNoTracking().ToListAsync(ct);

@@ -17,23 +17,23 @@ namespace SELVOBEX.POS.Persistence.Services;
 
 public sealed partial class FinancialControlService : IFinancialControlService
 {
-	public async Task<AgingReport> BuildAging(bool purchase, CancellationToken ct = default)
+	// The caller, AgingAsync, has already passed the permission and controls checks.
+	private async Task<AgingReport> BuildAging(bool purchase, CancellationToken ct = default)
 	{
-		await Require("finance.aging.view", ct);
 		IReadOnlyList<InvoiceDebt> debts = await Debts(purchase, ct);
 		IReadOnlyList<SettlementAllocation> allocations = await EffectiveAllocations(purchase, ct);
 		List<InvoiceDueTerm> terms = await db.InvoiceDueTerms.AsNoTracking().Where(x => x.Purchase == purchase).ToListAsync(ct);
 		List<Domain.Finance.Voucher> advances = await db.Vouchers.AsNoTracking()
 			.Where(x => !x.IsVoided && !db.VoucherReversals.Any(r => r.VoucherId == x.Id) && ((purchase && x.Type == VoucherType.Payment && x.SupplierId != null) || (!purchase && x.Type == VoucherType.Receipt && x.CustomerId != null))).ToListAsync(ct);
-		List<ig<Guid, string, decimal>> partners = purchase
-			? await db.Suppliers.AsNoTracking().Select(x => new ig<Guid, string, decimal>(x.Id, x.Name, x.CurrentBalance)).ToListAsync(ct)
-			: await db.Customers.AsNoTracking().Select(x => new ig<Guid, string, decimal>(x.Id, x.Name, x.CurrentBalance)).ToListAsync(ct);
+		List<PartnerBalance> partners = purchase
+			? await db.Suppliers.AsNoTracking().Select(x => new PartnerBalance(x.Id, x.Name, x.CurrentBalance)).ToListAsync(ct)
+			: await db.Customers.AsNoTracking().Select(x => new PartnerBalance(x.Id, x.Name, x.CurrentBalance)).ToListAsync(ct);
 		List<AgingLine> lines = new();
 		List<AgingPartner> sums = new();
 		DateTime today = BusinessPeriod.Local(Now).Date;
-		foreach (ig<Guid, string, decimal> partner in partners)
+		foreach (PartnerBalance partner in partners)
 		{
-			(InvoiceDebt, decimal)[] rows = debts.Where(x => x.Partner == partner.Id).Select(x => (x, Outstanding(x.Id, x.Total, allocations))).Where(x => x.Item2 > 0).ToArray();
+			(InvoiceDebt, decimal)[] rows = debts.Where(x => x.PartnerId == partner.Id).Select(x => (x, Outstanding(x.Id, x.Due, allocations))).Where(x => x.Item2 > 0).ToArray();
 			decimal outstanding = rows.Sum(x => x.Item2), advance = partner.Balance - outstanding;
 			// A negative advance marks every line of the partner NeedsAllocation instead of an age
 			// bucket; for example, a balance of 500 against 700 outstanding gives -200. Any
@@ -55,4 +55,14 @@ public sealed partial class FinancialControlService : IFinancialControlService
 		}
 		return new AgingReport(purchase, lines.OrderBy(x => x.Partner).ThenBy(x => x.IssuedUtc).ToArray(), sums);
 	}
+
+	/// <summary>One partner's id, name and book balance, as the aging reads them.</summary>
+	private sealed record PartnerBalance(Guid Id, string Name, decimal Balance);
+
+	/// <summary>
+	/// What an invoice still owes after its effective allocations: due 1000 with allocations of
+	/// 300 and 200 leaves 500.
+	/// </summary>
+	private static decimal Outstanding(Guid invoiceId, decimal due, IReadOnlyList<SettlementAllocation> allocations) =>
+		due - allocations.Where(x => x.InvoiceId == invoiceId).Sum(x => x.Amount);
 }

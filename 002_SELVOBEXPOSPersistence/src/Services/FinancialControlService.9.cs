@@ -11,23 +11,22 @@ namespace SELVOBEX.POS.Persistence.Services;
 
 public sealed partial class FinancialControlService : IFinancialControlService
 {
-    public async Task<IReadOnlyList<SettlementVoucher>> SettlementCandidates(bool purchase, Guid partnerId, CancellationToken ct)
+    // The caller, VouchersAsync, has already passed the permission and controls checks.
+    private async Task<IReadOnlyList<SettlementVoucher>> SettlementCandidates(bool purchase, Guid partnerId, CancellationToken ct)
     {
-        // Awaited before any read.
-        await Require("finance.aging.manage", ct);
         var allocations = await EffectiveAllocations(purchase, ct);
         var query = db.Vouchers.AsNoTracking()
             .Where(x => !x.IsVoided && !db.VoucherReversals.Any(r => r.VoucherId == x.Id)
-                && (purchase ? x.Type == VoucherType.Purchase && x.SupplierId == partnerId
-                : x.Type == VoucherType.Sale && x.CustomerId == partnerId));
+                && (purchase ? x.Type == VoucherType.Payment && x.SupplierId == partnerId
+                : x.Type == VoucherType.Receipt && x.CustomerId == partnerId));
         return (await query.ToListAsync(ct)).Select(v =>
             {
                 // Zero when no allocation names this voucher.
-                var applied = allocations.Where(a => a.SourceVoucherId == v.Id).Sum(a => a.Amount);
-                // Rounded to cents, e.g. 100.00 accrued minus 40.005 applied gives 59.995, then
+                var applied = allocations.Where(a => a.VoucherId == v.Id).Sum(a => a.Amount);
+                // Rounded to cents, e.g. 100.00 received minus 40.005 applied gives 59.995, then
                 // 60.00.
-                var available = Math.Round(v.AmountReceivedAccrual - applied, 2, MidpointRounding.AwayFromZero);
-                return new SettlementVoucher(v.Id, v.Number, v.DateUtc, v.AmountReceivedAccrual, available);
+                var available = Math.Round(v.Amount - applied, 2, MidpointRounding.AwayFromZero);
+                return new SettlementVoucher(v.Id, v.Number, partnerId, v.VoucherDateUtc, v.Amount, available);
             })
             .Where(x => x.Available > 0).OrderBy(x => x.DateUtc).ToArray();
     }

@@ -3,9 +3,10 @@
  * and every public entry point first refuses remote operation sources and checks permissions.
  * Provider saves, settlements and fee-invoice records each run inside one atomic write lease. On
  * any failure they roll back and clear the change tracker, and a replay of the same reference with
- * identical details returns the stored id. Settling adds a settlement row, per-receivable
- * allocations, fresh per-statement accounts and a ledger event with its lines, then passes those
- * lines through the shared posting-policy checks before one save. The register and preview reads
+ * identical details returns the stored id. Settling (InstallmentSettlements.cs) adds a settlement
+ * row, per-receivable allocations and the account entries of the bank net, the fee and the
+ * receivable in one save; a later fee invoice moves its recoverable VAT from the fee account to
+ * input VAT. The register and preview reads
  * work out open balances by subtracting allocations from receivable gross, and show a credit-note
  * number in place of the invoice number when one exists.
  */
@@ -20,7 +21,7 @@ using SELVOBEX.POS.Licensing.Services;
 namespace SELVOBEX.POS.Persistence.Services;
 
 /// <summary>Register installment providers and review settlement evidence.</summary>
-public sealed class InstallmentAdministration : IInstallmentAdministration
+public sealed partial class InstallmentAdministration : IInstallmentAdministration
 {
     /// <summary>
     /// Shared context: the failure paths call ChangeTracker.Clear on it, so any entities a caller
@@ -217,6 +218,9 @@ public sealed class InstallmentAdministration : IInstallmentAdministration
         };
     }
 
+#if INSTALLMENT_LEDGER_V1
+    // Earlier variant of SettleAsync (InstallmentSettlements.cs), written against a double-entry
+    // ledger model (ledger events and lines, cashboxes, per-statement accounts); kept for reference.
     /// <summary>Settles open financed sales and returns with one provider statement.</summary>
     public async Task<Guid> SettleAsync(InstallmentSettlementInput input, Guid actor, CancellationToken ct = default)
     {
@@ -523,6 +527,8 @@ public sealed class InstallmentAdministration : IInstallmentAdministration
         }
     }
 
+#endif
+
     /// <summary>Records supplier evidence for the provider's commission.</summary>
     /// <param name="input">Fee invoice input.</param>
     /// <param name="actor">Requesting user.</param>
@@ -537,7 +543,10 @@ public sealed class InstallmentAdministration : IInstallmentAdministration
         // Amount, recoverable part, supplier VAT number and reference are validated before the
         // transaction starts.
         var (invoiceReference, key, supplierVat) = ValidateFeeEvidence(input.FeeVat);
-        Guid[] ids = input.Settlements.Select(static x => x.SettlementId).ToArray();
+        Guid[] ids = input.SettlementIds.Distinct().ToArray();
+        if (ids.Length == 0 || ids.Length != input.SettlementIds.Count)
+            throw new ArgumentException("اختر التسويات التي تغطيها الفاتورة / Select the settlements the invoice covers");
+        Money(input.InvoiceFeeTotal, nameof(input.InvoiceFeeTotal));
         await using AtomicWrite.Lease? tx = await AtomicWrite.BeginAtomicAsync(_db, ct);
         try
         {
@@ -545,7 +554,7 @@ public sealed class InstallmentAdministration : IInstallmentAdministration
             // settlements included for the replay comparison.
             InstallmentFeeInvoice? existing = await _db.InstallmentFeeInvoices
                 .Include(x => x.Settlements)
-                .SingleOrDefaultAsync(x => x.ProviderId == input.ProviderId && x.ReferenceKey == key, ct);
+                .SingleOrDefaultAsync(x => x.ProviderId == input.ProviderId && x.InvoiceKey == key, ct);
             if (existing is not null)
             {
                 // A replay must match VAT amount, recoverable VAT, supplier VAT number and the
@@ -563,59 +572,62 @@ public sealed class InstallmentAdministration : IInstallmentAdministration
                 return existing.Id;
             }
 
-            // Settlements are loaded tracked because their InputVatPosted flag is rewritten below.
+            // Settlements are loaded tracked because their fee-invoice evidence is written below.
             Dictionary<Guid, InstallmentSettlement> settlements = (await _db.InstallmentSettlements
                     .Where(x => ids.Contains(x.Id)).ToListAsync(ct))
                 .ToDictionary(static x => x.Id);
-            decimal fee = 0, recoverable = 0;
-            foreach (InstallmentEvidenceLine line in input.Settlements)
-            {
-                // Each line needs a settlement of this provider with positive fee VAT and a
-                // recoverable part between 0 and that VAT.
-                if (!settlements.TryGetValue(line.SettlementId, out InstallmentSettlement? settlement) ||
-                    settlement.ProviderId != input.ProviderId ||
-                    line.FeeVat <= 0 || line.Recoverable < 0 || line.Recoverable > line.FeeVat)
-                    throw new InvalidOperationException(
-                        "راجع التسويات أو قيم الرسوم والمدخلات / Check the settlements or fee and input values");
-                fee += line.FeeVat;
-                recoverable += line.Recoverable;
-            }
-            // The per-settlement split must add up exactly: an invoice of 15 with 10 recoverable
-            // can be split 7.5/5 and 7.5/5.
-            if (fee != input.FeeVat.Amount || recoverable != input.FeeVat.Recoverable)
+            // Each settlement must belong to this provider and carry a fee, and none may already
+            // be covered by a fee invoice.
+            if (settlements.Count != ids.Length || settlements.Values.Any(x => x.ProviderId != input.ProviderId || x.Fee <= 0))
                 throw new InvalidOperationException(
-                    "توزيع الفاتورة على التسويات غير مطابق / The invoice split across settlements does not match");
-            // Settlements already flagged as posted may appear, but at least one must still be
-            // unposted.
-            InstallmentEvidenceLine[] missing = input.Settlements
-                .Where(x => !settlements[x.SettlementId].InputVatPosted).ToArray();
-            if (missing.Length == 0)
+                    "راجع التسويات أو قيم الرسوم والمدخلات / Check the settlements or fee and input values");
+            if (settlements.Values.Any(x => x.FeeInvoiceKey != null) ||
+                await _db.InstallmentFeeInvoiceLinks.AnyAsync(l => ids.Contains(l.SettlementId), ct))
                 throw new InvalidOperationException(
                     "توجد فاتورة رسوم مقيدة بالفعل في هذه التسويات / These settlements are already attached to a fee invoice");
-            // InputVatAccountAsync is called only for its registration check, and only when an
-            // unposted line has recoverable VAT; the account it returns is not used.
-            bool postInput = missing.Any(static x => x.Recoverable > 0);
-            if (postInput) await InputVatAccountAsync(ct);
+            // The invoice must cover exactly the fees of the listed settlements, and its VAT is a
+            // part of those fees.
+            decimal fees = settlements.Values.Sum(x => x.Fee);
+            if (fees != input.InvoiceFeeTotal || input.FeeVat.Amount > fees)
+                throw new InvalidOperationException(
+                    "توزيع الفاتورة على التسويات غير مطابق / The invoice split across settlements does not match");
+            IReadOnlyList<InstallmentEvidenceLine> lines = InstallmentEvidenceLine.Split(
+                ids.Select(id => settlements[id]).ToList(), input.FeeVat.Amount, input.FeeVat.Recoverable);
+            // Recoverable VAT is moved out of the fee expense into input VAT, so the company must
+            // be VAT registered for it.
+            bool postInput = lines.Any(static x => x.Recoverable > 0);
+            FinancialAccount? inputVat = postInput ? await InputVatAccountAsync(ct) : null;
             var feeInvoice = new InstallmentFeeInvoice
             {
                 ProviderId = input.ProviderId, InvoiceReference = invoiceReference,
-                ReferenceKey = key, FeeVat = input.FeeVat.Amount,
+                InvoiceKey = key, FeeVat = input.FeeVat.Amount,
                 RecoverableVat = input.FeeVat.Recoverable, SupplierVatNumber = supplierVat, CreatedById = actor
             };
             _db.InstallmentFeeInvoices.Add(feeInvoice);
-            foreach (InstallmentEvidenceLine line in input.Settlements)
+            InstallmentProvider provider = await _db.InstallmentProviders.SingleAsync(x => x.Id == input.ProviderId, ct);
+            FinancialAccount? feeAccount = postInput
+                ? await _db.FinancialAccounts.SingleAsync(x => x.Id == provider.FeeAccountId, ct) : null;
+            foreach (InstallmentEvidenceLine line in lines)
             {
                 InstallmentSettlement settlement = settlements[line.SettlementId];
-                // Every listed settlement is rewritten: it stays unposted only when no unposted
-                // line had recoverable VAT and its own recoverable part is non-zero.
-                settlement.InputVatPosted = postInput || line.Recoverable == 0;
+                settlement.FeeVat = line.FeeVat; settlement.RecoverableFeeVat = line.Recoverable;
+                settlement.FeeInvoiceReference = invoiceReference; settlement.FeeInvoiceKey = key;
+                settlement.FeeSupplierVatNumber = supplierVat; settlement.UpdatedById = actor;
                 _db.InstallmentFeeInvoiceLinks.Add(new InstallmentFeeInvoiceLink
                 {
                     SettlementId = line.SettlementId, FeeInvoiceId = feeInvoice.Id
                 });
+                // For example, a fee of 57.5 with 7.5 recoverable VAT moves 7.5 from the fee
+                // account to VAT-IN; the settlement's bank and receivable postings stay as they
+                // were.
+                if (line.Recoverable > 0)
+                {
+                    CashOverShort.Entry(_db, inputVat!, line.Recoverable, "InstallmentFeeInvoice", feeInvoice.Id, "ضريبة رسم التقسيط " + invoiceReference, actor);
+                    CashOverShort.Entry(_db, feeAccount!, -line.Recoverable, "InstallmentFeeInvoice", feeInvoice.Id, "ضريبة رسم التقسيط " + invoiceReference, actor);
+                }
             }
-            // The invoice, its links and the changed settlement flags are saved in one
-            // transaction.
+            // The invoice, its links, the settlement evidence and the VAT entries are saved in
+            // one transaction.
             await _db.SaveChangesAsync(ct);
             await tx.CommitAsync(ct);
             return feeInvoice.Id;

@@ -272,11 +272,8 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
         var scale = usage is "Sale" or "Purchase" && scaleProducts == true;
         if (scale)
         {
-            // Scale mode requires at least one import batch recorded for the warehouse. It then
-            // narrows results to products that have a scale source in that same warehouse.
-            if (!await db.PurchaseScaleImportBatches.AsNoTracking().AnyAsync(x => x.WarehouseId == location, cancellationToken))
-                throw new InvalidOperationException("استيراد نمط الميزان غير مفعل لهذا المستودع / Scale import is disabled for this warehouse");
-            products = products.Where(x => x.PurchaseScaleSources.Any(s => s.WarehouseId == location));
+            // Scale mode narrows results to the items sold by weight.
+            products = products.Where(x => x.IsScaleProduct);
         }
         // Filters compose: category, single product and favorites all narrow the same query before
         // text matching.
@@ -307,11 +304,13 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
         // page is zero-based: page 2 with pageSize 25 skips 50 rows and returns rows 51 to 75 of
         // the sorted list.
         var result = await products.Skip(page * pageSize).Take(pageSize)
-            .Select(x => new ProductListItem(x.Id, x.ProductNumber, x.NameAr, x.NameEn,
-                x.Sku, x.Barcode, x.CategoryId, x.UnitId, x.PurchasePrice, x.SalePrice,
-                x.ReorderLevel, x.CurrentQuantity, x.IsTaxable, x.IsActive, x.ImagePath,
-                x.TaxCategory, x.TaxRate, x.TaxReasonCode, x.TaxReasonText,
-                x.IsScaleProduct, TracksSerials: x.TracksSerialNumbers)).ToListAsync(cancellationToken);
+            .Select(x => new ProductListItem(x.Id, x.ProductNumber, x.NameAr, x.Barcode ?? "",
+                x.Category != null ? x.Category.NameAr : "", x.Unit != null ? x.Unit.NameAr : "", x.SalePrice,
+                x.CurrentQuantity, x.ReorderLevel, x.IsTaxable, x.TaxRate, x.IsActive, x.NameEn,
+                x.Category != null ? x.Category.NameEn : null, x.ImagePath, 0m, null, false, 0m, x.CategoryId, null,
+                x.TaxCategory, x.TaxReasonCode, x.TaxReasonText, x.Unit != null ? x.Unit.StandardCode : null,
+                x.IsScaleProduct) { BaseUnitId = x.UnitId, DefaultSaleUnitId = x.DefaultSaleUnitId,
+                IsFavorite = x.IsFavorite, TracksSerialNumbers = x.TracksSerialNumbers }).ToListAsync(cancellationToken);
         // The remaining lookups are limited to this page's ids, so each extra query covers at most
         // pageSize products.
         var ids = result.Select(x => x.Id).ToArray();
@@ -322,7 +321,7 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
         // prices come from the global rows.
         var choices = await (from option in db.ProductUnitOptions.AsNoTracking()
                              join unit in db.Units.AsNoTracking() on option.UnitId equals unit.Id
-                             where ids.Contains(option.ProductId) && option.PricingWarehouseId == null
+                             where ids.Contains(option.ProductId)
                              select new
                              {
                                  option.ProductId,
@@ -348,7 +347,7 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
         // counting as open. It must also target one of the page's products or one of their
         // categories.
         var offers = await db.Promotions.AsNoTracking().Where(x => x.IsActive
-            && (x.StartsAtUtc == null || x.StartsAtUtc <= now) && (x.EndsAtUtc == null || x.EndsAtUtc >= now)
+            && x.StartsUtc <= now && x.EndsUtc >= now
             && (x.ProductId != null && ids.Contains(x.ProductId.Value)
                 || x.CategoryId != null && result.Select(r => r.CategoryId).Contains(x.CategoryId.Value)))
             .ToListAsync(cancellationToken);
@@ -710,18 +709,18 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
         // This is evaluated before the assignments below, so it sees the old price and unit; a new
         // item always counts as changed. Any change detaches the cost from its source purchase
         // line.
-        var priceChanged = input.Id is null || product.PurchasePrice != saved.Price
+        var priceChanged = input.Id is null || product.PurchasePrice != saved.BasePrice
             || product.UnitId != input.UnitId;
         if (priceChanged) product.CostSourcePurchaseLineId = null;
 
         product.CategoryId = input.CategoryId;
         product.UnitId = input.UnitId;
-        product.PurchasePrice = saved.Price;
+        product.PurchasePrice = saved.BasePrice;
         // Cost follows one of three branches: a new item takes the derived inventory cost, an edit
         // with AdjustCurrentStockCost revalues through the ledger, and otherwise a changed price
         // on zero stock sets a reference cost. In all other edits Cost is left alone.
         if (input.Id is null)
-            product.Cost = saved.Inventory;
+            product.Cost = saved.EstimatedCost;
         else if (input.AdjustCurrentStockCost)
         {
             // The one deliberate revaluation door: its own permission, a freshness token, an
@@ -736,14 +735,14 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
             // A null reason is passed as an empty string. openingAutomatic is true on this path
             // and false on the zero-stock reference path.
             await new InventoryCostLedger(db).RevalueAsync(product, unitCost,
-                input.StockCostAdjustmentReason ?? "", userId, openingAutomatic: true, cancellationToken: cancellationToken);
+                input.StockCostAdjustmentReason ?? "", userId, explicitReview: true, ct: cancellationToken);
         }
         else if (priceChanged && product.CurrentQuantity == 0)
             // With no stock, the new price becomes the reference cost through a traceable cost
             // event rather than silently.
-            await new InventoryCostLedger(db).RevalueAsync(product, saved.Inventory,
+            await new InventoryCostLedger(db).RevalueAsync(product, saved.EstimatedCost,
                 "تهيئة السعر المرجعي لرصيد صفري / Empty stock reference price", userId,
-                openingAutomatic: false, cancellationToken: cancellationToken);
+                explicitReview: false, ct: cancellationToken);
         product.SalePrice = input.SalePrice;
         product.ReorderLevel = input.ReorderLevel;
         product.IsTaxable = input.IsTaxable;

@@ -17,12 +17,12 @@ namespace SELVOBEX.POS.Persistence.Services;
 public sealed partial class ShiftService : IShiftService
 {
     public async Task<IReadOnlyList<ClosingEvidence>> GetClosingEvidenceAsync(
-        Guid shiftId, Guid lineId, string channel, Guid actor, CancellationToken ct)
+        Guid shiftId, Guid actor, Guid lineId, string channel, CancellationToken ct = default)
     {
         await PermissionQueries.RequirePermissionAsync(db, actor, "shifts.closingBalances", ct);
         // Rejects a line that isn't among the shift's closing lines, so evidence is never built
         // for an account outside this shift.
-        if (!(await GetClosingLinesAsync(shiftId, actor, true, ct)).Any(l => l.AccountId == lineId))
+        if (!(await GetClosingLinesAsync(shiftId, actor, true, ct)).Any(l => l.Id == lineId))
             throw new ArgumentException("الوسيلة خارج المناوبة / Unknown shift channel");
         // Only an exact match with the provider key takes the receivables branch; every other
         // channel value falls through to ledger entries.

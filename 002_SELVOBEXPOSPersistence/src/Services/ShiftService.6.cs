@@ -40,10 +40,10 @@ public sealed partial class ShiftService : IShiftService
             .ToList();
         var movement = ShiftMovement.Query(db, x, to, central);
         var cash = await TenderSplitAsync(PaymentMethod.Cash);
-        var visa = await TenderSplitAsync(PaymentMethod.Visa);
-        var check = await TenderSplitAsync(PaymentMethod.Check);
+        var visa = await TenderSplitAsync(PaymentMethod.Card);
+        var check = await TenderSplitAsync(PaymentMethod.Transfer);
+        _ = await AccountIdAsync(AccountType.Card, ct);
         _ = await AccountIdAsync(AccountType.Bank, ct);
-        _ = await AccountIdAsync(AccountType.Vendor, ct);
         var vouchers = await ShiftVoucherScope.QueryAsync(db, x, to, ct);
         var vouchersList = await vouchers
             .Where(v => v.AccountId == x.AccountId)
@@ -53,11 +53,11 @@ public sealed partial class ShiftService : IShiftService
         // ignored.
         var vIn = vouchersList.Where(v => v.Type == VoucherType.Receipt).Sum(v => v.Amount);
         var vOut = vouchersList.Where(v => v.Type == VoucherType.Payment).Sum(v => v.Amount);
-        var vDn = vouchersList.Where(v => v.Type == VoucherType.DebitNote).Sum(v => v.Amount);
+        var vDn = vouchersList.Where(v => v.Type == VoucherType.Expense).Sum(v => v.Amount);
         var manual = await db.AccountEntries
             .Where(e => (central || e.CreatedById == x.UserId) && e.AccountId == x.AccountId
                 && e.EntryDateUtc >= from && e.EntryDateUtc <= to
-                && e.Type == AccountEntryType.ManualJournal)
+                && e.Type == FinancialEntryType.PurchasePayment)
             .Select(e => e.Amount)
             .ToListAsync(ct);
         // Manual amounts are summed and negated, so entries of -50 and 20 give a total of 30.
@@ -80,18 +80,33 @@ public sealed partial class ShiftService : IShiftService
         // reversed 200 receipt leave 300.
         vIn -= revSplit.Where(r => r.Type == VoucherType.Receipt).Sum(r => r.Amount);
         vOut -= revSplit.Where(r => r.Type == VoucherType.Payment).Sum(r => r.Amount);
-        vDn -= revSplit.Where(r => r.Type == VoucherType.DebitNote).Sum(r => r.Amount);
+        vDn -= revSplit.Where(r => r.Type == VoucherType.Expense).Sum(r => r.Amount);
         // SingleOrDefaultAsync throws if one shift has more than one opening count; with no count
         // or a null book balance, OpeningCash is used.
         var closeBal = await db.ShiftOpeningCounts
             .AsNoTracking()
             .Where(c => c.ShiftId == x.Id)
-            .Select(c => c.BookBalance)
+            .Select(c => (decimal?)c.BookBalance)
             .SingleOrDefaultAsync(ct);
         var bookAtClose = closeBal ?? x.OpeningCash;
+        // Takings of one payment method on this shift: the payments of its completed invoices
+        // plus the payments recorded on its debit notes.
+        async Task<decimal> TenderSplitAsync(PaymentMethod method) =>
+            (await db.SalesPayments.AsNoTracking()
+                .Where(p => p.Method == method && p.SalesInvoice.CashShiftId == x.Id
+                    && p.SalesInvoice.Status == SalesInvoiceStatus.Completed)
+                .Select(p => p.Amount).ToListAsync(ct)).Sum()
+            + debitPayments.Where(p => p.Method == method).Sum(p => p.Amount);
+        // Net movement of one account inside the shift window.
+        async Task<decimal> AccountMovementAsync(Guid accountId) =>
+            (await movement.Where(e => e.AccountId == accountId).Select(e => e.Amount).ToListAsync(ct)).Sum();
+        // Net movement of every active account of a type inside the shift window.
+        async Task<decimal> BalanceForAsync(AccountType type) =>
+            (await movement.Where(e => e.Account.Type == type && e.Account.IsActive).Select(e => e.Amount).ToListAsync(ct)).Sum();
+
         var pCash = bookAtClose + await AccountMovementAsync(x.AccountId);
-        var pBank = await BalanceForAsync(AccountType.Bank);
-        var pPay = await BalanceForAsync(AccountType.Vendor);
+        var pBank = await BalanceForAsync(AccountType.Card);
+        var pPay = await BalanceForAsync(AccountType.Bank);
 
         var savedPolicy = await db.ShiftAccountPolicies.AsNoTracking()
             .SingleOrDefaultAsync(p => p.ShiftId == x.Id, ct);
@@ -101,9 +116,9 @@ public sealed partial class ShiftService : IShiftService
         {
             var balances = await PolicyBalancesAsync(x, savedPolicy, ct);
             pCash = balances.Single(b => b.Type == AccountType.Cash).Expected;
-            var bank = balances.Where(b => b.Type == AccountType.Bank);
+            var bank = balances.Where(b => b.Type == AccountType.Card);
             pBank = bank.Sum(b => b.Expected);
-            var vendor = balances.Where(b => b.Type == AccountType.Vendor);
+            var vendor = balances.Where(b => b.Type == AccountType.Bank);
             pPay = vendor.Sum(b => b.Expected);
         }
 
@@ -132,8 +147,8 @@ public sealed partial class ShiftService : IShiftService
             pPay,
             0m,
             0m,
-            IsClosed: false,
-            ClosedAtUtc: null,
-            x.Notes);
+            false,
+            null,
+            x.Notes ?? "");
     }
 }

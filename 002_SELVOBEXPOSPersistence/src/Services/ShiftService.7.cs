@@ -36,7 +36,7 @@ public sealed partial class ShiftService : IShiftService
             foreach (var counted in actualAccounts.Values)
                 CurrencyAmount.RequirePrecision(counted, "countedAccount");
 
-        using var _ = db.SettlementIfEnded();
+        using var settlementWindow = db.SettlementIfEnded();
         if (actualCash < 0) throw new ArgumentException("النقد المعدود لا يمكن أن يكون سالبًا / Counted cash cannot be negative");
 
         // Every read and write from here to the final save shares this transaction, and the catch
@@ -74,7 +74,7 @@ public sealed partial class ShiftService : IShiftService
                 // saved.
                 if (current.Count > 0)
                     db.AppSettings.Add(new AppSetting { Key = CountsKey(shiftId), Value = JsonSerializer.Serialize(
-                        current.Select(l => l with { Counted = providers[l.Id] })), CreatedById = manager ?? shift.UserId });
+                        current.Select(l => l with { Actual = providers[l.Id] })), CreatedById = manager ?? shift.UserId });
             }
 
             // The summary is computed after the provider counts are added to the context, and its
@@ -109,7 +109,7 @@ public sealed partial class ShiftService : IShiftService
                     throw new ArgumentException("أدخل المطابقة لكل حساب؛ النقد لا يكون سالبًا / Enter each account count; cash cannot be negative");
                 actualCash = accounts.Where(x => x.Type == AccountType.Cash).Sum(a => actualAccounts[a.Id]);
                 actualCard = accounts.Where(x => x.Type == AccountType.Card).Sum(a => actualAccounts[a.Id]);
-                actualTransfer = accounts.Where(x => x.Type == AccountType.Transfer).Sum(a => actualAccounts[a.Id]);
+                actualTransfer = accounts.Where(x => x.Type == AccountType.Bank).Sum(a => actualAccounts[a.Id]);
                 shift.ActualCash = actualCash; shift.Difference = actualCash - summary.ExpectedCash;
                 shift.ActualCard = actualCard; shift.CardDifference = actualCard - summary.ExpectedCard;
                 shift.ActualTransfer = actualTransfer; shift.TransferDifference = actualTransfer - summary.ExpectedTransfer;

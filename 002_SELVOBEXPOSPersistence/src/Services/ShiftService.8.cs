@@ -43,11 +43,11 @@ public sealed partial class ShiftService : IShiftService
         return accounts.Select(a =>
         {
             var entrySum = entries.Where(x => x.AccountId == a.Id).Sum(x => x.Amount);
-            // For example, a credit-normal account with opening 100 and entries summing 50 ends at
-            // 100 + (-50) = 50.
-            var signedEntrySum = a.NormalBalance == FinancialAccountNormalBalance.Credit ? -entrySum : entrySum;
-            return new ShiftAccountBalance(a.Id, a.Code, a.Name_ar, a.Name_en, a.Type.ToString(),
-                (a.Id == shift.AccountId ? cashOpening : a.OpeningBalance ?? 0m) + signedEntrySum);
+            // Money accounts are debit-normal, so the movements add to the opening: the shift's
+            // own drawer opens at its counted book balance, any other account at zero for the
+            // shift. For example, opening 100 and entries summing -50 end at 50.
+            return new ShiftAccountBalance(a.Id, a.Name, a.Type,
+                (a.Id == shift.AccountId ? cashOpening : 0m) + entrySum);
         }).ToList();
     }
 }

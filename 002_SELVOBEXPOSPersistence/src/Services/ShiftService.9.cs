@@ -28,7 +28,7 @@ namespace SELVOBEX.POS.Persistence.Services;
             var lines = await GetClosingLinesAsync(shiftId, actor, true, ct);
             // Single throws unless the requested line appears exactly once among the shift's
             // closing lines, which rejects lines that do not belong to this shift.
-            var providerLine = lines.Single(x => x.LineId == lineId);
+            var providerLine = lines.Single(x => x.Id == lineId);
             var shift = await db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);
 
             var events = new List<ClosingEvent>();

@@ -162,46 +162,25 @@ public sealed partial class ShiftService : IShiftService
     private async Task<List<ClosingLine>> ProviderLinesAsync(Guid shiftId,
         CancellationToken ct)
     {
-        // Net per receivable: invoice total less the down payment (or the
-        // percentage share), plus the generated and available credit.
+        // Each receivable raised on the shift counts at its gross: an invoice's adds, and a credit
+        // note's (a refund through the provider) takes away, so lines net per provider.
         var movements = await ProviderMovements(shiftId)
-            .Select(r => new
-            {
-                r.CardId,
-                net = r.Invoice!.TotalSalesPriceInRelatedCurrency
-                    - (r.Percentage > 0 ? Math.Round(r.Invoice.TotalSalesPriceInRelatedCurrency
-                        * r.Percentage / 100m, 2) : r.Invoice.DownPayment)
-                    + r.CreditGenerationAmount + r.CreditAvailableAmount
-            })
+            .Select(r => new { r.ProviderId, Net = r.CreditNoteId == null ? r.Gross : -r.Gross })
             .ToListAsync(ct);
-        // Looks up only the cards that appear in the movements, mapping each one to its closing
-        // provider.
-        var cards = await db.PaymentCards.AsNoTracking()
-            .Where(c => movements.Select(m => m.CardId).Distinct().Contains(c.Id))
-            .Select(c => new { c.Id, c.ClosingProviderId })
-            .ToDictionaryAsync(c => c.Id, ct);
-        // Drops receivables with no card or with a card that has no closing provider, then groups
-        // by provider, so two cards of one provider add up into a single line.
-        var sums = movements
-            .Where(m => m.CardId.HasValue && cards[m.CardId!.Value].ClosingProviderId.HasValue)
-            .GroupBy(m => cards[m.CardId!.Value].ClosingProviderId!.Value)
-            .Select(g => new { ProviderId = g.Key, Net = g.Sum(m => m.net) })
+        var sums = movements.GroupBy(m => m.ProviderId)
+            .Select(g => new { ProviderId = g.Key, Net = g.Sum(m => m.Net) })
             .ToList();
-        // With no provider sums, the settlement and provider queries are skipped.
+        // With no provider sums, the provider query is skipped.
         if (sums.Count == 0) return [];
-        // Counted amounts already recorded for this shift; a provider with none gets the value
-        // type's default when the line is built.
-        var counted = await db.ClosingProviderSettlements.AsNoTracking()
-            .Where(s => s.ShiftId == shiftId && sums.Select(x => x.ProviderId).Contains(s.ClosingProviderId))
-            .ToDictionaryAsync(s => s.ClosingProviderId, s => s.CountedAmount, ct);
-        var providers = await db.ClosingProviders.AsNoTracking()
-            .Where(p => sums.Select(s => s.ProviderId).Contains(p.Id))
+        var ids = sums.Select(x => x.ProviderId).ToList();
+        var providers = await db.InstallmentProviders.AsNoTracking()
+            .Where(p => ids.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
         // Lines are sorted by provider name, and their Channel is ProviderKey, so it matches the
-        // keys stored by SaveVisibilityAsync.
-        return sums.OrderBy(s => providers[s.ProviderId]).Select(s => new ClosingLine(
-            s.ProviderId, providers[s.ProviderId], ProviderKey(s.ProviderId),
-            s.Net, counted.GetValueOrDefault(s.ProviderId))).ToList();
+        // keys stored by SaveVisibilityAsync. Nothing is counted yet on an open shift.
+        return sums.OrderBy(s => providers.GetValueOrDefault(s.ProviderId, "")).Select(s => new ClosingLine(
+            s.ProviderId, providers.GetValueOrDefault(s.ProviderId, "—"), ProviderKey(s.ProviderId),
+            s.Net, null)).ToList();
     }
 
     /// <summary>
@@ -275,82 +254,15 @@ public sealed partial class ShiftService : IShiftService
             .ToListAsync(ct);
         var ids = closed.Select(s => s.Id).ToArray();
         if (ids.Length == 0) return [];
-        // Only receivables paid with a provider-backed card count.
-        var movements = await db.InstallmentReceivables.AsNoTracking()
-            .Where(r => r.InvoiceId != null && (r.CreditNoteId == null
-                    || r.Invoice!.CashShiftId == r.CashShiftId!.Value)
-                && r.Invoice!.CashShiftId != r.CashShiftId!.Value
-                && r.CashShiftAccountMovementId == null
-                && r.CashShiftBankMovementId == null
-                && r.CollectionReceipts.All(rc => rc.CashShiftBankMovementId == null)
-                && !db.SalesCreditNotes.Any(n => n.Id == r.CreditNoteId
-                    && n.CashShiftId == r.CashShiftId.Value)
-                && r.CashShiftId != null && ids.Contains(r.CashShiftId.Value)
-                && r.CardId != null && db.PaymentCards
-                    .Any(c => c.Id == r.CardId && c.ClosingProviderId != null)
-                && db.CashShiftBankMovements.Any(m => m.InstallmentReceivableId == r.Id
-                    && m.MovementType != CashShiftMovementType.Revert))
-            .Select(r => new { r.CashShiftId, r.CreatedAtUtc })
-            .ToListAsync(ct);
-        // A shift is kept only if a matching receivable was created between its open and close
-        // times, both ends inclusive; results are ordered by opening time.
-        return [.. closed.Where(x => movements.Any(m => m.CashShiftId == x.Id
-            && m.CreatedAtUtc >= x.OpenedAtUtc
-            && m.CreatedAtUtc <= x.ClosedAtUtc!.Value))
+        // A closed shift stores its provider lines with the counted amounts under CountsKey; it is
+        // kept when any provider's counted money differs from what its receivables expected.
+        var keys = ids.Select(CountsKey).ToList();
+        var stored = await db.AppSettings.AsNoTracking().Where(x => keys.Contains(x.Key))
+            .ToDictionaryAsync(x => x.Key, x => x.Value, ct);
+        return [.. closed.Where(x => stored.TryGetValue(CountsKey(x.Id), out var json)
+                && (System.Text.Json.JsonSerializer.Deserialize<List<ClosingLine>>(json) ?? [])
+                    .Any(l => (l.Actual ?? 0m) != (l.Expected ?? 0m)))
             .OrderBy(s => s.OpenedAtUtc).Select(s => s.Id)];
-    }
-
-    /// <inheritdoc/>
-    public async Task<IReadOnlyList<ClosingEvidence>> GetClosingEvidenceAsync(Guid shiftId,
-        Guid actor, Guid lineId, string channel, CancellationToken ct = default)
-    {
-        // Requires shifts.closingBalances, and unlike GetClosingLinesAsync it does not compare the
-        // actor with the shift's user.
-        await PermissionQueries.RequirePermissionAsync(db, actor, "shifts.closingBalances", ct);
-        var shift = await db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);
-        bool closed = shift.ClosedAtUtc is not null;
-        // For these channels lineId is an account id; any other channel value, including "Card" or
-        // a provider key, treats lineId as a closing provider id.
-        if (channel is "Cash" or "Bank" or "Account")
-        {
-            // A closed shift reads the stored balance rows with their movement's type, while an
-            // open shift reads live movements with Revert entries left out.
-            var rows = closed
-                ? await db.CashShiftAccountBalances.AsNoTracking()
-                    .Where(r => r.ShiftId == shiftId && r.AccountId == lineId)
-                    .Select(r => new { r.CreatedAtUtc, What = r.AccountType.ToString(),
-                        Movement = r.AccountMovement!.MovementType, r.Amount })
-                    .ToListAsync(ct)
-                : await db.CashShiftAccountMovements.AsNoTracking()
-                    .Where(r => r.ShiftId == shiftId && r.AccountId == lineId && r.MovementType != CashShiftMovementType.Revert)
-                    .Select(r => new { r.CreatedAtUtc, What = r.AccountType.ToString(), Movement = r.MovementType, r.Amount })
-                    .ToListAsync(ct);
-            return [.. rows.OrderBy(r => r.CreatedAtUtc).Select(r =>
-                new ClosingEvidence(r.CreatedAtUtc, r.What, r.Movement.ToString(), r.Amount))];
-        }
-        // The net provider amount of a receivable paid with the given card.
-        static decimal CardNet(InstallmentReceivable r, Guid cardId)
-            => r.CardId == cardId
-                ? r.Invoice!.TotalSalesPriceInRelatedCurrency
-                    - (r.Percentage > 0 ? Math.Round(r.Invoice.TotalSalesPriceInRelatedCurrency * r.Percentage / 100m, 2) : r.Invoice.DownPayment)
-                    + r.CreditGenerationAmount + r.CreditAvailableAmount
-                : 0m;
-        // A closed shift gives one Counted row per settlement. An open shift loads its receivables
-        // with invoice and card into memory, keeps those whose card belongs to the provider, and
-        // values each with CardNet.
-        var raw = closed
-            ? (await db.ClosingProviderSettlements.AsNoTracking().Where(s => s.ShiftId == shiftId && s.ClosingProviderId == lineId)
-                .Select(s => new { Unit = s.CreatedAtUtc, What = "Provider", State = "Counted", s.CountedAmount })
-                .ToListAsync(ct))
-                .Select(r => (r.Unit, r.What, r.State, r.CountedAmount)).ToList()
-            : (await ProviderMovements(shiftId)
-                .Include(r => r.Invoice).Include(r => r.Card)
-                .ToListAsync(ct))
-                .Where(r => r.Card != null && r.Card.ClosingProviderId == lineId)
-                .Select(r => (Unit: r.CreatedAtUtc, What: "Provider", State: "Uncounted", CountedAmount: CardNet(r, r.Card!.Id))).ToList();
-        // Both branches end up as time-ordered evidence rows.
-        return [.. raw.OrderBy(r => r.Unit)
-            .Select(r => new ClosingEvidence(r.Unit, r.What, r.State, r.CountedAmount))];
     }
 
     /// <inheritdoc/>
@@ -370,6 +282,93 @@ public sealed partial class ShiftService : IShiftService
             .FirstOrDefaultAsync(x => x.UserId == userId && x.ClosedAtUtc == null, ct);
         // The last argument is always true here, because only shifts without a close time are
         // matched.
-        return s is null ? null : new(s.Id, s.OpeningBalance.Amount, s.OpenedAtUtc, true);
+        return s is null ? null : Map(s);
+    }
+
+    /// <summary>
+    /// The single closing path shared by the cashier close, the manager close and the counted
+    /// close: it hands the counts to CloseShiftAsync with the provider counts first.
+    /// </summary>
+    private Task<ShiftSummary> CloseCoreAsync(Guid shiftId, decimal actualCash, decimal actualCard,
+        decimal actualTransfer, string? notes, CancellationToken ct,
+        IReadOnlyDictionary<Guid, decimal>? actualAccounts, Guid? manager,
+        IReadOnlyDictionary<Guid, decimal>? providers = null)
+        => CloseShiftAsync(shiftId, actualCash, actualCard, actualTransfer, providers, ct, actualAccounts, manager, notes);
+
+    /// <inheritdoc/>
+    public Task<IReadOnlyList<ClosingEvent>> GetChannelStatementAsync(Guid shiftId, Guid actor, Guid lineId,
+        string channel, CancellationToken ct = default)
+        => GetProviderClosingEventsAsync(lineId, shiftId, actor, channel, ct);
+
+    /// <summary>
+    /// Balances of the accounts a shift's account policy names: the drawer opens at the policy's
+    /// cash opening book, the card, settlement and bank accounts at zero, and each adds its
+    /// movements in the shift window (all postings, since a policy shift is shared).
+    /// </summary>
+    private async Task<IReadOnlyList<ShiftAccountBalance>> PolicyBalancesAsync(CashShift shift,
+        ShiftAccountPolicy policy, CancellationToken ct)
+    {
+        var to = shift.ClosedAtUtc ?? DateTime.UtcNow;
+        var ids = new[] { shift.AccountId, policy.CardAccountId, policy.CardSettlementAccountId }
+            .Concat(policy.BankAccountId is { } bank ? [bank] : Array.Empty<Guid>()).Distinct().ToList();
+        var entries = await ShiftMovement.Query(db, shift, to, includeCompleted: true,
+                policy.CardAccountId == policy.CardSettlementAccountId ? null : policy.CardAccountId)
+            .AsNoTracking().Where(e => ids.Contains(e.AccountId))
+            .Select(e => new { e.AccountId, e.Amount }).ToListAsync(ct);
+        var accounts = await db.FinancialAccounts.IgnoreQueryFilters().AsNoTracking()
+            .Where(a => ids.Contains(a.Id)).ToListAsync(ct);
+        return ids.Select(id => accounts.Single(a => a.Id == id)).Select(a => new ShiftAccountBalance(a.Id, a.Name, a.Type,
+            (a.Id == shift.AccountId ? policy.CashOpeningBook : 0m) + entries.Where(e => e.AccountId == a.Id).Sum(e => e.Amount))).ToList();
+    }
+
+    /// <summary>
+    /// Moves a policy shift's net card takings from its card account to the card settlement
+    /// account with a numbered transfer, and records the sweep. Nothing moves when both are the
+    /// same account or the amount is not positive, but the sweep is still recorded with no
+    /// transfer. Nothing is saved here.
+    /// </summary>
+    private async Task SweepCardAsync(CashShift shift, ShiftAccountPolicy policy, decimal amount, CancellationToken ct)
+    {
+        var sweep = new ShiftCardSweep { ShiftId = shift.Id, RecordedNet = amount, CreatedById = shift.UserId };
+        db.ShiftCardSweeps.Add(sweep);
+        if (amount <= 0 || policy.CardAccountId == policy.CardSettlementAccountId) return;
+        var card = await db.FinancialAccounts.SingleAsync(a => a.Id == policy.CardAccountId, ct);
+        var settlement = await db.FinancialAccounts.SingleAsync(a => a.Id == policy.CardSettlementAccountId, ct);
+        var transfer = new AccountTransfer
+        {
+            Number = await SequentialDocumentNumbers.NextAsync(db, "AccountTransfer", "TRN-",
+                db.AccountTransfers.IgnoreQueryFilters().Select(t => t.Number), ct),
+            FromAccountId = card.Id, ToAccountId = settlement.Id, Amount = amount,
+            Notes = $"تجميع الشبكة عند إقفال المناوبة {shift.Number} / Card sweep at closing of shift {shift.Number}",
+            CreatedById = shift.UserId,
+        };
+        db.AccountTransfers.Add(transfer);
+        sweep.TransferId = transfer.Id;
+        CashOverShort.Entry(db, card, -amount, nameof(AccountTransfer), transfer.Id, transfer.Notes, shift.UserId);
+        CashOverShort.Entry(db, settlement, amount, nameof(AccountTransfer), transfer.Id, transfer.Notes, shift.UserId);
+        var legs = db.AccountEntries.Local.Where(e => e.ReferenceType == nameof(AccountTransfer) && e.ReferenceId == transfer.Id).ToArray();
+        legs.Single(e => e.AccountId == card.Id).Type = FinancialEntryType.TransferOut;
+        legs.Single(e => e.AccountId == settlement.Id).Type = FinancialEntryType.TransferIn;
+    }
+
+    /// <summary>
+    /// History labels per shift, positional as the shift screens read them: employee, terminal,
+    /// branch. Terminal and branch come from the shift's operation origin, or a dash.
+    /// </summary>
+    private async Task<IReadOnlyDictionary<Guid, string[]>> ReadHistoryLabelsAsync(IQueryable<CashShift> source,
+        CancellationToken ct)
+    {
+        var shifts = await source.Select(x => new { x.Id, x.UserId }).ToListAsync(ct);
+        var ids = shifts.Select(x => x.Id).ToList();
+        var userIds = shifts.Select(x => x.UserId).Distinct().ToList();
+        var names = await db.Users.IgnoreQueryFilters().AsNoTracking().Where(u => userIds.Contains(u.Id))
+            .ToDictionaryAsync(u => u.Id, u => u.DisplayName, ct);
+        var origins = await db.OperationOrigins.AsNoTracking()
+            .Where(o => o.EntityType == nameof(CashShift) && ids.Contains(o.EntityId)).ToListAsync(ct);
+        return shifts.ToDictionary(x => x.Id, x =>
+        {
+            var origin = origins.FirstOrDefault(o => o.EntityId == x.Id);
+            return new[] { names.GetValueOrDefault(x.UserId, "—"), origin?.TerminalName ?? "—", origin?.BranchName ?? "—" };
+        });
     }
 }

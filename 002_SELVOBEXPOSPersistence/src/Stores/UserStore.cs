@@ -83,7 +83,7 @@ public sealed class UserStore : IUserStore
         await _db.Users.Where(x => x.Id == userId)
             .ExecuteUpdateAsync(x => x.SetProperty(u => u.LastLoginAtUtc, DateTime.UtcNow), cancellationToken);
         // تسجيل نشاط الدخول / Sign-in is logged as employee activity.
-        await Services.EmployeeActivity.RecordAsync(_db, userId, "SignIn", cancellationToken: cancellationToken);
+        await Services.EmployeeActivity.RecordAsync(_db, userId, "SignIn", string.Empty, null, cancellationToken);
     }
 
     /// <summary>

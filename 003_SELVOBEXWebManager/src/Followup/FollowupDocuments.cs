@@ -49,15 +49,15 @@ public static class FollowupDocuments
         // The other sources are matched by number alone, so any active purchase or return that
         // shares a number with a ledger row is added.
         var numbers = list.Select(x => x.Number).Distinct().ToArray();
-        var purchases = await db.Purchases.AsNoTracking()
-            .Where(x => x.IsActive && numbers.Contains(x.InvoiceNumber))
+        var purchases = await db.PurchaseInvoices.AsNoTracking()
+            .Where(x => !x.IsDeleted && numbers.Contains(x.InvoiceNumber))
             .Select(x => new { x.Id, x.InvoiceNumber })
             .ToListAsync(ct);
         list.AddRange(purchases.Select(x => new FollowupDocumentReference(
             "Purchase", x.Id.ToString("N"), x.InvoiceNumber)));
 
         var returns = await db.PurchaseReturnRecords.AsNoTracking()
-            .Where(x => x.IsActive && numbers.Contains(x.Number))
+            .Where(x => numbers.Contains(x.Number))
             .Select(x => new { Id = x.Id, Number = x.Number })
             .ToListAsync(ct);
         list.AddRange(returns.Select(x => new FollowupDocumentReference(
@@ -66,7 +66,7 @@ public static class FollowupDocuments
         // Several revisions of the same document collapse to one entry through Distinct on
         // DocumentId and Number.
         var issued = await db.DocumentRevisions.AsNoTracking()
-            .Where(x => x.IsActive && x.Purchase && x.IsReturn
+            .Where(x => x.Purchase && x.IsReturn
                 && numbers.Contains(x.Number))
             .Select(x => new { Id = x.DocumentId, Number = x.Number })
             .Distinct()

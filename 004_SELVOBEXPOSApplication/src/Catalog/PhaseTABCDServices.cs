@@ -18,4 +18,9 @@ public sealed record LoyaltyBalance(int Points, decimal PointValue, decimal Spen
 /// Each option carries its own group names and choice flags, so grouping depends on repeating them
 /// on every option.
 /// </summary>
-public sealed record ModifierOption(Guid Id, string NameAr, string NameEn, string GroupNameAr, string GroupNameEn, bool SingleChoice, bool Required, decimal Price, bool IsActive, int SortOrder);
+public sealed record ModifierOption(Guid Id, string NameAr, string NameEn, string GroupNameAr, string GroupNameEn, bool SingleChoice, bool Required, decimal Price, bool IsActive, int SortOrder)
+{
+    /// <summary>1 for a single-choice group, otherwise null (no limit).</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int? MaximumSelections => SingleChoice ? 1 : null;
+}

@@ -57,7 +57,7 @@ public sealed record WarrantyRecord(
 
         // This test must run before the end-date test, which returns false whenever EndsOn is
         // null.
-        if (Start == WarrantyStart.FromDelivery && StartsOn is null)
+        if (Start == WarrantyStart.Activation && StartsOn is null)
         {
             return true;
         }
@@ -69,7 +69,7 @@ public sealed record WarrantyRecord(
 
     /// <summary>Granted, recorded as delayed, and not yet started.</summary>
     public bool AwaitingActivation =>
-        GrantId is not null && Start == WarrantyStart.FromDelivery && StartsOn is null;
+        GrantId is not null && Start == WarrantyStart.Activation && StartsOn is null;
 }
 
 /// <summary>

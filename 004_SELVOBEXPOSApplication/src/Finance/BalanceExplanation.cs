@@ -34,15 +34,15 @@ public static class BalanceExplanation
             : "الموجب: مطلوب من العميل. السالب: رصيد لصالح العميل. في كشف العميل، المدين يزيد المطلوب والدائن يخفضه.";
 
     /// <summary>
-    /// For Receivable and Payable, a zero balance reuses the party no-balance wording. Any other
-    /// account type only separates negative balances from zero or positive ones.
+    /// For the customer and supplier control accounts, a zero balance reuses the party no-balance
+    /// wording. Any other account type only separates negative balances from zero or positive ones.
     /// </summary>
     public static string AccountMeaning(AccountType type, decimal balance, bool english = false) => type switch
     {
-        AccountType.Receivable => balance == 0m ? PartyMeaning(0m, false, english) :
+        AccountType.Customer => balance == 0m ? PartyMeaning(0m, false, english) :
             balance > 0 ? english ? "Total owed by customers" : "إجمالي المطلوب من العملاء" :
             english ? "Total customer credit" : "إجمالي أرصدة لصالح العملاء",
-        AccountType.Payable => balance == 0m ? PartyMeaning(0m, true, english) :
+        AccountType.Supplier => balance == 0m ? PartyMeaning(0m, true, english) :
             balance > 0 ? english ? "Total owed to suppliers" : "إجمالي المستحق للموردين" :
             english ? "Total credit with suppliers" : "إجمالي أرصدة لنا لدى الموردين",
         _ => balance < 0 ? english ? "Negative recorded account balance" : "رصيد الحساب المسجل سالب"

@@ -27,10 +27,10 @@ public sealed record AccountItem(
     public string TypeName => Type switch
     {
         AccountType.Cash => "نقدي",
-        AccountType.Transfer => "تحويل/بنك",
-        AccountType.Network => "شبكة وبطاقات",
-        AccountType.Receivable => "ذمم عملاء",
-        AccountType.Payable => "ذمم موردين",
+        AccountType.Bank => "تحويل/بنك",
+        AccountType.Card => "شبكة وبطاقات",
+        AccountType.Customer => "ذمم عملاء",
+        AccountType.Supplier => "ذمم موردين",
         AccountType.Expense => "مصروفات",
         _ => "أخرى"
     };

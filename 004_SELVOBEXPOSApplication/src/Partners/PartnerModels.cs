@@ -3,6 +3,8 @@
  * the balances a picker shows, and the system cash party flag is set on the fetched page. The
  * input is the whole editable card; a null id saves a new partner.
  */
+using System.Text.Json.Serialization;
+
 namespace SELVOBEX.POS.Application.Partners;
 
 public sealed record PartnerListItem(
@@ -22,7 +24,12 @@ public sealed record PartnerListItem(
     /// Credit still open under the limit: a positive balance is owed by the customer, so a limit of
     /// 1000 with 400 owed leaves 600, and a balance beyond the limit leaves 0.
     /// </summary>
+    [JsonIgnore]
     public decimal AvailableCredit => Math.Max(0m, CreditLimit - CurrentBalance);
+
+    /// <summary>The caption pickers and dialogs show for the partner.</summary>
+    [JsonIgnore]
+    public string DisplayName => Name;
 
     public override string ToString() => Name;
 }

@@ -3,6 +3,7 @@
  * extras (tax basis, input VAT recovery, memo and the purchase-request line links) are init-only;
  * a null recovery percent means the company setting applies.
  */
+using System.Text.Json.Serialization;
 using SELVOBEX.POS.Domain.Sales;
 
 namespace SELVOBEX.POS.Application.Purchases;
@@ -37,5 +38,6 @@ public sealed record CompletedPurchase(
     decimal PaidTotal,
     decimal DueTotal)
 {
+    [JsonIgnore]
     public Guid Id => InvoiceId;
 }

@@ -119,9 +119,9 @@ public static class OperationTimelineLabels
     {
         PaymentMethod.Cash => "نقدي / Cash",
         PaymentMethod.Card => "شبكة / Card",
-        PaymentMethod.BankTransfer => "تحويل بنكي / Bank transfer",
-        PaymentMethod.OnAccount => "آجل / Credit",
-        PaymentMethod.Installments => "تقسيط / Installments",
+        PaymentMethod.Transfer => "تحويل بنكي / Bank transfer",
+        PaymentMethod.Credit => "آجل / Credit",
+        PaymentMethod.Installment => "تقسيط / Installments",
         _ => "غير محدد / Unspecified",
     };
 

@@ -49,4 +49,8 @@ public sealed record CompleteSaleInput(
     // An internal memo attached to the sale.
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? InternalMemo { get; init; }
+
+    // The same flag as IsExport, under the name the sales screen reads.
+    [JsonIgnore]
+    public bool Export => IsExport;
 }

@@ -28,13 +28,13 @@ public static class FiscalSendingStatus
     }
 
     /// <summary>
-    /// AcceptedWithWarnings folds into Accepted, and any state not listed becomes Waiting.
+    /// Cleared and Reported both count as Accepted, and any state not listed becomes Waiting.
     /// </summary>
     public static string Code(FiscalSubmissionState? state) => state switch
     {
         null => None,
-        FiscalSubmissionState.PhaseOne => PhaseOne,
-        FiscalSubmissionState.Accepted or FiscalSubmissionState.AcceptedWithWarnings => Accepted,
+        FiscalSubmissionState.PhaseOneArchived => PhaseOne,
+        FiscalSubmissionState.Cleared or FiscalSubmissionState.Reported => Accepted,
         FiscalSubmissionState.Sending => Sending,
         FiscalSubmissionState.Rejected => Rejected,
         FiscalSubmissionState.Unknown => Unknown,

@@ -12,5 +12,10 @@ public enum SalePaymentAccess
     Transfer = 4,
     Mixed = 8,
     Credit = 16,
-    All = Cash | Card | Transfer | Mixed | Credit
+    All = Cash | Card | Transfer | Mixed | Credit,
+    // Names the payment screens also use: a bank transfer, a sale on the customer's account, and
+    // the full set a cashier starts with.
+    Bank = Transfer,
+    OnCredit = Credit,
+    Cashier = All
 }

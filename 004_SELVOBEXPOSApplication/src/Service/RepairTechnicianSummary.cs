@@ -13,4 +13,11 @@ public sealed record RepairTechnicianSummary(
     decimal? PartsCost,
     decimal? Profit,
     decimal Commission,
-    decimal CancelledCommission);
+    decimal CancelledCommission)
+{
+    /// <summary>
+    /// Costs are shown but some of the technician's repairs have no known parts cost, so Profit
+    /// leaves them out; set by the report service.
+    /// </summary>
+    public bool ProfitMissing { get; init; }
+}

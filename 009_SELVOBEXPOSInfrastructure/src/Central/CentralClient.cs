@@ -142,7 +142,7 @@ public sealed class CentralClient : IDisposable
         if (!entry.Write)
         {
             var state = await SendAsync<CentralOperationState>(HttpMethod.Post, "central/rpc",
-                new CentralRpcRequest(entry.Service, method.Name, wire, Guid.NewGuid()), true, ct);
+                new CentralRpcRequest(entry.Service, method.Name, wire), true, ct);
             return Result(entry, state.Result);
         }
         var session = Session ?? throw new CentralConnectionException("signin", "سجّل الدخول إلى الكاشير مجددًا / Sign in again", 401);

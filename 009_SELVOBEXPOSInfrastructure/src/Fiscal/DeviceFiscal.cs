@@ -4,7 +4,8 @@
  * DeviceFiscalUnitSource opens the linked unit of an environment as a signer: it prepares the
  * unsigned invoice with its counter and previous hash, signs it with the unit's key and
  * certificate, and returns the signed XML, its hash, the QR payload and the certificate
- * fingerprint. Production units open only while the licence carries production tax linking.
+ * fingerprint. New production documents are allowed only while the licence carries production tax
+ * linking.
  * DeviceReportingTransport posts reports to the authority and marks replies that came from it.
  */
 using System.Net.NetworkInformation;
@@ -51,12 +52,12 @@ public sealed class DeviceFiscalUnitSource(ILicenseService licenses, Func<ZatcaE
 
     /// <summary>
     /// Throws while the unit of that environment is not linked; the caller disposes the signer.
+    /// The licence is not checked here: callers refuse new production documents through
+    /// ProductionIssuingAllowed, while documents already issued must still seal and report.
     /// </summary>
     public IFiscalUnitSigner Open(string environment)
     {
         var link = Link(environment);
-        if (link.Environment.IsProduction && !ProductionIssuingAllowed())
-            throw new InvalidOperationException("الربط الفعلي يحتاج ترخيص «ضريبة • ربط فعلي» ساريًا / Production issuing needs a valid production tax licence");
         var profile = link.PreparedProfile() ?? throw new InvalidOperationException("الوحدة غير مرتبطة على هذا الجهاز / Unit not linked on this device");
         var identity = link.UnitIdentity();
         try { return new DeviceFiscalUnit(link.Environment.Key, profile, DeviceFiscal.Seller(link), identity); }
