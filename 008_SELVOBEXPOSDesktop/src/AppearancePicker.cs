@@ -84,9 +84,9 @@ public sealed class AppearancePicker : StackPanel
         if (ModeChoice != AppThemeMode.Choice)
             AppThemeMode.Apply(ModeChoice, persist: true);
         if (DraftFont != MoneyTypography.Selection)
-            MoneyTypography.Apply(DraftFont, persist: true);
+            MoneyTypography.Apply(DraftFont, save: true);
         if (DraftSize != InterfaceSettings.Size)
-            InterfaceSettings.Apply(DraftSize, persist: true);
+            InterfaceSettings.Apply(DraftSize, save: true);
     }
 
     // Resource templates for a chosen palette and mode — no Apply mutates

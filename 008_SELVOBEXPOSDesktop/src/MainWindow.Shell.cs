@@ -97,6 +97,8 @@ public partial class MainWindow
         _catalogSearchTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
         _catalogWarehouse = new WarehouseSelector { Margin = new Thickness(2) };
 
+        // A tree built in code has no name scope of its own; the product filters register names in it.
+        NameScope.SetNameScope(this, new NameScope());
         InitializeComponent();
         Title = "SELVOBEX POS";
         Width = 1280;

@@ -109,7 +109,7 @@ internal sealed class ProductWarrantyWindow : Window
             var service = AppServices.Get<IWarrantyService>();
             // Both service calls finish before the collection is touched. If either throws, the
             // previous rows stay on screen and only the status shows the error.
-            var templates = await service.TemplatesAsync();
+            var templates = await service.TemplatesAsync(false);
             var selected = await service.OptionsAsync(_productId);
             _options.Clear(); _none.IsChecked = false;
             foreach (var template in templates)

@@ -360,7 +360,7 @@ public partial class PurchaseWindow
         }
         else
         {
-            var saved = AppServices.Provider.GetRequiredService<ProductEditor>();
+            var saved = ActivatorUtilities.CreateInstance<ProductEditor>(AppServices.Provider!);
             productId = await saved.SaveAndReturnIdAsync((ProductEditor.AdvancedResult)result);
         }
         // Replaces `_found` with a fresh search for the same term. The product is added only if

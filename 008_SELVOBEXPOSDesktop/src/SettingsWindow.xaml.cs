@@ -52,7 +52,6 @@ public partial class SettingsWindow : Window
     private AdditionalAccountOptions _additionalAccountBaseline;
     private bool _preparingPrimaryRecovery;
     private string? _settingsBaseline;
-    private bool _savingSettings;
     private UpdateInfo? _foundUpdate;
     private readonly CheckBox _showItemDiscountCheck = new();
     private PrinterRoutesPanel _printers = null!;

@@ -273,6 +273,8 @@ static class UiLanguage
             return false;
         }
     }
+    /// <summary>Translates the texts of a tree built before the current language was chosen.</summary>
+    internal static void Apply(DependencyObject root) => UiRelocalizer.Apply(root);
     internal static void Initialize()
     {
         bool english = false;

@@ -1,3 +1,7 @@
+/*
+ * Up creates the financial accounts, their entries, transfers and vouchers, and the purchase
+ * invoices with their lines.
+ */
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 

@@ -1,6 +1,7 @@
 /*
  * Reverses the finance setup migration without losing data: a guard query first aborts the
  * rollback if any of the three finance tables holds rows, and only then are the tables dropped.
+ * Up creates the three tables.
  */
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;

@@ -1,3 +1,7 @@
+/*
+ * Up creates the table of issued purchase returns (UnifiedSupplierReturnProtection later makes it
+ * append-only); Down drops it.
+ */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -42,6 +46,12 @@ namespace SELVOBEX.POS.Persistence.Migrations
                 {
                     table.PrimaryKey("PK_PurchaseReturnRecords", x => x.Id);
                 });
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(name: "PurchaseReturnRecords");
         }
 
     }

@@ -1,6 +1,7 @@
 /*
  * Applies an Entity Framework Core migration that creates the allocation table with its two-column
  * key and two foreign keys, and removes it again when rolled back.
+ * Up first creates the provider, receivable and settlement tables the allocations point to.
  */
 #nullable disable
 

@@ -1,3 +1,7 @@
+/*
+ * Up creates the sales credit note tables and links fiscal documents to a credit note; an
+ * invoice then keeps one fiscal document apart from those of its credit notes.
+ */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Migrations;
 

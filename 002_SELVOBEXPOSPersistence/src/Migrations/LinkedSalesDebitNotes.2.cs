@@ -1,3 +1,7 @@
+/*
+ * Up creates the append-only sales debit note table, links fiscal documents to a debit note and
+ * narrows the one-document-per-invoice index to documents of the invoice itself.
+ */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;

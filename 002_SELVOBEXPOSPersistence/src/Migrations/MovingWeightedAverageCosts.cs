@@ -1,3 +1,6 @@
+/*
+ * Up creates the append-only inventory cost history, one numbered event per item cost change.
+ */
 #nullable disable
 
 using Microsoft.EntityFrameworkCore.Infrastructure;

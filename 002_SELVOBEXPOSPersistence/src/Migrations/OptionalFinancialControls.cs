@@ -1,6 +1,7 @@
 /*
  * Reverses the optional financial-control migration by clearing the guards first, then dropping
  * six tables one at a time.
+ * Up creates the six control tables and installs the guards.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;

@@ -1,3 +1,6 @@
+/*
+ * Up creates the vehicle fitment table, searched by make and model; Down drops it.
+ */
 using Microsoft.EntityFrameworkCore.Migrations;
 using SELVOBEX.POS.Persistence;
 
@@ -40,6 +43,12 @@ public partial class ProductFitments : Migration
             name: "IX_ProductFitments_ProductId",
             table: "ProductFitments",
             column: "ProductId");
+    }
+
+    /// <inheritdoc />
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.DropTable(name: "ProductFitments");
     }
 
 }

@@ -1,5 +1,6 @@
 /*
  * Reverses the product-model schema change when this migration is rolled back.
+ * Up creates both tables.
  */
 #nullable disable
 using Microsoft.EntityFrameworkCore;

@@ -1,6 +1,7 @@
 /*
  * Reverses the serial-tracking schema change: it drops both serial tables, then removes the
  * invoice-line serial columns and the product flag with raw SQLite statements.
+ * Up creates the serial and serial event tables and adds the serial columns.
  */
 using Microsoft.EntityFrameworkCore.Migrations;
 

@@ -1,3 +1,7 @@
+/*
+ * Up creates the sales quote and purchase request tables, each numbered uniquely and indexed by
+ * status.
+ */
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable

@@ -1,6 +1,7 @@
 /*
  * Reverting the migration removes the RemoteCatalogRequests table, but only after a guard
  * statement passes.
+ * Up creates the table.
  */
 using Microsoft.EntityFrameworkCore.Migrations;
 

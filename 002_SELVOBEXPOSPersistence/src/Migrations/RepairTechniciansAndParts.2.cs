@@ -1,3 +1,7 @@
+/*
+ * Up creates the technician list and repair parts tables and adds the labour, commission,
+ * warranty, technician, rework and invoice columns to repair orders.
+ */
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore;
 

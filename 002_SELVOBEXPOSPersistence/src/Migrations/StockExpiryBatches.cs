@@ -1,3 +1,6 @@
+/*
+ * Up creates the table of stock batches with their expiry dates; Down drops it.
+ */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -32,6 +35,12 @@ namespace SELVOBEX.POS.Persistence.Migrations
                 {
                     table.PrimaryKey("PK_StockExpiryBatches", x => x.Id);
                 });
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(name: "StockExpiryBatches");
         }
 
     }

@@ -1,6 +1,7 @@
 /*
  * Holds the rollback step that Entity Framework Core runs when the database is migrated back below
  * this migration.
+ * Up creates the SupervisorApprovals table.
  */
 using Microsoft.EntityFrameworkCore.Migrations;
 

@@ -1,6 +1,7 @@
 /*
  * Rolls back an Entity Framework Core migration by having Down remove the TableOrders table from
  * the database.
+ * Up creates the table.
  */
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;

@@ -1,6 +1,7 @@
 /*
  * Tags this migration with PosDbContext and an identifier, so EF Core can find it, order it among
  * that context's migrations and apply it.
+ * Up creates the one-row-per-terminal presence table; Down drops it.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -31,6 +32,12 @@ public partial class TerminalPresence : Migration
             {
                 table.PrimaryKey("PK_TerminalPresences", x => x.TerminalId);
             });
+    }
+
+    /// <inheritdoc />
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.DropTable(name: "TerminalPresences");
     }
 
     /// <summary>

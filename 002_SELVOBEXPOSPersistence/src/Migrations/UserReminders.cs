@@ -1,3 +1,7 @@
+/*
+ * Up creates the per-user reminder table (StaffReminders adds the assignment columns); Down drops
+ * it.
+ */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -35,6 +39,12 @@ namespace SELVOBEX.POS.Persistence.Migrations
                 {
                     table.PrimaryKey("PK_UserReminders", x => x.Id);
                 });
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(name: "UserReminders");
         }
 
     }

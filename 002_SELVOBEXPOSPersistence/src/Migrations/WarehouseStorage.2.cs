@@ -1,3 +1,7 @@
+/*
+ * Up creates warehouses, per-warehouse balances, warehouse movements and transfers, adds the main
+ * warehouse and puts every existing item quantity in it.
+ */
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using SELVOBEX.POS.Persistence;

@@ -1,5 +1,6 @@
 /*
  * Undoes the warranty and repair schema step in Down by dropping its five tables in a fixed order.
+ * Up creates the five tables.
  */
 #nullable disable
 

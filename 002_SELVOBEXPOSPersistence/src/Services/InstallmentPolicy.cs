@@ -2,11 +2,13 @@
  * Decides whether installment checkout and refunds may go ahead on this database context, and
  * validates provider references with their amounts. SupportsCashier gates remote cashiers on a
  * contract flag. EligibleAsync adds training, fiscal-mode and tax checks read from stored
- * settings. The Require methods turn those answers into exceptions, and Reference normalizes and
+ * settings. The Require methods turn those answers into exceptions, CheckEligibilityAsync and
+ * UsabilityError turn them into messages for the sales screen, and Reference normalizes and
  * checks a reference together with its amount.
  */
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Domain.Common;
+using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Domain.Settings;
 using System.Text;
@@ -54,6 +56,36 @@ internal static class InstallmentPolicy
         if (!await EligibleAsync(db, ct))
             throw new InvalidOperationException("تحقق من وضع الفوترة والضريبة قبل تسجيل التقسيط أو المرتجع. التقسيط غير متاح في التدريب / Check invoicing and VAT settings before installment checkout or refunds. Installments are unavailable in training mode");
     }
+    /// <summary>
+    /// The same gate as RequireEligibleAsync, answered as a message: null when installment
+    /// checkout may go ahead, otherwise the reason it may not.
+    /// </summary>
+    internal static async Task<string?> CheckEligibilityAsync(PosDbContext db, CancellationToken ct)
+    {
+        if (!SupportsCashier(db))
+            return "افتح مستند التقسيط من الرئيسي أو من كاشير محدث يدعم التقسيط / Open this installment document on the main device or on an updated cashier";
+        return await EligibleAsync(db, ct) ? null
+            : "تحقق من وضع الفوترة والضريبة قبل تسجيل التقسيط أو المرتجع. التقسيط غير متاح في التدريب / Check invoicing and VAT settings before installment checkout or refunds. Installments are unavailable in training mode";
+    }
+
+    /// <summary>
+    /// Why a provider cannot take installment sales, or null when it can: its receivable account
+    /// must exist, be active and undeleted and be an asset account; with checkRegistration the
+    /// account must also carry its ledger number.
+    /// </summary>
+    internal static string? UsabilityError(FinancialAccount? receivableAccount, bool checkRegistration = false)
+    {
+        if (receivableAccount is null)
+            return "حساب مستحقات المزود غير موجود / The provider receivable account is missing";
+        if (!receivableAccount.IsActive || receivableAccount.IsDeleted)
+            return "حساب مستحقات المزود غير فعال / The provider receivable account is inactive";
+        if (receivableAccount.Type != AccountType.Asset)
+            return "حساب مستحقات المزود ليس حساب أصول / The provider receivable account is not an asset account";
+        if (checkRegistration && string.IsNullOrWhiteSpace(receivableAccount.Number))
+            return "حساب مستحقات المزود غير مسجل برقم / The provider receivable account has no ledger number";
+        return null;
+    }
+
     internal static (string Trimmed, string Comparison) Reference(string? value, decimal amount, bool allowEmpty = false)
     {
         // FormKC folds compatibility characters, for example a full-width digit into its ASCII

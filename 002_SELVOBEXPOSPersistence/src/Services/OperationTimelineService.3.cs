@@ -138,7 +138,7 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
             {
                 // For purchases, only PurchaseInvoice entries count towards the payment summary
                 // and the account list.
-                entries = [.. entries.Where(x => x.EntryType == FinancialEntryType.PurchaseInvoice)];
+                entries = [.. entries.Where(x => x.EntryType == FinancialEntryType.PurchasePayment)];
             }
             // The sign is dropped, so a -40 cash entry shows as Cash 40. A positive credit is
             // added as a Credit payment.

@@ -229,7 +229,7 @@ public sealed class PartnerService : IPartnerService
                 a => a.Number == (isCustomer ? "1201" : "2101") && a.IsActive && !a.IsDeleted, cancellationToken);
             FinancialAccount equity = await FinanceAdministrationService.SystemAccount(
                 Db, "3104", "حقوق ملكية — أرصدة افتتاحية / Opening balance equity",
-                AccountType.Other, userId, cancellationToken);
+                AccountType.Equity, userId, cancellationToken);
             OpeningBalancePosting posting = new()
             {
                 Kind = isCustomer ? "Customer" : "Supplier",

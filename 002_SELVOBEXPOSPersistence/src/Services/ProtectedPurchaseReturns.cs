@@ -172,7 +172,7 @@ internal sealed class ProtectedPurchaseReturns(PosDbContext db)
                 // active, not deleted and of one of those types.
                 Guid? accountId = refundAccountId ?? await db.AccountEntries.Where(x => x.ReferenceType == "PurchaseInvoice" && x.ReferenceId == invoiceId && x.Amount < 0 && (x.Account.Type == FinancialAccountType.Cash || x.Account.Type == FinancialAccountType.Bank || x.Account.Type == FinancialAccountType.Wallet)).Select(x => (Guid?)x.AccountId).FirstOrDefaultAsync();
                 var account = await db.FinancialAccounts.SingleOrDefaultAsync(x => x.Id == accountId && x.IsActive && !x.IsDeleted && (x.Type == FinancialAccountType.Cash || x.Type == FinancialAccountType.Bank || x.Type == FinancialAccountType.Wallet)) ?? throw new InvalidOperationException("اختر حساب استرداد فعالًا / Select an active refund account");
-                record.RefundAccountId = account.Id; await ApplyAsync(account, record.RefundTotal, FinancialEntryType.PurchaseReturnRefund);
+                record.RefundAccountId = account.Id; await ApplyAsync(account, record.RefundTotal, FinancialEntryType.Receipt);
             }
             // Accounts are looked up by fixed numbers, and SingleAsync throws if one is missing or
             // duplicated. This account gains the due reduction; the next two lose the inventory
@@ -195,7 +195,7 @@ internal sealed class ProtectedPurchaseReturns(PosDbContext db)
             // Captures record, invoice and actor, so it is only usable after the record is built.
             // It moves the balance and logs an entry with before and after values, and zero
             // amounts post nothing.
-            async Task ApplyAsync(FinancialAccount account, decimal amount, FinancialEntryType type = FinancialEntryType.PurchaseReturn)
+            async Task ApplyAsync(FinancialAccount account, decimal amount, FinancialEntryType type = FinancialEntryType.Adjustment)
             {
                 if (amount == 0) { return; }
                 decimal before = account.Balance; account.Balance += amount;

@@ -61,13 +61,13 @@ public sealed class PurchaseService(PosDbContext db) : IPurchaseService
     {
         if (input.InternalMemo?.Length > 2000) throw new ArgumentException("بيان الفاتورة بحد أقصى2000حرف / Invoice memo exceeds 2000 characters");
         await PermissionQueries.RequirePermissionAsync(db, userId, "purchases.manage", cancellationToken);
-        // A payment method is required, must be a defined enum value, and cannot be Mixed. Each
+        // A payment method is required, must be a defined enum value. Each
         // invoice therefore has one payment method and one account.
-        if (input.PaymentMethod is not { } paymentMethod || !Enum.IsDefined(paymentMethod) || paymentMethod == PaymentMethod.Mixed) throw new InvalidOperationException("اختر طريقة الدفع قبل اعتماد المشتريات / Select a purchase payment method");
+        if (input.PaymentMethod is not { } paymentMethod || !Enum.IsDefined(paymentMethod)) throw new InvalidOperationException("اختر طريقة الدفع قبل اعتماد المشتريات / Select a purchase payment method");
         // Access to the money account is checked early, before any loading, but only when there is
         // something to pay from it.
         if (input.PaidAmount > 0 && input.PaymentAccountId is { } requestedAccount) await EmployeeAccountAccess.RequireMoneyAccountAsync(db, userId, requestedAccount, cancellationToken);
-        if (paymentMethod == PaymentMethod.OnAccount && (input.PaidAmount != 0 || input.PaymentAccountId is not null)) throw new InvalidOperationException("الشراء الآجل لا يتضمن مبلغًا مدفوعًا أو حساب دفع / Credit purchase must not include a payment");
+        if (paymentMethod == PaymentMethod.Credit && (input.PaidAmount != 0 || input.PaymentAccountId is not null)) throw new InvalidOperationException("الشراء الآجل لا يتضمن مبلغًا مدفوعًا أو حساب دفع / Credit purchase must not include a payment");
         if (input.Lines.Count == 0) throw new ArgumentException("فاتورة المشتريات لا تحتوي أصنافًا.");
         if (input.Lines.Any(x => x.Quantity <= 0 || x.UnitPrice < 0 || x.DiscountAmount < 0)) throw new ArgumentException("تحقق من الكميات والأسعار والخصومات.");
         // Serializable isolation keeps the reloaded balances, quantities and request status stable
@@ -81,7 +81,7 @@ public sealed class PurchaseService(PosDbContext db) : IPurchaseService
             // database values, not a stale tracked copy.
             await RefreshAsync(supplier);
             var isCash = await CashPartyGuard.IsCashAsync(db, false, supplier, cancellationToken);
-            if (isCash && paymentMethod == PaymentMethod.OnAccount) throw new InvalidOperationException("المورد النقدي الافتراضي لا يقبل الشراء الآجل / The system cash supplier cannot supply on credit");
+            if (isCash && paymentMethod == PaymentMethod.Credit) throw new InvalidOperationException("المورد النقدي الافتراضي لا يقبل الشراء الآجل / The system cash supplier cannot supply on credit");
             PurchaseRequest? requestedDocument = null;
             List<DraftLine>? requestedLines = null;
             if (input.RequestId is { } requestedId)
@@ -90,7 +90,7 @@ public sealed class PurchaseService(PosDbContext db) : IPurchaseService
                     ?? throw new InvalidOperationException("طلب الشراء غير موجود / Request not found");
                 requestedDocument = requested;
                 await RefreshAsync(requested);
-                if (requested.Status != DraftStatus.Pending)
+                if (requested.Status != DraftStatus.Open)
                     throw new InvalidOperationException("طلب الشراء حُوّل أو أُلغي من قبل / Request already converted or cancelled");
                 // An empty or null JSON array gives an empty list. An empty list then fails the
                 // line-count match unless index mapping is used.
@@ -219,37 +219,37 @@ public sealed class PurchaseService(PosDbContext db) : IPurchaseService
             if (invoice.DueTotal > 0) { supplier.CurrentBalance += invoice.DueTotal; supplier.UpdatedById = userId; }
             // A non-credit method with nothing paid is rejected here. The balance changes already
             // applied above are rolled back with everything else.
-            if (paymentMethod != PaymentMethod.OnAccount && input.PaidAmount <= 0) throw new InvalidOperationException("أدخل المبلغ المدفوع أو اختر الشراء بالآجل / Enter a paid amount or select credit");
+            if (paymentMethod != PaymentMethod.Credit && input.PaidAmount <= 0) throw new InvalidOperationException("أدخل المبلغ المدفوع أو اختر الشراء بالآجل / Enter a paid amount or select credit");
             if (input.PaidAmount > 0)
             {
                 // Cash maps to Cash accounts and BankTransfer to Bank accounts. Every other method
                 // that reaches this point maps to Wallet.
-                var expected = paymentMethod == PaymentMethod.Cash ? AccountType.Cash : paymentMethod == PaymentMethod.BankTransfer ? AccountType.Bank : AccountType.Wallet;
+                var expected = paymentMethod == PaymentMethod.Cash ? AccountType.Cash : paymentMethod == PaymentMethod.Transfer ? AccountType.Bank : AccountType.Wallet;
                 var account = await db.FinancialAccounts.SingleOrDefaultAsync(x => x.Id == input.PaymentAccountId && x.IsActive && !x.IsDeleted && x.Type == expected, cancellationToken) ?? throw new InvalidOperationException("حساب الدفع لا يطابق الطريقة / Payment account does not match the method");
                 // The account is reloaded before the availability check, so the guard sees the
                 // database balance.
                 await RefreshAccountOnceAsync(account);
                 await CashGuard.RequireAvailableAsync(db, account, input.PaidAmount, cancellationToken);
-                await AddEntry(account, -input.PaidAmount, FinancialEntryType.SupplierPayment);
+                await AddEntry(account, -input.PaidAmount, FinancialEntryType.PurchasePayment);
             }
             var payable = await AccountAsync("5201");
             // The sum uses each line's inventory cost, or its total minus tax when no inventory
             // cost is set.
-            await AddEntry(payable, invoice.Lines.Sum(x => x.InventoryCostAmount ?? x.LineTotal - x.TaxAmount), FinancialEntryType.Purchase);
+            await AddEntry(payable, invoice.Lines.Sum(x => x.InventoryCostAmount ?? x.LineTotal - x.TaxAmount), FinancialEntryType.Adjustment);
             // Falls back to the full line tax when no recoverable amount is stored. The entry is
             // skipped when the total is zero.
             var recoverableTax = invoice.Lines.Sum(x => x.RecoverableTaxAmount ?? x.TaxAmount);
             if (recoverableTax != 0)
             {
                 var vat = await AccountAsync("VAT-IN");
-                await AddEntry(vat, recoverableTax, FinancialEntryType.Purchase);
+                await AddEntry(vat, recoverableTax, FinancialEntryType.Adjustment);
             }
             // The unpaid remainder is posted as a negative amount to the account numbered 2101. It
             // mirrors the increase to the supplier balance.
             if (invoice.DueTotal != 0)
             {
                 var accounts = await AccountAsync("2101");
-                await AddEntry(accounts, -invoice.DueTotal, FinancialEntryType.Purchase);
+                await AddEntry(accounts, -invoice.DueTotal, FinancialEntryType.Adjustment);
             }
             // Cost is posted once per product, not once per line. Its quantity is the total base
             // quantity received across all of that product's lines, and its amount is their summed

@@ -127,7 +127,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         {
             sourceQuote = await db.SalesQuotes.SingleOrDefaultAsync(x => x.Id == quoteId, cancellationToken)
                 ?? throw new InvalidOperationException("عرض السعر غير موجود / Quote not found");
-            if (sourceQuote.Status != DraftStatus.Saved)
+            if (sourceQuote.Status != DraftStatus.Open)
                 throw new InvalidOperationException("عرض السعر حُوّل أو أُلغي من قبل / Quote already converted or cancelled");
             quoteLines = JsonSerializer.Deserialize<List<DraftLine>>(sourceQuote.LinesJson) ?? [];
             if (quoteLines.Count != input.Lines.Count || quoteLines.Zip(input.Lines).Any(p =>
@@ -197,7 +197,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             InvoiceNumber = await NextNumberAsync(cancellationToken),
             CustomerId = input.CustomerId,
             Customer = customer,
-            Status = SalesInvoiceStatus.Posted,
+            Status = SalesInvoiceStatus.Completed,
             Notes = input.Notes,
             InternalMemo = string.IsNullOrWhiteSpace(input.InternalMemo) ? null : input.InternalMemo.Trim(),
             SupplyDate = (input.SupplyDate ?? BusinessPeriod.Local(DateTime.UtcNow)).Date,
@@ -399,7 +399,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             discountTotal += Math.Round(item.DiscountAmount, 2, MidpointRounding.AwayFromZero);
             // The promotion with the largest unit discount wins, and ties go to the lowest Id. Its
             // discount is rounded per line, not per unit.
-            var bestOffer = offers.Where(o => o.AppliesTo(product, now, item.UnitPrice))
+            var bestOffer = offers.Where(o => (o.ProductId == product.Id || o.ProductId == null && o.CategoryId == product.CategoryId) && o.StartsUtc <= now && o.EndsUtc > now && item.UnitPrice > 0)
                 .OrderByDescending(o => o.UnitDiscount(item.UnitPrice)).ThenBy(o => o.Id).FirstOrDefault();
             var promoUnit = bestOffer?.UnitDiscount(item.UnitPrice) ?? 0;
             var promoDiscount = Math.Round(promoUnit * item.Quantity, 2, MidpointRounding.AwayFromZero);
@@ -564,7 +564,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             account.UpdatedById = userId;
             db.AccountEntries.Add(new AccountEntry
             {
-                AccountId = account.Id, Type = FinancialEntryType.Sale, Amount = payment.Amount,
+                AccountId = account.Id, Type = FinancialEntryType.SalePayment, Amount = payment.Amount,
                 BalanceBefore = previous, BalanceAfter = account.Balance,
                 ReferenceType = nameof(SalesInvoice), ReferenceId = invoice.Id,
                 Description = $"مبيعات {invoice.InvoiceNumber}", CreatedById = userId
@@ -576,10 +576,10 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         var installmentPayment = installment is null ? null : await AddInstallmentAsync(invoice, installment, userId, cancellationToken);
         // Card fees are applied once, to the summed POS payments, against the resolved POS account
         // and the invoice's shift.
-        var cardPayment = input.Payments.Where(p => p.Method == PaymentMethod.Pos).Sum(p => p.Amount);
+        var cardPayment = input.Payments.Where(p => p.Method == PaymentMethod.Card).Sum(p => p.Amount);
         if (cardPayment > 0)
         {
-            var pos = await SalesPaymentAccount.ResolveAsync(db, PaymentMethod.Pos,
+            var pos = await SalesPaymentAccount.ResolveAsync(db, PaymentMethod.Card,
                 cashAccountId, cancellationToken, userId);
             await CardFeePosting.ApplyAsync(db, nameof(SalesInvoice), invoice.Id,
                 pos.Id, invoice.CashShiftId, cardPayment, userId, cancellationToken);
@@ -678,4 +678,11 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             throw;
         }
     }
+
+    /// <summary>
+    /// A line's priced value as the cashier entered it: quantity times unit price less the line
+    /// discount, rounded to cents, never below zero. Loyalty redemption may not exceed the sum.
+    /// </summary>
+    private static decimal PricedNet(SaleLineInput line) =>
+        Math.Max(0m, Math.Round(line.Quantity * line.UnitPrice - line.DiscountAmount, 2, MidpointRounding.AwayFromZero));
 }

@@ -27,8 +27,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
     /// </summary>
     public async Task<IReadOnlyList<SaleHistoryItem>> RecentAsync(
         Guid? employeeId,
-        OperationSourceFilter origin =
-            OperationSourceFilter.All,
+        OperationSourceFilter? origin = null,
         string? fiscalState = null,
         DateTime? from = null,
         DateTime? to = null,
@@ -36,14 +35,15 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         int count = 5,
         CancellationToken cancellationToken = default)
     {
-        // Only Posted invoices from the chosen origin are kept, and Customer and Payments are
-        // loaded with each row.
+        // Only completed invoices from the chosen origin (every origin when none is given) are
+        // kept, and Customer and Payments are loaded with each row.
+        origin ??= OperationSourceFilter.All;
         var invoices = OperationSourceQueries.FromSource(
             db.SalesInvoices
                 .AsNoTracking()
                 .Include(x => x.Customer)
                 .Include(x => x.Payments)
-                .Where(x => x.Status == SalesInvoiceStatus.Posted),
+                .Where(x => x.Status == SalesInvoiceStatus.Completed),
             db,
             origin);
         if (employeeId.HasValue)

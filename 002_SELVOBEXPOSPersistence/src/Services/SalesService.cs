@@ -15,6 +15,7 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 
 using SELVOBEX.POS.Application.Sales;
+using SELVOBEX.POS.Application.Identity;
 using SELVOBEX.POS.Domain.Auditing;
 using SELVOBEX.POS.Domain.Common;
 using SELVOBEX.POS.Domain.Catalog;
@@ -745,5 +746,41 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
     /// The sale date and trimmed reason of a dated sale; its presence switches CompleteCoreAsync to
     /// the dated path.
     /// </summary>
+    /// <summary>
+    /// The one history search behind SearchHistoryAsync and SearchHistoryFilteredAsync: RecentAsync
+    /// over invoices, credit notes and debit notes, optionally narrowed to one employee, one
+    /// operation source and one fiscal sending state.
+    /// </summary>
+    private Task<IReadOnlyList<SaleHistoryItem>> SearchHistoryCoreAsync(string? query, DateTime? from, DateTime? to,
+        int count, CancellationToken cancellationToken, Guid? employeeId = null, OperationSourceFilter? source = null,
+        string? fiscalState = null)
+        => RecentAsync(employeeId, source ?? OperationSourceFilter.All, fiscalState, from, to, query, count, cancellationToken);
+
+    /// <summary>
+    /// One invoice as a history row: its totals, a payment summary (an installment promise shows
+    /// as its own part), the amount credited back by credit notes, its memo and the employee it
+    /// is booked to (the sales employee, else its creator).
+    /// </summary>
+    private static SaleHistoryItem ToHistoryItem(SalesInvoice invoice, IReadOnlyDictionary<Guid, decimal> returned,
+        decimal? installmentGross)
+    {
+        var parts = invoice.Payments.Where(p => p.Amount != 0).GroupBy(p => p.Method)
+            .Select(g => $"{PaymentName(g.Key)} {g.Sum(p => p.Amount):N2}").ToList();
+        if (installmentGross is { } gross && gross != 0) parts.Add($"{PaymentName(PaymentMethod.Installment)} {gross:N2}");
+        return new SaleHistoryItem(invoice.Id, invoice.InvoiceNumber, invoice.InvoiceDateUtc, invoice.Customer?.Name ?? "",
+            invoice.GrandTotal, invoice.PaidTotal, invoice.DueTotal, string.Join(" + ", parts),
+            ReturnedTotal: returned.GetValueOrDefault(invoice.Id))
+        {
+            InternalMemo = invoice.InternalMemo,
+            EmployeeId = invoice.SalesEmployeeId ?? invoice.CreatedById,
+            EmployeeName = invoice.SalesEmployeeName,
+        };
+    }
+
+    /// <summary>Fills a blank employee name from the users looked up for the page.</summary>
+    private static SaleHistoryItem WithEmployeeName(SaleHistoryItem item, IReadOnlyDictionary<Guid, string> names)
+        => string.IsNullOrWhiteSpace(item.EmployeeName) && item.EmployeeId is { } id && names.TryGetValue(id, out var name)
+            ? item with { EmployeeName = name } : item;
+
     private sealed record EarlierEntry(DateOnly Date, string Reason);
 }

@@ -352,7 +352,7 @@ public sealed class ShiftVarianceService(PosDbContext db) : IShiftVarianceServic
         var target = await db.FinancialAccounts.SingleOrDefaultAsync(a => a.Id == accountId, cancellationToken)
             ?? throw new InvalidOperationException("اختر حساباً مالياً صحيحاً.");
         // Only active, non-deleted Cash, Bank or Wallet accounts can receive a settlement.
-        if (target.Type is not (AccountType.Cash or AccountType.Bank or AccountType.Card) || !target.IsActive || target.IsDeleted)
+        if (target.Type is not (AccountType.Cash or AccountType.Bank or AccountType.Wallet) || !target.IsActive || target.IsDeleted)
             throw new InvalidOperationException("اختر حسابًا نقديًا أو شبكة أو بنكًا فعالًا / Select an active monetary account");
         // Any failure from here on rolls back the transaction and clears tracked changes before
         // rethrowing.

@@ -295,7 +295,7 @@ public sealed class WarrantyService(PosDbContext db, ICurrentUser user) : IWarra
         var grant = await db.WarrantyGrants.SingleOrDefaultAsync(x => x.Id == grantId, ct)
                     ?? throw new ArgumentException("سجل الضمان غير موجود. / Warranty record not found.");
         // Only grants whose warranty starts on activation may be activated.
-        if (grant.Start != WarrantyStart.ActivationDate)
+        if (grant.Start != WarrantyStart.Activation)
             throw new InvalidOperationException("هذا الضمان يبدأ من تاريخ البيع. / This warranty starts on the sale date.");
         // A grant that already has a start day is refused, so an activation cannot be moved later.
         if (grant.StartsOn is not null)
