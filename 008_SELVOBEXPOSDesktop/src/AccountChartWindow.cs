@@ -257,7 +257,7 @@ internal sealed class AccountChartWindow : Window
             // The suggestion fetch is awaited before the dialog opens, so the window and user are
             // rechecked first.
             if (!IsLoaded || _user.UserId != actor) return;
-            type.ItemsSource = new[] { new TypeChoice(AccountType.Cash, T("نقدي", "Cash")), new TypeChoice(AccountType.Bank, T("بنك", "Bank")), new TypeChoice(AccountType.Card, T("شبكة وبطاقات", "Card")), new TypeChoice(AccountType.Customers, T("ذمم عملاء", "Receivables")), new TypeChoice(AccountType.Suppliers, T("ذمم موردين", "Payables")), new TypeChoice(AccountType.Expenses, T("مصروفات", "Expenses")), new TypeChoice(AccountType.Other, T("أخرى", "Other")) };
+            type.ItemsSource = new[] { new TypeChoice(AccountType.Cash, T("نقدي", "Cash")), new TypeChoice(AccountType.Bank, T("بنك", "Bank")), new TypeChoice(AccountType.Card, T("شبكة وبطاقات", "Card")), new TypeChoice(AccountType.Customer, T("ذمم عملاء", "Receivables")), new TypeChoice(AccountType.Supplier, T("ذمم موردين", "Payables")), new TypeChoice(AccountType.Expense, T("مصروفات", "Expenses")), new TypeChoice(AccountType.Other, T("أخرى", "Other")) };
             type.SelectedIndex = 0;
             Line(T("نوع الحساب", "Account type"), type);
             Line(T("رقم الحساب المقترح (يمكن تعديله)", "Suggested account number (editable)"), number);

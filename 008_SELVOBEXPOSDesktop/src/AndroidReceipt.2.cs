@@ -204,7 +204,7 @@ internal static partial class AndroidReceipt
             // plus a credit sale of 20 prints Refunded 50.
             if (creditNote)
                 rows.Add(Total(Tr("المبلغ المسترد", "Refunded"),
-                    Cur(r.Payments.Where(p => p.Method != PaymentMethod.CreditSale).Sum(p => p.Amount), o),
+                    Cur(r.Payments.Where(p => p.Method != PaymentMethod.Credit).Sum(p => p.Amount), o),
                     "PAYMENT", item, true));
         }
         else
@@ -225,7 +225,7 @@ internal static partial class AndroidReceipt
         {
             foreach (var p in r.Payments) rows.Add(Total(Tr("الدفع - ", "Payment - ") + ReceiptPaymentLabel.WithProvider(p, Payment(p.Method, english)), Cur(p.Amount, o), "PAYMENT"));
             // Any credit-sale part is repeated at the end as the amount still owed at issue.
-            var credit = r.Payments.Where(x => x.Method == PaymentMethod.CreditSale).Sum(x => x.Amount);
+            var credit = r.Payments.Where(x => x.Method == PaymentMethod.Credit).Sum(x => x.Amount);
             if (credit > 0) rows.Add(Total(Tr("المستحق الآجل عند الإصدار", "Credit at issue"), Cur(credit, o), "PAYMENT", item, true));
         }
         rows.Add(normal);

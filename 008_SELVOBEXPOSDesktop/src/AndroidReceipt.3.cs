@@ -124,6 +124,7 @@ internal static partial class AndroidReceipt
         }
 
         int? frame = null;
+        Section? framed = null;
         Table? closingItemsTable = null;
         foreach (var row in rows)
         {
@@ -432,6 +433,57 @@ internal static partial class AndroidReceipt
         // Text counts as Latin when it is non-empty and has no character in the Arabic block
         // U+0600–U+06FF. An empty string is therefore never Latin.
         bool Latin(string text) => text.Length > 0 && !text.Any(c => c >= '\u0600' && c <= '\u06FF');
+
+        FontWeight Fti(bool bold) => bold ? FontWeights.Bold : FontWeights.Normal;
+
+        // A key styled with Shade prints on the dotted background; Plain keys never get one.
+        bool Dotted(string? key) => key is not null && ReceiptTextFields.Get(layout, key, null).Shade;
+
+        bool IsMetadata(string key) => ReceiptTextFields.Get(layout, key, null).Plain;
+
+        // Rows that share a Frame number are drawn inside one bordered section, in row order; a
+        // row without a frame closes the current one.
+        void AddFramed(Block block, Row row)
+        {
+            if (row.Frame is not { } number)
+            {
+                frame = null;
+                framed = null;
+                doc.Blocks.Add(block);
+                return;
+            }
+            if (framed is null || frame != number)
+            {
+                framed = new Section
+                {
+                    BorderBrush = Brushes.Black,
+                    BorderThickness = new Thickness(1.2),
+                    Padding = new Thickness(4),
+                    Margin = new Thickness(0, spacing, 0, spacing)
+                };
+                frame = number;
+                doc.Blocks.Add(framed);
+            }
+            framed.Blocks.Add(block);
+        }
+
+        // Each part is its own run carrying its key, so its style and shading follow that key.
+        void AddParts(Paragraph paragraph, IReadOnlyList<Part> parts, double partSize, FontFamily family, FontWeight partWeight, FlowDirection? direction)
+        {
+            foreach (var part in parts)
+            {
+                var style = ReceiptTextFields.Get(layout, part.Key, null);
+                paragraph.Inlines.Add(new Run(part.Text)
+                {
+                    Tag = "KEY:" + part.Key,
+                    FontSize = style.Size is { } own ? own * scale : partSize,
+                    FontFamily = style.Font == "DEFAULT" ? family : MoneyTypography.For(style.Font),
+                    FontWeight = style.Weight == 0 ? partWeight : FontWeight.FromOpenTypeWeight(style.Weight),
+                    Background = Dotted(part.Key) ? DottedShade : null,
+                    FlowDirection = direction ?? (Latin(part.Text) ? FlowDirection.LeftToRight : doc.FlowDirection)
+                });
+            }
+        }
     }
 
     /// <summary>

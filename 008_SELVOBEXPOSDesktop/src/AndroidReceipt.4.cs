@@ -66,7 +66,7 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
                     true, Align.Center, Decoration.None, null, false, null, false, "COMPANY"));
             // Branch lines are split by their Bold flag. Bold lines print right after the company
             // name, and the others print after the CR row.
-            var branchRows = visibility.Contains("BRANCH")
+            IReadOnlyList<(string Text, bool Bold)> branchRows = visibility.Contains("BRANCH")
                 ? o.BranchLines(english)
                 : Array.Empty<(string Text, bool Bold)>();
             foreach (var line in branchRows.Where(x => x.Bold))
@@ -324,7 +324,7 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
                 // Amounts paid on credit are summed. The paid-at-issue amount is the grand total
                 // minus that sum; for example, a total of 200 with 80 on credit shows 120 paid and
                 // 80 on credit.
-                var credit = r.Payments.Where(x => x.Method == PaymentMethod.OnCredit).Sum(x => x.Amount);
+                var credit = r.Payments.Where(x => x.Method == PaymentMethod.Credit).Sum(x => x.Amount);
                 if (credit > 0)
                 {
                     rows.Add(ftp(fto("المدفوع عند الإصدار", "Paid at issue"),
@@ -360,6 +360,22 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
                 rows.Add(new("", 22, false, Align.Start, Decoration.None, null, false,
                     fiscal.QrPayload, false, "BODY"));
             return rows;
+
+            // The receipt language picks one of the two texts.
+            string fto(string ar, string en) => english ? en : ar;
+
+            // A label and its amount on one line; the keys of the two cells end in _LABEL and
+            // _VALUE so each can be styled on its own.
+            Row ftp(string label, string value, bool bold, string? role, bool shaded, string key) =>
+                new("", 20, bold, Align.Start, Decoration.None, new[]
+                {
+                    new Cell(label, 2, Align.Start, Key: key + "_LABEL"),
+                    new Cell(value, 1.2, Align.End, Key: key + "_VALUE")
+                }, shaded, null, false, key, null, 0, role);
+
+            // A shaded section heading of the sections layout.
+            Row ftq(string ar, string en, string key) =>
+                new(fto(ar, en), 21, true, Align.Center, Decoration.None, null, true, null, false, key);
         }
     }
 }

@@ -194,7 +194,7 @@ internal static partial class AndroidReceipt
                 f.Payments.Add((ReceiptPaymentLabel.WithProvider(p, Payment(p.Method, english)), Cur(p.Amount, o), false));
             // Deferred payments are split out: with a grand total of 100 and 40 deferred, "Paid at
             // issue" shows 60 and "Credit at issue" shows 40, with the third flag set.
-            var deferred = r.Payments.Where(x => x.Method == PaymentMethod.Deferred).Sum(x => x.Amount);
+            var deferred = r.Payments.Where(x => x.Method == PaymentMethod.Credit).Sum(x => x.Amount);
             if (deferred > 0m)
             {
                 f.Payments.Add((T("المدفوع عند الإصدار", "Paid at issue"), Cur(r.GrandTotal - deferred, o), false));
@@ -242,9 +242,13 @@ internal static partial class AndroidReceipt
 
     /// <summary>An item's name, English name, extras and note, one per
     /// line.</summary>
-    private static string ItemText(Item item, bool name = true) => string.Join("\n",
-        (name ? new[] { item.Name } : []).Concat(item.NameEn is null ? [] : [item.NameEn]).Concat(item.Extras)
-        .Concat(item.Note is null ? [] : ["(" + item.Note + ")"]));
+    /// <param name="strip">Only the names, without extras and note, for one-line columns.</param>
+    private static string ItemText(Item item, bool name = true, bool strip = false) => string.Join("\n",
+        (name ? new[] { item.Name } : []).Concat(item.NameEn is null ? [] : [item.NameEn]).Concat(strip ? [] : item.Extras)
+        .Concat(item.Note is null || strip ? [] : ["(" + item.Note + ")"]));
+
+    /// <summary>Blank text counts as missing, so a header line is left out rather than printed empty.</summary>
+    private static string? Nz(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
 
     /// <summary>Quantity, multiplier sign and unit price as parts; with
     /// <paramref name="total"/>, an equals sign and the total follow.</summary>

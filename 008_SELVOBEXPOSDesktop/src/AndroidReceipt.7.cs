@@ -59,10 +59,10 @@ internal static partial class AndroidReceipt
         // Shows two different counts: Lines is the number of item lines, and Count is the summed
         // quantity formatted by Qty.
         rows.Add(Cells(19, true,
-            Parts(1, Align.Start, Part($"{f.T("عدد الأصناف: ", "Lines: ")}", "COUNT_LABEL"),
-                Part(f.Lines.ToString(CultureInfo.InvariantCulture), "COUNT_VALUE")),
-            Parts(1, Align.End, Part($"{f.T("الكمية: ", "Qty: ")}", "COUNT_LABEL"),
-                Part(Qty(f.Count), "COUNT_VALUE"))));
+            Parts(1, Align.Start, new Part($"{f.T("عدد الأصناف: ", "Lines: ")}", "COUNT_LABEL"),
+                new Part(f.Lines.ToString(CultureInfo.InvariantCulture), "COUNT_VALUE")),
+            Parts(1, Align.End, new Part($"{f.T("الكمية: ", "Qty: ")}", "COUNT_LABEL"),
+                new Part(Qty(f.Count), "COUNT_VALUE"))));
         foreach (var (label, value, key) in f.Totals) rows.Add(Pair(label, value, key, 20));
         rows.Add(Pair(f.Grand.Label, f.Grand.Value, "TOTAL", f.L.TotalSize, bold: true, role: "ROLE:TOTAL"));
         // The third tuple value, paid, fills the same argument slot that the grand-total calls use
@@ -72,6 +72,15 @@ internal static partial class AndroidReceipt
         Tail(rows, f, Align.Center, 22);
         return rows;
     }
+
+    /// <summary>
+    /// One table line: a cell per text with its own key and width. The first column starts, the
+    /// last ends and the others are centred; a header line is shaded.
+    /// </summary>
+    private static Row Fts(string[] texts, string[] keys, double size, bool bold, bool header, string rowKey, double[] widths) =>
+        new("", size, bold, Align.Start, Decoration.None,
+            texts.Select((text, i) => new Cell(text, widths[i], i == 0 ? Align.Start : i == texts.Length - 1 ? Align.End : Align.Center, Key: keys[i])).ToArray(),
+            header, null, false, rowKey);
 
     // ---------------------------------------------------------- COMPUTER
 
@@ -181,7 +190,7 @@ internal static partial class AndroidReceipt
                 // A kilo item with Quantity 1.5 prints "1.500 kg (1500 g)".
                 rows.Add(new Row(f.T("الوزن: ", "Weight: ") + "\u200E" + kg.ToString("0.000", CultureInfo.InvariantCulture) + f.T(" كجم", " kg") + "  (" + (kg * 1000m).ToString("0", CultureInfo.InvariantCulture) + f.T(" جم", " g") + ")", 20, true, Key: "ITEM_QTY"));
                 rows.Add(Cells(20, false,
-                    Parts(1.6, Align.Start, Part($"{f.T("سعر الكيلو: ", "Per kg: ")}", "ITEM_PRICE"), Part(Money(perKg), "ITEM_PRICE")),
+                    Parts(1.6, Align.Start, new Part($"{f.T("سعر الكيلو: ", "Per kg: ")}", "ITEM_PRICE"), new Part(Money(perKg), "ITEM_PRICE")),
                     new Cell(f.Cur(it.Total), 1, Align.End, Key: "ITEM_TOTAL", Size: f.L.ItemSize)));
             }
             else

@@ -40,7 +40,16 @@ internal static partial class AndroidReceipt
     private sealed record Cell(
         string Text, double Weight, Align Align, string? PreviousPrice = null, double? Size = null,
         string? Key = null, string? Prefix = null, string? PrefixKey = null, string? Details = null,
-        string? DetailsKey = null, double? DetailsSize = null, IReadOnlyList<Part>? Parts = null);
+        string? DetailsKey = null, double? DetailsSize = null, IReadOnlyList<Part>? Parts = null)
+    {
+        /// <summary>A cell styled by its role key, optionally at its own size.</summary>
+        public Cell(string text, double weight, Align align, string role, double? size = null)
+            : this(text, weight, align, null, size, role) { }
+
+        /// <summary>A start-aligned cell, as label cells are.</summary>
+        public Cell(string Text, double Weight, string? Key = null, double? FontSize = null)
+            : this(Text, Weight, Align.Start, null, FontSize, Key) { }
+    }
 
     private sealed partial record Row
     {
@@ -53,17 +62,20 @@ internal static partial class AndroidReceipt
             Decoration Decoration = Decoration.None, IReadOnlyList<Cell>? Cells = null, bool Shaded = false,
             string? Qr = null, bool CellBorders = false, string Key = "BODY", string? Image = null,
             double ImageWidth = 0, string? Role = null, bool Inverted = false, int? Frame = null,
-            IReadOnlyList<Part>? Parts = null, bool Dotted = false)
+            IReadOnlyList<Part>? Parts = null, bool Dotted = false, string? Barcode = null, bool Borders = false,
+            bool Centered = false)
         {
             this.Text = Text;
             this.Size = Size;
             this.Bold = Bold;
-            this.Align = Align;
+            // Barcode, Borders and Centered are the older names of Qr, CellBorders and a centred
+            // alignment.
+            this.Align = Centered ? Align.Center : Align;
             this.Decoration = Decoration;
             this.Cells = Cells;
             this.Shaded = Shaded;
-            this.Qr = Qr;
-            this.CellBorders = CellBorders;
+            this.Qr = Qr ?? Barcode;
+            this.CellBorders = CellBorders || Borders;
             this.Key = Key;
             this.Image = Image;
             this.ImageWidth = ImageWidth;

@@ -65,11 +65,11 @@ internal static partial class AndroidReceipt
         internal bool Fiscal => R.Fiscal is not null;
         internal bool Tax { get; init; }
 
-        internal IReadOnlyList<(string Label, bool Wide)> Branch { get; init; } = Array.Empty<(string, bool)>();
+        internal IReadOnlyList<(string Text, bool Bold)> Branch { get; init; } = Array.Empty<(string, bool)>();
         internal List<string> Notices { get; } = new();
         internal List<Item> Items { get; } = new();
         internal List<(string Label, string Value, string Secondary)> Totals { get; } = new();
-        internal List<(string Method, string Value, bool Refund)> Payments { get; } = new();
+        internal List<(string Label, string Value, bool Refund)> Payments { get; } = new();
 
         /// <summary>
         /// Returns the second argument when English is true, otherwise the first.
@@ -100,7 +100,7 @@ internal static partial class AndroidReceipt
         internal string? Cashier { get; init; }
         internal string? Order { get; init; }
         internal string? OrderType { get; init; }
-        internal (string? En, string Ar) Grand { get; init; }
+        internal (string Label, string Value) Grand { get; init; }
         internal string? Footer { get; init; }
         internal string? Policy { get; init; }
         /// <summary>

@@ -70,6 +70,13 @@ internal static partial class AndroidReceipt
             18, false, Align.Start, Key: "POLICY") with { Frame = 2 });
         Tail(rows, f, Align.Center, 21);
         return rows;
+
+        // A line of the parts table in the shared column widths; the header is shaded and every
+        // cell is bordered.
+        Row TableRow(string[] texts, string[] keys, double size, bool bold, bool header, string key) =>
+            new("", size, bold, Align.Start, Decoration.None,
+                texts.Select((text, i) => new Cell(text, widths[i], i == texts.Length - 1 ? Align.End : Align.Start, Key: keys[i])).ToArray(),
+                header, null, true, key);
     }
 
     /// <summary>The supermarket sheet: one row per item with its name, quantity by price and total, then the

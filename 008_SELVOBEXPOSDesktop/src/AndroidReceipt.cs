@@ -115,7 +115,7 @@ internal static partial class AndroidReceipt
     {
         // A key is hidden when HiddenKeys.Hideable accepts it for this fiscal flag and its style
         // is not visible. Null TextStyles gives null, and the rows come back unchanged.
-        var hidden = layout.TextStyles?.Where(x => HiddenKeys.Hideable(x.Key, fiscal) && !x.Value.Visible).Select(x => x.Key).ToHashSet();
+        var hidden = layout.TextStyles?.Where(x => HiddenKeys.Hideable(x.Key, fiscal) && x.Value.Hidden).Select(x => x.Key).ToHashSet();
         if (hidden is not { Count: > 0 }) return rows;
         var visible = new List<Row>();
         foreach (var row in rows)
@@ -266,7 +266,7 @@ internal static partial class AndroidReceipt
     {
         PaymentMethod.Cash => english ? "Cash" : "نقدي",
         PaymentMethod.Card => english ? "Card" : "شبكة",
-        PaymentMethod.BankTransfer => english ? "Transfer / Bank" : "تحويل/بنك",
+        PaymentMethod.Transfer => english ? "Transfer / Bank" : "تحويل/بنك",
         PaymentMethod.Installment => english ? "Installments" : "تقسيط",
         _ => english ? "Credit" : "آجل",
     };

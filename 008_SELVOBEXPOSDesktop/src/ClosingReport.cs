@@ -11,8 +11,6 @@ using SELVOBEX.POS.Application.Settings;
 using SELVOBEX.POS.Application.Shifts;
 using SELVOBEX.POS.Domain.Common;
 using SELVOBEX.POS.Infrastructure.Central;
-using SELVOBEX.POS.Persistence;
-using SELVOBEX.POS.Persistence.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace SELVOBEX.POS.Desktop;
@@ -53,13 +51,14 @@ internal static class ClosingReport
                 shiftId, showBalances, AppServices.Get<ICurrentUser>().UserId!.Value);
         else
         {
-            await using var source = ReportDelivery.OpenDatabase();
-            var reports = new ShiftClosingReportService(source);
+            // The local report service is read in its own scope, so a background delivery does
+            // not share the window's database context.
+            using var scope = AppServices.Get<IServiceScopeFactory>().CreateScope();
+            var reports = scope.ServiceProvider.GetRequiredService<IShiftClosingReportService>();
             // With no signed-in user, the local report is read for Guid.Empty.
             var actor = AppServices.Provider?.GetService<ICurrentUser>()?.UserId
                 ?? Guid.Empty;
             data = await reports.ReadAsync(shiftId, showBalances, actor);
-            canSeeReconciliation = await reports.CanSeeReconciliationAsync(actor);
         }
         return ShiftClosingText.Rows(data, reprint, showBalances, UiLanguage.English,
             canSeeReconciliation);

@@ -80,6 +80,10 @@ internal sealed class CommandPalette
     }
     internal static event Action?GestureChanged;
     internal static string GestureText=>Gesture?.GetDisplayStringForCulture(System.Globalization.CultureInfo.InvariantCulture)??"";
+    /// <summary>The key gestures that open the palette; empty when the shortcut is turned off.</summary>
+    internal static IReadOnlyList<KeyGesture> Bindings=>Gesture is null?[]:[Gesture];
+    /// <summary>Opens the palette over the active window, or the main window when none is active.</summary>
+    internal static void ShowPalette(){var app=System.Windows.Application.Current;var owner=app?.Windows.OfType<Window>().FirstOrDefault(x=>x.IsActive)??app?.MainWindow;if(owner is not null)Open(owner);}
     /// <summary>
     /// If no setting exists, the gesture is left unchanged. A disabled setting sets null. A setting
     /// that cannot be parsed falls back to Ctrl+K. Any other failure is ignored, which keeps

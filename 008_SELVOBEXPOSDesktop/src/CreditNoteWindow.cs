@@ -722,7 +722,7 @@ sealed class CreditNoteWindow : Window
                 else
                 {
                     var financeAccounts = (await AppServices.Get<IFinanceService>().GetAccountsAsync())
-                        .Where(x => x.Type is AccountType.Cash or AccountType.BankPos or AccountType.PhysicalWallet)
+                        .Where(x => x.Type is AccountType.Cash or AccountType.Card or AccountType.Wallet)
                         .ToList();
                     // The first entry, with Guid.Empty, is preselected and means refunding through
                     // the original payment methods. Only cash, bank POS and physical wallet

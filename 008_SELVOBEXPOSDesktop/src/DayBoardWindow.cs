@@ -119,7 +119,7 @@ sealed class DayBoardWindow : Window
         {
             // With no start date, today in Riyadh time is used; with no end date, the start date
             // is used, which gives a single day.
-            var from = _from.SelectedDate ?? SELVOBEX.POS.Domain.Common.RiyadhTime.Today;
+            var from = _from.SelectedDate ?? RiyadhTime.Today;
             var to = _to.SelectedDate ?? from;
             // A reversed range is swapped, so from the 10th to the 5th becomes the 5th to the
             // 10th.

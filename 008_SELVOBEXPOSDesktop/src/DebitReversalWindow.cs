@@ -63,7 +63,7 @@ internal sealed class DebitReversalWindow : Window
                 info.Text = receipt.InvoiceNumber + "\n" + T("الإجمالي: ", "Total: ") + receipt.GrandTotal.ToString("N2") + " ⃁";
                 // Only active cash, bank or digital-wallet accounts can receive a refund.
                 var accounts = (await AppServices.Get<IFinanceService>().GetAccountsAsync(false)).Where(x
-                    => x.IsActive && x.Type is AccountType.Cash or AccountType.Bank or AccountType.DigitalWallet).ToList();
+                    => x.IsActive && x.Type is AccountType.Cash or AccountType.Bank or AccountType.Wallet).ToList();
                 // The first entry, with Guid.Empty, is selected by default; the save handler turns
                 // it into null, so only the customer balance is reduced.
                 refundAccount.ItemsSource = new[] { new RefundOption(Guid.Empty, T("لا يوجد — يُخفض رصيد العميل فقط", "None — reduce the customer balance only")) }

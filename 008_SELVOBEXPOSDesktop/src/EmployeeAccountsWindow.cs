@@ -140,7 +140,7 @@ internal sealed class EmployeeAccountsWindow : Window
             // Looks for the active Cash account numbered 1001 and the active Network account
             // numbered 1003 in the loaded accounts.
             var mainCash = accounts.FirstOrDefault(a => a.IsActive && a.Number == "1001" && a.Type == AccountType.Cash);
-            var mainCard = accounts.FirstOrDefault(a => a.IsActive && a.Number == "1003" && a.Type == AccountType.Network);
+            var mainCard = accounts.FirstOrDefault(a => a.IsActive && a.Number == "1003" && a.Type == AccountType.Card);
             var employeeId = Id(person);
             // Fails when no employee is chosen, when either account is missing, or when it is
             // absent from the filtered lists because another employee already holds it.
@@ -151,7 +151,7 @@ internal sealed class EmployeeAccountsWindow : Window
             Select(cash, mainCash.Id); Select(card, mainCard.Id);
             // The transfer account is optional: when no active account 1002 of type Transfer
             // exists, Select(null) picks the "No transfer bank" entry.
-            Select(bank, accounts.FirstOrDefault(a => a.IsActive && a.Number == "1002" && a.Type == AccountType.Transfer)?.Id);
+            Select(bank, accounts.FirstOrDefault(a => a.IsActive && a.Number == "1002" && a.Type == AccountType.Bank)?.Id);
             // Clearing is set to its null entry, which means direct settlement with no separate
             // card clearing account.
             Select(clearing, null); BindingSummary();
@@ -280,7 +280,7 @@ internal sealed class EmployeeAccountsWindow : Window
         person.ItemsSource = setup.Users.Select(u => new ChoiceItem(u.Id, u.Name)).ToArray();
         // The first entry has a null Id and stands for "no transfer bank"; the rest are all
         // Transfer accounts.
-        bank.ItemsSource = new[] { new ChoiceItem(null, T("بدون بنك تحويل", "No transfer bank")) }.Concat(accounts.Where(a => a.Type == AccountType.Transfer).Select(a => new ChoiceItem(a.Id, a.DisplayName))).ToArray();
+        bank.ItemsSource = new[] { new ChoiceItem(null, T("بدون بنك تحويل", "No transfer bank")) }.Concat(accounts.Where(a => a.Type == AccountType.Bank).Select(a => new ChoiceItem(a.Id, a.DisplayName))).ToArray();
         var primaryDevice = devices.Terminals.FirstOrDefault(t => t.IsPrimary);
         var primaryName = primaryDevice is null ? T("هذا الجهاز (محلي)", "This device (local)") : T("الرئيسي: ", "Primary: ") + primaryDevice.Name + " / " + primaryDevice.BranchName;
         // The null entry stands for the primary (or local) device; active companions are always
@@ -384,7 +384,7 @@ internal sealed class EmployeeAccountsWindow : Window
             // Drawers and cards already held by other employees are left out, so saving from this
             // form cannot give one drawer or card account to two bindings.
             cash.ItemsSource = accounts.Where(a => a.Type == AccountType.Cash && !assigned.Any(b => b.CashAccountId == a.Id)).Select(a => new ChoiceItem(a.Id, a.DisplayName)).ToArray();
-            card.ItemsSource = accounts.Where(a => a.Type == AccountType.Network && !assigned.Any(b => b.CardAccountId == a.Id)).Select(a => new ChoiceItem(a.Id, a.DisplayName)).ToArray();
+            card.ItemsSource = accounts.Where(a => a.Type == AccountType.Card && !assigned.Any(b => b.CardAccountId == a.Id)).Select(a => new ChoiceItem(a.Id, a.DisplayName)).ToArray();
             Select(cash, selected?.CashAccountId); Select(card, selected?.CardAccountId);
             Select(bank, selected?.BankAccountId); Select(terminal, selected?.TerminalId);
             // A new employee defaults to requiring a shift and to all five payment methods.
@@ -414,7 +414,7 @@ internal sealed class EmployeeAccountsWindow : Window
         // resets to the null entry.
         var selectedClearing = full ? Id(clearing) : null;
         clearing.ItemsSource = new[] { new ChoiceItem(null, full ? T("بدون تجميع (للمدير)", "Direct settlement (administrator)") : T("بدون تجميع", "No clearing")) }
-            .Concat(accounts.Where(a => a.Type == AccountType.Network && a.Id != Id(card)).Select(a => new ChoiceItem(a.Id, a.DisplayName))).ToArray();
+            .Concat(accounts.Where(a => a.Type == AccountType.Card && a.Id != Id(card)).Select(a => new ChoiceItem(a.Id, a.DisplayName))).ToArray();
         Select(clearing, selectedClearing);
         // Falls back to the first entry, the null "no clearing" choice, when the old choice is no
         // longer listed.

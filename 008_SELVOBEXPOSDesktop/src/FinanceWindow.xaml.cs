@@ -752,7 +752,7 @@ public partial class FinanceWindow : Window
         // Asset counter account is rejected.
         if ((partyType != "جهة أخرى" && party is null)
             || counter.Type == AccountType.Asset && partyType != "عميل"
-            || counter.Type == AccountType.Liability && partyType != "مورد")
+            || counter.Type == AccountType.Supplier && partyType != "مورد")
             throw new InvalidOperationException(T("اختر العميل أو المورد الذي تم القبض منه أو الدفع له.",
                 "Select the customer or supplier receiving or making this payment."));
         // The party name comes from the selected partner, or else from the typed text. The partner

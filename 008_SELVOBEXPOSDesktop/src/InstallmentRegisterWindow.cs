@@ -298,10 +298,10 @@ sealed class InstallmentRegisterWindow : Window
   Stat(netLabel,netValue);
   netValue.SetResourceReference(TextBlock.ForegroundProperty,"PrimaryBrush");
   box.Children.Add(summary);
-  box.Children.Add(InstallmentGrid.Field("حساب البنك","Bank account",bank));
-  box.Children.Add(InstallmentGrid.Field("المبلغ الواصل للبنك (ر.س.)","Amount received by the bank (SAR)",bankNet));
+  box.Children.Add(InstallmentGrid.Field("حساب البنك","Bank account",bank,505));
+  box.Children.Add(InstallmentGrid.Field("المبلغ الواصل للبنك (ر.س.)","Amount received by the bank (SAR)",bankNet,505));
   box.Children.Add(new TextBlock{Text=UiLanguage.T("إذا خُصم مبلغ من البنك، أدخله بالسالب.","For a bank debit, enter a negative amount."),TextWrapping=TextWrapping.Wrap});
-  box.Children.Add(InstallmentGrid.Field("مرجع كشف المزود (اختياري)","Provider statement reference (optional)",reference));
+  box.Children.Add(InstallmentGrid.Field("مرجع كشف المزود (اختياري)","Provider statement reference (optional)",reference,505));
   var vatFields = new FeeVatFields();
   // amounts is parallel to rows by index, and Lines depends on that order.
   var items=new WrapPanel(); var amounts=new List<TextBox>(rows.Count);
@@ -573,7 +573,7 @@ sealed class InstallmentRegisterWindow : Window
   Add(UiLanguage.T("الفاتورة الأصلية","Original invoice"),receipt.OriginalInvoiceNumber,receiptDetails);
   Add(UiLanguage.T("الملاحظات","Notes"),receipt.Notes,receiptDetails);
   // Only the first deferred payment is listed, labelled together with its provider.
-  if(receipt.Payments.FirstOrDefault(p=>p.Method==PaymentMethod.Deferred) is { } method)
+  if(receipt.Payments.FirstOrDefault(p=>p.Method==PaymentMethod.Installment) is { } method)
    Add(UiLanguage.T("طريقة الدفع","Payment method"),ReceiptPaymentLabel.WithProvider(method,UiLanguage.T("تقسيط","Installments")),receiptDetails);
   var details=new ScrollViewer { Content=receiptDetails, MaxHeight=165, VerticalScrollBarVisibility=ScrollBarVisibility.Auto };
   DockPanel.SetDock(details,Dock.Top);panel.Children.Add(details);

@@ -347,7 +347,7 @@ public partial class MainWindow
     {
         // The mode picks the customer or supplier search, and the current search text is passed as
         // it stands, empty included.
-        PartnersGrid.ItemsSource=_partnerMode=="customers"?await _partners.SearchCustomersAsync(PartnerSearchBox.Text):await _partners.SearchSuppliersAsync(PartnerSearchBox.Text);
+        PartnersGrid.ItemsSource=_partnerMode=="customers"?await _partners.SearchCustomersAsync(PartnerSearchBox.Text,1,200):await _partners.SearchSuppliersAsync(PartnerSearchBox.Text,1,200);
     }
 
     private async void SearchProducts_Click(object sender, RoutedEventArgs e)

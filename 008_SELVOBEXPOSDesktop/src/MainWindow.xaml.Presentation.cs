@@ -163,7 +163,7 @@ public partial class MainWindow
                 ShowDashboardAmount(TodayReturnsText, today.Returns);
                 // The invoice count is not an amount, so it skips ShowDashboardAmount but still
                 // records the read time.
-                DashboardReadSucceeded(InvoiceCountText); InvoiceCountText.Text = today.Invoices.ToString("N0");
+                DashboardReadSucceeded(InvoiceCountText); InvoiceCountText.Text = today.SalesCount.ToString("N0");
                 ((TextBlock)((StackPanel)TodaySalesText.Parent).Children[0]).Text = UiLanguage.T("صافي مبيعات اليوم", "Today's net sales");
             }
             catch (Exception exception) when (exception is not OutOfMemoryException) { App.Log(exception); DashboardUnavailable(TodaySalesText, TodayReturnsText, InvoiceCountText); }

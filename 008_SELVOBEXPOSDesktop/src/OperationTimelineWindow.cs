@@ -86,12 +86,12 @@ internal sealed class OperationTimelineWindow : Window
         {
             using var scope = AppServices.Provider.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<SELVOBEX.POS.Persistence.PosDbContext>();
-            // This is an inner join on `ApprovedBy`, so approvals with no matching employee are
-            // dropped. The Employee column is that employee's `FullName`, while Approver is the
-            // stored `ApproverName`. `Number` is null when `UsedDocumentId` is null or matches no
+            // This is an inner join on `ApprovedById`, so approvals with no matching user are
+            // dropped. The Employee column is the requesting user's name, while Approver is the
+            // approving user's name. `Number` is null when `UsedDocumentId` is null or matches no
             // invoice.
-            return await db.DiscountApprovals.Join(db.Employees, approval => approval.ApprovedBy, employee => employee.Id,
-                    (approval, employee) => new { approval.CreatedAtUtc, Employee = employee.FullName, Approver = approval.ApproverName, approval.Reason, Limit = approval.ApprovedDiscountLimitPercent, Number = db.SalesInvoices.Where(invoice => (Guid?)invoice.Id == approval.UsedDocumentId).Select(invoice => invoice.Number).FirstOrDefault(), approval.UsedDocumentId })
+            return await db.SupervisorApprovals.Join(db.Users, approval => approval.ApprovedById, employee => employee.Id,
+                    (approval, employee) => new { approval.CreatedAtUtc, Employee = db.Users.Where(user => user.Id == approval.RequestedById).Select(user => user.DisplayName).FirstOrDefault() ?? "", Approver = employee.DisplayName, approval.Reason, Limit = approval.Limit, Number = db.SalesInvoices.Where(invoice => (Guid?)invoice.Id == approval.UsedDocumentId).Select(invoice => invoice.InvoiceNumber).FirstOrDefault(), approval.UsedDocumentId })
                 .OrderByDescending(row => row.CreatedAtUtc)
                 .Take(300)
                 .ToListAsync();

@@ -170,7 +170,7 @@ internal sealed class PartnerBalancesWindow : Window
         // Lists only asset, liability and equity accounts. SelectedIndex -1 with
         // IsSynchronizedWithCurrentItem false starts with nothing selected, so the user must pick
         // an account.
-        var account = new ComboBox { ItemsSource = accounts.Where(x => x.Type is AccountType.Asset or AccountType.Liability or AccountType.Equity).ToList(), DisplayMemberPath = nameof(AccountItem.Name), SelectedValuePath = nameof(AccountItem.Id), IsSynchronizedWithCurrentItem = false, SelectedIndex = -1 };
+        var account = new ComboBox { ItemsSource = accounts.Where(x => x.Type is AccountType.Asset or AccountType.Other or AccountType.Equity).ToList(), DisplayMemberPath = nameof(AccountItem.Name), SelectedValuePath = nameof(AccountItem.Id), IsSynchronizedWithCurrentItem = false, SelectedIndex = -1 };
         panel.Children.Add(account);
         var accountBalance = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) };
         panel.Children.Add(accountBalance);

@@ -71,6 +71,28 @@ public partial class PaymentWindow : Window
         }
     }
 
+    /// <summary>
+    /// Prepares the dialog for one invoice: the total, the customer (credit is offered only with a
+    /// customer and the credit permission) and the first tender the access policy allows, which
+    /// starts with the whole total.
+    /// </summary>
+    public void SetTotal(decimal total, PartnerListItem? customer, bool canSellOnCredit)
+    {
+        _total = total;
+        _customer = canSellOnCredit ? customer : null;
+        TotalText.Text = UiLanguage.T("الإجمالي: ", "Total: ") + total.ToString("N2", CultureInfo.InvariantCulture) + " ⃁";
+        CustomerText.Text = customer is null ? UiLanguage.T("عميل نقدي", "Cash customer") : customer.Name;
+        CreditPanel.Visibility = IsMethodAvailable(PaymentMethod.Credit) ? Visibility.Visible : Visibility.Collapsed;
+        CreditHintText.Text = _customer is null
+            ? ""
+            : _customer.CreditLimit > 0
+                ? UiLanguage.T("الرصيد المتاح للآجل: ", "Available credit: ") + _customer.AvailableCredit.ToString("N2", CultureInfo.InvariantCulture)
+                : UiLanguage.T("لا يوجد حد ائتماني لهذا العميل.", "This customer has no credit limit.");
+        var first = new[] { PaymentMethod.Cash, PaymentMethod.Card, PaymentMethod.Transfer, PaymentMethod.Credit }
+            .Where(IsMethodAvailable).DefaultIfEmpty(PaymentMethod.Cash).First();
+        SetAll(first);
+    }
+
     private void Amount_Changed(object sender, TextChangedEventArgs e)
     {
         // Rebalances cash only when the edited box is not the cash box and the other three boxes

@@ -37,9 +37,9 @@ public partial class PosWindow : Window
                 root = CentralConnectionFiles.DataRoot(profile);
             // Both the file name and the purpose string carry the user ID in "N" form, so each
             // cashier's draft is separate.
-            _cartDraftFile = new CentralProtectedFile<CartDraft>(
+            _cartDraftFile = new CartDraftFile(new CentralProtectedFile<CartDraft>(
                 Path.Combine(root, "cart-recovery", actor.ToString("N") + ".dpapi"),
-                "SELVOBEX.pos.cart.v1|" + actor.ToString("N"));
+                "SELVOBEX.pos.cart.v1|" + actor.ToString("N")), actor);
             var draft = _cartDraftFile.Read();
             // A layout switch leaves any existing draft untouched and only sets up the file and
             // handlers.

@@ -416,7 +416,7 @@ public partial class PosWindow
     /// </summary>
     bool CanSellOnCredit =>
         SalePaymentPolicy.Allows(
-            _salePaymentAccess, PaymentMethod.AccountCredit)
+            _salePaymentAccess, PaymentMethod.Credit)
         && CustomerBox.SelectedItem is PartnerListItem { IsSystemCash: false }
         && _currentUser.HasPermission("sales.credit");
     /// <summary>

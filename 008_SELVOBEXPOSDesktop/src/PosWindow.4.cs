@@ -37,7 +37,14 @@ public partial class PosWindow
         RepairBilling Repair,
         IReadOnlyList<WarrantySaleChoice> Warranties,
         InstallmentTender? Installment = null,
-        bool Submitted = false);
+        bool Submitted = false)
+    {
+        /// <summary>The quotation the cart was opened from, as the sale input carries it.</summary>
+        public Guid? QuoteId => Input.QuoteId;
+
+        /// <summary>The ScaleIncludesTax flag of each cart row, in cart order.</summary>
+        public bool[] ScaleIncludesTax => ScaleTax;
+    }
 
     /// <summary>
     /// One cart line; derived values are computed on read, while Total and Tax are cached by
@@ -435,6 +442,34 @@ public partial class PosWindow
             OnChanged(nameof(WarrantyLabel));
         }
 
+        public ProductListItem Product => _product;
+
+        /// <summary>
+        /// How the line discount was given. An invoice-wide discount is spread over the lines as
+        /// amounts; removing it sets None.
+        /// </summary>
+        public DiscountType DiscountType { get; set; }
+
+        /// <summary>
+        /// The discount per unit for Amount, or the percent of the gross for Percentage. Setting it
+        /// recomputes the line Discount from the current quantity and price; None clears it.
+        /// </summary>
+        public decimal DiscountValue
+        {
+            get => _discountValue;
+            set
+            {
+                _discountValue = value;
+                Discount = DiscountType switch
+                {
+                    DiscountType.Amount => Math.Round(value * Quantity, 2, MidpointRounding.AwayFromZero),
+                    DiscountType.Percentage => Math.Round(GrossAmount * value / 100m, 2, MidpointRounding.AwayFromZero),
+                    _ => 0m
+                };
+            }
+        }
+        private decimal _discountValue;
+
         public void ChooseWarranty(Guid? templateId)
         {
             _warrantyTemplateId = templateId;
@@ -446,4 +481,6 @@ public partial class PosWindow
         }
     }
 
+    /// <summary>How a cart line's discount was entered.</summary>
+    private enum DiscountType { None, Amount, Percentage }
 }

@@ -468,7 +468,7 @@ public partial class PosWindow : Window {
         if (CustomerPanel.IsExpanded) _customerPicker?.FocusSearch();
     }
 
-    async Task RefreshCustomersAsync(string? query, CancellationToken ct = default) {
+    async Task RefreshCustomersAsync(string? query = null, CancellationToken ct = default) {
         // Reloads the picker with the query and does nothing when no picker exists.
         if (_customerPicker is not null) await _customerPicker.ReloadAsync(query);
     }

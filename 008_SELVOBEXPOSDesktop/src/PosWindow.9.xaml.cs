@@ -36,7 +36,7 @@ namespace SELVOBEX.POS.Desktop;
         /// Each entry pairs an Arabic and an English label with a font em size, and the sizes rise
         /// with position from 13 to 21.
         /// </summary>
-        internal static readonly (string Narrow, string Wide, double EmSize)[] TileNameSizes =
+        internal static readonly (string Ar, string En, double Value)[] TileNameSizes =
         [
             ("صغير", "Small", 13.0),
             ("متوسط", "Medium", 15.0),
@@ -47,7 +47,7 @@ namespace SELVOBEX.POS.Desktop;
         /// Factor multiplies a row height, with Normal at index 2 as 1.00; a base of 40 at Compact
         /// gives 34.
         /// </summary>
-        internal static readonly (string Narrow, string Wide, double Factor)[] RowHeights =
+        internal static readonly (string Ar, string En, double Value)[] RowHeights =
         [
             ("منخفض جدًا", "Very compact", 0.65),
             ("منخفض", "Compact", 0.85),
@@ -230,5 +230,18 @@ namespace SELVOBEX.POS.Desktop;
         /// Every flag defaults to true except Code.
         /// </summary>
         private sealed record TableOptions(bool Code = false, bool Unit = true, bool Stock = true,
-            bool Notes = true, bool LastPurchase = true, bool Discount = true);
+            bool Notes = true, bool LastPurchase = true, bool Discount = true)
+        {
+            // Choices of the cart table's "more" menu; each one shows a column or changes how
+            // the amounts are shown.
+            public bool ShowBarcode { get; init; } = true;
+            public bool ShowCatalogNumber { get; init; }
+            public bool ShowDiscount { get; init; } = true;
+            public bool ShowTotal { get; init; } = true;
+            public bool ShowTotalsAfterDiscount { get; init; } = true;
+            public bool ShowTax { get; init; }
+            public bool PricesIncludeTax { get; init; }
+            public bool ShowQuantity { get; init; } = true;
+            public bool ShowUnitPrice { get; init; } = true;
+        }
     }

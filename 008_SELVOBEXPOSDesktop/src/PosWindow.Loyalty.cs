@@ -7,6 +7,8 @@
  * LoadInvoiceAmountWarningAsync fills _invoiceAmountWarning, which UpdateInvoiceAmountWarning and
  * ReviewInvoiceAmountBeforePayment then read, sharing the _invoiceAmountCalculationFailed flag.
  */
+using Microsoft.Extensions.DependencyInjection;
+
 namespace SELVOBEX.POS.Desktop;
 
 public partial class PosWindow

@@ -5,6 +5,7 @@
  * once, then rebuilds the dependent UI. CartAmount_Commit turns an entered amount into a unit
  * price, rejecting it instead of applying an inexact result.
  */
+using System.Windows.Automation;
 using SELVOBEX.POS.Application.Partners;
 
 namespace SELVOBEX.POS.Desktop;

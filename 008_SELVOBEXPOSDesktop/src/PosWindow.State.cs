@@ -63,7 +63,8 @@ public partial class PosWindow
     private bool _reopen;
 
     // Sale state.
-    private bool _pricesIncludeTax;
+    /// <summary>Window-wide, read by every cart row's Recalculate.</summary>
+    private static bool _pricesIncludeTax;
     private bool _billDiscountPercent;
     private bool _canRecordEarlier;
     private bool _cashCalculatorConfirmed;
@@ -91,10 +92,10 @@ public partial class PosWindow
     private SaleReceipt? _lastReceipt;
     private SaleReceipt? _recoveredReceipt;
     private Guid? _recoveredActor;
-    private Guid? _paymentRecoveryActor;
+    private Guid _paymentRecoveryActor;
 
     // Cart draft kept on disk until the sale is confirmed.
-    private CentralProtectedFile<CartDraft>? _cartDraftFile;
+    private CartDraftFile? _cartDraftFile;
     private CartDraft? _submittedCart;
     private bool _cartDraftBlocked;
     private DispatcherTimer? _cartSaveTimer;
@@ -133,6 +134,19 @@ public partial class PosWindow
     private TextBlock? _barcodeFinalCaption;
     private Border? _barcodeFinalCard;
     private readonly PosToast _toast = new();
+
+    /// <summary>
+    /// The signed-in cashier's protected cart draft. Load pairs the stored draft with that
+    /// cashier, who later resolves a payment the draft records.
+    /// </summary>
+    private sealed class CartDraftFile(CentralProtectedFile<CartDraft> file, Guid actor)
+    {
+        internal sealed record Recovery(CartDraft? Draft = null, Guid ActorUserId = default);
+
+        public CartDraft? Read() => file.Read();
+        public void Update(Func<CartDraft?, CartDraft?> update) => file.Update(update);
+        public Recovery Load() => new(file.Read(), actor);
+    }
 
     /// <summary>A dining area and the table names in it.</summary>
     private sealed record TableArea(Guid Id, string Name, IReadOnlyList<string> Tables);

@@ -120,7 +120,7 @@ public partial class PosWindow
             {
                 // Looks the product up by id in the sale warehouse so each saved line maps to at
                 // most one current product.
-                childProducts = await _products.SearchAsync(null, 1, 1, channel: "WAREHOUSE",
+                childProducts = await _products.SearchAsync(null, 1, 1, usage: "WAREHOUSE",
                     productId: line.ProductId, warehouseId: _saleWarehouse.WarehouseId);
                 ProductListItem product = childProducts.SingleOrDefault() ??
                     throw new InvalidOperationException(UiLanguage.T(

@@ -227,7 +227,7 @@ public partial class PosWindow
             {
                 if (state.Customer is { } heldCustomer)
                 {
-                    var matches = await _partners.SearchCustomersAsync(heldCustomer.Number, 1);
+                    var matches = await _partners.SearchCustomersAsync(heldCustomer.Number, 1, 20);
                     // The customer is searched for again by number and must match the stored id
                     // and still be active. Otherwise the resume throws before the queue or the
                     // cart is touched.

@@ -68,7 +68,7 @@ internal sealed record ReceiptDesign
     public bool? ShowItemDiscount { get; init; }
 }
 
-internal sealed record ReceiptFreeLayout
+internal sealed partial record ReceiptFreeLayout
 {
     public ReceiptDesign? SourceDesign { get; init; }
     public double     SourceWidthMm  { get; init; }

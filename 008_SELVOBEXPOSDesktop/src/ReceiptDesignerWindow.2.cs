@@ -270,7 +270,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
         kinds.Children.Add(hidden);
         card.Children.Add(kinds);
         var condition = Choice(
-            ReceiptFreeDesign.Conditions.Select(x => (x.Code, T(x.Ar, x.En))).ToArray(),
+            ReceiptFreeDesign.Conditions.Select(x => (x.Value, T(x.Ar, x.En))).ToArray(),
             element.Condition, v => ApplySelected(e => e with { Condition = v }));
         condition.Name = "FreeConditionBox";
         condition.IsEnabled = !required;
@@ -293,14 +293,14 @@ internal sealed partial class ReceiptDesignerWindow : Window
             var copy = element with
             {
                 Id = Guid.NewGuid().ToString("N"), Name = element.Name + " / " + T("نسخة", "copy"),
-                Locked = false, X = Math.Min(element.X + 2, Math.Max(0, layout.Width - element.Width)),
+                Locked = false, X = Math.Min(element.X + 2, Math.Max(0, ReceiptFreeDesign.Printable(current) - element.Width)),
                 Y = Math.Min(element.Y + 2, Math.Max(0, ReceiptFreeDesign.BandHeight(current, element.Band) - element.Height)),
                 ZOrder = (layout.Elements.Count == 0 ? 0 : layout.Elements.Max(e => e.ZOrder)) + 1
             };
             Update(d => d with { Free = d.Free with { Elements = d.Free.Elements.Append(copy).ToList() } }, false);
             // Selecting the copy moves further edits, and this panel, onto the new element instead
             // of the original.
-            _freeCanvas.Select(copy.Id, false);
+            _freeCanvas.Select(copy.Id);
         };
         var delete = new Button { Name = "FreeDeleteButton", Content = T("حذف", "Delete"), Padding = new Thickness(8, 2, 8, 2) };
         UiStyle.SetIcon(delete, "delete");
@@ -368,7 +368,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
             var copies = layout.Elements.Where(e => ids.Contains(e.Id)).Select(e => e with
             {
                 Id = Guid.NewGuid().ToString("N"), Name = e.Name + " / " + T("نسخة", "copy"),
-                Locked = false, X = Math.Min(e.X + 2, Math.Max(0, layout.Width - e.Width)),
+                Locked = false, X = Math.Min(e.X + 2, Math.Max(0, ReceiptFreeDesign.Printable(current) - e.Width)),
                 Y = Math.Min(e.Y + 2, Math.Max(0, ReceiptFreeDesign.BandHeight(current, e.Band) - e.Height)),
                 ZOrder = ++next
             }).ToList();

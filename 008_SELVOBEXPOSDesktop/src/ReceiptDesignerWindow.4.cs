@@ -49,7 +49,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
     }
     ComboBox Choice((string Value, string Label)[] items, string current, Action<string> changed)
     {
-        var box = new ComboBox();
+        var box = new ComboBox { SelectedValuePath = "Tag" };
         foreach (var item in items)
             box.Items.Add(new ComboBoxItem { Content = item.Label, Tag = item.Value });
         // Falls back to the first item when no tag matches current, so items must not be empty.

@@ -84,17 +84,17 @@ internal sealed partial class ReceiptDesignerWindow : Window
         // The menu is rebuilt on every click, so the restore item's enabled state reflects
         // CanRestoreOriginal at the moment the menu opens.
         var view = new ContextMenu();
-        view.Items.Add(MenuItem("تصدير النموذج", "Export design", ExportDesign_Click));
-        view.Items.Add(MenuItem("استيراد نموذج", "Import design", ImportDesign_Click));
-        var restore = MenuItem("استعادة الشكل الأساسي", "Restore original layout", RestoreOriginal_Click);
+        view.Items.Add(MenuEntry("تصدير النموذج", "Export design", ExportDesign_Click));
+        view.Items.Add(MenuEntry("استيراد نموذج", "Import design", ImportDesign_Click));
+        var restore = MenuEntry("استعادة الشكل الأساسي", "Restore original layout", RestoreOriginal_Click);
         // Naming the restore item lets it be found in the menu later by name.
         restore.Name = "RestoreOriginalDesignItem";
         restore.IsEnabled = CanRestoreOriginal;
         view.Items.Add(restore);
         view.Items.Add(new Separator());
-        view.Items.Add(MenuItem("حذف النموذج", "Delete design", Delete_Click));
+        view.Items.Add(MenuEntry("حذف النموذج", "Delete design", Delete_Click));
         more.ContextMenu = view;
-        ShowMenu(more, view);
+        OpenMenu(more, view);
     }
 
     private Button AddDesignAction(string name, string ar, string en, string icon, RoutedEventHandler click)
@@ -186,7 +186,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
     {
         // Passes both Update flags as false, the same as the band-size setters, while orientation,
         // roll and reset pass true for the first flag.
-        Update(design => design with { Name = name.Text }, false, false);
+        Update(design => design with { Name = ((TextBox)sender).Text }, false, false);
     }
 
     private void SetOrientation(string value)
@@ -240,7 +240,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
         picker.Items.Clear();
         foreach ((string group, string ar, string en) in ReceiptFreeDesign.Groups)
         {
-            var matches = ReceiptFreeDesign.FieldsFor(design)
+            var matches = ReceiptFreeDesign.FieldsFor(Current!)
                 .Where(x => ReceiptFreeDesign.Group(x.Key) == group
                     && (term.Length == 0
                         || x.NameAr.Contains(term, StringComparison.OrdinalIgnoreCase)
@@ -288,7 +288,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
     {
         // Caps a width to the printable width; for example, a 120 mm request on a 72 mm printable
         // area gives 72 mm.
-        return Math.Min(wanted, ReceiptFreeDesign.Printable(design));
+        return Math.Min(wanted, ReceiptFreeDesign.Printable(Current!));
     }
 
     private Button AddTool(string name, string ar, string en, Action click)

@@ -166,8 +166,8 @@ internal sealed partial class ReceiptDesignerWindow : Window
         // SampleKind, so a pick from this list is never discarded there.
         var purchase = ReceiptFreeDesign.Purchase(design);
         var values = ReceiptSamples.Kinds
-            .Where(x => purchase == x.Kind is "PURCHASE" or "PURCHASE_RETURN")
-            .Select(x => (x.Kind, T(x.Ar, x.En))).ToArray();
+            .Where(x => purchase == x.Code is "PURCHASE" or "PURCHASE_RETURN")
+            .Select(x => (x.Code, T(x.Ar, x.En))).ToArray();
         // A pick is stored in _sample and only the canvas is redrawn; the side panels are left
         // alone.
         var box = Choice(values, SampleKind(design), value => { _sample = value; _ = ShowFreeAsync(); });
@@ -271,9 +271,9 @@ internal sealed partial class ReceiptDesignerWindow : Window
         Update(d => d with { Free = d.Free! with { Elements = d.Free!.Elements.Where(x => x.Id != id).ToList() } }, rebuild: true, renderEditor: false);
     }
 
-    private void AddElement(ReceiptFreeElement element)
+    private void AddElement(ReceiptFreeElement? element)
     {
-        if (Current?.Free is not { } layout) return;
+        if (element is null || Current?.Free is not { } layout) return;
         // The cap is checked against the count before appending, so a layout stops at exactly 150
         // elements.
         if (layout.Elements.Count >= 150)

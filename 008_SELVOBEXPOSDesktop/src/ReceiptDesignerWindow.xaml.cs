@@ -56,6 +56,10 @@ internal sealed record ReceiptFreeElement {
     public string Condition { get; init; } = "";
     public bool Invert { get; init; }
     public double? TotalFontSize { get; init; }
+    /// <summary>Drawing opacity from 0 to 1; lines and frames start lighter than content.</summary>
+    public double Opacity { get; init; } = 1;
+    /// <summary>Stacking order; copies take the next number above the highest.</summary>
+    public int ZOrder { get; init; }
 }
 
 /// <summary>

@@ -469,7 +469,7 @@ internal sealed class ReceiptFreeCanvas : DockPanel
                     Child = new TextBlock
                     {
                         Text = text, FontFamily = MoneyTypography.Font, FontSize = size, FontWeight = heading ? FontWeights.Bold : FontWeights.Normal,
-                        TextWrapping = TextWrapping.Wrap, TextAlignment = key == "NAME" ? TextAlignment.Start : TextAlignment.Center,
+                        TextWrapping = TextWrapping.Wrap, TextAlignment = key == "NAME" ? TextAlignment.Left : TextAlignment.Center,
                         Foreground = heading && design.Accent.Length > 0 ? Brushes.White : Brushes.Black
                     }
                 };

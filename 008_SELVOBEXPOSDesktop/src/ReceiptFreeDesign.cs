@@ -184,6 +184,33 @@ internal static class ReceiptFreeDesign
     /// Returns null for any key not in the catalogue, including an empty string.
     /// </summary>
     internal static FieldInfo? Field(string key) => Fields.FirstOrDefault(x => x.Key == key);
+
+    /// <summary>
+    /// The field list as the designer's toolbox searches it: group, key and both names.
+    /// </summary>
+    internal static IEnumerable<(string Group, string Key, string Ar, string En)> Catalog
+        => Fields.Select(x => (Group(x.Key), x.Key, x.NameAr, x.NameEn));
+
+    /// <summary>The element Image returns; null when no picture is set.</summary>
+    internal sealed record ImageElement(ReceiptFreeElement? Element);
+
+    /// <summary>
+    /// A new picture or stamp element at x, y in band, starting from the company logo of the
+    /// settings; without a logo it starts empty and the picture is chosen in the element panel.
+    /// The box is 30 mm wide and keeps the picture's aspect ratio, at most 30 mm tall.
+    /// </summary>
+    internal static async System.Threading.Tasks.Task<ImageElement> Image(SELVOBEX.POS.Application.Settings.IApplicationSettingsService settings, string band, double x, double y, Func<string, string, string> text)
+    {
+        var path = await settings.GetAsync("Company.LogoPath") ?? "";
+        double height = 18;
+        if (MediaStore.Load(path, 240) is { PixelWidth: > 0 } image)
+            height = Math.Clamp(Round1(30 * image.PixelHeight / (double)image.PixelWidth), 5, 30);
+        return new(new ReceiptFreeElement
+        {
+            Kind = "IMAGE", Band = band, X = x, Y = y, Width = 30, Height = height,
+            ImagePath = path, Name = text("صورة", "Image"),
+        });
+    }
     /// <summary>
     /// Used for designer grouping only. VAT_NUMBER belongs to TAX rather than BUSINESS, and keys
     /// such as NOTES, PAGE_NUMBER or FOOTER_TEXT fall through to OTHER.
@@ -429,7 +456,7 @@ internal static class ReceiptFreeDesign
         // base list applies, which is how IsRequired calls it.
         if (Purchase(design)) return [];
         List<string> required = ["COMPANY_NAME", "VAT_NUMBER", "DOC_TITLE", "DOC_NUMBER", "DOC_DATE", "VAT_TOTAL", "GRAND_TOTAL", "QR"];
-        if (receipt?.Fiscal?.Type == TaxInvoiceType.TaxInvoice) required.AddRange(["ADDRESS", "CUSTOMER_NAME", "CUSTOMER_VAT", "CUSTOMER_ADDRESS"]);
+        if (receipt?.Fiscal?.Type == TaxInvoiceType.Standard) required.AddRange(["ADDRESS", "CUSTOMER_NAME", "CUSTOMER_VAT", "CUSTOMER_ADDRESS"]);
         if (receipt?.DocumentKind is "CreditNote" or "DebitNote") required.Add("ORIGINAL_NUMBER");
         return required;
     }
@@ -438,12 +465,12 @@ internal static class ReceiptFreeDesign
     {
         // A standard tax invoice must print the quantity, price, taxable, rate, VAT and total
         // columns. Any other receipt, including a null one, needs only quantity and total.
-        if (receipt?.Fiscal?.Type == TaxInvoiceType.TaxInvoice)
+        if (receipt?.Fiscal?.Type == TaxInvoiceType.Standard)
             return ["QTY", "PRICE", "TAXABLE", "RATE", "VAT", "TOTAL"];
         return ["QTY", "TOTAL"];
     }
 
-    internal static IReadOnlyList<string> Missing(ReceiptDesign design, SaleReceipt? receipt)
+    internal static IReadOnlyList<string> Missing(ReceiptDesign design, SaleReceipt? receipt = null)
     {
         // Returns the display names of required fields and columns that the design does not
         // guarantee to print. An empty result means the design passes or has no free layout at
@@ -830,7 +857,7 @@ internal static class ReceiptFreeDesign
                 "CreditNote" => L(language, "مرتجع مبيعات — إشعار دائن", "Sales Return — Credit Note"),
                 _ => fiscal is null
                     ? L(language, "فاتورة مبيعات", "Sales Invoice")
-                    : fiscal.Type == TaxInvoiceType.TaxInvoice
+                    : fiscal.Type == TaxInvoiceType.Standard
                         ? L(language, "فاتورة ضريبية", "Tax Invoice")
                         : L(language, "فاتورة ضريبية مبسطة", "Simplified Tax Invoice")
             };
@@ -902,7 +929,7 @@ internal static class ReceiptFreeDesign
                         {
                             PaymentMethod.Cash => L(language, "نقدي", "Cash"),
                             PaymentMethod.Card => L(language, "شبكة", "Card"),
-                            PaymentMethod.BankTransfer => L(language, "تحويل", "Transfer"),
+                            PaymentMethod.Transfer => L(language, "تحويل", "Transfer"),
                             PaymentMethod.Installment => L(language, "تقسيط", "Installments"),
                             _ => L(language, "آجل", "Credit")
                         }) + " " + Money(p.Amount))),
@@ -1079,7 +1106,7 @@ internal static class ReceiptFreeDesign
 
         // The host fixes the element's millimetre box in DIP and clips any overflow, so a long
         // value is cut off instead of pushing other elements.
-        var host = new Border { Width = Dip(element.Width), Height = Dip(element.Height), Child = inner, ClipToBounds = true, SnapsToDevicePixels = true };
+        var host = new Border { Width = Dip(element.Width), Height = Dip(element.Height), Child = inner, ClipToBounds = true, SnapsToDevicePixels = true, Opacity = Math.Clamp(element.Opacity, 0, 1) };
 
         // Lines and boxes draw their own frame, so border, shade and invert apply only to content
         // elements.

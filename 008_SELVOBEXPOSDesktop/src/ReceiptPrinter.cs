@@ -305,7 +305,7 @@ internal static class ReceiptPrinter
         // Address, branch lines and VAT number belong to customer copies only and are never
         // printed on kitchen tickets.
         if (!kitchen && options.ShowAddress) Line(options.Address + "\n" + options.Phone);
-        if (!kitchen) foreach (var branch in options.BranchLines(english)) Line(branch.Text, branch.Bold, branch.Bold);
+        if (!kitchen) foreach (var branch in options.BranchLines(english)) Line(branch.Text, branch.Name, branch.Name);
         if (!kitchen && options.ShowTaxNumber) Line(Bi("الرقم الضريبي: ", "VAT number: ") + options.TaxNumber);
         // Credit and debit notes always name the original invoice, on kitchen output too.
         if (receipt.DocumentKind is "CreditNote" or "DebitNote") Line("الفاتورة الأصلية / Original invoice: " + receipt.OriginalInvoiceNumber);
@@ -444,7 +444,7 @@ internal static class ReceiptPrinter
         // Returns skip payment lines because ReturnPaymentPresentation adds its own. English
         // labels use the enum name; Arabic labels come from the switch, where any method not
         // listed falls to the last label.
-        if (options.ShowPayments && !ReturnPaymentPresentation.IsReturn(receipt)) foreach (var payment in receipt.Payments) Line(ReceiptPaymentLabel.WithProvider(payment, english ? (payment.Method == Domain.Sales.PaymentMethod.Installments ? "Installments" : payment.Method.ToString()) : payment.Method switch { Domain.Sales.PaymentMethod.Cash => "نقدي", Domain.Sales.PaymentMethod.Card => "شبكة", Domain.Sales.PaymentMethod.Transfer => "تحويل", Domain.Sales.PaymentMethod.Installments => "تقسيط", _ => "آجل" }) + ": " + edm(payment.Amount));
+        if (options.ShowPayments && !ReturnPaymentPresentation.IsReturn(receipt)) foreach (var payment in receipt.Payments) Line(ReceiptPaymentLabel.WithProvider(payment, english ? (payment.Method == Domain.Sales.PaymentMethod.Installment ? "Installments" : payment.Method.ToString()) : payment.Method switch { Domain.Sales.PaymentMethod.Cash => "نقدي", Domain.Sales.PaymentMethod.Card => "شبكة", Domain.Sales.PaymentMethod.Transfer => "تحويل", Domain.Sales.PaymentMethod.Installment => "تقسيط", _ => "آجل" }) + ": " + edm(payment.Amount));
         }
         // Receipt notes always print on kitchen tickets and otherwise only when ShowNotes is set.
         if (!string.IsNullOrWhiteSpace(receipt.Notes) && (kitchen || options.ShowNotes)) Line(Bi("ملاحظات: ", "Notes: ") + receipt.Notes, true);
@@ -636,7 +636,7 @@ internal static class ReceiptPrinter
             company.Blocks.Add(P(T("السجل التجاري", "CR") + ": " + seller!.CommercialRegistration, 11));
         if (!string.IsNullOrWhiteSpace(options.Phone)) company.Blocks.Add(P(T("الهاتف", "Phone") + ": " + options.Phone, 11));
         foreach (var branch in options.BranchLines(language == "en"))
-            company.Blocks.Add(P(branch.Text, branch.Bold ? 12 : 11, branch.Bold));
+            company.Blocks.Add(P(branch.Text, branch.Name ? 12 : 11, branch.Name));
         headerRow.Cells.Add(company);
         var documentCell = new TableCell { Background = shade, Padding = new Thickness(12) };
         if (placement == "INFO" && Logo() is { } infoLogo)
@@ -772,7 +772,7 @@ internal static class ReceiptPrinter
         // All payments are joined on one line, each with its provider label and amount. Returns
         // are skipped, and any method not listed in the switches is labelled as credit.
         if (options.ShowPayments && receipt.Payments.Count > 0 && !ReturnPaymentPresentation.IsReturn(receipt))
-            Section("PAYMENTS").Add(P(T("طريقة الدفع", "Payment") + ": " + string.Join("، ", receipt.Payments.Select(p => ReceiptPaymentLabel.WithProvider(p, T(p.Method switch { Domain.Sales.PaymentMethod.Cash => "نقدي", Domain.Sales.PaymentMethod.Card => "شبكة", Domain.Sales.PaymentMethod.Transfer => "تحويل", Domain.Sales.PaymentMethod.Installments => "تقسيط", _ => "آجل" }, p.Method == Domain.Sales.PaymentMethod.Cash ? "Cash" : p.Method == Domain.Sales.PaymentMethod.Card ? "Card" : p.Method == Domain.Sales.PaymentMethod.Transfer ? "Transfer" : p.Method == Domain.Sales.PaymentMethod.Installments ? "Installments" : "Credit")) + " " + Money(p.Amount)))));
+            Section("PAYMENTS").Add(P(T("طريقة الدفع", "Payment") + ": " + string.Join("، ", receipt.Payments.Select(p => ReceiptPaymentLabel.WithProvider(p, T(p.Method switch { Domain.Sales.PaymentMethod.Cash => "نقدي", Domain.Sales.PaymentMethod.Card => "شبكة", Domain.Sales.PaymentMethod.Transfer => "تحويل", Domain.Sales.PaymentMethod.Installment => "تقسيط", _ => "آجل" }, p.Method == Domain.Sales.PaymentMethod.Cash ? "Cash" : p.Method == Domain.Sales.PaymentMethod.Card ? "Card" : p.Method == Domain.Sales.PaymentMethod.Transfer ? "Transfer" : p.Method == Domain.Sales.PaymentMethod.Installment ? "Installments" : "Credit")) + " " + Money(p.Amount)))));
         // Credit and debit notes always print their notes; other documents need ShowNotes.
         if ((options.ShowNotes || receipt.DocumentKind is "CreditNote" or "DebitNote") && !string.IsNullOrWhiteSpace(receipt.Notes))
             Section("NOTES").Add(P(T("ملاحظات", "Notes") + ": " + receipt.Notes));

@@ -43,7 +43,7 @@ internal sealed partial class RemindersWindow:Window{
   _selected=null; _list.SelectedItem=null; _title.Text=_note.Text=""; _scheduled.IsChecked=false; _date.SelectedDate=due.Date; _time.Text=due.ToString("HH:mm",CultureInfo.InvariantCulture);
   // With nothing selected, there is nothing to complete or delete, and the schedule inputs stay
   // off until the box is ticked.
-  _repeat.SelectedValue=ReminderRepeat.Once;_time.IsEnabled=_repeat.IsEnabled=_date.IsEnabled=_complete.IsEnabled=_delete.IsEnabled=false;}
+  _repeat.SelectedValue=ReminderRepeat.None;_time.IsEnabled=_repeat.IsEnabled=_date.IsEnabled=_complete.IsEnabled=_delete.IsEnabled=false;}
  private async Task SaveAsync(){
   DateTime? due=default;
   if(_scheduled.IsChecked==true){
@@ -57,7 +57,7 @@ internal sealed partial class RemindersWindow:Window{
   }
   // A null Id creates a new item. A repeat value is kept only for scheduled items, and anything
   // else is saved as Once.
-  var saved=await _service.SaveAsync(new(_selected?.Id,_title.Text,_note.Text,due,_scheduled.IsChecked==true?_repeat.SelectedValue is ReminderRepeat repeat?repeat:ReminderRepeat.Once:ReminderRepeat.Once,_selected?.Revision));
+  var saved=await _service.SaveAsync(new(_selected?.Id,_title.Text,_note.Text,due,_scheduled.IsChecked==true?_repeat.SelectedValue is ReminderRepeat repeat?repeat:ReminderRepeat.None:ReminderRepeat.None,_selected?.Revision));
   await Reload(saved.Id);}
  private async Task Reload(Guid? selected=null){_items=await _service.ListAsync();ShowRows();
   var row=_list.Items.OfType<Row>().FirstOrDefault(x=>x.Item.Id==selected);
@@ -82,7 +82,7 @@ internal sealed partial class RemindersWindow:Window{
  /// Unticking the box forces repeat back to Once, so no repeat value is left on an unscheduled
  /// note.
  /// </summary>
- private void RefreshSchedule(){var enabled=_scheduled.IsChecked==true;_time.IsEnabled=_repeat.IsEnabled=_date.IsEnabled=enabled;if(_scheduled.IsChecked!=true)_repeat.SelectedValue=ReminderRepeat.Once;}
+ private void RefreshSchedule(){var enabled=_scheduled.IsChecked==true;_time.IsEnabled=_repeat.IsEnabled=_date.IsEnabled=enabled;if(_scheduled.IsChecked!=true)_repeat.SelectedValue=ReminderRepeat.None;}
  private void RepeatChanged(object sender,RoutedEventArgs e)=>RefreshSchedule();
  private Button Command(string name,string label,string icon,Func<Task>action,WrapPanel actions){var button=new Button{Name=name,Content=label,MinWidth=100};UiStyle.SetIcon(button,icon);actions.Children.Add(button);button.Click+=async(_,_)=>await Run(action);return button;}
  private Task Create(){Reset();return Task.CompletedTask;}

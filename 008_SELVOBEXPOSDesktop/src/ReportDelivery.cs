@@ -109,7 +109,7 @@ internal static class ReportDelivery
  /// delivery is handled there.
  /// </summary>
  internal static async Task QueueShiftAsync(Guid shiftId)
- {var s=DeliveryConfiguration.Load(); if(!s.ShiftEmail&&!s.ShiftTelegram)return; await using var db=OpenDatabase(); var shift=await db.CashShifts.AsNoTracking().SingleAsync(x=>x.Id==shiftId); var lines=await ClosingReport.LinesAsync(shiftId,false); var text=ClosingReport.Text(lines); var folder=Path.Combine(BackupManager.Root,"report-outbox");Directory.CreateDirectory(folder);if(s.ShiftEmail)await WriteOutbox(folder,new("email","Shift "+shift.Number,text,0),shiftId+"-email");if(s.ShiftTelegram){if(!ServiceBackgroundControl.Handles(x=>x.Telegram&&x.ShiftTelegram))await WriteOutbox(folder,new("telegram","Shift "+shift.Number,text,0),shiftId+"-telegram");}}
+ {var s=DeliveryConfiguration.Load(); if(!s.ShiftEmail&&!s.ShiftTelegram)return; await using var db=OpenDatabase(); var shift=await db.CashShifts.AsNoTracking().SingleAsync(x=>x.Id==shiftId); var lines=await ClosingReport.LinesAsync(shiftId,false,true); var text=ClosingReport.Text(lines); var folder=Path.Combine(BackupManager.Root,"report-outbox");Directory.CreateDirectory(folder);if(s.ShiftEmail)await WriteOutbox(folder,new("email","Shift "+shift.Number,text,0),shiftId+"-email");if(s.ShiftTelegram){if(!ServiceBackgroundControl.Handles(x=>x.Telegram&&x.ShiftTelegram))await WriteOutbox(folder,new("telegram","Shift "+shift.Number,text,0),shiftId+"-telegram");}}
  /// <summary>
  /// Attempts counts failed sends. A null NextUtc means the job is due now. The author, destination,
  /// purpose, expiry and scope fields are checked by the delivery gates at send time.

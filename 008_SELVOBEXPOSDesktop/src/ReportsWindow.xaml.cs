@@ -116,7 +116,7 @@ public partial class ReportsWindow : Window
     /// period key, which SelectInitialPeriod maps to the current month.
     /// </summary>
     private ReportKind _initialKind; private string? _initialPeriodKey;
-    private readonly ComboBox _fiscalStatus = FiscalStatusUi.Selector(acceptedOnly: true);
+    private readonly ComboBox _fiscalStatus = FiscalStatusUi.Selector(includeUnlinked: false);
     /// <summary>
     /// Supplies the source filter and its text description. InstallReportSourceFilters places it in
     /// the filter panel and points its Changed callback at InvalidateResults.

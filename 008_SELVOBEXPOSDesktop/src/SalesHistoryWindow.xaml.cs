@@ -37,7 +37,7 @@ public partial class SalesHistoryWindow : Window
         (PaymentMethod.Card, "شبكة", "Card"),
         (PaymentMethod.Transfer, "تحويل", "Transfer"),
         (PaymentMethod.Credit, "آجل", "Credit"),
-        (PaymentMethod.Installments, "تقسيط", "Installments")
+        (PaymentMethod.Installment, "تقسيط", "Installments")
     ];
     private readonly ISalesService _sales;
     private readonly IApplicationSettingsService _settings;

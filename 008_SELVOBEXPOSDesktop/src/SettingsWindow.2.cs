@@ -153,16 +153,16 @@ public partial class SettingsWindow
         ThemePicker.Save(_draftTheme);
         var chosenLayout = _screenLayoutChoice.SelectedValue as string;
         if (chosenLayout is not null && chosenLayout != ScreenLayoutSettings.Mode)
-            ScreenLayoutSettings.Apply(chosenLayout, persist: true);
+            ScreenLayoutSettings.Apply(chosenLayout, save: true);
         var windowed = PosWindowedCheck.IsChecked == true;
         if (windowed != PosWindowMode.TouchWindowed)
             PosWindowMode.TouchWindowed = windowed;
         var keyboardChoice = _touchKeyboardChoice.SelectedValue as string;
         if (keyboardChoice is not null && keyboardChoice != TouchKeyboardPolicy.Mode)
-            TouchKeyboardPolicy.Apply(keyboardChoice, persist: true);
+            TouchKeyboardPolicy.Apply(keyboardChoice, save: true);
         var scannerFocus = _scannerRefocusChoice.IsChecked == true;
         if (scannerFocus != ScannerFocusSettings.Enabled)
-            ScannerFocusSettings.Apply(scannerFocus, persist: true);
+            ScannerFocusSettings.Apply(scannerFocus, save: true);
     }
 
     /// <summary>
@@ -248,17 +248,17 @@ public partial class SettingsWindow
     private void LoadUpdateOptions()
     {
         var preferences = AppUpdater.Load();
-        UpdateVersionText.Text = T("الإصدار الحالي: ", "Current version: ") + SupportWindow.Version;
-        UpdateChannelLabel.Text = T("قناة التحديث", "Update channel");
+        UpdateVersionText.Text = Tr("الإصدار الحالي: ", "Current version: ") + SupportWindow.Version;
+        UpdateChannelLabel.Text = Tr("قناة التحديث", "Update channel");
         UpdateChannelBox.ItemsSource = new[]
         {
-            T("المستقر (موصى به)", "Stable (recommended)"), T("التجريبي (للأجهزة المصرح لها فقط)", "Beta (authorised devices only)")
+            Tr("المستقر (موصى به)", "Stable (recommended)"), Tr("التجريبي (للأجهزة المصرح لها فقط)", "Beta (authorised devices only)")
         };
         UpdateChannelBox.SelectedIndex = preferences.Channel == "beta" ? 1 : 0;
-        UpdateOnStartCheck.Content = T("التحقق من التحديثات عند تشغيل البرنامج", "Check for updates when the program starts");
+        UpdateOnStartCheck.Content = Tr("التحقق من التحديثات عند تشغيل البرنامج", "Check for updates when the program starts");
         UpdateOnStartCheck.IsChecked = preferences.CheckOnStart;
-        InstallUpdateButton.Content = T("تحديث الآن", "Update now");
-        UpdateHint.Text = T(
+        InstallUpdateButton.Content = Tr("تحديث الآن", "Update now");
+        UpdateHint.Text = Tr(
             "التحديثات من موقع SELVOBEX وموقّعة بمفتاح المالك، ويُتحقق من سلامة الملف قبل التثبيت. تُحفظ نسخة احتياطية كاملة، ولا يُثبت التحديث أثناء بيع أو طباعة أو إقفال. الإصدار التجريبي لا يصل إلا للأجهزة التي يصرح بها الدعم.",
             "Updates come from the SELVOBEX site, signed with the owner key, and the file is verified before setup. A full backup is made, and updates never install during a sale, printing or closing. Beta releases reach only devices authorised by support.");
     }
@@ -373,11 +373,11 @@ public partial class SettingsWindow
     // Re-applies the adaptive layout whenever the window is loaded or resized.
     private void InstallSettingsLayout()
     {
-        SizeChanged += (_, _) => ApplyAdaptiveLayout();
-        Loaded += (_, _) => ApplyAdaptiveLayout();
+        SizeChanged += (_, _) => ApplyWorkspaceLayout();
+        Loaded += (_, _) => ApplyWorkspaceLayout();
         // The direct call lays out the window before it is first loaded. ApplyAdaptiveLayout must
         // therefore tolerate being called repeatedly.
-        ApplyAdaptiveLayout();
+        ApplyWorkspaceLayout();
     }
     /// <summary>
     /// Search stays null until InstallSettingsSearch finds the workspace's list column.
@@ -526,6 +526,7 @@ public partial class SettingsWindow
             _printers.Status.Text = error.Message;
         }
     }
+#if PRINT_TEMPLATE_MODEL // a second print-template model (PrintDocumentModel, PrintTemplates ...) that exists nowhere; SettingsWindow.Print.cs maps these two onto ReceiptOptionsFromControlsAsync and TestReceiptDocumentAsync
     /// <summary>
     /// Reads the current checkbox states. IsChecked == true turns unchecked and indeterminate alike
     /// into false. Only CurrentCompanyAsync is awaited; every other value comes straight from the
@@ -553,6 +554,7 @@ public partial class SettingsWindow
                 InterfaceBrushExtensions.CssColor((System.Windows.Media.Color)ColorConverter.ConvertFromString("#1A6B38")),
                 InterfaceBrushExtensions.CssColor((System.Windows.Media.Color)ColorConverter.ConvertFromString("#0F1A12")),
                 InterfaceBrushExtensions.CssColor((System.Windows.Media.Color)ColorConverter.ConvertFromString("#FFFFFF"))));
+#endif
 
     private void ScaleBarcodeSettings_Click(object sender, RoutedEventArgs e) =>
         new ScaleBarcodeWindow { Owner = this }.ShowDialog();
@@ -567,8 +569,7 @@ public partial class SettingsWindow
         try
         {
             var (document, route) = await CreateSettingsPreviewAsync();
-            DocumentOutput.Show(document, UiLanguage.T("نموذج تجريبي — ليس فاتورة صادرة", "Sample — not an issued invoice"), this,
-                printer: null, preferFlowWidth: false, settings: null, route: route);
+            DocumentOutput.Show(document, UiLanguage.T("نموذج تجريبي — ليس فاتورة صادرة", "Sample — not an issued invoice"), this, previewRoute: route);
         }
         catch (Exception error)
         {
@@ -576,6 +577,7 @@ public partial class SettingsWindow
         }
     }
 
+#if PRINT_TEMPLATE_MODEL // a second print-template model (PrintDocumentModel, PrintTemplates ...) that exists nowhere; SettingsWindow.Print.cs maps these two onto ReceiptOptionsFromControlsAsync and TestReceiptDocumentAsync
     /// <summary>
     /// Builds a sample model and applies the gallery's draft design. It then settles width and
     /// responsiveness, prepares raster pages for the draft's route, and renders. For example, with
@@ -683,6 +685,7 @@ public partial class SettingsWindow
             rasterPages: raster.Pages, widthBasis: widthBasis,
             visibleZones: PrintTemplateEditor.WithWarrantyFallback(model, PrintDesignLibrary.Resolve(draft, model.Kind).Zones), labelBarcodeField: raster.Pages is null ? LabelBarcodeField() : null, bottomMargin: BottomMargin()), route);
     }
+#endif
 
     /// <summary>
     /// _perpetualEnabled is what SavePerpetualInventoryAsync compares against the checkbox. The
@@ -699,13 +702,13 @@ public partial class SettingsWindow
             : "—";
         PerpetualInventoryStatusText.Text = status.Enabled
             ? UiLanguage.T(
-                $"مفعّل منذ {date} — قيمة المخزون {Money(status.StockValue)}، رصيد حساب المخزون {Money(status.InventoryBalance)}"
-                    + (status.Difference == 0 ? "" : $" (فرق {Money(status.Difference)}؛ راجع فحص سلامة البيانات)"),
-                $"On since {date} — stock value {Money(status.StockValue)}, inventory account {Money(status.InventoryBalance)}"
-                    + (status.Difference == 0 ? "" : $" (difference {Money(status.Difference)}; see the data integrity check)"))
+                $"مفعّل منذ {date} — قيمة المخزون {FormatMoney(status.StockValue)}، رصيد حساب المخزون {FormatMoney(status.InventoryBalance)}"
+                    + (status.Difference == 0 ? "" : $" (فرق {FormatMoney(status.Difference)}؛ راجع فحص سلامة البيانات)"),
+                $"On since {date} — stock value {FormatMoney(status.StockValue)}, inventory account {FormatMoney(status.InventoryBalance)}"
+                    + (status.Difference == 0 ? "" : $" (difference {FormatMoney(status.Difference)}; see the data integrity check)"))
             : UiLanguage.T(
-                "غير مفعّل — قيمة المخزون الحالية " + Money(status.StockValue) + " تُسجل قيدًا افتتاحيًا عند التفعيل",
-                "Off — the current stock value " + Money(status.StockValue) + " becomes the opening entry when switched on");
+                "غير مفعّل — قيمة المخزون الحالية " + FormatMoney(status.StockValue) + " تُسجل قيدًا افتتاحيًا عند التفعيل",
+                "Off — the current stock value " + FormatMoney(status.StockValue) + " becomes the opening entry when switched on");
     }
 
     /// <summary>
@@ -722,14 +725,14 @@ public partial class SettingsWindow
         var question = wanted
             ? UiLanguage.T(
                 "سيبدأ ترحيل تكلفة البضاعة من الآن، مع قيد افتتاحي بقيمة المخزون الحالي "
-                + Money(current.StockValue) + " في حساب «المخزون» مقابل «رصيد مخزون افتتاحي». "
+                + FormatMoney(current.StockValue) + " في حساب «المخزون» مقابل «رصيد مخزون افتتاحي». "
                 + "يُفضّل التفعيل بعد جرد فعلي. متابعة؟",
                 "Cost of goods will be posted from now on, with an opening entry of the current stock value "
-                + Money(current.StockValue) + " to Inventory against Opening stock. Best done after a physical count. Continue?")
+                + FormatMoney(current.StockValue) + " to Inventory against Opening stock. Best done after a physical count. Continue?")
             : UiLanguage.T(
-                "سيتوقف ترحيل تكلفة البضاعة، ويُقفل رصيد «المخزون» " + Money(current.InventoryBalance)
+                "سيتوقف ترحيل تكلفة البضاعة، ويُقفل رصيد «المخزون» " + FormatMoney(current.InventoryBalance)
                 + " مقابل «رصيد مخزون افتتاحي». القيود السابقة تبقى كما هي. متابعة؟",
-                "Cost of goods posting stops and the Inventory balance " + Money(current.InventoryBalance)
+                "Cost of goods posting stops and the Inventory balance " + FormatMoney(current.InventoryBalance)
                 + " is closed against Opening stock. Earlier entries stay. Continue?");
         if (MessageBox.Show(this, question, PerpetualInventoryTitle.Text,
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
@@ -758,7 +761,7 @@ public partial class SettingsWindow
     /// Lists key suffixes, not full keys, each paired with the text box that holds that company
     /// value.
     /// </summary>
-    private IEnumerable<(string SuffixKey, TextBox Box)> SharedCompanyFields() =>
+    private IEnumerable<(string Key, TextBox Box)> SharedCompanyFields() =>
     [
         ("Name", CompanyNameBox), ("Address", AddressBox), ("TaxNumber", TaxNumberBox),
         ("CommercialRegistration", CommercialRegistrationBox)

@@ -135,7 +135,8 @@ public partial class SettingsWindow : Window
         // window is gone.
         Loaded += async (_, _) => { await new FollowupSetupWindow { Owner = this }.ShowStatusAsync(); timer.Start(); };
         Closed += (_, _) => timer.Stop();
-        copy.Click += (_, _) => Clipboard.SetText(link!);
+        _followup = new FollowupPairingGroup { Settings = this, actions = actions, pair = pair, sync = sync, more = more, status = status, image = image, expiry = expiry, invitation = invitation, page = page, statusTimer = timer };
+        copy.Click += _followup.CopyLink;
     }
     /// <summary>
     /// Shows a modal password prompt and returns the typed password, or null if the dialog is
@@ -224,12 +225,12 @@ public partial class SettingsWindow : Window
         panel.Children.Add(new TextBlock { Text = UiLanguage.T("أضف مزودًا وحدد رسومه المتوقعة. أكمل الدفع والمرتجع في تطبيق المزود ثم سجّلهما في SELVOBEX. رقم عملية البيع اختياري. ينشئ النظام حسابَي المستحقات والرسوم للمزود.", "Add a provider and set its estimated fees. Complete payments and refunds in the provider’s app and record them in SELVOBEX. The sale transaction number is optional. Each provider gets a receivable and a fee account."), TextWrapping = TextWrapping.Wrap });
         var list = InstallmentGrid.Create();
         list.Name = "InstallmentProviderGrid"; list.Height = 190;
-        InstallmentGrid.Column(list, UiLanguage.T("المزود", "Provider"), nameof(InstallmentProviderForSettingsDto.Name), new DataGridLength(1, DataGridLengthUnitType.Star));
+        InstallmentGrid.Column(list, UiLanguage.T("المزود", "Provider"), nameof(InstallmentProviderView.Name), new DataGridLength(1, DataGridLengthUnitType.Star));
         // The rate shows up to four decimal places with no trailing zeros; the fixed fee always
         // shows two decimals.
-        InstallmentGrid.Column(list, UiLanguage.T("النسبة %", "Rate %"), nameof(InstallmentProviderForSettingsDto.FeeRate), 100, "0.####");
-        InstallmentGrid.Column(list, UiLanguage.T("رسم ثابت", "Fixed fee"), nameof(InstallmentProviderForSettingsDto.FixedFee), 100, "N2");
-        list.Columns.Add(new DataGridCheckBoxColumn { Header = UiLanguage.T("مفعّل", "Enabled"), Binding = new System.Windows.Data.Binding(nameof(InstallmentProviderForSettingsDto.Enabled)), Width = 75 });
+        InstallmentGrid.Column(list, UiLanguage.T("النسبة %", "Rate %"), nameof(InstallmentProviderView.FeeRate), 100, "0.####");
+        InstallmentGrid.Column(list, UiLanguage.T("رسم ثابت", "Fixed fee"), nameof(InstallmentProviderView.FixedFee), 100, "N2");
+        list.Columns.Add(new DataGridCheckBoxColumn { Header = UiLanguage.T("مفعّل", "Enabled"), Binding = new System.Windows.Data.Binding(nameof(InstallmentProviderView.Enabled)), Width = 75 });
         panel.Children.Add(list);
         var name = new TextBox { Name = "InstallmentProviderName", MaxLength = 80 };
         var rate = new TextBox { Name = "InstallmentProviderRate", Text = "0", Width = 125 };
@@ -252,32 +253,17 @@ public partial class SettingsWindow : Window
         var save = new Button { Name = "SaveInstallmentProviderButton", Content = UiLanguage.T("حفظ المزود", "Save provider") };
         panel.Children.Add(new WrapPanel { Children = { add, save } });
         panel.Children.Add(status);
-        // The id of the provider being edited. Null means the editor holds a new entry, and the
-        // next save sends no id.
-        Guid? selected = null;
-        var service = AppServices.Get<IInstallmentAdministration>();
-        // Selecting a row copies its values into the editor. If the selection is cleared, the
-        // editor gets the same defaults as New provider: empty name, zero rate and fee, enabled.
-        list.SelectionChanged += (_, _) => { var row = list.SelectedItem as InstallmentProviderForSettingsDto; selected = row?.Id; name.Text = row?.Name ?? ""; rate.Text = row?.FeeRate.ToString() ?? "0"; fee.Text = row?.FixedFee.ToString("N2") ?? "0"; enabled.IsChecked = row?.Enabled ?? true; };
-        add.Click += (_, _) => { selected = null; list.SelectedItem = null; name.Text = ""; rate.Text = fee.Text = "0"; enabled.IsChecked = true; };
+        // The editor fields are the window's installment editor, so the handlers in
+        // SettingsWindow.6 (select, new, save, reload) work on these controls.
+        installmentList = list; instName = name; instRate = rate; instFee = fee; instEnabled = enabled; saveInstallment = save; installmentStatus = status;
+        _installments = AppServices.Get<IInstallmentAdministration>();
+        list.SelectionChanged += InstallmentSelect;
+        add.Click += InstallmentNew;
         // Providers load when the page raises Loaded. A load failure is shown in the status line
         // instead of being thrown.
-        page.Loaded += async (_, _) => { try { list.ItemsSource = await service.GetProvidersAsync(); status.Text = UiLanguage.T("تظهر الإدارة لمن يملك صلاحية الإعدادات والتقارير.", "Administration requires settings and reporting permissions."); } catch (Exception ex) { status.Text = UiLanguage.Error(ex); } };
-        save.Click += async (_, _) =>
-        {
-            try
-            {
-                // The rate text is parsed with the bounds 0 and 100, and the fee text without
-                // bounds; a parse failure lands in the catch below as status text. The Enabled box
-                // counts as true only when it is checked.
-                var r = await service.SaveProviderAsync(new SaveInstallmentProviderDto(selected, name.Text, InstallmentGrid.Number(rate.Text, "النسبة", 0, 100), InstallmentGrid.Number(fee.Text, "الرسم"), enabled.IsChecked == true));
-                // After a save the list is reloaded and the returned provider becomes the
-                // selection. A central refresh then starts in the background without being
-                // awaited.
-                list.ItemsSource = await service.GetProvidersAsync(); selected = r.Id; list.SelectedItem = r; status.Text = UiLanguage.T("حُفظ المزود.", "Provider saved."); _ = RefreshFromCentralAsync();
-            }
-            catch (Exception ex) { status.Text = UiLanguage.Error(ex); }
-        };
+        page.Loaded += InstallmentRefresh;
+        save.Click += InstallmentSave;
+        save.Click += async (_, _) => await RefreshFromCentralAsync();
     }
     /// <summary>
     /// Inserts a label and a combo box right after ScreenLayoutBox in its parent panel. Nothing is

@@ -105,7 +105,7 @@ public partial class SettingsWindow : Window
     /// </summary>
     public SettingsWindow(IShortcutService shortcuts, ICurrentUser currentUser, ILicenseService licenses,
         IApplicationSettingsService appSettings, IUpdateService updates,
-        IPerpetualInventoryService perpetual)
+        IPerpetualInventoryService perpetual) : this()
     {
         _perpetual = perpetual;
         InitializeComponent();
@@ -207,10 +207,10 @@ public partial class SettingsWindow : Window
                         UiLanguage.Orders, MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
                 // The summary reports the generated and skipped counts and the number of entries
                 // in Failures. An exception is shown as a warning instead.
-                var result = await _products.GenerateMissingBarcodesAsync(_currentUser.UserId);
+                var actor = _currentUser.UserId ?? throw new UnauthorizedAccessException(); var result = await _products.GenerateMissingBarcodesAsync((await _products.PreviewMissingBarcodesAsync(actor)).Items, actor);
                 MessageBox.Show(UiLanguage.T(
-                    $"تم توليد {result.Generated} باركود. المتخطى: {result.Skipped}. الفاشل: {result.Failures.Count}.",
-                    $"Generated: {result.Generated}. Skipped: {result.Skipped}. Failed: {result.Failures.Count}."), UiLanguage.Orders);
+                    $"تم توليد {result.Generated} باركود. المتخطى: {result.Skipped}. الفاشل: {result.Errors.Count}.",
+                    $"Generated: {result.Generated}. Skipped: {result.Skipped}. Failed: {result.Errors.Count}."), UiLanguage.Orders);
             }
             catch (Exception ex) { MessageBox.Show(ex.Message, UiLanguage.Orders, MessageBoxButton.OK, MessageBoxImage.Warning); }
             finally { ((System.Windows.Controls.Control)s).IsEnabled = true; }

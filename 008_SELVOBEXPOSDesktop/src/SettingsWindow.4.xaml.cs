@@ -272,7 +272,7 @@ public partial class SettingsWindow : Window
         InstallUpdateButton.Click += InstallUpdate_Click;
         ApplyAppearanceButton.Click += ApplyAppearance_Click;
         CancelAppearanceButton.Click += CancelAppearance_Click;
-        _saveButton.Click += Save_Click;
+        _saveButton.Click += Save;
         _closeButton.Click += Close_Click;
     }
 

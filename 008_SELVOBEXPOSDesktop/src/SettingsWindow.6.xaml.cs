@@ -144,7 +144,7 @@ public partial class SettingsWindow : Window
             if (_currentUser.UserId is not { } actor || !_currentUser.HasPermission("installments.manage")) return;
             await ReloadInstallments(actor, null);
         }
-        catch (Exception exception) { status.Text = UiLanguage.Pick(exception.Message); }
+        catch (Exception exception) { installmentStatus.Text = UiLanguage.Pick(exception.Message); }
     }
 
     private void ShowInstallment(InstallmentProviderView? provider)
@@ -171,9 +171,9 @@ public partial class SettingsWindow : Window
             // reselect the saved provider after the reload.
             var id = await _installments.SaveProviderAsync(new InstallmentProviderInput(selectedInstallmentId, instName.Text, instEnabled.IsChecked == true, InstallmentGrid.Money(instRate.Text), InstallmentGrid.Money(instFee.Text)), actor);
             await ReloadInstallments(actor, id);
-            status.Text = UiLanguage.T("حُفظ إعداد المزود.", "Provider settings saved.");
+            installmentStatus.Text = UiLanguage.T("حُفظ إعداد المزود.", "Provider settings saved.");
         }
-        catch (Exception exception) { status.Text = UiLanguage.Pick(exception.Message); }
+        catch (Exception exception) { installmentStatus.Text = UiLanguage.Pick(exception.Message); }
         finally { saveInstallment.IsEnabled = true; }
     }
 
@@ -202,7 +202,7 @@ public partial class SettingsWindow : Window
         // A button is added only when the user holds the view permission and the service reports
         // the delete permission available.
         if (!_currentUser.HasPermission(view) || !await cleanup.AvailableAsync(permission)) return;
-        var button = new Button { Content = T(text, english) };
+        var button = new Button { Content = Tr(text, english) };
         tools.Children.Add(button);
         button.Click += async (_, _) =>
         {
@@ -214,7 +214,7 @@ public partial class SettingsWindow : Window
                 if (!await cleanup.AvailableAsync(permission))
                 {
                     tools.Visibility = Visibility.Collapsed;
-                    throw new UnauthorizedAccessException(T("الحذف غير متاح بالترخيص أو الصلاحيات أو بسبب السجل الضريبي.", "Cleanup is blocked by entitlement, permissions or fiscal history."));
+                    throw new UnauthorizedAccessException(Tr("الحذف غير متاح بالترخيص أو الصلاحيات أو بسبب السجل الضريبي.", "Cleanup is blocked by entitlement, permissions or fiscal history."));
                 }
                 action();
             }

@@ -26,7 +26,7 @@ namespace SELVOBEX.POS.Desktop;
 
 public partial class SettingsWindow
 {
-    public SettingsWindow()
+    private SettingsWindow()
     {
         InitializeComponent();
         // Runs after InitializeComponent because it walks the elements that call creates; applying

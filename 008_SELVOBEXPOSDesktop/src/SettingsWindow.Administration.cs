@@ -174,6 +174,9 @@ void InstallCompanyOptions()
         root.Children.Add(lifecycle);
         var replace = new Button { Content=UiLanguage.T("أرشفة المحددة واستبدال مقعدها","Archive selected and replace its seat"), Margin=new Thickness(0,12,8,0) };
         var reactivate = new Button { Content=UiLanguage.T("إعادة تشغيل منشأة مؤرشفة","Reactivate archived company"), Margin=new Thickness(0,12,0,0) };
+        // The page's controls are also the window's company controls, which the handlers in
+        // SettingsWindow.5 use.
+        _companies = new CompanyControls(list, error, lifecycle, name, activity, replace, reactivate, create, Refresh);
         UiAccess.SetPermission(replace, "companies.archive");
         UiAccess.SetPermission(reactivate, "companies.archive");
         lifecycle.Children.Add(replace); lifecycle.Children.Add(reactivate);

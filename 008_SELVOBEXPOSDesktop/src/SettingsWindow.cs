@@ -259,42 +259,42 @@ public partial class SettingsWindow : Window
     /// </summary>
     private void LoadBackupOptions(BackupPreferences backup)
     {
-        BackupScheduleSection.Header = Localize("النسخ التلقائي والاحتفاظ", "Automatic backups and retention");
-        BackupCloudTitle.Text = Localize("النسخ السحابي ونقل البيانات", "Cloud backup and data transfer");
-        BackupFolderBox.ToolTip = Localize("مجلد النسخ الكاملة", "Full backup folder");
-        BackupRestoreHint.Text = Localize(
+        BackupScheduleSection.Header = Tr("النسخ التلقائي والاحتفاظ", "Automatic backups and retention");
+        BackupCloudTitle.Text = Tr("النسخ السحابي ونقل البيانات", "Cloud backup and data transfer");
+        BackupFolderBox.ToolTip = Tr("مجلد النسخ الكاملة", "Full backup folder");
+        BackupRestoreHint.Text = Tr(
             "يُفحص الملف أولًا، ويُطبّق الاسترجاع عند إعادة التشغيل مع حفظ نسخة رجوع. اختر ملف النسخة الكاملة لاسترجاع المنشأة أو لنقل نسخة من جهاز سابق.",
             "The file is checked first. Recovery is applied on restart after preserving a return copy. Choose the full backup to recover this company or move a backup from a previous device.");
-        BackupIntervalLabel.Text = Localize("نسخة تلقائية أثناء التشغيل", "Automatic backup while running");
-        BackupKeepLabel.Text = Localize("نسخ هذه المنشأة", "Copies for this company");
-        BackupReminderLabel.Text = Localize("التذكير بعد", "Remind after");
+        BackupIntervalLabel.Text = Tr("نسخة تلقائية أثناء التشغيل", "Automatic backup while running");
+        BackupKeepLabel.Text = Tr("نسخ هذه المنشأة", "Copies for this company");
+        BackupReminderLabel.Text = Tr("التذكير بعد", "Remind after");
         BackupIntervalBox.ItemsSource = new[] {
-            new NumberChoice(0, Localize("بدون", "Off")), new NumberChoice(1, Localize("كل ساعة", "Every hour")),
-            new NumberChoice(3, Localize("كل 3 ساعات", "Every 3 hours")), new NumberChoice(6, Localize("كل 6 ساعات", "Every 6 hours")),
-            new NumberChoice(12, Localize("كل 12 ساعة", "Every 12 hours")), new NumberChoice(24, Localize("يوميًا", "Daily")) };
+            new NumberChoice(0, Tr("بدون", "Off")), new NumberChoice(1, Tr("كل ساعة", "Every hour")),
+            new NumberChoice(3, Tr("كل 3 ساعات", "Every 3 hours")), new NumberChoice(6, Tr("كل 6 ساعات", "Every 6 hours")),
+            new NumberChoice(12, Tr("كل 12 ساعة", "Every 12 hours")), new NumberChoice(24, Tr("يوميًا", "Daily")) };
         // A keep value of 0 stands for keeping every copy, not for keeping none.
         BackupKeepBox.ItemsSource = new[] {
-            new NumberChoice(5, Localize("5 نسخ", "5 copies")), new NumberChoice(10, Localize("10 نسخ", "10 copies")),
-            new NumberChoice(20, Localize("20 نسخة", "20 copies")), new NumberChoice(30, Localize("30 نسخة", "30 copies")),
-            new NumberChoice(0, Localize("كل النسخ", "All copies")) };
+            new NumberChoice(5, Tr("5 نسخ", "5 copies")), new NumberChoice(10, Tr("10 نسخ", "10 copies")),
+            new NumberChoice(20, Tr("20 نسخة", "20 copies")), new NumberChoice(30, Tr("30 نسخة", "30 copies")),
+            new NumberChoice(0, Tr("كل النسخ", "All copies")) };
         BackupReminderBox.ItemsSource = new[] {
-            new NumberChoice(0, Localize("بدون تذكير", "No reminder")), new NumberChoice(1, Localize("يوم", "1 day")),
-            new NumberChoice(3, Localize("3 أيام", "3 days")), new NumberChoice(7, Localize("أسبوع", "1 week")) };
-        Select(BackupIntervalBox, backup.IntervalHours);
-        Select(BackupKeepBox, backup.Keep);
-        Select(BackupReminderBox, backup.ReminderDays);
+            new NumberChoice(0, Tr("بدون تذكير", "No reminder")), new NumberChoice(1, Tr("يوم", "1 day")),
+            new NumberChoice(3, Tr("3 أيام", "3 days")), new NumberChoice(7, Tr("أسبوع", "1 week")) };
+        SelectNumberChoice(BackupIntervalBox, backup.IntervalHours);
+        SelectNumberChoice(BackupKeepBox, backup.Keep);
+        SelectNumberChoice(BackupReminderBox, backup.ReminderDays);
         ShowLastBackup();
-        RestoreDrillButton.Content = Localize("اختبار استعادة نسخة", "Test a backup restore");
+        RestoreDrillButton.Content = Tr("اختبار استعادة نسخة", "Test a backup restore");
         // The restore test is offered only on a local installation and only to users with
         // settings.manage; otherwise both the button and its status text are hidden.
         RestoreDrillButton.Visibility = !CentralClientRuntime.IsRemote && _currentUser.HasPermission("settings.manage") ? Visibility.Visible : Visibility.Collapsed;
         RestoreDrillStatus.Text = RestoreDrillButton.Visibility == Visibility.Visible ? BackupManager.LastDrillText() : "";
-        ProductsBackupTitle.Text = Localize("الأصناف والوحدات — Excel", "Items and units — Excel");
-        ProductsBackupHint.Text = Localize(
+        ProductsBackupTitle.Text = Tr("الأصناف والوحدات — Excel", "Items and units — Excel");
+        ProductsBackupHint.Text = Tr(
             "يشمل الملف الأصناف وكمياتها وأسعارها ووحداتها. الاستيراد يضيف الجديد ويحدّث المطابق برقم الصنف.",
             "Includes items, quantities, prices and units. Import adds new items and updates matching item numbers.");
-        ProductsBackupButton.Content = Localize("تصدير الأصناف", "Export items");
-        ProductsRestoreButton.Content = Localize("استيراد الأصناف", "Import items");
+        ProductsBackupButton.Content = Tr("تصدير الأصناف", "Export items");
+        ProductsRestoreButton.Content = Tr("استيراد الأصناف", "Import items");
         // Adds the licensed bulk deletion panel once, on local installations only, next to the
         // catalog transfer title.
         if (!CentralClientRuntime.IsRemote && ProductsBackupTitle.Parent is Panel catalogTransfer
@@ -336,7 +336,7 @@ public partial class SettingsWindow : Window
             Button selectedImport = new()
             {
                 Name = "SelectedDataImportButton",
-                Content = Localize("استيراد بيانات مختارة من منشأة أخرى", "Import selected data from another company"),
+                Content = Tr("استيراد بيانات مختارة من منشأة أخرى", "Import selected data from another company"),
                 HorizontalAlignment = HorizontalAlignment.Left
             };
             UiAccess.SetPermission(selectedImport, "backup.importData");

@@ -102,7 +102,7 @@ public partial class SettingsWindow : Window
         Add(purchaseBlock, _productPurchaseGross, "سعر الشراء في بطاقة الصنف شامل الضريبة", "Product card purchase price includes VAT");
         Add(purchaseBlock, _purchaseInvoiceGross, "أسعار الإدخال في المشتريات شاملة الضريبة", "Purchase invoice entry prices include VAT");
         purchaseBlock.Children.Add(new TextBlock { Text = UiLanguage.T("نسبة ضريبة الشراء القابلة للخصم (%)", "Recoverable purchase VAT (%)"), Margin = new Thickness(0, 12, 0, 4) });
-        NumericTouchInput.Mark(_purchaseVatRecovery, decimals:false);
+        NumericTouchInput.Mark(_purchaseVatRecovery, integer: true);
         _purchaseVatRecovery.IsEnabled = _currentUser.HasPermission("settings.manage");
         purchaseBlock.Children.Add(_purchaseVatRecovery);
         purchaseBlock.Children.Add(new TextBlock { Text = UiLanguage.T("100 للنظام الحالي، 0 لغير القابلة للخصم، أو نسبة جزئية حسب أهلية المنشأة. الجزء غير القابل للخصم يدخل تكلفة الاقتناء. الربط الإلكتروني مستقل.", "100 retains current treatment; 0 is nonrecoverable, or use a partial percentage according to business eligibility. Nonrecoverable VAT is included in acquisition cost. Electronic integration is separate."), TextWrapping = TextWrapping.Wrap, Opacity = .7, Margin = new Thickness(0,4,0,0) });
@@ -112,7 +112,7 @@ public partial class SettingsWindow : Window
         // Picking any activity other than Unspecified saves the tracking key straight away,
         // without waiting for the window's save. It stores whether that activity tracks devices by
         // default as "True" or "False".
-        BusinessActivityBox.SelectionChanged += async (_, _) => { if (BusinessActivityBox.SelectedValue is string a && a != SELVOBEX.POS.Domain.Settings.BusinessActivity.Unspecified) await SaveSettingAsync(SELVOBEX.POS.Domain.Settings.BusinessActivity.TrackingKey, SELVOBEX.POS.Domain.Settings.BusinessActivity.TracksDevicesByDefault(a).ToString()!, _currentUser.Id); };
+        BusinessActivityBox.SelectionChanged += async (_, _) => { if (BusinessActivityBox.SelectedValue is string a && a != SELVOBEX.POS.Domain.Settings.BusinessActivity.Unspecified) await SaveSettingAsync(SELVOBEX.POS.Domain.Settings.BusinessActivity.TrackingKey, SELVOBEX.POS.Domain.Settings.BusinessActivity.TracksDevicesByDefault(a).ToString()!, _currentUser.UserId.GetValueOrDefault()); };
     }
 
     /// <summary>
@@ -129,10 +129,10 @@ public partial class SettingsWindow : Window
         // For example "yes" gives exists = true and unchecked.
         _serialSettingExists = serialValue is not null;
         _serialEnabled.IsChecked = bool.TryParse(serialValue, out var serial) && serial;
-        _serialAllowUnassigned.IsChecked = await GetBoolAsync("Serial.AllowUnassignedSales");
-        _serialPrint.IsChecked = await GetBoolAsync("Print.ShowSerialNumbers");
-        _productPurchaseGross.IsChecked = await GetBoolAsync("Products.PurchasePriceIncludesTax");
-        _purchaseInvoiceGross.IsChecked = await GetBoolAsync("Purchases.PricesIncludeTax");
+        _serialAllowUnassigned.IsChecked = await ReadBoolSettingAsync("Serial.AllowUnassignedSales");
+        _serialPrint.IsChecked = await ReadBoolSettingAsync("Print.ShowSerialNumbers");
+        _productPurchaseGross.IsChecked = await ReadBoolSettingAsync("Products.PurchasePriceIncludesTax");
+        _purchaseInvoiceGross.IsChecked = await ReadBoolSettingAsync("Purchases.PricesIncludeTax");
         // With no stored value the box shows "100", which keeps full recovery.
         _purchaseVatRecovery.Text = await _appSettings.GetAsync("Purchases.InputVatRecoveryPercent") ?? "100";
         _activityFeaturesLoaded = true;

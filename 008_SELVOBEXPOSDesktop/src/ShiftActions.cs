@@ -52,14 +52,14 @@ internal static class ShiftActions
                 .CloseAsManagerAsync(shiftId, manager.Value, counted ?? throw new ArgumentException(nameof(counted)), notes, providers: providers)
             : providers != null
                 ? await shifts.CloseCountedAsync(shiftId, counted!, providers, notes)
-                : await shifts.CloseAsync(shiftId, cash, card, transfer, notes, counted: counted);
+                : await shifts.CloseAsync(shiftId, cash, card, transfer, notes, actualAccounts: counted);
 
         // المسؤول: الطباعة بحسب اختياره؛ غيره: إذا لم يملك صلاحية الاختيار تُطبع تلقائياً.
         if (printChoice || !user.HasPermission("shifts.closingPrintChoice"))
         {
             // Runs when printChoice is true or when the user lacks the print-choice permission, so
             // those users always print. Errors are only shown.
-            try { await ClosingReport.PreviewAsync(owner, summary.Id, summary.Number, denseFormat: false, showPhysical: !blind); }
+            try { await ClosingReport.PreviewAsync(owner, summary.Id, summary.Number, reprint: false, showBalances: !blind); }
             catch (Exception ex) { MessageBox.Show(owner, UiLanguage.T("المناوبة مقفلة وتعذرت طباعة التقرير: ", "Shift closed; the report could not be printed: ") + ex.Message); }
         }
 

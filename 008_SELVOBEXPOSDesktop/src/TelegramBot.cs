@@ -94,9 +94,8 @@ internal static class TelegramBot
     {
         var result = await new SalesAnalyticsService(db).RunAsync(new SalesAnalyticsFilter(
             from, to, AnalyticsGroup.Day, AnalyticsSort.ProfitDescending,
-            CustomerId: null, EmployeeId: employee, ProductId: product,
-            EmployeeMode: EmployeeAttribution.IssuingUser, EmployeeSearch: null, SupplierId: null,
-            IncludeVoided: false, Source: source), ct);
+            EmployeeId: employee, ProductId: product,
+            Attribution: EmployeeAttribution.IssuingUser, Source: source), ct);
         // Payments ignores the rows and prints the per-method totals followed by any service
         // warnings.
         if (code == "payments")
@@ -156,8 +155,7 @@ internal static class TelegramBot
     private static async Task<string> AnalyticsPayments(PosDbContext db, DateTime from, DateTime to, CancellationToken ct)
     {
         var result = await new SalesAnalyticsService(db).RunAsync(new SalesAnalyticsFilter(from, to, AnalyticsGroup.Day, AnalyticsSort.ProfitDescending,
-            CustomerId: null, EmployeeId: null, ProductId: null, EmployeeMode: EmployeeAttribution.IssuingUser, EmployeeSearch: null,
-            SupplierId: null, IncludeVoided: false, Source: null), ct);
+            EmployeeId: null, ProductId: null, Attribution: EmployeeAttribution.IssuingUser, Source: null), ct);
         return "طرق الدفع\n" + string.Join("\n", result.Payments.Select(x =>
             $"{MethodLabel(x.Method)}: تحصيل {M(x.Collected)} • مرتجع {M(x.Refunded)} • صافي {M(x.Net)}")) + "\n" + string.Join("\n", result.Warnings);
     }
@@ -301,7 +299,7 @@ internal static class TelegramBot
     /// </summary>
     private static async Task<string> Sales(PosDbContext db, DateTime from, DateTime to, string title, CancellationToken ct)
     {
-        var sales = await db.SalesInvoices.AsNoTracking().Where(x => x.InvoiceDateUtc >= from && x.InvoiceDateUtc < to && x.Status == InvoiceStatus.Posted).Select(x => x.GrandTotal).ToListAsync(ct);
+        var sales = await db.SalesInvoices.AsNoTracking().Where(x => x.InvoiceDateUtc >= from && x.InvoiceDateUtc < to && x.Status == SalesInvoiceStatus.Completed).Select(x => x.GrandTotal).ToListAsync(ct);
         var returns = await db.SalesCreditNotes.AsNoTracking().Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < to).Select(x => x.GrandTotal).ToListAsync(ct);
         return $"📊 المبيعات — {title}\nعدد الفواتير: {sales.Count}\nالإجمالي: {M(sales.Sum())}\nالمرتجعات: {M(returns.Sum())} ({returns.Count})\nالصافي: {M(sales.Sum() - returns.Sum())}";
     }

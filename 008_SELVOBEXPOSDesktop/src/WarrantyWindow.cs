@@ -370,10 +370,10 @@ internal sealed partial class WarrantyWindow : Window
             return;
         }
         // The company name comes from the saved receipt print options and is placed on the
-        // certificate built by Certificate, which DocumentOutput shows and prints automatically.
+        // certificate built by Certificate, which DocumentOutput shows with its print button.
         string name = (await ReceiptPrintOptions.LoadAsync(
             AppServices.Get<IApplicationSettingsService>())).CompanyName;
-        DocumentOutput.Show(Certificate(row.Record, name), Title, this, autoPrint: true);
+        DocumentOutput.Show(Certificate(row.Record, name), Title, this);
     }
 
     /// <summary>

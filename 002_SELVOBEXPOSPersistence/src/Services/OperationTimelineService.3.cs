@@ -3,8 +3,8 @@
  * and item lines shown in an operation's detail view. Row reads every column by name, so the query
  * must supply columns named Amount, Changes, Kind, Number and the others it reads. A Document
  * collects fields and lines across calls in call order. Purchase or Sale adds the header figures
- * and items, and TreasuryAsync adds a payment summary built from ledger entries on cash, bank and
- * employee accounts. Each label pairs Arabic and English text.
+ * and items, and TreasuryAsync adds a payment summary built from ledger entries on cash, bank, card
+ * and wallet accounts. Each label pairs Arabic and English text.
  */
 using System.Globalization;
 using System.Linq;
@@ -63,21 +63,34 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
         string.Join(english ? ", " : "، ", payments.Select(x => PaymentLabel(english, x)));
 
     /// <summary>
-    /// Cash maps to Cash and Bank maps to Card. Every other account type, Employee included, maps
-    /// to Digital.
+    /// Cash maps to Cash, Bank to Transfer and Card to Card; every other account type, a wallet
+    /// included, maps to Wallet.
     /// </summary>
-    internal static PaymentMethod PaymentMethod(AccountType type) =>
+    internal static PaymentMethod PaymentMethodFor(AccountType type) =>
         type is AccountType.Cash ? global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Cash :
-        type is AccountType.Bank ? global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Card :
-        global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Digital;
+        type is AccountType.Bank ? global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Transfer :
+        type is AccountType.Card ? global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Card :
+        global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Wallet;
+
+    /// <summary>
+    /// One payment as text in one language: the Arabic or English half of its label and the
+    /// amount, for example "Cash 50.00".
+    /// </summary>
+    private static string PaymentLabel(bool english, (PaymentMethod Method, decimal Amount) payment)
+    {
+        var label = OperationTimelineLabels.Payment(payment.Method).Split(" / ");
+        return (english && label.Length > 1 ? label[1] : label[0]) + " " + Number(payment.Amount);
+    }
 
     /// <summary>
     /// kind decides whether TreasuryAsync filters entries, and owner supplies the database context.
     /// </summary>
-    private sealed class Document(OperationTimelineService owner, string kind, CancellationToken ct)
+    private sealed class Document(OperationTimelineService owner, string kind, CancellationToken ct,
+        List<OperationTimelineField>? target = null, List<OperationTimelineLine>? targetLines = null)
     {
-        private readonly List<OperationTimelineField> fields = [];
-        private readonly List<OperationTimelineLine> lines = [];
+        // A caller may pass its own lists, so the fields land among the ones it adds itself.
+        private readonly List<OperationTimelineField> fields = target ?? [];
+        private readonly List<OperationTimelineLine> lines = targetLines ?? [];
 
         /// <summary>
         /// Skips null or whitespace values, so an absent party or empty notes adds no row. Totals
@@ -109,8 +122,8 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
             // 50 with settledCredit 30 gives Cash 50 and Credit 30.
             var payments = receipt.Payments.Select(x => (x.Method, x.Amount))
                 .Concat(settledCredit > 0 && !receipt.Payments.Any(x => x.Method == global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Credit)
-                    ? [(global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Credit, settledCredit)]
-                    : []);
+                    ? new[] { (global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Credit, settledCredit) }
+                    : Array.Empty<(PaymentMethod, decimal)>());
             PaymentSummary(payments);
             Field("ملاحظات / Notes", receipt.Notes);
             lines.AddRange(receipt.Lines.Select(x => new OperationTimelineLine(x.ProductName, x.Quantity, x.UnitPrice, x.Discount, x.Total)));
@@ -130,9 +143,9 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
         {
             // Ignores global query filters so those filters cannot hide entries, and reads without
             // tracking. A null posted matches any time; otherwise CreatedAtUtc must match exactly.
-            var entries = await owner.context.AccountEntries.IgnoreQueryFilters().AsNoTracking()
+            var entries = await owner._db.AccountEntries.IgnoreQueryFilters().AsNoTracking()
                 .Where(x => x.ReferenceId == reference && (posted == null || x.CreatedAtUtc == posted)
-                            && (x.Account.Type == AccountType.Cash || x.Account.Type == AccountType.Bank || x.Account.Type == AccountType.Employee))
+                            && (x.Account.Type == AccountType.Cash || x.Account.Type == AccountType.Bank || x.Account.Type == AccountType.Card || x.Account.Type == AccountType.Wallet))
                 .Select(x => new { AccountType = x.Account.Type, x.Account.Name, x.Amount, EntryType = x.Type }).ToListAsync(ct);
             if (kind == "PURCHASE")
             {
@@ -142,8 +155,8 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
             }
             // The sign is dropped, so a -40 cash entry shows as Cash 40. A positive credit is
             // added as a Credit payment.
-            PaymentSummary(entries.Select(x => (PaymentMethod(x.AccountType), Math.Abs(x.Amount)))
-                .Concat(credit > 0 ? [(global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Credit, credit)] : []));
+            PaymentSummary(entries.Select(x => (PaymentMethodFor(x.AccountType), Math.Abs(x.Amount)))
+                .Concat(credit > 0 ? new[] { (global::SELVOBEX.POS.Domain.Sales.PaymentMethod.Credit, credit) } : Array.Empty<(PaymentMethod, decimal)>()));
             // Each account name is listed once. With no entries the joined text is empty, and
             // Field adds no row.
             Field("حسابات الدفع أو الاسترداد / Payment or refund accounts", string.Join("، ", entries.Select(x => x.Name).Distinct()));

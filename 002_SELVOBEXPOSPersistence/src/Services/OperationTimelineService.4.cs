@@ -56,7 +56,13 @@ WITH events(At,Id,SourceType,Kind,Number,Amount,Actor,Description,Status,Documen
         }
         var fields = new List<OperationTimelineField>();
         var lines = new List<OperationTimelineLine>();
-        void Add(string n, object? v) { if (v is not null && !(v is string s && string.IsNullOrWhiteSpace(s))) fields.Add(new(n, v)); }
+        void Add(string n, object? v) { if (v is not null && !(v is string s && string.IsNullOrWhiteSpace(s))) fields.Add(new(n, v.ToString()!)); }
+        // Document figures, payments and archived receipts are interpreted by the shared Document
+        // reader, writing into the same field and line lists in call order.
+        var document = new Document(this, kind, ct, fields, lines);
+        void Details(DocumentDetails details) => document.Purchase(details);
+        void Payments(IEnumerable<(PaymentMethod Method, decimal Amount)> payments) => document.PaymentSummary(payments);
+        void Before(SaleReceipt receipt, decimal settledCredit) => document.Sale(receipt, settledCredit);
         Add("نوع العملية / Operation", OperationTimelineKinds.Names[kind]);
         Add("المستند / Document", kind == "REPORT_OPEN" ? OperationTimelineLabels.Report(row.Number) : row.Number);
         Add("وقت التنفيذ / Execution time", BusinessPeriod.Stamp(row.ExecutedUtc, "yyyy-MM-dd HH:mm:ss"));
@@ -70,7 +76,7 @@ WITH events(At,Id,SourceType,Kind,Number,Amount,Actor,Description,Status,Documen
             {
                 var old = await db.SalesPayments.AsNoTracking().Where(x => x.SalesInvoiceId == id).Select(x => new { x.Method, x.Amount }).ToListAsync(ct);
                 var promises = await db.InstallmentReceivables.AsNoTracking().Where(x => x.InvoiceId == id && x.CreditNoteId == null).Select(x => new { Name = x.Provider.Name, x.ProviderReference, x.Gross }).SingleOrDefaultAsync(ct);
-                Payments(old.Select(x => (x.Method, x.Amount)).Concat(promises is null ? [] : [(PaymentMethod.InstallmentPromise, promises.Gross)]));
+                Payments(old.Select(x => (x.Method, x.Amount)).Concat(promises is null ? Array.Empty<(PaymentMethod, decimal)>() : new[] { (PaymentMethod.Installment, promises.Gross) }));
                 if (promises is not null) { Add("مزود التقسيط / Installment provider", promises.Name); Add("مرجع مزود التقسيط / Installment provider reference", promises.ProviderReference); }
             }
             else await Balance(id, details.Header.Due, null);
@@ -102,7 +108,7 @@ WITH events(At,Id,SourceType,Kind,Number,Amount,Actor,Description,Status,Documen
             if (revision.IsReturn && revision.Purchase)
             {
                 var print = await new DocumentService(db, session, null).GetPurchaseReturnsAsync(revision.DocumentId);
-                Details(print.Single(x => x.RevisionId == id).Receipt);
+                Details(print.Single(x => x.Id == id).Receipt);
             }
             else
             {
@@ -167,12 +173,12 @@ WITH events(At,Id,SourceType,Kind,Number,Amount,Actor,Description,Status,Documen
         else if (kind == "STOCK_ADJUST")
         {
             var m = await db.InventoryMovements.AsNoTracking().Include(x => x.Product).Where(x => x.Id == id).SingleAsync(ct);
-            Add("التغير في الكمية / Quantity change", m.QuantityChange); Add("الرصيد السابق / Previous stock", m.BalanceBefore); Add("الرصيد اللاحق / Following stock", m.BalanceAfter); lines.Add(new(m.Product.NameAr, m.QuantityChange));
+            Add("التغير في الكمية / Quantity change", m.QuantityChange); Add("الرصيد السابق / Previous stock", m.BalanceBefore); Add("الرصيد اللاحق / Following stock", m.BalanceAfter); lines.Add(new(m.Product.NameAr, m.QuantityChange, null, null, null));
         }
         else if (kind == "STOCK_TRANSFER")
         {
             var rows = await db.WarehouseTransferLines.AsNoTracking().Where(x => x.TransferId == id).Join(db.Products.IgnoreQueryFilters(), x => x.ProductId, p => p.Id, (x, p) => new { x.Quantity, p.NameAr }).ToListAsync(ct);
-            lines.AddRange(rows.Select(x => new OperationTimelineLine(x.NameAr, x.Quantity)));
+            lines.AddRange(rows.Select(x => new OperationTimelineLine(x.NameAr, x.Quantity, null, null, null)));
         }
         else if (kind == "FINANCIAL_EDIT")
         {
@@ -206,25 +212,27 @@ WITH events(At,Id,SourceType,Kind,Number,Amount,Actor,Description,Status,Documen
         }
         return new OperationTimelineDocument(row, fields, lines);
 
+        // The balance an invoice shows beside the event: what is still due on it now, and, with the
+        // closing-balance right, what was due just before the event (the event's own due change
+        // added back). Without that right only the current settlement status is shown.
         async Task Balance(Guid documentId, decimal due, DateTime? recordedAfter)
         {
-            var max = await ChangeQueries.LatestStateMaxAsync(db, kind == "SALE" ? LineTreatment.Sales : LineTreatment.Purchase, [documentId], ct);
-            if (recordedAfter is { } after) max = max is { } m && m > after ? m : after;
-            var extra = max.HasValue ? Array.Empty<TransactionMutationState>() : !balances ? [TransactionMutationState.Recorded(0m, 0m, DateTime.UtcNow)] : await db.TransactionMutationStates.AsNoTracking().Where(x => x.Purchase == (kind == "PURCHASE") && x.DocumentId == documentId).Select(x => new TransactionMutationState(x.Status, x.Due, x.Paid, x.CancellationReason, x.CreatedAtUtc)).ToListAsync(ct);
-            var key = sync.BusinessReportKey(db.DatabaseLocator);
-            var reference = TransactionBalanceCalculator.Broken(kind == "PURCHASE" ? 1 : 3, documentId, key);
-            var result = await TransactionBalanceCalculator.CalculateAsync(
-                db,
-                TransactionBalanceCalculator.CurrentSales(documentId, key),
-                TransactionBalanceCalculator.CurrentPurchases(documentId, key),
-                [reference],
-                new TransactionBalanceCalculator.Filter(null, null, kind == "PURCHASE", false, true, max, extra),
-                ct);
-            var row = result.Single();
-            if (!balances) { Add("الحالة الحالية / Current status", OperationTimelineKinds.TransactionStatus(row.DisplayStatus)); return; }
-            var current = row.Due;
+            var purchase = kind is "PURCHASE" or "PURCHASE_RETURN" || kind is "REVISION" or "LEGACY_RETURN" && await db.PurchaseInvoices.AnyAsync(x => x.Id == documentId, ct);
+            var invoiceId = kind == "PURCHASE_RETURN"
+                ? await db.PurchaseReturnRecords.Where(x => x.Id == documentId).Select(x => x.PurchaseInvoiceId).SingleAsync(ct)
+                : documentId;
+            var totals = purchase
+                ? await db.PurchaseInvoices.IgnoreQueryFilters().Where(x => x.Id == invoiceId).Select(x => new { x.GrandTotal, x.DueTotal }).SingleAsync(ct)
+                : await db.SalesInvoices.IgnoreQueryFilters().Where(x => x.Id == invoiceId).Select(x => new { x.GrandTotal, x.DueTotal }).SingleAsync(ct);
+            var current = totals.DueTotal;
+            var status = current <= 0 ? "مسددة / Settled" : current < totals.GrandTotal ? "مسددة جزئيًا / Partly paid" : "غير مسددة / Unpaid";
+            if (!balances) { Add("الحالة الحالية / Current status", status); return; }
             if (kind != "SALE_RETURN") Add("المتبقي قبل العملية / Balance before event", Money(due + (kind == "SALE" ? 0m : current)));
-            Add("حالة المعاملة الحالية / Current transaction status", OperationTimelineKinds.TransactionStatus(row.DisplayStatus));
+            if (recordedAfter is { } after) Add("وقت الحالة السابقة / Earlier state at", BusinessPeriod.Stamp(after, "yyyy-MM-dd HH:mm:ss"));
+            Add("حالة المعاملة الحالية / Current transaction status", status);
         }
     }
+
+    /// <summary>Amounts in the document view: two decimals with group separators, invariant culture.</summary>
+    private static string Money(decimal value) => Number(value);
 }

@@ -10,7 +10,7 @@ namespace SELVOBEX.POS.Persistence.Services;
 
 public sealed partial class OperationTimelineService : IOperationTimeline, IOperationTimelineMoney
 {
-    public async Task<OperationTimelineOptions> GetOptionsAsync(CancellationToken ct)
+    public async Task<OperationTimelineOptions> OptionsAsync(CancellationToken ct = default)
     {
         await RequireAsync(ct);
 
@@ -35,8 +35,8 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
             terminals.OrderBy(x => x.Branch).ThenBy(x => x.Name).ToArray());
     }
 
-    public async Task<IReadOnlyList<OperationTimelineMoneyAccount>> GetMoneyAccountsAsync(
-        CancellationToken ct)
+    public async Task<IReadOnlyList<OperationTimelineMoneyAccount>> MoneyAccountsAsync(
+        CancellationToken ct = default)
     {
         await RequireAsync(ct);
 
@@ -47,7 +47,7 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
             .Where(x => !x.IsDeleted && (
                 x.Type == AccountType.Cash ||
                 x.Type == AccountType.Bank ||
-                x.Type == AccountType.CreditCard))
+                x.Type == AccountType.Card))
             .OrderBy(x => x.Number)
             .Select(x => new OperationTimelineMoneyAccount(
                 x.Id,

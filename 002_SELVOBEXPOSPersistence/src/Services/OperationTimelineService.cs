@@ -51,32 +51,38 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
         await PermissionQueries.RequirePermissionAsync(_db, userId, "reports.operations.timeline", ct);
     }
 
-    public async Task<OperationTimelineOptions> OptionsAsync(CancellationToken ct = default)
-    {
-        await RequireAsync(ct);
-        // Users come back unordered and uncapped, unlike the party lists below.
-        var users = await _db.Users.AsNoTracking().Where(x => x.IsActive).Select(x => new OperationTimelineUser(x.Id, x.DisplayName)).ToListAsync(ct);
-        // Only active cash and wallet accounts are offered, in their configured sort order.
-        var accounts = await _db.FinancialAccounts.AsNoTracking().Where(x => x.IsActive && (x.Type == FinancialAccountType.Cash || x.Type == FinancialAccountType.Wallet)).OrderBy(x => x.SortOrder).Select(x => new OperationTimelineAccount(x.Id, x.Name, x.Type)).ToListAsync(ct);
-
-        // Ordering comes before Take(500), so with more customers only the first 500 by name
-        // appear; suppliers, providers and warehouses share this cap.
-        var customers = await _db.Customers.AsNoTracking().Where(x => x.IsActive).OrderBy(x => x.Name)
-            .Select(x => new OperationTimelineParty(x.Id, x.Name)).Take(500).ToListAsync(ct);
-        var suppliers = await _db.Suppliers.AsNoTracking().Where(x => x.IsActive).OrderBy(x => x.Name)
-            .Select(x => new OperationTimelineParty(x.Id, x.Name)).Take(500).ToListAsync(ct);
-        var installmentProviders = await _db.InstallmentProviders.AsNoTracking().Where(x => x.IsActive).OrderBy(x => x.Name)
-            .Select(x => new OperationTimelineParty(x.Id, x.Name)).Take(500).ToListAsync(ct);
-        var warehouses = await _db.Warehouses.AsNoTracking().Where(x => x.IsActive).OrderBy(x => x.SortOrder)
-            .Select(x => new OperationTimelineWarehouse(x.Id, x.Name)).Take(500).ToListAsync(ct);
-
-        return new OperationTimelineOptions(users, accounts, customers, suppliers, installmentProviders, warehouses);
-    }
-
     /// <summary>
     /// Both extra arguments of ReadCoreAsync are null, so this entry adds nothing beyond the
     /// filter.
     /// </summary>
     public Task<OperationTimelinePage> ReadAsync(OperationTimelineFilter filter, CancellationToken ct = default)
         => ReadCoreAsync(filter, null, null, ct);
+
+    /// <summary>
+    /// The money view of the timeline: the same rows, narrowed to those that moved money through
+    /// the chosen account or by the chosen payment method.
+    /// </summary>
+    public Task<OperationTimelinePage> ReadMoneyAsync(OperationTimelineMoneyFilter filter, CancellationToken ct = default)
+        => ReadCoreAsync(filter.Query, filter.AccountId, filter.PaymentMethod, ct);
+
+    /// <summary>
+    /// Reads a sale-side document (invoice, sales return or debit note, whichever the id is) as
+    /// interpreted by LoadAsync; null when the id is none of them. The interpreted document shows
+    /// selling prices only, so the cost decision has nothing to hide here.
+    /// </summary>
+    private async Task<OperationTimelineDocument?> SaleDocumentAsync(Guid id, bool canSeeCost, CancellationToken ct)
+    {
+        var kind = await _db.SalesInvoices.AnyAsync(x => x.Id == id, ct) ? "SALE"
+            : await _db.SalesCreditNotes.AnyAsync(x => x.Id == id, ct) ? "SALE_RETURN"
+            : await _db.SalesDebitNotes.AnyAsync(x => x.Id == id, ct) ? "DEBIT" : null;
+        return kind is null ? null : await LoadAsync(kind, id, ct);
+    }
+
+    /// <summary>The purchase-side counterpart: a purchase invoice or a purchase return.</summary>
+    private async Task<OperationTimelineDocument?> PurchaseDocumentAsync(Guid id, bool canSeeCost, CancellationToken ct)
+    {
+        var kind = await _db.PurchaseInvoices.AnyAsync(x => x.Id == id, ct) ? "PURCHASE"
+            : await _db.PurchaseReturnRecords.AnyAsync(x => x.Id == id, ct) ? "PURCHASE_RETURN" : null;
+        return kind is null ? null : await LoadAsync(kind, id, ct);
+    }
 }

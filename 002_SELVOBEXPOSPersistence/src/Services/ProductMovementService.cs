@@ -28,7 +28,7 @@ public sealed class ProductMovementService : IProductMovementService
     {
         // With no location chosen, this becomes the main location, but the queries below test
         // warehouse, not selected, so they still take every location.
-        var selected = filter.Location ?? Warehouse.MainId;
+        var selected = filter.WarehouseId ?? Warehouse.MainId;
         // Only Local times are converted; Utc and Unspecified values are used as given.
         var fromUtc = filter.From.Kind == DateTimeKind.Local ? filter.From.ToUniversalTime() : filter.From;
         var to = filter.To.Kind == DateTimeKind.Local ? filter.To.ToUniversalTime() : filter.To;
@@ -37,38 +37,33 @@ public sealed class ProductMovementService : IProductMovementService
         await AuditBridge.RecordReadAsync(db, actor, AuditEvents.ProductMovementOpened,
             filter.ProductId.ToString(), ct);
 
-        var warehouse = filter.Location;
+        var warehouse = filter.WarehouseId;
 
         // 1) The movements that touched this (product, location).
         var query = await db.InventoryMovements.AsNoTracking()
             .Where(m => m.ProductId == filter.ProductId && m.QuantityChange != 0m && m.MovementDateUtc >= fromUtc
                 && (warehouse == null
-                    || db.InventoryMovementLocations.Any(l => l.InventoryMovementId == m.Id && l.WarehouseId == selected)
-                    || (selected == Warehouse.MainId
-                        && !db.InventoryMovementLocations.Any(l => l.InventoryMovementId == m.Id))))
+                    || m.PostingWarehouseId == selected
+                    || (selected == Warehouse.MainId && m.PostingWarehouseId == null)))
             .Select(m => new { m.Id, m.MovementDateUtc, m.Type, m.ReferenceType, m.ReferenceId,
-                m.QuantityChange, m.Notes })
+                m.QuantityChange, m.Notes, m.PostingWarehouseId })
             .ToListAsync(ct);
 
-        // Each movement's location.
-        var locations = await db.InventoryMovementLocations.AsNoTracking()
-            .Where(l => l.InventoryMovementId != null
-                && db.InventoryMovements.Any(m => m.Id == l.InventoryMovementId && m.ProductId == filter.ProductId))
-            .Select(l => new { l.InventoryMovementId, l.WarehouseId })
-            .ToListAsync(ct);
-        // A movement with no location row is treated as the main location, both here and in the
-        // query's filter.
-        var locationMap = locations.ToDictionary(x => x.InventoryMovementId!.Value, x => x.WarehouseId);
+        // Each movement's location: the warehouse it was posted to. A movement with no posting
+        // warehouse is treated as the main location, both here and in the query's filter.
+        var locationMap = query.Where(x => x.PostingWarehouseId != null).ToDictionary(x => x.Id, x => x.PostingWarehouseId!.Value);
 
         var entries = query.Select(x => new Entry(x.Id, x.MovementDateUtc, x.Type.ToString(),
             x.ReferenceType, x.ReferenceId, locationMap.GetValueOrDefault(x.Id, Warehouse.MainId),
-            x.QuantityChange, x.Notes)).ToList();
+            x.QuantityChange, x.Notes ?? "")).ToList();
 
         // 2) Transfer lines move the stock between locations.
-        var transfers = await db.WarehouseTransferMovements.AsNoTracking()
-            .Where(t => t.ProductId == filter.ProductId && t.CreatedAtUtc >= fromUtc
-                && (warehouse == null || t.WarehouseId == selected))
-            .Select(t => new { t.Id, t.CreatedAtUtc, t.TransferId, t.WarehouseId, t.QuantityChange, t.Reason })
+        var transfers = await (from t in db.WarehouseMovements.AsNoTracking()
+                               join l in db.WarehouseTransferLines.AsNoTracking() on t.TransferLineId equals l.Id
+                               join h in db.WarehouseTransfers.AsNoTracking() on l.TransferId equals h.Id
+                               where t.ProductId == filter.ProductId && t.CreatedAtUtc >= fromUtc
+                                   && (warehouse == null || t.WarehouseId == selected)
+                               select new { t.Id, t.CreatedAtUtc, TransferId = h.Id, t.WarehouseId, t.QuantityChange, h.Reason })
             .ToListAsync(ct);
         // Transfer lines become the same Entry shape as ledger movements, with Reference fixed to
         // "WarehouseTransfer" so the number lookup below can find them.
@@ -76,10 +71,11 @@ public sealed class ProductMovementService : IProductMovementService
             x.TransferId, x.WarehouseId, x.QuantityChange, x.Reason)));
 
         // 3) Snapshot — the on-hand today, resting on the replay above.
+        var product = await db.Products.IgnoreQueryFilters().AsNoTracking().Include(x => x.Unit)
+            .SingleAsync(x => x.Id == filter.ProductId, ct);
         var onHand = warehouse is null
-            ? await db.ProductStocks.AsNoTracking().Where(s => s.ProductId == filter.ProductId)
-                .Select(s => s.Quantity).SumAsync(ct)
-            : (await db.WarehouseStocks.AsNoTracking()
+            ? product.CurrentQuantity
+            : (await db.WarehouseBalances.AsNoTracking()
                 .SingleOrDefaultAsync(s => s.ProductId == filter.ProductId && s.WarehouseId == warehouse, ct))?.Quantity ?? 0m;
 
         // Every entry since the start is subtracted, including those after the end date. For
@@ -97,7 +93,11 @@ public sealed class ProductMovementService : IProductMovementService
 
         var references = period.Where(x => x.ReferenceId.HasValue).Select(x => x.ReferenceId!.Value)
             .Distinct().ToArray();
-        var invoices = await db.Invoices.AsNoTracking()
+        var invoices = await db.SalesInvoices.IgnoreQueryFilters().AsNoTracking()
+            .Where(i => references.Contains(i.Id))
+            .Select(i => new { i.Id, i.InvoiceNumber })
+            .ToListAsync(ct);
+        var purchases = await db.PurchaseInvoices.IgnoreQueryFilters().AsNoTracking()
             .Where(i => references.Contains(i.Id))
             .Select(i => new { i.Id, i.InvoiceNumber })
             .ToListAsync(ct);
@@ -106,17 +106,20 @@ public sealed class ProductMovementService : IProductMovementService
             .Select(t => new { t.Id, t.Number })
             .ToListAsync(ct);
         // The key pairs a reference type with its id, so an invoice and a transfer sharing a Guid
-        // do not collide. A ledger entry gets a number only when its ReferenceType is exactly
-        // "Invoice".
+        // do not collide. A ledger entry gets a number only when its ReferenceType names a sales or
+        // purchase invoice.
         var numbers = new Dictionary<(string, Guid), string>();
-        foreach (var x in invoices) numbers[("Invoice", x.Id)] = x.InvoiceNumber;
+        foreach (var x in invoices) numbers[("SalesInvoice", x.Id)] = x.InvoiceNumber;
+        foreach (var x in purchases) numbers[("PurchaseInvoice", x.Id)] = x.InvoiceNumber;
         foreach (var x in transferNumbers) numbers[("WarehouseTransfer", x.Id)] = x.Number;
 
         var warehouses = await db.Warehouses.AsNoTracking().ToDictionaryAsync(x => x.Id, ct);
 
         // Each signed quantity is split into two non-negative columns: -3 gives 0 in and 3 out,
         // and +4 gives 4 in and 0 out.
-        var rows = period.Select(x => new ProductMovementRow(
+        var page = Math.Max(1, filter.Page);
+        var size = Math.Clamp(filter.PageSize, 1, 1000);
+        var rows = period.Skip((page - 1) * size).Take(size).Select(x => new ProductMovementRow(
             x.Id, x.Date, x.Kind,
             x.ReferenceId is { } rid
                 ? numbers.GetValueOrDefault((x.Reference, rid), "—")
@@ -127,10 +130,11 @@ public sealed class ProductMovementService : IProductMovementService
             Math.Max(0m, -x.Quantity),
             x.Notes)).ToList();
 
-        // The report echoes the resolved location and a flag for whether every location was
-        // included.
-        return new ProductMovementReport(filter.ProductId, selected, warehouse is null, fromUtc, to, opening,
-            totalIn, totalOut, onHand, rows);
+        // The report heads the rows with the item's number, names and unit, the opening balance,
+        // the period's totals and the on-hand figure; rows are paged, TotalRows counts them all.
+        return new ProductMovementReport(product.ProductNumber, product.NameAr, product.NameEn ?? "",
+            product.Unit?.NameAr ?? "", product.Unit?.NameEn ?? "", opening, totalIn, totalOut, onHand,
+            period.Length, rows);
     }
 
     /// <summary>

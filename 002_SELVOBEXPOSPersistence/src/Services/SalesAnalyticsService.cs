@@ -1,8 +1,8 @@
 /*
- * Computes the sales report on demand by loading invoices, their revisions, and their credit and
- * debit notes into memory, then turning every line into a signed event and every payment into a
- * signed payment event. RunAsync first collects documents by date, widening the set to older
- * invoices that have revisions or notes in range. It then builds events for each invoice,
+ * Computes the sales report on demand by loading completed invoices and their credit and debit
+ * notes into memory, then turning every line into a signed event and every payment into a signed
+ * payment event. RunAsync first collects documents by date, widening the set to older invoices
+ * that have notes in range. It then builds events for each invoice,
  * optionally keeps only those with a matching terminal origin, and applies the shift, employee,
  * product, category and search filters before grouping. Summarize produces both each row's figures
  * and the grand summary, so both follow the same rules.
@@ -12,6 +12,7 @@ using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Identity;
 using SELVOBEX.POS.Application.Reports;
+using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Domain.Common;
 using SELVOBEX.POS.Domain.Finance;
@@ -29,43 +30,38 @@ public sealed class SalesAnalyticsService(PosDbContext db) : ISalesAnalyticsServ
 
     public async Task<SalesAnalyticsResult> RunAsync(SalesAnalyticsFilter filter, CancellationToken ct = default)
     {
-        // For the All kind the bounds are the extreme DateTime values, so every date passes the
-        // half-open test (at >= from && at < until). Otherwise StartUtc is expected to be set, and
-        // the end comes from filter.To.
-        var from = filter.From.Kind == TimeRangeKind.All ? DateTime.MinValue : filter.From.StartUtc!.Value;
-        var until = filter.From.Kind == TimeRangeKind.All ? DateTime.MaxValue : filter.To.EndUtc;
-        var originFilter = filter.OriginFilter;
+        // The bounds are the local business days From through To, as a half-open UTC window
+        // (at >= from && at < until).
+        var from = BusinessPeriod.Utc(filter.From.Date);
+        var until = BusinessPeriod.Utc(filter.To.Date.AddDays(1));
+        var originFilter = filter.Source ?? OperationSourceFilter.All;
 
-        // Invoices with a posted revision inside the range are included even when the invoice itself is older.
-        var revisions = await db.DocumentRevisions.AsNoTracking()
-            .Where(x => x.DocumentType == nameof(SalesInvoice))
-            .ToListAsync(ct);
-        // These ids pull older invoices into the report when a revision of them was posted inside
-        // the range.
-        var extraIds = revisions.Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < until).Select(x => x.DocumentId).Distinct().ToList();
+        // && binds tighter than ||, so a note qualifies when it was created in range.
+        var creditNotes = await db.SalesCreditNotes.AsNoTracking().Include(x => x.Lines).Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < until).ToListAsync(ct);
+        var debitNotes = await db.SalesDebitNotes.AsNoTracking().Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < until).ToListAsync(ct);
+        // The parent invoices of the notes load even when they fall outside the range, so the
+        // notes keep their invoice's employee. Duplicate ids are harmless because the list is only
+        // used with Contains.
+        var extraIds = creditNotes.Select(x => x.SalesInvoiceId).Concat(debitNotes.Select(x => x.SalesInvoiceId)).Distinct().ToList();
 
-        // && binds tighter than ||, so a note qualifies when it was created in range or when its
-        // invoice has an in-range revision.
-        var creditNotes = await db.SalesCreditNotes.AsNoTracking().Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < until || extraIds.Contains(x.SalesInvoiceId)).ToListAsync(ct);
-        var debitNotes = await db.SalesDebitNotes.AsNoTracking().Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < until || extraIds.Contains(x.SalesInvoiceId)).ToListAsync(ct);
-        // The parent invoices of the notes are added so that those invoices load even when they
-        // fall outside the range. Duplicate ids are harmless because the list is only used with
-        // Contains.
-        extraIds.AddRange(creditNotes.Select(x => x.SalesInvoiceId).Concat(debitNotes.Select(x => x.SalesInvoiceId)));
-
-        // Held invoices are always skipped, even when they have notes or revisions, so their notes
+        // Held and voided invoices are always skipped, even when they have notes, so their notes
         // produce no events.
-        var sales = await db.SalesInvoices.AsNoTracking().Where(x => !x.IsHeld && (x.InvoiceDateUtc >= from && x.InvoiceDateUtc < until || extraIds.Contains(x.Id))).ToListAsync(ct);
-        var parentIds = sales.Select(x => x.Id).Concat(creditNotes.Select(x => x.SalesInvoiceId)).Concat(debitNotes.Select(x => x.SalesInvoiceId)).Distinct().ToArray();
+        var sales = await db.SalesInvoices.AsNoTracking().Include(x => x.Lines).Include(x => x.Payments)
+            .Where(x => x.Status == SalesInvoiceStatus.Completed && (x.InvoiceDateUtc >= from && x.InvoiceDateUtc < until || extraIds.Contains(x.Id))).ToListAsync(ct);
+        var parentIds = sales.Select(x => x.Id).ToArray();
+        // The installment promise of an invoice (its receivable with no credit note) is money the
+        // provider owes for the sale, reported as an Installment payment.
         var installmentAmounts = await db.Set<InstallmentReceivable>().AsNoTracking()
-            .Where(x => parentIds.Contains(x.InvoiceId) && x.IsDeleted == null)
+            .Where(x => parentIds.Contains(x.InvoiceId) && x.CreditNoteId == null)
             .ToDictionaryAsync(x => x.InvoiceId, x => x.Gross, ct);
+        // Credit-note lines name the invoice line they return, which carries the product.
+        var sourceLines = sales.SelectMany(x => x.Lines).ToDictionary(x => x.Id);
 
-        // These lookups hold only rows whose IsDeleted is null, so a deleted product, user or
+        // These lookups hold only rows that are not deleted, so a deleted product, user or
         // category falls back to null or "—" later.
-        var products = await db.Products.AsNoTracking().Where(x => x.IsDeleted == null).ToDictionaryAsync(x => x.Id, ct);
-        var users = await db.Users.AsNoTracking().Where(x => x.IsDeleted == null).ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
-        var categories = await db.Categories.AsNoTracking().Where(x => x.IsDeleted == null).ToDictionaryAsync(x => x.Id, x => x.NameAr, ct);
+        var products = await db.Products.AsNoTracking().Where(x => !x.IsDeleted).ToDictionaryAsync(x => x.Id, ct);
+        var users = await db.Users.AsNoTracking().Where(x => !x.IsDeleted).ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
+        var categories = await db.Categories.AsNoTracking().Where(x => !x.IsDeleted).ToDictionaryAsync(x => x.Id, x => x.NameAr, ct);
 
         // The ordinal set keeps each warning message once, however many lines trigger it.
         var warnings = new HashSet<string>(StringComparer.Ordinal);
@@ -98,73 +94,46 @@ public sealed class SalesAnalyticsService(PosDbContext db) : ISalesAnalyticsServ
 
             foreach (var line in sale.Lines)
             {
-                // Only the recomputed tax is used here; gross, discount and net come from the
-                // stored line values, and cost is marked known.
-                var (_, tax, _) = Calculate(line.Quantity, line.UnitPrice, line.DiscountRate, line.VatRate);
-                events.Add(LineEvent(line, sale.InvoiceDateUtc, "sale", line.Quantity, line.LineSubtotal, line.DiscountAmount, line.LineTotal, tax, true, sale.CashShiftId));
+                // Gross, discount, net and tax come from the stored line values; net is the line
+                // total less its tax, and cost is marked known.
+                events.Add(LineEvent(line, sale.InvoiceDateUtc, "sale", line.Quantity, line.Quantity * line.UnitPrice, line.DiscountAmount, line.LineTotal - line.TaxAmount, line.TaxAmount, true, sale.CashShiftId));
             }
 
-            var saleRevisions = revisions.Where(x => x.DocumentId == sale.Id).ToList();
-            // In-range revisions are replayed in revision order. Adjustment lines are negated and
-            // recorded under the adjustment's id as a credit-note source. A negative adjustment
-            // total is labelled "increase", and any other total is labelled "return".
-            foreach (var copyText in saleRevisions.Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < until).OrderBy(x => x.RevisionNumber).Select(x => DocumentCopyManager.Deserialize(x.Copy)))
-            {
-                if (copyText.Adjustments != null)
-                    foreach (var line in copyText.Adjustments.Lines)
-                    {
-                        var (_, tax, _) = Calculate(line.Quantity, line.UnitPrice, line.DiscountRate, line.VatRate);
-                        events.Add(LineEvent(line, copyText.Adjustments.IssuedAtUtc, copyText.Adjustments.TotalAmount < 0 ? "increase" : "return", -line.Quantity, -line.LineSubtotal, -line.DiscountAmount, -line.LineTotal, -tax, true, copyText.Adjustments.CashShiftId, copyText.Adjustments.Id, nameof(SalesCreditNote)));
-                    }
-            }
-            // A second pass over the same revisions reads only installment data, and records each
-            // installment amount as a negated payment.
-            foreach (var copyText in saleRevisions.Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < until).OrderBy(x => x.RevisionNumber).Select(x => DocumentCopyManager.Deserialize(x.Copy)))
-            {
-                if (copyText.Installment != null)
-                {
-                    var increase = copyText.Installment.Amount;
-                    payments.Add(new(copyText.Installment.IssuedAtUtc, copyText.Installment.CashShiftId, employee.Id, copyText.Installment.Method, -increase, copyText.Installment.Id, nameof(SalesInvoice)));
-                }
-            }
             // Invoice payments are dated at the invoice date, so they fall into the invoice's
-            // period.
+            // period; an installment promise counts as an Installment payment.
             foreach (var payment in sale.Payments)
                 payments.Add(new(sale.InvoiceDateUtc, sale.CashShiftId, employee.Id, payment.Method, payment.Amount, sale.Id, nameof(SalesInvoice)));
+            if (installmentAmounts.TryGetValue(sale.Id, out var installment) && installment != 0)
+                payments.Add(new(sale.InvoiceDateUtc, sale.CashShiftId, employee.Id, PaymentMethod.Installment, installment, sale.Id, nameof(SalesInvoice)));
 
             // Notes honour the same origin filter and are counted once.
             foreach (var note in creditNotes.Where(x => x.SalesInvoiceId == sale.Id))
             {
                 // Credit-note lines become negative "return" events with zero cost and CostKnown
-                // false. Any non-zero quantity or net therefore makes the cost of the group
-                // unknown.
+                // false, reading product, name and category from the invoice line they return.
+                // Any non-zero quantity or net therefore makes the cost of the group unknown.
                 foreach (var line in note.Lines)
                 {
-                    // A line with zero quantity and no product is treated as an amount-only line:
-                    // its whole LineTotal counts as taxable net with no tax. A zero-quantity line
-                    // that has a product gets zeros from Calculate.
-                    var (taxableNet, tax, _) = line.Quantity == 0 && (line.ProductId == null || line.ProductId.Value == Guid.Empty) ? (line.LineTotal, 0m, 0m) : Calculate(line.Quantity, line.UnitPrice, line.DiscountRate, line.VatRate);
-                    events.Add(new(sale.Id, line.ProductId ?? Guid.Empty, line.ProductName, line.CategoryId, employee.Id, employee.Name, note.CreatedAtUtc, note.CashShiftId, "return", -line.Quantity, -line.LineTotal, -line.DiscountAmount, -taxableNet, -tax, 0, false, note.Id, nameof(SalesCreditNote)));
+                    var source = sourceLines.GetValueOrDefault(line.SourceLineId);
+                    events.Add(new(sale.Id, source?.ProductId ?? Guid.Empty, source?.ProductName ?? "—", source?.CategoryId ?? Guid.Empty, employee.Id, employee.Name, note.CreatedAtUtc, note.CashShiftId, "return", -line.Quantity, -(line.NetAmount + line.TaxAmount), 0m, -line.NetAmount, -line.TaxAmount, 0, false, note.Id, nameof(SalesCreditNote)));
                 }
                 // Credit-note payments are refunds, so they are negated.
-                foreach (var payment in note.Payments) payments.Add(new(note.CreatedAtUtc, note.CashShiftId, employee.Id, payment.Method, -payment.Amount, note.Id, nameof(SalesCreditNote)));
+                foreach (var payment in System.Text.Json.JsonSerializer.Deserialize<List<SalePaymentInput>>(note.RefundPaymentsJson) ?? [])
+                    payments.Add(new(note.CreatedAtUtc, note.CashShiftId, employee.Id, payment.Method, -payment.Amount, note.Id, nameof(SalesCreditNote)));
             }
             foreach (var note in debitNotes.Where(x => x.SalesInvoiceId == sale.Id))
             {
-                foreach (var line in note.Lines)
-                {
-                    var (taxableNet, tax, _) = Calculate(line.Quantity, line.UnitPrice, line.DiscountRate, line.VatRate);
-                    // Debit-note lines stay positive as "increase" events, and their cost is
-                    // unknown, like credit notes.
-                    events.Add(new(sale.Id, line.ProductId ?? Guid.Empty, line.ProductName, line.CategoryId, employee.Id, employee.Name, note.CreatedAtUtc, note.CashShiftId, "increase", line.Quantity, line.LineTotal, line.DiscountAmount, taxableNet, tax, 0, false, note.Id, nameof(SalesDebitNote)));
-                }
-                foreach (var payment in note.Payments) payments.Add(new(note.CreatedAtUtc, note.CashShiftId, employee.Id, payment.Method, payment.Amount, note.Id, nameof(SalesDebitNote)));
+                // A debit note raises the invoice's amounts without new goods: one positive
+                // "increase" event with no product and an unknown cost, like credit notes.
+                events.Add(new(sale.Id, Guid.Empty, "—", Guid.Empty, employee.Id, employee.Name, note.CreatedAtUtc, note.CashShiftId, "increase", 0m, note.GrandTotal, 0m, note.NetTotal, note.TaxTotal, 0, false, note.Id, nameof(SalesDebitNote)));
+                foreach (var payment in System.Text.Json.JsonSerializer.Deserialize<List<SalePaymentInput>>(note.PaymentsJson) ?? [])
+                    payments.Add(new(note.CreatedAtUtc, note.CashShiftId, employee.Id, payment.Method, payment.Amount, note.Id, nameof(SalesDebitNote)));
             }
         }
 
         // No origin record means no terminal evidence: it is unattributed, and it must never match a
         // branch/terminal filter nor be double-reported by an unattributed-origins filter.
-        if (filter.TerminalFilterApplies)
+        if (originFilter.Active)
         {
             // Origins are looked up for every source id that produced an event or a payment.
             var ids = events.Select(x => x.SourceId).Concat(payments.Select(x => x.SourceId)).Distinct().ToArray();
@@ -223,7 +192,7 @@ public sealed class SalesAnalyticsService(PosDbContext db) : ISalesAnalyticsServ
                 -g.Where(x => x.Amount < 0).Sum(x => x.Amount), g.Sum(x => x.Amount))).ToList();
 
         // Detail events are listed newest first.
-        return new(summary, rows.ToList(), methods, included.OrderByDescending(x => x.At).ToList(), filter.From);
+        return new(filter, summary, rows.ToList(), methods, warnings.ToList());
     }
 
     /// <summary>

@@ -1,9 +1,9 @@
 /*
  * Builds a read-only closing snapshot for one cash shift by running no-tracking queries against
- * the shared PosDbContext, each filtered to that shift's id, except accounts, which use its
- * branch. ReadAsync loads the shift first because its status and time window shape later sections.
- * Sales, returns and movement rows are pulled as lists and summed in memory. Till vouchers are
- * joined to their shift movements, and their reversals are looked up by the collected voucher ids.
+ * the shared PosDbContext, each filtered to that shift's id or its time window. ReadAsync loads
+ * the shift first because its status and time window shape later sections. Sales, returns and
+ * purchases are pulled as lists and summed in memory. Till vouchers come from the shift's voucher
+ * scope on its drawer account, and their reversals are looked up by the collected voucher ids.
  * CanSeeReconciliationAsync answers a separate permission question, while ReadAsync just copies
  * the showBalances flag it is given into the snapshot.
  */
@@ -13,6 +13,7 @@ using SELVOBEX.POS.Application.Identity;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Shifts;
 using SELVOBEX.POS.Domain.Finance;
+using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Domain.Shifts;
 
 namespace SELVOBEX.POS.Persistence.Services;
@@ -43,132 +44,93 @@ public sealed class ShiftClosingReportService(PosDbContext db) : IShiftClosingRe
         var shift = await _db.CashShifts.AsNoTracking()
             .FirstOrDefaultAsync(x => x.Id == shiftId, ct)
             ?? throw new ArgumentException("لا توجد وردية بهذا المعرّف.", nameof(shiftId));
-        // An open shift has no close time, so the current UTC time caps the voucher window; a
-        // shift opened at 08:00 and still open at 14:00 takes vouchers from 08:00 through 14:00.
+        // An open shift has no close time, so the current UTC time caps the voucher and purchase
+        // window; a shift opened at 08:00 and still open at 14:00 takes them from 08:00 to 14:00.
         var closed = shift.ClosedAtUtc ?? DateTime.UtcNow;
 
-        // The same id was matched just above, so FirstAsync expects a row; readiness notes become
-        // null when the shift has no assessment.
-        var summary = await _db.CashShifts.AsNoTracking()
-            .Where(x => x.Id == shiftId)
-            .Select(x => new ShiftSummary(
-                x.Status,
-                x.OpenedAtUtc,
-                x.ClosedAtUtc,
-                x.ReadinessAssessment != null ? x.ReadinessAssessment.Notes : null,
-                x.CloseNote))
-            .FirstAsync(ct);
-
-        // The cash base that opened this shift. Absent on a shift predating the
-        // capture — the report then renders no "افتتاح الصندوق" section, never a
-        // fabricated zero.
-        var opening = await _db.ShiftOpeningCounts.AsNoTracking()
-            .FirstOrDefaultAsync(x => x.ShiftId == shiftId, ct);
+        // The summary comes from the shift service: live figures for an open shift, the stored
+        // closing figures for a closed one.
+        var shifts = new ShiftService(_db);
+        var summary = await shifts.RefreshAsync(shiftId, ct);
+        var employee = await _db.Users.IgnoreQueryFilters().AsNoTracking()
+            .Where(x => x.Id == shift.UserId).Select(x => x.DisplayName).FirstOrDefaultAsync(ct) ?? "—";
+        var company = await _db.AppSettings.AsNoTracking()
+            .Where(x => x.Key == "Company.Name").Select(x => x.Value).FirstOrDefaultAsync(ct) ?? "";
 
         // Only the totals are projected and are summed when the snapshot is built, so a shift with
         // no sales or returns reports 0.
-        var sales = await _db.Sales.AsNoTracking()
-            .Where(x => x.ShiftId == shiftId)
-            .Select(x => new { x.GrandTotal, x.DiscountTotal })
+        var sales = await _db.SalesInvoices.AsNoTracking()
+            .Where(x => x.CashShiftId == shiftId && x.Status == SalesInvoiceStatus.Completed)
+            .Select(x => new { x.Id, x.GrandTotal, x.DiscountTotal })
+            .ToListAsync(ct);
+        var returns = await _db.SalesCreditNotes.AsNoTracking()
+            .Where(x => x.CashShiftId == shiftId)
+            .Select(x => x.GrandTotal)
+            .ToListAsync(ct);
+        var increases = await _db.SalesDebitNotes.AsNoTracking()
+            .Where(x => x.CashShiftId == shiftId)
+            .Select(x => x.GrandTotal)
             .ToListAsync(ct);
 
         // What this shift sold per employee.
-        var salesByEmployee = await ShiftSalesBreakdown.ComputeAsync(_db, shiftId, ct);
+        var salesByEmployee = await shifts.GetEmployeeSalesAsync(shiftId, ct);
 
-        var returns = await _db.ProductReturns.AsNoTracking()
-            .Where(x => x.ShiftId == shiftId)
-            .Select(x => new { x.GrandTotal, x.PaidTotal, x.DueTotal, x.DiscountTotal })
+        // Deposits into / drawings out of THIS shift's drawer, keyed by the shift's own window,
+        // newest first; a reversed voucher stays listed and says so.
+        var scope = await ShiftVoucherScope.QueryAsync(_db, shift, closed, ct);
+        var vouchers = await scope.AsNoTracking()
+            .Where(v => v.AccountId == shift.AccountId)
+            .OrderByDescending(v => v.VoucherDateUtc)
+            .Select(v => new { v.Id, v.Number, v.Type, v.Amount, v.PartyName, v.Description })
             .ToListAsync(ct);
-
-        // Only movements on the till-parent account contribute their signed net impact, and the
-        // rest contribute 0; a +1 movement of 50 and a -1 movement of 20 give 30.
-        var movementNet = await _db.CashShiftMovements.AsNoTracking()
-            .Where(x => x.ShiftId == shiftId)
-            .Select(x => x.CashAccount.LedgerRole == AccountLedgerRole.TillParent
-                ? x.DirectionSign * x.NetImpact
-                : 0m)
-            .ToListAsync(ct);
-
-        // Deposits into / drawings out of THIS shift's till, keyed by the shift's
-        // own window. Only completed TillToTreasury movements are this shift's
-        // deposits or drawings.
-        var vouchers = await (from v in _db.Vouchers.AsNoTracking()
-                              join m in _db.CashShiftMovements.AsNoTracking()
-                                   on v.Id equals m.CashMovementId
-                              where m.ShiftId == shiftId
-                                    && m.MovementKind == CashShiftMovementKind.TillToTreasury
-                                    && m.DirectionSign != 0
-                                    && v.OccurredAtUtc >= shift.OpenedAtUtc
-                                    && v.OccurredAtUtc <= closed
-                              orderby v.OccurredAtUtc descending
-                              select new
-                              {
-                                  // Kept only to match reversals below and dropped from the
-                                  // rendered voucher.
-                                  v.Id,
-                                  Number = v.VoucherNo,
-                                  Type = v.VoucherType,
-                                  Amount = v.AmountTotal,
-                                  Party = v.PartyName,
-                                  v.Description,
-                                  Account = v.AccountName,
-                              })
-            .ToListAsync(ct);
-
-        // Keeps the newest-first order from the query and joins description and account name with
-        // a bullet.
-        var tillVouchers = vouchers
-            .Select(x => new ShiftClosingVoucher(x.Number, x.Type, x.Amount,
-                x.Party, x.Description + " • " + x.Account))
-            .ToList();
-
         var voucherIds = vouchers.Select(x => x.Id).ToArray();
         // Searched only by the ids gathered above, so a reversal appears only if its voucher fell
         // inside this shift's window; an empty id array yields none.
-        var reversals = await _db.VoucherReversals.AsNoTracking()
-            .Where(r => voucherIds.Contains(r.VoucherId))
+        var reversed = (await _db.VoucherReversals.AsNoTracking()
+            .Where(r => voucherIds.Contains(r.VoucherId)).Select(r => r.VoucherId).ToListAsync(ct)).ToHashSet();
+        var tillVouchers = vouchers
+            .Select(x => new ShiftClosingVoucher(x.Number, x.Type, x.Amount, x.PartyName ?? "",
+                reversed.Contains(x.Id) ? x.Description + " • معكوس / Reversed" : x.Description))
+            .ToList();
+
+        // Purchases the cashier recorded during the shift's window.
+        var purchases = await _db.PurchaseInvoices.AsNoTracking()
+            .Where(x => x.CreatedById == shift.UserId && x.CreatedAtUtc >= shift.OpenedAtUtc && x.CreatedAtUtc <= closed)
+            .Select(x => new { x.GrandTotal, x.PaidTotal, x.DueTotal, x.DiscountTotal })
             .ToListAsync(ct);
 
-        var reversalEntries = new List<ShiftClosingReversal>();
-        foreach (var reversal in reversals)
-        {
-            // Every reversal's voucher id came from vouchers, so First finds a match; the entry
-            // reuses that voucher's number with a REV- prefix and its full amount.
-            var voucher = vouchers.First(x => x.Id == reversal.VoucherId);
-            reversalEntries.Add(new ShiftClosingReversal(
-                "REV-" + voucher.Number,
-                reversal.ReversalType,
-                voucher.Amount));
-        }
+        // Items sold on the shift's invoices, per item and selling employee.
+        var saleIds = sales.Select(x => x.Id).ToArray();
+        var items = (await _db.SalesInvoiceLines.AsNoTracking()
+                .Where(x => saleIds.Contains(x.SalesInvoiceId))
+                .Select(x => new { x.ProductId, x.ProductName, x.Quantity, Employee = x.SalesInvoice.SalesEmployeeName })
+                .ToListAsync(ct))
+            .GroupBy(x => new { x.ProductId, x.ProductName, Employee = x.Employee ?? employee })
+            .Select(g => new ShiftClosingItem(g.Key.ProductId, g.Key.ProductName, g.Key.Employee, g.Sum(x => x.Quantity)))
+            .OrderBy(x => x.Name).ToList();
 
-        // Scoped by branch, not shift, so every account of that branch is listed.
-        var accounts = await _db.FinancialAccounts.AsNoTracking()
-            .Where(x => x.BranchId == shift.BranchId)
-            .Select(x => new ShiftClosingAccount(x.Id, x.Name, x.CurrencyCode, x.LedgerRole))
-            .ToListAsync(ct);
+        // The balances each account settled to are shown only when asked for: the counted figure
+        // of a closed shift, the expected one of an open shift.
+        var accounts = showBalances
+            ? (await shifts.GetAccountBalancesAsync(shiftId, ct))
+                .Select(a => new ShiftClosingAccount(a.Name, shift.Status == CashShiftStatus.Closed ? a.Actual : a.Expected)).ToList()
+            : new List<ShiftClosingAccount>();
 
-        // MovementNet is null while the shift is open; otherwise opening rows of 100 and 50 plus
-        // movements summing to 30 give 180, and a missing opening count starts from 0.
         return new ShiftClosingSnapshot(
-            showBalances,
             summary,
-            opening is null ? null : new ShiftOpeningCash(opening.CountedAccountRows),
-            Estimated: shift.Status == CashShiftStatus.Open,
-            OrphanReconciled: shift.Status == CashShiftStatus.OrphanReconciled,
-            VoucherNo: null,
-            SalesGrandTotal: sales.Sum(x => x.GrandTotal),
-            SalesDiscountTotal: sales.Sum(x => x.DiscountTotal),
-            ReturnsGrandTotal: returns.Sum(x => x.GrandTotal),
-            ReturnsPaidTotal: returns.Sum(x => x.PaidTotal),
-            ReturnsDueTotal: returns.Sum(x => x.DueTotal),
-            ReturnsDiscountTotal: returns.Sum(x => x.DiscountTotal),
-            MovementNet: shift.Status == CashShiftStatus.Open
-                ? null
-                : (opening is null ? 0m : opening.CountedAccountRows.Sum(x => x.Amount))
-                    + movementNet.Sum(),
-            SalesByEmployee: salesByEmployee,
-            TillVouchers: tillVouchers,
-            Reversals: reversalEntries,
-            Accounts: accounts);
+            employee,
+            company,
+            sales.Count,
+            sales.Sum(x => x.GrandTotal),
+            sales.Sum(x => x.DiscountTotal),
+            returns.Count,
+            returns.Sum(),
+            increases.Sum(),
+            tillVouchers,
+            salesByEmployee,
+            new ShiftClosingPurchaseTotals(purchases.Count, purchases.Sum(x => x.GrandTotal), purchases.Sum(x => x.PaidTotal),
+                purchases.Sum(x => x.DueTotal), purchases.Sum(x => x.DiscountTotal)),
+            items,
+            accounts);
     }
 }

@@ -24,9 +24,9 @@ namespace SELVOBEX.POS.Persistence.Services;
 public sealed class WarehouseService(PosDbContext db) : IWarehouseLookupService
 {
     /// <summary>
-    /// Returns every transfer, newest first, in one projected query. The warehouse codes and the
-    /// lines come from correlated subqueries. Single needs both warehouse rows to exist, deleted or
-    /// not. No serial numbers are included here.
+    /// Returns every transfer, newest first, in one projected query. The warehouse codes come from
+    /// correlated subqueries; Single needs both warehouse rows to exist, deleted or not. The lines
+    /// are read separately through DetailsAsync.
     /// </summary>
     public async Task<IReadOnlyList<WarehouseTransferHistoryItem>> HistoryAsync(
         Guid actor, CancellationToken ct = default)
@@ -34,10 +34,11 @@ public sealed class WarehouseService(PosDbContext db) : IWarehouseLookupService
         await PermissionQueries.RequirePermissionAsync(db, actor, "products.view", ct);
         var transfers = await db.WarehouseTransfers
             .AsNoTracking()
-            .OrderByDescending(t => t.IssuedAt)
+            .OrderByDescending(t => t.CreatedAtUtc)
             .Select(t => new WarehouseTransferHistoryItem(
                 t.Id,
-                t.TransferNumber,
+                t.Number,
+                t.CreatedAtUtc,
                 db.Warehouses.IgnoreQueryFilters()
                     .Where(w => w.Id == t.FromWarehouseId)
                     .Select(w => w.Code)
@@ -46,24 +47,7 @@ public sealed class WarehouseService(PosDbContext db) : IWarehouseLookupService
                     .Where(w => w.Id == t.ToWarehouseId)
                     .Select(w => w.Code)
                     .Single(),
-                t.IssuedAt,
-                (from l in db.WarehouseTransferLines.AsNoTracking()
-                 join p in db.Products.IgnoreQueryFilters() on l.ProductId equals p.Id
-                 where l.TransferId == t.Id
-                 orderby l.Position
-                 select new
-                 {
-                     // Each line carries the product's Arabic name, in Position order. The
-                     // anonymous shape is converted to WarehouseTransferDetailItem after it is
-                     // materialized.
-                     p.ProductNumber,
-                     Name = p.NameAr,
-                     l.BaseQuantity,
-                 })
-                    .ToArray()
-                    .Select(x => new WarehouseTransferDetailItem(
-                        x.ProductNumber, x.Name, x.BaseQuantity))
-                    .ToArray()))
+                t.Reason))
             .ToListAsync(ct);
         return transfers;
     }
@@ -267,47 +251,48 @@ public sealed class WarehouseService(PosDbContext db) : IWarehouseLookupService
         RequireCleanContext();
         await EmployeeWarehouseScope.ResolveAsync(
             db, userId, input.FromWarehouseId, ct);
-        // Only Items is accepted; any production products or work orders reject the whole request.
-        if (input.ProductItems.Count != 0 || input.WorkOrderIds.Count != 0)
-        {
-            throw new ArgumentException(
-                "تحويل المستودعات لا يقبل بنود إنتاج أو أوامر تصنيع / Warehouse transfers do not accept production products or work orders");
-        }
+        if (input.FromWarehouseId == input.ToWarehouseId)
+            throw new ArgumentException("اختر مستودعين مختلفين / Choose two different warehouses");
 
         // A line is kept only if it is non-null, names a product, and has a positive quantity with
         // at most four decimals. Example: 1.25 passes, but 1.23456 rounds to 1.2346 and is
         // dropped.
-        var lineInputs = input.Items
+        var lineInputs = (input.Lines ?? [])
             .Where(x => x is not null && x.ProductId != Guid.Empty &&
                         x.Quantity > 0 && decimal.Round(x.Quantity, 4) == x.Quantity)
             .ToArray();
         // A dropped line makes the counts differ, so one bad line rejects everything. Two lines
         // for the same product are rejected, not merged.
-        if (lineInputs.Length != input.Items.Count ||
+        if (lineInputs.Length == 0 || lineInputs.Length != (input.Lines?.Count ?? 0) ||
             lineInputs.Select(x => x.ProductId).Distinct().Count() != lineInputs.Length)
             throw new ArgumentException(
                 "أصناف النقل غير صالحة أو مكررة / Invalid or duplicate transfer items");
+        // A repeated request (the same RequestId) returns the transfer it already made.
+        var requestKey = input.RequestId.ToString();
+        var earlier = await db.WarehouseTransfers.AsNoTracking().Include(x => x.Lines)
+            .Where(x => x.RequestJson.Contains(requestKey)).FirstOrDefaultAsync(ct);
+        if (earlier is not null) return new CompletedWarehouseTransfer(earlier.Id, earlier.Number, earlier.Lines.Count);
         await using var tx = await db.Database.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable, ct);
         try
         {
-            // The header starts with the input's ProductId and Quantity and local time; both
-            // fields are replaced by the first line's values before saving.
-            var transfer = new WarehouseTransfer(
-                input.FromWarehouseId, input.ToWarehouseId,
-                input.ProductId, input.Quantity, DateTime.Now, userId);
+            var transfer = new WarehouseTransfer
+            {
+                Number = await SequentialDocumentNumbers.NextAsync(db, "WarehouseTransfer", "WT-",
+                    db.WarehouseTransfers.IgnoreQueryFilters().Select(x => x.Number), ct),
+                FromWarehouseId = input.FromWarehouseId, ToWarehouseId = input.ToWarehouseId,
+                Reason = input.Reason?.Trim() ?? "", RequestJson = JsonSerializer.Serialize(input), CreatedById = userId,
+            };
             db.WarehouseTransfers.Add(transfer);
             var ids = lineInputs.Select(x => x.ProductId).ToArray();
             var products = await db.Products
                 .IgnoreQueryFilters()
                 .Where(x => ids.Contains(x.Id))
                 .ToDictionaryAsync(x => x.Id, ct);
-            // Every requested product must exist (deleted ones included), be Active and be
-            // Stocked. Any failure raises the same "not found" error.
+            // Every requested product must exist, be active, not deleted and not sold by weight.
+            // Any failure raises the same "not found" error.
             if (products.Count != lineInputs.Length ||
-                products.Values.Any(x =>
-                    x.Status != ProductStatus.Active ||
-                    x.Mode != ProductWorkflowMode.Stocked))
+                products.Values.Any(x => !x.IsActive || x.IsDeleted))
             {
                 throw new InvalidOperationException(
                     "الصنف غير موجود / Product not found");
@@ -327,115 +312,74 @@ public sealed class WarehouseService(PosDbContext db) : IWarehouseLookupService
             foreach (var lockBalance in balances.Where(
                          x => x.WarehouseId == input.ToWarehouseId))
                 await db.Entry(lockBalance).ReloadAsync(ct);
+            var position = 0;
             foreach (var requested in lineInputs)
             {
                 var product = products[requested.ProductId];
+                // The line's unit: the chosen extra unit with its factor, or the base unit (1).
+                var factor = 1m;
+                var unitId = product.UnitId;
+                if (requested.UnitId is { } chosen && chosen != product.UnitId)
+                {
+                    factor = await db.ProductUnitOptions.AsNoTracking()
+                        .Where(x => x.ProductId == product.Id && x.UnitId == chosen && x.IsActive)
+                        .Select(x => (decimal?)x.BaseFactor).SingleOrDefaultAsync(ct)
+                        ?? throw new InvalidOperationException("وحدة الصنف غير متاحة / Item unit is not available");
+                    unitId = chosen;
+                }
+                if (requested.ExpectedUnitFactor is { } expected && expected != factor)
+                    throw new InvalidOperationException("تغير معامل الوحدة؛ حدّث الشاشة / The unit factor changed; refresh");
+                var baseQuantity = requested.Quantity * factor;
                 var source = balances.SingleOrDefault(x =>
                     x.ProductId == product.Id &&
                     x.WarehouseId == input.FromWarehouseId);
                 // A missing source row or a shortfall rejects the whole transfer. Example: with 5
                 // in stock, a request for 7 throws.
-                if (source is null || source.Quantity < requested.Quantity)
+                if (source is null || source.Quantity < baseQuantity)
                 {
                     throw new InvalidOperationException(
                         "رصيد الصنف في المستودع المصدر غير كافٍ / Available source stock is insufficient");
                 }
-                // The requested quantity fills both quantity arguments, and the unit snapshot
-                // copies the product's primary unit and VAT-inclusive sale price.
-                db.WarehouseTransferLines.Add(new WarehouseTransferLine(
-                    transfer, product.Id, requested.Quantity,
-                    requested.Quantity, new ProductUnitSnapshot(
-                        product.PrimaryUnitId, product.PrimaryUnitCode,
-                        product.PrimaryUnitNameAr,
-                        product.SalePriceIncludingVat), 0, 0, 0, 0));
-            }
-            var affectedProductIds = lineInputs.Select(x => x.ProductId).ToHashSet();
-            // Reads the stored transfer lines for these products from the database; lines only
-            // added to the context are not part of a database query result.
-            var affectedLines = await db.WarehouseTransferLines
-                .Where(x => affectedProductIds.Contains(x.ProductId)).ToArrayAsync(ct);
-            // Loads open requests for the destination warehouse that still have an unfulfilled
-            // line for a transferred product, with all their lines.
-            var affectedOrders = await db.WarehouseTransferRequests
-                .Include(x => x.Lines)
-                .Where(x =>
-                    x.RequestedWarehouseId == input.ToWarehouseId &&
-                    x.Lines.Any(l => affectedProductIds.Contains(l.ProductId) &&
-                                     l.FulfilledBaseQuantity <
-                                     l.BaseQuantity))
-                .ToArrayAsync(ct);
-            foreach (var order in affectedOrders)
-            foreach (var line in order.Lines
-                         .Where(x => affectedProductIds.Contains(x.ProductId)))
-            {
-                var transferred = affectedLines
-                    .Where(x => x.ProductId == line.ProductId)
-                    .DefaultIfEmpty()
-                    .Sum(x => x?.BaseQuantity ?? 0);
-                var fulfilled = order.Lines
-                    .Where(x => x.ProductId == line.ProductId)
-                    .Sum(x => x.FulfilledBaseQuantity);
-                // Example: a line of 10 has 4 fulfilled, and another line for the same product has
-                // 3. Then fulfilled is 7 and the room is 10−4−3=3. With 5 transferred, the
-                // increase is 3 and the line is marked at 7. The same transferred total is offered
-                // to every matching line.
-                var increase = Math.Min(transferred,
-                    line.BaseQuantity - line.FulfilledBaseQuantity -
-                    Math.Max(fulfilled - line.FulfilledBaseQuantity, 0));
-                if (increase > 0)
+                var unitName = await db.Units.IgnoreQueryFilters().Where(x => x.Id == unitId)
+                    .Select(x => new { x.NameAr, x.StandardCode }).SingleAsync(ct);
+                var line = new WarehouseTransferLine
                 {
-                    line.MarkTransferred(line.FulfilledBaseQuantity + increase);
-                }
-            }
-            // The source row exists, because the stock check above required it. A missing
-            // destination row is created, tracked for insert and added to the local list.
-            foreach (var requested in lineInputs)
-            {
-                var source = balances.Single(x =>
-                    x.ProductId == requested.ProductId &&
-                    x.WarehouseId == input.FromWarehouseId);
+                    Transfer = transfer, TransferId = transfer.Id, Position = position++, ProductId = product.Id,
+                    Quantity = requested.Quantity, BaseQuantity = baseQuantity, CreatedById = userId,
+                    UnitSnapshotJson = JsonSerializer.Serialize(new ProductUnitSnapshot(product.Id, unitId, unitName.NameAr, unitName.StandardCode, factor)),
+                    SerialNumbersJson = await MoveSerialsAsync(product, requested.SerialNumbers, baseQuantity, input, transfer.Id, userId, ct),
+                };
+                transfer.Lines.Add(line);
+                // The source row exists, because the stock check above required it. A missing
+                // destination row is created, tracked for insert and added to the local list.
                 var destination = balances.SingleOrDefault(x =>
-                    x.ProductId == requested.ProductId &&
+                    x.ProductId == product.Id &&
                     x.WarehouseId == input.ToWarehouseId);
                 if (destination is null)
                 {
-                    destination = new WarehouseBalance(
-                        requested.ProductId, input.ToWarehouseId);
+                    destination = new WarehouseBalance { ProductId = product.Id, WarehouseId = input.ToWarehouseId };
                     db.WarehouseBalances.Add(destination);
                     balances.Add(destination);
                 }
-                source.RemoveStock(requested.Quantity);
-                destination.AddStock(requested.Quantity);
+                // Each side gets a movement with its balance before and after the move.
+                foreach (var (balance, change) in new[] { (source, -baseQuantity), (destination, baseQuantity) })
+                {
+                    var before = balance.Quantity;
+                    balance.Quantity += change;
+                    db.WarehouseMovements.Add(new WarehouseMovement
+                    {
+                        WarehouseId = balance.WarehouseId, ProductId = product.Id, TransferLineId = line.Id,
+                        QuantityChange = change, BalanceBefore = before, BalanceAfter = balance.Quantity,
+                        ReferenceType = nameof(WarehouseTransfer), CreatedById = userId,
+                    });
+                }
             }
-            // Passes the ledger −quantity at the source and +quantity at the destination for each
-            // product. Only the positive positions in its result go into the receipt.
-            var snapshot = await WarehouseStockLedger
-                .RequireAdequateNetAsync(db, ct,
-                lineInputs.Select(x => new WarehouseStockPosition(
-                    input.FromWarehouseId, x.ProductId, -x.Quantity)).Concat(
-                lineInputs.Select(x => new WarehouseStockPosition(
-                    input.ToWarehouseId, x.ProductId, x.Quantity))).ToArray());
-            var positive = snapshot.Where(x => x.Quantity > 0).ToArray();
-            transfer.ProductId = lineInputs[0].ProductId;
-            transfer.Quantity = lineInputs[0].Quantity;
-            // Saves before the receipt is built and before the commit; if the commit fails, the
-            // catch block rolls back the saved rows.
+            Audit(userId, "WarehouseTransfer", transfer.Id, new { transfer.Number, input.FromWarehouseId, input.ToWarehouseId, Lines = lineInputs.Length });
+            // Saves before the commit; if the commit fails, the catch block rolls back the saved
+            // rows.
             await db.SaveChangesAsync(ct);
-            // Maps product ids to product numbers, re-serializes each line's serial numbers as
-            // JSON (null stays null) and parses the stored receipt snapshot.
-            var completed = new CompletedWarehouseTransfer(transfer.Id, positive,
-                transfer.TransferNumber, transfer.IssuedAt, products.Values
-                    .ToDictionary(x => x.Id, x => x.ProductNumber),
-                transfer.Lines.Select(x => new WarehouseTransferReceiptLine(
-                    x.ProductId, x.BaseQuantity,
-                    x.SerialNumbers == null
-                        ? null
-                        : System.Text.Json.JsonSerializer
-                            .Serialize(x.SerialNumbers))).ToArray(),
-                WarehouseTransferReceiptSnapshot
-                    .Read(transfer.ReceiptSnapshot));
             await tx.CommitAsync(ct);
-            return completed;
+            return new CompletedWarehouseTransfer(transfer.Id, transfer.Number, transfer.Lines.Count);
         }
         catch
         {
@@ -443,6 +387,35 @@ public sealed class WarehouseService(PosDbContext db) : IWarehouseLookupService
             db.ChangeTracker.Clear();
             throw;
         }
+    }
+
+    /// <summary>
+    /// Moves the chosen devices of a serial-tracked item from the source to the destination
+    /// warehouse with a movement event each, and returns their JSON list for the transfer line.
+    /// Devices must be in stock at the source; at most the moved quantity may be named.
+    /// </summary>
+    private async Task<string?> MoveSerialsAsync(Product product, IReadOnlyList<string>? numbers, decimal baseQuantity,
+        WarehouseTransferInput input, Guid transferId, Guid userId, CancellationToken ct)
+    {
+        var chosen = (numbers ?? []).Where(x => !string.IsNullOrWhiteSpace(x)).Select(SerialNumber.Normalize).ToList();
+        if (chosen.Count == 0) return null;
+        if (!product.TracksSerialNumbers || chosen.Distinct().Count() != chosen.Count || chosen.Count > baseQuantity)
+            throw new InvalidOperationException("أرقام الأجهزة غير صالحة لهذا النقل / Invalid device numbers for this transfer");
+        var serials = await db.ProductSerials.Where(x => chosen.Contains(x.NormalizedNumber)).ToListAsync(ct);
+        if (serials.Count != chosen.Count || serials.Any(x => x.ProductId != product.Id
+                || x.WarehouseId != input.FromWarehouseId || x.State != ProductSerialState.Available))
+            throw new InvalidOperationException("أحد الأجهزة غير متاح في المستودع المصدر / A device is not available in the source warehouse");
+        foreach (var serial in serials)
+        {
+            serial.WarehouseId = input.ToWarehouseId;
+            serial.UpdatedById = userId;
+            db.ProductSerialEvents.Add(new ProductSerialEvent
+            {
+                SerialId = serial.Id, ProductId = product.Id, WarehouseId = input.ToWarehouseId, Kind = "Transfer",
+                ReferenceId = transferId, AcquisitionCost = serial.AcquisitionCost, CreatedById = userId,
+            });
+        }
+        return JsonSerializer.Serialize(chosen);
     }
 
     private void RequireCleanContext()

@@ -33,7 +33,18 @@ internal sealed class CashierWorker(CashierProfile profile) : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         var identity = profile.Identity;
-        var license = License(profile.OwnerRoot);
+        ILicenseService license;
+        // A company folder the catalog does not know is reported and retried, like every other
+        // failure, instead of ending the service.
+        while (true)
+        {
+            try { license = License(profile.OwnerRoot); break; }
+            catch (Exception error) when (error is IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException)
+            {
+                Write(new CashierServiceStatus("error", error.Message, DateTime.UtcNow), identity.StatusFile);
+                try { await Task.Delay(Interval, stoppingToken); } catch (OperationCanceledException) { return; }
+            }
+        }
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         var supervisor = new CashierHostSupervisor(profile.OwnerRoot, license, null, null, NetworkInterface.GetIsNetworkAvailable);
         var background = new CompanyBackgroundRunner(profile.OwnerRoot, license, () => ServiceBackgroundFiles.Read(profile.OwnerRoot),
