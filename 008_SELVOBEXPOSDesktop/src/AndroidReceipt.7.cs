@@ -206,7 +206,7 @@ internal static partial class AndroidReceipt
         foreach (var (label, value, key) in f.Totals) rows.Add(Pair(label, value, key, 20));
         // The roastery grand total passes a fixed size of 22 along with its other positional
         // options.
-        rows.Add(Pair(f.Grand.Label, f.Grand.Value, "TOTAL", f.L.TotalSize, true, 1.6, false, true, role: "ROLE:TOTAL", size: 22));
+        rows.Add(Pair(f.Grand.Label, f.Grand.Value, "TOTAL", f.L.TotalSize, true, 1.6, false, true, role: "ROLE:TOTAL", labelSize: 22));
         foreach (var (label, value, paid) in f.Payments) rows.Add(Pair(label, value, "PAYMENT", 19, paid));
         rows.Add(Line(Decoration.Dashed));
         Tail(rows, f, Align.Center, 23);

@@ -73,7 +73,7 @@ internal sealed class EmployeeCardWindow : Window
 
         var root = new DockPanel { Margin = new Thickness(16) };
         var scroll = new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        DockPanel.SetDock(scroll, UiLanguage.English ? Dock.Right : Dock.Left);
+        DockPanel.SetDock(scroll, Dock.Right);
         root.Children.Add(scroll);
         root.Children.Add(_grid);
         Content = root;

@@ -51,9 +51,9 @@ internal sealed class OperationTimelineDocumentWindow : Window
         header.Children.Add(new TextBlock { Text = Title, FontSize = 20, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 8), TextWrapping = TextWrapping.Wrap });
         foreach (var (label, value) in fields)
             header.Children.Add(new TextBlock { Text = label + ": " + value, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 2) });
-        DockPanel.SetDock(header, Dock.Top);
-        root.Children.Add(new ScrollViewer { Content = header, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-        DockPanel.SetDock((UIElement)root.Children[^1], Dock.Top);
+        var headerScroll = new ScrollViewer { Content = header, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        DockPanel.SetDock(headerScroll, Dock.Top);
+        root.Children.Add(headerScroll);
         if (document.Lines.Count > 0)
         {
             var grid = new DataGrid { IsReadOnly = true, AutoGenerateColumns = false, CanUserAddRows = false, ItemsSource = document.Lines };

@@ -329,7 +329,7 @@ public partial class PosWindow : Window
         {
             MessageBox.Show(this, UiLanguage.T("ليست لديك صلاحية عرض عروض الأسعار.", "No permission to view quotations.")); return;
         }
-        var window = new DraftsWindow(quote: true) { Owner = this };
+        var window = new DraftsWindow(quotes: true) { Owner = this };
         // Only a confirmed selection is loaded into the cart.
         if (window.ShowDialog() == true && window.Selected is { } quote) LoadQuoteAsync(quote);
     }

@@ -32,7 +32,6 @@ using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Purchases;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Zatca;
-using ZatcaEngine = SELVOBEX.POS.Zatca.Services.ZatcaService;
 
 namespace SELVOBEX.POS.Desktop;
 

@@ -171,8 +171,7 @@ public partial class PosWindow : Window {
                 var take = EffectiveMenuRows * EffectiveMenuColumns;
                 return await _products.SearchAsync(
                     term, _page, take, ct, category == Guid.Empty ? null : category,
-                    warehouseId: _saleWarehouse.WarehouseId,
-                    useTransactionUnits: false, includeInactive: false);
+                    usage: "SALE", warehouseId: _saleWarehouse.WarehouseId);
             }
             _loadedProducts = await loadPage();
             // If a later page comes back empty, for example after Next on an exactly full last
@@ -226,7 +225,7 @@ public partial class PosWindow : Window {
             await _productLoadGate.WaitAsync();
             IReadOnlyList<ProductListItem> matches;
             try {
-                matches = await _products.SearchAsync(term, 1, 200, warehouseId: _saleWarehouse.WarehouseId, useTransactionUnits: false, includeInactive: false);
+                matches = await _products.SearchAsync(term, 1, 200, warehouseId: _saleWarehouse.WarehouseId);
             } finally {
                 _productLoadGate.Release();
             }

@@ -26,7 +26,6 @@ using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Domain.Sales;
 using IOPath = System.IO.Path;
-using ProductUnitChoice = SELVOBEX.POS.Application.Catalog.ProductUnitChoice;
 namespace SELVOBEX.POS.Desktop;
     public partial class PosWindow : Window
     {

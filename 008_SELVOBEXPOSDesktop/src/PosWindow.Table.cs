@@ -405,7 +405,7 @@ public partial class PosWindow
     /// list feeds both the product menu and the suggestion popup.
     /// </summary>
     private Task<IReadOnlyList<ProductListItem>> SearchSaleProductsAsync(string term, CancellationToken ct)
-        => _products.SearchAsync(term, 1, 200, ct, availabilityPurpose: "SALE",
+        => _products.SearchAsync(term, 1, 200, ct, usage: "SALE",
             warehouseId: _saleWarehouse.WarehouseId);
 
     /// <summary>

@@ -7,7 +7,7 @@ namespace SELVOBEX.POS.Desktop;
 
 internal static class PosWindowMode
 {
-    private static string File => Path.Combine(BackupManager.Root, "prefs", "pos-windowed.txt");
+    private static string File => Path.Combine(AppPaths.Root, "prefs", "pos-windowed.txt");
 
     /// <summary>A missing or unreadable file means full screen.</summary>
     internal static bool TouchWindowed

@@ -86,11 +86,12 @@ internal sealed partial class RemindersWindow
         bottom.Children.Add(_status);
         bottom.Children.Add(close);
         DockPanel.SetDock(bottom, Dock.Bottom);
-        DockPanel.SetDock(form, UiLanguage.English ? Dock.Right : Dock.Left);
+        // Dock.Right is the end side of the flow, so the form follows the list in both languages.
+        var formScroll = new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Width = 400 };
+        DockPanel.SetDock(formScroll, Dock.Right);
         _root.Children.Add(top);
         _root.Children.Add(bottom);
-        _root.Children.Add(new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Width = 400 });
-        DockPanel.SetDock((UIElement)_root.Children[^1], Dock.Right);
+        _root.Children.Add(formScroll);
         _root.Children.Add(_list);
         Content = _root;
 

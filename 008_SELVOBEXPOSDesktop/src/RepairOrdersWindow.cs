@@ -91,7 +91,7 @@ internal sealed class RepairOrdersWindow : Window
         DockPanel.SetDock(top, Dock.Top);
         root.Children.Add(top);
         var scroll = new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        DockPanel.SetDock(scroll, UiLanguage.English ? Dock.Right : Dock.Left);
+        DockPanel.SetDock(scroll, Dock.Right);
         root.Children.Add(scroll);
         root.Children.Add(_grid);
         Content = root;

@@ -6,6 +6,7 @@
  */
 using System.Windows.Threading;
 using SELVOBEX.POS.Application.Finance;
+using SELVOBEX.POS.Infrastructure.Delivery;
 
 namespace SELVOBEX.POS.Desktop;
 
@@ -59,6 +60,13 @@ public partial class SettingsWindow
     }
 
     private void RefreshFollowupStatus() => _followup?.RefreshStatus();
+
+    /// <summary>After report counters change, the page's service status is read again.</summary>
+    private Task LoadFollowupCountsAsync()
+    {
+        RefreshFollowupStatus();
+        return Task.CompletedTask;
+    }
 
     /// <summary>
     /// Checks the user may run the follow-up service; test also needs active synchronization in

@@ -93,7 +93,7 @@ internal static class TelegramBot
         OperationSourceFilter? source = null, string? title = null)
     {
         var result = await new SalesAnalyticsService(db).RunAsync(new SalesAnalyticsFilter(
-            from, to, AnalyticsGroup.Day, AnalyticsSort.ProfitDescending,
+            from, to, AnalyticsGroup.ProductEmployee, AnalyticsSort.ProfitDescending,
             EmployeeId: employee, ProductId: product,
             Attribution: EmployeeAttribution.IssuingUser, Source: source), ct);
         // Payments ignores the rows and prints the per-method totals followed by any service
@@ -116,26 +116,27 @@ internal static class TelegramBot
             };
             title = $"{lead} — {from:yyyy-MM-dd} إلى {to:yyyy-MM-dd}";
         }
-        // Employees lists at most 15 rows by descending net. It reads rows one by one rather than
-        // grouping them.
+        // Employees lists at most 15 employees by descending net; the rows come per product and
+        // employee, so they are summed per employee first.
         if (code == "employees")
             return $"{title}\n" + (rows.Count == 0 ? "لا توجد مبيعات" :
-                string.Join("\n", rows.OrderByDescending(x => x.Metrics.Net).Take(15).Select(x => $"{x.EmployeeName}: {M(x.Metrics.Net!.Value)}")));
+                string.Join("\n", rows.GroupBy(x => new { x.EmployeeId, x.Employee }).Select(x => new { x.Key.Employee, Net = x.Sum(y => y.Metrics.NetSales) })
+                    .OrderByDescending(x => x.Net).Take(15).Select(x => $"{x.Employee}: {M(x.Net)}")));
         if (code is "employeeprofit" or "losses")
         {
             // Rows are summed per employee. For losses, negative totals are kept and the key is
             // negated so the largest loss comes first: totals −5 and −20 become keys 5 and 20, and
             // −20 is listed first.
-            var segments = rows.GroupBy(x => new { x.EmployeeId, x.EmployeeName })
-                .Select(x => new { x.Key.EmployeeName, Value = x.Sum(y => y.Metrics.GrossProfit!.Value) });
+            var segments = rows.GroupBy(x => new { x.EmployeeId, x.Employee })
+                .Select(x => new { x.Key.Employee, Value = x.Sum(y => y.Metrics.GrossProfit!.Value) });
             if (code == "losses") segments = segments.Where(x => x.Value < 0);
             var sorted = segments.OrderByDescending(x => code == "employeeprofit" ? x.Value : -x.Value).Take(15).ToList();
             return $"{title}\n" + (sorted.Count == 0 ? "لا توجد بيانات" :
-                string.Join("\n", sorted.Select(x => $"{x.EmployeeName}: {M(x.Value)}")));
+                string.Join("\n", sorted.Select(x => $"{x.Employee}: {M(x.Value)}")));
         }
         // All remaining codes group the rows per product, summing quantity, net and gross profit.
-        var products = rows.GroupBy(x => new { x.ProductId, x.ProductName })
-            .Select(x => new { x.Key.ProductName, Quantity = x.Sum(y => y.Metrics.Quantity), Net = x.Sum(y => y.Metrics.Net!.Value), Profit = x.Sum(y => y.Metrics.GrossProfit!.Value) });
+        var products = rows.GroupBy(x => new { x.ProductId, x.Name })
+            .Select(x => new { ProductName = x.Key.Name, Quantity = x.Sum(y => y.Metrics.Quantity), Net = x.Sum(y => y.Metrics.NetSales), Profit = x.Sum(y => y.Metrics.GrossProfit!.Value) });
         // Top shows 10 products and the rest show 20. Top sorts by quantity, profit codes by
         // profit, and everything else by net.
         int takeCount = code == "top" ? 10 : 20;
@@ -407,7 +408,7 @@ internal static class TelegramBot
     {
         var result = await new ReportService(db, null).RunAsync(new ReportFilter(ReportKind.VatRegister, from, to, null, null, null), ct);
         // Only VAT register rows with positive tax are shown, at most 20.
-        return $"🧾 الضريبة — {title}\n" + string.Join("\n", result.Rows.Where(x => x.Tax > 0).Take(20).Select(x => $"{x.Reference} — {M(x.Tax)}"));
+        return $"🧾 الضريبة — {title}\n" + string.Join("\n", result.Rows.Where(x => x.Tax > 0).Take(20).Select(x => $"{x.Number} — {M(x.Tax)}"));
     }
 
     /// <summary>

@@ -42,7 +42,7 @@ internal static class ThermalHardware
     internal static void Send(string printer, byte[] data)
     {
         if (string.IsNullOrWhiteSpace(printer))
-            throw new InvalidOperationException(UiLanguage.T("لم تُحدد طابعة.", "No printer is selected."));
+            throw new InvalidOperationException("لم تُحدد طابعة / No printer is selected");
         if (!OpenPrinter(printer, out var handle, IntPtr.Zero)) throw new Win32Exception(Marshal.GetLastWin32Error());
         try
         {

@@ -43,15 +43,22 @@ public sealed class ProductMovementService : IProductMovementService
         var query = await db.InventoryMovements.AsNoTracking()
             .Where(m => m.ProductId == filter.ProductId && m.QuantityChange != 0m && m.MovementDateUtc >= fromUtc
                 && (warehouse == null
-                    || m.PostingWarehouseId == selected
-                    || (selected == Warehouse.MainId && m.PostingWarehouseId == null)))
+                    || db.WarehouseMovements.Any(l => l.InventoryMovementId == m.Id && l.WarehouseId == selected)
+                    || (selected == Warehouse.MainId
+                        && !db.WarehouseMovements.Any(l => l.InventoryMovementId == m.Id))))
             .Select(m => new { m.Id, m.MovementDateUtc, m.Type, m.ReferenceType, m.ReferenceId,
-                m.QuantityChange, m.Notes, m.PostingWarehouseId })
+                m.QuantityChange, m.Notes })
             .ToListAsync(ct);
 
-        // Each movement's location: the warehouse it was posted to. A movement with no posting
-        // warehouse is treated as the main location, both here and in the query's filter.
-        var locationMap = query.Where(x => x.PostingWarehouseId != null).ToDictionary(x => x.Id, x => x.PostingWarehouseId!.Value);
+        // Each movement's location: the warehouse its per-warehouse posting went to.
+        var locations = await db.WarehouseMovements.AsNoTracking()
+            .Where(l => l.InventoryMovementId != null
+                && db.InventoryMovements.Any(m => m.Id == l.InventoryMovementId && m.ProductId == filter.ProductId))
+            .Select(l => new { l.InventoryMovementId, l.WarehouseId })
+            .ToListAsync(ct);
+        // A movement with no warehouse posting is treated as the main location, both here and in
+        // the query's filter.
+        var locationMap = locations.GroupBy(x => x.InventoryMovementId!.Value).ToDictionary(g => g.Key, g => g.First().WarehouseId);
 
         var entries = query.Select(x => new Entry(x.Id, x.MovementDateUtc, x.Type.ToString(),
             x.ReferenceType, x.ReferenceId, locationMap.GetValueOrDefault(x.Id, Warehouse.MainId),

@@ -61,7 +61,7 @@ public sealed partial class ReportService : IReportService
             : result;
     }
 
-    async Task<IReadOnlyList<ReportRow>> PurchaseReturnRowsAsync(ReportFilter filter, bool summary, CancellationToken ct)
+    private async Task<IReadOnlyList<ReportRow>> PurchaseReturnRowsAsync(ReportFilter filter, bool summary, CancellationToken ct)
     {
         var startUtc = BusinessPeriod.Utc(filter.From.Date);
         // The end bound is the start of the day after To and is excluded, so From and To on the
@@ -83,19 +83,19 @@ public sealed partial class ReportService : IReportService
         // Users hidden by global query filters are still loaded, so their names still appear. A
         // null or unknown creator shows as an empty string.
         var names = await db.Users.IgnoreQueryFilters().ToDictionaryAsync(x => x.Id, x => x.DisplayName, ct);
-        // Column order is reason, supplier (a dash when null), return type, invariant-format time,
-        // creator name. InvoiceId holds the return's own Id.
-        return rows.Select(x => new ReportRow
-        {
-            Values = new[]
-            {
-                x.Return.Reason,
-                x.Name ?? "—",
-                x.Return.ReturnType.ToString(),
-                x.Return.CreatedAtUtc.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
-                x.Return.CreatedById is { } by && names.TryGetValue(by, out var name) ? name : ""
-            },
-            InvoiceId = x.Return.Id
-        }).ToArray();
+        // A return lowers purchases, so its amounts are negated. In summary form the returns of one
+        // business day make a single purchase-adjustment row whose tax is the recoverable input VAT
+        // given back; in detail form each return is its own row, with the supplier and creator.
+        if (summary)
+            return rows.GroupBy(x => BusinessPeriod.Local(x.Return.CreatedAtUtc).Date)
+                .Select(g => new ReportRow(BusinessPeriod.Utc(g.Key), g.Key.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                    "تسوية مشتريات / Purchase adjustment", "—", "—", $"{g.Count()} مرتجع مشتريات / purchase returns", null,
+                    -g.Sum(x => x.Return.GrandTotal), "مسجلة / Recorded", -g.Sum(x => x.Return.NetTotal), -g.Sum(x => x.Return.RecoverableTaxTotal), 0m))
+                .ToArray();
+        return rows.Select(x => new ReportRow(x.Return.CreatedAtUtc, x.Return.Number, "مرتجع مشتريات / Purchase return",
+                x.Name ?? "—", x.Return.CreatedById is { } by && names.TryGetValue(by, out var name) ? name : "",
+                x.Return.Reason, null, -x.Return.GrandTotal, "صادر / Issued", -x.Return.NetTotal, -x.Return.TaxTotal, 0m,
+                x.Return.CreatedById)
+            { DocumentId = x.Return.Id, DocumentKind = "PURCHASE_RETURN" }).ToArray();
     }
 }

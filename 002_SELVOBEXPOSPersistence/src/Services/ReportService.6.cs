@@ -26,7 +26,7 @@ public sealed partial class ReportService : IReportService
     /// Reads every source into memory and returns the rows, the kind-dependent total and a
     /// narrative with any sales analytics warnings appended.
     /// </summary>
-    public async Task<ReportResult> RunAsync(ReportFilter filter, CancellationToken ct)
+    private async Task<ReportResult> PeriodReportAsync(ReportFilter filter, CancellationToken ct)
     {
         var from = BusinessPeriod.Utc(filter.From.Date);
         // The upper bound is the start of the day after filter.To and every query uses "< to", so
@@ -293,4 +293,21 @@ public sealed partial class ReportService : IReportService
         return new ReportResult(rows, total, narrative +
             (!string.IsNullOrWhiteSpace(analyticsWarning) ? "\n" + analyticsWarning : ""));
     }
+
+    /// <summary>
+    /// One sales return as a report row: its amounts negated so it nets against the day's sales,
+    /// and its gross profit given back at the saved unit cost of the lines it returned.
+    /// </summary>
+    private static ReportRow CreditNoteRow(SalesCreditNote note, IReadOnlyDictionary<Guid, decimal> costs)
+    {
+        var cost = note.Lines.Sum(l => costs.GetValueOrDefault(l.SourceLineId) * l.Quantity);
+        return new ReportRow(note.CreatedAtUtc, note.Number, "مرتجع مبيعات / Sales return", "—", "—", note.Reason, null,
+            -note.GrandTotal, "صادر / Issued", -note.NetTotal, -note.TaxTotal, -(note.NetTotal - cost))
+        { DocumentId = note.Id, DocumentKind = "SALE_RETURN" };
+    }
+
+    /// <summary>The search text, trimmed, found in any text column of the row, ignoring case.</summary>
+    private static bool MatchesSearch(ReportRow row, string search) =>
+        $"{row.Number} {row.Type} {row.Party} {row.Employee} {row.Description} {row.Status}"
+            .Contains(search.Trim(), StringComparison.OrdinalIgnoreCase);
 }
