@@ -10,6 +10,15 @@ using SELVOBEX.POS.Application.Catalog;
 
 namespace SELVOBEX.POS.Desktop;
 
+/// <summary>Which items a bulk deletion starts from.</summary>
+internal enum BulkProductCatalogCleanupScope
+{
+    /// <summary>The items selected in the products page.</summary>
+    Selected,
+    /// <summary>The items of the latest products search.</summary>
+    LatestFilter
+}
+
 internal sealed class BulkCleanupWindow : Window
 {
     private readonly ObservableCollection<ProductListItem> _rows = [];
@@ -21,8 +30,8 @@ internal sealed class BulkCleanupWindow : Window
 
     private static string T(string ar, string en) => UiLanguage.T(ar, en);
 
-    /// <summary>scope is the BulkProductCatalogCleanupScope; productIds are the selected items, if any.</summary>
-    internal BulkCleanupWindow(Enum scope, IReadOnlyList<Guid>? productIds)
+    /// <summary>productIds are the selected items, if any.</summary>
+    internal BulkCleanupWindow(BulkProductCatalogCleanupScope scope, IReadOnlyList<Guid>? productIds)
     {
         Title = T("حذف جماعي للأصناف", "Bulk item deletion");
         Width = 820; Height = 640; MinWidth = 560; MinHeight = 420;
@@ -62,7 +71,7 @@ internal sealed class BulkCleanupWindow : Window
         _delete.Click += async (_, _) => await DeleteAsync();
         Loaded += async (_, _) =>
         {
-            if (scope.ToString() == "Selected" && productIds is { Count: > 0 }) await LoadAsync(productIds);
+            if (scope == BulkProductCatalogCleanupScope.Selected && productIds is { Count: > 0 }) await LoadAsync(productIds);
             else _search.Focus();
         };
     }

@@ -321,7 +321,7 @@ public partial class MainWindow : Window
                     try
                     {
                         var grandTotals = await AppServices.Get<Persistence.PosDbContext>().PurchaseRequests
-                            .AsNoTracking().Where(r => r.Status == PurchaseRequestStatus.Open)
+                            .AsNoTracking().Where(r => r.Status == DraftStatus.Open)
                             .Select(r => r.GrandTotal).ToListAsync();
                         amount = grandTotals.Sum();
                     }

@@ -77,6 +77,8 @@ namespace SELVOBEX.POS.Desktop
 			{
 				var button = new Button { Name = key.Replace("quick.", "Quick") + "Button", Tag = key, Uid = key, Style = (Style)FindResource("QuickAction"),
 					Content = new StackPanel { Children = { new VisualIcon { Kind = icon }, new TextBlock { Text = UiLanguage.T(ar, en) } } } };
+				// The block's default rule from the dashboard table gates the tile.
+				UiAccess.SetPermission(button, DashboardBlocks().First(b => b.Name == key).Permission);
 				button.Click += click;
 				return button;
 			}
@@ -85,9 +87,11 @@ namespace SELVOBEX.POS.Desktop
 
 			static TextBlock Figure() => new TextBlock { FontSize = 18, FontWeight = FontWeights.Bold };
 
-			static Border Tile(TextBlock label, TextBlock value, Border? card = null)
+			// The key is the dashboard block name the customize dialog hides and shows by.
+			static Border Tile(TextBlock label, TextBlock value, Border? card = null, string? key = null)
 			{
 				card ??= new Border();
+				card.Tag = key;
 				card.Padding = new Thickness(8);
 				card.Margin = new Thickness(4);
 				card.Child = new StackPanel { Children = { label, value } };
@@ -244,20 +248,20 @@ namespace SELVOBEX.POS.Desktop
 				Columns = 4,
 				Children =
 				{
-					Tile(Label("مبيعات اليوم", "Today's sales"), TodaySalesText),
-					Tile(TodayReturnsLabel, TodayReturnsText),
-					Tile(SalesInvoiceCountLabel, InvoiceCountText),
-					Tile(Label("النقد", "Cash"), TodayCashText),
-					Tile(Label("البطاقة", "Card"), TodayCardText),
-					Tile(TodayTransferLabel, TodayTransferText),
-					Tile(Label("مشتريات اليوم", "Today's purchases"), TodayPurchasesText),
-					Tile(PurchaseInvoiceCountLabel, PurchaseInvoiceCountText),
-					Tile(OpenPurchaseRequestsLabel, OpenPurchaseRequestsText),
-					Tile(Label("مصروفات اليوم", "Today's expenses"), TodayExpensesText),
-					Tile(Label("ربح اليوم", "Today's profit"), TodayProfitText, TodayProfitCard),
-					Tile(Label("أصناف منخفضة المخزون", "Low stock"), LowStockText),
-					Tile(Label("عجز معلق", "Pending shortage"), PendingShortageText, PendingShortageCard),
-					Tile(Label("زيادة معلقة", "Pending surplus"), PendingSurplusText, PendingSurplusCard),
+					Tile(Label("مبيعات اليوم", "Today's sales"), TodaySalesText, key: "sales.total"),
+					Tile(TodayReturnsLabel, TodayReturnsText, key: "sales.returns"),
+					Tile(SalesInvoiceCountLabel, InvoiceCountText, key: "sales.count"),
+					Tile(Label("النقد", "Cash"), TodayCashText, key: "sales.cash"),
+					Tile(Label("البطاقة", "Card"), TodayCardText, key: "sales.card"),
+					Tile(TodayTransferLabel, TodayTransferText, key: "sales.transfer"),
+					Tile(Label("مشتريات اليوم", "Today's purchases"), TodayPurchasesText, key: "ops.purchases"),
+					Tile(PurchaseInvoiceCountLabel, PurchaseInvoiceCountText, key: "ops.purchases.count"),
+					Tile(OpenPurchaseRequestsLabel, OpenPurchaseRequestsText, key: "ops.purchaseRequests"),
+					Tile(Label("مصروفات اليوم", "Today's expenses"), TodayExpensesText, key: "ops.expenses"),
+					Tile(Label("ربح اليوم", "Today's profit"), TodayProfitText, TodayProfitCard, "sales.profit"),
+					Tile(Label("أصناف منخفضة المخزون", "Low stock"), LowStockText, key: "ops.lowstock"),
+					Tile(Label("عجز معلق", "Pending shortage"), PendingShortageText, PendingShortageCard, "ops.shortage"),
+					Tile(Label("زيادة معلقة", "Pending surplus"), PendingSurplusText, PendingSurplusCard, "ops.surplus"),
 				},
 			};
 			SalesSection = new StackPanel { Children = { DashboardMetrics } };

@@ -477,6 +477,8 @@ public partial class SettingsWindow
             foreach (var check in checks)
             {
                 check.Margin = new Thickness(0, 0, 16, 6);
+                // A check box still sits in the old panel; WPF allows one logical parent.
+                if (check.Parent is Panel previous) previous.Children.Remove(check);
                 groups.Children.Add(check);
             }
         }

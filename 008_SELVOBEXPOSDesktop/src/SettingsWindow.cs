@@ -17,6 +17,7 @@ using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Settings;
 using SELVOBEX.POS.Domain.Sales;
+using SELVOBEX.POS.Licensing;
 using SELVOBEX.POS.Licensing.Services;
 
 namespace SELVOBEX.POS.Desktop;

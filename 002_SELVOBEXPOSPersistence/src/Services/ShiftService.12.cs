@@ -13,7 +13,7 @@ namespace SELVOBEX.POS.Persistence.Services;
 
 public sealed partial class ShiftService : IShiftService
 {
-    public async Task<IReadOnlyList<ShiftEmployeeSales>> GetEmployeeSalesAsync(Guid shiftId, CancellationToken ct)
+    public async Task<IReadOnlyList<ShiftEmployeeSales>> GetEmployeeSalesAsync(Guid shiftId, CancellationToken ct = default)
     {
         // SingleAsync throws when no shift has this id, so an unknown id fails instead of giving
         // an empty list.

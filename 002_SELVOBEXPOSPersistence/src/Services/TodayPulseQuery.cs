@@ -51,12 +51,14 @@ public static class TodayPulseQuery
         // The three projections share one anonymous shape so that Concat can merge them into a
         // single grouped query. Credits are negated here so that summing all groups gives the net
         // figure directly.
-        var rows = await invoices.Select(x => new { Kind = "SALE", Amount = x.GrandTotal })
+        // SQLite cannot sum decimals, so the merged rows are read once and grouped in memory.
+        var rows = (await invoices.Select(x => new { Kind = "SALE", Amount = x.GrandTotal })
             .Concat(debits.Select(x => new { Kind = "DEBIT", Amount = x.GrandTotal }))
             .Concat(credits.Select(x => new { Kind = "CREDIT", Amount = -x.GrandTotal }))
+            .ToListAsync(ct))
             .GroupBy(x => x.Kind)
             .Select(g => new { Kind = g.Key, Amount = g.Sum(x => x.Amount), Count = g.Count() })
-            .ToListAsync(ct);
+            .ToList();
 
         // Worked example: invoices of 100 and 50, one debit of 10 and one credit of 30 give the
         // groups SALE 150 with a count of 2, DEBIT 10 and CREDIT -30. The result is then Total
