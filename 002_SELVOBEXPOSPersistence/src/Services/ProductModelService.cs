@@ -190,11 +190,13 @@ public sealed class ProductModelService(PosDbContext db, ICurrentUser user, ICre
         var ids = lines.Select(x => x.Id).ToList();
         // Sums the credited quantity per source line across all credit notes. Lines never credited
         // are absent and count as 0 below.
-        var done = await db.SalesCreditNoteLines.AsNoTracking()
+        var done = (await db.SalesCreditNoteLines.AsNoTracking()
             .Where(x => ids.Contains(x.SourceLineId))
+            .Select(x => new { x.SourceLineId, x.Quantity })
+            .ToListAsync(ct))
+            // Summed in memory: SQLite cannot aggregate decimals.
             .GroupBy(x => x.SourceLineId)
-            .Select(g => new { Key = g.Key, Quantity = g.Sum(x => x.Quantity) })
-            .ToDictionaryAsync(x => x.Key, x => x.Quantity, ct);
+            .ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity));
 
         var result = new List<ExchangeLine>();
         // Each model's grid is built once and shared by all of its lines on the invoice.

@@ -46,10 +46,11 @@ public static class PurchaseSuggestions
         var demand = (await db.InventoryMovements.AsNoTracking()
                 .Where(m => m.MovementDateUtc >= from && m.MovementDateUtc <= now
                          && (m.Type == InventoryMovementType.Sale || m.Type == InventoryMovementType.SalesReturn))
-                .GroupBy(m => m.ProductId)
-                .Select(g => new { ProductId = g.Key, Change = g.Sum(m => m.QuantityChange) })
+                .Select(m => new { m.ProductId, m.QuantityChange })
                 .ToListAsync(ct))
-            .ToDictionary(m => m.ProductId, m => Math.Max(0m, -m.Change));
+            // Summed in memory: SQLite cannot aggregate decimals.
+            .GroupBy(m => m.ProductId)
+            .ToDictionary(g => g.Key, g => Math.Max(0m, -g.Sum(m => m.QuantityChange)));
 
         // Units already ordered but not yet received, keyed to BASE units so
         // the subtraction holds even with a non-1 purchase factor.
