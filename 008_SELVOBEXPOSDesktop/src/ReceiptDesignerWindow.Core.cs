@@ -135,22 +135,26 @@ internal sealed partial class ReceiptDesignerWindow
         _designs[index] = change(_designs[index]);
         if (_list.Items[index] is ListBoxItem item) item.Content = ReceiptDesigns.Caption(_designs[index]);
         if (rebuild) (_sourceCache, _sourceCacheKey) = (null, null);
-        if (renderEditor) Render();
+        // While the user types in a box of the side panels, rebuilding them would take the box
+        // away under the caret, so only the page is redrawn then.
+        if (renderEditor && !TypingInPanels()) Render();
         else _ = ShowFreeAsync();
     }
+
+    private bool TypingInPanels()
+        => Keyboard.FocusedElement is TextBox box && (_editor.IsAncestorOf(box) || _sourceEditor.IsAncestorOf(box));
 
     /// <summary>Edits of the item-table card keep the side panel as it is.</summary>
     private void Change(Func<ReceiptDesign, ReceiptDesign> change) => Update(change, false, renderEditor: false);
 
     /// <summary>
-    /// Changes the single selected element; rebuild also redraws the side panel, for edits that
-    /// change which controls the element shows.
+    /// Changes the single selected element. rebuild regenerates the sample render, for edits that
+    /// change what the element prints; the side panel stays, so typing keeps its focus.
     /// </summary>
     private void ApplySelected(Func<ReceiptFreeElement, ReceiptFreeElement> change, bool rebuild = true)
     {
         if (_freeCanvas.SelectedId is not { } id || id == "ITEMS") return;
-        SetElement(id, change);
-        if (rebuild) RenderEditor();
+        SetElement(id, change, rebuild);
     }
 
     /// <summary>Redraws only the side panels, keeping the canvas and its selection.</summary>

@@ -1,0 +1,61 @@
+using System.Collections;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using SELVOBEX.POS.Persistence;
+
+namespace SELVOBEX.Tests.Jobs;
+
+public class ContainerAndDatabaseTests(AppFixture app) : IClassFixture<AppFixture>
+{
+    [Fact]
+    public void Every_service_AddPersistence_registers_resolves_in_a_scope()
+    {
+        var registered = AppFixture.AddPersistence(new ServiceCollection(), app.DatabasePath)
+            .Select(x => x.ServiceType).Where(x => !x.IsGenericTypeDefinition).Distinct().ToList();
+        using var scope = app.Services.CreateScope();
+
+        var failures = registered.Select(type =>
+        {
+            try { scope.ServiceProvider.GetRequiredService(type); return null; }
+            catch (Exception e) { return $"{type.Name}: {e.GetBaseException().Message}"; }
+        }).OfType<string>().ToList();
+
+        Assert.Contains(typeof(IDatabaseInitializer), registered);
+        Assert.Empty(failures);
+    }
+
+    [Fact]
+    public async Task A_new_file_gets_every_migration_in_order_and_every_table_the_model_reads()
+    {
+        using var scope = app.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
+        Assert.Equal(db.Database.GetMigrations(), await db.Database.GetAppliedMigrationsAsync());
+
+        var failures = new List<string>();
+        foreach (var set in typeof(PosDbContext).GetProperties().Where(x => x.PropertyType.IsGenericType
+                     && x.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
+        {
+            try { foreach (var _ in ((IQueryable<object>)set.GetValue(db)!).IgnoreQueryFilters().Take(1)) { } }
+            catch (Exception e) { failures.Add($"{set.Name}: {e.GetBaseException().Message}"); }
+        }
+        Assert.Empty(failures);
+    }
+
+    [Fact]
+    public async Task Initializing_again_adds_no_seeded_row_twice()
+    {
+        async Task<int[]> CountsAsync()
+        {
+            using var scope = app.Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
+            return [await db.Permissions.CountAsync(), await db.Roles.CountAsync(), await db.RolePermissions.CountAsync(),
+                await db.AppSettings.CountAsync(), await db.KeyboardShortcuts.CountAsync(), await db.Users.IgnoreQueryFilters().CountAsync()];
+        }
+        var first = await CountsAsync();
+
+        await app.InitializeDatabaseAsync();
+
+        Assert.All(first, x => Assert.True(x > 0));
+        Assert.Equal(first, await CountsAsync());
+    }
+}
