@@ -333,32 +333,11 @@ public sealed partial class PosDbContext
             e.HasIndex(x => new { x.ReferenceType, x.ReferenceId });
             e.HasOne(x => x.Product).WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
         });
-        model.Entity<Customer>(e =>
-        {
-            e.Property(x => x.CreditLimit).HasPrecision(18, 4);
-            e.Property(x => x.CurrentBalance).HasPrecision(18, 4);
-            e.Property(x => x.Name).HasMaxLength(200);
-            e.Property(x => x.Number).HasMaxLength(20);
-            e.Property(x => x.OpeningBalance).HasPrecision(18, 4);
-            e.HasIndex(x => x.Mobile);
-            e.HasIndex(x => x.Name);
-            e.HasIndex(x => x.Number).IsUnique();
-        });
         model.Entity<LoyaltyEntry>(e =>
         {
             e.HasIndex(x => new { x.CustomerId, x.CreatedAtUtc });
             e.HasIndex(x => new { x.ReferenceId, x.Kind }).IsUnique();
             e.HasOne(x => x.Customer).WithMany().HasForeignKey(x => x.CustomerId).OnDelete(DeleteBehavior.Restrict);
-        });
-        model.Entity<Supplier>(e =>
-        {
-            e.Property(x => x.CurrentBalance).HasPrecision(18, 4);
-            e.Property(x => x.Name).HasMaxLength(200);
-            e.Property(x => x.Number).HasMaxLength(20);
-            e.Property(x => x.OpeningBalance).HasPrecision(18, 4);
-            e.HasIndex(x => x.Mobile);
-            e.HasIndex(x => x.Name);
-            e.HasIndex(x => x.Number).IsUnique();
         });
         model.Entity<PurchaseInvoice>(e =>
         {

@@ -24,8 +24,8 @@ public sealed class AccountTypeNameConverter : IValueConverter
                 AccountType.Cash => UiLanguage.T("نقدي", "Cash"),
                 AccountType.Bank => UiLanguage.T("تحويل/بنك", "Transfer / Bank"),
                 AccountType.Card => UiLanguage.T("شبكة وبطاقات", "Card"),
-                AccountType.Receivable => UiLanguage.T("ذمم عملاء", "Receivables"),
-                AccountType.Payable => UiLanguage.T("ذمم موردين", "Payables"),
+                AccountType.Customer => UiLanguage.T("ذمم عملاء", "Receivables"),
+                AccountType.Supplier => UiLanguage.T("ذمم موردين", "Payables"),
                 AccountType.Expense => UiLanguage.T("مصروفات", "Expenses"),
                 _ => UiLanguage.T("أخرى", "Other")
             }

@@ -118,7 +118,7 @@ internal static class AppUpdater
         var backups = Path.Combine(AppPaths.Root, "before-update");
         // The backup runs on a worker thread and keeps the 3 newest archives. If it throws, the
         // exception reaches the prompt window and nothing is installed.
-        await Task.Run(() => { if (CentralClientRuntime.IsRemote) { CompanionArchive(backups); BackupManager.PruneCompanionUpdates(backups, 3); } else { BackupManager.CreateArchive(backups, includeLicenseRoot: true); BackupManager.Prune(backups, 3, SELVOBEX.POS.Licensing.Companies.CompanyLocation.Identity(AppPaths.Root)); } });
+        await Task.Run(() => { if (CentralClientRuntime.IsRemote) { CompanionArchive(backups); BackupManager.PruneCompanionUpdates(backups, 3); } else { BackupManager.CreateArchive(backups, recordAndPrune: false); BackupManager.Prune(backups, 3, SELVOBEX.POS.Licensing.Companies.CompanyLocation.Identity(AppPaths.Root)); } });
         // Doubling single quotes keeps the path valid inside a PowerShell single-quoted string.
         var pid = Environment.ProcessId; var path = installer.Replace("'", "''");
         // Wait-Process holds the installer back until this process has exited, so files in use are

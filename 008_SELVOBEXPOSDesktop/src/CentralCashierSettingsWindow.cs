@@ -736,7 +736,7 @@ internal sealed class CentralCashierSettingsWindow : Window
         Guid branchId, string name, Guid? recover)
     {
         if (CentralPrimaryRuntime.Server is { } running)
-            return await running.CreateInvitationAsync(Actor, branchId, name, endpoint.Text, recover: recover);
+            return await running.CreateInvitationAsync(Actor, branchId, name, endpoint.Text, recoverTerminal: recover);
         if (!CashierServiceControl.Hosting)
             throw new InvalidOperationException(UiLanguage.T(
                 "شغّل الربط الرئيسي أولًا", "Start primary connections first"));
@@ -907,7 +907,7 @@ internal sealed class CentralCashierSettingsWindow : Window
             panel.Children.Add(box);
             return box;
         }
-        var card = combo(UiLanguage.T("حساب الشبكة", "Card account"), AccountType.CardPos,
+        var card = combo(UiLanguage.T("حساب الشبكة", "Card account"), AccountType.Card,
             terminal.CardAccountId);
         var bank = combo(UiLanguage.T("حساب التحويل / البنك", "Transfer / bank account"),
             AccountType.Bank, terminal.BankAccountId);

@@ -163,7 +163,7 @@ internal sealed class CompanyReadOnlyReportWindow : Window
                 if (identity is not null && (!Guid.TryParse(identity, out Guid recorded) || recorded != profile.Id) ||
                     identity is null && profile.Slot > 1)
                     throw new InvalidDataException("Company database identity mismatch");
-                return await new ReportService(db).RunAsync(new(selected, start, end), stop.Token);
+                return await new ReportService(db).RunAsync(new(selected, start, end, null, null), stop.Token);
             }, stop.Token);
             // A profit-free teammate must not receive retained-data costs or margins
             // merely because the window uses its own read-only database copy.

@@ -178,7 +178,7 @@ internal sealed class QuickPaymentWindow : Window
     {
         Title = UiLanguage.T("تأكيد الدفع", "Confirm payment"); Width = 440; Height = 300; WindowStartupLocation = WindowStartupLocation.CenterOwner; ResizeMode = ResizeMode.NoResize;
         var panel = new StackPanel { Margin = new Thickness(24) }; Content = panel;
-        panel.Children.Add(new TextBlock { Text = method == PaymentMethod.Cash ? UiLanguage.T("دفع نقدي", "Cash payment") : method == PaymentMethod.Bank ? UiLanguage.T("تحويل بنكي", "Bank transfer") : UiLanguage.T("دفع شبكة", "Card payment"), Style = (Style)FindResource("Ui.Heading"), FontWeight = FontWeights.Bold });
+        panel.Children.Add(new TextBlock { Text = method == PaymentMethod.Cash ? UiLanguage.T("دفع نقدي", "Cash payment") : method == PaymentMethod.Transfer ? UiLanguage.T("تحويل بنكي", "Bank transfer") : UiLanguage.T("دفع شبكة", "Card payment"), Style = (Style)FindResource("Ui.Heading"), FontWeight = FontWeights.Bold });
         panel.Children.Add(new TextBlock { Text = $"{amount:N2} ⃁", Style = (Style)FindResource("Ui.Metric"), Margin = new Thickness(0, 14, 0, 22) });
         var buttons = new WrapPanel(); panel.Children.Add(buttons);
         // IsDefault lets Enter trigger this button. Setting DialogResult to true closes the

@@ -246,7 +246,7 @@ internal sealed class DocumentBrowser : Window
                 try {
                     var accounts = await AppServices.Get<Application.Finance.IFinanceService>().GetAccountsAsync();
                     _refundAccount.ItemsSource = new[] { new RefundOption(Guid.Empty, UiLanguage.T("حساب الدفع الأصلي", "Original payment account")) }
-                        .Concat(accounts.Where(x => x.Type is Domain.Finance.AccountType.Cash or Domain.Finance.AccountType.Bank or Domain.Finance.AccountType.EWallet).Select(x => new RefundOption(x.Id, x.Name))).ToList();
+                        .Concat(accounts.Where(x => x.Type is Domain.Finance.AccountType.Cash or Domain.Finance.AccountType.Bank or Domain.Finance.AccountType.Wallet).Select(x => new RefundOption(x.Id, x.Name))).ToList();
                     _refundAccount.SelectedIndex = 0;
                 } catch (Exception ex) { MessageBox.Show(UiLanguage.Pick(ex.Message)); }
             };

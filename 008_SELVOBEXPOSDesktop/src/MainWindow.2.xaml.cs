@@ -328,5 +328,5 @@ public partial class MainWindow : Window
     /// <summary>
     /// True only for Cash, Safe and Bank accounts.
     /// </summary>
-    private static bool IsLiquidAccount(DashboardAccountView account) => account.Type is AccountType.Cash or AccountType.Safe or AccountType.Bank;
+    private static bool IsLiquidAccount(DashboardAccountView account) => account.Type is AccountType.Cash or AccountType.Bank;
 }

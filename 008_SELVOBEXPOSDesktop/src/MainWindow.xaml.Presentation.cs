@@ -101,7 +101,7 @@ public partial class MainWindow
     /// there are sub-accounts and Total differs from Direct. For example, Total 500, Pending 120
     /// and PendingAccounts 1 on a cash account give "With cashier drawers: 620.00".
     /// </summary>
-    internal static string GroupDetail(AccountGroupTotal group, AccountType type = AccountType.Normal) => group.PendingAccounts > 0 ? (type != AccountType.Cash ? UiLanguage.T($"بعد إقفال الكاشير: {group.Total + group.Pending:N2}", $"After cashier closing: {group.Total + group.Pending:N2}") : UiLanguage.T($"مع صناديق الكاشيرين: {group.Total + group.Pending:N2}", $"With cashier drawers: {group.Total + group.Pending:N2}")) : group.SubAccounts <= 0 || group.Total == group.Direct ? "" : UiLanguage.T($"مع الحسابات الفرعية: {group.Total:N2}", $"With sub-accounts: {group.Total:N2}");
+    internal static string GroupDetail(AccountGroupTotal group, AccountType type = AccountType.Other) => group.PendingAccounts > 0 ? (type != AccountType.Cash ? UiLanguage.T($"بعد إقفال الكاشير: {group.Total + group.Pending:N2}", $"After cashier closing: {group.Total + group.Pending:N2}") : UiLanguage.T($"مع صناديق الكاشيرين: {group.Total + group.Pending:N2}", $"With cashier drawers: {group.Total + group.Pending:N2}")) : group.SubAccounts <= 0 || group.Total == group.Direct ? "" : UiLanguage.T($"مع الحسابات الفرعية: {group.Total:N2}", $"With sub-accounts: {group.Total:N2}");
     private void InstallDashboardRefreshMenu()
     {
         var refresh = new MenuItem { Name = "DashboardRefreshItem", Header = UiLanguage.T("تحديث", "Refresh") };

@@ -28,7 +28,7 @@ internal static class PaymentIcons
     /// Drawings.
     /// </summary>
     internal static string Kind(PaymentMethod method) => method switch
-    { PaymentMethod.Cash => "pay-cash", PaymentMethod.Card => "pay-card", PaymentMethod.Bank => "pay-transfer", _ => "users" };
+    { PaymentMethod.Cash => "pay-cash", PaymentMethod.Card => "pay-card", PaymentMethod.Transfer => "pay-transfer", _ => "users" };
 
     /// <summary>
     /// FlowDirection is fixed left-to-right so the drawing is not mirrored when the surrounding

@@ -45,8 +45,8 @@ internal static class ReturnPaymentPresentation
             SELVOBEX.POS.Domain.Sales.PaymentMethod.Cash => (english ? "Cash" : "نقدي") + ": " + ReceiptMoney.Format(p.Value.ToString("N2"), true),
             SELVOBEX.POS.Domain.Sales.PaymentMethod.Card => (english ? "Card" : "شبكة") + ": " + ReceiptMoney.Format(p.Value.ToString("N2"), true),
             SELVOBEX.POS.Domain.Sales.PaymentMethod.Transfer => (english ? "Transfer" : "تحويل") + ": " + ReceiptMoney.Format(p.Value.ToString("N2"), true),
-            SELVOBEX.POS.Domain.Sales.PaymentMethod.Tamara => ReceiptPaymentLabel.WithProvider(
-                receipt.Payments.First(x => x.Method == SELVOBEX.POS.Domain.Sales.PaymentMethod.Tamara && x.Amount > 0),
+            SELVOBEX.POS.Domain.Sales.PaymentMethod.Installment => ReceiptPaymentLabel.WithProvider(
+                receipt.Payments.First(x => x.Method == SELVOBEX.POS.Domain.Sales.PaymentMethod.Installment && x.Amount > 0),
                 english ? "Installments" : "تقسيط") + ": " + ReceiptMoney.Format(p.Value.ToString("N2"), true),
             _ => (english ? "Credit reduction" : "تخفيض الآجل") + ": " + ReceiptMoney.Format(p.Value.ToString("N2"), true),
         }).ToList();

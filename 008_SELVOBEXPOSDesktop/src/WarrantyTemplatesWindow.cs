@@ -185,11 +185,11 @@ internal sealed class WarrantyTemplatesWindow : Window
         // Labels are picked by UI language, while Value stays the stored kind code that Fill and
         // Enter look up.
         _kind.ItemsSource = WarrantyText.Kinds
-            .Select(x => new Choice<string>(x.Value, T(x.Ar, x.En))).ToList();
+            .Select(x => new Choice<string>(x.Code, T(x.Ar, x.En))).ToList();
         _start.ItemsSource = new[]
         {
-            new Choice<WarrantyStart>(WarrantyStart.SaleDay, WarrantyText.Start(WarrantyStart.SaleDay)),
-            new Choice<WarrantyStart>(WarrantyStart.Pickup, WarrantyText.Start(WarrantyStart.Pickup))
+            new Choice<WarrantyStart>(WarrantyStart.SaleDate, WarrantyText.Start(WarrantyStart.SaleDate)),
+            new Choice<WarrantyStart>(WarrantyStart.Activation, WarrantyText.Start(WarrantyStart.Activation))
         };
 
         _list.ItemsSource = _templates;
@@ -276,7 +276,7 @@ internal sealed class WarrantyTemplatesWindow : Window
         _kind.SelectedItem = ((IEnumerable<object>)_kind.ItemsSource!).Cast<Choice<string>>()
             .FirstOrDefault(x => x.Value == (template?.Kind ?? "SHOP"));
         _start.SelectedItem = ((IEnumerable<object>)_start.ItemsSource!).Cast<Choice<WarrantyStart>>()
-            .FirstOrDefault(x => x.Value == (template?.Start ?? WarrantyStart.SaleDay));
+            .FirstOrDefault(x => x.Value == (template?.Start ?? WarrantyStart.SaleDate));
         _show.IsChecked = template?.ShowOnInvoice ?? true;
         _active.IsChecked = template?.IsActive ?? true;
         // Clearing the selection here raises SelectionChanged with null, which the handler
@@ -320,7 +320,7 @@ internal sealed class WarrantyTemplatesWindow : Window
             var id = await AppServices.Get<IWarrantyService>().SaveTemplateAsync(new WarrantyTemplateInput(
                 _editing, _name.Text, _nameEn.Text,
                 ((_kind.SelectedItem as Choice<string>)?.Value) ?? "SHOP", _provider.Text, months,
-                (_start.SelectedItem as Choice<WarrantyStart>)?.Value ?? WarrantyStart.SaleDay, _claim.Text,
+                (_start.SelectedItem as Choice<WarrantyStart>)?.Value ?? WarrantyStart.SaleDate, _claim.Text,
                 _terms.Text, _show.IsChecked == true, _active.IsChecked == true), user);
             // Taken before LoadAsync, because reselecting the saved item runs Fill and sets
             // _editing to its id.

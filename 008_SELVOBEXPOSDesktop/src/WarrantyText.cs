@@ -39,7 +39,7 @@ static class WarrantyText
     /// <summary>بداية مدة الضمان بلغة الواجهة.</summary>
     internal static string Start(WarrantyStart start) => start switch
     {
-        WarrantyStart.Sale => T("من تاريخ البيع", "From the sale date"),
+        WarrantyStart.SaleDate => T("من تاريخ البيع", "From the sale date"),
         _ => T("من تاريخ التفعيل", "From activation")
     };
 

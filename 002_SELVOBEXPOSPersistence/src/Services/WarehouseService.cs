@@ -5,8 +5,9 @@
  * resolve. SaveAsync and TransferAsync refuse to start while the context holds pending changes,
  * and they do their work inside a serializable transaction. On any failure they roll back and
  * clear the change tracker, so the next call finds an empty context. A transfer validates its
- * lines, checks source stock, records lines, advances matching open requests, moves balances and
- * has WarehouseStockLedger confirm net positions before it saves and commits.
+ * lines, returns the earlier transfer for a repeated request, checks source stock in base units,
+ * records numbered lines with their unit snapshot and moved devices, and moves balances with a
+ * warehouse movement on each side before it saves and commits.
  */
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;

@@ -1,0 +1,148 @@
+using Microsoft.EntityFrameworkCore;
+using SELVOBEX.POS.Application.Abstractions;
+using SELVOBEX.POS.Application.Authentication;
+using SELVOBEX.POS.Application.Catalog;
+using SELVOBEX.POS.Application.Finance;
+using SELVOBEX.POS.Application.Partners;
+using SELVOBEX.POS.Application.Reports;
+using SELVOBEX.POS.Application.Sales;
+using SELVOBEX.POS.Application.Shifts;
+using SELVOBEX.POS.Domain.Finance;
+using SELVOBEX.POS.Domain.Sales;
+using SELVOBEX.POS.Persistence;
+using SELVOBEX.POS.Persistence.Services;
+
+namespace SELVOBEX.Tests.Jobs;
+
+/// <summary>The shop's daily jobs on the trial, each through the service its desktop window calls.</summary>
+public class JobTests(ShopFixture shop) : IClassFixture<ShopFixture>
+{
+    private Task<CompletedSale> SellAsync(decimal quantity, decimal paid) => shop.Get<ISalesService>().CompleteAsync(
+        new CompleteSaleInput(null, [new SaleLineInput(shop.Product, quantity, 115m, 0m)], [new SalePaymentInput(PaymentMethod.Cash, paid)], null), shop.Admin);
+
+    [Fact]
+    public async Task The_first_administrator_signs_in_once_set_up_and_a_wrong_password_is_refused()
+    {
+        var setup = new InitialAdminSetup(shop.Get<PosDbContext>(), shop.Get<IPasswordHasher>());
+        Assert.False(await setup.RequiredAsync());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => setup.CompleteAsync("Other", "other", "9999"));
+
+        var wrong = await shop.Get<IAuthenticationService>().SignInAsync(ShopFixture.User, "0000");
+        var right = await shop.Get<IAuthenticationService>().SignInAsync(ShopFixture.User, ShopFixture.Password);
+
+        Assert.False(wrong.Succeeded);
+        Assert.True(right.Succeeded);
+        Assert.False(right.MustChangePassword);
+        Assert.True(shop.Get<ICurrentUser>().HasPermission("sales.create"));
+    }
+
+    [Fact]
+    public async Task A_product_is_added_with_its_opening_stock_and_negative_prices_are_refused()
+    {
+        var product = await shop.Get<IProductService>().GetAsync(shop.Product);
+
+        Assert.Equal(("عصير", 115m), (product!.NameAr, product.SalePrice));
+        Assert.Equal(1, await shop.ReadAsync(db => db.InventoryMovements.CountAsync(x => x.ProductId == shop.Product && x.QuantityChange == 10m)));
+        await Assert.ThrowsAsync<ArgumentException>(() => shop.Get<IProductService>().SaveAsync(product with { Id = null, ProductNumber = null, SalePrice = -1m }, shop.Admin));
+    }
+
+    [Fact]
+    public async Task A_shift_opens_on_the_drawer_once_per_user()
+    {
+        var shift = await shop.ShiftAsync();
+
+        Assert.True(shift.IsOpen);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => shop.Get<IShiftService>().OpenAsync(shop.Admin, shop.Drawer, 0m, ""));
+    }
+
+    [Fact]
+    public async Task A_cash_sale_takes_stock_down_and_splits_the_VAT_out_of_the_price()
+    {
+        await shop.ShiftAsync();
+        var (stock, drawer) = (await shop.StockAsync(), await shop.BalanceAsync(shop.Drawer));
+
+        var sale = await SellAsync(2m, 230m);
+        var receipt = await shop.Get<ISalesService>().GetReceiptAsync(sale.Id);
+
+        Assert.Equal((230m, 230m, 0m), (sale.GrandTotal, sale.PaidTotal, sale.DueTotal));
+        Assert.Equal((200m, 30m, 230m), (receipt.Subtotal, receipt.TaxTotal, receipt.GrandTotal));
+        Assert.Equal(stock - 2m, await shop.StockAsync());
+        Assert.Equal(drawer + 230m, await shop.BalanceAsync(shop.Drawer));
+    }
+
+    [Fact]
+    public async Task A_sale_is_refused_when_its_payments_miss_the_total_or_no_shift_is_open()
+    {
+        var shift = await shop.ShiftAsync();
+        var stock = await shop.StockAsync();
+
+        var unpaid = await Assert.ThrowsAsync<InvalidOperationException>(() => SellAsync(1m, 100m));
+        await shop.Get<IShiftService>().CloseAsync(shift.Id, (await shop.Get<IShiftService>().RefreshAsync(shift.Id)).ExpectedCash, 0m, 0m, "");
+        var noShift = await Assert.ThrowsAsync<InvalidOperationException>(() => SellAsync(1m, 115m));
+
+        Assert.Contains("لا يساوي الفاتورة", unpaid.Message);
+        Assert.Contains("Open a shift", noShift.Message);
+        Assert.Equal(stock, await shop.StockAsync());
+    }
+
+    [Fact]
+    public async Task On_the_trial_a_return_is_refused_and_stock_stays()
+    {
+        await shop.ShiftAsync();
+        var sale = await SellAsync(1m, 115m);
+        var stock = await shop.StockAsync();
+        var line = (await shop.Get<ICreditNoteService>().GetLinesAsync(sale.Id)).Single();
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            shop.Get<ICreditNoteService>().CreateAsync(sale.Id, [new ReturnLineInput(line.Id, 1m)], "damaged", shop.Admin));
+
+        Assert.Contains("subscription", refused.Message);
+        Assert.Equal(stock, await shop.StockAsync());
+    }
+
+    [Fact]
+    public async Task On_the_trial_no_supplier_can_be_added_so_no_purchase_can_be_made()
+    {
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => shop.Get<IPartnerService>().SaveSupplierAsync(
+            new PartnerInput(null, null, "Supplier", null, null, null, null, 0m, 0m, null, true, null, null, null, null, null, null, null, null, null), shop.Admin));
+
+        Assert.Contains("activation", refused.Message);
+        Assert.Equal(0, await shop.ReadAsync(db => db.Suppliers.IgnoreQueryFilters().CountAsync()));
+    }
+
+    [Fact]
+    public async Task A_receipt_voucher_raises_the_drawer_and_an_expense_voucher_needs_an_expense_account()
+    {
+        var drawer = await shop.BalanceAsync(shop.Drawer);
+
+        await shop.Get<IFinanceService>().CreateVoucherAsync(new VoucherInput(VoucherType.Receipt, shop.Drawer, shop.Owner, 50m, "Owner", "capital", null), shop.Admin);
+
+        Assert.Equal(drawer + 50m, await shop.BalanceAsync(shop.Drawer));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => shop.Get<IFinanceService>().CreateVoucherAsync(
+            new VoucherInput(VoucherType.Expense, shop.Drawer, shop.Owner, 10m, "Owner", "rent", null), shop.Admin));
+        Assert.Equal(drawer + 50m, await shop.BalanceAsync(shop.Drawer));
+    }
+
+    [Fact]
+    public async Task Closing_the_shift_books_the_counted_cash_against_the_expected_cash()
+    {
+        var shift = await shop.Get<IShiftService>().RefreshAsync((await shop.ShiftAsync()).Id);
+
+        var closed = await shop.Get<IShiftService>().CloseAsync(shift.Id, shift.ExpectedCash - 5m, 0m, 0m, "");
+
+        Assert.False(closed.IsOpen);
+        Assert.Equal((shift.ExpectedCash, -5m), (closed.ExpectedCash, closed.Difference));
+        Assert.Null(await shop.Get<IShiftService>().GetCurrentAsync(shop.Admin));
+    }
+
+    [Fact]
+    public async Task The_sales_report_returns_a_completed_sale()
+    {
+        await shop.ShiftAsync();
+        var sale = await SellAsync(1m, 115m);
+
+        var report = await shop.Get<IReportService>().RunAsync(new ReportFilter(ReportKind.Sales, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), null, null));
+
+        Assert.Contains(report.Rows, x => x.Number == sale.InvoiceNumber && x.Amount == 115m);
+    }
+}
