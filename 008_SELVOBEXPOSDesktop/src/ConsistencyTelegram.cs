@@ -36,6 +36,12 @@ internal static partial class ConsistencyTelegram
     /// <summary>
     /// Older timestamp marker, read only when the journal has not been initialized.
     /// </summary>
+    /// <summary>
+    /// On only with the consistency check chosen, a linked report user, a bot token and a numeric
+    /// chat id; the audit runs as that user.
+    /// </summary>
+    internal static bool Enabled(DeliverySettings s) => s.ConsistencyTelegram && s.ReportUserId.HasValue
+        && !string.IsNullOrWhiteSpace(s.BotToken) && long.TryParse(s.ChatId, out _);
     private static string MarkerFile => Path.Combine(BackupManager.Root, "consistency-telegram.txt");
 
     private static ClosingNotificationJournal Journal() => new(ClosingNotificationJournal.CompanyPath(BackupManager.Root));

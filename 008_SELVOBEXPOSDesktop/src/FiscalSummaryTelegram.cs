@@ -73,10 +73,10 @@ internal static class FiscalSummaryTelegram
         // Skips when this identity already recorded this slot or a later one. A stamp from a
         // different identity never blocks a send.
         if (old is not null && old.Identity == identity && old.Slot >= slot) return;
-        FiscalMonitorService monitor = new(db); FiscalMonitorSnapshot? snapshot = await monitor.SnapshotAsync(utc, ct); if (snapshot is null) return;
+        FiscalMonitorService monitor = new(db, AppServices.Get<IFiscalUnitSource>()); FiscalMonitorSnapshot? snapshot = await monitor.SnapshotAsync(utc, ct); if (snapshot is null) return;
         var documents = db.FiscalDocuments.AsNoTracking().Where(x => x.EgsId == unit);
         // A rejection counts as unresolved only while no correction row references its Id.
-        int unresolved = await documents.CountAsync(x => x.State == FiscalDocumentState.Rejected && !db.FiscalCorrections.Any(c => c.RejectedDocumentId == x.Id), ct);
+        int unresolved = await documents.CountAsync(x => x.State == FiscalSubmissionState.Rejected && !db.FiscalCorrections.Any(c => c.RejectedDocumentId == x.Id), ct);
         // Today is the UTC+3 calendar date. From is that date's midnight expressed in UTC. At
         // 22:30 UTC the local time is 01:30 on the next day, so from is 21:00 UTC on the current
         // UTC date.
@@ -106,7 +106,7 @@ internal static class FiscalSummaryTelegram
         b.AppendLine(UiLanguage.T($"رفض يحتاج معالجة {unresolved} • كل الرفض التاريخي {q.Rejected}", $"Unresolved rejections {unresolved} • all historical rejections {q.Rejected}"));
         b.AppendLine(UiLanguage.T($"الصادر اليوم: بيع {today.GetValueOrDefault("Invoice")} • دائن {today.GetValueOrDefault("CreditNote")} • مدين {today.GetValueOrDefault("DebitNote")}", $"Issued today: invoices {today.GetValueOrDefault("Invoice")} • credit {today.GetValueOrDefault("CreditNote")} • debit {today.GetValueOrDefault("DebitNote")}"));
         // A negative age, such as from an issue time later than now, is clamped to 0.0 hours.
-        if (s.OldestPending is { } p) b.AppendLine(UiLanguage.T($"أقدم معلق ICV {p.Icv}: {Math.Max(0, (now-p.IssuedAtUtc).TotalHours):0.0} ساعة ({(p.Standard?"اعتماد":"إبلاغ؛ المهلة 24 ساعة")})", $"Oldest pending ICV {p.Icv}: {Math.Max(0, (now-p.IssuedAtUtc).TotalHours):0.0} h ({(p.Standard?"clearance":"reporting; deadline 24 h")})"));
+        if (s.OldestPending is { } oldest) b.AppendLine(UiLanguage.T($"أقدم معلق ICV {oldest.Icv}: {Math.Max(0, (now-oldest.IssuedAtUtc).TotalHours):0.0} ساعة ({(oldest.Standard?"اعتماد":"إبلاغ؛ المهلة 24 ساعة")})", $"Oldest pending ICV {oldest.Icv}: {Math.Max(0, (now-oldest.IssuedAtUtc).TotalHours):0.0} h ({(oldest.Standard?"clearance":"reporting; deadline 24 h")})"));
         b.AppendLine(UiLanguage.T("آخر قبول: ", "Last accepted: ") + (s.LastSuccessAtUtc?.AddHours(3).ToString("yyyy-MM-dd HH:mm") ?? "—"));
         if (s.LastFailureHttp>0) b.AppendLine($"HTTP {s.LastFailureHttp} • " + UiLanguage.T($"تعثر متتالٍ {s.FailuresSinceSuccess}", $"Consecutive failures {s.FailuresSinceSuccess}"));
         // Lists at most eight problems. For each one, up to three distinct "code" values of 1–60
