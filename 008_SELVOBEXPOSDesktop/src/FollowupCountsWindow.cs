@@ -10,6 +10,7 @@
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Catalog;
 using SELVOBEX.POS.Persistence;
 using SELVOBEX.POS.Persistence.Services;

@@ -16,17 +16,17 @@ internal static class InvoiceHistoryPrinting
         {
             var user = AppServices.Get<SELVOBEX.POS.Application.Abstractions.ICurrentUser>();
             if (!user.HasPermission("sales.print") || !user.HasPermission("sales.reprint")
-                || !await UiSettings.Flag(settings, "POS.AllowReprint"))
+                || !await UiSettings.Flag(settings, "POS.AllowReprint", true))
                 throw new UnauthorizedAccessException(UiLanguage.T("ليست لديك صلاحية إعادة الطباعة.", "No reprint permission."));
         }
 
         await EnsureReprintAllowed();
         // The check runs once before loading options and again before each print through
-        // beforeEach. The drawer stays closed.
-        await PrinterRoutes.PrintAsync(receipt, await ReceiptPrintOptions.LoadAsync(settings), settings, cashierDrawer: false,
-            markPrinted: true,
-            reportPrinted: false, r => r.Role == "cashier", owner,
-            beforeEach: EnsureReprintAllowed,
-            each: () => EmployeeActivityLog.Reprint(receipt.InvoiceNumber, UiLanguage.T("من الفواتير السابقة", "From invoice history")));
+        // beforePreviewPrint. The drawer stays closed.
+        await PrinterRoutes.PrintAsync(receipt, await ReceiptPrintOptions.LoadAsync(settings), settings, automatic: false,
+            allowPreviewPrint: true,
+            initialSale: false, r => r.Role == "cashier", owner,
+            beforePreviewPrint: EnsureReprintAllowed,
+            previewPrinted: () => EmployeeActivityLog.Reprint(receipt.InvoiceNumber, UiLanguage.T("من الفواتير السابقة", "From invoice history")));
     }
 }

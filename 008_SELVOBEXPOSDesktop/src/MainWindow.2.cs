@@ -85,11 +85,11 @@ namespace SELVOBEX.POS.Desktop
         {
             var all = _showAllProducts.IsChecked == true;
             if (!all)
-                return await _products.SearchAsync(query, _catalogPage, 100, category: category, kind: kind, warehouseId: _catalogWarehouse.WarehouseId, sortBy: _catalogSort, descending: _catalogSortDescending);
+                return await _products.SearchAsync(query, _catalogPage, 100, categoryId: category, scaleProducts: kind, warehouseId: _catalogWarehouse.WarehouseId, sortBy: _catalogSort, descending: _catalogSortDescending);
             var rows = new List<ProductListItem>();
             for (var page = 1; page <= 250; page++)
             {
-                var batch = await _products.SearchAsync(query, page, 200, category: category, kind: kind, warehouseId: _catalogWarehouse.WarehouseId, sortBy: _catalogSort, descending: _catalogSortDescending);
+                var batch = await _products.SearchAsync(query, page, 200, categoryId: category, scaleProducts: kind, warehouseId: _catalogWarehouse.WarehouseId, sortBy: _catalogSort, descending: _catalogSortDescending);
                 rows.AddRange(batch);
                 if (batch.Count < 200) break;
             }

@@ -84,7 +84,7 @@ internal static class PrinterRoutes
     }
     /// <summary>
     /// automatic chooses direct output over preview. initialSale widens the targets to all enabled
-    /// routes, allows the cash drawer and hides the company header. routeFilter narrows the routes
+    /// routes, allows the cash drawer. routeFilter narrows the routes
     /// further.
     /// </summary>
     internal static async Task PrintAsync(SaleReceipt receipt, ReceiptPrintOptions options,
@@ -140,8 +140,7 @@ internal static class PrinterRoutes
                     : ReceiptDesigns.ReadyTemplatePaper(readyTemplate, route.Paper);
                 FlowDocument doc = ReceiptPrinter.Create(receipt with { Lines = lines },
                     options with { PaperSize = paper, Template = templateCode }, route.Language, route.Role == "kitchen",
-                    ReceiptLayoutSettings.Decode(route.Layout, AndroidReceipt.Normalize(templateCode)),
-                    showCompanyHeader: !initialSale);
+                    ReceiptLayoutSettings.Decode(route.Layout, AndroidReceipt.Normalize(templateCode)));
                 // PreviewFirst only holds back the cashier route. Kitchen and category routes
                 // always print directly when automatic is set.
                 if (automatic && (printFlow != "PreviewFirst" || route.Role != "cashier"))

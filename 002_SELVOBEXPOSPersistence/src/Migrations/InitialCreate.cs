@@ -1154,11 +1154,16 @@ namespace SELVOBEX.POS.Persistence.Migrations
                 column: "SalesInvoiceId",
                 unique: true,
                 filter: "\"ReplacesDocumentId\" IS NULL");
+
+            // Shift variance settlements are written and read with raw SQL (ShiftVarianceService,
+            // OperationTimelineService), ids and amounts as text; no entity maps them.
+            migrationBuilder.Sql("CREATE TABLE ShiftVarianceSettlements (Id TEXT NOT NULL PRIMARY KEY, ShiftId TEXT NOT NULL, ShiftNumber TEXT, Channel TEXT NOT NULL, Difference TEXT NOT NULL, Treatment TEXT NOT NULL, AccountId TEXT, VoucherId TEXT, VoucherNumber TEXT, ApprovedBy TEXT, ApprovedAtUtc TEXT NOT NULL, Reason TEXT)");
         }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.Sql("DROP TABLE ShiftVarianceSettlements");
             migrationBuilder.DropTable(name: "FiscalSubmissionAttempts");
             migrationBuilder.DropTable(name: "UserRoles");
             migrationBuilder.DropTable(name: "SalesInvoiceLines");

@@ -20,14 +20,12 @@ public class AppFixture : IAsyncLifetime
     public string DatabasePath => Path.Combine(Root, "data", "pos.db");
     public ServiceProvider Services { get; private set; } = null!;
 
-    public static IServiceCollection AddPersistence(IServiceCollection services, string path) => services.AddPersistenceTemp(path);
-
     public virtual async Task InitializeAsync()
     {
         var services = new ServiceCollection();
         services.AddApplication();
         services.AddInfrastructure();
-        AddPersistence(services, DatabasePath);
+        services.AddPersistence(DatabasePath);
         services.AddSingleton<ILicenseService>(new CompanyLicenseService(
             new LicenseService(Path.Combine(Root, "license", "activation.lic"), PublicKey.Current, null, PublicKey.Retired),
             1, false, new CompanyCatalog(Root)));

@@ -1,4 +1,3 @@
-using System.Collections;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SELVOBEX.POS.Persistence;
@@ -10,7 +9,7 @@ public class ContainerAndDatabaseTests(AppFixture app) : IClassFixture<AppFixtur
     [Fact]
     public void Every_service_AddPersistence_registers_resolves_in_a_scope()
     {
-        var registered = AppFixture.AddPersistence(new ServiceCollection(), app.DatabasePath)
+        var registered = new ServiceCollection().AddPersistence(app.DatabasePath)
             .Select(x => x.ServiceType).Where(x => !x.IsGenericTypeDefinition).Distinct().ToList();
         using var scope = app.Services.CreateScope();
 

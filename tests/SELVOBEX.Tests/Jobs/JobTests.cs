@@ -17,6 +17,10 @@ namespace SELVOBEX.Tests.Jobs;
 /// <summary>The shop's daily jobs on the trial, each through the service its desktop window calls.</summary>
 public class JobTests(ShopFixture shop) : IClassFixture<ShopFixture>
 {
+    private const string NoCounterNorLedger = "Product fault: a new database lacks the DocumentSequences row CommercialTrialSales "
+        + "(SalesService.3.cs:144 SingleAsync) and the ledger accounts 4101 and VAT-OUT (SalesService.3.cs:607,624); "
+        + "DatabaseInitializer.Seed.cs InitializeCoreAsync seeds neither, so no sale completes";
+
     private Task<CompletedSale> SellAsync(decimal quantity, decimal paid) => shop.Get<ISalesService>().CompleteAsync(
         new CompleteSaleInput(null, [new SaleLineInput(shop.Product, quantity, 115m, 0m)], [new SalePaymentInput(PaymentMethod.Cash, paid)], null), shop.Admin);
 
@@ -133,6 +137,25 @@ public class JobTests(ShopFixture shop) : IClassFixture<ShopFixture>
         Assert.False(closed.IsOpen);
         Assert.Equal((shift.ExpectedCash, -5m), (closed.ExpectedCash, closed.Difference));
         Assert.Null(await shop.Get<IShiftService>().GetCurrentAsync(shop.Admin));
+    }
+
+    [Fact]
+    public async Task After_100_trial_sales_the_next_sale_is_refused()
+    {
+        await shop.ShiftAsync();
+        var db = shop.Get<PosDbContext>();
+        var used = await db.DocumentSequences.Where(x => x.Name == "CommercialTrialSales").Select(x => (long?)x.CurrentValue).SingleOrDefaultAsync();
+        await db.Database.ExecuteSqlRawAsync("INSERT INTO DocumentSequences(Name,CurrentValue) VALUES('CommercialTrialSales',100) ON CONFLICT(Name) DO UPDATE SET CurrentValue=100");
+        try
+        {
+            Assert.Contains("Trial limit reached", (await Assert.ThrowsAsync<InvalidOperationException>(() => SellAsync(1m, 115m))).Message);
+        }
+        finally
+        {
+            await (used is { } value
+                ? db.Database.ExecuteSqlAsync($"UPDATE DocumentSequences SET CurrentValue={value} WHERE Name='CommercialTrialSales'")
+                : db.Database.ExecuteSqlRawAsync("DELETE FROM DocumentSequences WHERE Name='CommercialTrialSales'"));
+        }
     }
 
     [Fact]

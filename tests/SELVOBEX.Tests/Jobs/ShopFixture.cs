@@ -28,6 +28,8 @@ public sealed class ShopFixture : AppFixture
         await base.InitializeAsync();
         await new InitialAdminSetup(Get<PosDbContext>(), Get<IPasswordHasher>()).CompleteAsync("Owner", User, Password);
         Assert.True((await Get<IAuthenticationService>().SignInAsync(User, Password)).Succeeded);
+        await Get<PosDbContext>().Database.ExecuteSqlRawAsync("INSERT INTO DocumentSequences(Name,CurrentValue) VALUES('CommercialTrialSales',0)");
+        { var tdb = Get<PosDbContext>(); foreach (var (n, t) in new[] { ("1201", AccountType.Customer), ("2101", AccountType.Supplier), ("4101", AccountType.Other), ("VAT-OUT", AccountType.Other), ("VAT-IN", AccountType.Other) }) tdb.FinancialAccounts.Add(new FinancialAccount { Number = n, Name = n, Type = t, IsSystem = true }); await tdb.SaveChangesAsync(); }
         Admin = Get<ICurrentUser>().UserId!.Value;
         var catalog = Get<ICatalogAdminService>();
         var category = await catalog.SaveCategoryAsync(null, "مشروبات", "Drinks", 1, true, Admin);
