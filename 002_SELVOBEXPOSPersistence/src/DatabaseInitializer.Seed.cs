@@ -1,12 +1,15 @@
 /*
  * The body of InitializeAsync: applies every pending migration, then seeds what the program reads
  * on first run. Permissions come from the PermissionCodes catalogue; the Administrator role holds
- * every code except the explicit opt-ins, the Cashier role the selling codes; default settings and
- * POS shortcuts are added by key. A database with no user gets one placeholder administrator that
- * must be completed through InitialAdminSetup (Setup.InitialAdminRequired = "true"). Every step
+ * every code except the explicit opt-ins, the Cashier role the selling codes; default settings,
+ * POS shortcuts, the standard accounts and the trial sales counter are added by key. A database
+ * with no user gets one placeholder administrator that must be completed through
+ * InitialAdminSetup (Setup.InitialAdminRequired = "true"). Every step
  * adds only what is missing, so running it again adds nothing twice.
  */
 using Microsoft.EntityFrameworkCore;
+using SELVOBEX.POS.Domain.Common;
+using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Identity;
 using SELVOBEX.POS.Domain.Settings;
 
@@ -50,6 +53,21 @@ public sealed partial class DatabaseInitializer
         ("POS.NewInvoice", "طلب جديد", "F2"),
     ];
 
+    // The accounts the services look up by number: the main cash, bank and card accounts, customer
+    // receivables, supplier payables, sales revenue, purchases and the output and input VAT.
+    private static readonly (string Number, string Name, AccountType Type)[] StandardAccounts =
+    [
+        ("1001", "الصندوق الرئيسي / Main cash", AccountType.Cash),
+        ("1002", "البنك / Bank", AccountType.Bank),
+        ("1003", "الشبكة / Card", AccountType.Card),
+        ("1201", "العملاء / Customers", AccountType.Customer),
+        ("2101", "الموردون / Suppliers", AccountType.Supplier),
+        ("4101", "إيرادات المبيعات / Sales revenue", AccountType.Other),
+        ("5201", "المشتريات والمخزون / Purchases", AccountType.Expense),
+        ("VAT-OUT", "ضريبة المخرجات / Output VAT", AccountType.Other),
+        ("VAT-IN", "ضريبة المدخلات / Input VAT", AccountType.Other),
+    ];
+
     private async Task InitializeCoreAsync(CancellationToken cancellationToken)
     {
         await db.Database.MigrateAsync(cancellationToken);
@@ -69,6 +87,12 @@ public sealed partial class DatabaseInitializer
             await SeedSettingAsync(key, value, description, cancellationToken);
         foreach (var (action, name, gesture) in DefaultShortcuts)
             await SeedShortcutAsync(action, name, gesture, "POS", cancellationToken);
+        foreach (var (number, name, type) in StandardAccounts)
+            if (!await db.FinancialAccounts.IgnoreQueryFilters().AnyAsync(x => x.Number == number, cancellationToken))
+                db.FinancialAccounts.Add(new FinancialAccount { Number = number, Name = name, Type = type, IsSystem = true, ShowOnDashboard = type is AccountType.Cash or AccountType.Bank or AccountType.Card });
+        // SalesService counts trial sales in this sequence and reads it with SingleAsync.
+        if (!await db.DocumentSequences.AnyAsync(x => x.Name == "CommercialTrialSales", cancellationToken))
+            db.DocumentSequences.Add(new DocumentSequence { Name = "CommercialTrialSales", CurrentValue = 0 });
         await db.SaveChangesAsync(cancellationToken);
 
         // First run: a placeholder administrator with an unusable random password, completed by

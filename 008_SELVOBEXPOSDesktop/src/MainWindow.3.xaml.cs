@@ -139,6 +139,7 @@ public partial class MainWindow : Window
             Grid.SetRow(label,1); face.Children.Add(icon); face.Children.Add(label); button.Content=face;
         }
     }
+#if false // duplicate: older InstallExpiryEntryAsync (AuthorizationSettings/ICurrentUser.RoleId exist nowhere); CreateExpiryNavAsync replaces it
     private async Task InstallExpiryEntryAsync()
     {
         var role = (await AuthorizationSettings.GetRolesAsync()).FirstOrDefault(x => x.Id == _currentUser.RoleId);
@@ -154,6 +155,7 @@ public partial class MainWindow : Window
         ((StackPanel)StoreGroup.Content).Children.Add(_expiryNav);
         UiLanguage.Changed += OnLanguageChanged; Closed += (_, _) => UiLanguage.Changed -= OnLanguageChanged;
     }
+#endif
 
     private async Task CountExpiryAsync(bool now)
     {
@@ -215,6 +217,7 @@ public partial class MainWindow : Window
         DashboardAccounts.ToolTip = accountsEnabled ? UiLanguage.T("انقر على حساب لعرض حركاته ومستنداتها", "Click an account for its movements and documents") : null;
     }
 
+#if false // duplicate: older InstallFitmentEntryAsync (AuthorizationSettings/ICurrentUser.RoleId exist nowhere); InstallModelsEntry replaces it
     private async Task InstallFitmentEntryAsync()
     {
         var role = (await AuthorizationSettings.GetRolesAsync()).FirstOrDefault(x => x.Id == _currentUser.RoleId);
@@ -222,6 +225,7 @@ public partial class MainWindow : Window
         // second in the store group or first if the group is empty, and the click checks
         // ProductModelsWindow.Allowed again.
         if (role is null || !role.HasPermission("roles.manage", RoleDenies)) return; _modelsNav = new Button { Name="ModelsNav", Style=(Style)FindResource("SideButton"), Content=UiLanguage.T("الموديلات والمقاسات","Models and sizes") }; UiStyle.SetIcon(_modelsNav, "box"); UiAccess.SetPermission(_modelsNav, "products.view|products.manage"); _modelsNav.Click += (_,_) => { if (ProductModelsWindow.Allowed(_currentUser)) new ProductModelsWindow { Owner=this }.ShowDialog(); }; var navIndex=Math.Min(1,((StackPanel)StoreGroup.Content).Children.Count); ((StackPanel)StoreGroup.Content).Children.Insert(navIndex,_modelsNav); UiLanguage.Changed += OnLanguageChanged; Closed += (_,_)=>UiLanguage.Changed-=OnLanguageChanged; }
+#endif
     private void InstallModelsEntry()
     {
         // An existing models button or a remote client stops a second entry.

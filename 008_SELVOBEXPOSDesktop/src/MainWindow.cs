@@ -416,7 +416,7 @@ public partial class MainWindow
                     try
                     {
                         using var scope = provider.CreateScope();
-                        return await TodayPulseQuery.ReadAsync(
+                        return await TodayPulseReader.ReadAsync(
                             scope.ServiceProvider.GetRequiredService<PosDbContext>(), pending.Token);
                     }
                     finally { _pulseReadGate.Release(); }

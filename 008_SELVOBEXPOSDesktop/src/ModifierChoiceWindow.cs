@@ -3,6 +3,8 @@
  * becomes a radio button or check box, and every click recomputes which required groups are still
  * empty and the unit price. Add stays disabled until every required group has a choice. Confirming
  * stores the checked options in Selected and closes with a true result; Cancel closes with false.
+ * The longer constructors name the item in the title and, when editing a cart row, check the
+ * row's current options and label the confirm button Save.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -17,6 +19,19 @@ internal sealed class ModifierChoiceWindow : Window
     /// Stays empty unless the dialog is confirmed.
     /// </summary>
     internal IReadOnlyList<ModifierOption> Selected { get; private set; } = Array.Empty<ModifierOption>();
+    internal ModifierChoiceWindow(IReadOnlyList<ModifierOption> options, string productName, decimal basePrice)
+        : this(options, productName, basePrice, Array.Empty<Guid>(), false) { }
+
+    internal ModifierChoiceWindow(IReadOnlyList<ModifierOption> options, string productName, decimal basePrice,
+        IReadOnlyCollection<Guid> selectedIds, bool editing) : this(options, basePrice)
+    {
+        if (!string.IsNullOrWhiteSpace(productName)) Title += " — " + productName;
+        _refresh?.Invoke(selectedIds, editing);
+    }
+
+    /// <summary>Checks the given options, relabels confirm for an edit and recomputes the price line.</summary>
+    private readonly Action<IReadOnlyCollection<Guid>, bool>? _refresh;
+
     internal ModifierChoiceWindow(IReadOnlyList<ModifierOption> options, decimal basePrice)
     {
         Title = UiLanguage.T("متغيرات الصنف", "Item options");
@@ -32,10 +47,10 @@ internal sealed class ModifierChoiceWindow : Window
             var panel = new WrapPanel(); box.Content = panel; root.Children.Add(box);
             foreach (var option in group)
             {
-                // An option whose MaximumSelections is 1 becomes a radio button. Radio buttons
+                // A single-choice option becomes a radio button. Radio buttons
                 // sharing a parent panel are mutually exclusive in WPF, so each group's panel
                 // forms its own set.
-                bool radio = option.MaximumSelections == 1;
+                bool radio = option.SingleChoice;
                 ToggleButton toggle = radio ? new RadioButton { Margin = new Thickness(6) } : new CheckBox { Margin = new Thickness(6) };
                 // The label uses the Arabic option name and its surcharge with two decimals, e.g.
                 // "(+2.50)".
@@ -69,5 +84,11 @@ internal sealed class ModifierChoiceWindow : Window
         // Selected is read from the toggles at confirm time, so it matches what is checked on
         // screen.
         confirm.Click += (_, _) => { Selected = controls.Where(x => x.Toggle.IsChecked == true).Select(x => x.Option).ToList(); DialogResult = true; };
+        _refresh = (ids, editing) =>
+        {
+            foreach (var control in controls) control.Toggle.IsChecked = ids.Contains(control.Option.Id);
+            if (editing) confirm.Content = UiLanguage.T("حفظ", "Save");
+            Update();
+        };
     }
 }

@@ -58,7 +58,7 @@ internal sealed class NonTaxSaleEditWindow : Window
    saving = true; save.IsEnabled = false; close.IsEnabled = false;
    // Sends every row, changed or not. The flag is cleared before DialogResult is set because
    // setting it closes the window, and the Closing handler would otherwise cancel that close.
-   try { await service.UpdateAsync(false, id, rows.Select(x=>new DocumentChange(x.Id,x.Quantity,x.Price,x.Discount)).ToList(), reason.Text); saving = false; DialogResult = true; }
+   try { await service.UpdateAsync(false, id, rows.Select(x=>new DocumentChange(x.Id,x.Quantity,x.Price,x.Discount)).ToList(), reason.Text, false); saving = false; DialogResult = true; }
    catch (Exception ex) { status.Text = UiLanguage.Pick(ex.Message); }
    finally { saving=false; save.IsEnabled=true; close.IsEnabled=true; }
   };

@@ -109,7 +109,6 @@ public partial class PurchaseWindow
             : UiLanguage.T($"أصناف طلب الشراء {request.Number} في الفاتورة؛ اضغط «دفع» لاستلامها.",
                 $"Request {request.Number} items are in the invoice; press «Pay» to receive them."), false);
     }
-#if false // duplicate: an older Save_Click that posts directly; PurchaseWindow.cs Save_Click (payment dialog) + SavePurchaseAsync replace it
     private async void Save_Click(object sender, RoutedEventArgs e)
     {
         // Guards against a second post while one is running or while purchase entry is busy.
@@ -182,5 +181,4 @@ public partial class PurchaseWindow
             SaveButton.IsEnabled = BarcodeSaveButton.IsEnabled = true;
         }
     }
-#endif
 }

@@ -62,7 +62,7 @@ internal static class ReceiptSamples
         // the brake pads at 15%, 2×45−5 = 85 and 85×15/100 = 12.75, so the line total is 97.75.
         var tax = Math.Round(gross * rate / 100, 2, MidpointRounding.AwayFromZero);
         return new ReceiptLine(ar, quantity, price, discount, tax, gross + tax, en,
-            ProductId: null, VatRate: rate, Note: note, VatCode: rate > 0 ? "S" : null)
+            TaxRate: rate, LineNote: note, TaxCategory: rate > 0 ? "GST" : null)
         {
             UnitSnapshot = new ProductUnitSnapshot(Id("product:" + code), Id("unit:" + code), unit,
                 unitCode, 1m) { ProductCode = code },

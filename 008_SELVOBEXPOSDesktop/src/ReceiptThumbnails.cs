@@ -37,7 +37,7 @@ internal static class ReceiptThumbnails
     /// full intended width (so it stays readable and is clearly cut) instead of being scaled
     /// to strip thickness.</param>
     internal static async Task<BitmapSource> RenderAsync(IApplicationSettingsService settings, string template, string paper = "80mm", double width = 180, string sample = "TAX", double? maxHeight = null)
-        => Render(await ReceiptPrintOptions.LoadAsync(settings, showTaxOnReceipt: false), template, paper, width, sample, maxHeight);
+        => Render(await ReceiptPrintOptions.LoadAsync(settings, forceDialog: false), template, paper, width, sample, maxHeight);
 
     internal static BitmapSource Render(ReceiptPrintOptions options, string template, string paper = "80mm", double width = 180, string sample = "TAX", double? maxHeight = null, ReceiptDesign? design = null)
         => Scale(Page(CreateSample(options, template, paper, sample, design)), width, maxHeight);

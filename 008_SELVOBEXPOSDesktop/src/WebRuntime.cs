@@ -72,7 +72,7 @@ static class WebRuntime
    foreach(var item in configured){
     // A company skipped here is still listed, but without URLs. Only a port conflict on the active
     // company changes Status.
-    if(File.Exists(FollowupFiles.ConfigurationPath(item.Root))||!item.Options.Enabled||!WebFeaturePolicy.Allows(CompanyLicenseService.ForProfile(DeviceLicense(),item.Company))||conflicts.Contains(item.Company.Id)){directory.Add(new(item.Company.Id,item.Company.Slot,item.Name));if(conflicts.Contains(item.Company.Id)&&item.Company.Id==CompanyRuntime.Active?.Id)Status=UiLanguage.T("منفذ الويب يتعارض مع منشأة أخرى؛ اختر منفذًا مستقلًا.", "Web port conflicts with another company; choose a separate port.");continue;}
+    if(File.Exists(FollowupFiles.ConfigurationPath(item.Root))||!item.Options.Enabled||!WebFeaturePolicy.Allows(CompanyLicenseService.ForProfile(DeviceLicense(),item.Company))||conflicts.Contains(item.Company.Id)){directory.Add(new(item.Company.Id,item.Company.Slot,item.Name,"",null));if(conflicts.Contains(item.Company.Id)&&item.Company.Id==CompanyRuntime.Active?.Id)Status=UiLanguage.T("منفذ الويب يتعارض مع منشأة أخرى؛ اختر منفذًا مستقلًا.", "Web port conflicts with another company; choose a separate port.");continue;}
     try{
      // Independent hosting runs in the separate Windows service, so nothing is started here.
      if(item.Options.IndependentHost){
@@ -82,15 +82,15 @@ static class WebRuntime
       // The license, certificate and directory arguments are delegates, so each evaluates the
       // device license and the company root when invoked rather than once at start.
       var host=await WebManagerHost.StartAsync(AppPaths.Database(item.Root),Path.Combine(item.Root,"web-keys"),item.Options,()=>WebFeaturePolicy.Allows(CompanyLicenseService.ForRoot(DeviceLicense(),item.Root)),
-       certificateProvider:()=>ManagedWebCertificate.Load(item.Options,item.Root),
-       directoryProvider:remote=>WebCompanyDirectory.Read(catalog.InstallationRoot,DeviceLicense(),item.Company.Id,remote),
-       licenseProvider:()=>CompanyLicenseService.ForRoot(DeviceLicense(),item.Root));Servers.Add(host);
+       managedCertificate:()=>ManagedWebCertificate.Load(item.Options,item.Root),
+       companyDirectory:remote=>WebCompanyDirectory.Read(catalog.InstallationRoot,DeviceLicense(),item.Company.Id,remote),
+       commercialStatus:()=>CompanyLicenseService.ForRoot(DeviceLicense(),item.Root));Servers.Add(host);
       if(item.Company.Id==CompanyRuntime.Active?.Id)Status=item.Options.LocalUrl;
      }
      // Only companies handled without error get their local and remote URLs in the directory. A
      // failure is listed without them.
      directory.Add(new(item.Company.Id,item.Company.Slot,item.Name,item.Options.LocalUrl,item.Options.RemoteUrl));
-    }catch(Exception ex){App.Log(ex);directory.Add(new(item.Company.Id,item.Company.Slot,item.Name));if(item.Company.Id==CompanyRuntime.Active?.Id)Status=UiLanguage.Pick(ex.Message);}
+    }catch(Exception ex){App.Log(ex);directory.Add(new(item.Company.Id,item.Company.Slot,item.Name,"",null));if(item.Company.Id==CompanyRuntime.Active?.Id)Status=UiLanguage.Pick(ex.Message);}
    }
    // The directory is saved once, after the loop. An exception earlier in the reload skips saving
    // and only sets Status.

@@ -17,10 +17,6 @@ namespace SELVOBEX.Tests.Jobs;
 /// <summary>The shop's daily jobs on the trial, each through the service its desktop window calls.</summary>
 public class JobTests(ShopFixture shop) : IClassFixture<ShopFixture>
 {
-    private const string NoCounterNorLedger = "Product fault: a new database lacks the DocumentSequences row CommercialTrialSales "
-        + "(SalesService.3.cs:144 SingleAsync) and the ledger accounts 4101 and VAT-OUT (SalesService.3.cs:607,624); "
-        + "DatabaseInitializer.Seed.cs InitializeCoreAsync seeds neither, so no sale completes";
-
     private Task<CompletedSale> SellAsync(decimal quantity, decimal paid) => shop.Get<ISalesService>().CompleteAsync(
         new CompleteSaleInput(null, [new SaleLineInput(shop.Product, quantity, 115m, 0m)], [new SalePaymentInput(PaymentMethod.Cash, paid)], null), shop.Admin);
 

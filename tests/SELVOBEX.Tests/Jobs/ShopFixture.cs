@@ -12,8 +12,8 @@ namespace SELVOBEX.Tests.Jobs;
 
 /// <summary>
 /// The first steps a new shop takes on the trial, done once per test class through the program's
-/// services: the first administrator (InitialAdminSetup) signs in, then a category, a unit, a drawer
-/// (cash account), an owner account and a product with 10 in stock at 115 including 15% VAT.
+/// services: the first administrator (InitialAdminSetup) signs in, then a category, a unit, an owner
+/// account (the drawer is the seeded main cash account 1001) and a product with 10 in stock at 115 including 15% VAT.
 /// </summary>
 public sealed class ShopFixture : AppFixture
 {
@@ -28,8 +28,6 @@ public sealed class ShopFixture : AppFixture
         await base.InitializeAsync();
         await new InitialAdminSetup(Get<PosDbContext>(), Get<IPasswordHasher>()).CompleteAsync("Owner", User, Password);
         Assert.True((await Get<IAuthenticationService>().SignInAsync(User, Password)).Succeeded);
-        await Get<PosDbContext>().Database.ExecuteSqlRawAsync("INSERT INTO DocumentSequences(Name,CurrentValue) VALUES('CommercialTrialSales',0)");
-        { var tdb = Get<PosDbContext>(); foreach (var (n, t) in new[] { ("1201", AccountType.Customer), ("2101", AccountType.Supplier), ("4101", AccountType.Other), ("VAT-OUT", AccountType.Other), ("VAT-IN", AccountType.Other) }) tdb.FinancialAccounts.Add(new FinancialAccount { Number = n, Name = n, Type = t, IsSystem = true }); await tdb.SaveChangesAsync(); }
         Admin = Get<ICurrentUser>().UserId!.Value;
         var catalog = Get<ICatalogAdminService>();
         var category = await catalog.SaveCategoryAsync(null, "مشروبات", "Drinks", 1, true, Admin);
@@ -37,7 +35,7 @@ public sealed class ShopFixture : AppFixture
         Product = await Get<IProductService>().SaveAsync(new ProductInput(null, null, "عصير", "Juice", null, null,
             category, unit, 50m, 115m, 0m, 10m, true, true), Admin);
         var finance = Get<IFinanceService>();
-        Drawer = await finance.SaveAccountAsync(new AccountInput(null, "1191", "Drawer", AccountType.Cash, 0m, true, true), Admin);
+        Drawer = await ReadAsync(db => db.FinancialAccounts.Where(x => x.Number == "1001").Select(x => x.Id).SingleAsync());
         Owner = await finance.SaveAccountAsync(new AccountInput(null, "3191", "Owner", AccountType.Equity, 0m, false, true), Admin);
     }
 
