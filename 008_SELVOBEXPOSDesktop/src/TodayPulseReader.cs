@@ -51,9 +51,11 @@ internal static class TodayPulseReader
             .Select(x => new { x.ProductId, x.ProductName, x.Quantity, x.LineTotal, x.UnitSnapshotJson }).ToListAsync(ct);
         var returned = await db.SalesCreditNoteLines.AsNoTracking()
             .Where(x => x.CreditNote.CreatedAtUtc >= todayStart && x.CreditNote.CreatedAtUtc < todayEnd)
-            .Join(db.SalesInvoiceLines, r => r.SourceLineId, l => l.Id, (r, l) => new { l.ProductId, l.ProductName, Quantity = -r.Quantity, LineTotal = -(r.NetAmount + r.TaxAmount), l.UnitSnapshotJson })
+            .Join(db.SalesInvoiceLines, r => r.SourceLineId, l => l.Id, (r, l) => new { l.ProductId, l.ProductName, r.Quantity, r.NetAmount, r.TaxAmount, l.UnitSnapshotJson })
             .ToListAsync(ct);
-        var top = sold.Concat(returned)
+        // Decimal arithmetic stays in memory (SQLite stores decimals as text).
+        var returnedLines = returned.Select(x => new { x.ProductId, x.ProductName, Quantity = -x.Quantity, LineTotal = -(x.NetAmount + x.TaxAmount), x.UnitSnapshotJson });
+        var top = sold.Concat(returnedLines)
             .GroupBy(x => x.ProductId)
             .Select(g => new PulseTopItem(g.Key, g.First().ProductName, g.Sum(x => BaseQuantity(x.Quantity, x.UnitSnapshotJson)), g.Sum(x => x.LineTotal)))
             .Where(x => x.Quantity > 0 || x.Total > 0)
@@ -64,7 +66,7 @@ internal static class TodayPulseReader
         { Days = days, TopItems = top };
     }
 
-    /// <summary>A line's quantity in the product's base unit, from the unit stored with the line; 1 without one.</summary>
+    /// <summary>A line's quantity in the product's base unit, from the unit stored with the line (as sold when none is stored).</summary>
     private static decimal BaseQuantity(decimal quantity, string? snapshot)
     {
         if (string.IsNullOrWhiteSpace(snapshot)) return quantity;
