@@ -13,7 +13,7 @@ namespace SELVOBEX.POS.Persistence.Services;
 
 public sealed partial class FiscalMonitorService
 {
-    private async Task<FiscalMonitorSnapshot?> SnapshotAsync(DateTime now, CancellationToken ct)
+    public async Task<FiscalMonitorSnapshot?> SnapshotAsync(DateTime now, CancellationToken ct = default)
     {
         var settings = await _db.AppSettings.AsNoTracking()
             .Where(x => x.Key == "Fiscal.Mode" || x.Key == "Fiscal.UnitId" || x.Key == "Fiscal.Environment")

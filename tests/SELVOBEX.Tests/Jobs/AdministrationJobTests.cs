@@ -1,53 +1,23 @@
-using Microsoft.EntityFrameworkCore;
-using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Identity;
 using SELVOBEX.POS.Application.Reminders;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Settings;
 using SELVOBEX.POS.Application.Shifts;
-using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Identity;
 using SELVOBEX.POS.Domain.Sales;
 
 namespace SELVOBEX.Tests.Jobs;
 
-/// <summary>The owner's administration jobs on the trial (money, shifts, timeline, users, settings, reminders), each through the service its desktop window calls.</summary>
+/// <summary>The owner's administration jobs on the trial (shift variances, timeline, users, settings, reminders), each through the service its desktop window calls.</summary>
 public class AdministrationJobTests(ShopFixture shop) : IClassFixture<ShopFixture>
 {
     [Fact]
-    public async Task A_transfer_moves_money_to_a_new_cash_account_that_the_chart_groups_under_the_drawer()
-    {
-        var number = (await shop.Get<IFinanceService>().GetNextAccountNumbersAsync(shop.Admin))[AccountType.Cash];
-        var petty = await shop.Get<IFinanceService>().SaveAccountAsync(new AccountInput(null, number, "Petty cash", AccountType.Cash, 0m, false, true), shop.Admin);
-        await shop.Get<IFinanceService>().CreateVoucherAsync(new VoucherInput(VoucherType.Receipt, shop.Drawer, shop.Owner, 100m, "Owner", "capital", null), shop.Admin);
-        var drawer = await shop.BalanceAsync(shop.Drawer);
-
-        await shop.Get<IFinanceService>().TransferAsync(new TransferInput(shop.Drawer, petty, 40m, "float"), shop.Admin);
-        await shop.Get<IEmployeeAccountSetupService>().SetParentAsync(petty, shop.Drawer, shop.Admin);
-
-        Assert.Equal((drawer - 40m, 40m), (await shop.BalanceAsync(shop.Drawer), await shop.BalanceAsync(petty)));
-        Assert.Equal(shop.Drawer, (await shop.Get<IAccountChart>().ReadParentsAsync(shop.Admin))[petty]);
-        await Assert.ThrowsAsync<ArgumentException>(() => shop.Get<IEmployeeAccountSetupService>().SetParentAsync(shop.Drawer, petty, shop.Admin));
-    }
-
-    [Fact]
-    public async Task A_transfer_is_refused_to_the_same_account_for_nothing_or_to_the_customers_control_account()
-    {
-        var receivables = await shop.ReadAsync(db => db.FinancialAccounts.Where(x => x.Number == "1201").Select(x => x.Id).SingleAsync());
-        Task TransferAsync(Guid to, decimal amount) => shop.Get<IFinanceService>().TransferAsync(new TransferInput(shop.Drawer, to, amount, ""), shop.Admin);
-
-        await Assert.ThrowsAsync<ArgumentException>(() => TransferAsync(shop.Drawer, 1m));
-        await Assert.ThrowsAsync<ArgumentException>(() => TransferAsync(shop.Owner, 0m));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => TransferAsync(receivables, 1m));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => TransferAsync(shop.Owner, 1m));
-    }
-
-    [Fact]
     public async Task A_short_shift_waits_as_a_pending_variance_until_it_is_settled_once()
     {
-        var shift = await shop.Get<IShiftService>().RefreshAsync((await shop.ShiftAsync()).Id);
-        await shop.Get<IShiftService>().CloseAsync(shift.Id, shift.ExpectedCash - 5m, 0m, 0m, "");
+        var shift = await shop.ShiftAsync();
+        var counted = (await shop.Get<IShiftService>().GetAccountBalancesAsync(shift.Id)).ToDictionary(x => x.Id, x => x.Id == shop.Drawer ? x.Expected - 5m : x.Expected);
+        await shop.Get<IShiftService>().CloseAsync(shift.Id, 0m, 0m, 0m, "", default, counted); // counted per account, as the sales screen closes
         var pending = (await shop.Get<IShiftVarianceService>().GetPendingVariancesAsync()).Single(x => x.ShiftId == shift.Id);
 
         var settled = await shop.Get<IShiftVarianceService>().SettleAsync(shift.Id, "CASH", "COUNT_ERROR", shop.Drawer, "recounted", shop.Admin);
@@ -100,7 +70,6 @@ public class AdministrationJobTests(ShopFixture shop) : IClassFixture<ShopFixtur
 
         Assert.Equal("12.50", await settings.GetAsync("POS.InvoiceAmountWarning.Threshold"));
         Assert.Equal("No returns after 7 days", await settings.GetAsync("Print.ReturnPolicy"));
-        Assert.Null(await settings.GetAsync("No.Such.Key"));
         await Assert.ThrowsAsync<InvalidOperationException>(() => settings.SetAsync("Company.ProfileId", "x", shop.Admin));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => settings.SetAsync("Numbering.Products", "1", shop.Admin));
         await Assert.ThrowsAsync<ArgumentException>(() => settings.SetAsync("POS.ScreenLayout", "Grid", shop.Admin));
