@@ -78,8 +78,9 @@ public partial class SettingsWindow : Window
         // Each of these two buttons hands the other button as the first argument to
         // RunIntegrationActionAsync; the third argument is the Arabic text to use when the action
         // fails.
-        pair.Click += async (_, _) => await RunIntegrationActionAsync(sync, SELVOBEX.POS.Application.Abstractions.Ports.CentralCommands.FollowupPair, "تعذر إظهار الرابط. تأكد من اتصال الجهاز.");
-        sync.Click += async (_, _) => await RunIntegrationActionAsync(pair, SELVOBEX.POS.Application.Abstractions.Ports.CentralCommands.FollowupSync, "تعذر المزامنة الآن. ستستمر الخدمة بالمحاولة.");
+        pair.Click += async (_, _) => await RunIntegrationActionAsync(sync, nameof(FollowupPairingGroup.Pair), "تعذر إظهار الرابط. تأكد من اتصال الجهاز.");
+        sync.Click += async (_, _) => await RunIntegrationActionAsync(pair, nameof(FollowupPairingGroup.RequestRefresh), "تعذر المزامنة الآن. ستستمر الخدمة بالمحاولة.");
+#if false // duplicate: FollowupButton (SettingsWindow.6) builds this menu with the recovery export and import; renewal is the pair button (FollowupPairingGroup.Pair), and clearing hidden report counters calls SharedDesktopDataService, which exists nowhere
         // The menu is rebuilt on every click, so its items and handlers are created fresh each
         // time and the menu opens next to the button.
         more.Click += async (_, _) =>
@@ -120,20 +121,27 @@ public partial class SettingsWindow : Window
             Add("حذف إخفاء عدادات التقارير...", "Clear hidden report counters...", SELVOBEX.POS.Application.Abstractions.Ports.CentralCommands.FollowupClearCounts);
             menu.IsOpen = true;
         };
+#else
+        more.Click += FollowupButton;
+#endif
         // Polls the follow-up service every 15 seconds. The status line appears only in the
         // NotInstalled or PastDue states and is hidden for all others.
         var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+#if false // duplicate: FollowupStatusTick (SettingsWindow.6) refreshes the status through FollowupPairingGroup.RefreshStatus; SharedDesktopDataService and FollowupServicePresentation exist nowhere
         timer.Tick += async (_, _) =>
         {
             var s = await AppServices.Get<SharedDesktopDataService>().GetFollowupStatusAsync();
             status.Text = UiLanguage.Format(s.Message, UiLanguage.T(s.Message, s.EnglishMessage));
             status.Visibility = s.State is SELVOBEX.POS.Application.Abstractions.Ports.FollowupServicePresentation.NotInstalled or SELVOBEX.POS.Application.Abstractions.Ports.FollowupServicePresentation.PastDue ? Visibility.Visible : Visibility.Collapsed;
         };
+#else
+        timer.Tick += FollowupStatusTick;
+#endif
         // The setup window's status check is awaited before the timer starts, so the first poll
         // comes 15 seconds after that check finishes. The timer is stopped on Closed; a running
         // DispatcherTimer stays referenced by the dispatcher and would keep ticking after the
         // window is gone.
-        Loaded += async (_, _) => { await new FollowupSetupWindow { Owner = this }.ShowStatusAsync(); timer.Start(); };
+        Loaded += async (_, _) => { await new FollowupSetupWindow { Owner = this }.ShowStatusAsync(); FollowupLoaded(this, new RoutedEventArgs()); };
         Closed += (_, _) => timer.Stop();
         _followup = new FollowupPairingGroup { Settings = this, actions = actions, pair = pair, sync = sync, more = more, status = status, image = image, expiry = expiry, invitation = invitation, page = page, statusTimer = timer };
         copy.Click += _followup.CopyLink;

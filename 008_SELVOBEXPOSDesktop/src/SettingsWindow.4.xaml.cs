@@ -318,14 +318,14 @@ public partial class SettingsWindow : Window
     }
     private void ShowDocuments()
     {
-        // Opens a modal, view-only browser over all documents for the current user. ShowDialog
-        // blocks here until the browser is closed.
-        new DocumentBrowser(AppServices.Get<IDocumentService>(), _currentUser, invoicesOnly: false, viewOnly: true, reverseOnly: false) { Owner = this }.ShowDialog();
+        // Opens a modal browser over the purchase documents for the current user (not in trial
+        // cleanup, so nothing can be deleted). ShowDialog blocks here until the browser is closed.
+        new DocumentBrowser(AppServices.Get<IDocumentService>(), _currentUser, purchase: true) { Owner = this }.ShowDialog();
     }
     private void ShowInvoices()
     {
-        // Same as ShowDocuments, except invoicesOnly is true, so the list is limited to invoices.
-        new DocumentBrowser(AppServices.Get<IDocumentService>(), _currentUser, invoicesOnly: true, viewOnly: true, reverseOnly: false) { Owner = this }.ShowDialog();
+        // Same as ShowDocuments, over the sales invoices.
+        new DocumentBrowser(AppServices.Get<IDocumentService>(), _currentUser, purchase: false) { Owner = this }.ShowDialog();
     }
     private void UpdateInvoiceWarningInput()
     {

@@ -229,7 +229,7 @@ public partial class SettingsWindow : Window
                 var client = new SELVOBEX.WebManager.Followup.FollowupClient(FollowupRuntime.Http);
                 // Enrolls with the activation file's text and the device id, using the stored
                 // company name or "SELVOBEX" when none is saved.
-                var config = await SELVOBEX.WebManager.Followup.FollowupRegistration.EnrollAsync(AppPaths.Root, client, File.ReadAllText(activation), Settings._licenses.DeviceId, await Settings._appSettings.GetAsync("Company.Name") ?? "SELVOBEX", true);
+                var config = await SELVOBEX.WebManager.Followup.FollowupRegistration.EnrollAsync(AppPaths.Root, client, File.ReadAllText(activation), Settings._licenses.DeviceId, await Settings._appSettings.GetAsync("Company.Name") ?? "SELVOBEX", true, CancellationToken.None);
                 var invited = await client.InviteAsync(config);
                 // ExpiresAt is in Unix milliseconds and is written as UTC round-trip text,
                 // replacing the file in one step. Example: 0 becomes 1970-01-01T00:00:00.0000000Z.

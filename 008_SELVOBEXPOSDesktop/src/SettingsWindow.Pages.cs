@@ -75,8 +75,9 @@ public partial class SettingsWindow
     private async Task SaveFollowupCredentialsAsync(bool test) => await Followup.AuthorizeAsync(synchronize: test);
 
     /// <summary>
-    /// Runs a follow-up command from the page: FollowupSync asks the service for fresh reports,
-    /// every other command issues a new one-device pairing invitation. The other button stays
+    /// Runs a follow-up command from the page, named after the FollowupPairingGroup method that does
+    /// the work: RequestRefresh asks the service for fresh reports, every other command (Pair)
+    /// issues a new one-device pairing invitation. The other button stays
     /// off while it runs; failure shows failureText (or the error) in the status line.
     /// </summary>
     private async Task RunIntegrationActionAsync(Button other, string command, string? failureText = null)
@@ -85,7 +86,7 @@ public partial class SettingsWindow
         other.IsEnabled = false;
         try
         {
-            if (command == SELVOBEX.POS.Application.Abstractions.Ports.CentralCommands.FollowupSync)
+            if (command == nameof(FollowupPairingGroup.RequestRefresh))
             {
                 await group.AuthorizeAsync();
                 ServiceBackgroundFiles.Atomic(SELVOBEX.WebManager.Followup.FollowupRunner.RefreshPath(AppPaths.Root), []);
@@ -104,7 +105,8 @@ public partial class SettingsWindow
 
     private void CleanupUnusedItems() => OpenProductsCleanup();
 
-    private void CleanupSale() => ShowInvoices();
+    /// <summary>Opens the sales or purchase list in trial cleanup, where DocumentBrowser offers delete when IDataCleanupService allows it.</summary>
+    private void CleanupSale() => new DocumentBrowser(AppServices.Get<SELVOBEX.POS.Application.Finance.IDocumentService>(), _currentUser, purchase: false, trialCleanup: true) { Owner = this }.ShowDialog();
 
-    private void CleanupPurchase() => ShowDocuments();
+    private void CleanupPurchase() => new DocumentBrowser(AppServices.Get<SELVOBEX.POS.Application.Finance.IDocumentService>(), _currentUser, purchase: true, trialCleanup: true) { Owner = this }.ShowDialog();
 }

@@ -978,8 +978,9 @@ public sealed class FinanceService : IFinanceService
         NextAccountNumber(type, await AccountNumbers(ct));
 
     /// <summary>
-    /// Party-control prefixes 1201- and 2101-, expenses 5101- and equity 9000- follow the same
-    /// scheme as cash 1001-, bank 1002- and card 1003-.
+    /// Party-control prefixes 1201- and 2101-, expenses 5101-, equity 9000-, other assets 1300-
+    /// and other accounts 9900- follow the same scheme as cash 1001-, bank 1002-, card 1003- and
+    /// wallet 1004-.
     /// </summary>
     private static string NextAccountNumber(AccountType type, IReadOnlyList<string> used)
     {
@@ -987,7 +988,8 @@ public sealed class FinanceService : IFinanceService
         {
             AccountType.Cash => "1001-", AccountType.Bank => "1002-", AccountType.Card => "1003-",
             AccountType.Customer => "1201-", AccountType.Supplier => "2101-", AccountType.Expense => "5101-",
-            AccountType.Equity => "9000-",
+            AccountType.Equity => "9000-", AccountType.Wallet => "1004-", AccountType.Asset => "1300-",
+            AccountType.Other => "9900-",
             _ => throw new ArgumentOutOfRangeException(nameof(type))
         };
         // Continue from THIS branch's highest number — discovering an account

@@ -301,9 +301,9 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
             "Name" => ParentSort(x => x.NameAr),
             _ => descending ? products.OrderByDescending(x => x.CreatedAtUtc) : products.OrderBy(x => x.CreatedAtUtc)
         };
-        // page is zero-based: page 2 with pageSize 25 skips 50 rows and returns rows 51 to 75 of
-        // the sorted list.
-        var result = await products.Skip(page * pageSize).Take(pageSize)
+        // page is one-based, as every caller counts it: page 2 with pageSize 25 skips 25 rows and
+        // returns rows 26 to 50 of the sorted list.
+        var result = await products.Skip((Math.Max(page, 1) - 1) * pageSize).Take(pageSize)
             .Select(x => new ProductListItem(x.Id, x.ProductNumber, x.NameAr, x.Barcode ?? "",
                 x.Category != null ? x.Category.NameAr : "", x.Unit != null ? x.Unit.NameAr : "", x.SalePrice,
                 x.CurrentQuantity, x.ReorderLevel, x.IsTaxable, x.TaxRate, x.IsActive, x.NameEn,

@@ -49,6 +49,7 @@ public static class PermissionCodes
         ["products.create"] = "إضافة صنف",
         ["products.edit"] = "تعديل صنف",
         ["products.manage"] = "إدارة الأصناف",
+        ["products.delete"] = "حذف صنف",
         ["products.adjustStock"] = "تسوية المخزون",
         ["products.adjustStockCost"] = "تسوية تكلفة المخزون",
         ["products.movement.view"] = "عرض حركة الصنف",
