@@ -140,25 +140,24 @@ void InstallCompanyOptions()
         root.Children.Add(error); root.Children.Add(create);
         root.Children.Add(new TextBlock { Text=UiLanguage.T("لا تُنسخ الأصناف أو المستخدمون أو الشهادات من المنشأة الحالية. بعد الإنشاء سجّل الخروج واختر المنشأة في شاشة الدخول؛ ستجهّز مستخدمها الأول ونشاطها. احتفظ بنسخة مستقلة لكل منشأة، ونسخة من قائمة المنشآت على الجهاز.",
             "Items, users and certificates are independent. Sign out and select the new company on the login screen to set up its first user. Keep a backup of each company and of the device company roster."), TextWrapping=TextWrapping.Wrap, Margin=new Thickness(0,10,0,0) });
-        // Reloads the license summary and the company list. Claims stay null when no license file
-        // exists at the configured path; otherwise the file is deserialized and verified against
-        // the configured public key.
+        // Reloads the license summary and the company list. Claims stay null unless the device
+        // licence (ILicenseService, which verifies the signed licence file) is usable; the rows
+        // come from the company catalog of this installation.
         async Task Refresh()
         {
-            var token = host.Services.GetRequiredService<SELVOBEX.POS.Licensing.ILicenseAccessToken>();
-            var licensePath = host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<LicenseFingerprintOptions>>().Value.LicenseFilePath;
-            var licenseFile = System.IO.File.Exists(licensePath) ? System.Text.Json.JsonSerializer.Deserialize<LicenseFile>(System.IO.File.ReadAllBytes(licensePath)) : null;
-            var claims = licenseFile is null ? null : host.Services.GetRequiredService<ILicenseVerifier>().Verify(licenseFile, host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<LicenseOptions>>().Value.PublicKeyPath);
+            var status = _licenses is SELVOBEX.POS.Licensing.Companies.CompanyLicenseService device ? device.DeviceStatus : _licenses.GetStatus();
+            var claims = status.IsValid ? status.License : null;
             // The summary counts only rows that are not archived. For example, three companies
             // with one archived show "Active operating seats: 2". A null ExpiresAt is shown as
             // perpetual.
-            var rows = await host.Services.GetRequiredService<ICompanyCatalog>().ListAsync();
+            var rows = CompanyRuntime.Catalog?.Read() ?? [];
             list.ItemsSource = rows;
-            summary.Text = UiLanguage.T("الترخيص: ","License: ") + (claims is null ? UiLanguage.T("غير مفعّل","inactive") : (claims.LicenseType + " · " + (claims.ExpiresAt?.ToString("yyyy-MM-dd") ?? UiLanguage.T("دائم","perpetual")) + " · " + claims.ActiveDeviceLimit)) + "  " + UiLanguage.T("مقاعد التشغيل النشطة: ","Active operating seats: ") + rows.Count(x => !x.Archived) + "\n" + UiLanguage.T("الأرشيف يحفظ المقعد ولا يحذف البيانات. تغيير النشاط يُتتبّع في سجل الترخيص.", "Archive keeps the seat without deleting data. Activity changes are tracked in the license history.");
+            summary.Text = UiLanguage.T("الترخيص: ","License: ") + (claims is null ? UiLanguage.T("غير مفعّل","inactive") : (claims.SubscriptionPlan + " · " + (claims.ExpiresAtUtc?.ToString("yyyy-MM-dd") ?? UiLanguage.T("دائم","perpetual")) + " · " + SELVOBEX.POS.Licensing.Companies.CompanyLicenseService.Limit(status))) + "  " + UiLanguage.T("مقاعد التشغيل النشطة: ","Active operating seats: ") + rows.Count(x => !x.Archived) + "\n" + UiLanguage.T("الأرشيف يحفظ المقعد ولا يحذف البيانات. تغيير النشاط يُتتبّع في سجل الترخيص.", "Archive keeps the seat without deleting data. Activity changes are tracked in the license history.");
         }
         // Loaded can fire each time the page is shown again, so the grid and summary are read
         // again on every visit.
         companiesPage.Loaded += async (_,_)=>await Refresh();
+#if false // duplicate: written against the server host's company API (HostDatabasePaths, PosDatabaseMigrator, DeviceIdentityRegistration, ICompanyCapabilityPolicy, ICompanyCatalog), which exists nowhere; the company catalog (001 CompanyCatalog) adds a company only through ReplaceCompany (SettingsWindow.5) or a backup recovery
         // Order of steps: resolve database paths, verify the license, and ask the capability
         // policy whether another company fits, passing zero seats when there are no claims. Next,
         // create the database with InitializeAsync, where false means the name is already used.
@@ -167,6 +166,11 @@ void InstallCompanyOptions()
         // refresh. Any failure in any step ends up as the message in the error text. Pooling is
         // off, so disposing each connection releases the file.
         create.Click += async (_,_)=>{ try { var p=HostDatabasePaths.Resolve(); var token=host.Services.GetRequiredService<SELVOBEX.POS.Licensing.ILicenseAccessToken>(); var licensePath=host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<LicenseFingerprintOptions>>().Value.LicenseFilePath; var licenseFile=System.IO.File.Exists(licensePath)?System.Text.Json.JsonSerializer.Deserialize<LicenseFile>(System.IO.File.ReadAllBytes(licensePath)):null; var claims=licenseFile is null?null:host.Services.GetRequiredService<ILicenseVerifier>().Verify(licenseFile,host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<LicenseOptions>>().Value.PublicKeyPath); if(!host.Services.GetRequiredService<ICompanyCapabilityPolicy>().CompanyCanBeCreated(await host.Services.GetRequiredService<ICompanyCatalog>().ListAsync(),claims?.EffectiveDeviceLimit ?? 0)) throw new UnauthorizedAccessException("الترخيص — يلزم ترخيص نشط سار بجهاز واحد على الأقل")!; var created=await PosDatabaseMigrator.InitializeAsync(p.MainPath,name.Text,activityValue:activity.SelectedValue?.ToString()); if(!created) throw new InvalidOperationException(UiLanguage.T("اسم المنشأة مستخدم","Company name already used")); await using var connection=new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder{DataSource=p.MainPath,Mode=Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly,Pooling=false}.ToString()); await connection.OpenAsync(); await using var command=connection.CreateCommand(); command.CommandText="select Id from Companies where Name=$name and Code='SELVOBEX'"; command.Parameters.AddWithValue("$name",name.Text.Trim()); var companyId=(string)(await command.ExecuteScalarAsync())!; await SELVOBEX.POS.Persistence.DeviceIdentityRegistration.RegisterAsync(new SELVOBEX.POS.Persistence.PosDbContext(new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<SELVOBEX.POS.Persistence.PosDbContext>().UseSqlite(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder{DataSource=p.MainPath,Mode=Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite,Pooling=false}.ToString()).Options),Guid.Parse(companyId),licensePath,licenseFile); error.Text=UiLanguage.T("تم الإنشاء كقاعدة مستقلة. منشأة حديثة لا تحتاج نسخة إعدادات مرة واحدة. سجّل الخروج واختر هذه المنشأة عند الدخول؛ النسخ الاحتياطي لكل منشأة سيمنع أي دمج مع غيرها.","Created as an independent database. New companies do not need a one-time settings copy isolation. Sign out and select this company at sign-in; company-scoped backups will prevent cross-company merge.\nPath: "+p.MainPath); name.Clear(); await Refresh(); }catch(Exception x){error.Text=x.Message;}};
+#else
+        // The licence check stays in force: a new company needs a Valid or Grace licence whose
+        // company limit covers the next free seat.
+        create.Click += (_,_)=>{ try { var status=_licenses is SELVOBEX.POS.Licensing.Companies.CompanyLicenseService device?device.DeviceStatus:_licenses.GetStatus(); var rows=CompanyRuntime.Catalog?.Read() ?? []; var seat=Enumerable.Range(2,49).FirstOrDefault(x=>!rows.Any(r=>(r.LicensedSeat??r.ReservedSeat)==x)); if(!SELVOBEX.POS.Licensing.Companies.CompanyLicenseService.CanCreate(status,seat)) throw new UnauthorizedAccessException("الترخيص — يلزم ترخيص نشط سار بجهاز واحد على الأقل"); throw new InvalidOperationException(UiLanguage.T("دليل المنشآت على هذا الجهاز لا يضيف منشأة فارغة؛ استخدم «أرشفة المحددة واستبدال مقعدها» أو استعد منشأة من نسخة.","This device's company catalog does not add an empty company; use 'Archive selected and replace its seat' or recover a company from a backup.")); }catch(Exception x){error.Text=x.Message;}};
+#endif
 
         // All four lifecycle buttons carry companies.archive, so UiAccess handles them as one
         // group.
@@ -185,19 +189,19 @@ void InstallCompanyOptions()
         UiAccess.SetPermission(archive, "companies.archive");
         UiAccess.SetPermission(removeTrial, "companies.archive");
         lifecycle.Children.Add(archive); lifecycle.Children.Add(removeTrial);
-        // The reason dialog opens while the call's arguments are evaluated, so it appears before
-        // RunAsync even runs; a cancelled dialog passes null. The lifecycle service is resolved
-        // fresh on each click.
-        archive.Click += async (_, _) => await CompanyLifecyclePanel.RunAsync(list, error, CompanyApplicationRequest.Archive, CompanyLifecycleReason("Archive company"), _currentUser, host.Services.GetRequiredService<ICompanyLifecycleApplicationService>(), Refresh);
+        // The lifecycle buttons run the company handlers of SettingsWindow.5 (Remove and
+        // ReplaceCompany), which ask for the reason and carry the request out through
+        // CompanyLifecycle.
+        archive.Click += async (_, _) => await Remove(false);
         // Removing an empty trial uses the same path as archiving; only the request kind and the
         // dialog title differ.
-        removeTrial.Click += async (_, _) => await CompanyLifecyclePanel.RunAsync(list, error, CompanyApplicationRequest.DestroyTrial, CompanyLifecycleReason("Remove empty trial company"), _currentUser, host.Services.GetRequiredService<ICompanyLifecycleApplicationService>(), Refresh);
+        removeTrial.Click += async (_, _) => await Remove(true);
         root.Children.Add(new TextBlock { Text=UiLanguage.T("الأرشفة توقف تشغيل المنشأة وتحفظ مقعدها لإعادتها أو استبدالها وفق الترخيص. إزالة قاعدة تجربة فارغة تتيح مقعدها دون تغيير سجلات منشأة أخرى. استعادة الرئيسية من جهاز آخر لها مسار محمي في النسخ الاحتياطي.", "Archiving stops a company and reserves its seat for reactivation or licensed replacement. Removing an empty trial frees its seat without changing another company's records. Primary recovery from another device has its protected Backup workflow."), TextWrapping=TextWrapping.Wrap, Margin=new Thickness(0,8,0,0) });
         root.Children.Add(new TextBlock { Text=UiLanguage.T("للاستبدال: حدد المنشأة السابقة وأدخل اسم المنشأة الجديدة ونشاطها أعلاه. تبقى السابقة للأرشيف والتسويات، ولا تُحذف. أقفل مناوباتها واحسم عمليات أجهزتها أولًا.", "To replace: select the old company and enter the new name and activity above. Prior reports and settlements remain; nothing is deleted. Close its shifts and resolve its cashier operations first.") + "\n" + UiLanguage.T("يُستبدل كل مقعد مرة واحدة في الترخيص الحالي؛ الاستبدال الآخر يحتاج كود ترخيص جديدًا من مالك البرنامج.", "Each seat can be replaced once under the current license; another replacement needs a new license code from the owner."), TextWrapping=TextWrapping.Wrap, Margin=new Thickness(0,8,0,0) });
-        replace.Click += async (_, _) => await CompanyLifecyclePanel.RunAsync(list, error, CompanyApplicationRequest.ArchiveAndReplace, CompanyLifecycleReason("Replace company"), _currentUser, host.Services.GetRequiredService<ICompanyLifecycleApplicationService>(), Refresh);
-        // Reactivation also uses the shared panel, with Refresh passed so the grid can be reloaded
+        replace.Click += async (_, _) => await ReplaceCompany(false);
+        // Reactivation also uses ReplaceCompany, which reloads the grid through LoadCompanies
         // after the action.
-        reactivate.Click += async (_, _) => await CompanyLifecyclePanel.RunAsync(list, error, CompanyApplicationRequest.Reactivate, CompanyLifecycleReason("Reactivate archived company"), _currentUser, host.Services.GetRequiredService<ICompanyLifecycleApplicationService>(), Refresh);
+        reactivate.Click += async (_, _) => await ReplaceCompany(true);
         // This button performs no restore; it only writes guidance that points to the Backup
         // screen into the error text.
         var recover=new Button{Content=UiLanguage.T("استعادة منشأة من نسخة كقاعدة مستقلة","Recover an independent company from a backup"),HorizontalAlignment=HorizontalAlignment.Left,Margin=new Thickness(0,16,0,0)}; root.Children.Add(recover);
