@@ -2,10 +2,10 @@
  * Builds a "company services" area inside the settings window and fills it with two service pages:
  * independent company management and the financial controls switch. The first AddCompanyService
  * call creates a nested tab control with no tab strip. Its home page holds one link button per
- * service, and each service page gains a back button. Company actions use host services such as
- * the company catalog, the license verifier and the lifecycle service. Each lifecycle action first
- * asks for a reason and then hands off to CompanyLifecyclePanel.RunAsync, with Refresh as the
- * callback. InstallDeliveryServiceLink adds nothing unless AddCompanyService has already run.
+ * service, and each service page gains a back button. Company actions use the company catalog and
+ * the license service; each lifecycle action runs the archive, remove or replace handler of
+ * SettingsWindow.5, which asks for the reason. InstallDeliveryServiceLink adds nothing unless
+ * AddCompanyService has already run.
  */
 using System.Windows;
 using System.Windows.Controls;
