@@ -3,9 +3,10 @@
  * independent company management and the financial controls switch. The first AddCompanyService
  * call creates a nested tab control with no tab strip. Its home page holds one link button per
  * service, and each service page gains a back button. Company actions use the company catalog and
- * the license service; each lifecycle action runs the archive, remove or replace handler of
- * SettingsWindow.5, which asks for the reason. InstallDeliveryServiceLink adds nothing unless
- * AddCompanyService has already run.
+ * the license service: creating a company adds an uninitialized profile through
+ * CompanyCatalog.Create when the licence covers another seat, and each lifecycle action runs the
+ * archive, remove or replace handler of SettingsWindow.5, which asks for the reason.
+ * InstallDeliveryServiceLink adds nothing unless AddCompanyService has already run.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -157,7 +158,7 @@ void InstallCompanyOptions()
         // Loaded can fire each time the page is shown again, so the grid and summary are read
         // again on every visit.
         companiesPage.Loaded += async (_,_)=>await Refresh();
-#if false // duplicate: written against the server host's company API (HostDatabasePaths, PosDatabaseMigrator, DeviceIdentityRegistration, ICompanyCapabilityPolicy, ICompanyCatalog), which exists nowhere; the company catalog (001 CompanyCatalog) adds a company only through ReplaceCompany (SettingsWindow.5) or a backup recovery
+#if false // duplicate: written against the server host's company API (HostDatabasePaths, PosDatabaseMigrator, DeviceIdentityRegistration, ICompanyCapabilityPolicy, ICompanyCatalog), which exists nowhere; the handler below adds the company through the company catalog (001 CompanyCatalog.Create)
         // Order of steps: resolve database paths, verify the license, and ask the capability
         // policy whether another company fits, passing zero seats when there are no claims. Next,
         // create the database with InitializeAsync, where false means the name is already used.
@@ -167,9 +168,11 @@ void InstallCompanyOptions()
         // off, so disposing each connection releases the file.
         create.Click += async (_,_)=>{ try { var p=HostDatabasePaths.Resolve(); var token=host.Services.GetRequiredService<SELVOBEX.POS.Licensing.ILicenseAccessToken>(); var licensePath=host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<LicenseFingerprintOptions>>().Value.LicenseFilePath; var licenseFile=System.IO.File.Exists(licensePath)?System.Text.Json.JsonSerializer.Deserialize<LicenseFile>(System.IO.File.ReadAllBytes(licensePath)):null; var claims=licenseFile is null?null:host.Services.GetRequiredService<ILicenseVerifier>().Verify(licenseFile,host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<LicenseOptions>>().Value.PublicKeyPath); if(!host.Services.GetRequiredService<ICompanyCapabilityPolicy>().CompanyCanBeCreated(await host.Services.GetRequiredService<ICompanyCatalog>().ListAsync(),claims?.EffectiveDeviceLimit ?? 0)) throw new UnauthorizedAccessException("الترخيص — يلزم ترخيص نشط سار بجهاز واحد على الأقل")!; var created=await PosDatabaseMigrator.InitializeAsync(p.MainPath,name.Text,activityValue:activity.SelectedValue?.ToString()); if(!created) throw new InvalidOperationException(UiLanguage.T("اسم المنشأة مستخدم","Company name already used")); await using var connection=new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder{DataSource=p.MainPath,Mode=Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly,Pooling=false}.ToString()); await connection.OpenAsync(); await using var command=connection.CreateCommand(); command.CommandText="select Id from Companies where Name=$name and Code='SELVOBEX'"; command.Parameters.AddWithValue("$name",name.Text.Trim()); var companyId=(string)(await command.ExecuteScalarAsync())!; await SELVOBEX.POS.Persistence.DeviceIdentityRegistration.RegisterAsync(new SELVOBEX.POS.Persistence.PosDbContext(new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<SELVOBEX.POS.Persistence.PosDbContext>().UseSqlite(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder{DataSource=p.MainPath,Mode=Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite,Pooling=false}.ToString()).Options),Guid.Parse(companyId),licensePath,licenseFile); error.Text=UiLanguage.T("تم الإنشاء كقاعدة مستقلة. منشأة حديثة لا تحتاج نسخة إعدادات مرة واحدة. سجّل الخروج واختر هذه المنشأة عند الدخول؛ النسخ الاحتياطي لكل منشأة سيمنع أي دمج مع غيرها.","Created as an independent database. New companies do not need a one-time settings copy isolation. Sign out and select this company at sign-in; company-scoped backups will prevent cross-company merge.\nPath: "+p.MainPath); name.Clear(); await Refresh(); }catch(Exception x){error.Text=x.Message;}};
 #else
-        // The licence check stays in force: a new company needs a Valid or Grace licence whose
-        // company limit covers the next free seat.
-        create.Click += (_,_)=>{ try { var status=_licenses is SELVOBEX.POS.Licensing.Companies.CompanyLicenseService device?device.DeviceStatus:_licenses.GetStatus(); var rows=CompanyRuntime.Catalog?.Read() ?? []; var seat=Enumerable.Range(2,49).FirstOrDefault(x=>!rows.Any(r=>(r.LicensedSeat??r.ReservedSeat)==x)); if(!SELVOBEX.POS.Licensing.Companies.CompanyLicenseService.CanCreate(status,seat)) throw new UnauthorizedAccessException("الترخيص — يلزم ترخيص نشط سار بجهاز واحد على الأقل"); throw new InvalidOperationException(UiLanguage.T("دليل المنشآت على هذا الجهاز لا يضيف منشأة فارغة؛ استخدم «أرشفة المحددة واستبدال مقعدها» أو استعد منشأة من نسخة.","This device's company catalog does not add an empty company; use 'Archive selected and replace its seat' or recover a company from a backup.")); }catch(Exception x){error.Text=x.Message;}};
+        // The licence check stays in force: CompanyCatalog.Create adds the company only when a
+        // Valid or Grace licence's company limit covers the next free seat. The new company is
+        // uninitialized and has no database yet; its first sign-in, chosen on the login screen,
+        // creates and sets it up.
+        create.Click += async (_,_)=>{ create.IsEnabled=false; try { var catalog=CompanyRuntime.Catalog ?? throw new InvalidOperationException(UiLanguage.T("دليل المنشآت غير متاح.","Company catalog unavailable.")); var status=_licenses is SELVOBEX.POS.Licensing.Companies.CompanyLicenseService device?device.DeviceStatus:_licenses.GetStatus(); var created=catalog.Create(name.Text, activity.SelectedValue as string ?? "Shop", status); error.Text=UiLanguage.T($"أُنشئت «{created.Name}» كقاعدة مستقلة. سجّل الخروج واخترها في شاشة الدخول لتجهيز مستخدمها الأول.",$"{created.Name} was created as an independent database. Sign out and select it on the login screen to set up its first user."); name.Clear(); await Refresh(); }catch(Exception x){error.Text=x.Message;} finally { create.IsEnabled=true; } };
 #endif
 
         // All four lifecycle buttons carry companies.archive, so UiAccess handles them as one

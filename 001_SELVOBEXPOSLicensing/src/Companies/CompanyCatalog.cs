@@ -6,8 +6,9 @@
  * fresh installation, or one from before several companies) Read reports one provisional primary
  * profile, and EnsurePrimary writes the file with the primary database's own identity.
  * Seats: an active company holds its LicensedSeat and an archived one may keep a ReservedSeat; the
- * licence decides which seats may trade (CompanyLicenseService). Every change re-reads the file
- * under one lock and replaces it whole through a temporary file.
+ * licence decides which seats may trade (CompanyLicenseService) and whether Create may add a company
+ * on the next free seat. Every change re-reads the file under one lock and replaces it whole
+ * through a temporary file.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -91,6 +92,27 @@ public sealed class CompanyCatalog
             string.IsNullOrWhiteSpace(activity) ? "Unspecified" : activity.Trim(),
             Initialized: false, Recovered: true, Archived: archived, OperatingSeat: seat == slot ? null : seat);
         return (Put(roster, profile), profile);
+    });
+
+    /// <summary>
+    /// Adds an uninitialized company on the next free slot and the lowest free seat, when the
+    /// licence can add a company on that seat (CanCreate: Valid or Grace within its company limit).
+    /// Its first sign-in creates its database and sets it up. A name an active company already
+    /// uses is refused.
+    /// </summary>
+    public CompanyProfile Create(string name, string activity, LicenseValidationResult status) => Change((roster, _) =>
+    {
+        if (string.IsNullOrWhiteSpace(name) || name.Trim().Length is < 2 or > 100) throw new ArgumentException("أدخل اسم المنشأة / Enter a company name");
+        if (roster.Companies.Any(x => !x.Archived && string.Equals(x.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)))
+            throw new InvalidOperationException("اسم المنشأة مستخدم / Company name already used");
+        var seat = FreeSeat(roster);
+        if (!CompanyLicenseService.CanCreate(status, seat))
+            throw new InvalidOperationException("الترخيص لا يغطي منشأة إضافية؛ يلزم ترخيص نشط بعدد منشآت أكبر / The license has no seat for another company");
+        var slot = NextSlot(roster);
+        var created = new CompanyProfile(Guid.NewGuid(), slot, name.Trim(),
+            string.IsNullOrWhiteSpace(activity) ? "Unspecified" : activity.Trim(), Initialized: false,
+            OperatingSeat: seat == slot ? null : seat);
+        return (Put(roster, created), created);
     });
 
     /// <summary>
