@@ -57,6 +57,8 @@ public sealed class CompanyCatalog
         {
             if (stored || roster.Companies.Any(x => x.Id == id))
                 throw new InvalidDataException("قاعدة البيانات الرئيسية تخص منشأة أخرى / The primary database belongs to another company");
+            // The provisional entry leaves under its own id, as Put replaces by id.
+            roster = roster with { Companies = roster.Companies.Where(x => x.Slot != 1).ToList() };
             primary = primary with { Id = id };
         }
         primary = primary with

@@ -10,6 +10,8 @@ public static class UpdateManifestCodec
 
     public static UpdateManifest Sign(UpdateManifestPayload payload, string privateKeyPem)
     {
+        // Verify checks the upper-case hash that Sign returns, so that is what is signed.
+        payload = payload with { Sha256 = payload.Sha256.ToUpperInvariant() };
         var json = JsonSerializer.SerializeToUtf8Bytes(payload, Options);
         using var rsa = RSA.Create(); rsa.ImportFromPem(privateKeyPem);
         var signature = rsa.SignData(json, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
