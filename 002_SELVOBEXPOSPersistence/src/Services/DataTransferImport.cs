@@ -116,7 +116,9 @@ public sealed partial class DataTransferService
         var copy = values.Clone();
         foreach (var (name, value) in new (string, object?)[] { ("Id", entry.Property("Id").CurrentValue), ("CreatedById", actor), ("UpdatedById", null), ("CreatedAtUtc", DateTime.UtcNow), ("UpdatedAtUtc", null) })
             if (copy.Properties.Any(p => p.Name == name)) copy[name] = value;
-        entry.CurrentValues.SetValues(copy);
+        // By name: the staged source context has its own model, and SetValues(PropertyValues)
+        // accepts values of the same model only.
+        entry.CurrentValues.SetValues(copy.Properties.ToDictionary(p => p.Name, p => copy[p]));
         return target;
     }
 

@@ -3,9 +3,10 @@
  * checks that the caller may close the shift, freezes the instalment-provider counts, recomputes
  * expected totals, records per-method and per-account differences, posts per-account adjustments
  * and settles card takings net of card fees. The cash, card and transfer figures passed in are
- * stored first, but when per-account counts are supplied they are replaced by sums per account
- * type. Any exception rolls the transaction back and clears the change tracker before rethrowing,
- * so no half-closed shift stays tracked in the context.
+ * stored first, but when per-account counts are supplied they are replaced by the drawer's count
+ * for cash and by sums per account type for card and transfer. Any exception rolls the
+ * transaction back and clears the change tracker before rethrowing, so no half-closed shift stays
+ * tracked in the context.
  */
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
@@ -102,12 +103,13 @@ public sealed partial class ShiftService : IShiftService
             {
                 // Per-account counts must cover exactly the shift's accounts, and no cash account
                 // may be negative. The method totals are then rebuilt from these counts,
-                // discarding the cash, card and transfer figures passed in separately.
+                // discarding the cash, card and transfer figures passed in separately: cash is the
+                // drawer's own count, as the expected cash is the drawer's balance alone.
                 if (actualAccounts.Count != accounts.Count
                     || accounts.Any(a => !actualAccounts.ContainsKey(a.Id))
                     || accounts.Any(a => a.Type == AccountType.Cash && actualAccounts[a.Id] < 0))
                     throw new ArgumentException("أدخل المطابقة لكل حساب؛ النقد لا يكون سالبًا / Enter each account count; cash cannot be negative");
-                actualCash = accounts.Where(x => x.Type == AccountType.Cash).Sum(a => actualAccounts[a.Id]);
+                actualCash = actualAccounts[shift.AccountId];
                 actualCard = accounts.Where(x => x.Type == AccountType.Card).Sum(a => actualAccounts[a.Id]);
                 actualTransfer = accounts.Where(x => x.Type == AccountType.Bank).Sum(a => actualAccounts[a.Id]);
                 shift.ActualCash = actualCash; shift.Difference = actualCash - summary.ExpectedCash;
