@@ -201,57 +201,6 @@ public sealed partial class FinancialControlService : IFinancialControlService
     }
 
     /// <summary>
-    /// Import validates the whole file before touching the database, then stores the statement and
-    /// its lines in one save. The returned id addresses the statement in the other methods.
-    /// </summary>
-    public async Task<Guid> ImportStatementAsync(Guid accountId, DateTime fromLocalDate, DateTime throughLocalDate, decimal opening, decimal closing, byte[] csv, CancellationToken ct = default)
-    {
-        var actor = await Require("finance.bank.reconcile", ct); LicenseAccess.Require(licenses); Money(opening, false); Money(closing, false);
-        // The end bound is midnight after the through date and is exclusive. Example: 1 March
-        // through 31 March covers [1 March, 1 April).
-        var start = BusinessPeriod.Utc(fromLocalDate.Date); var end = BusinessPeriod.Utc(throughLocalDate.Date.AddDays(1));
-        // The period may span at most 371 days. The file must be between 10 bytes and 5 MiB.
-        if (end <= start || end - start > TimeSpan.FromDays(371) || csv.Length is < 10 or > 5_242_880) throw new ArgumentException("راجع فترة الكشف وحجم CSV / Check statement dates and CSV size");
-        // The decoder throws on invalid UTF-8 rather than substituting characters. A leading
-        // byte-order mark is then stripped.
-        var text = new UTF8Encoding(false, true).GetString(csv).TrimStart('\uFEFF');
-        using var parser = new TextFieldParser(new StringReader(text)) { TextFieldType = FieldType.Delimited, HasFieldsEnclosedInQuotes = true, TrimWhiteSpace = true }; parser.SetDelimiters(",");
-        // The header must be exactly these four columns in this order, compared
-        // case-insensitively.
-        var headers = parser.ReadFields(); if (headers is null || !headers.SequenceEqual(["Date", "Amount", "Description", "Reference"], StringComparer.OrdinalIgnoreCase)) throw new ArgumentException("أعمدة CSV المطلوبة: Date,Amount,Description,Reference — التاريخ yyyy-MM-dd، الوارد موجب والصادر سالب / Required CSV columns: Date,Amount,Description,Reference");
-        var lines = new List<BankStatementLine>();
-        while (!parser.EndOfData)
-        {
-            var fields = parser.ReadFields() ?? [];
-            // Each row needs exactly four fields. Dates must be yyyy-MM-dd. Amounts allow only a
-            // leading sign and a decimal point, so thousands separators or exponents fail.
-            // Description is capped at 500 characters and reference at 200. Reading a row after
-            // 10000 lines fails.
-            if (fields.Length != 4 || lines.Count >= 10_000 || !DateTime.TryParseExact(fields[0], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) || !decimal.TryParse(fields[1], NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var amount) || fields[2].Length > 500 || fields[3].Length > 200) throw new ArgumentException("سطر CSV غير صالح / Invalid CSV row");
-            // Credits are positive and debits negative. Zero rows, or rows dated outside [start,
-            // end), reject the whole file.
-            Money(amount, false); var utc = BusinessPeriod.Utc(date.Date); if (amount == 0 || utc < start || utc >= end) throw new ArgumentException("حركة صفرية أو خارج فترة الكشف / Zero amount or row outside statement period");
-            // Ordinal is one-based file order and fixes line display order later.
-            lines.Add(new BankStatementLine { Ordinal = lines.Count + 1, DateUtc = utc, Amount = amount, Description = fields[2], Reference = fields[3], CreatedById = actor });
-        }
-        // Opening plus all rows must equal closing exactly. Example: opening 1000 with rows +500
-        // and -200 requires closing 1300.
-        if (lines.Count == 0 || opening + lines.Sum(x => x.Amount) != closing) throw new ArgumentException("الافتتاحي + الحركات لا يساوي الختامي / Opening balance plus rows must equal closing balance");
-        // The first hash covers the raw bytes. The second also folds in the period and balances,
-        // so the same file imported for a different period or balance yields a different statement
-        // hash.
-        var sourceSha = Convert.ToHexString(SHA256.HashData(csv)); var sha = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { SourceSha256 = sourceSha, StartUtc = start, EndUtc = end, Opening = opening, Closing = closing }))));
-        return await Atomic(async () =>
-        {
-            // The declared opening must equal the ledger balance rebuilt at the period start. The
-            // account, overlap and reimport checks run in ImportStatementCoreAsync inside the same
-            // transaction as the insert.
-            var bookOpening = await BookAt(accountId, start, ct); if (bookOpening != opening) throw new InvalidOperationException($"الرصيد الافتتاحي في الدفتر {bookOpening:0.####} / Book opening is {bookOpening:0.####}");
-            return await ImportStatementCoreAsync(accountId, start, end, opening, closing, sourceSha, sha, lines, actor, ct);
-        }, ct);
-    }
-
-    /// <summary>
     /// Builds the reconciliation screen: statement lines with their matched flag, candidate ledger
     /// entries, the current match map and totals. The entry window chosen by the caller is separate
     /// from the statement period.
@@ -458,6 +407,7 @@ public sealed partial class FinancialControlService : IFinancialControlService
             await db.SaveChangesAsync(ct); return true;
         }, ct);
     }
+#endif
 
     /// <summary>
     /// Import validates the whole file before touching the database, then stores the statement and
@@ -465,7 +415,7 @@ public sealed partial class FinancialControlService : IFinancialControlService
     /// </summary>
     public async Task<Guid> ImportStatementAsync(Guid accountId, DateTime fromLocalDate, DateTime throughLocalDate, decimal opening, decimal closing, byte[] csv, CancellationToken ct = default)
     {
-        var actor = await Require("finance.bank.reconcile", ct); LicenseAccess.Require(license); Money(opening, false); Money(closing, false);
+        var actor = await Require("finance.bank.reconcile", ct); LicenseAccess.Require(licenses); Money(opening, false); Money(closing, false);
         // The end bound is midnight after the through date and is exclusive. Example: 1 March
         // through 31 March covers [1 March, 1 April).
         var start = BusinessPeriod.Utc(fromLocalDate.Date); var end = BusinessPeriod.Utc(throughLocalDate.Date.AddDays(1));
@@ -502,16 +452,15 @@ public sealed partial class FinancialControlService : IFinancialControlService
         var sourceSha = Convert.ToHexString(SHA256.HashData(csv)); var sha = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { SourceSha256 = sourceSha, StartUtc = start, EndUtc = end, Opening = opening, Closing = closing }))));
         return await Atomic(async () =>
         {
-            // Account checks run inside Atomic so they see the same state as the insert.
-            var account = await db.FinancialAccounts.AsNoTracking().SingleOrDefaultAsync(x => x.Id == accountId && x.IsActive && x.Kind != AccountKind.Cash, ct) ?? throw new InvalidOperationException("اختر حساب بنك نشطاً / Active bank account is required");
-            // The declared opening must equal the ledger balance rebuilt at the period start.
+            // The declared opening must equal the ledger balance rebuilt at the period start. The
+            // account, overlap and reimport checks run in ImportStatementCoreAsync inside the same
+            // transaction as the insert.
             var bookOpening = await BookAt(accountId, start, ct); if (bookOpening != opening) throw new InvalidOperationException($"الرصيد الافتتاحي في الدفتر {bookOpening:0.####} / Book opening is {bookOpening:0.####}");
-            var id = Guid.NewGuid();
-            db.BankStatements.Add(new BankStatement { Id = id, AccountId = accountId, FromUtc = start, ThroughUtc = end, OpeningBookBalance = opening, ClosingBookBalance = closing, SourceFileSha256 = sourceSha, Sha256 = sha, CreatedById = actor, Lines = lines });
-            await db.SaveChangesAsync(ct); return id;
+            return await ImportStatementCoreAsync(accountId, start, end, opening, closing, sourceSha, sha, lines, actor, ct);
         }, ct);
     }
 
+#if FINANCIAL_CONTROLS_V1
     /// <summary>
     /// Builds the reconciliation screen: statement lines with their matched flag, candidate ledger
     /// entries, the current match map and totals. The entry window chosen by the caller is separate
