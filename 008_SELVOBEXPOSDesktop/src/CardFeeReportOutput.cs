@@ -5,6 +5,7 @@
  * same sheets, so the export and the printout always show identical detail rows.
  */
 using System.Windows.Documents;
+using SELVOBEX.POS.Application.Exports;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Reports;
 

@@ -9,6 +9,7 @@
  */
 using Microsoft.Win32;
 using SELVOBEX.POS.Application.Abstractions;
+using SELVOBEX.POS.Application.Exports;
 using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Settings;

@@ -3,6 +3,8 @@
  * quoted when it holds a comma, quote or line break (quotes doubled), and text that a spreadsheet
  * would read as a formula (=, +, -, @) prefixed with an apostrophe.
  */
+using SELVOBEX.POS.Application.Exports;
+
 namespace SELVOBEX.POS.Desktop;
 
 internal static class ReportCsv

@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
+using SELVOBEX.POS.Application.Exports;
 
 namespace SELVOBEX.POS.Desktop;
 

@@ -14,6 +14,7 @@ using System.Windows.Markup;
 using Microsoft.Win32;
 using SELVOBEX.POS.Application.Abstractions;
 using SELVOBEX.POS.Application.Catalog;
+using SELVOBEX.POS.Application.Exports;
 using SELVOBEX.POS.Application.Identity;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Settings;

@@ -9,6 +9,7 @@
  */
 using SELVOBEX.POS.Application.Abstractions;
 using SELVOBEX.POS.Application.Catalog;
+using SELVOBEX.POS.Application.Exports;
 using SELVOBEX.POS.Domain.Catalog;
 using Microsoft.EntityFrameworkCore;
 using System.Globalization;

@@ -1,32 +1,50 @@
 /*
- * Writes the reports' .xlsx files: one worksheet per sheet, text as inline strings, numbers and
- * money as invariant-culture values (money shown with two decimals), dates as Excel serial days
- * shown as yyyy-mm-dd hh:mm, the first row bold, optional column widths and right-to-left sheets.
+ * Writes .xlsx packages for the reports and the product spreadsheet: one worksheet per sheet, text
+ * as inline strings, numbers and money as invariant-culture values (money shown with two
+ * decimals), dates as Excel serial days shown as yyyy-mm-dd hh:mm, the first row bold, optional
+ * column widths and right-to-left sheets. workbook.xml names each sheet, its rels file maps the
+ * r:id to xl/worksheets/sheetN.xml, and every cell carries an A1-style reference, which is what
+ * ProductSpreadsheetService's reader takes back.
  */
+using System.Globalization;
 using System.IO.Compression;
 using System.Security;
 using System.Text;
 
-namespace SELVOBEX.POS.Desktop;
+namespace SELVOBEX.POS.Application.Exports;
 
-internal static class ExcelWorkbook
+public static class ExcelWorkbook
 {
     /// <summary>One cell: text, or a number (Money marks two decimals), or a date; all null is empty.</summary>
-    internal readonly record struct Cell(string? Text, decimal? Number, bool Money, DateTime? Date);
+    public readonly record struct Cell(string? Text, decimal? Number, bool Money, DateTime? Date);
 
-    internal sealed record Sheet(string Name, IReadOnlyList<IReadOnlyList<Cell>> Rows, IReadOnlyList<double>? Widths = null);
+    public sealed record Sheet(string Name, IReadOnlyList<IReadOnlyList<Cell>> Rows, IReadOnlyList<double>? Widths = null);
 
-    internal static Cell T(string? text) => new(text, null, false, null);
-    internal static Cell N(decimal number) => new(null, number, false, null);
-    internal static Cell M(decimal money) => new(null, money, true, null);
-    internal static Cell D(DateTime date) => new(null, null, false, date);
+    public static Cell T(string? text) => new(text, null, false, null);
+    public static Cell N(decimal number) => new(null, number, false, null);
+    public static Cell M(decimal money) => new(null, money, true, null);
+    public static Cell D(DateTime date) => new(null, null, false, date);
 
-    /// <summary>Writes the package to path (replacing it); sheet names are cut to Excel's 31 characters and made unique.</summary>
-    internal static void Write(string path, IEnumerable<Sheet> sheets, bool rightToLeft)
+    /// <summary>Writes the package to path (replacing it).</summary>
+    public static void Write(string path, IEnumerable<Sheet> sheets, bool rightToLeft)
+    {
+        using var stream = File.Create(path);
+        Write(stream, sheets, rightToLeft);
+    }
+
+    /// <summary>The package in memory, right to left, one sheet per (name, rows) pair.</summary>
+    public static byte[] Create(params (string Name, IReadOnlyList<IReadOnlyList<Cell>> Rows)[] sheets)
+    {
+        using var buffer = new MemoryStream();
+        Write(buffer, sheets.Select(x => new Sheet(x.Name, x.Rows)), rightToLeft: true);
+        return buffer.ToArray();
+    }
+
+    /// <summary>Sheet names are cut to Excel's 31 characters and made unique.</summary>
+    private static void Write(Stream stream, IEnumerable<Sheet> sheets, bool rightToLeft)
     {
         var list = sheets.ToList();
-        using var stream = File.Create(path);
-        using var zip = new ZipArchive(stream, ZipArchiveMode.Create);
+        using var zip = new ZipArchive(stream, ZipArchiveMode.Create, leaveOpen: true);
         void Entry(string name, string xml)
         {
             using var writer = new StreamWriter(zip.CreateEntry(name, CompressionLevel.Optimal).Open(), new UTF8Encoding(false));
