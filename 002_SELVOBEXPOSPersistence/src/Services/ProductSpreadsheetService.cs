@@ -396,7 +396,7 @@ public sealed class ProductSpreadsheetService : IProductSpreadsheetService
     {
         // Products are exported by Arabic name, and their options and units are loaded in two
         // set-based queries rather than per product.
-        var products = await db.Products.OrderBy(x => x.NameAr).ToListAsync(ct);
+        var products = await db.Products.Include(x => x.Category).OrderBy(x => x.NameAr).ToListAsync(ct);
         var productIds = products.Select(x => x.Id).ToArray();
         var options = await db.ProductUnitOptions.Where(x => productIds.Contains(x.ProductId)).ToListAsync(ct);
         // Units are collected from both base units and option units, so option rows can be written

@@ -164,4 +164,19 @@ public class BackOfficeJobTests(ShopFixture shop) : IClassFixture<ShopFixture>
         Assert.Contains("deactivate it instead", refused.Message);
         Assert.True(await shop.ReadAsync(db => db.Products.IgnoreQueryFilters().Where(x => x.Id == unused).Select(x => x.IsDeleted).SingleAsync()));
     }
+
+    [Fact]
+    public async Task The_product_spreadsheet_exports_each_item_with_its_category_and_unit()
+    {
+        var path = Path.Combine(shop.Root, "products-" + Guid.NewGuid().ToString("N") + ".xlsx");
+
+        await shop.Get<IProductSpreadsheetService>().ExportAsync(path);
+
+        using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+        using var sheet = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open());
+        var xml = await sheet.ReadToEndAsync();
+        Assert.Contains(">عصير<", xml);
+        Assert.Contains(">مشروبات<", xml);
+        Assert.Contains(">حبة<", xml);
+    }
 }
