@@ -24,7 +24,7 @@ public sealed class PasswordRecoveryService
     /// PEM key used when the caller supplies none; ResetAsync recognises this exact value and
     /// verifies against PublicKey.Trusted instead of this key alone.
     /// </summary>
-    internal const string DefaultPublicKey =
+    private const string DefaultPublicKey =
         "-----BEGIN PUBLIC KEY-----\r\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEAx75vmufZdBCGI0oq8H8M\r\nvbsJVTT9aVCUvu3BtVCp5hUj9dLj5nTFC1966l3Biu+CxfzQ3sL6AeD+pm9IPGYi\r\nJk1vzYXy54WZ+dSmOw5oGZakOPUAP5c/4jDQD6x6lURpvQp7oXOJ0pj3THuQKRg3\r\nExHYxIYveu9cZgHt2oKhcSgcVc+rT7DqJ9OhjBrGPNg9DYIGrFxn1KRT1OoFVtEw\r\n5V+g2MyHavXKA0UG8Ntef0lR0wMvdTZ5bF7akX/mTATi/0SWNZW2mOzc8hglIL6S\r\nvMYLSdxoL1B1QOnj41rVPRpM0Q81hhKseh0fvkF99b8/jhHXky1TNJyzE80rzIqG\r\nfXRKJmsSbrdVKJlTGDijehUzmCkk2Bw+pimylPAOmgVJH7kc5pzM0/0zYk2KkSCk\r\nkNAVVR5i03ec9gRghgXL2pGq7AjKw1DIQRWMtw3VnSEqKBqphy3HKbT/WFKE3/hU\r\niF8lRShJjzSeCIZ5I+g8ixrU98lOjpqW+JxRcibrWBbJAgMBAAE=\r\n-----END PUBLIC KEY-----";
 
     private readonly PosDbContext _db;
@@ -112,14 +112,4 @@ public sealed class PasswordRecoveryService
             throw;
         }
     }
-}
-
-/// <summary>
-/// The public keys that password-recovery codes are verified against when the service runs with
-/// its built-in key: the shipped recovery key only.
-/// </summary>
-internal static class PublicKey
-{
-    /// <summary>Trusted PEM keys, checked in order by PasswordRecoveryCodec.Verify.</summary>
-    internal static string[] Trusted => [PasswordRecoveryService.DefaultPublicKey];
 }
