@@ -416,7 +416,7 @@ public partial class MainWindow
                     try
                     {
                         using var scope = provider.CreateScope();
-                        return await TodayPulseReader.ReadAsync(
+                        return await TodayPulseQuery.ReadAsync(
                             scope.ServiceProvider.GetRequiredService<PosDbContext>(), pending.Token);
                     }
                     finally { _pulseReadGate.Release(); }

@@ -26,7 +26,7 @@ namespace SELVOBEX.POS.Persistence.Services;
 /// listed in the breakdown as what it is; a sales credit note is listed as the return it represents, with a
 /// negative amount. Each breakdown total is the sum of its own lines.
 /// </summary>
-public static class TodayPulseQuery
+public static partial class TodayPulseQuery
 {
     // The three sales documents dated today, once — posted invoices by invoice date, debit and credit notes by the
     // moment they were written.

@@ -2,20 +2,19 @@
  * Reads the home dashboard's pulse card: today's net sales (invoices and debit notes less
  * returns) against yesterday up to the same clock time, the invoice count and average, hourly
  * nets, the last seven business days (today first) and today's best sellers in base units after
- * returns. Days follow the local business day, as TodayPulseQuery's figures do.
+ * returns. Days follow the local business day, as the other figures of TodayPulseQuery do.
  */
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Domain.Sales;
-using SELVOBEX.POS.Persistence;
-using SELVOBEX.POS.Persistence.Services;
-using SELVOBEX.POS.Application.Reports;
 
-namespace SELVOBEX.POS.Desktop;
+namespace SELVOBEX.POS.Persistence.Services;
 
-internal static class TodayPulseReader
+public static partial class TodayPulseQuery
 {
-    internal static async Task<TodayPulse> ReadAsync(PosDbContext db, CancellationToken ct = default)
+    public static async Task<TodayPulse> ReadAsync(PosDbContext db, CancellationToken ct = default)
     {
         var nowLocal = BusinessPeriod.Local(DateTime.UtcNow);
         var today = nowLocal.Date;
