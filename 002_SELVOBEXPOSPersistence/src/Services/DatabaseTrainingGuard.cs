@@ -7,10 +7,10 @@ using SELVOBEX.POS.Domain.Settings;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
-internal static class DatabaseTrainingGuard
+public static class DatabaseTrainingGuard
 {
     /// <summary>Throws when the open connection's AppSettings carry Training.SessionId.</summary>
-    internal static void RequireBusinessDatabase(DbConnection connection)
+    public static void RequireBusinessDatabase(DbConnection connection)
     {
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT COUNT(*) FROM AppSettings WHERE Key=$key";
