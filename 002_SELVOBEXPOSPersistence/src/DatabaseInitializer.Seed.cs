@@ -21,6 +21,7 @@ public sealed partial class DatabaseInitializer
     [
         "sales.create", "sales.history.view", "sales.quickPay", "sales.orderType", "sales.diningLabel",
         "sales.return", "sales.serial.use", "pos.searchVisibility", "products.view", "customers.manage",
+        "sales.hold", "sales.print", "sales.paymentResult", "sales.unitPicker", "tables.view", "ui.keyboardConfirm",
     ];
 
     private static readonly (string Key, string Value, string Description)[] DefaultSettings =
@@ -72,16 +73,18 @@ public sealed partial class DatabaseInitializer
     {
         await db.Database.MigrateAsync(cancellationToken);
 
-        // The roles below link permissions by code, so the catalogue is stored first.
+        // The roles below link permissions by code, so the catalogue is stored first. The codes new
+        // to this database (every code on first run) are kept for the roles that already exist.
         var stored = (await db.Permissions.Select(x => x.Code).ToListAsync(cancellationToken)).ToHashSet(StringComparer.Ordinal);
+        var added = new HashSet<string>(StringComparer.Ordinal);
         foreach (var (code, name) in PermissionCodes.All)
-            if (stored.Add(code))
+            if (stored.Add(code) && added.Add(code))
                 db.Permissions.Add(new Permission { Code = code, DisplayNameAr = name, Module = code.Split('.')[0] });
         await db.SaveChangesAsync(cancellationToken);
 
         await SeedRoleAsync("Administrator", "مدير النظام",
-            PermissionCodes.All.Keys.Where(x => !PermissionCodes.ExplicitOptIns.Contains(x)).ToArray(), cancellationToken);
-        await SeedRoleAsync("Cashier", "كاشير", CashierCodes, cancellationToken);
+            PermissionCodes.All.Keys.Where(x => !PermissionCodes.ExplicitOptIns.Contains(x)).ToArray(), added, cancellationToken);
+        await SeedRoleAsync("Cashier", "كاشير", CashierCodes, added, cancellationToken);
 
         foreach (var (key, value, description) in DefaultSettings)
             await SeedSettingAsync(key, value, description, cancellationToken);

@@ -1,7 +1,8 @@
 /*
  * Seeds first-run data through the context. Settings, roles with their permission links, and
  * keyboard shortcuts are each added only when no row with the same key, name or action code
- * exists, so repeated runs add nothing twice. InitializeAsync sets the context's Initializing flag
+ * exists, so repeated runs add nothing twice; a role that exists gets links only for the codes
+ * this run added to the catalogue. InitializeAsync sets the context's Initializing flag
  * for the whole run and clears it even on failure. Apart from the single save in SeedRoleAsync,
  * the helpers leave their additions unsaved in the context.
  */
@@ -27,16 +28,21 @@ public sealed partial class DatabaseInitializer(PosDbContext db, IPasswordHasher
             db.AppSettings.Add(new AppSetting { Key = key, Value = value, DescriptionAr = description });
     }
 
-    private async Task SeedRoleAsync(string name, string displayName, IReadOnlyCollection<string> codes, CancellationToken cancellationToken)
+    private async Task SeedRoleAsync(string name, string displayName, IReadOnlyCollection<string> codes, IReadOnlySet<string> added, CancellationToken cancellationToken)
     {
-        if (await db.Roles.AnyAsync(x => x.Name == name, cancellationToken))
-            return;
-
-        var role = new Role { Name = name, DisplayNameAr = displayName, IsSystem = false };
-        db.Roles.Add(role);
-        // Saving here gives the new role its Id, which the permission links below need. The links
-        // themselves stay unsaved.
-        await db.SaveChangesAsync(cancellationToken);
+        // A role stored by an earlier run gets only the codes new to the catalogue, so a code a
+        // user took off the role stays off.
+        var role = await db.Roles.FirstOrDefaultAsync(x => x.Name == name, cancellationToken);
+        if (role is not null)
+            codes = codes.Where(added.Contains).ToArray();
+        else
+        {
+            role = new Role { Name = name, DisplayNameAr = displayName, IsSystem = false };
+            db.Roles.Add(role);
+            // Saving here gives the new role its Id, which the permission links below need. The
+            // links themselves stay unsaved.
+            await db.SaveChangesAsync(cancellationToken);
+        }
         // Codes with no matching permission are skipped without error.
         foreach (var permissionId in await db.Permissions.Where(x => codes.Contains(x.Code)).Select(x => x.Id).ToListAsync(cancellationToken))
             db.RolePermissions.Add(new RolePermission { RoleId = role.Id, PermissionId = permissionId });

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using SELVOBEX.POS.Application.Identity;
 using SELVOBEX.POS.Persistence;
 
 namespace SELVOBEX.Tests.Jobs;
@@ -56,5 +57,29 @@ public class ContainerAndDatabaseTests(AppFixture app) : IClassFixture<AppFixtur
 
         Assert.All(first, x => Assert.True(x > 0));
         Assert.Equal(first, await CountsAsync());
+    }
+
+    [Fact]
+    public async Task A_database_seeded_before_the_checked_codes_links_them_to_its_roles_on_the_next_start()
+    {
+        string[] codes = ["companies.manage", "companies.archive", "companies.overview", "cashdrawer.open", "dashboard.view", "dashboard.sales",
+            "dashboard.operations", "products.documentCard", "sales.history.totals", "sales.hold", "sales.paymentResult", "sales.print",
+            "sales.reprint", "sales.showStock", "sales.unitPicker", "shifts.closingPrintChoice", "tables.view", "ui.keyboardConfirm"];
+        var roles = (await app.Get<IUserAdminService>().GetRolesAsync()).ToDictionary(x => x.Name, x => x.Id);
+        var cashierRole = roles["Cashier"];
+        using (var scope = app.Services.CreateScope()) // as an older catalogue left it, with quick pay taken off the cashier
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PosDbContext>();
+            await db.RolePermissions.Where(x => codes.Contains(x.Permission.Code) || (x.RoleId == cashierRole && x.Permission.Code == "sales.quickPay")).ExecuteDeleteAsync();
+            await db.Permissions.Where(x => codes.Contains(x.Code)).ExecuteDeleteAsync();
+        }
+
+        await app.InitializeDatabaseAsync();
+
+        var cashier = await app.Get<IUserAdminService>().GetRolePermissionsAsync(cashierRole);
+        Assert.Subset((await app.Get<IUserAdminService>().GetRolePermissionsAsync(roles["Administrator"])).ToHashSet(), codes.ToHashSet());
+        Assert.Contains("sales.print", cashier);
+        Assert.DoesNotContain("companies.manage", cashier);
+        Assert.DoesNotContain("sales.quickPay", cashier);
     }
 }
