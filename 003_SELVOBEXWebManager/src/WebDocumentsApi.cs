@@ -39,6 +39,159 @@ internal static partial class WebDocumentsApi
 
     internal static void Map(WebApplication app)
     {
+#if WEB_DOCUMENTS_INLINE_V1
+        // Earlier inline handlers of the two routes, written against sales-return, purchase-return and
+        // invoice tables this model lacks (SalesReturns, PurchaseReturns, Invoices); HandleAsync (.3)
+        // and Get (.4) serve the routes; kept for reference.
+        app.MapGet("/api/documents", async (HttpContext context, ICurrentUser user, PosDbContext db) =>
+        {
+            // Allowed rejects an empty or unrecognised kind with 403 before any query runs.
+            var kind = context.Request.Query["kind"].ToString();
+            if (!Allowed(user, kind))
+            {
+                return Results.Json(new { ok = false, message = "الصلاحية غير مفعلة" }, statusCode: 403);
+            }
+
+            (DateTime from, DateTime toExclusive) = Range(context);
+            // Each branch below appends rows, and only the branch whose name equals kind runs.
+            var rows = new List<Row>();
+
+            if (kind == "salesReturns")
+            {
+                var returns = await db.SalesReturns.AsNoTracking()
+                    .Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < toExclusive)
+                    .OrderByDescending(x => x.CreatedAtUtc).Take(Limit)
+                    .Select(x => new { x.Id, x.Number, x.CreatedAtUtc, Customer = x.CustomerName, Invoice = x.InvoiceNumber,
+                        x.NetTotal, x.TaxTotal, x.GrandTotal, x.RefundTotal, x.DueReduction, x.Reason }).ToListAsync();
+                // Paid carries RefundTotal and Due carries DueReduction, and a null customer gets
+                // a fixed label.
+                rows.AddRange(returns.Select(x => new Row("salesReturns", x.Id, x.Number, x.CreatedAtUtc, x.Customer ?? "نقدي", x.Invoice,
+                    x.NetTotal, x.TaxTotal, x.GrandTotal, x.RefundTotal, x.DueReduction, "مرتجع", x.Reason)));
+            }
+            if (kind == "purchaseReturns")
+            {
+                // Loads every purchase invoice id into memory, and the Contains below turns them
+                // into an IN list. Revisions of these invoices inside the window are listed as
+                // purchase returns.
+                var purchaseIds = await db.Invoices.AsNoTracking()
+                    .Where(x => x.Type == InvoiceType.Purchase)
+                    .Select(x => x.Id).ToListAsync();
+                var revisions = await db.DocumentRevisions.AsNoTracking()
+                    .Where(x => purchaseIds.Contains(x.DocumentId) && x.CreatedAtUtc >= from && x.CreatedAtUtc < toExclusive)
+                    .OrderByDescending(x => x.CreatedAtUtc).Take(Limit).ToListAsync();
+                rows.AddRange(revisions.Select(x =>
+                {
+                    // BeforeJson that is the JSON literal null yields a null before, and the party
+                    // then becomes empty. Malformed JSON throws and fails the request.
+                    var before = JsonSerializer.Deserialize<DocumentDetails>(x.BeforeJson);
+                    var tax = ReturnTax(x, before);
+                    // With no ReturnNumber, the invoice number plus "-R" is used, and net is
+                    // TotalChange minus the tax derived from the line changes.
+                    return new Row("purchaseReturns", x.Id, x.ReturnNumber ?? x.Number + "-R", x.CreatedAtUtc, before?.Header.Party ?? "", x.Number,
+                        x.TotalChange - tax, tax, x.TotalChange, null, null, "مرتجع مشتريات", x.Reason);
+                }));
+
+                var records = await db.PurchaseReturns.AsNoTracking()
+                    .Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < toExclusive)
+                    .OrderByDescending(x => x.CreatedAtUtc).Take(Limit)
+                    .Select(x => new { Return = x, Party = x.SupplierName ?? "", Invoice = x.InvoiceNumber ?? "" }).ToListAsync();
+                // Stored return amounts are negated, so a GrandTotal of 115 is listed as -115.
+                rows.AddRange(records.Select(x => new Row("purchaseReturns", x.Return.Id, x.Return.Number, x.Return.CreatedAtUtc, x.Party, x.Invoice,
+                    -x.Return.NetTotal, -x.Return.TaxTotal, -x.Return.GrandTotal, -x.Return.RefundTotal, -x.Return.DueReduction,
+                    "مرتجع مشتريات", x.Return.Reason)));
+            }
+            if (kind == "vouchers")
+            {
+                var vouchers = await db.Vouchers.AsNoTracking()
+                    .Where(x => x.VoucherDateUtc >= from && x.VoucherDateUtc < toExclusive)
+                    .OrderByDescending(x => x.VoucherDateUtc).Take(Limit)
+                    .Select(x => new
+                    {
+                        x.Id, x.Number, x.VoucherDateUtc, x.Type,
+                        Customer = x.CustomerName, Supplier = x.SupplierName, x.PartyName,
+                        Account = x.AccountName, Counter = x.CounterAccountName,
+                        x.Amount, x.Description, x.IsVoided
+                    }).ToListAsync();
+
+                // Party falls back from customer to supplier to party name to a dash. Tax is 0, so
+                // net equals total. Any type other than Receipt or Payment gets the third label.
+                rows.AddRange(vouchers.Select(x => new Row("vouchers", x.Id, x.Number, x.VoucherDateUtc,
+                    x.Customer ?? x.Supplier ?? x.PartyName ?? "—", x.Account + " ← " + x.Counter,
+                    x.Amount, 0, x.Amount, null, null,
+                    (x.IsVoided ? "ملغى · " : "") + (x.Type == VoucherType.Receipt ? "سند قبض" : x.Type == VoucherType.Payment ? "سند صرف" : "سند مصروف"),
+                    x.Description)));
+            }
+
+            // Re-sorting is needed because purchase returns merge two separately ordered lists,
+            // and the result keeps the 500 newest.
+            return Results.Ok(rows.OrderByDescending(x => x.Date).Take(Limit));
+        });
+
+        app.MapGet("/api/documents/lines", async (HttpContext context, ICurrentUser user, PosDbContext db) =>
+        {
+            if (!Allowed(user, context.Request.Query["kind"].ToString()))
+            {
+                return Results.Json(new { ok = false, message = "الصلاحية غير مفعلة" }, statusCode: 403);
+            }
+            // A missing or malformed id returns an empty list with status 200, not an error.
+            if (!Guid.TryParse(context.Request.Query["id"], out var id))
+            {
+                return Results.Ok(new { lines = Array.Empty<Line>() });
+            }
+
+            var kind = context.Request.Query["kind"].ToString();
+            if (kind == "sales" || kind == "purchases")
+            {
+                var type = kind == "sales" ? InvoiceType.Sales : InvoiceType.Purchase;
+                // Filtering on the type as well means an id belonging to the other invoice type
+                // yields an empty list.
+                var invoiceLines = await db.Invoices.AsNoTracking()
+                    .Where(x => x.Id == id && x.Type == type)
+                    .SelectMany(x => x.Lines)
+                    .Select(x => new { x.NameSnapshot, x.Quantity, x.UnitSnapshot, x.UnitPrice, x.DiscountValue, x.TaxAmount, x.LineTotal })
+                    .ToListAsync();
+                return Results.Ok(new
+                {
+                    lines = invoiceLines.Select(x => new Line(
+                        x.NameSnapshot, x.Quantity, x.UnitSnapshot, x.UnitPrice, x.DiscountValue, x.TaxAmount, x.LineTotal)),
+                });
+            }
+            if (kind == "salesReturns")
+            {
+                // Sales-return lines are stored as JSON on the return. A missing return leaves
+                // linesJson null and falls through to the 404 at the end.
+                var linesJson = await db.SalesReturns.AsNoTracking().Where(x => x.Id == id).Select(x => x.LinesJson).FirstOrDefaultAsync();
+                var receiptLines = linesJson is null ? null : JsonSerializer.Deserialize<List<POS.Application.Sales.ReceiptLine>>(linesJson);
+                if (receiptLines is not null)
+                {
+                    return Results.Ok(new { lines = receiptLines.Select(x => new Line(x.Name, x.Quantity, x.Unit, x.UnitPrice, x.Discount, x.Tax, x.Total)) });
+                }
+            }
+            if (kind == "purchaseReturns")
+            {
+                // The id may belong to a revision or to a stored return, because the list emits
+                // both, so the revision table is tried first. Revision lines come from the before
+                // snapshot.
+                var revision = await db.DocumentRevisions.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id);
+                if (revision is not null)
+                {
+                    return Results.Ok(new { lines = ReadBefore(revision).Lines.Select(ToLine) });
+                }
+                var returnLines = await db.PurchaseReturns.AsNoTracking()
+                    .Where(x => x.Id == id)
+                    .SelectMany(x => x.Lines)
+                    .Select(x => new { x.Name, x.Quantity, x.Unit, x.UnitPrice, x.TaxAmount, x.LineTotal })
+                    .ToListAsync();
+                // Stored return lines have no discount field, so 0 is passed.
+                return Results.Ok(new { lines = returnLines.Select(x => new Line(x.Name, x.Quantity, x.Unit, x.UnitPrice, 0, x.TaxAmount, x.LineTotal)) });
+            }
+
+            // Reached when a sales return is not found, and for vouchers, which pass the check but
+            // have no lines branch.
+            return Results.NotFound(new { ok = false, message = "لا توجد سطور محفوظة لهذا المستند أو أن الصلاحية غير مفعلة" });
+        });
+#endif
+
         // The listing and the lines endpoints are served by HandleAsync (.3) and Get (.4), which
         // read this data model (sales invoices, credit notes, purchase invoices and return records).
         app.MapGet("/api/documents", HandleAsync);

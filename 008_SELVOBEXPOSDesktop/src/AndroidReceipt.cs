@@ -32,6 +32,57 @@ internal static partial class AndroidReceipt
         _ => ReceiptDesigns.Find(template) is { A4: false } custom ? custom.BaseTemplate : "CLASSIC",
     };
 
+#if ANDROID_RECEIPT_RECORDS_V1
+    // Another version of the Part, Cell and Row records (AndroidReceipt.8.cs holds the built ones);
+    // kept for reference.
+    /// <summary>
+    /// A piece of row or cell text with its own section key, so Hide can remove one piece and keep
+    /// its neighbours.
+    /// </summary>
+    private sealed record Part(string Key, string Text, bool Strike, bool Underline, bool Italic);
+    /// <summary>
+    /// One column of a tabular row. Text defaults to empty, Weight to 1 and Align to Start, and a
+    /// null Key falls back to the row's key in KeysOf and TextKeys.
+    /// </summary>
+    private sealed record Cell
+    {
+        public string? Key { get; init; }
+        public string Text { get; init; } = "";
+        public double Weight { get; init; } = 1;
+        public Align Align { get; init; } = Align.Start;
+        public string? ImagePath { get; init; }
+        public double? ImageWidth { get; init; }
+        public string? Prefix { get; init; }
+        public string? PrefixKey { get; init; }
+        /// <summary>
+        /// Hide counts Prefix or Details as visible content even when Text is empty; TextKeys lists
+        /// PrefixKey or DetailsKey only when both the text and its key are set.
+        /// </summary>
+        public string? Details { get; init; }
+        public string? DetailsKey { get; init; }
+        public double? DetailsSize { get; init; }
+        public string? DetailSuffix { get; init; }
+        public IReadOnlyList<Part>? Parts { get; init; }
+    }
+
+    /// <param name="Parts">When non-null, the separately keyed pieces that make up the text.</param>
+    private sealed record Row(
+        string Text, double Size, bool Bold, Align Align, Decoration Decoration,
+        IReadOnlyList<Cell>? Cells = null, bool Shade = false, string? Qr = null,
+        bool Dotted = false, string Key = "BODY", string? Image = null, double ImageWidth = 0, string? Role = null, bool Reverse = false, int? HeadingLevel = null,
+        IReadOnlyList<Part>? Parts = null, bool ReverseTextOnly = false)
+    {
+        /// <summary>
+        /// Shorthand for a plain text row with no cells, key BODY and every other option at its
+        /// default.
+        /// </summary>
+        public Row(string text, double size, bool bold, Align align, Decoration decoration) :
+            this(text, size, bold, align, decoration, null)
+        { }
+    }
+
+#endif
+
     /// <summary>
     /// Text is built by joining the parts, so Text and Parts agree from the start; Hide rebuilds
     /// Text the same way when it drops parts.

@@ -481,6 +481,12 @@ public partial class PosWindow
         }
     }
 
+#if POS_WINDOW_DISPLAY_SIZE_V1
+    // A second declaration of DisplaySize, which MainWindow.xaml.cs declares for PosWindow;
+    // kept for reference.
+    private sealed partial record DisplaySize(double NameSize, double RowScale);
+#endif
+
     /// <summary>How a cart line's discount was entered.</summary>
     private enum DiscountType { None, Amount, Percentage }
 }

@@ -23,6 +23,12 @@ using Microsoft.EntityFrameworkCore;
 namespace SELVOBEX.POS.Desktop;
 public partial class PurchaseWindow : Window
 {
+#if PURCHASE_TABLE_OPTIONS_V1
+    // A second declaration of PurchaseTableOptions, which PurchaseWindow.xaml.cs declares;
+    // kept for reference.
+    private sealed record PurchaseTableOptions(bool Code = true, bool Barcode = true);
+#endif
+
     private void PaymentChanged(object s, SelectionChangedEventArgs e)
     {
         // Debt means nothing is paid now, so the paid box and account picker are disabled, the

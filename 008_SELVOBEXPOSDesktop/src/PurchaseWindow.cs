@@ -36,6 +36,16 @@ namespace SELVOBEX.POS.Desktop;
 
 public partial class PurchaseWindow
 {
+#if PURCHASE_PAYMENT_CHOICE_V1
+    // Another version of PurchasePaymentChoice (PurchaseWindow.5.xaml.cs holds the built one);
+    // kept for reference.
+    /// <summary>
+    /// Result of the payment dialog. Method may be null. `Save_Click` copies all three values into
+    /// the hidden method, account and paid controls.
+    /// </summary>
+    internal sealed record PurchasePaymentChoice(SELVOBEX.POS.Domain.Sales.PaymentMethod? Method, System.Guid AccountId, decimal Paid);
+#endif
+
     /// <summary>
     /// Switches between full and compact layout on size changes. Captions and docking are rewired
     /// only when the compact state flips, but the sizing refresh runs on every call.

@@ -261,6 +261,38 @@ public partial class SettingsWindow : Window
         var save = new Button { Name = "SaveInstallmentProviderButton", Content = UiLanguage.T("حفظ المزود", "Save provider") };
         panel.Children.Add(new WrapPanel { Children = { add, save } });
         panel.Children.Add(status);
+#if INSTALLMENT_PROVIDER_EDITOR_V1
+        // Earlier inline editor handlers, on InstallmentProviderForSettingsDto and
+        // SaveInstallmentProviderDto, which exist nowhere; InstallmentSelect, InstallmentNew,
+        // InstallmentRefresh and InstallmentSave (SettingsWindow.6) replace them; kept for reference.
+        // The id of the provider being edited. Null means the editor holds a new entry, and the
+        // next save sends no id.
+        Guid? selected = null;
+        var service = AppServices.Get<IInstallmentAdministration>();
+        // Selecting a row copies its values into the editor. If the selection is cleared, the
+        // editor gets the same defaults as New provider: empty name, zero rate and fee, enabled.
+        list.SelectionChanged += (_, _) => { var row = list.SelectedItem as InstallmentProviderForSettingsDto; selected = row?.Id; name.Text = row?.Name ?? ""; rate.Text = row?.FeeRate.ToString() ?? "0"; fee.Text = row?.FixedFee.ToString("N2") ?? "0"; enabled.IsChecked = row?.Enabled ?? true; };
+        add.Click += (_, _) => { selected = null; list.SelectedItem = null; name.Text = ""; rate.Text = fee.Text = "0"; enabled.IsChecked = true; };
+        // Providers load when the page raises Loaded. A load failure is shown in the status line
+        // instead of being thrown.
+        page.Loaded += async (_, _) => { try { list.ItemsSource = await service.GetProvidersAsync(); status.Text = UiLanguage.T("تظهر الإدارة لمن يملك صلاحية الإعدادات والتقارير.", "Administration requires settings and reporting permissions."); } catch (Exception ex) { status.Text = UiLanguage.Error(ex); } };
+        save.Click += async (_, _) =>
+        {
+            try
+            {
+                // The rate text is parsed with the bounds 0 and 100, and the fee text without
+                // bounds; a parse failure lands in the catch below as status text. The Enabled box
+                // counts as true only when it is checked.
+                var r = await service.SaveProviderAsync(new SaveInstallmentProviderDto(selected, name.Text, InstallmentGrid.Number(rate.Text, "النسبة", 0, 100), InstallmentGrid.Number(fee.Text, "الرسم"), enabled.IsChecked == true));
+                // After a save the list is reloaded and the returned provider becomes the
+                // selection. A central refresh then starts in the background without being
+                // awaited.
+                list.ItemsSource = await service.GetProvidersAsync(); selected = r.Id; list.SelectedItem = r; status.Text = UiLanguage.T("حُفظ المزود.", "Provider saved."); _ = RefreshFromCentralAsync();
+            }
+            catch (Exception ex) { status.Text = UiLanguage.Error(ex); }
+        };
+#endif
+
         // The editor fields are the window's installment editor, so the handlers in
         // SettingsWindow.6 (select, new, save, reload) work on these controls.
         installmentList = list; instName = name; instRate = rate; instFee = fee; instEnabled = enabled; saveInstallment = save; installmentStatus = status;

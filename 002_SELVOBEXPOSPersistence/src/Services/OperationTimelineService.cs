@@ -51,6 +51,33 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
         await PermissionQueries.RequirePermissionAsync(_db, userId, "reports.operations.timeline", ct);
     }
 
+#if OPERATION_TIMELINE_OPTIONS_V1
+    // Another version of OptionsAsync (OperationTimelineService.5.cs), written for an options record
+    // of users, accounts, parties and warehouses; this model's holds employees and terminals; kept
+    // for reference.
+    public async Task<OperationTimelineOptions> OptionsAsync(CancellationToken ct = default)
+    {
+        await RequireAsync(ct);
+        // Users come back unordered and uncapped, unlike the party lists below.
+        var users = await _db.Users.AsNoTracking().Where(x => x.IsActive).Select(x => new OperationTimelineUser(x.Id, x.DisplayName)).ToListAsync(ct);
+        // Only active cash and wallet accounts are offered, in their configured sort order.
+        var accounts = await _db.FinancialAccounts.AsNoTracking().Where(x => x.IsActive && (x.Type == FinancialAccountType.Cash || x.Type == FinancialAccountType.Wallet)).OrderBy(x => x.SortOrder).Select(x => new OperationTimelineAccount(x.Id, x.Name, x.Type)).ToListAsync(ct);
+
+        // Ordering comes before Take(500), so with more customers only the first 500 by name
+        // appear; suppliers, providers and warehouses share this cap.
+        var customers = await _db.Customers.AsNoTracking().Where(x => x.IsActive).OrderBy(x => x.Name)
+            .Select(x => new OperationTimelineParty(x.Id, x.Name)).Take(500).ToListAsync(ct);
+        var suppliers = await _db.Suppliers.AsNoTracking().Where(x => x.IsActive).OrderBy(x => x.Name)
+            .Select(x => new OperationTimelineParty(x.Id, x.Name)).Take(500).ToListAsync(ct);
+        var installmentProviders = await _db.InstallmentProviders.AsNoTracking().Where(x => x.IsActive).OrderBy(x => x.Name)
+            .Select(x => new OperationTimelineParty(x.Id, x.Name)).Take(500).ToListAsync(ct);
+        var warehouses = await _db.Warehouses.AsNoTracking().Where(x => x.IsActive).OrderBy(x => x.SortOrder)
+            .Select(x => new OperationTimelineWarehouse(x.Id, x.Name)).Take(500).ToListAsync(ct);
+
+        return new OperationTimelineOptions(users, accounts, customers, suppliers, installmentProviders, warehouses);
+    }
+#endif
+
     /// <summary>
     /// Both extra arguments of ReadCoreAsync are null, so this entry adds nothing beyond the
     /// filter.

@@ -265,6 +265,64 @@ public sealed partial class ShiftService : IShiftService
             .OrderBy(s => s.OpenedAtUtc).Select(s => s.Id)];
     }
 
+#if SHIFT_SERVICE_DUPLICATES_V1
+    // Another version of GetClosingEvidenceAsync (ShiftService.10.cs) with its local CardNet, written
+    // against closing providers, payment cards and shift balance tables this model lacks; kept for reference.
+    /// <inheritdoc/>
+    public async Task<IReadOnlyList<ClosingEvidence>> GetClosingEvidenceAsync(Guid shiftId,
+        Guid actor, Guid lineId, string channel, CancellationToken ct = default)
+    {
+        // Requires shifts.closingBalances, and unlike GetClosingLinesAsync it does not compare the
+        // actor with the shift's user.
+        await PermissionQueries.RequirePermissionAsync(db, actor, "shifts.closingBalances", ct);
+        var shift = await db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);
+        bool closed = shift.ClosedAtUtc is not null;
+        // For these channels lineId is an account id; any other channel value, including "Card" or
+        // a provider key, treats lineId as a closing provider id.
+        if (channel is "Cash" or "Bank" or "Account")
+        {
+            // A closed shift reads the stored balance rows with their movement's type, while an
+            // open shift reads live movements with Revert entries left out.
+            var rows = closed
+                ? await db.CashShiftAccountBalances.AsNoTracking()
+                    .Where(r => r.ShiftId == shiftId && r.AccountId == lineId)
+                    .Select(r => new { r.CreatedAtUtc, What = r.AccountType.ToString(),
+                        Movement = r.AccountMovement!.MovementType, r.Amount })
+                    .ToListAsync(ct)
+                : await db.CashShiftAccountMovements.AsNoTracking()
+                    .Where(r => r.ShiftId == shiftId && r.AccountId == lineId && r.MovementType != CashShiftMovementType.Revert)
+                    .Select(r => new { r.CreatedAtUtc, What = r.AccountType.ToString(), Movement = r.MovementType, r.Amount })
+                    .ToListAsync(ct);
+            return [.. rows.OrderBy(r => r.CreatedAtUtc).Select(r =>
+                new ClosingEvidence(r.CreatedAtUtc, r.What, r.Movement.ToString(), r.Amount))];
+        }
+        // The net provider amount of a receivable paid with the given card.
+        static decimal CardNet(InstallmentReceivable r, Guid cardId)
+            => r.CardId == cardId
+                ? r.Invoice!.TotalSalesPriceInRelatedCurrency
+                    - (r.Percentage > 0 ? Math.Round(r.Invoice.TotalSalesPriceInRelatedCurrency * r.Percentage / 100m, 2) : r.Invoice.DownPayment)
+                    + r.CreditGenerationAmount + r.CreditAvailableAmount
+                : 0m;
+        // A closed shift gives one Counted row per settlement. An open shift loads its receivables
+        // with invoice and card into memory, keeps those whose card belongs to the provider, and
+        // values each with CardNet.
+        var raw = closed
+            ? (await db.ClosingProviderSettlements.AsNoTracking().Where(s => s.ShiftId == shiftId && s.ClosingProviderId == lineId)
+                .Select(s => new { Unit = s.CreatedAtUtc, What = "Provider", State = "Counted", s.CountedAmount })
+                .ToListAsync(ct))
+                .Select(r => (r.Unit, r.What, r.State, r.CountedAmount)).ToList()
+            : (await ProviderMovements(shiftId)
+                .Include(r => r.Invoice).Include(r => r.Card)
+                .ToListAsync(ct))
+                .Where(r => r.Card != null && r.Card.ClosingProviderId == lineId)
+                .Select(r => (Unit: r.CreatedAtUtc, What: "Provider", State: "Uncounted", CountedAmount: CardNet(r, r.Card!.Id))).ToList();
+        // Both branches end up as time-ordered evidence rows.
+        return [.. raw.OrderBy(r => r.Unit)
+            .Select(r => new ClosingEvidence(r.Unit, r.What, r.State, r.CountedAmount))];
+    }
+
+#endif
+
     /// <inheritdoc/>
     public Task<ShiftSummary> CloseCountedAsync(Guid shiftId,
         IReadOnlyDictionary<Guid, decimal> accounts,
@@ -272,6 +330,25 @@ public sealed partial class ShiftService : IShiftService
         CancellationToken ct = default) =>
         CloseCoreAsync(shiftId, 0, 0, 0, notes, ct, accounts
                 ?? throw new ArgumentNullException(nameof(accounts)), null, providers ?? throw new ArgumentNullException(nameof(providers)));
+
+#if SHIFT_SERVICE_DUPLICATES_V1
+    // Another version of GetEmployeeSalesAsync (ShiftService.12.cs), written against invoice
+    // columns this model lacks (IsPosted, FinalTotal, SerialNumber); kept for reference.
+    /// <inheritdoc/>
+    public async Task<IReadOnlyList<ShiftEmployeeSales>> GetEmployeeSalesAsync(Guid shiftId, CancellationToken ct = default)
+    {
+        // SingleAsync throws for an unknown shift instead of returning an empty list.
+        var shift = await db.CashShifts.AsNoTracking().SingleAsync(s => s.Id == shiftId, ct);
+        // Only posted invoices count. The name falls back through FullName, UserName, Email and
+        // the creator id, and a fixed placeholder is used when no creator is loaded.
+        return await db.SalesInvoices.AsNoTracking().Where(i => i.CashShiftId == shift.Id && i.IsPosted)
+            .OrderBy(i => i.CreatedAtUtc)
+            .Select(i => new ShiftEmployeeSales(i.Id, i.SerialNumber, i.FinalTotal.Amount, i.CreatedById ?? i.CreatedBy!.Id,
+                i.CreatedBy == null ? "غير معروف" : (i.CreatedBy.FullName ?? i.CreatedBy.UserName ?? i.CreatedBy.Email ?? i.CreatedById.ToString()!)))
+            .ToListAsync(ct);
+    }
+
+#endif
 
     /// <inheritdoc/>
     public async Task<ShiftSummary?> GetCurrentAsync(Guid userId, CancellationToken ct = default)
