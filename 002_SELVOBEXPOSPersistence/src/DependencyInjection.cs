@@ -19,6 +19,8 @@ using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Service;
 using SELVOBEX.POS.Application.Settings;
 using SELVOBEX.POS.Application.Shifts;
+using SELVOBEX.POS.Application.Updates;
+using SELVOBEX.POS.Licensing;
 using SELVOBEX.POS.Persistence.Services;
 using SELVOBEX.POS.Persistence.Stores;
 
@@ -130,6 +132,8 @@ public static class DependencyInjection
         services.AddScoped<ICapitalReportService, CapitalReportService>();
         services.AddScoped<ISalesAnalyticsService, SalesAnalyticsService>();
         services.AddScoped<IDatabaseInitializer, DatabaseInitializer>();
+        // Update manifests are trusted under the licence's own public keys.
+        services.AddScoped<IUpdateService>(_ => new UpdateService(PublicKey.Trusted));
 
         // Returns the same collection so calls can be chained.
         return services;

@@ -22,13 +22,15 @@ public static class UpdateManifestCodec
     {
         try
         {
-            var payload = new UpdateManifestPayload(manifest.Version, manifest.InstallerUrl, manifest.Sha256.ToUpperInvariant(), manifest.PublishedAtUtc, manifest.ReleaseNotes);
+            var payload = new UpdateManifestPayload(manifest.Version, manifest.InstallerUrl, manifest.Sha256?.ToUpperInvariant(), manifest.PublishedAtUtc, manifest.ReleaseNotes);
             var json = JsonSerializer.SerializeToUtf8Bytes(payload, Options);
             using var rsa = RSA.Create(); rsa.ImportFromPem(publicKeyPem);
             return rsa.VerifyData(json, Convert.FromBase64String(manifest.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
         }
         catch (CryptographicException) { return false; }
         catch (FormatException) { return false; }
+        // An unsigned manifest (no signature) or a key that is no PEM is refused too.
+        catch (ArgumentException) { return false; }
     }
 
     public static string Serialize(UpdateManifest manifest) => JsonSerializer.Serialize(manifest, Options);

@@ -20,6 +20,7 @@ public class ContainerAndDatabaseTests(AppFixture app) : IClassFixture<AppFixtur
         }).OfType<string>().ToList();
 
         Assert.Contains(typeof(IDatabaseInitializer), registered);
+        Assert.Contains(typeof(SELVOBEX.POS.Application.Updates.IUpdateService), registered);
         Assert.Empty(failures);
     }
 
