@@ -1,6 +1,7 @@
 /*
  * Keeps a small queue of activation receipts in a file encrypted with DPAPI for the current
- * Windows user, and sends each one to the server with a PUT request until the server confirms it.
+ * Windows user, and sends each one to the activation server (OnlineActivation.Endpoint) with a PUT
+ * request until the server confirms it.
  * EnqueueAsync and RetryAsync both hold the Gate semaphore while they read the whole file, change
  * the list and write it back, so their read-modify-write cycles never interleave.
  */
@@ -103,7 +104,7 @@ namespace SELVOBEX.POS.Desktop
                     Save(rows);
                     try
                     {
-                        using var request = new HttpRequestMessage(HttpMethod.Put, "https://api.vendor.example/api/client/activation")
+                        using var request = new HttpRequestMessage(HttpMethod.Put, OnlineActivation.Endpoint)
                         { Content = new StringContent(JsonSerializer.Serialize(new { reference = row.Reference, receiptToken = row.ReceiptToken, appliedHash = row.AppliedHash, appVersion = row.AppVersion }), Encoding.UTF8, "application/json") };
                         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
                         timeout.CancelAfter(TimeSpan.FromSeconds(4));

@@ -26,9 +26,18 @@ internal sealed class OnlineActivation
     /// </summary>
     internal sealed record RequestState(string Reference, string Business, string Contact, string Phone);
 
-    internal const string Endpoint = "https://api.activation-service.example/api/client/activation";
-    internal const string RestoreEndpoint = "https://api.activation-service.example/api/client/activation/restore";
-    internal const string DeviceLinkEndpoint = "https://api.activation-service.example/api/client/activation/device-link";
+    internal const string OriginVariable = "SELVOBEX_ACTIVATION_ORIGIN";
+    /// <summary>
+    /// The activation server is a setting, read on every use: the SELVOBEX_ACTIVATION_ORIGIN
+    /// environment variable (an absolute http or https address), else the fixed host below.
+    /// </summary>
+    internal static Uri Origin =>
+        Uri.TryCreate(Environment.GetEnvironmentVariable(OriginVariable), UriKind.Absolute, out var configured) && configured.Scheme is ("http" or "https")
+            ? new Uri(configured.GetLeftPart(UriPartial.Path).TrimEnd('/') + "/")
+            : new Uri("https://api.activation-service.example/");
+    internal static string Endpoint => new Uri(Origin, "api/client/activation").AbsoluteUri;
+    internal static string RestoreEndpoint => new Uri(Origin, "api/client/activation/restore").AbsoluteUri;
+    internal static string DeviceLinkEndpoint => new Uri(Origin, "api/client/activation/device-link").AbsoluteUri;
     /// <summary>
     /// Serialises read-modify-write cycles on the state file; Monitor locks are reentrant, so the
     /// nested locks taken by Save and DeviceCode inside other locked blocks do not deadlock.

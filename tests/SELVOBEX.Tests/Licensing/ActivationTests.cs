@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using SELVOBEX.POS.Desktop;
 using SELVOBEX.POS.Licensing.Models;
 using SELVOBEX.POS.Licensing.Security;
 using SELVOBEX.POS.Licensing.Services;
@@ -37,6 +38,22 @@ public class ActivationTests : IDisposable
         Assert.Equal(LicenseStatus.InvalidSignature, service.Activate(code).Status);
         Assert.False(File.Exists(LicenseFile));
         Assert.Equal(LicenseStatus.Trial, service.GetStatus().Status);
+    }
+
+    [Fact]
+    public async Task A_restore_from_the_activation_server_stand_in_is_refused_and_the_device_stays_on_the_trial()
+    {
+        await using var server = ActivationServer.Server.Create(["--urls", "http://127.0.0.1:0"]);
+        await server.StartAsync();
+        Environment.SetEnvironmentVariable(OnlineActivation.OriginVariable, server.Urls.Single());
+        var service = new LicenseService(LicenseFile, PublicKey.Current, null, PublicKey.Retired);
+        var online = new OnlineActivation(service);
+
+        try { Assert.Equal("No new activation is available; the saved license is unchanged.", await online.RestoreAsync()); }
+        finally { Environment.SetEnvironmentVariable(OnlineActivation.OriginVariable, null); }
+        Assert.False(online.Installed);
+        Assert.Equal(LicenseStatus.Trial, service.GetStatus().Status);
+        Assert.False(File.Exists(LicenseFile));
     }
 
     [Fact]
