@@ -721,6 +721,9 @@ public sealed class CentralCashierHost : IAsyncDisposable
     /// </summary>
     private async Task RpcAsync(HttpContext context)
     {
+        // Nothing of the operation is written before the service runs, so every refusal up to
+        // then (rate, contract, request id, session, arguments, permission) is not applied.
+        context.Items["Central.NotApplied"] = true;
         Limit(context, "rpc", 120);
         var request = await context.Request.ReadFromJsonAsync<CentralRpcRequest>(CentralRpc.Json, context.RequestAborted) ??
             throw new ArgumentException("طلب التشغيل فارغ / Empty operation request");
@@ -769,8 +772,17 @@ public sealed class CentralCashierHost : IAsyncDisposable
             var service = scope.ServiceProvider.GetRequiredService(method.Contract);
             // Reflection wraps thrown exceptions in TargetInvocationException; rethrowing the
             // inner one keeps its type and stack, so the middleware maps it to the right status.
-            Task task; try { task = (Task)method.Method.Invoke(service, arguments)!; } catch (TargetInvocationException exception) when (exception.InnerException is not null) { ExceptionDispatchInfo.Capture(exception.InnerException).Throw(); throw; }
-            await task;
+            // A business refusal (argument, invalid operation, permission) comes after the
+            // service rolled its write back, so it is not applied; any other failure is uncertain.
+            context.Items["Central.NotApplied"] = false;
+            Task task;
+            try
+            {
+                try { task = (Task)method.Method.Invoke(service, arguments)!; } catch (TargetInvocationException exception) when (exception.InnerException is not null) { ExceptionDispatchInfo.Capture(exception.InnerException).Throw(); throw; }
+                await task;
+            }
+            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or UnauthorizedAccessException)
+            { context.Items["Central.NotApplied"] = true; throw; }
             // Only Task<T> has a Result; plain Task methods answer with a null value.
             object? value = method.Method.ReturnType.IsGenericType ? task.GetType().GetProperty("Result")!.GetValue(task) : null;
             // Filters or blanks result fields based on permissions, the assigned drawer and the

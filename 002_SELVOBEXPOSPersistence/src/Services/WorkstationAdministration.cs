@@ -107,9 +107,9 @@ public async Task RequireCompanySwitchAsync(CancellationToken ct=default)
   // stored device id matching by DeviceFingerprint.IsMatch. Plain string equality is not used for
   // the device match.
   if(!(await OptionsAsync(ct)).Enabled)throw new InvalidOperationException("النظام المركزي متوقف / Central mode is disabled");var limit=CentralFeaturePolicy.Terminals(license!.GetStatus());if(await db.CashierTerminals.CountAsync(x=>x.IsActive,ct)>=limit)throw new InvalidOperationException("بلغت عدد الكاشيرات المرخصة / Terminal limit reached");if((await db.CashierTerminals.AsNoTracking().Select(x=>x.DeviceId).ToListAsync(ct)).Any(device=>SELVOBEX.POS.Licensing.Security.DeviceFingerprint.IsMatch(device,input.DeviceId)))throw new InvalidOperationException("الجهاز مسجل سابقًا؛ استعد ربط مقعده بدل إنشاء نسخة / Device already registered; recover its existing seat");var branch=await db.BusinessBranches.SingleAsync(x=>x.Id==branchId&&x.IsActive,ct);
-  // Each terminal gets its own system asset account, numbered from the first 16 hex digits of its
-  // id. Example: 0f8fad5b-d9cb-469f-… becomes "POS-0f8fad5bd9cb469f".
-  var cash=new FinancialAccount{Number=$"POS-{input.TerminalId.ToString("N")[..16]}",Name=$"{branch.Name} — {name.Trim()}",Type=AccountType.Asset,IsActive=true,ShowOnDashboard=true,IsSystem=true,CreatedById=actor};
+  // Each terminal gets its own system cash account, its drawer for shifts, numbered from the first
+  // 16 hex digits of its id. Example: 0f8fad5b-d9cb-469f-… becomes "POS-0f8fad5bd9cb469f".
+  var cash=new FinancialAccount{Number=$"POS-{input.TerminalId.ToString("N")[..16]}",Name=$"{branch.Name} — {name.Trim()}",Type=AccountType.Cash,IsActive=true,ShowOnDashboard=true,IsSystem=true,CreatedById=actor};
   // Only the SHA-256 hash of the secret is stored, and PairAsync compares against it on repeat
   // calls.
   var terminal=new CashierTerminal{Id=input.TerminalId,BranchId=branch.Id,Branch=branch,Name=name.Trim(),DeviceId=input.DeviceId,CashAccountId=cash.Id,SecretHash=hash};

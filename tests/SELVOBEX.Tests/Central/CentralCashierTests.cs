@@ -1,9 +1,16 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Catalog;
+using SELVOBEX.POS.Application.Finance;
 using SELVOBEX.POS.Application.Identity;
+using SELVOBEX.POS.Application.Sales;
+using SELVOBEX.POS.Application.Shifts;
+using SELVOBEX.POS.Domain.Finance;
+using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Infrastructure.Central;
 using SELVOBEX.POS.Licensing.Models;
 using SELVOBEX.POS.Licensing.Services;
@@ -79,7 +86,7 @@ public class CentralCashierTests(ShopFixture shop) : IClassFixture<ShopFixture>
     }
 
     [Fact]
-    public async Task Behind_a_central_licence_a_cashier_pairs_signs_in_and_reads_the_categories()
+    public async Task Behind_a_central_licence_a_cashier_pairs_signs_in_reads_and_sells_on_its_drawer()
     {
         var license = new CentralVerdict(shop.Get<ILicenseService>());
         var options = await PrimaryModeAsync(license);
@@ -88,7 +95,8 @@ public class CentralCashierTests(ShopFixture shop) : IClassFixture<ShopFixture>
             () => CentralCertificateVault.Serving(pfx), loopbackOnly: true))!;
         var branch = (await new WorkstationAdministration(shop.Get<PosDbContext>(), license).TerminalsAsync()).Single(x => x.IsPrimary).BranchId;
         var invitation = await host.CreateInvitationAsync(shop.Admin, branch, "Till 2", $"https://127.0.0.1:{_port}/");
-        using var cashier = Cashier(invitation);
+        var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+        using var cashier = new CentralClient(invitation, Guid.NewGuid(), secret, "D2-" + secret[..32].ToUpperInvariant(), new MemoryPending());
 
         var paired = await cashier.PairAsync(invitation.Code);
         Assert.Equal(options.CompanyId, paired.CompanyId);
@@ -102,6 +110,28 @@ public class CentralCashierTests(ShopFixture shop) : IClassFixture<ShopFixture>
         var read = typeof(ILookupService).GetMethod(nameof(ILookupService.GetCategoriesAsync))!;
         var categories = (IReadOnlyList<LookupItem>)(await cashier.InvokeAsync(typeof(ILookupService), read, []))!;
         Assert.Contains(categories, x => x.NameEn == "Drinks");
+
+        // A sale before a shift is open is refused and not applied; the till then opens its shift
+        // on the cash drawer pairing gave it, as the shift window picks it, and the same sale
+        // lands in the primary's database.
+        var sales = (ISalesService)CentralServiceProxyFactory.Create(typeof(ISalesService), cashier);
+        var sale = new CompleteSaleInput(null, [new SaleLineInput(shop.Product, 1m, 115m, 0m)], [new SalePaymentInput(PaymentMethod.Cash, 115m)], null, RequestId: Guid.NewGuid());
+        Assert.Equal("notApplied", (await Assert.ThrowsAsync<CentralConnectionException>(() => sales.CompleteAsync(sale, shop.Admin))).Code);
+        var drawer = (await ((IFinanceService)CentralServiceProxyFactory.Create(typeof(IFinanceService), cashier)).GetAccountsAsync())
+            .Single(x => x.IsActive && x.Type == AccountType.Cash);
+        await ((IShiftService)CentralServiceProxyFactory.Create(typeof(IShiftService), cashier)).OpenAsync(shop.Admin, drawer.Id, 100m, "");
+        Assert.Equal(115m, (await sales.CompleteAsync(sale, shop.Admin)).GrandTotal);
+        Assert.Equal(drawer.Id, await shop.ReadAsync(db => db.SalesInvoices.Where(x => x.Id == sale.RequestId)
+            .Select(x => db.CashShifts.Single(s => s.Id == x.CashShiftId).AccountId).SingleAsync()));
+
+        // A client without the modern read-schema header gets the display context in the legacy shape.
+        using var legacy = new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = delegate { return true; } } });
+        using var display = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(invitation.Endpoint), "/central/display"));
+        display.Headers.Add("X-SELVOBEX-Company", options.CompanyId.ToString()); display.Headers.Add("X-SELVOBEX-Terminal", paired.TerminalId.ToString());
+        display.Headers.Add("X-SELVOBEX-Secret", secret); display.Headers.Add("X-SELVOBEX-Device", "D2-" + secret[..32].ToUpperInvariant());
+        display.Headers.Authorization = new("Bearer", reply.Session.Token);
+        var context = await (await legacy.SendAsync(display)).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<CentralDisplayContext>(CentralRpc.Json);
+        Assert.Equal("Valid", context!.Entitlement.Status);
         await cashier.LogoutAsync();
         Assert.Null(cashier.Session);
 
