@@ -2,12 +2,17 @@
  * Links this device's e-invoicing unit with the authority, step by step: choose the environment
  * (simulation or production, endpoints from the settings file), prepare the unit from the saved
  * seller data, obtain the compliance certificate with the portal's one-time code, run the
- * invoice and note checks on sample documents, then request the production certificate. Each step
- * is enabled only when the unit's state allows it, and the state line always shows where the
+ * invoice and note checks on sample documents, request the production certificate, then switch
+ * phase 2 on through FiscalActivationService (production asks for its typed confirmation). Each
+ * step is enabled only when the unit's state allows it, and the state line always shows where the
  * unit stands. Nothing is sent in a visual check run.
  */
+using SELVOBEX.POS.Application.Abstractions;
+using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Settings;
 using SELVOBEX.POS.Licensing.Services;
+using SELVOBEX.POS.Persistence;
+using SELVOBEX.POS.Persistence.Services;
 using SELVOBEX.POS.Zatca;
 
 namespace SELVOBEX.POS.Desktop;
@@ -22,6 +27,8 @@ internal sealed class ZatcaLinkWindow : Window
     private readonly Button _compliance = new() { Name = "ZatcaComplianceButton" };
     private readonly Button _checks = new() { Name = "ZatcaChecksButton" };
     private readonly Button _final = new() { Name = "ZatcaFinalButton" };
+    private readonly TextBox _confirm = new() { Name = "ZatcaConfirmBox" };
+    private readonly Button _activate = new() { Name = "ZatcaActivateButton" };
     private ZatcaUnitLink? _link;
     private bool _busy;
 
@@ -47,6 +54,9 @@ internal sealed class ZatcaLinkWindow : Window
         Step(body, _compliance, T("3 · طلب شهادة الامتثال", "3 · Request the compliance certificate"));
         Step(body, _checks, T("4 · فحص الفواتير والإشعارات النموذجية", "4 · Check the sample invoices and notes"));
         Step(body, _final, T("5 · طلب شهادة الإنتاج", "5 · Request the production certificate"));
+        body.Children.Add(new TextBlock { Text = T("للربط الفعلي اكتب عبارة التأكيد: ", "For production, type the confirmation: ") + FiscalActivationService.ProductionConfirmation, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 2) });
+        body.Children.Add(_confirm);
+        Step(body, _activate, T("6 · تفعيل المرحلة الثانية: تُختم الفواتير وتُرسل إلى الهيئة", "6 · Switch phase 2 on: invoices are sealed and sent to the authority"));
         body.Children.Add(_message);
         var close = new Button { Content = T("إغلاق", "Close"), IsCancel = true, MinWidth = 90, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
         close.Click += (_, _) => Close();
@@ -56,6 +66,7 @@ internal sealed class ZatcaLinkWindow : Window
         _compliance.Click += async (_, _) => await RunAsync(() => Link.ObtainComplianceAsync(_otp.Text.Trim()));
         _checks.Click += async (_, _) => await RunAsync(ChecksAsync);
         _final.Click += async (_, _) => await RunAsync(() => Link.RequestFinalAsync());
+        _activate.Click += async (_, _) => await RunAsync(ActivateAsync, T("✓ المرحلة الثانية مفعلة: تُختم الفواتير وتُرسل إلى الهيئة.", "✓ Phase 2 is on: invoices are sealed and sent to the authority."));
         Loaded += (_, _) => Open();
     }
 
@@ -90,7 +101,8 @@ internal sealed class ZatcaLinkWindow : Window
 
     /// <summary>
     /// Enables the step that fits the unit's state: preparing until a request exists, the OTP
-    /// step until compliance, the checks until they pass, and the production request last.
+    /// step until compliance, the checks until they pass, the production request, and phase 2 once
+    /// the unit is ready.
     /// </summary>
     private void Refresh()
     {
@@ -103,11 +115,13 @@ internal sealed class ZatcaLinkWindow : Window
         _checks.IsEnabled = !_busy && _link is not null && !ready && onboarding == "COMPLIANCE_CSID_RECEIVED" && state is "NOT_PREPARED" or "SAMPLES_READY";
         _final.IsEnabled = !_busy && _link is not null && !ready && _link.ComplianceChecksComplete();
         _otp.IsEnabled = _compliance.IsEnabled;
+        _activate.IsEnabled = !_busy && ready;
+        _confirm.IsEnabled = _activate.IsEnabled && _link!.Environment.IsProduction;
         _environment.IsEnabled = !_busy;
     }
 
     /// <summary>Runs one step with the buttons off; the unit's message replaces any error.</summary>
-    private async Task RunAsync(Func<Task> step)
+    private async Task RunAsync(Func<Task> step, string? done = null)
     {
         if (App.IsVisualCheck) return;
         _busy = true;
@@ -116,9 +130,9 @@ internal sealed class ZatcaLinkWindow : Window
         {
             await step();
             _message.Foreground = ThemeBrushes.Success;
-            _message.Text = _link?.UnitReady == true
-                ? T("✓ الوحدة مرتبطة وجاهزة. فعّل المرحلة الثانية من إعداد الفوترة.", "✓ The unit is linked and ready. Turn on phase 2 in the invoicing setup.")
-                : T("✓ تم. تابع الخطوة التالية.", "✓ Done. Continue with the next step.");
+            _message.Text = done ?? (_link?.UnitReady == true
+                ? T("✓ الوحدة مرتبطة وجاهزة. فعّل المرحلة الثانية بالخطوة 6 أدناه.", "✓ The unit is linked and ready. Switch phase 2 on with step 6 below.")
+                : T("✓ تم. تابع الخطوة التالية.", "✓ Done. Continue with the next step."));
         }
         catch (Exception ex)
         {
@@ -161,5 +175,18 @@ internal sealed class ZatcaLinkWindow : Window
                 await Get("Building"), await Get("PostalCode"), await Get("CommercialRegistration")));
         }
         await Link.RunChecksAsync();
+    }
+
+    /// <summary>
+    /// Phase 2 for the linked unit: the company takes the unit's seller data, then the environment,
+    /// unit and mode are stored; production needs the confirmation typed as shown.
+    /// </summary>
+    private async Task ActivateAsync()
+    {
+        var activation = new FiscalActivationService(AppServices.Get<PosDbContext>(), AppServices.Get<ILicenseService>(), AppServices.Get<IFiscalUnitSource>());
+        var user = AppServices.Get<ICurrentUser>().UserId!.Value;
+        await activation.SyncCompanyFromUnitAsync(Link.Environment.Key, user);
+        await activation.ActivateAsync(Link.Environment.Key, _confirm.Text, user);
+        await AppSettingsCache.LoadAsync(AppServices.Get<IApplicationSettingsService>());
     }
 }

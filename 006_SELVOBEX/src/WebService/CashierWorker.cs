@@ -4,14 +4,18 @@
  * company's settings and licence, and writes the supervisor's status to the status file the desktop
  * polls. Each tick also runs CompanyBackgroundRunner (backups, closing and consistency reports,
  * Telegram delivery). The licence is the device activation of the installation judged for this
- * company. On shutdown the host is stopped and a "stopped" status is written.
+ * company. On shutdown the host is stopped and a "stopped" status is written. The supervisor also
+ * sends pending tax documents through the device's unit source (the unit vault under the company
+ * folder) and reporting transport, as the desktop does.
  */
 using System.Net.NetworkInformation;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Hosting;
 using SELVOBEX.POS.Infrastructure.Delivery;
+using SELVOBEX.POS.Infrastructure.Fiscal;
 using SELVOBEX.POS.Licensing.Companies;
 using SELVOBEX.POS.Licensing.Services;
+using SELVOBEX.POS.Zatca;
 using SELVOBEX.WebManager;
 
 namespace SELVOBEX.WebService;
@@ -46,7 +50,8 @@ internal sealed class CashierWorker(CashierProfile profile) : BackgroundService
             }
         }
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-        var supervisor = new CashierHostSupervisor(profile.OwnerRoot, license, null, null, NetworkInterface.GetIsNetworkAvailable);
+        var supervisor = new CashierHostSupervisor(profile.OwnerRoot, license, new DeviceFiscalUnitSource(license, e => new ZatcaProtectedVault(e, profile.OwnerRoot)),
+            new DeviceReportingTransport(), NetworkInterface.GetIsNetworkAvailable);
         var background = new CompanyBackgroundRunner(profile.OwnerRoot, license, () => ServiceBackgroundFiles.Read(profile.OwnerRoot),
             (job, settings, ct) => SendAsync(http, job, settings, ct), (settings, ct) => BackupAsync(identity.Database, settings, ct));
         try

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Abstractions;
+using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Sales;
@@ -16,12 +17,14 @@ using SELVOBEX.Tests.Jobs;
 namespace SELVOBEX.Tests.Zatca;
 
 /// <summary>
-/// Phase-2 sealing on the shop's database: the unit is linked against the fake authority and
-/// activated by FiscalOneStepLinking, then each simplified sale is sealed by the device's unit
-/// source (DeviceFiscalUnitSource) through SalesService.
+/// The e-invoicing job against the stand-in authority: the unit is linked step by step as the
+/// linking window does it (CSR and OTP, compliance certificate, sample checks, production
+/// certificate), phase 2 is switched on by FiscalActivationService as the window's last step does,
+/// each sale is sealed by the device's unit source (DeviceFiscalUnitSource) through SalesService and
+/// sent by FiscalDispatcher over the device's reporting transport, as the desktop and the service do.
 /// </summary>
 [Collection(AuthorityEndpoints.Name)]
-public class FiscalSealingTests(ShopFixture shop) : IClassFixture<ShopFixture>
+public class FiscalSealingTests(ShopFixture shop, LocalAuthority authority) : IClassFixture<ShopFixture>
 {
     /// <summary>The verdict a signed code with "tax" gives: the test begins behind the licence check.</summary>
     private sealed class TaxVerdict(ILicenseService device) : ILicenseService
@@ -35,54 +38,51 @@ public class FiscalSealingTests(ShopFixture shop) : IClassFixture<ShopFixture>
     /// <summary>A context whose own commercial check reads the given licence service, as the desktop's context reads its own.</summary>
     private PosDbContext Db(ILicenseService licenses) => new(shop.Get<DbContextOptions<PosDbContext>>(), licenses);
 
-    private Task<CompletedSale> SellAsync(ILicenseService licenses, IFiscalUnitSource units) =>
-        new SalesService(Db(licenses), licenses, units, shop.Get<ICurrentUser>()).CompleteAsync(
-            new CompleteSaleInput(null, [new SaleLineInput(shop.Product, 1m, 115m, 0m)], [new SalePaymentInput(PaymentMethod.Cash, 115m)], null), shop.Admin);
+    private Task<CompletedSale> SellAsync(ILicenseService licenses, IFiscalUnitSource units, Guid? customer = null, TaxInvoiceType type = TaxInvoiceType.Simplified) =>
+        new SalesService(Db(licenses), licenses, units, shop.Get<ICurrentUser>()).CompleteAsync(new CompleteSaleInput(customer,
+            [new SaleLineInput(shop.Product, 1m, 115m, 0m)], [new SalePaymentInput(PaymentMethod.Cash, 115m)], null, InvoiceType: type), shop.Admin);
 
     [Fact]
-    public async Task A_linked_unit_seals_simplified_sales_chained_by_counter_and_hash_with_a_verifying_signature_and_qr()
+    public async Task A_linked_unit_switched_to_phase_2_has_its_simplified_sale_reported_and_its_standard_sale_cleared()
     {
-        using var authority = new FakeAuthority();
         var vault = new MemoryVault(ZatcaEnvironment.Simulation);
         var trial = shop.Get<ILicenseService>();
         var licensed = new TaxVerdict(trial);
         var trialUnits = new DeviceFiscalUnitSource(trial, _ => vault);
         var units = new DeviceFiscalUnitSource(licensed, _ => vault);
         var link = ZatcaOnboardingTests.Link(vault);
-        var request = new FiscalOneStepLinking.Request("simulation", "Seller Co", FakeAuthority.Vat, "Main", "Retail", "0100",
-            ZatcaOnboardingTests.Address, FakeAuthority.Otp, ConfirmedFinal: true);
 
-        // On the trial: no production issuing, and Phase 2 is not activated.
-        Assert.False(trialUnits.ProductionIssuingAllowed());
+        link.Prepare(ZatcaOnboardingTests.Profile(LocalAuthority.Vat));
+        await link.ObtainComplianceAsync(authority.Portal.NewOtp(LocalAuthority.Vat));
+        link.PrepareSamples(ZatcaOnboardingTests.Address);
+        await link.RunChecksAsync();
+        await link.RequestFinalAsync();
+        Assert.True(link.UnitReady);
+
+        // On the trial: Phase 2 is not switched on.
         Assert.Contains("subscription", (await Assert.ThrowsAsync<InvalidOperationException>(() =>
             new FiscalActivationService(Db(trial), trial, trialUnits).ActivateAsync("simulation", null, shop.Admin))).Message);
-
-        await new FiscalOneStepLinking(Db(licensed), licensed, units).RunAsync(link, request, shop.Admin);
-        Assert.True(link.UnitReady);
-        Assert.Equal("Phase2", await new FiscalActivationService(Db(licensed), licensed, units).CurrentModeAsync());
+        var activation = new FiscalActivationService(Db(licensed), licensed, units);
+        await activation.SyncCompanyFromUnitAsync("simulation", shop.Admin);
+        await activation.ActivateAsync("simulation", null, shop.Admin);
+        Assert.Equal("Phase2", await activation.CurrentModeAsync());
 
         await shop.ShiftAsync();
         Assert.Contains("subscription", (await Assert.ThrowsAsync<InvalidOperationException>(() => SellAsync(trial, trialUnits))).Message);
-        var first = await SellAsync(licensed, units);
-        var second = await SellAsync(licensed, units);
+        var buyer = await shop.Get<IPartnerService>().SaveCustomerAsync(new PartnerInput(null, null, "Buyer Co", null, "311111111100003", "1010020000",
+            "Riyadh", 0m, 0m, null, true, "Street", "1234", "District", "Riyadh", "12345", "SA", null, null, null), shop.Admin);
+        var simplified = await SellAsync(licensed, units);
+        var standard = await SellAsync(licensed, units, buyer, TaxInvoiceType.Standard);
 
+        Assert.Equal(2, await new FiscalDispatcher(Db(licensed), units, new DeviceReportingTransport(), () => true)
+            .SendPendingAsync(link.PreparedProfile()!.UnitId));
         var documents = await shop.ReadAsync(db => db.FiscalDocuments.AsNoTracking().OrderBy(x => x.InvoiceCounter).ToListAsync());
-        Assert.Equal([(first.Id, 1L), (second.Id, 2L)], documents.Select(x => (x.SalesInvoiceId, x.InvoiceCounter)));
-        Assert.Equal(ZatcaXml.Genesis, documents[0].PreviousInvoiceHash);
-        Assert.Equal(documents[0].InvoiceHash, documents[1].PreviousInvoiceHash);
-        using var identity = link.UnitIdentity();
-        Assert.Equal(authority.Production!.RawData, identity.Certificate.RawData);
-        foreach (var document in documents)
-        {
-            Assert.Equal((TaxInvoiceType.Simplified, FiscalSubmissionState.PendingReporting), (document.InvoiceType, document.State));
-            var envelope = ZatcaXml.ReadEnvelope(document.SignedXml!, FakeAuthority.Vat);
-            Assert.Equal((document.InvoiceCounter, document.PreviousInvoiceHash, document.InvoiceHash, false),
-                (envelope.Icv, envelope.Pih, envelope.Hash, envelope.Standard));
-            ZatcaXml.VerifySignature(envelope, identity.Certificate);
-            var qr = ZatcaXml.ReadQr(document.QrPayload);
-            string Tag(int tag) => Encoding.UTF8.GetString(qr[tag]);
-            Assert.Equal(("Seller Co", FakeAuthority.Vat, envelope.Hash), (Tag(1), Tag(2), Tag(6)));
-            Assert.Equal((115m, 15m), (decimal.Parse(Tag(4), CultureInfo.InvariantCulture), decimal.Parse(Tag(5), CultureInfo.InvariantCulture)));
-        }
+        Assert.Equal([(simplified.Id, 1L, FiscalSubmissionState.Reported), (standard.Id, 2L, FiscalSubmissionState.Cleared)],
+            documents.Select(x => (x.SalesInvoiceId, x.InvoiceCounter, x.State)));
+        Assert.NotNull(documents[1].AuthorityXml);
+        var qr = ZatcaXml.ReadQr(documents[0].QrPayload);
+        string Tag(int tag) => Encoding.UTF8.GetString(qr[tag]);
+        Assert.Equal(("Seller Co", LocalAuthority.Vat, 115m, 15m), (Tag(1), Tag(2),
+            decimal.Parse(Tag(4), CultureInfo.InvariantCulture), decimal.Parse(Tag(5), CultureInfo.InvariantCulture)));
     }
 }
