@@ -400,12 +400,12 @@ public partial class App : System.Windows.Application
             var licenseService = _scope.ServiceProvider.GetRequiredService<ILicenseService>();
             // Login is shown when the license is valid or at least one user exists. An unlicensed
             // database that already has users still reaches login, and only an empty, unlicensed
-            // one gets the activation window. A TamperDetected status also starts report polling
-            // on the thread pool.
+            // one gets the activation window. A usable licence (valid, trial or grace, never a
+            // tampered one) also starts report delivery and bot polling on the thread pool.
             if (licenseService.GetStatus().IsValid ||
                 await _scope.ServiceProvider.GetRequiredService<PosDbContext>().Users.AnyAsync())
             {
-                if (licenseService.GetStatus().Status == Licensing.Models.LicenseStatus.TamperDetected)
+                if (licenseService.GetStatus().IsValid)
                     _reportTask = Task.Run(() => ReportDelivery.PollBotAsync(_reportCancellation.Token));
                 await AppSettingsCache.LoadAsync(_scope.ServiceProvider.GetRequiredService<IApplicationSettingsService>());
                 FiscalBell.InstallNotifications();

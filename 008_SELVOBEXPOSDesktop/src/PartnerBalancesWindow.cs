@@ -167,10 +167,10 @@ internal sealed class PartnerBalancesWindow : Window
         panel.Children.Add(new TextBlock { Text = party.Name + "\n" + BalanceExplanation.PartyText(party.CurrentBalance, supplier, UiLanguage.English), FontSize = 19, TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(new TextBlock { Text = T("تسوية رصيد فقط: لا تُصدر فاتورة جديدة ولا تحتسب ضريبة مرة أخرى.", "Balance settlement only: no new invoice or duplicate VAT."), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 12) });
         panel.Children.Add(new TextBlock { Text = T("حساب القبض أو الدفع", "Settlement account") });
-        // Lists only asset, liability and equity accounts. SelectedIndex -1 with
-        // IsSynchronizedWithCurrentItem false starts with nothing selected, so the user must pick
-        // an account.
-        var account = new ComboBox { ItemsSource = accounts.Where(x => x.Type is AccountType.Asset or AccountType.Other or AccountType.Equity).ToList(), DisplayMemberPath = nameof(AccountItem.Name), SelectedValuePath = nameof(AccountItem.Id), IsSynchronizedWithCurrentItem = false, SelectedIndex = -1 };
+        // Lists only cash, bank and card accounts, the ones the service takes for a settle-only
+        // voucher. SelectedIndex -1 with IsSynchronizedWithCurrentItem false starts with nothing
+        // selected, so the user must pick an account.
+        var account = new ComboBox { ItemsSource = accounts.Where(x => x.Type is AccountType.Cash or AccountType.Bank or AccountType.Card).ToList(), DisplayMemberPath = nameof(AccountItem.Name), SelectedValuePath = nameof(AccountItem.Id), IsSynchronizedWithCurrentItem = false, SelectedIndex = -1 };
         panel.Children.Add(account);
         var accountBalance = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) };
         panel.Children.Add(accountBalance);

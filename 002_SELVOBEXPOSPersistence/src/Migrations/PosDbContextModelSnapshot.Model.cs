@@ -1003,7 +1003,6 @@ namespace SELVOBEX.POS.Persistence.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("SerialNumber")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<bool>("ShowOnInvoice")

@@ -243,9 +243,9 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
             x => x.IsFavorite && x.IsActive && !x.IsDeleted, cancellationToken);
 
     /// <summary>Paginated catalog search. Case-insensitive match against Arabic / English
-    /// name, Sku, Barcode and product number ; an empty query lists every item. A unit barcode
-    /// that matches the query marks that unit, so scanning a case barcode sells cases rather
-    /// than its base piece.</summary>
+    /// name, Sku, Barcode, product number, extra barcodes and active unit barcodes ; an empty
+    /// query lists every item. A unit barcode that matches the query marks that unit, so
+    /// scanning a case barcode sells cases rather than its base piece.</summary>
     public async Task<IReadOnlyList<ProductListItem>> SearchAsync(
         string query,
         int page,
@@ -285,13 +285,16 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
         if (!string.IsNullOrWhiteSpace(query))
         {
             // Example: the query " ab12 " becomes "AB12" and matches any item whose names, Sku,
-            // barcode or product number contain it.
+            // barcode, product number, extra barcodes or active unit barcodes contain it, so the
+            // barcode resolver below sees the item a scanned extra or unit barcode names.
             var search = query.Trim().ToUpperInvariant();
             products = products.Where(x => (x.NameAr.ToUpper() ?? "").Contains(search)
                 || (x.NameEn.ToUpper() ?? "").Contains(search)
                 || (x.Sku.ToUpper() ?? "").Contains(search)
                 || (x.Barcode.ToUpper() ?? "").Contains(search)
-                || x.ProductNumber.ToUpper().Contains(search));
+                || x.ProductNumber.ToUpper().Contains(search)
+                || db.ProductBarcodes.Any(b => b.ProductId == x.Id && b.Barcode.ToUpper().Contains(search))
+                || db.ProductUnitOptions.Any(u => u.ProductId == x.Id && u.IsActive && (u.Barcode.ToUpper() ?? "").Contains(search)));
         }
         // Code sorts by ProductNumber and Name sorts by NameAr; any other sortBy value, including
         // null, sorts by creation time. The descending flag applies to all three.

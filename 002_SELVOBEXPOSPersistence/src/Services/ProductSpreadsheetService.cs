@@ -417,20 +417,21 @@ public sealed class ProductSpreadsheetService : IProductSpreadsheetService
                 unitRows.Add(new ExcelWorkbook.Cell[] { ExcelWorkbook.T(p.ProductNumber), ExcelWorkbook.T(unit.NameAr), ExcelWorkbook.T(unit.NameEn), ExcelWorkbook.T(unit.Symbol), ExcelWorkbook.T(unit.StandardCode),
                     ExcelWorkbook.N(factor), ExcelWorkbook.T(barcode), ExcelWorkbook.N(price), YesNo(active), YesNo(baseUnit),
                     YesNo(unit.Id == (p.DefaultSaleUnitId ?? p.UnitId)), YesNo(unit.IsActive && !unit.IsDeleted) });
-            // The base unit row always has factor 1 and repeats the product's own barcode and sale
-            // price, which is what the unit-sheet import demands back.
+            // The base unit row always has factor 1, repeats the product's own barcode and sale
+            // price and is active (the item's own flag is on the item sheet), which is what the
+            // unit-sheet import demands back, inactive items included.
             if (units.TryGetValue(p.UnitId, out var baseUnit))
-                AddUnit(baseUnit, 1m, p.Barcode, p.SalePrice, p.IsActive && !p.IsDeleted, true);
+                AddUnit(baseUnit, 1m, p.Barcode, p.SalePrice, true, true);
             // Options whose unit was not loaded are skipped instead of failing the export.
             foreach (var option in options.Where(x => x.ProductId == p.Id && units.ContainsKey(x.UnitId)))
                 AddUnit(units[option.UnitId], option.BaseFactor, option.Barcode, option.SalePrice, option.IsActive, false);
         }
         // The item sheet is written first, so import reads it as sheet1 by default; a null tax
-        // rate is written as 0.
+        // rate is written blank, which import reads back as no rate.
         var bytes = ExcelWorkbook.Create(
             ("الأصناف", [[.. Headers.Select(x => ExcelWorkbook.T(x))], .. products.Select(p =>
                 new ExcelWorkbook.Cell[] { ExcelWorkbook.T(p.ProductNumber), ExcelWorkbook.T(p.NameAr), ExcelWorkbook.T(p.Barcode), ExcelWorkbook.T(p.Category?.NameAr), ExcelWorkbook.T(p.Unit.NameAr),
-                ExcelWorkbook.N(p.PurchasePrice), ExcelWorkbook.N(p.SalePrice), ExcelWorkbook.N(p.CurrentQuantity), ExcelWorkbook.N(p.ReorderLevel), ExcelWorkbook.T(p.IsTaxable ? "نعم" : "لا"), ExcelWorkbook.N(p.TaxRate ?? 0), ExcelWorkbook.T(p.IsActive ? "نعم" : "لا"),
+                ExcelWorkbook.N(p.PurchasePrice), ExcelWorkbook.N(p.SalePrice), ExcelWorkbook.N(p.CurrentQuantity), ExcelWorkbook.N(p.ReorderLevel), ExcelWorkbook.T(p.IsTaxable ? "نعم" : "لا"), p.TaxRate is { } rate ? ExcelWorkbook.N(rate) : ExcelWorkbook.T(null), ExcelWorkbook.T(p.IsActive ? "نعم" : "لا"),
                 ExcelWorkbook.T(p.NameEn), ExcelWorkbook.T(p.Category?.NameEn), ExcelWorkbook.T(p.IsScaleProduct ? "ميزاني" : "مخزني"), ExcelWorkbook.T(p.TaxCategory), ExcelWorkbook.T(p.TaxReasonCode), ExcelWorkbook.T(p.TaxReasonText), ExcelWorkbook.N(p.Cost)
                 }
             )]), (UnitSheetName, unitRows)) ?? throw new InvalidOperationException("تعذر إنشاء الملف المنسق / Failed to create the styled workbook");

@@ -12,7 +12,7 @@ public sealed class WarrantyGrant : AuditableEntity
     public Guid SalesInvoiceId { get; set; }
     public Guid SaleLineId { get; set; }
     public Guid ProductId { get; set; }
-    public string SerialNumber { get; set; }
+    public string? SerialNumber { get; set; }
     // Immutable copied body.
     public Guid TemplateId { get; set; }
     public string Name { get; set; } = string.Empty;

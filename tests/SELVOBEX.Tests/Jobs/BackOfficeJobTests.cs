@@ -17,8 +17,8 @@ namespace SELVOBEX.Tests.Jobs;
 public class BackOfficeJobTests(ShopFixture shop) : IClassFixture<ShopFixture>
 {
     /// <summary>A copy of the shop's product under another name, with its own opening stock.</summary>
-    private async Task<Guid> ProductAsync(string name, decimal stock) => await shop.Get<IProductService>().SaveAsync(
-        (await shop.Get<IProductService>().GetAsync(shop.Product))! with { Id = null, ProductNumber = null, Barcode = null, Sku = null, NameAr = name, NameEn = name, OpeningQuantity = stock }, shop.Admin);
+    private async Task<Guid> ProductAsync(string name, decimal stock, bool active = true) => await shop.Get<IProductService>().SaveAsync(
+        (await shop.Get<IProductService>().GetAsync(shop.Product))! with { Id = null, ProductNumber = null, Barcode = null, Sku = null, NameAr = name, NameEn = name, OpeningQuantity = stock, IsActive = active }, shop.Admin);
 
     private Task<Guid> CustomerAsync(string name, decimal creditLimit) => shop.Get<IPartnerService>().SaveCustomerAsync(
         new PartnerInput(null, null, name, null, null, null, null, 0m, creditLimit, null, true, null, null, null, null, null, null, null, null, null), shop.Admin);
@@ -112,6 +112,22 @@ public class BackOfficeJobTests(ShopFixture shop) : IClassFixture<ShopFixture>
     }
 
     [Fact]
+    public async Task A_scanned_extra_barcode_or_unit_barcode_finds_its_product_and_unit()
+    {
+        var piece = (await shop.Get<IProductService>().GetAsync(shop.Product))!;
+        var box = await shop.Get<ICatalogAdminService>().SaveUnitAsync(null, "كرتون", "BOX", true, shop.Admin, standardCode: "XBX");
+        var product = await shop.Get<IProductService>().SaveAsync(piece with { Id = null, ProductNumber = null, Barcode = null, Sku = null, NameAr = "Boxed", NameEn = "Boxed",
+            OpeningQuantity = 0m, UnitConfiguration = new([new ProductUnitOptionInput(box, 12m, "BOX-A1", 1200m)], piece.UnitId) }, shop.Admin);
+        await shop.Get<IProductBarcodeService>().AddAsync(new ProductBarcodeInput(product, "EXTRA-A1", null, null), shop.Admin);
+
+        var byUnit = (await shop.Get<IProductService>().SearchAsync("box-a1", 1, 2, default, null, null, "Sale")).Single();
+        var byExtra = (await shop.Get<IProductService>().SearchAsync("EXTRA-A1", 1, 2, default, null, null, "Sale")).Single();
+
+        Assert.Equal((product, box), (byUnit.Id, byUnit.MatchedUnitId));
+        Assert.Equal((product, piece.UnitId), (byExtra.Id, byExtra.MatchedUnitId));
+    }
+
+    [Fact]
     public void A_label_sheet_fits_whole_labels_and_refuses_sizes_copies_and_barcodes_it_cannot_print()
     {
         Assert.Equal((4, 9), new BarcodeLabelLayout(50, 30, 2).Fit(210, 297));
@@ -166,9 +182,10 @@ public class BackOfficeJobTests(ShopFixture shop) : IClassFixture<ShopFixture>
     }
 
     [Fact]
-    public async Task The_product_spreadsheet_exports_each_item_with_its_category_and_unit()
+    public async Task The_product_spreadsheet_exports_each_item_with_its_category_and_unit_and_imports_back_unchanged()
     {
         var path = Path.Combine(shop.Root, "products-" + Guid.NewGuid().ToString("N") + ".xlsx");
+        await ProductAsync("Shelved", 0m, active: false);
 
         await shop.Get<IProductSpreadsheetService>().ExportAsync(path);
 
@@ -178,5 +195,8 @@ public class BackOfficeJobTests(ShopFixture shop) : IClassFixture<ShopFixture>
         Assert.Contains(">عصير<", xml);
         Assert.Contains(">مشروبات<", xml);
         Assert.Contains(">حبة<", xml);
+        await shop.Get<IApplicationSettingsService>().SetAsync("Inventory.AllowProductEditing", "true", shop.Admin);
+        try { Assert.Empty((await shop.Get<IProductSpreadsheetService>().ImportAsync(path, shop.Admin)).Errors); }
+        finally { await shop.Get<IApplicationSettingsService>().SetAsync("Inventory.AllowProductEditing", "false", shop.Admin); }
     }
 }

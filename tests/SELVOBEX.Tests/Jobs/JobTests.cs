@@ -7,6 +7,7 @@ using SELVOBEX.POS.Application.Partners;
 using SELVOBEX.POS.Application.Reports;
 using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Shifts;
+using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Domain.Finance;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Persistence;
@@ -68,6 +69,22 @@ public class JobTests(ShopFixture shop) : IClassFixture<ShopFixture>
         Assert.Equal((200m, 30m, 230m), (receipt.Subtotal, receipt.TaxTotal, receipt.GrandTotal));
         Assert.Equal(stock - 2m, await shop.StockAsync());
         Assert.Equal(drawer + 230m, await shop.BalanceAsync(shop.Drawer));
+    }
+
+    [Fact]
+    public async Task A_warranty_chosen_at_the_sale_of_an_item_without_serials_is_found_by_the_invoice_number()
+    {
+        await shop.ShiftAsync();
+        var template = await shop.Get<IWarrantyService>().SaveTemplateAsync(new WarrantyTemplateInput(null, "سنة", "One year", "SHOP", "Shop", 12,
+            WarrantyStart.SaleDate, "Counter", "Receipt", true, true), shop.Admin);
+        await shop.Get<IWarrantyService>().SetOptionsAsync(shop.Product, [template], null, shop.Admin);
+        var sale = await SellAsync(2m, 230m);
+
+        await shop.Get<IWarrantyService>().ChooseAsync(sale.Id, [new WarrantySaleChoice(shop.Product, [], template)], shop.Admin);
+
+        var record = (await shop.Get<IWarrantyService>().LookupAsync(sale.InvoiceNumber)).Single();
+        Assert.Equal(("سنة", 2m, 12), (record.Warranty, record.Quantity, record.Months));
+        Assert.Empty(record.Serials);
     }
 
     [Fact]
