@@ -959,7 +959,6 @@ namespace SELVOBEX.POS.Persistence.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ClaimMethod")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("CreatedAtUtc")
@@ -990,7 +989,6 @@ namespace SELVOBEX.POS.Persistence.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Provider")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("Quantity")
@@ -1018,7 +1016,6 @@ namespace SELVOBEX.POS.Persistence.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Terms")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("UpdatedAtUtc")

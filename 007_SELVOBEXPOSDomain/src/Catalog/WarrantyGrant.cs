@@ -18,7 +18,7 @@ public sealed class WarrantyGrant : AuditableEntity
     public string Name { get; set; } = string.Empty;
     public string NameEn { get; set; }
     public string Kind { get; set; } = "SHOP";
-    public string Provider { get; set; }
+    public string? Provider { get; set; }
     /// <summary>Sold-line quantity snapshot, decimal for physical or
     /// fractional unit sales.</summary>
     public decimal Quantity { get; set; } = 1m;
@@ -26,8 +26,8 @@ public sealed class WarrantyGrant : AuditableEntity
     public WarrantyStart Start { get; set; }
     public DateTime? StartsOn { get; set; }
     public DateTime? EndsOn { get; set; }
-    public string ClaimMethod { get; set; }
-    public string Terms { get; set; }
+    public string? ClaimMethod { get; set; }
+    public string? Terms { get; set; }
     public bool ShowOnInvoice { get; set; }
 
     public void CopyFrom(WarrantyTemplate template, DateTime saleLocalDate)

@@ -75,8 +75,8 @@ public class JobTests(ShopFixture shop) : IClassFixture<ShopFixture>
     public async Task A_warranty_chosen_at_the_sale_of_an_item_without_serials_is_found_by_the_invoice_number()
     {
         await shop.ShiftAsync();
-        var template = await shop.Get<IWarrantyService>().SaveTemplateAsync(new WarrantyTemplateInput(null, "سنة", "One year", "SHOP", "Shop", 12,
-            WarrantyStart.SaleDate, "Counter", "Receipt", true, true), shop.Admin);
+        var template = await shop.Get<IWarrantyService>().SaveTemplateAsync(new WarrantyTemplateInput(null, "سنة", "One year", "SHOP", "", 12,
+            WarrantyStart.SaleDate, "", "", true, true), shop.Admin);
         await shop.Get<IWarrantyService>().SetOptionsAsync(shop.Product, [template], null, shop.Admin);
         var sale = await SellAsync(2m, 230m);
 

@@ -1,8 +1,9 @@
 /*
  * Lets WarrantyGrants.SerialNumber hold null, the serial of a warranty on a line sold without
- * serial numbers. SQLite cannot alter a column, so EF Core rebuilds WarrantyGrants and copies its
- * rows; the rebuild takes the table as BuildTargetModel describes it after this migration (only
- * that table is described).
+ * serial numbers, and Provider, ClaimMethod and Terms hold null, as the template they are copied
+ * from stores a blank optional text. SQLite cannot alter a column, so EF Core rebuilds
+ * WarrantyGrants and copies its rows; the rebuild takes the table as BuildTargetModel describes it
+ * after this migration (only that table is described).
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -13,34 +14,36 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace SELVOBEX.POS.Persistence.Migrations;
 
 [DbContext(typeof(PosDbContext))]
-[Migration("20261128090000_NullableWarrantyGrantSerials")]
-public partial class NullableWarrantyGrantSerials : Migration
+[Migration("20261128090000_NullableWarrantyGrantTexts")]
+public partial class NullableWarrantyGrantTexts : Migration
 {
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)
     {
-        migrationBuilder.AlterColumn<string>(
-            name: "SerialNumber",
-            table: "WarrantyGrants",
-            type: "TEXT",
-            nullable: true,
-            oldClrType: typeof(string),
-            oldType: "TEXT");
+        foreach (var column in new[] { "SerialNumber", "Provider", "ClaimMethod", "Terms" })
+            migrationBuilder.AlterColumn<string>(
+                name: column,
+                table: "WarrantyGrants",
+                type: "TEXT",
+                nullable: true,
+                oldClrType: typeof(string),
+                oldType: "TEXT");
     }
 
     /// <inheritdoc />
     protected override void Down(MigrationBuilder migrationBuilder)
     {
-        // Grants without a serial get an empty one back.
-        migrationBuilder.AlterColumn<string>(
-            name: "SerialNumber",
-            table: "WarrantyGrants",
-            type: "TEXT",
-            nullable: false,
-            defaultValue: "",
-            oldClrType: typeof(string),
-            oldType: "TEXT",
-            oldNullable: true);
+        // Grants without these texts get empty ones back.
+        foreach (var column in new[] { "SerialNumber", "Provider", "ClaimMethod", "Terms" })
+            migrationBuilder.AlterColumn<string>(
+                name: column,
+                table: "WarrantyGrants",
+                type: "TEXT",
+                nullable: false,
+                defaultValue: "",
+                oldClrType: typeof(string),
+                oldType: "TEXT",
+                oldNullable: true);
     }
 
     /// <inheritdoc />
@@ -55,7 +58,6 @@ public partial class NullableWarrantyGrantSerials : Migration
                     .HasColumnType("TEXT");
 
                 b.Property<string>("ClaimMethod")
-                    .IsRequired()
                     .HasColumnType("TEXT");
 
                 b.Property<DateTime>("CreatedAtUtc")
@@ -86,7 +88,6 @@ public partial class NullableWarrantyGrantSerials : Migration
                     .HasColumnType("TEXT");
 
                 b.Property<string>("Provider")
-                    .IsRequired()
                     .HasColumnType("TEXT");
 
                 b.Property<decimal>("Quantity")
@@ -114,7 +115,6 @@ public partial class NullableWarrantyGrantSerials : Migration
                     .HasColumnType("TEXT");
 
                 b.Property<string>("Terms")
-                    .IsRequired()
                     .HasColumnType("TEXT");
 
                 b.Property<DateTime?>("UpdatedAtUtc")
