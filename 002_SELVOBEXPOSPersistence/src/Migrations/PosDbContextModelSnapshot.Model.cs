@@ -982,7 +982,6 @@ namespace SELVOBEX.POS.Persistence.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("NameEn")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<Guid>("ProductId")
@@ -1059,7 +1058,6 @@ namespace SELVOBEX.POS.Persistence.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("NameEn")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Provider")

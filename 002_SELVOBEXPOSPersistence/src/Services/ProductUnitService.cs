@@ -34,8 +34,11 @@ public sealed class ProductUnitService : IProductUnitService
         var ids = rows.Select(x=>x.UnitId).Append(product.UnitId).Distinct().ToArray();
         var units = await _db.Units.AsNoTracking().Where(x=>ids.Contains(x.Id)).ToDictionaryAsync(x=>x.Id,ct);
         // A null DefaultSaleUnitId means the base unit, which matches how ApplyAsync stores it. An
-        // option is reported active only when both the option and its unit are active.
-        return new ProductUnitSet(product.Id,product.UnitId,product.DefaultSaleUnitId ?? product.UnitId,rows.Select(x=>new ProductUnitDefinition(x.UnitId,units[x.UnitId].NameAr,units[x.UnitId].StandardCode,x.BaseFactor,x.Barcode,x.SalePrice,x.IsActive && units[x.UnitId].IsActive)));
+        // option is reported active only when both the option and its unit are active. The base
+        // unit comes first with factor 1 and the product's barcode and price, as in ApplyAsync.
+        var baseUnit=units[product.UnitId];
+        return new ProductUnitSet(product.Id,product.UnitId,product.DefaultSaleUnitId ?? product.UnitId,rows.Select(x=>new ProductUnitDefinition(x.UnitId,units[x.UnitId].NameAr,units[x.UnitId].StandardCode,x.BaseFactor,x.Barcode,x.SalePrice,x.IsActive && units[x.UnitId].IsActive))
+            .Prepend(new ProductUnitDefinition(product.UnitId,baseUnit.NameAr,baseUnit.StandardCode,1,product.Barcode,product.SalePrice,baseUnit.IsActive)));
     }
     async Task RequireManage(System.Guid actorId,System.Threading.CancellationToken ct)
     { if(!await PermissionQueries.HasPermissionAsync(_db, actorId,"products.manage",ct)) await PermissionQueries.RequirePermissionAsync(_db, actorId,"products.edit",ct);

@@ -65,7 +65,7 @@ public sealed class ProductModifier : SoftDeletableEntity
 public sealed class WarrantyTemplate : AuditableEntity
 {
     public string Name { get; set; } = string.Empty;
-    public string NameEn { get; set; } = null!;
+    public string? NameEn { get; set; }
     public string Kind { get; set; } = "SHOP"; public string? Provider { get; set; }
     public int Months { get; set; }
     public WarrantyStart Start { get; set; } public string? ClaimMethod { get; set; }

@@ -16,7 +16,7 @@ public sealed class WarrantyGrant : AuditableEntity
     // Immutable copied body.
     public Guid TemplateId { get; set; }
     public string Name { get; set; } = string.Empty;
-    public string NameEn { get; set; }
+    public string? NameEn { get; set; }
     public string Kind { get; set; } = "SHOP";
     public string? Provider { get; set; }
     /// <summary>Sold-line quantity snapshot, decimal for physical or

@@ -112,7 +112,7 @@ public class BackOfficeJobTests(ShopFixture shop) : IClassFixture<ShopFixture>
     }
 
     [Fact]
-    public async Task A_scanned_extra_barcode_or_unit_barcode_finds_its_product_and_unit()
+    public async Task A_scanned_extra_barcode_or_unit_barcode_finds_its_product_and_unit_and_the_units_read_back()
     {
         var piece = (await shop.Get<IProductService>().GetAsync(shop.Product))!;
         var box = await shop.Get<ICatalogAdminService>().SaveUnitAsync(null, "كرتون", "BOX", true, shop.Admin, standardCode: "XBX");
@@ -125,6 +125,10 @@ public class BackOfficeJobTests(ShopFixture shop) : IClassFixture<ShopFixture>
 
         Assert.Equal((product, box), (byUnit.Id, byUnit.MatchedUnitId));
         Assert.Equal((product, piece.UnitId), (byExtra.Id, byExtra.MatchedUnitId));
+
+        var units = await shop.Get<IProductUnitService>().GetAsync(product, shop.Admin);
+        Assert.Equal(new[] { (piece.UnitId, 1m), (box, 12m) }, units.Units.Select(x => (x.UnitId, x.BaseFactor)));
+        Assert.Equal(piece.UnitId, units.DefaultSaleUnit.UnitId);
     }
 
     [Fact]

@@ -75,7 +75,7 @@ public class JobTests(ShopFixture shop) : IClassFixture<ShopFixture>
     public async Task A_warranty_chosen_at_the_sale_of_an_item_without_serials_is_found_by_the_invoice_number()
     {
         await shop.ShiftAsync();
-        var template = await shop.Get<IWarrantyService>().SaveTemplateAsync(new WarrantyTemplateInput(null, "سنة", "One year", "SHOP", "", 12,
+        var template = await shop.Get<IWarrantyService>().SaveTemplateAsync(new WarrantyTemplateInput(null, "سنة", "", "SHOP", "", 12,
             WarrantyStart.SaleDate, "", "", true, true), shop.Admin);
         await shop.Get<IWarrantyService>().SetOptionsAsync(shop.Product, [template], null, shop.Admin);
         var sale = await SellAsync(2m, 230m);
@@ -85,6 +85,7 @@ public class JobTests(ShopFixture shop) : IClassFixture<ShopFixture>
         var record = (await shop.Get<IWarrantyService>().LookupAsync(sale.InvoiceNumber)).Single();
         Assert.Equal(("سنة", 2m, 12), (record.Warranty, record.Quantity, record.Months));
         Assert.Empty(record.Serials);
+        Assert.StartsWith("سنة · 12 months", (await shop.Get<IWarrantyService>().InvoiceLinesAsync(sale.InvoiceNumber)).Single().TextEn);
     }
 
     [Fact]
