@@ -34,7 +34,9 @@ namespace SELVOBEX.POS.Persistence.Migrations
                 table: "OpeningCorrections",
                 type: "DATEONLY",
                 nullable: false,
-                defaultValueSql: "DATE('now')");
+                defaultValue: DateTime.MinValue);
+
+            migrationBuilder.Sql("""UPDATE "OpeningCorrections" SET "WorkDate" = DATE('now');""");
 
             // One open (DateClosed IS NULL) correction per register/workstation/work-day.
             migrationBuilder.Sql(
