@@ -20,7 +20,8 @@ internal static class CashOverShort
     internal static async Task<FinancialAccount> AccountAsync(
         PosDbContext db, CancellationToken ct)
     {
-        var account = await db.FinancialAccounts
+        var account = db.FinancialAccounts.Local.FirstOrDefault(x => x.Number == AccountNumber)
+            ?? await db.FinancialAccounts
             .SingleOrDefaultAsync(x => x.Number == AccountNumber, ct);
         // A newly built account is only added to the context, not saved, so it reaches the
         // database when the caller saves.
