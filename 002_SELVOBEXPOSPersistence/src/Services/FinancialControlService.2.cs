@@ -329,7 +329,7 @@ public sealed partial class FinancialControlService(
                 .Select(x => new { x.Id, x.TransactionDate, x.NetAmount, x.BankMatchEntryId })
                 .ToListAsync(ct);
             // Bank-transfer entries on the account are filtered in the same way; positive amounts
-            // get direction 1 and all others direction 2.
+            // get direction 1 and all others direction -1.
             var transfers = await db.AccountEntries.AsNoTracking().Where(e =>
                 e.AccountId == statement.AccountId
                 && e.SourceType == nameof(BankTransfer)
@@ -343,7 +343,7 @@ public sealed partial class FinancialControlService(
                 && outstandingValues.Contains(e.Amount))
                 .Select(e => new {
                     e.Id, e.EntryDateUtc, e.Amount,
-                    Direction = e.Amount > 0 ? 1 : 2
+                    Direction = e.Amount > 0 ? 1 : -1
                 }).ToListAsync(ct);
             // All three sources are merged with absolute amounts. Ordering puts the statement's
             // ending entry first, then ascending amount, then entry id, so the matching below
@@ -367,7 +367,7 @@ public sealed partial class FinancialControlService(
                 .ThenBy(x => x.EntryId).ToList();
             var pairs = new List<(int direction, Guid? external, decimal amount)>();
             void Add(int direction, Guid? external, decimal amount) {
-                for (var i = 0; i < direction; i++) {
+                for (var i = 0; i < Math.Abs(direction); i++) {
                     pairs.Add((direction, external, amount));
                 }
             }
@@ -523,11 +523,12 @@ public sealed partial class FinancialControlService(
             if (statement.Status == BankStatementStatus.Cancelled) {
                 throw new InvalidOperationException("الكشف مؤرشف بالفعل / Statement is already archived");
             }
-            // Archiving is refused when the status is Cleared or when any Finalize event exists
-            // for this statement.
+            // Archiving is refused when the status is Cleared or when any Finalize event not
+            // reversed by a Reopen event exists for this statement.
             if (statement.Status == BankStatementStatus.Cleared
                 || await db.BankReconciliationEvents.AnyAsync(x =>
-                    x.StatementId == id && x.Action == "Finalize", ct)) {
+                    x.StatementId == id && x.Action == "Finalize"
+                    && !db.BankReconciliationEvents.Any(r => r.ReversesId == x.Id), ct)) {
                 throw new InvalidOperationException("ألغِ الاعتماد أولًا؛ لا يُؤرشف كشف معتمد / Reopen before archiving");
             }
             statement.Status = BankStatementStatus.Cancelled;
