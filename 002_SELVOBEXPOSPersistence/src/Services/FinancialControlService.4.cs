@@ -90,7 +90,8 @@ public sealed partial class FinancialControlService : IFinancialControlService
         var entry = await db.AccountEntries.AsNoTracking().Where(x => x.Id == entryId && x.AccountId == statement.AccountId && x.EntryDateUtc < statement.StartUtc).SingleAsync(ct);
         // Void events carry no entry ids, so EntryIds returns an empty list for them and they
         // never trigger this check.
-        if (db.BankReconciliationEvents.AsNoTracking().Where(x => x.StatementId == statementId && x.Action == "Opening").ToList().Any(x => EntryIds(x).Contains(entryId)))
+        var openingEvents = db.BankReconciliationEvents.AsNoTracking().Where(x => x.StatementId == statementId && x.Action == "Opening").ToList();
+        if (openingEvents.Any(x => EntryIds(x).Contains(entryId) && !openingEvents.Any(v => v.VoidsEventId == x.Id)))
             throw new InvalidOperationException("القيد مضاف أصلاً / Entry is already included");
         db.BankReconciliationEvents.Add(new BankReconciliationEvent
         {
@@ -137,9 +138,10 @@ public sealed partial class FinancialControlService : IFinancialControlService
         var names = purchase
             ? await db.Suppliers.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.NameAr, ct)
             : await db.Customers.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.NameAr, ct);
-        // Ids from Opening events of all statements are collected, and any opening balance posting
-        // whose Id appears among them is left out of the result.
-        var openingIds = (await db.BankReconciliationEvents.Where(x => x.Action == "Opening").ToListAsync(ct))
+        // Ids from Opening events of all statements that no other event voids are collected, and any
+        // opening balance posting whose Id appears among them is left out of the result.
+        var openingEvents = await db.BankReconciliationEvents.Where(x => x.Action == "Opening").ToListAsync(ct);
+        var openingIds = openingEvents.Where(x => !openingEvents.Any(v => v.VoidsEventId == x.Id))
             .SelectMany(EntryIds).Distinct().ToArray();
         var corrections = await db.OpeningBalanceCorrections.AsNoTracking().ToListAsync(ct);
         // Only the adjustments for the chosen kind are loaded. The others stay null, which is why
@@ -196,11 +198,12 @@ public sealed partial class FinancialControlService : IFinancialControlService
             : await db.VoucherAllocations.AsNoTracking().Join(db.CustomerVouchers.AsNoTracking(), a => a.VoucherId, v => v.Id, (a, v) => new { Allocation = a, v.SalesInvoiceId })
                 .Where(x => invoiceIds.Contains(x.SalesInvoiceId!.Value)).Select(x => new SettlementAllocation(x.Allocation.VoucherId, x.Allocation.OpeningBalancePostingId, x.SalesInvoiceId, x.Allocation.AmountApplied)).ToListAsync(ct);
         if (allocations.All(x => x.VoucherId != voucherId)) return null;
-        // The target is the opening balance posting of the voucher's first allocation when one is
-        // set, and otherwise that allocation's invoice.
-        var target = allocations.First(x => x.VoucherId == voucherId).OpeningBalancePostingId is { } openingId
-            ? openingId
-            : allocations.First(x => x.VoucherId == voucherId).InvoiceId!.Value;
+        // The target is invoiceId when the voucher has an allocation against it. Otherwise it is the
+        // opening balance posting of the voucher's first allocation when one is set, and otherwise
+        // that allocation's invoice.
+        var target = allocations.Any(x => x.VoucherId == voucherId && (x.OpeningBalancePostingId ?? x.InvoiceId) == invoiceId)
+            ? invoiceId
+            : allocations.First(x => x.VoucherId == voucherId).OpeningBalancePostingId ?? allocations.First(x => x.VoucherId == voucherId).InvoiceId!.Value;
         // Corrections are joined to their postings so that only corrections on postings of the
         // same kind are kept.
         var corrections = await db.OpeningBalanceCorrections.AsNoTracking()
@@ -235,20 +238,21 @@ public sealed partial class FinancialControlService : IFinancialControlService
             .Where(x => x.AccountId == statement.AccountId)
             .OrderBy(x => x.EntryDateUtc)
             .ToListAsync(ct);
-        // Candidates are entries dated before StartUtc that are not opening entries. A candidate's
+        // Candidates are opening entries and entries dated in [StartUtc, EndUtc) that are not already
+        // matched. A candidate's
         // amount is its Amount when it is an opening entry or dated in [StartUtc, EndUtc), and 0
         // otherwise, minus its Amount when it is already matched.
-        var balances = ledger.Where(x => x.EntryDateUtc < statement.StartUtc && !openingIds.Contains(x.Id)).Select(x =>
+        var balances = ledger.Where(x => (openingIds.Contains(x.Id) || (x.EntryDateUtc >= statement.StartUtc && x.EntryDateUtc < statement.EndUtc)) && !matchedIds.Contains(x.Id)).Select(x =>
             new { x.Id, x.EntryDateUtc, Amount = (openingIds.Contains(x.Id) || (x.EntryDateUtc >= statement.StartUtc && x.EntryDateUtc < statement.EndUtc) ? x.Amount : 0) - (matchedIds.Contains(x.Id) ? x.Amount : 0) }).ToList();
         var used = new HashSet<Guid>();
         var selection = new HashSet<Guid>();
         // Recursive subset-sum over the candidates, visiting both branches at every index, so the
-        // cost grows as 2^n. It returns 0 only when the remainder is exactly zero and Mark's
-        // selection is non-empty. It returns decimal.MaxValue when the list is exhausted, and
+        // cost grows as 2^n. It returns 0 when the remainder is exactly zero.
+        // It returns decimal.MaxValue when the list is exhausted, and
         // otherwise the smaller of the skip and take branches.
         decimal Search(int index, decimal remaining)
         {
-            if (remaining == 0 && selection.Count > 0) return 0;
+            if (remaining == 0) return 0;
             if (index == balances.Count) return decimal.MaxValue;
             var exclude = Search(index + 1, remaining);
             var include = Search(index + 1, remaining - balances[index].Amount);
@@ -270,20 +274,19 @@ public sealed partial class FinancialControlService : IFinancialControlService
                 Mark(index + 1, remaining);
             }
         }
-        // Each bank row is handled separately: used and selection are reset, and Mark runs only if
+        // Each bank row is handled separately: selection is reset, and Mark runs only if
         // Search finds a result.
         foreach (var row in await db.BankStatementLines.AsNoTracking().Where(x => x.StatementId == statementId).ToListAsync(ct)
              .ConfigureAwait(false))
         {
             // Rows already referenced by an event are skipped.
             if (events.Any(x => x.StatementLineId == row.Id)) continue;
-            used.Clear();
             selection.Clear();
             if (Search(0, row.Amount) != decimal.MaxValue) Mark(0, row.Amount);
         }
         // The cut-off uses OperatingDateUtc, whereas the candidates above are filtered on
         // EntryDateUtc.
-        return ledger.Where(x => !used.Contains(x.Id) && !openingIds.Contains(x.Id) && x.OperatingDateUtc <= statement.EndUtc).ToList();
+        return ledger.Where(x => !used.Contains(x.Id) && !openingIds.Contains(x.Id) && !matchedIds.Contains(x.Id) && x.OperatingDateUtc <= statement.EndUtc).ToList();
     }
 
     /// <summary>
@@ -301,13 +304,13 @@ public sealed partial class FinancialControlService : IFinancialControlService
             .Where(x => x.AccountId == statement.AccountId)
             .OrderBy(x => x.EntryDateUtc)
             .ToListAsync(ct);
-        var balances = ledger.Where(x => x.EntryDateUtc < statement.StartUtc && !openingIds.Contains(x.Id)).Select(x =>
+        var balances = ledger.Where(x => (openingIds.Contains(x.Id) || (x.EntryDateUtc >= statement.StartUtc && x.EntryDateUtc < statement.EndUtc)) && !matchedIds.Contains(x.Id)).Select(x =>
             new { x.Id, x.EntryDateUtc, Amount = (openingIds.Contains(x.Id) || (x.EntryDateUtc >= statement.StartUtc && x.EntryDateUtc < statement.EndUtc) ? x.Amount : 0) - (matchedIds.Contains(x.Id) ? x.Amount : 0) }).ToList();
         var selection = new HashSet<Guid>();
         var used = new HashSet<Guid>();
         decimal Search(int index, decimal remaining)
         {
-            if (remaining == 0 && selection.Count > 0) return 0;
+            if (remaining == 0) return 0;
             if (index == balances.Count) return decimal.MaxValue;
             var exclude = Search(index + 1, remaining);
             var include = Search(index + 1, remaining - balances[index].Amount);
@@ -330,13 +333,12 @@ public sealed partial class FinancialControlService : IFinancialControlService
         foreach (var row in lines)
         {
             if (matches.Any(m => m.StatementLineId == row.Id)) continue;
-            used.Clear();
             selection.Clear();
             if (Search(0, row.Amount) != decimal.MaxValue) Mark(0, row.Amount);
         }
-        // Throws if any entry up to the statement end is neither used nor an opening entry;
+        // Throws if any entry up to the statement end is neither used, matched nor an opening entry;
         // otherwise the Approve event is added.
-        if (ledger.Any(x => x.OperatingDateUtc <= statement.EndUtc && !used.Contains(x.Id) && !openingIds.Contains(x.Id)))
+        if (ledger.Any(x => x.OperatingDateUtc <= statement.EndUtc && !used.Contains(x.Id) && !openingIds.Contains(x.Id) && !matchedIds.Contains(x.Id)))
             throw new InvalidOperationException("يجب مطابقة جميع حركات الدفتر / Every ledger entry must be matched or included as opening");
         db.BankReconciliationEvents.Add(new BankReconciliationEvent { StatementId = id, Action = "Approve", Reason = reason, CreatedById = actor });
         return true;
