@@ -111,6 +111,12 @@ public sealed class PerpetualInventoryService : IPerpetualInventoryService
             }
             await tx.CommitAsync(ct);
         }
+        catch
+        {
+            // Drops the unsaved postings, settings and audit entry so a later save cannot write them.
+            _db.ChangeTracker.Clear();
+            throw;
+        }
         finally
         {
             // Runs on every path, including when an exception skips the commit.
