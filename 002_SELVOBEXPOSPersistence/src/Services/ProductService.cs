@@ -330,7 +330,7 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
                                  option.ProductId,
                                  View = new ProductUnitView(unit.Id, unit.NameAr, unit.NameEn,
                                      option.BaseFactor, option.Barcode, option.SalePrice,
-                                     unit.IsActive, unit.StandardCode)
+                                     unit.IsActive && option.IsActive, unit.StandardCode)
                              }).ToListAsync(cancellationToken);
         // Balances are read from the resolved warehouse only.
         var stock = await db.WarehouseBalances.AsNoTracking().Where(x => x.WarehouseId == location
@@ -917,9 +917,8 @@ public sealed class ProductService(PosDbContext db, ICurrentUser? currentUser = 
                 await PermissionQueries.RequirePermissionAsync(
                     db, userId, "products.barcodeGenerate", cancellationToken);
             var numbering = await CatalogNumbering.LoadAsync(db, cancellationToken);
-            // Without an opening warehouse, Warehouse.MainId is used; unlike SaveAsync, no
-            // employee scope is applied.
-            var location = input.OpeningWarehouseId ?? Warehouse.MainId;
+            // The opening warehouse is resolved through the employee scope, as in SaveAsync.
+            var location = await EmployeeWarehouseScope.ResolveAsync(db, userId, input.OpeningWarehouseId, cancellationToken);
             if (!await db.Warehouses.AnyAsync(x => x.Id == location && x.IsActive, cancellationToken))
                 throw new ArgumentException("مستودع الافتتاح غير فعال / Opening warehouse inactive");
             var result = new List<QuickProductResult>();
