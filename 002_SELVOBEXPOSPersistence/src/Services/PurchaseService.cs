@@ -289,7 +289,7 @@ public sealed class PurchaseService(PosDbContext db) : IPurchaseService
         {
             // Rollback and tracker clearing keep the half-built invoice and changed balances out
             // of any later save on this context.
-            await transaction.RollbackAsync(cancellationToken);
+            await transaction.RollbackAsync(CancellationToken.None);
             db.ChangeTracker.Clear();
             // Rethrows the original exception with its stack trace intact.
             ExceptionDispatchInfo.Capture(ex).Throw();
