@@ -175,6 +175,7 @@ public sealed partial class ReportService : IReportService
             .Where(x => x.InvoiceDateUtc >= from && x.InvoiceDateUtc <= to)
             .ToListAsync(cancellationToken);
         var creditNotes = await db.SalesCreditNotes.Include(x => x.SalesInvoice).ThenInclude(x => x.Lines)
+            .Include(x => x.SalesInvoice).ThenInclude(x => x.Customer).Include(x => x.Lines)
             .Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc <= to)
             .ToListAsync(cancellationToken);
         var users = await db.Users.ToDictionaryAsync(x => x.Id, x => x.DisplayName, cancellationToken);
@@ -206,7 +207,7 @@ public sealed partial class ReportService : IReportService
             var creator = x.SalesInvoice.SalesEmployeeId ?? x.SalesInvoice.CreatedById;
             return new ReportRow(x.CreatedAtUtc, x.Number, "مرتجع مبيعات", x.SalesInvoice.Customer?.Name ?? "نقدي",
                 creator is { } id ? users.GetValueOrDefault(id, "—") : "—", x.Reason, null, -x.GrandTotal, "مرتجع",
-                -x.NetTotal, -x.TaxTotal, -x.NetTotal - cost, creator, true)
+                -x.NetTotal, -x.TaxTotal, -x.NetTotal + cost, creator, true)
             { DocumentId = x.Id, DocumentKind = "CreditNote" };
         }));
         return rows.OrderByDescending(x => x.Date).ToList();
@@ -293,10 +294,12 @@ public sealed partial class ReportService : IReportService
         var shifts = await baseQuery.OrderByDescending(x => x.OpenedAtUtc)
             .ToListAsync(cancellationToken);
         var hasDateFilter = filter.HasDateFilter;
-        // When no status filter is given, a second query over the same base query appends open
-        // shifts that fall outside the date range.
+        // When no status filter is given, a second query with the warehouse filter but no date
+        // limit appends open shifts that fall outside the date range.
         if (filter.ApprovalState is not nameof(CashShiftStatus.Closed) and not nameof(CashShiftStatus.Open))
-            shifts.AddRange(await baseQuery.Where(x => x.Status == CashShiftStatus.Open && (!hasDateFilter || x.OpenedAtUtc < from || x.OpenedAtUtc > to))
+            shifts.AddRange(await db.CashShifts.AsNoTracking().Include(x => x.Register.Warehouse)
+                .Where(x => (filter.WarehouseId == null || x.Register!.WarehouseId == filter.WarehouseId)
+                    && x.Status == CashShiftStatus.Open && (x.OpenedAtUtc < from || x.OpenedAtUtc > to))
                 .OrderByDescending(x => x.OpenedAtUtc).ToListAsync(cancellationToken));
         var users = await db.Users.AsNoTracking().Select(x => new { x.Id, x.DisplayName })
             .ToDictionaryAsync(x => x.Id, x => x.DisplayName, cancellationToken);
