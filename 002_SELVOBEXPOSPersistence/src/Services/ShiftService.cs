@@ -277,9 +277,9 @@ public sealed partial class ShiftService : IShiftService
         await PermissionQueries.RequirePermissionAsync(db, actor, "shifts.closingBalances", ct);
         var shift = await db.CashShifts.AsNoTracking().SingleAsync(x => x.Id == shiftId, ct);
         bool closed = shift.ClosedAtUtc is not null;
-        // For these channels lineId is an account id; any other channel value, including "Card" or
-        // a provider key, treats lineId as a closing provider id.
-        if (channel is "Cash" or "Bank" or "Account")
+        // For these channels lineId is an account id; any other channel value, such as a provider
+        // key, treats lineId as a closing provider id.
+        if (channel is "Cash" or "Card" or "Bank" or "Account")
         {
             // A closed shift reads the stored balance rows with their movement's type, while an
             // open shift reads live movements with Revert entries left out.
