@@ -1026,14 +1026,15 @@ public sealed class CentralCashierHost : IAsyncDisposable
         // A single shift is blinded the same way when the user lacks shifts.closingBalances.
         if (result is ShiftSummary shift)
             return user.HasPermission("shifts.closingBalances") ? shift : BlindShift(shift);
-        // Shift lists are filtered in one query by collecting their ids, then blinded per item
-        // under the same permission rule.
+        // Shift lists are filtered in one query by collecting their ids, keeping those on the
+        // assigned drawer or opened from this terminal (the read rule for a shift id), then
+        // blinded per item under the same permission rule.
         if (result is IReadOnlyList<ShiftSummary> shifts)
         {
             var ids = shifts.Select(x => x.Id).ToArray();
-            var allowed = await db.CashShifts.AsNoTracking().Where(x => ids.Contains(x.Id) &&
-                    !db.OperationOrigins.Any(o => o.EntityType == "CashShift" && o.EntityId == x.Id &&
-                    o.TerminalId == terminal.Id))
+            var allowed = await db.CashShifts.AsNoTracking().Where(x => ids.Contains(x.Id) && (x.AccountId == assigned ||
+                    db.OperationOrigins.Any(o => o.EntityType == "CashShift" && o.EntityId == x.Id &&
+                    o.TerminalId == terminal.Id)))
                     .Select(x => x.Id).ToListAsync(ct);
             return shifts.Where(x => allowed.Contains(x.Id))
                 .Select(x => user.HasPermission("shifts.closingBalances") ? x : BlindShift(x)).ToArray();
