@@ -87,10 +87,10 @@ public static class CentralRpc
         Add<IProductService>("products", "products.manage|products.create", true, "AddQuickBatchAsync");
         Add<IProductService>("products", "products.manage|products.adjustStock", true, "AdjustStockAsync");
         Add<IProductPurchasePrices>("productPrices", "products.purchasePrice.view", false, "ReadAsync");
-        // The ampersand binds tighter than the pipe, so this reads as (barcodeGenerate and manage)
-        // or create or edit. A user holding only products.create passes.
-        Add<IProductService>("products", "products.barcodeGenerate&products.manage|products.create|products.edit", true, "GenerateBarcodeAsync");
-        Add<IProductService>("products", "products.barcodeGenerate&products.manage|products.edit", true, "GenerateMissingBarcodeAsync");
+        // The ampersand binds tighter than the pipe, so each alternative pairs barcodeGenerate with
+        // manage, create or edit. A user holding only products.create does not pass.
+        Add<IProductService>("products", "products.barcodeGenerate&products.manage|products.barcodeGenerate&products.create|products.barcodeGenerate&products.edit", true, "GenerateBarcodeAsync");
+        Add<IProductService>("products", "products.barcodeGenerate&products.manage|products.barcodeGenerate&products.edit", true, "GenerateMissingBarcodeAsync");
         Add<IProductService>("products", "sales.create|products.view|products.manage", true, "SetFavoriteAsync");
         Add<ILookupService>("lookups", "sales.create|products.view|products.manage|repairs.policy.manage", false, "GetCategoriesAsync GetUnitsAsync");
         Add<IWarehouseLookupService>("warehouses", "sales.create|products.view|products.manage", false, "ListAsync");
