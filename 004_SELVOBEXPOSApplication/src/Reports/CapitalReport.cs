@@ -44,7 +44,7 @@ public sealed record CapitalStockRow(
 
     /// <summary>ضريبة القيمة المضافة المحسوبة على رصيد المخزون القائم.</summary>
     public decimal ExpectedVat =>
-        Quantity <= decimal.Zero || TaxRate <= decimal.Zero ? decimal.Zero :
+        !IsTaxable || Quantity <= decimal.Zero || TaxRate <= decimal.Zero ? decimal.Zero :
         PricesIncludeTax ? Money(Shown * TaxRate / (100 + TaxRate)) :
         Money(Shown * TaxRate / 100);
 
