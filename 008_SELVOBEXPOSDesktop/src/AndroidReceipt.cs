@@ -184,8 +184,13 @@ internal static partial class AndroidReceipt
             {
                 // A cell row with its own non-BODY key that is hidden is removed whole.
                 if (row.Key != "BODY" && hidden.Contains(row.Key)) continue;
-                var kept = cols.Select(cell => cell.Parts is not { } cellParts ? cell :
-                    cell with { Parts = cellParts.Where(x => !hidden.Contains(x.Key)).ToList() }).ToList();
+                var kept = cols.Select(cell => cell.Parts is not { } cellParts
+                    ? cell.Key is { } own && hidden.Contains(own) ? cell with { Text = "", PreviousPrice = null } : cell
+                    : cell with
+                    {
+                        Parts = cellParts.Where(x => !hidden.Contains(x.Key)).ToList(),
+                        Text = string.Concat(cellParts.Where(x => !hidden.Contains(x.Key)).Select(x => x.Text)),
+                    }).ToList();
                 // The row survives if any cell still has text, a prefix or details.
                 if (kept.Any(c => c.Text.Length > 0 || c.Prefix is not null || c.Details is not null))
                     visible.Add(row with { Cells = kept });
