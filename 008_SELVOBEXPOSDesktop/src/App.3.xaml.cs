@@ -72,9 +72,9 @@ internal static class CentralClientRuntime {
             _ = Task.Run(async () => {
                 using var timer = new PeriodicTimer(TimeSpan.FromMinutes(1));
                 // Each tick calls GetLoginNamesAsync as the heartbeat and then requests an update
-                // notice. Any failure other than cancellation is ignored so the next tick still
-                // runs. The loop exits quietly only when this token was cancelled.
-                try { while (await timer.WaitForNextTickAsync(token)) try { await connection.GetLoginNamesAsync(token); CentralUpdateNotice.Request(); } catch (Exception ex) when (ex is not OperationCanceledException) {} } catch (OperationCanceledException) when (token.IsCancellationRequested) {}
+                // notice. Any failure other than this token's cancellation is ignored so the next
+                // tick still runs. The loop exits quietly only when this token was cancelled.
+                try { while (await timer.WaitForNextTickAsync(token)) try { await connection.GetLoginNamesAsync(token); CentralUpdateNotice.Request(); } catch (Exception ex) when (ex is not OperationCanceledException || !token.IsCancellationRequested) {} } catch (OperationCanceledException) when (token.IsCancellationRequested) {}
             });
         }
     }
