@@ -549,7 +549,7 @@ internal static class BackupManager
             // Allowed names are either database entry, the fixed shared-preference names, or a
             // media file directly under media/ with no further '/', no backslash and no "..". For
             // example, "media/logo.png" passes but "media/a/b.png" fails.
-            var allowed = it.Name is "data/smcopos.db" or "data/bayanpos.db" || dataFiles.Contains(it.Name) || (it.Name.StartsWith("media/", StringComparison.Ordinal) && !it.Name[6..].Contains('/') && !it.Name.Contains('\\') && !it.Name.Contains(".."));
+            var allowed = it.Name is "data/smcopos.db" or "data/bayanpos.db" || dataFiles.Contains(it.Name) || (it.Name.StartsWith("media/", StringComparison.Ordinal) && !it.Name[6..].Contains('/') && !it.Name.Contains('\\') && !it.Name.Contains(':') && !it.Name.Contains(".."));
             // device/ entries are accepted only in version 2 manifests, and only for names that
             // IsDevicePreference allows.
             if (parsed.Version == 2 && it.Name.StartsWith("device/", StringComparison.Ordinal) && IsDevicePreference(it.Name[7..])) allowed = true;
