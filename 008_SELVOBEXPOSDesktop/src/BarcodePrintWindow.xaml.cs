@@ -309,13 +309,15 @@ public partial class BarcodePrintWindow : Window
             if (active.Count == 1) match = active[0];
         }
         if (match is null) return false;
-        CloseSuggestions(); AddQuickProduct(match); return true;
+        CloseSuggestions();
+        if (await AddPreparedLabelAsync(match, increment: true)) { SearchBox.Clear(); SearchBox.Focus(); }
+        return true;
         }
         finally { _quickSearchGate.Release(); }
     }
 
     /// <summary>
-    /// Its callers do not await it, so a quick search returns before the addition finishes. The box
+    /// Its callers do not await it, so a suggestion pick returns before the addition finishes. The box
     /// is cleared and refocused only when the product was actually added.
     /// </summary>
     async void AddQuickProduct(ProductListItem product)
