@@ -107,10 +107,10 @@ internal sealed class BarcodePurchasePickerWindow : Window
     /// </summary>
     private void Grid_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Enter runs the search again.
+        // Enter confirms the selected row.
         if (e.Key == Key.Enter)
         {
-            Loading = LoadAsync();
+            Confirm();
             e.Handled = true;
         }
     }
