@@ -637,7 +637,7 @@ internal sealed class CentralCashierWindow : Window
             {
                 // A pending reconciliation gate precedes every dashboard
                 // entry route, including the automatic sale open (Finding 3).
-                if (CentralClientRuntime.Client.Pending is not null)
+                if (CentralClientRuntime.Client?.Pending is not null)
                 {
                     CentralPendingUi.Show(this);
                     return;
