@@ -339,7 +339,15 @@ internal sealed class ConsistencyCheckWindow : Window
             stringBuilder.AppendLine($"{finding.Code}\t{finding.Severity}\t{finding.Kind}\t{finding.Subject}\t{finding.Detail}\t{(finding.DateUtc.HasValue ? RiyadhTime.InRiyadh(finding.DateUtc.Value).ToString("yyyy-MM-dd HH:mm") : null)}");
         }
         // The byte-order mark lets text editors detect UTF-8, which the Arabic text needs.
-        File.WriteAllText(saveFileDialog.FileName, stringBuilder.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        try
+        {
+            File.WriteAllText(saveFileDialog.FileName, stringBuilder.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            App.Log(exception);
+            MessageBox.Show(this, T("تعذر حفظ التقرير: ", "The report could not be saved: ") + UiLanguage.Pick(exception.Message), base.Title, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     /// <summary>
