@@ -81,11 +81,11 @@ internal sealed class DataTransferWindow : Window
             c.Margin = new Thickness(4, 7, 4, 7); panel.Children.Add(c);
             // An option change voids the preview, because the selection captured when the preview
             // ran would no longer match the boxes.
-            c.Click += (_, _) => { _import.IsEnabled = false; _result = null; };
+            c.Click += (_, _) => { _import.IsEnabled = false; _result = null; _selection = null; };
         }
         panel.Children.Add(new TextBlock { Text = T("مستودع الرصيد المستورد", "Imported opening stock warehouse"), Margin = new Thickness(4, 10, 4, 3) });
         panel.Children.Add(_warehouse);
-        _warehouse.SelectionChanged += (_, _) => { _import.IsEnabled = false; _result = null; };
+        _warehouse.SelectionChanged += (_, _) => { _import.IsEnabled = false; _result = null; _selection = null; };
         panel.Children.Add(_summary);
         var actions = new WrapPanel();
         actions.Children.Add(_preview);
@@ -104,7 +104,9 @@ internal sealed class DataTransferWindow : Window
             // unchanged; with no warehouse chosen, the "as Guid?" cast yields null.
             _selection = new(_products.IsChecked == true, _customers.IsChecked == true, _suppliers.IsChecked == true,
                 _stock.IsChecked == true, _balances.IsChecked == true, _serials.IsChecked == true, _warehouse.SelectedValue as Guid?);
-            _result = await _service.PreviewAsync(_staged, _selection, _user.UserId!.Value);
+            var result = await _service.PreviewAsync(_staged, _selection, _user.UserId!.Value);
+            if (_selection is null) return;
+            _result = result;
             _summary.Text = T($"المصدر: {_result.SourceName}\nالأصناف: {_result.Products} — العملاء: {_result.Customers} — الموردون: {_result.Suppliers}\nإجمالي الكمية الافتتاحية: {_result.OpeningStockQuantity:0.###} — الأجهزة المتاحة: {_result.AvailableSerials}\nتُتخطى البيانات المنقولة من قبل؛ لا تُحدّث أرصدتها أو أسعارها مرة ثانية.",
                 $"Source: {_result.SourceName}\nItems: {_result.Products} — customers: {_result.Customers} — suppliers: {_result.Suppliers}\nOpening quantity: {_result.OpeningStockQuantity:0.###} — available devices: {_result.AvailableSerials}\nPreviously imported records are skipped, not updated again.");
             _import.IsEnabled = true;
