@@ -188,9 +188,13 @@ public partial class FinanceWindow : Window
         // approved openings drop out of the counts.
         review.Click += async (_, _) =>
         {
-            await LegacyOpeningReview.ShowAsync(this, AppServices.Get<SELVOBEX.POS.Application.Finance.IFinanceAdministration>(), actor);
-            await LoadAsync();
-            await ShowOpeningsNoticeAsync();
+            try
+            {
+                await LegacyOpeningReview.ShowAsync(this, AppServices.Get<SELVOBEX.POS.Application.Finance.IFinanceAdministration>(), actor);
+                await LoadAsync();
+                await ShowOpeningsNoticeAsync();
+            }
+            catch (Exception ex) { MessageBox.Show(this, UiLanguage.Pick(ex.Message)); }
         };
         var row = new DockPanel();
         // Docking the button to the right before adding the text lets the text fill the rest of
