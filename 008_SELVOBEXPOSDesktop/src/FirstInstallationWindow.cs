@@ -51,12 +51,12 @@ internal sealed class FirstInstallationWindow : Window
             if (picker.ShowDialog(this) != true) return;
             // The flag is set before the await so the window refuses to close while data is
             // copied.
-            _importing = true; import.IsEnabled = fresh.IsEnabled = false; status.Text = UiLanguage.T("جارٍ نقل البيانات والتحقق من سلامتها…","Copying and verifying your data…");
+            _importing = true; import.IsEnabled = fresh.IsEnabled = recover.IsEnabled = connect.IsEnabled = false; status.Text = UiLanguage.T("جارٍ نقل البيانات والتحقق من سلامتها…","Copying and verifying your data…");
             // Task.Run keeps the copy off the UI thread, and the continuation resumes on it.
             // _importing is cleared before DialogResult is set, because setting DialogResult
             // closes the window, which Closing would otherwise cancel.
             try { await Task.Run(() => InstallationDataImport.Import(picker.FolderName, destination)); _importing = false; DialogResult = true; }
-            catch (Exception ex) { _importing = false; status.Text = ex.Message; import.IsEnabled = fresh.IsEnabled = true; }
+            catch (Exception ex) { _importing = false; status.Text = ex.Message; import.IsEnabled = fresh.IsEnabled = recover.IsEnabled = connect.IsEnabled = true; }
         };
     }
 }
