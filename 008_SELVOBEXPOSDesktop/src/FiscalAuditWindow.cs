@@ -208,7 +208,8 @@ internal sealed class FiscalAuditWindow : Window
             string.Join(" | ", r.Document.Issues.Select(x => x.Rule + ": " + x.Message))
         }.Select(Sanitize))));
         // UTF-8 with a BOM is used here, unlike the draft files.
-        File.WriteAllLines(dialog.FileName, lines, new UTF8Encoding(true));
+        try { File.WriteAllLines(dialog.FileName, lines, new UTF8Encoding(true)); }
+        catch (Exception ex) { _status.Text = ex.Message; }
     }
 
     /// <summary>
