@@ -206,14 +206,32 @@ internal sealed class FiscalMonitorWindow : Window
             if (_page > 0)
             {
                 _page--;
-                await LoadRejectedAsync();
+                try
+                {
+                    await LoadRejectedAsync();
+                }
+                catch (Exception error)
+                {
+                    _page++;
+                    _message.Foreground = ThemeBrushes.Error;
+                    _message.Text = error.Message;
+                }
             }
         };
         var next = new Button { Content = T("التالي", "Next") };
         next.Click += async (_, _) =>
         {
             _page++;
-            await LoadRejectedAsync();
+            try
+            {
+                await LoadRejectedAsync();
+            }
+            catch (Exception error)
+            {
+                _page--;
+                _message.Foreground = ThemeBrushes.Error;
+                _message.Text = error.Message;
+            }
         };
         rejectedPages.Children.Add(previous);
         rejectedPages.Children.Add(_rejectedPage);
