@@ -240,7 +240,9 @@ internal sealed class FollowupCountsWindow : Window
             var rows = new List<Row>();
             string folder = Path.Combine(FollowupFiles.Folder(AppPaths.Root), "counts");
             if (Directory.Exists(folder))
-                foreach (string path in Directory.EnumerateFiles(folder, "*.machine").Take(100))
+                foreach (string path in Directory.EnumerateFiles(folder, "*.machine")
+                    .Where(file => !File.Exists(FollowupCountReview.PathFor(AppPaths.Root, Path.GetFileNameWithoutExtension(file))))
+                    .Take(100))
                 {
                     // Skips counts that already have a review file, which CloseCount writes. Also
                     // skips files larger than 1 MiB, so they are never decrypted.
