@@ -68,9 +68,18 @@ internal static class KeyboardNavigationPolicy
                     }
                     if (keyboardButton.IsEnabled && keyboardButton.IsVisible)
                     {
-                        // The routed Click event is raised directly on the button, and the key is
-                        // consumed only if the button could actually be clicked.
+                        // The routed Click event is raised directly on the button, its Command (if
+                        // any) is executed, and the key is consumed only if the button could
+                        // actually be clicked.
                         keyboardButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                        if (keyboardButton.Command is RoutedCommand routedCommand)
+                        {
+                            var target = keyboardButton.CommandTarget ?? keyboardButton;
+                            if (routedCommand.CanExecute(keyboardButton.CommandParameter, target))
+                                routedCommand.Execute(keyboardButton.CommandParameter, target);
+                        }
+                        else if (keyboardButton.Command?.CanExecute(keyboardButton.CommandParameter) == true)
+                            keyboardButton.Command.Execute(keyboardButton.CommandParameter);
                         e.Handled = true;
                     }
                     return;
