@@ -76,9 +76,9 @@ internal sealed class ModifierChoiceWindow : Window
             // shows 13.50.
             price.Text = UiLanguage.T("سعر الوحدة: ", "Unit price: ") + (basePrice + chosen.Sum(x => x.Price)).ToString("N2") + " ⃁";
         }
-        // Refreshes on clicks only, so the price and error lines stay empty until the first toggle
-        // is clicked.
+        // Refreshes once at start and then on every toggle click.
         foreach (var control in controls) control.Toggle.Click += (_, _) => Update();
+        Update();
         // Setting DialogResult also closes a window shown as a dialog.
         cancel.Click += (_, _) => DialogResult = false;
         // Selected is read from the toggles at confirm time, so it matches what is checked on
