@@ -99,7 +99,7 @@ public static class NumericTouchInput
     /// object, and an int? property yields "Integer". Any other type, or a null DataContext, yields
     /// "".
     /// </summary>
-    static string Mode(TextBox box)
+    internal static string Mode(TextBox box)
     {
         var declared = GetMode(box);
         if (declared.Length > 0) return declared;
@@ -136,8 +136,9 @@ public static class NumericTouchInput
             if (mode.Length == 0) return;
             bool allowComma = mode == "IntegerList";
             // Each digit maps by its offset from its script's zero, so "١٢٫٥" becomes "12.5".
-            // Commas become '.' except in IntegerList mode, where they stay list separators.
-            var normalized = new string(box.Text.Select(c => c switch
+            // Commas become '.' except in IntegerList mode, where they stay list separators. The
+            // Arabic thousands mark ٬ becomes ',' there too and is dropped in every other mode.
+            var normalized = new string(box.Text.Where(c => allowComma || c != '٬').Select(c => c switch
             {
                 >= '٠' and <= '٩' => (char)('0' + c - '٠'),
                 >= '۰' and <= '۹' => (char)('0' + c - '۰'),
