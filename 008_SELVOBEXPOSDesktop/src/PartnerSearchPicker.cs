@@ -355,7 +355,7 @@ internal sealed class PartnerSearchPicker : StackPanel
             CancelSearch();
             return;
         }
-        if (e.Key == Key.F4 || (e.Key == Key.Down && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)))
+        if (e.Key == Key.F4 || ((e.Key == Key.System ? e.SystemKey : e.Key) == Key.Down && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)))
         {
             e.Handled = true;
             await OpenAsync();
