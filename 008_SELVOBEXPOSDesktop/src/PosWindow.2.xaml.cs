@@ -344,6 +344,7 @@ public partial class PosWindow
                     return false;
                 await SubmitCartPaymentAsync(draft, actor);
                 receipt = await _sales.GetReceiptAsync(id);
+                if (receipt is null) return false;
             }
             else if (CentralClientRuntime.Client is { Pending.Actor: var pendingActor } client
                      && pendingActor == actor
