@@ -73,20 +73,24 @@ public partial class PosWindow : Window
                 InvoiceTypeBox.SelectedIndex = string.IsNullOrWhiteSpace(details.TaxNumber)
                     && (string.IsNullOrWhiteSpace(details.Street) || string.IsNullOrWhiteSpace(details.City)) ? 0 : 1;
         }
-        var marketing = AppServices.Get<IMarketingService>();
-        // The loyalty lookup also runs with a null id when no customer is selected. Its result is
-        // discarded if the selection changed while it was awaited.
-        var balance = await marketing.GetLoyaltyAsync(CustomerBox.SelectedValue as Guid?);
-        if (generation != _loyaltyGeneration)
-            return;
-        _loyalty = balance;
-        string loyaltyText = _loyalty.Points > 0
-            ? $"{UiLanguage.T("الولاء: ", "Loyalty: ")}{_loyalty.Points}"
-            : UiLanguage.T("نقاط الولاء", "Loyalty");
-        LoyaltyButton.Content = loyaltyText;
-        LoyaltyButton.Visibility = _showNotesAndLoyalty && _loyalty.Enabled ? Visibility.Visible : Visibility.Collapsed;
-        // Totals are recalculated again so they use the fresh `_loyalty` balance and point value.
-        Recalculate();
+        try
+        {
+            var marketing = AppServices.Get<IMarketingService>();
+            // The loyalty lookup also runs with a null id when no customer is selected. Its result is
+            // discarded if the selection changed while it was awaited.
+            var balance = await marketing.GetLoyaltyAsync(CustomerBox.SelectedValue as Guid?);
+            if (generation != _loyaltyGeneration)
+                return;
+            _loyalty = balance;
+            string loyaltyText = _loyalty.Points > 0
+                ? $"{UiLanguage.T("الولاء: ", "Loyalty: ")}{_loyalty.Points}"
+                : UiLanguage.T("نقاط الولاء", "Loyalty");
+            LoyaltyButton.Content = loyaltyText;
+            LoyaltyButton.Visibility = _showNotesAndLoyalty && _loyalty.Enabled ? Visibility.Visible : Visibility.Collapsed;
+            // Totals are recalculated again so they use the fresh `_loyalty` balance and point value.
+            Recalculate();
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { App.Log(ex); }
     }
 
     /// <summary>
@@ -433,7 +437,8 @@ public partial class PosWindow : Window
             }
             window.DialogResult = true;
         };
-        window.ShowDialog();
+        if (window.ShowDialog() == true)
+            Recalculate();
     }
 
     private void NewInvoice_Click(object sender, RoutedEventArgs e)
@@ -458,6 +463,7 @@ public partial class PosWindow : Window
     {
         DineInButton.IsChecked = true;
         TakeawayButton.IsChecked = false;
+        DiningLabelBox.IsEnabled = true;
         DiningLabelBox.Clear();
         DineInButton.Content = UiLanguage.T("محلي", "Dine-in");
         TakeawayButton.Content = UiLanguage.T("سفري", "Takeaway");
@@ -525,6 +531,7 @@ public partial class PosWindow : Window
             SupplyDateBox.SelectedDate = window.SupplyDate;
             TakeawayButton.IsChecked = window.IsTakeaway;
             DineInButton.IsChecked = !window.IsTakeaway;
+            DiningLabelBox.IsEnabled = !window.IsTakeaway;
             DiningLabelBox.Text = window.DiningLabel;
             NotesBox.Text = window.Notes;
             UpdateInvoiceOptionsBadge();
