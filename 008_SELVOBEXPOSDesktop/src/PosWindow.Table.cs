@@ -353,6 +353,8 @@ public partial class PosWindow
         // for UpdateBarcodeClock to fill.
         var date = Metric("التاريخ", "Date", out _barcodeDate);
         var time = Metric("الوقت", "Time", out _barcodeTime);
+        _barcodeTitle.Children.Add(date);
+        _barcodeTitle.Children.Add(time);
         // Column 3 is the toolbar column whose width FitBarcodeTitle reads.
         System.Windows.Controls.Grid.SetColumn(_barcodeTitle, 3);
         _salesToolbar.Children.Add(_barcodeTitle);
