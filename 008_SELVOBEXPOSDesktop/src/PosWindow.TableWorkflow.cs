@@ -96,7 +96,7 @@ public partial class PosWindow
             // table's cart.
             if (order is null)
             {
-                if (_currentTable is not null && _cart.Count > 0) await SendTableAsync(true);
+                if (_currentTable is not null && _cart.Count > 0 && await SendTableAsync(true) is null) return;
                 _currentTable = table;
                 _currentGuests = 0;
                 MarkDineIn(table);
@@ -107,7 +107,9 @@ public partial class PosWindow
             // cart needs the cashier's consent to be discarded, and declining leaves everything as
             // it was. Reopening the current table reloads the saved order over unsaved edits.
             if (_currentTable is not null && _currentTable != table && _cart.Count > 0)
-                await SendTableAsync(true);
+            {
+                if (await SendTableAsync(true) is null) return;
+            }
             else if (_currentTable is null && _cart.Count > 0
                      && System.Windows.MessageBox.Show(this,
                            UiLanguage.T("السلة الحالية ليست لطاولة وستُفرغ. المتابعة؟",
