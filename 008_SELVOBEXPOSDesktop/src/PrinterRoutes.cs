@@ -222,7 +222,7 @@ internal static class PrinterRoutes
             bool allowReprint = reprint && await UiSettings.Flag(settings, "POS.AllowReprint", true);
             // Reprinting from the preview goes through the stored cashier route, so it uses the
             // same connection, copies and cut settings.
-            PrinterRoute previewRoute = routes.Single(x => x.Role == "cashier");
+            PrinterRoute previewRoute = InvoiceRoute(routes);
             DocumentOutput.Show(queuedCashierPreview, receipt.InvoiceNumber, null, queuedPreviewPrinter, allowReprint,
                 () => PrintDocumentAsync(queuedCashierPreview, previewRoute, receipt.InvoiceNumber), previewRoute);
         }
