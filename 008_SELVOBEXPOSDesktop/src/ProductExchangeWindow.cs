@@ -88,7 +88,12 @@ internal sealed class ProductExchangeWindow : Window
         var close = new Button { Content = T("إغلاق", "Close"), IsCancel = true, MinWidth = 100 };
         // DialogResult is set only on success; setting it closes the modal window, while a failure
         // keeps the window open with the status message.
-        run.Click += async (_, _) => { if (await RunAsync()) DialogResult = true; };
+        run.Click += async (_, _) =>
+        {
+            run.IsEnabled = false;
+            try { if (await RunAsync()) DialogResult = true; }
+            finally { run.IsEnabled = true; }
+        };
         close.Click += (_, _) => Close();
         actions.Children.Add(run);
         actions.Children.Add(close);
