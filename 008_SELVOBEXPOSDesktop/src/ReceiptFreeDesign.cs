@@ -1341,7 +1341,7 @@ internal static class ReceiptFreeDesign
                     FontWeight = header ? FontWeights.Bold : FontWeights.Normal,
                     TextAlignment = column.Key == "NAME" ? TextAlignment.Left : TextAlignment.Center,
                     Margin = new Thickness(0),
-                    Foreground = header && design.Accent.Length > 0 ? Brushes.White : Brushes.Black
+                    Foreground = header && free.ItemsHeaderShade && design.Accent.Length > 0 ? Brushes.White : Brushes.Black
                 })
                 {
                     Padding = new Thickness(Dip(.7), Dip(.6), Dip(.7), Dip(.6)),
