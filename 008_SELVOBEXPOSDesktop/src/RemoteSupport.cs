@@ -87,7 +87,9 @@ internal static class RemoteSupport
                 "AnyDesk is not on this device.\nOpen its official download page?");
             // Without a hook, the dialog's default button is No.
             bool confirmed = ConfirmForCheck?.Invoke(question)
-                ?? MessageBox.Show(owner, question, UiLanguage.T("الدعم عن بُعد", "Remote support"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
+                ?? (owner is null
+                    ? MessageBox.Show(question, UiLanguage.T("الدعم عن بُعد", "Remote support"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No)
+                    : MessageBox.Show(owner, question, UiLanguage.T("الدعم عن بُعد", "Remote support"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No)) == MessageBoxResult.Yes;
             // If the user declines, nothing is opened and the status is empty.
             if (!confirmed) return "";
             Open(DownloadPage);
