@@ -138,6 +138,7 @@ internal static class ReportPageChrome
         {
             var page = inner.GetPage(pageNumber);
             if (page == DocumentPage.Missing) return page;
+            if (!inner.IsPageCountValid) inner.ComputePageCount();
             var visual = new DrawingVisual();
             using (var dc = visual.RenderOpen())
             {
@@ -170,7 +171,7 @@ internal static class ReportPageChrome
                         size, Brushes.Black, 1)
                     { MaxTextWidth = page.Size.Width - 56, MaxTextHeight = 25,
                       Trimming = TextTrimming.CharacterEllipsis, TextAlignment = TextAlignment.Center };
-                    dc.DrawText(text, new(28, y));
+                    dc.DrawText(text, new(leftToRight || caption.English ? 28 : page.Size.Width - 28, y));
                 }
             }
             return new(visual, page.Size, page.BleedBox, page.ContentBox);
