@@ -69,6 +69,7 @@ internal static class ReturnPaymentPresentation
         section.Blocks.Add(new Paragraph(new Run(english ? "Payment / refund method" : "طريقة الدفع / الاسترداد")) { FontWeight = FontWeights.Bold, Margin = new Thickness(0) });
         foreach (var line in lines) section.Blocks.Add(new Paragraph(new Run(line)) { Margin = new Thickness(0, 2, 0, 0) });
         doc.Blocks.Add(section);
+        doc.SetValue(ReceiptFreeSource.ReturnPaymentIncludedProperty, true);
         return doc;
     }
 }
