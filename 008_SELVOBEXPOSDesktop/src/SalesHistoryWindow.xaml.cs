@@ -1175,7 +1175,8 @@ public partial class SalesHistoryWindow : Window
             // Returns cannot be returned again. Value-increase notes keep the button enabled and
             // are reversed through ReturnInvoice_Click.
             ReturnButton.IsEnabled = !item.IsReturn && _user.HasPermission("sales.return");
-            EditNonTaxButton.Visibility = Visibility.Collapsed;
+            EditNonTaxButton.Visibility = !item.IsReturn && !item.IsDebit && receipt.Fiscal is null
+                && _user.HasPermission("sales.edit") ? Visibility.Visible : Visibility.Collapsed;
             // A value increase needs fiscal data on the receipt, a client that is not remote, a
             // plain sale and the debit permission.
             DebitButton.IsEnabled = !CentralClientRuntime.IsRemote && !item.IsReturn && !item.IsDebit
