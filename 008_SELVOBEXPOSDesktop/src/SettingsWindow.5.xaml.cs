@@ -127,7 +127,7 @@ public partial class SettingsWindow : Window
             name.Clear(); LoadCompanies();
         }
         catch (Exception ex) { error.Text = ex.Message; }
-        finally { replace.IsEnabled = reactivate.IsEnabled = true; LoadCompanies(); }
+        finally { replace.IsEnabled = reactivate.IsEnabled = create.IsEnabled = true; LoadCompanies(); }
     }
 
     private sealed partial class FollowupPairingGroup
