@@ -320,8 +320,8 @@ public partial class SettingsWindow : Window
                 });
                 Button selected = new() { Content = UiLanguage.T("حذف المحدد", "Delete selected") };
                 Button filtered = new() { Content = UiLanguage.T("حذف المنتجات المفلترة", "Delete filtered"), Margin = new Thickness(8, 0, 0, 0) };
-                // Only the filtered deletion button gets the products.manage permission rule here;
-                // the selected deletion button gets no permission rule.
+                // Both deletion buttons get the products.manage permission rule here.
+                UiAccess.SetPermission(selected, "products.manage");
                 UiAccess.SetPermission(filtered, "products.manage");
                 tools.Children.Add(selected);
                 tools.Children.Add(filtered);
