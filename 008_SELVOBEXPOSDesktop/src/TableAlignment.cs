@@ -189,7 +189,19 @@ internal static class TableAlignment
                 DataGridColumn.WidthProperty, typeof(DataGridColumn));
             EventHandler? changed = null;
             changed = (_, _) => { if (!resetting) { timer.Stop(); timer.Start(); } };
-            foreach (var col in grid.Columns) widthProp.AddValueChanged(col, changed);
+            var watched = grid.Columns.ToList();
+            bool watching = false;
+            void Watch(bool on)
+            {
+                if (on == watching) return;
+                watching = on;
+                foreach (var col in watched)
+                    if (on) widthProp.AddValueChanged(col, changed);
+                    else widthProp.RemoveValueChanged(col, changed);
+            }
+            Watch(true);
+            grid.Loaded += (_, _) => Watch(true);
+            grid.Unloaded += (_, _) => Watch(false);
         }
         // With saveOnDragOnly, only a header divider drag saves.
         grid.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler((_, e) =>
