@@ -254,9 +254,9 @@ using SELVOBEX.POS.Application.Abstractions; using SELVOBEX.POS.Application.Cata
   _from.SelectionChanged += async (_,_)=>{
     foreach(var transferItem in _items)transferItem.SerialNumbers=null;
     _rows.Items.Refresh();
-    await UpdateAvailableStock();
+    try{await UpdateAvailableStock();}catch(Exception err){_status.Text=UiLanguage.Pick(err.Message);}
   };
-  _products.SelectionChanged += async (_,_)=>await UpdateAvailableStock();
+  _products.SelectionChanged += async (_,_)=>{try{await UpdateAvailableStock();}catch(Exception err){_status.Text=UiLanguage.Pick(err.Message);}};
   var searchPanel=new WrapPanel{Margin=new Thickness(0,6,0,0)};
   searchPanel.Children.Add(Field(T("بحث بالاسم أو الباركود","Search name or barcode"),_query));
   var btnSearch=Action(T("بحث","Search"),async()=>{
