@@ -216,11 +216,11 @@ internal static class WindowLayoutSettings
                             && Enum.TryParse(column.Unit, out DataGridLengthUnitType unit)
                             && Enum.IsDefined(unit))
                         {
-                            // MinWidth becomes the saved pixel width capped by MaxWidth, so a
-                            // saved 50 against a default minimum of 80 yields MinWidth 50 and
-                            // width 50.
+                            // MinWidth becomes the default minimum lowered to the saved pixel
+                            // width, so a saved 50 against a default minimum of 80 yields
+                            // MinWidth 50 and width 50.
                             if (unit == DataGridLengthUnitType.Pixel)
-                                entry.Column.MinWidth = Math.Min(entry.Column.MaxWidth, column.Width);
+                                entry.Column.MinWidth = Math.Min(entry.DefaultMinWidth, column.Width);
                             entry.Column.Width = new DataGridLength(column.Width, unit);
                         }
                         // An out-of-range order is clamped, so a saved 9 on a five-column grid
