@@ -470,7 +470,7 @@ internal sealed class ReceiptFreeCanvas : DockPanel
                     {
                         Text = text, FontFamily = MoneyTypography.Font, FontSize = size, FontWeight = heading ? FontWeights.Bold : FontWeights.Normal,
                         TextWrapping = TextWrapping.Wrap, TextAlignment = key == "NAME" ? TextAlignment.Left : TextAlignment.Center,
-                        Foreground = heading && design.Accent.Length > 0 ? Brushes.White : Brushes.Black
+                        Foreground = heading && layout.ItemsHeaderShade && design.Accent.Length > 0 ? Brushes.White : Brushes.Black
                     }
                 };
                 Grid.SetRow(cell, row); Grid.SetColumn(cell, column); grid.Children.Add(cell);
