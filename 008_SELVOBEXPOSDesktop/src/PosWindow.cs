@@ -260,7 +260,7 @@ public partial class PosWindow
             _requestId = requestId; _quoteId = state.QuoteId; _loyalty = loyalty; _redeemPoints = state.Points;
             SetEarlierSale(state.EarlierSale);
             RestoreInvoiceNotes(state.Notes, state.InternalMemo); SupplyDateBox.SelectedDate = state.SupplyDate;
-            InvoiceTypeBox.SelectedIndex = state.InvoiceType; ExportInvoiceCheck.IsChecked = state.Export; TakeawayButton.IsChecked = state.Takeaway; DineInButton.IsChecked = !state.Takeaway; DiningLabelBox.Text = state.DiningLabel; _saleEmployee = state.Employee; UpdateEmployeeLabel();
+            InvoiceTypeBox.SelectedIndex = state.InvoiceType; ExportInvoiceCheck.IsChecked = state.Export; TakeawayButton.IsChecked = state.Takeaway; DineInButton.IsChecked = !state.Takeaway; DiningLabelBox.IsEnabled = !state.Takeaway; DiningLabelBox.Text = state.DiningLabel; _saleEmployee = state.Employee; UpdateEmployeeLabel();
             if (state.Warehouse is { } warehouseId) _saleWarehouse.Select(warehouseId);
             _clearCustomerButton.Visibility = customer is null ? Visibility.Collapsed : Visibility.Visible;
             CustomerBalanceText.Text = customer is null ? UiLanguage.T("عميل نقدي", "Cash customer") : CreditSummary(customer);
