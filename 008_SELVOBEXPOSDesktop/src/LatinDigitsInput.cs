@@ -2,7 +2,8 @@
  * Install registers one typing handler and one pasting handler for every TextBox. Both handlers
  * rely on Latin for the character mapping. The typing handler inserts the converted text itself.
  * The pasting handler swaps in a replacement data object so the normal paste inserts converted
- * text.
+ * text. Boxes with a NumericTouchInput mode are left to its own normalizing, which drops the
+ * Arabic thousands mark ٬ there instead of turning it into a comma and then a decimal point.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -59,7 +60,7 @@ internal static class LatinDigitsInput
     private static void OnText(object sender, TextCompositionEventArgs e)
     {
         if (sender is not TextBox box || box.IsReadOnly
-            || string.IsNullOrEmpty(e.Text)) return;
+            || string.IsNullOrEmpty(e.Text) || NumericTouchInput.Mode(box).Length > 0) return;
         var latin = Latin(e.Text);
         // Unchanged input is left to the default TextBox handling.
         if (ReferenceEquals(latin, e.Text) || latin == e.Text) return;
@@ -82,7 +83,7 @@ internal static class LatinDigitsInput
     {
         // Only editable boxes whose paste carries Unicode text are handled; other formats paste
         // unchanged.
-        if (sender is not TextBox { IsReadOnly: false }
+        if (sender is not TextBox { IsReadOnly: false } box || NumericTouchInput.Mode(box).Length > 0
             || e.SourceDataObject.GetData(System.Windows.DataFormats.UnicodeText) is not string raw)
             return;
         var latin = Latin(raw);
