@@ -1009,8 +1009,10 @@ public partial class ReportsWindow : Window
         gridHost.Children.Add(stack);
         // RunAsync and InvalidateResults both change ItemsSource, so the totals bar refreshes on
         // every new result and every clear.
-        DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(DataGrid))
-            .AddValueChanged(ResultsGrid, (_, _) => RefreshReportTotals());
+        var itemsSource = DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(DataGrid));
+        EventHandler totals = (_, _) => RefreshReportTotals();
+        itemsSource.AddValueChanged(ResultsGrid, totals);
+        Closed += (_, _) => itemsSource.RemoveValueChanged(ResultsGrid, totals);
         // Only a double-click on a row opens its document; header double-clicks stay with the grid.
         ResultsGrid.MouseDoubleClick += (_, e) =>
         {
