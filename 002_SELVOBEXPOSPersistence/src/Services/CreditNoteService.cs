@@ -423,7 +423,7 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
         catch
         {
             fiscalSigner?.Dispose();
-            await atomic.RollbackAsync(ct);
+            await atomic.RollbackAsync(CancellationToken.None);
             // Clearing the change tracker drops the edits made so far to stock, balances and
             // points. Without it, a later save on the same context would write them.
             db.ChangeTracker.Clear();

@@ -212,7 +212,7 @@ public sealed class FiscalActivationService(
         }
         catch
         {
-            await tx.RollbackAsync(ct);
+            await tx.RollbackAsync(CancellationToken.None);
             // Clearing the tracker drops the added transition and the edited setting, so a later
             // SaveChanges on this context does not resubmit them.
             _db.ChangeTracker.Clear();
@@ -268,7 +268,7 @@ public sealed class FiscalActivationService(
             await _db.SaveChangesAsync(ct);
             await tx.CommitAsync(ct);
         }
-        catch { await tx.RollbackAsync(ct); _db.ChangeTracker.Clear(); throw; }
+        catch { await tx.RollbackAsync(CancellationToken.None); _db.ChangeTracker.Clear(); throw; }
     }
 
     private async Task RequireAdminAsync(Guid userId, CancellationToken ct)

@@ -80,7 +80,7 @@ public sealed class FiscalCorrectionService
             fau.FiscalCorrections.Add(new FiscalCorrection { RootDocumentId = root.Id, RejectedDocumentId = rejected.Id, ReplacementDocumentId = replacement.Id, Attempt = attempt, Category = category, Reason = reason.Trim(), AuthorityIssuesJson = rejected.AuthorityResponseJson ?? "[]", UserId = userId, CreatedAtUtc = DateTime.UtcNow });
             await fau.SaveChangesAsync(ct); await tx.CommitAsync(ct); return replacement;
         }
-        catch { await tx.RollbackAsync(ct); fau.ChangeTracker.Clear(); throw; }
+        catch { await tx.RollbackAsync(CancellationToken.None); fau.ChangeTracker.Clear(); throw; }
         finally { signer?.Dispose(); }
     }
 }

@@ -126,7 +126,7 @@ public sealed class FiscalService : IFiscalSettingsService
         {
             // Rolling back and then clearing the tracker keeps the rejected AppSetting entities
             // out of a later SaveChanges on the same shared context.
-            await tx.RollbackAsync(ct);
+            await tx.RollbackAsync(CancellationToken.None);
             db.ChangeTracker.Clear();
             throw;
         }

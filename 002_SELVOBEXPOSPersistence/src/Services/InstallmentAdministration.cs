@@ -158,7 +158,7 @@ public sealed partial class InstallmentAdministration : IInstallmentAdministrati
         {
             // Rollback plus Clear leaves no half-added provider or account pending on the shared
             // context before the exception is rethrown.
-            await tx.RollbackAsync(ct);
+            await tx.RollbackAsync(CancellationToken.None);
             _db.ChangeTracker.Clear();
             throw;
         }
@@ -521,7 +521,7 @@ public sealed partial class InstallmentAdministration : IInstallmentAdministrati
         {
             // Same cleanup as in SaveProviderAsync: nothing from a failed settlement stays
             // tracked.
-            await tx.RollbackAsync(ct);
+            await tx.RollbackAsync(CancellationToken.None);
             _db.ChangeTracker.Clear();
             throw;
         }
@@ -635,7 +635,7 @@ public sealed partial class InstallmentAdministration : IInstallmentAdministrati
         catch
         {
             // Rollback and Clear, as in the other write paths.
-            await tx.RollbackAsync(ct);
+            await tx.RollbackAsync(CancellationToken.None);
             _db.ChangeTracker.Clear();
             throw;
         }

@@ -120,7 +120,7 @@ public sealed partial class InstallmentAdministration
         }
         catch
         {
-            await tx.RollbackAsync(ct);
+            await tx.RollbackAsync(CancellationToken.None);
             _db.ChangeTracker.Clear();
             throw;
         }

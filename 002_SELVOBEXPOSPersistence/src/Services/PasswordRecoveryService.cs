@@ -107,7 +107,7 @@ public sealed class PasswordRecoveryService
         {
             // Rolling back does not undo the in-memory edits to the tracked user and setting;
             // clearing the change tracker stops a later save on this context from writing them.
-            await tx.RollbackAsync(ct);
+            await tx.RollbackAsync(CancellationToken.None);
             _db.ChangeTracker.Clear();
             throw;
         }

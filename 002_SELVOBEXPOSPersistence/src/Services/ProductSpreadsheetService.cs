@@ -244,7 +244,7 @@ public sealed class ProductSpreadsheetService : IProductSpreadsheetService
         // dropped, and the result reports zero inserted and updated with the full error count.
         if (errors.Count > 0)
         {
-            await transaction.RollbackAsync(ct);
+            await transaction.RollbackAsync(CancellationToken.None);
             db.ChangeTracker.Clear();
             return new ProductImportResult(0, 0, errors.Count, errors.Take(20).ToList());
         }

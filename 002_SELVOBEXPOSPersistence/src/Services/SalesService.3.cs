@@ -673,7 +673,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
         {
             // Clearing the tracker drops half-built invoices and changed balances, so a later save
             // on the same context cannot pick them up.
-            await atomic.RollbackAsync(cancellationToken);
+            await atomic.RollbackAsync(CancellationToken.None);
             db.ChangeTracker.Clear();
             throw;
         }

@@ -175,7 +175,7 @@ public sealed partial class ShiftService : IShiftService
             // The rollback plus clearing the tracker leaves the context free of the half-applied
             // close, and ExceptionDispatchInfo rethrows the original exception with its stack
             // trace intact.
-            await atomic.RollbackAsync(ct);
+            await atomic.RollbackAsync(CancellationToken.None);
             db.ChangeTracker.Clear();
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception).Throw();
             throw;

@@ -502,7 +502,7 @@ public sealed class ShiftVarianceService(PosDbContext db) : IShiftVarianceServic
         catch
         {
             // Rolls back every posting, the voucher and the settlement row written in this call.
-            await atomic.RollbackAsync(cancellationToken);
+            await atomic.RollbackAsync(CancellationToken.None);
             // Clearing the tracker keeps unsaved entries from being saved by a later SaveChanges
             // on the same context.
             db.ChangeTracker.Clear();
