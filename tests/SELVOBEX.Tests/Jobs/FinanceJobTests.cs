@@ -24,6 +24,19 @@ public class FinanceJobTests(ShopFixture shop) : IClassFixture<ShopFixture>
     }
 
     [Fact]
+    public async Task A_shift_closed_short_in_one_cash_account_and_over_in_another_books_both_on_one_difference_account()
+    {
+        var shift = await shop.ShiftAsync();
+        var safe = await shop.Get<IFinanceService>().SaveAccountAsync(new AccountInput(null, "1001-9", "Safe", AccountType.Cash, 0m, false, true), shop.Admin);
+        await shop.Get<IFinanceService>().TransferAsync(new TransferInput(shop.Drawer, safe, 40m, "to the safe"), shop.Admin);
+        var counted = (await shop.Get<IShiftService>().GetAccountBalancesAsync(shift.Id)).ToDictionary(x => x.Id, x => x.Expected + (x.Id == shop.Drawer ? -5m : x.Id == safe ? 3m : 0m));
+
+        await shop.Get<IShiftService>().CloseAsync(shift.Id, 0m, 0m, 0m, "", default, counted);
+
+        Assert.Equal(2m, await shop.ReadAsync(db => db.FinancialAccounts.Where(x => x.Number == "5102").Select(x => x.Balance).SingleAsync()));
+    }
+
+    [Fact]
     public async Task The_new_account_form_suggests_the_next_number_of_each_type()
     {
         var next = await shop.Get<IFinanceService>().GetNextAccountNumbersAsync(shop.Admin);
