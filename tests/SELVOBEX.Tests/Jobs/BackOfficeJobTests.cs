@@ -9,6 +9,7 @@ using SELVOBEX.POS.Domain.Catalog;
 using SELVOBEX.POS.Domain.Inventory;
 using SELVOBEX.POS.Domain.Sales;
 using SELVOBEX.POS.Domain.Service;
+using SELVOBEX.POS.Persistence;
 using SELVOBEX.POS.Persistence.Services;
 
 namespace SELVOBEX.Tests.Jobs;
@@ -129,6 +130,48 @@ public class BackOfficeJobTests(ShopFixture shop) : IClassFixture<ShopFixture>
         var units = await shop.Get<IProductUnitService>().GetAsync(product, shop.Admin);
         Assert.Equal(new[] { (piece.UnitId, 1m), (box, 12m) }, units.Units.Select(x => (x.UnitId, x.BaseFactor)));
         Assert.Equal(piece.UnitId, units.DefaultSaleUnit.UnitId);
+    }
+
+    [Fact]
+    public async Task A_unit_switched_off_on_a_product_is_not_offered_as_a_choice_for_it()
+    {
+        var piece = (await shop.Get<IProductService>().GetAsync(shop.Product))!;
+        var pack = await shop.Get<ICatalogAdminService>().SaveUnitAsync(null, "علبة", "PACK", true, shop.Admin, standardCode: "XPK");
+        await shop.Get<IProductService>().SaveAsync(piece with { Id = null, ProductNumber = null, Barcode = null, Sku = null, NameAr = "Packed", NameEn = "Packed",
+            OpeningQuantity = 0m, UnitConfiguration = new([new ProductUnitOptionInput(pack, 6m, null, 600m, false)], piece.UnitId) }, shop.Admin);
+
+        var found = (await shop.Get<IProductService>().SearchAsync("Packed", 1, 2, default, null, null, "Sale")).Single();
+
+        Assert.False(found.UnitChoices.Single(x => x.UnitId == pack).IsActive);
+    }
+
+    [Fact]
+    public async Task Quick_entry_by_an_employee_bound_to_a_warehouse_puts_the_opening_stock_in_that_warehouse()
+    {
+        var piece = (await shop.Get<IProductService>().GetAsync(shop.Product))!;
+        var branch = await shop.Get<WarehouseService>().SaveAsync(new WarehouseInput(null, "W3", "فرع 3", "Branch 3"), shop.Admin);
+        Task SetWarehouseAsync(Guid? warehouse) => shop.ReadAsync(db => db.Users.Where(x => x.Id == shop.Admin).ExecuteUpdateAsync(x => x.SetProperty(u => u.WarehouseId, warehouse)));
+
+        await SetWarehouseAsync(branch);
+        try
+        {
+            var added = (await shop.Get<IProductService>().AddQuickBatchAsync(
+                new QuickProductBatch(piece.CategoryId, piece.UnitId, [new QuickProductRow("Quick branch", 5m, 10m, 3m)], AutoBarcode: false), shop.Admin)).Single();
+            Assert.Equal(3m, (await shop.Get<WarehouseService>().BalancesAsync(branch, shop.Admin)).Single(x => x.ProductId == added.Id).BaseQuantity);
+        }
+        finally { await SetWarehouseAsync(null); }
+    }
+
+    [Fact]
+    public async Task Switching_the_stock_book_on_cancelled_midway_leaves_nothing_for_a_later_save()
+    {
+        var db = shop.Get<PosDbContext>();
+        using var cancel = new CancellationTokenSource();
+        db.ChangeTracker.Tracked += (_, e) => { if (e.Entry.State == EntityState.Added) cancel.Cancel(); };
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new PerpetualInventoryService(db).EnableAsync(shop.Admin, cancel.Token));
+
+        Assert.False(db.ChangeTracker.HasChanges());
     }
 
     [Fact]
