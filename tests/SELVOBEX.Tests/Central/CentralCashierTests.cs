@@ -119,10 +119,13 @@ public class CentralCashierTests(ShopFixture shop) : IClassFixture<ShopFixture>
         Assert.Equal("notApplied", (await Assert.ThrowsAsync<CentralConnectionException>(() => sales.CompleteAsync(sale, shop.Admin))).Code);
         var drawer = (await ((IFinanceService)CentralServiceProxyFactory.Create(typeof(IFinanceService), cashier)).GetAccountsAsync())
             .Single(x => x.IsActive && x.Type == AccountType.Cash);
-        await ((IShiftService)CentralServiceProxyFactory.Create(typeof(IShiftService), cashier)).OpenAsync(shop.Admin, drawer.Id, 100m, "");
+        var shifts = (IShiftService)CentralServiceProxyFactory.Create(typeof(IShiftService), cashier);
+        var shift = await shifts.OpenAsync(shop.Admin, drawer.Id, 100m, "");
         Assert.Equal(115m, (await sales.CompleteAsync(sale, shop.Admin)).GrandTotal);
         Assert.Equal(drawer.Id, await shop.ReadAsync(db => db.SalesInvoices.Where(x => x.Id == sale.RequestId)
             .Select(x => db.CashShifts.Single(s => s.Id == x.CashShiftId).AccountId).SingleAsync()));
+        // The till's shift list holds the shift it opened.
+        Assert.Contains(await shifts.GetRecentAsync(50), x => x.Id == shift.Id);
 
         // A client without the modern read-schema header gets the display context in the legacy shape.
         using var legacy = new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = delegate { return true; } } });
