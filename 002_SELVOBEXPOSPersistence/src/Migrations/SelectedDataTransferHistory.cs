@@ -1,7 +1,7 @@
 /*
  * Creates the tables that remember imported data: a mapping from each source record to the
  * record made from it, and one batch row per import with its source digest and selection. The
- * Down in SelectedDataTransferHistory.Designer.cs refuses to drop them while they hold rows.
+ * Down in SelectedDataTransferHistory.Down.cs refuses to drop them while they hold rows.
  */
 using Microsoft.EntityFrameworkCore.Migrations;
 
