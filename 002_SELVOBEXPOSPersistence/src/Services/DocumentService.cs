@@ -72,7 +72,7 @@ public sealed partial class DocumentService(PosDbContext db, ICurrentUser user, 
 
     public Task UpdateAsync(bool purchase,Guid id,IReadOnlyList<DocumentChange> changes,string reason,bool isReturn,Guid? refundAccountId=null)=>EditAsync(id,isReturn,reason,false,purchase,changes,refundAccountId);
 #if DOCUMENT_UPDATE_CORE_V1
-    // Earlier variant of EditAsync (DocumentService.5.cs), written against another data model
+    // Earlier variant of EditAsync (DocumentService.InvoiceEdit.cs), written against another data model
     // (organization/business-profile scopes, return-line tables, outbox sync); kept for reference.
     private async Task UpdateCoreAsync(bool purchase,Guid id,IReadOnlyList<DocumentChange> changes,string reason,bool isReturn,Guid? refundAccountId,bool deleting)
     {
@@ -360,8 +360,8 @@ public sealed partial class DocumentService(PosDbContext db, ICurrentUser user, 
         return [.. vouchers.Concat(reversals).OrderByDescending(x=>x.DateUtc).Take(50)];
     }
 #if DOCUMENT_SERVICE_V1
-    // Earlier bodies of the members above (the voucher readers now live in DocumentService.3.cs and
-    // .4.cs), written against invoice and ledger columns the model does not have; kept for reference.
+    // Earlier bodies of the members above (the voucher readers now live in DocumentService.VoucherDetails.cs and
+    // .VoucherLookup.cs), written against invoice and ledger columns the model does not have; kept for reference.
     public async Task<IReadOnlyList<DocumentSummary>> SearchAsync(bool purchase, string search)
     {
         await RequireReadAsync(purchase ? "purchases.manage" : "sales.manage");
