@@ -52,7 +52,7 @@ public sealed partial class OperationTimelineService : IOperationTimeline, IOper
     }
 
 #if OPERATION_TIMELINE_OPTIONS_V1
-    // Another version of OptionsAsync (OperationTimelineService.5.cs), written for an options record
+    // Another version of OptionsAsync (OperationTimelineService.Options.cs), written for an options record
     // of users, accounts, parties and warehouses; this model's holds employees and terminals; kept
     // for reference.
     public async Task<OperationTimelineOptions> OptionsAsync(CancellationToken ct = default)
