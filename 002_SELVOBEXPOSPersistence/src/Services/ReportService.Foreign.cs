@@ -3,7 +3,7 @@
  * kept out of the build: written against report definitions, caller scopes, snapshots and tables
  * (ReportDefinitionId, CallerScope, AccountReceivables, PaymentSettlementAllocations,
  * SalesIntegrationTransactions) this product does not have. The build uses RunAsync and
- * PurchaseReturnRowsAsync of ReportService.4.cs and the ReportKind dispatch of ReportService.5.cs.
+ * PurchaseReturnRowsAsync of ReportService.Run.cs and the ReportKind dispatch of ReportService.Movement.cs.
  */
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
