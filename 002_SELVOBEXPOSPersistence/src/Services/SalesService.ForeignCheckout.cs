@@ -2,8 +2,8 @@
  * Foreign version of SalesService's checkout, receipt, fiscal-log and installment-provider reads,
  * kept out of the build: written against a model this product does not have (cash sessions, user
  * sessions, price lists, commission rules, Snd* fiscal columns, PaymentMethodInfo). The build uses
- * CompleteSaleAsync (SalesService.3.cs), GetFiscalReceiptAsync (SalesService.5.cs),
- * InstallmentProvidersAsync (SalesService.2.cs) and the fiscal log in SalesService.cs instead.
+ * CompleteSaleAsync (SalesService.Checkout.cs), GetFiscalReceiptAsync (SalesService.FiscalReceipt.cs),
+ * InstallmentProvidersAsync (SalesService.InstallmentProviders.cs) and the fiscal log in SalesService.cs instead.
  */
 using System.Globalization;
 using System.Security.Cryptography;
