@@ -266,7 +266,7 @@ public sealed partial class ShiftService : IShiftService
     }
 
 #if SHIFT_SERVICE_DUPLICATES_V1
-    // Another version of GetClosingEvidenceAsync (ShiftService.10.cs) with its local CardNet, written
+    // Another version of GetClosingEvidenceAsync (ShiftService.ClosingEvidence.cs) with its local CardNet, written
     // against closing providers, payment cards and shift balance tables this model lacks; kept for reference.
     /// <inheritdoc/>
     public async Task<IReadOnlyList<ClosingEvidence>> GetClosingEvidenceAsync(Guid shiftId,
@@ -332,7 +332,7 @@ public sealed partial class ShiftService : IShiftService
                 ?? throw new ArgumentNullException(nameof(accounts)), null, providers ?? throw new ArgumentNullException(nameof(providers)));
 
 #if SHIFT_SERVICE_DUPLICATES_V1
-    // Another version of GetEmployeeSalesAsync (ShiftService.12.cs), written against invoice
+    // Another version of GetEmployeeSalesAsync (ShiftService.EmployeeSales.cs), written against invoice
     // columns this model lacks (IsPosted, FinalTotal, SerialNumber); kept for reference.
     /// <inheritdoc/>
     public async Task<IReadOnlyList<ShiftEmployeeSales>> GetEmployeeSalesAsync(Guid shiftId, CancellationToken ct = default)
