@@ -41,8 +41,8 @@ internal static partial class WebDocumentsApi
     {
 #if WEB_DOCUMENTS_INLINE_V1
         // Earlier inline handlers of the two routes, written against sales-return, purchase-return and
-        // invoice tables this model lacks (SalesReturns, PurchaseReturns, Invoices); HandleAsync (.3)
-        // and Get (.4) serve the routes; kept for reference.
+        // invoice tables this model lacks (SalesReturns, PurchaseReturns, Invoices); HandleAsync (.List)
+        // and Get (.Lines) serve the routes; kept for reference.
         app.MapGet("/api/documents", async (HttpContext context, ICurrentUser user, PosDbContext db) =>
         {
             // Allowed rejects an empty or unrecognised kind with 403 before any query runs.
@@ -192,7 +192,7 @@ internal static partial class WebDocumentsApi
         });
 #endif
 
-        // The listing and the lines endpoints are served by HandleAsync (.3) and Get (.4), which
+        // The listing and the lines endpoints are served by HandleAsync (.List) and Get (.Lines), which
         // read this data model (sales invoices, credit notes, purchase invoices and return records).
         app.MapGet("/api/documents", HandleAsync);
         app.MapGet("/api/documents/lines", Get);
