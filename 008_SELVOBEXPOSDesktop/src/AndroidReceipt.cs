@@ -33,7 +33,7 @@ internal static partial class AndroidReceipt
     };
 
 #if ANDROID_RECEIPT_RECORDS_V1
-    // Another version of the Part, Cell and Row records (AndroidReceipt.8.cs holds the built ones);
+    // Another version of the Part, Cell and Row records (AndroidReceipt.Templates.cs holds the built ones);
     // kept for reference.
     /// <summary>
     /// A piece of row or cell text with its own section key, so Hide can remove one piece and keep
