@@ -1,6 +1,6 @@
 /*
  * The back-office window's own piece: the fields its code-built tree (InitializeComponent in
- * MainWindow.5) assigns, the constructor the container calls, and the small navigation helpers
+ * MainWindow.Layout) assigns, the constructor the container calls, and the small navigation helpers
  * the other pieces share. The constructor keeps the services, creates the product-page and
  * today-pulse controls the other pieces expect, builds the tree and installs the side entries,
  * tiles, palette and clock in the order the pieces rely on; entries that need a database read

@@ -72,7 +72,7 @@ namespace SELVOBEX.POS.Desktop
 			}
 
 			// A dashboard tile: the Tag is its block key, and the icon and caption sit in a
-			// StackPanel, the shape the tile faces in MainWindow.3 are rebuilt from.
+			// StackPanel, the shape the tile faces in MainWindow.HomeActions are rebuilt from.
 			Button QuickButton(string key, string icon, string ar, string en, RoutedEventHandler click)
 			{
 				var button = new Button { Name = key.Replace("quick.", "Quick") + "Button", Tag = key, Uid = key, Style = (Style)FindResource("QuickAction"),
