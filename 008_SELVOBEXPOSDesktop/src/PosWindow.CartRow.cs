@@ -482,7 +482,7 @@ public partial class PosWindow
     }
 
 #if POS_WINDOW_DISPLAY_SIZE_V1
-    // A second declaration of DisplaySize, which MainWindow.xaml.cs declares for PosWindow;
+    // A second declaration of DisplaySize, which PosWindow.NestedTypes.cs declares;
     // kept for reference.
     private sealed partial record DisplaySize(double NameSize, double RowScale);
 #endif
