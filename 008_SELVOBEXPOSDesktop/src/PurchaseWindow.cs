@@ -37,7 +37,7 @@ namespace SELVOBEX.POS.Desktop;
 public partial class PurchaseWindow
 {
 #if PURCHASE_PAYMENT_CHOICE_V1
-    // Another version of PurchasePaymentChoice (PurchaseWindow.5.xaml.cs holds the built one);
+    // Another version of PurchasePaymentChoice (PurchaseWindow.LineModel.cs holds the built one);
     // kept for reference.
     /// <summary>
     /// Result of the payment dialog. Method may be null. `Save_Click` copies all three values into
