@@ -5,7 +5,7 @@
  * service, and each service page gains a back button. Company actions use the company catalog and
  * the license service: creating a company adds an uninitialized profile through
  * CompanyCatalog.Create when the licence covers another seat, and each lifecycle action runs the
- * archive, remove or replace handler of SettingsWindow.5, which asks for the reason.
+ * archive, remove or replace handler of SettingsWindow.Companies, which asks for the reason.
  * InstallDeliveryServiceLink adds nothing unless AddCompanyService has already run.
  */
 using System.Windows;
@@ -182,7 +182,7 @@ void InstallCompanyOptions()
         var replace = new Button { Content=UiLanguage.T("أرشفة المحددة واستبدال مقعدها","Archive selected and replace its seat"), Margin=new Thickness(0,12,8,0) };
         var reactivate = new Button { Content=UiLanguage.T("إعادة تشغيل منشأة مؤرشفة","Reactivate archived company"), Margin=new Thickness(0,12,0,0) };
         // The page's controls are also the window's company controls, which the handlers in
-        // SettingsWindow.5 use.
+        // SettingsWindow.Companies use.
         _companies = new CompanyControls(list, error, lifecycle, name, activity, replace, reactivate, create, Refresh);
         UiAccess.SetPermission(replace, "companies.archive");
         UiAccess.SetPermission(reactivate, "companies.archive");
@@ -192,7 +192,7 @@ void InstallCompanyOptions()
         UiAccess.SetPermission(archive, "companies.archive");
         UiAccess.SetPermission(removeTrial, "companies.archive");
         lifecycle.Children.Add(archive); lifecycle.Children.Add(removeTrial);
-        // The lifecycle buttons run the company handlers of SettingsWindow.5 (Remove and
+        // The lifecycle buttons run the company handlers of SettingsWindow.Companies (Remove and
         // ReplaceCompany), which ask for the reason and carry the request out through
         // CompanyLifecycle.
         archive.Click += async (_, _) => await Remove(false);

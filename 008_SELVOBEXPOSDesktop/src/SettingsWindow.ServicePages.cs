@@ -80,7 +80,7 @@ public partial class SettingsWindow : Window
         // fails.
         pair.Click += async (_, _) => await RunIntegrationActionAsync(sync, nameof(FollowupPairingGroup.Pair), "تعذر إظهار الرابط. تأكد من اتصال الجهاز.");
         sync.Click += async (_, _) => await RunIntegrationActionAsync(pair, nameof(FollowupPairingGroup.RequestRefresh), "تعذر المزامنة الآن. ستستمر الخدمة بالمحاولة.");
-#if false // duplicate: FollowupButton (SettingsWindow.6) builds this menu with the recovery export and import; renewal is the pair button (FollowupPairingGroup.Pair), and clearing hidden report counters calls SharedDesktopDataService, which exists nowhere
+#if false // duplicate: FollowupButton (SettingsWindow.TabHandlers) builds this menu with the recovery export and import; renewal is the pair button (FollowupPairingGroup.Pair), and clearing hidden report counters calls SharedDesktopDataService, which exists nowhere
         // The menu is rebuilt on every click, so its items and handlers are created fresh each
         // time and the menu opens next to the button.
         more.Click += async (_, _) =>
@@ -127,7 +127,7 @@ public partial class SettingsWindow : Window
         // Polls the follow-up service every 15 seconds. The status line appears only in the
         // NotInstalled or PastDue states and is hidden for all others.
         var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
-#if false // duplicate: FollowupStatusTick (SettingsWindow.6) refreshes the status through FollowupPairingGroup.RefreshStatus; SharedDesktopDataService and FollowupServicePresentation exist nowhere
+#if false // duplicate: FollowupStatusTick (SettingsWindow.TabHandlers) refreshes the status through FollowupPairingGroup.RefreshStatus; SharedDesktopDataService and FollowupServicePresentation exist nowhere
         timer.Tick += async (_, _) =>
         {
             var s = await AppServices.Get<SharedDesktopDataService>().GetFollowupStatusAsync();
@@ -264,7 +264,7 @@ public partial class SettingsWindow : Window
 #if INSTALLMENT_PROVIDER_EDITOR_V1
         // Earlier inline editor handlers, on InstallmentProviderForSettingsDto and
         // SaveInstallmentProviderDto, which exist nowhere; InstallmentSelect, InstallmentNew,
-        // InstallmentRefresh and InstallmentSave (SettingsWindow.6) replace them; kept for reference.
+        // InstallmentRefresh and InstallmentSave (SettingsWindow.TabHandlers) replace them; kept for reference.
         // The id of the provider being edited. Null means the editor holds a new entry, and the
         // next save sends no id.
         Guid? selected = null;
@@ -294,7 +294,7 @@ public partial class SettingsWindow : Window
 #endif
 
         // The editor fields are the window's installment editor, so the handlers in
-        // SettingsWindow.6 (select, new, save, reload) work on these controls.
+        // SettingsWindow.TabHandlers (select, new, save, reload) work on these controls.
         installmentList = list; instName = name; instRate = rate; instFee = fee; instEnabled = enabled; saveInstallment = save; installmentStatus = status;
         _installments = AppServices.Get<IInstallmentAdministration>();
         list.SelectionChanged += InstallmentSelect;
