@@ -85,8 +85,8 @@ public static class ZatcaSamples
     {
         string Address(ZatcaSampleAddress ct) =>
             $"<cac:PostalAddress><cbc:StreetName>{E(ct.Street)}</cbc:StreetName><cbc:BuildingNumber>{ct.Building}</cbc:BuildingNumber><cbc:CitySubdivisionName>{E(ct.District)}</cbc:CitySubdivisionName><cbc:CityName>{E(ct.City)}</cbc:CityName><cbc:PostalZone>{ct.Postal}</cbc:PostalZone><cac:Country><cbc:IdentificationCode>SA</cbc:IdentificationCode></cac:Country></cac:PostalAddress>";
-        string Party(string name, string vat, ZatcaSampleAddress gy) =>
-            $"<cac:Party><cac:PartyIdentification><cbc:ID schemeID=\"CRN\">{gy.Registration}</cbc:ID></cac:PartyIdentification>{Address(gy)}<cac:PartyTaxScheme><cbc:CompanyID>{vat}</cbc:CompanyID><cac:TaxScheme><cbc:ID>VAT</cbc:ID></cac:TaxScheme></cac:PartyTaxScheme><cac:PartyLegalEntity><cbc:RegistrationName>{E(name)}</cbc:RegistrationName></cac:PartyLegalEntity></cac:Party>";
+        string Party(string name, string vat, ZatcaSampleAddress address) =>
+            $"<cac:Party><cac:PartyIdentification><cbc:ID schemeID=\"CRN\">{address.Registration}</cbc:ID></cac:PartyIdentification>{Address(address)}<cac:PartyTaxScheme><cbc:CompanyID>{vat}</cbc:CompanyID><cac:TaxScheme><cbc:ID>VAT</cbc:ID></cac:TaxScheme></cac:PartyTaxScheme><cac:PartyLegalEntity><cbc:RegistrationName>{E(name)}</cbc:RegistrationName></cac:PartyLegalEntity></cac:Party>";
 
         // Both validations run before any text is built, so no invalid input reaches the XML.
         p.Validate();

@@ -140,7 +140,7 @@ internal static partial class AndroidReceipt
             // A configured field size or weight overrides the row's own value, and a weight of 0
             // means none is configured. The font name DEFAULT means the document's font is kept.
             var size = field.Size ?? row.Size;
-            var weight = field.Weight == 0 ? Fti(row.Bold) : FontWeight.FromOpenTypeWeight(field.Weight);
+            var weight = field.Weight == 0 ? Weight(row.Bold) : FontWeight.FromOpenTypeWeight(field.Weight);
             var fontFamily = field.Font == "DEFAULT" ? doc.FontFamily : MoneyTypography.For(field.Font);
             if (row.Qr != null)
             {
@@ -329,7 +329,7 @@ internal static partial class AndroidReceipt
                             Background = Dotted(cell.DetailsKey) ? DottedShade : null,
                             FontSize = (details.Size ?? cell.DetailsSize ?? Math.Max(14, size - 4)) * scale,
                             FontFamily = details.Font == "DEFAULT" ? doc.FontFamily : MoneyTypography.For(details.Font),
-                            FontWeight = details.Weight == 0 ? Fti(false) : FontWeight.FromOpenTypeWeight(details.Weight)
+                            FontWeight = details.Weight == 0 ? Weight(false) : FontWeight.FromOpenTypeWeight(details.Weight)
                         });
                     }
                     if (cell.PreviousPrice != null)
@@ -434,7 +434,7 @@ internal static partial class AndroidReceipt
         // U+0600–U+06FF. An empty string is therefore never Latin.
         bool Latin(string text) => text.Length > 0 && !text.Any(c => c >= '\u0600' && c <= '\u06FF');
 
-        FontWeight Fti(bool bold) => bold ? FontWeights.Bold : FontWeights.Normal;
+        FontWeight Weight(bool bold) => bold ? FontWeights.Bold : FontWeights.Normal;
 
         // A key styled with Shade prints on the dotted background; Plain keys never get one.
         bool Dotted(string? key) => key is not null && ReceiptTextFields.Get(layout, key, null).Shade;

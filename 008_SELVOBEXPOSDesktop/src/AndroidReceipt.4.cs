@@ -42,7 +42,7 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
             var divider = new Row("", 22, false, Align.Start, Decoration.Rule, null, false, null, false, "BODY");
             var rows = new List<Row>
             {
-                new(fto(taxInvoice ? "فاتورة ضريبية مبسطة" : "فاتورة",
+                new(Tr(taxInvoice ? "فاتورة ضريبية مبسطة" : "فاتورة",
                     taxInvoice ? "Simplified tax invoice" : "Invoice"), layout.TitleSize, true,
                     Align.Center, Decoration.None, null, false, null, false, "TITLE"),
                 new(r.InvoiceNumber, 24, false, Align.Center, Decoration.None, null, false, null, false,
@@ -51,12 +51,12 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
             };
             // The duplicate-copy banner goes directly under the invoice number.
             if (reprint)
-                rows.Add(new(fto("نسخة مكررة", "Duplicate copy"), 20, true, Align.Center,
+                rows.Add(new(Tr("نسخة مكررة", "Duplicate copy"), 20, true, Align.Center,
                     Decoration.None, null, false, null, false, "BODY"));
             // A simulation environment adds a warning that the receipt is a test and not an
             // official invoice.
             if (fiscal?.Environment == "simulation")
-                rows.Add(new(fto("بيئة محاكاة — للتجربة وليست فاتورة نظامية",
+                rows.Add(new(Tr("بيئة محاكاة — للتجربة وليست فاتورة نظامية",
                     "Simulation — test only, not an official invoice"), 18, true, Align.Center,
                     Decoration.None, null, false, null, false, "BODY"));
             // With fiscal data, the seller's Arabic name is printed even when HIDE_COMPANY_NAME is
@@ -100,7 +100,7 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
             // The CR row still needs the CR token, even when fiscal data supplies the number.
             var cr = fiscal?.Seller.CommercialRegistration ?? o.CommercialRegistration;
             if (visibility.Contains("CR") && !string.IsNullOrWhiteSpace(cr))
-                rows.Add(new(fto("السجل التجاري: ", "CR: ") + cr, 18, false, Align.Center,
+                rows.Add(new(Tr("السجل التجاري: ", "CR: ") + cr, 18, false, Align.Center,
                     Decoration.None, null, false, null, false, "CR"));
             foreach (var line in branchRows.Where(x => !x.Bold))
                 rows.Add(new(line.Text, 18, false, Align.Center,
@@ -111,7 +111,7 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
             var invoiceDate = BusinessPeriod.Local(r.InvoiceDateUtc);
             rows.Add(new("", 20, false, Align.Start, Decoration.None, new[]
             {
-                new Cell($"{fto("الوقت: ", "Time: ")}{invoiceDate.ToString("HH:mm:ss",
+                new Cell($"{Tr("الوقت: ", "Time: ")}{invoiceDate.ToString("HH:mm:ss",
                     System.Globalization.CultureInfo.InvariantCulture)}", 1, Align.Start,
                     null, null, "TIME"),
                 new Cell(invoiceDate.ToString("yyyy / MM / dd",
@@ -130,9 +130,9 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
             {
                 rows.Add(new("", 22, true, Align.Start, Decoration.None, new[]
                 {
-                    new Cell(fto("الرقم الضريبي", "VAT number"), 1, Align.Center,
+                    new Cell(Tr("الرقم الضريبي", "VAT number"), 1, Align.Center,
                         null, null, "VAT_HEADER"),
-                    new Cell(fto("اسم البائع", "Salesperson"), 1, Align.Center,
+                    new Cell(Tr("اسم البائع", "Salesperson"), 1, Align.Center,
                         null, null, "SELLER_HEADER")
                 }, true, null, true, "BODY"));
                 rows.Add(new("", 22, false, Align.Start, Decoration.None, new[]
@@ -146,13 +146,13 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
             if (fiscal is not null || (o.ShowCustomer && !visibility.Contains("HIDE_CUSTOMER")))
             {
                 if (!string.IsNullOrWhiteSpace(r.CustomerName))
-                    rows.Add(new(fto("العميل: ", "Customer: ") + r.CustomerName, 20,
+                    rows.Add(new(Tr("العميل: ", "Customer: ") + r.CustomerName, 20,
                         false, Align.Start, Decoration.None, null, false, null, false,
                         "CUSTOMER"));
             }
             // The buyer VAT number does not depend on the customer settings.
             if (!string.IsNullOrWhiteSpace(fiscal?.BuyerVatNumber))
-                rows.Add(new(fto("رقم المشتري الضريبي: ", "Buyer VAT: ") + fiscal.BuyerVatNumber,
+                rows.Add(new(Tr("رقم المشتري الضريبي: ", "Buyer VAT: ") + fiscal.BuyerVatNumber,
                     19, false, Align.Start, Decoration.None, null, false, null, false,
                     "CUSTOMER"));
             var buyer = fiscal?.Buyer;
@@ -160,42 +160,42 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
             // line carries one of these two tax reason codes.
             if (buyer?.OtherIdType == "NAT" && r.Lines.Any(x =>
                 x.TaxReasonCode is "VATEX-SA-EDU" or "VATEX-SA-HEA"))
-                rows.Add(new(fto("هوية المشتري: ",
+                rows.Add(new(Tr("هوية المشتري: ",
                     "Buyer national ID: ") + buyer.OtherId, 19, false,
                     Align.Start, Decoration.None, null, false, null, false, "CUSTOMER"));
             // The supply date is printed only when its date differs from the invoice's local
             // calendar date.
             if (fiscal?.SupplyDate is { } supply &&
                 supply.Date != BusinessPeriod.Local(r.InvoiceDateUtc).Date)
-                rows.Add(new(fto("تاريخ التوريد: ", "Supply date: ") +
+                rows.Add(new(Tr("تاريخ التوريد: ", "Supply date: ") +
                     supply.ToString("yyyy-MM-dd",
                     System.Globalization.CultureInfo.InvariantCulture), 19,
                     false, Align.Start, Decoration.None, null, false, null, false,
                     "DATE"));
             rows.Add(divider);
             if (sections)
-                rows.Add(ftq("تفاصيل المنتجات", "Product details", "PRODUCTS_HEADER"));
+                rows.Add(SectionHeading("تفاصيل المنتجات", "Product details", "PRODUCTS_HEADER"));
             // The price header says "excl. VAT" on tax invoices because the unit amount computed
             // below leaves out line tax.
-            var rate = taxInvoice ? fto("سعر الوحدة\nقبل الضريبة", "Unit price\nexcl. VAT")
-                : fto("سعر الوحدة", "Unit price");
+            var rate = taxInvoice ? Tr("سعر الوحدة\nقبل الضريبة", "Unit price\nexcl. VAT")
+                : Tr("سعر الوحدة", "Unit price");
             // Column weights are 0.4/2.7/1/1.5/1.5 without sections and 3/1.6/1.5 with sections.
             // The sections layout has no quantity column because quantity is placed in the name
             // cell.
             rows.Add(!sections
                 ? new Row("", 18, true, Align.Start, Decoration.None, new[]
                 {
-                    new Cell(fto("م", "No."), 0.4, Align.Center, null, null, "ITEM_INDEX_HEADER"),
-                    new Cell(fto("اسم المنتج", "Product"), 2.7, Align.Start, null, null, "ITEM_NAME_HEADER"),
-                    new Cell(fto("الكمية", "Qty"), 1, Align.Center, null, null, "ITEM_QTY_HEADER"),
+                    new Cell(Tr("م", "No."), 0.4, Align.Center, null, null, "ITEM_INDEX_HEADER"),
+                    new Cell(Tr("اسم المنتج", "Product"), 2.7, Align.Start, null, null, "ITEM_NAME_HEADER"),
+                    new Cell(Tr("الكمية", "Qty"), 1, Align.Center, null, null, "ITEM_QTY_HEADER"),
                     new Cell(rate, 1.5, Align.Center, null, null, "ITEM_PRICE_HEADER"),
-                    new Cell(fto("الإجمالي", "Total"), 1.5, Align.End, null, null, "ITEM_TOTAL_HEADER")
+                    new Cell(Tr("الإجمالي", "Total"), 1.5, Align.End, null, null, "ITEM_TOTAL_HEADER")
                 }, true, null, false, "ITEM_HEADERS")
                 : new Row("", 20, true, Align.Start, Decoration.None, new[]
                 {
-                    new Cell(fto("اسم المنتج", "Product"), 3, Align.Start, null, null, "ITEM_NAME_HEADER"),
+                    new Cell(Tr("اسم المنتج", "Product"), 3, Align.Start, null, null, "ITEM_NAME_HEADER"),
                     new Cell(rate, 1.6, Align.Center, null, null, "ITEM_PRICE_HEADER"),
-                    new Cell(fto("الإجمالي", "Total"), 1.5, Align.End, null, null, "ITEM_TOTAL_HEADER")
+                    new Cell(Tr("الإجمالي", "Total"), 1.5, Align.End, null, null, "ITEM_TOTAL_HEADER")
                 }, true, null, false, "ITEM_HEADERS"));
             var itemIndex = 0;
             foreach (var line in r.Lines)
@@ -272,19 +272,19 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
             }
             if (!o.ItemSeparators) rows.Add(divider);
             if (sections)
-                rows.Add(ftq("ملخص الفاتورة", "Invoice summary", "SUMMARY_HEADER"));
+                rows.Add(SectionHeading("ملخص الفاتورة", "Invoice summary", "SUMMARY_HEADER"));
             // The item count sums quantities rather than counting lines. For example, quantities 2
             // and 0.5 give 2.5.
-            rows.Add(ftp(fto("إجمالي العناصر", "Total items"),
+            rows.Add(LabelValue(Tr("إجمالي العناصر", "Total items"),
                 Qty(r.Lines.Sum(x => x.Quantity)), false, null, false, "COUNT"));
-            rows.Add(ftp(fto("الإجمالي قبل الخصم والضريبة",
+            rows.Add(LabelValue(Tr("الإجمالي قبل الخصم والضريبة",
                 "Subtotal before discount and VAT"), Cur(r.Subtotal, o), false, null, false, "SUBTOTAL"));
             // The discount row appears only when the discount is positive, and fiscal data shows
             // it even if ShowDiscount is off.
-            if (r.DiscountTotal > 0 && (fiscal is not null || o.ShowDiscount)) rows.Add(ftp(fto(
+            if (r.DiscountTotal > 0 && (fiscal is not null || o.ShowDiscount)) rows.Add(LabelValue(Tr(
                 "إجمالي الخصم", "Total discount"), Cur(r.DiscountTotal, o), false, null, false, "DISCOUNT"));
             // The net amount is derived as GrandTotal − TaxTotal, not taken from the subtotal.
-            rows.Add(ftp(fto("الصافي قبل الضريبة",
+            rows.Add(LabelValue(Tr("الصافي قبل الضريبة",
                 "Net before VAT"), Cur(r.GrandTotal - r.TaxTotal, o), false, null, false, "NET"));
             if (taxInvoice)
             {
@@ -294,14 +294,14 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
                 var rates = r.Lines.Where(x => x.Tax > 0).Select(x => x.TaxRate).Distinct().ToArray();
                 var rateText = rates.Length == 1 ? " (" +
                     rates[0].ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + "%)" : "";
-                rows.Add(ftp(fto("ضريبة القيمة المضافة", "VAT") + rateText, Cur(r.TaxTotal, o),
+                rows.Add(LabelValue(Tr("ضريبة القيمة المضافة", "VAT") + rateText, Cur(r.TaxTotal, o),
                     false, null, false, "TAX"));
             }
             // The sections layout puts the VAT note on a second line to fit its narrower label.
             var totalLabel = taxInvoice
-                ? (sections ? fto("الإجمالي\n(شامل الضريبة)", "Total\n(incl. VAT)")
-                    : fto("الإجمالي شامل الضريبة", "Total incl. VAT"))
-                : fto("الإجمالي", "Total");
+                ? (sections ? Tr("الإجمالي\n(شامل الضريبة)", "Total\n(incl. VAT)")
+                    : Tr("الإجمالي شامل الضريبة", "Total incl. VAT"))
+                : Tr("الإجمالي", "Total");
             // The label font is capped at 30 with sections or 28 without, even if TotalSize is
             // larger.
             rows.Add(new("", layout.TotalSize, true, Align.Start, Decoration.None, new[]
@@ -316,9 +316,9 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
                 !ReturnPaymentPresentation.IsReturn(r))
             {
                 if (sections)
-                    rows.Add(ftq("معلومات الدفع", "Payment information", "PAYMENTS_HEADER"));
+                    rows.Add(SectionHeading("معلومات الدفع", "Payment information", "PAYMENTS_HEADER"));
                 foreach (var payment in r.Payments)
-                    rows.Add(ftp(ReceiptPaymentLabel.WithProvider(payment,
+                    rows.Add(LabelValue(ReceiptPaymentLabel.WithProvider(payment,
                         Payment(payment.Method, english)),
                         Cur(payment.Amount, o), true, null, false, "PAYMENT"));
                 // Amounts paid on credit are summed. The paid-at-issue amount is the grand total
@@ -327,14 +327,14 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
                 var credit = r.Payments.Where(x => x.Method == PaymentMethod.Credit).Sum(x => x.Amount);
                 if (credit > 0)
                 {
-                    rows.Add(ftp(fto("المدفوع عند الإصدار", "Paid at issue"),
+                    rows.Add(LabelValue(Tr("المدفوع عند الإصدار", "Paid at issue"),
                         Cur(r.GrandTotal - credit, o), false, null, false, "PAYMENT"));
-                    rows.Add(ftp(fto("المستحق الآجل عند الإصدار", "Credit at issue"),
+                    rows.Add(LabelValue(Tr("المستحق الآجل عند الإصدار", "Credit at issue"),
                         Cur(credit, o), true, null, false, "PAYMENT"));
                 }
             }
             if (o.ShowNotes && !string.IsNullOrWhiteSpace(r.Notes))
-                rows.Add(new(fto("ملاحظات: ", "Notes: ") + r.Notes, 20, false,
+                rows.Add(new(Tr("ملاحظات: ", "Notes: ") + r.Notes, 20, false,
                     Align.Start, Decoration.None, null, false, null, false,
                     "NOTES"));
             rows.Add(divider);
@@ -343,7 +343,7 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
             if (visibility.Contains("FOOTER") &&
                 !string.IsNullOrWhiteSpace(o.ReturnPolicy))
             {
-                rows.Add(ftq("سياسة الاستبدال والاسترجاع",
+                rows.Add(SectionHeading("سياسة الاستبدال والاسترجاع",
                     "Exchange and return policy", "POLICY_HEADER"));
                 rows.Add(new(o.ReturnPolicy, 21, false, Align.Center, Decoration.None,
                     null, false, null, false, "POLICY"));
@@ -352,7 +352,7 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
                 rows.Add(new(o.Footer, 21, false, Align.Center, Decoration.None,
                     null, false, null, false, "FOOTER"));
             if (visibility.Contains("PHONE") && !string.IsNullOrWhiteSpace(o.Phone))
-                rows.Add(new(fto("هاتف: ", "Phone: ") + o.Phone, 23, false, Align.Center,
+                rows.Add(new(Tr("هاتف: ", "Phone: ") + o.Phone, 23, false, Align.Center,
                     Decoration.None, null, false, null, false, "PHONE"));
             // When a QR payload is present, the QR row is always the last row, after the phone
             // line.
@@ -362,11 +362,11 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
             return rows;
 
             // The receipt language picks one of the two texts.
-            string fto(string ar, string en) => english ? en : ar;
+            string Tr(string ar, string en) => english ? en : ar;
 
             // A label and its amount on one line; the keys of the two cells end in _LABEL and
             // _VALUE so each can be styled on its own.
-            Row ftp(string label, string value, bool bold, string? role, bool shaded, string key) =>
+            Row LabelValue(string label, string value, bool bold, string? role, bool shaded, string key) =>
                 new("", 20, bold, Align.Start, Decoration.None, new[]
                 {
                     new Cell(label, 2, Align.Start, Key: key + "_LABEL"),
@@ -374,8 +374,8 @@ private static List<Row> TelecomRows(SaleReceipt r, ReceiptPrintOptions o, Recei
                 }, shaded, null, false, key, null, 0, role);
 
             // A shaded section heading of the sections layout.
-            Row ftq(string ar, string en, string key) =>
-                new(fto(ar, en), 21, true, Align.Center, Decoration.None, null, true, null, false, key);
+            Row SectionHeading(string ar, string en, string key) =>
+                new(Tr(ar, en), 21, true, Align.Center, Decoration.None, null, true, null, false, key);
         }
     }
 }

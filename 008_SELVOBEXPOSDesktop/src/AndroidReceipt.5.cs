@@ -72,15 +72,15 @@ internal static partial class AndroidReceipt
         var f = new Facts
         {
             R = r, O = o, L = layout, English = english, Fields = fields, Tax = tax, Title = title,
-            Seller = fiscal is null && fields.Contains("HIDE_COMPANY_NAME") ? null : Nz(fiscal?.Seller.NameAr ?? o.CompanyName),
-            SellerEn = layout.BilingualItems && !english ? Nz(fiscal?.Seller.NameEn) : null,
-            Address = fiscal is not null || fields.Contains("ADDRESS") ? Nz(address) : null,
-            Phone = fields.Contains("PHONE") ? Nz(o.Phone) : null, Cr = fields.Contains("CR") ? Nz(cr) : null,
-            Vat = Nz(fiscal?.Seller.VatNumber) ?? (tax && o.ShowTaxNumber ? Nz(o.TaxNumber) : null),
+            Seller = fiscal is null && fields.Contains("HIDE_COMPANY_NAME") ? null : NullIfBlank(fiscal?.Seller.NameAr ?? o.CompanyName),
+            SellerEn = layout.BilingualItems && !english ? NullIfBlank(fiscal?.Seller.NameEn) : null,
+            Address = fiscal is not null || fields.Contains("ADDRESS") ? NullIfBlank(address) : null,
+            Phone = fields.Contains("PHONE") ? NullIfBlank(o.Phone) : null, Cr = fields.Contains("CR") ? NullIfBlank(cr) : null,
+            Vat = NullIfBlank(fiscal?.Seller.VatNumber) ?? (tax && o.ShowTaxNumber ? NullIfBlank(o.TaxNumber) : null),
             Branch = !fields.Contains("BRANCH") ? [] : o.BranchLines(english),
             Customer = (fiscal is null && (!o.ShowCustomer || fields.Contains("HIDE_CUSTOMER")))
                 || string.IsNullOrWhiteSpace(r.CustomerName) ? null : r.CustomerName,
-            Cashier = o.ShowCashier ? Nz(r.CashierName) : null,
+            Cashier = o.ShowCashier ? NullIfBlank(r.CashierName) : null,
             Order = o.ShowOrderNumber && r.OrderNumber is > 0 and var sale && !fields.Contains("HIDE_SHIFT_ORDER")
                 ? $"{(o.OrderLabel.Length > 0 ? o.OrderLabel : T("رقم الطلب", "Order"))} #{sale}"
                 : null,
@@ -90,8 +90,8 @@ internal static partial class AndroidReceipt
                 "DINE_IN" => T("محلي", "Dine-in") + (string.IsNullOrWhiteSpace(r.DiningLabel) ? "" : " — " + r.DiningLabel),
                 _ => null,
             },
-            Footer = fields.Contains("FOOTER") ? Nz(o.Footer) : null,
-            Policy = Nz(o.ReturnPolicy),
+            Footer = fields.Contains("FOOTER") ? NullIfBlank(o.Footer) : null,
+            Policy = NullIfBlank(o.ReturnPolicy),
             Grand = ((tax ? T("الإجمالي شامل الضريبة", "Total incl. VAT") : T("الإجمالي", "Total")), Cur(r.GrandTotal, o)),
         };
         // Notices print in the order they are added here, so the duplicate mark always comes
@@ -103,7 +103,7 @@ internal static partial class AndroidReceipt
         if (r.DocumentKind == "Quote")
             f.Notices.Add(T("عرض سعر — ليس فاتورة ولا يعتبر بيعًا",
                 "Quotation — not an invoice or a sale"));
-        if (r.DocumentKind is "PurchaseInvoice" or "PurchaseReturn" && Nz(r.Notes) is { } supplier)
+        if (r.DocumentKind is "PurchaseInvoice" or "PurchaseReturn" && NullIfBlank(r.Notes) is { } supplier)
             f.Notices.Add(supplier);
         if (!string.IsNullOrWhiteSpace(fiscal?.BuyerVatNumber))
             f.Notices.Add(T("رقم المشتري الضريبي: ", "Buyer VAT: ") + fiscal.BuyerVatNumber);
@@ -118,7 +118,7 @@ internal static partial class AndroidReceipt
         // Notes, which for purchase documents holds the supplier text instead.
         if ((credit || debit) && r.OriginalInvoiceNumber is { Length: > 0 } originalInvoice)
             f.Notices.Add(T("مرجع الفاتورة: ", "Invoice ref: ") + originalInvoice);
-        if ((credit || debit) && Nz(r.Notes) is { } reason)
+        if ((credit || debit) && NullIfBlank(r.Notes) is { } reason)
             f.Notices.Add(T("السبب: ", "Reason: ") + reason);
         // HIDE_ITEM_DETAILS drops modifier options only; tax exemption reasons below are still
         // added.
@@ -157,10 +157,10 @@ internal static partial class AndroidReceipt
                 layout.BilingualItems && !english
                     && !string.IsNullOrWhiteSpace(line.ProductNameEn) && line.ProductNameEn != line.ProductName
                     ? line.ProductNameEn : null, extras.ToList(),
-                o.ShowProductCode ? Nz(line.UnitSnapshot?.ProductCode) : null,
+                o.ShowProductCode ? NullIfBlank(line.UnitSnapshot?.ProductCode) : null,
                 o.ShowSerialNumbers ? (line.SerialNumbers ?? []) : [],
                 line.UnitSnapshot?.Name ?? line.UnitCode, line.UnitSnapshot?.StandardCode ?? line.UnitCode, line.Quantity,
-                unitPrice, line.Total, line.Discount, o.ShowItemNotes ? Nz(line.LineNote) : null));
+                unitPrice, line.Total, line.Discount, o.ShowItemNotes ? NullIfBlank(line.LineNote) : null));
         }
 
         // Net amount derived from the grand total, e.g. 115 − 15 = 100.
@@ -248,7 +248,7 @@ internal static partial class AndroidReceipt
         .Concat(item.Note is null || strip ? [] : ["(" + item.Note + ")"]));
 
     /// <summary>Blank text counts as missing, so a header line is left out rather than printed empty.</summary>
-    private static string? Nz(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+    private static string? NullIfBlank(string? text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
 
     /// <summary>Quantity, multiplier sign and unit price as parts; with
     /// <paramref name="total"/>, an equals sign and the total follow.</summary>

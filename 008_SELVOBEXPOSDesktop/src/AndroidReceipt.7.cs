@@ -1,7 +1,7 @@
 /*
  * Turns one Facts object into the ordered rows of a receipt in one of three layouts. Each builder
  * starts a fresh list, appends rows in print order, and returns it. The shared sections come from
- * Seller, Order, Notices and Tail, and single rows come from Cells, Pair, Fts and Line. Each row
+ * Seller, Order, Notices and Tail, and single rows come from Cells, Pair, CellRow and Line. Each row
  * carries text, size, alignment and a Key such as ITEM_TOTAL. Roles (ROLE:TITLE, ROLE:ITEM,
  * ROLE:TOTAL) mark the main rows, and Frame numbers tie rows that belong in one box.
  */
@@ -48,11 +48,11 @@ internal static partial class AndroidReceipt
         Order(rows, f, 30);
         Notices(rows, f, Align.Start);
         // The header and the item rows take the same widths array, so their four columns line up.
-        rows.Add(Fts([f.T("الصنف", "Item"), f.T("كمية", "Qty"), f.T("السعر", "Price"), f.T("المبلغ", "Amount")],
+        rows.Add(CellRow([f.T("الصنف", "Item"), f.T("كمية", "Qty"), f.T("السعر", "Price"), f.T("المبلغ", "Amount")],
             ["ITEM_NAME_HEADER", "ITEM_QTY_HEADER", "ITEM_PRICE_HEADER", "ITEM_TOTAL_HEADER"],
             18, true, header: true, rowKey: "ITEM_HEADERS", widths: widths));
         foreach (var it in f.Items)
-            rows.Add(Fts([ItemText(it, strip: true), Qty(it.Quantity), Money(it.UnitPrice), f.Cur(it.Total)],
+            rows.Add(CellRow([ItemText(it, strip: true), Qty(it.Quantity), Money(it.UnitPrice), f.Cur(it.Total)],
                 ["ITEM_NAME", "ITEM_QTY", "ITEM_PRICE", "ITEM_TOTAL"],
                 Math.Max(18, f.L.ItemSize - 2), false, header: false, rowKey: "BODY", widths: widths) with { Role = "ROLE:ITEM" });
         rows.Add(Line(Decoration.Double));
@@ -77,7 +77,7 @@ internal static partial class AndroidReceipt
     /// One table line: a cell per text with its own key and width. The first column starts, the
     /// last ends and the others are centred; a header line is shaded.
     /// </summary>
-    private static Row Fts(string[] texts, string[] keys, double size, bool bold, bool header, string rowKey, double[] widths) =>
+    private static Row CellRow(string[] texts, string[] keys, double size, bool bold, bool header, string rowKey, double[] widths) =>
         new("", size, bold, Align.Start, Decoration.None,
             texts.Select((text, i) => new Cell(text, widths[i], i == 0 ? Align.Start : i == texts.Length - 1 ? Align.End : Align.Center, Key: keys[i])).ToArray(),
             header, null, false, rowKey);

@@ -146,10 +146,10 @@ internal sealed class CommandPalette
             // A click may land on a TextBlock or run deep inside a row, so the code walks up to
             // the ListBoxItem. Group headers have no PaletteItem tag, so clicking them does
             // nothing.
-            var row2=Ancestor<ListBoxItem>(e.OriginalSource as DependencyObject);
-            if(row2 is null)return;object?tag2=row2.Tag;PaletteItem?victor=tag2 as PaletteItem;if(victor!=null)Run(victor);
+            var listItem=Ancestor<ListBoxItem>(e.OriginalSource as DependencyObject);
+            if(listItem is null)return;PaletteItem?item=listItem.Tag as PaletteItem;if(item!=null)Run(item);
         };
-        _list.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.Enter&&_list.SelectedItem is ListBoxItem selected&&selected.Tag is PaletteItem victor){Run(victor);e.Handled=true;return;}if(e.Key==Key.Escape){Close();e.Handled=true;}};
+        _list.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.Enter&&_list.SelectedItem is ListBoxItem selected&&selected.Tag is PaletteItem item){Run(item);e.Handled=true;return;}if(e.Key==Key.Escape){Close();e.Handled=true;}};
         _layer.PreviewKeyDown+=(_,e)=>{if(e.Key==Key.Escape){Close();e.Handled=true;}};
         owner.Resources[HostName]=this;
     }

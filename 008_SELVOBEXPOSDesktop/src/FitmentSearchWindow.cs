@@ -112,10 +112,10 @@ internal sealed class FitmentSearchWindow : Window
 
         // Filter row: make, model, year and a word of the name or number.
         var filter = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
-        Lab(filter, T("الشركة", "Make"), _make);
-        Lab(filter, T("الطراز", "Model"), _model);
-        Lab(filter, T("السنة", "Year"), _year);
-        Lab(filter, T("كلمة من الاسم أو الرقم", "A word of the name or number"), _word);
+        AddLabeled(filter, T("الشركة", "Make"), _make);
+        AddLabeled(filter, T("الطراز", "Model"), _model);
+        AddLabeled(filter, T("السنة", "Year"), _year);
+        AddLabeled(filter, T("كلمة من الاسم أو الرقم", "A word of the name or number"), _word);
         // IsDefault makes Enter in any filter field press this button.
         var searchBtn = new Button
         {
@@ -314,7 +314,7 @@ internal sealed class FitmentSearchWindow : Window
     /// <summary>
     /// Stacks a caption above its input and adds the pair to the wrapping filter row.
     /// </summary>
-    private static void Lab(WrapPanel filter, string label, FrameworkElement input)
+    private static void AddLabeled(WrapPanel filter, string label, FrameworkElement input)
         => filter.Children.Add(new StackPanel
         {
             Margin = new Thickness(0, 0, 10, 4),

@@ -32,18 +32,18 @@ public partial class MainWindow
         /// Init-only properties over backing fields, so a view is fixed once built and record
         /// equality compares those fields.
         /// </summary>
-        public string Name { get => jhi; init => jhi = value; }
-        public decimal Balance { get => jhj; init => jhj = value; }
-        public string Number { get => jhk; init => jhk = value; }
-        public string Detail { get => jhl; init => jhl = value; }
-        internal AccountType Type { get => jhm; init => jhm = value; }
+        public string Name { get => _name; init => _name = value; }
+        public decimal Balance { get => _balance; init => _balance = value; }
+        public string Number { get => _number; init => _number = value; }
+        public string Detail { get => _detail; init => _detail = value; }
+        internal AccountType Type { get => _type; init => _type = value; }
         // The backing fields start from the positional parameters, so the properties above
         // replace the generated ones without losing the values passed in.
-        private string jhi = Name;
-        private decimal jhj = Balance;
-        private string jhk = Number;
-        private string jhl = Detail;
-        private AccountType jhm;
+        private string _name = Name;
+        private decimal _balance = Balance;
+        private string _number = Number;
+        private string _detail = Detail;
+        private AccountType _type;
     }
 
     /// <summary>
@@ -194,11 +194,11 @@ public partial class MainWindow
         internal void Recount()
         {
             // Only IsChecked == true counts; unchecked and indeterminate boxes are left out.
-            List<(CheckBox check, decimal size)> list = Enumerable.ToList(Enumerable.Where(checks, (x) => x.check.IsChecked == true));
-            decimal num = Enumerable.Sum(list, (x) => x.size);
+            List<(CheckBox check, decimal size)> list = checks.Where(x => x.check.IsChecked == true).ToList();
+            decimal checkedTotal = list.Sum(x => x.size);
             // With sizes 10, 2.5 and 7 and the first two checked, the count is 2 and the total
             // 12.50.
-            total.Text = UiLanguage.T($"المجموع ({list.Count})  {num:N2} ⃁", $"Total ({list.Count})  {num:N2} ⃁");
+            total.Text = UiLanguage.T($"المجموع ({list.Count})  {checkedTotal:N2} ⃁", $"Total ({list.Count})  {checkedTotal:N2} ⃁");
         }
 
         internal void OnChecked(object a, RoutedEventArgs b)

@@ -338,17 +338,17 @@ public partial class PosWindow : Window
     internal static async Task PrintDraftAsync(DraftSummary draft, bool quote)
     {
         // The document is shown with no owner window.
-        var (bon, name) = await DraftDocumentAsync(draft, quote);
-        DocumentOutput.Show(bon, draft.Number, null, name);
+        var (document, name) = await DraftDocumentAsync(draft, quote);
+        DocumentOutput.Show(document, draft.Number, null, name);
     }
 
     /// <summary>Render or directly print one saved quote/hold.</summary>
     internal static async Task OutputDraftAsync(DraftSummary draft, bool quote, Window? owner, bool preview)
     {
-        var (bon, name) = await DraftDocumentAsync(draft, quote);
+        var (document, name) = await DraftDocumentAsync(draft, quote);
         // `preview` chooses between showing the document and sending it straight to the printer.
-        if (preview) DocumentOutput.Show(bon, draft.Number, owner, name);
-        else DocumentOutput.Print(bon, draft.Number, name);
+        if (preview) DocumentOutput.Show(document, draft.Number, owner, name);
+        else DocumentOutput.Print(document, draft.Number, name);
     }
 
     // ---- Repair orders billed through the cashier ----------------------

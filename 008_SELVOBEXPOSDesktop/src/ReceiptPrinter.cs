@@ -403,15 +403,15 @@ internal static class ReceiptPrinter
                 if (retailRows)
                 {
                     // Retail packs the item onto one line, for example "Tea   2 × 5.00 = 10.00"
-                    // with the currency formatting from edm.
-                    Line($"{name}   {line.Quantity:0.####} × {line.UnitPrice:N2} = {edm(line.Total)}");
+                    // with the currency formatting from Money.
+                    Line($"{name}   {line.Quantity:0.####} × {line.UnitPrice:N2} = {Money(line.Total)}");
                 }
                 else
                 {
                     Line(name, true);
                     // Kitchen tickets show the quantity alone; customer copies show quantity ×
                     // unit price = line total.
-                    Line(kitchen ? Bi("الكمية: ", "Quantity: ") + line.Quantity.ToString("0.####") : $"{line.Quantity:0.####} × {line.UnitPrice:N2} = {edm(line.Total)}");
+                    Line(kitchen ? Bi("الكمية: ", "Quantity: ") + line.Quantity.ToString("0.####") : $"{line.Quantity:0.####} × {line.UnitPrice:N2} = {Money(line.Total)}");
                     if (detailedRows)
                     {
                         if (options.ShowDiscount) Line(Bi("الخصم: ", "Discount: ") + line.Discount.ToString("N2"));
@@ -424,9 +424,9 @@ internal static class ReceiptPrinter
                 // Each row shape mirrors the matching header set above, so the two conditions must
                 // stay in step or cells will fall into the wrong columns.
                 Data(kitchen ? [name, line.Quantity.ToString("0.####")]
-                    : detailedRows ? [name, line.Quantity.ToString("0.####"), line.UnitPrice.ToString("N2"), options.ShowDiscount ? line.Discount.ToString("N2") : "", options.ShowTax ? line.Tax.ToString("N2") : "", edm(line.Total)]
-                    : compactRows && receipt.Fiscal is null ? [name, line.Quantity.ToString("0.####"), edm(line.Total)]
-                    : [name, line.Quantity.ToString("0.####"), line.UnitPrice.ToString("N2"), edm(line.Total)], false);
+                    : detailedRows ? [name, line.Quantity.ToString("0.####"), line.UnitPrice.ToString("N2"), options.ShowDiscount ? line.Discount.ToString("N2") : "", options.ShowTax ? line.Tax.ToString("N2") : "", Money(line.Total)]
+                    : compactRows && receipt.Fiscal is null ? [name, line.Quantity.ToString("0.####"), Money(line.Total)]
+                    : [name, line.Quantity.ToString("0.####"), line.UnitPrice.ToString("N2"), Money(line.Total)], false);
             }
         }
         // The item table is attached only for A4 or tabular output, matching the branch above that
@@ -434,17 +434,17 @@ internal static class ReceiptPrinter
         if (options.PaperSize == "A4" || tabular) doc.Blocks.Add(table);
         if (!kitchen)
         {
-        Line(Bi("قبل الخصم والضريبة: ", "Subtotal: ") + edm(receipt.Subtotal));
-        if (options.ShowDiscount) Line(Bi("الخصم: ", "Discount: ") + edm(receipt.DiscountTotal));
+        Line(Bi("قبل الخصم والضريبة: ", "Subtotal: ") + Money(receipt.Subtotal));
+        if (options.ShowDiscount) Line(Bi("الخصم: ", "Discount: ") + Money(receipt.DiscountTotal));
         // The net is computed here as Subtotal − DiscountTotal rather than read from the receipt:
         // 100.00 with a 10.00 discount prints 90.00.
-        Line(Bi("الصافي قبل الضريبة: ", "Net before VAT: ") + edm(receipt.Subtotal - receipt.DiscountTotal));
-        if (options.ShowTax) Line(Bi("الضريبة: ", "VAT: ") + edm(receipt.TaxTotal));
-        Line(Bi("الإجمالي: ", "Total: ") + edm(receipt.GrandTotal), true);
+        Line(Bi("الصافي قبل الضريبة: ", "Net before VAT: ") + Money(receipt.Subtotal - receipt.DiscountTotal));
+        if (options.ShowTax) Line(Bi("الضريبة: ", "VAT: ") + Money(receipt.TaxTotal));
+        Line(Bi("الإجمالي: ", "Total: ") + Money(receipt.GrandTotal), true);
         // Returns skip payment lines because ReturnPaymentPresentation adds its own. English
         // labels use the enum name; Arabic labels come from the switch, where any method not
         // listed falls to the last label.
-        if (options.ShowPayments && !ReturnPaymentPresentation.IsReturn(receipt)) foreach (var payment in receipt.Payments) Line(ReceiptPaymentLabel.WithProvider(payment, english ? (payment.Method == Domain.Sales.PaymentMethod.Installment ? "Installments" : payment.Method.ToString()) : payment.Method switch { Domain.Sales.PaymentMethod.Cash => "نقدي", Domain.Sales.PaymentMethod.Card => "شبكة", Domain.Sales.PaymentMethod.Transfer => "تحويل", Domain.Sales.PaymentMethod.Installment => "تقسيط", _ => "آجل" }) + ": " + edm(payment.Amount));
+        if (options.ShowPayments && !ReturnPaymentPresentation.IsReturn(receipt)) foreach (var payment in receipt.Payments) Line(ReceiptPaymentLabel.WithProvider(payment, english ? (payment.Method == Domain.Sales.PaymentMethod.Installment ? "Installments" : payment.Method.ToString()) : payment.Method switch { Domain.Sales.PaymentMethod.Cash => "نقدي", Domain.Sales.PaymentMethod.Card => "شبكة", Domain.Sales.PaymentMethod.Transfer => "تحويل", Domain.Sales.PaymentMethod.Installment => "تقسيط", _ => "آجل" }) + ": " + Money(payment.Amount));
         }
         // Receipt notes always print on kitchen tickets and otherwise only when ShowNotes is set.
         if (!string.IsNullOrWhiteSpace(receipt.Notes) && (kitchen || options.ShowNotes)) Line(Bi("ملاحظات: ", "Notes: ") + receipt.Notes, true);
@@ -472,7 +472,7 @@ internal static class ReceiptPrinter
         string Bi(string ar, string en) => english ? (fiscalDocument ? ar + " / " + en : en) : ar;
         // Amounts are formatted N2 under the current culture and then passed to ReceiptMoney with
         // the ShowCurrency flag.
-        string edm(decimal value) => ReceiptMoney.Format(value.ToString("N2"), options.ShowCurrency);
+        string Money(decimal value) => ReceiptMoney.Format(value.ToString("N2"), options.ShowCurrency);
         // Every text line is its own paragraph; non-bold lines inherit doc.FontWeight, so they
         // follow BoldText.
         void Line(string text, bool bold = false, bool center = false)

@@ -1113,15 +1113,15 @@ public partial class ReportsWindow : Window
         if (CentralClientRuntime.IsRemote || ResultsGrid.SelectedItem is not Row { DocumentKind: "VOUCHER" } row) return null;
         var user = AppServices.Get<ICurrentUser>(); if (!new[] { "vouchers.create", "vouchers.receipt.create", "vouchers.payment.create", "vouchers.expense.create" }.Any(user.HasPermission)) return null;
         var menu = new ContextMenu { FlowDirection = UiLanguage.English ? System.Windows.FlowDirection.LeftToRight : System.Windows.FlowDirection.RightToLeft };
-        var mailcet = new MenuItem { Header = UiLanguage.T("عرض السند / طباعته", "View / print voucher") };
-        mailcet.Click += async (_, _) =>
+        var viewVoucher = new MenuItem { Header = UiLanguage.T("عرض السند / طباعته", "View / print voucher") };
+        viewVoucher.Click += async (_, _) =>
         {
             // Looks up the voucher by its number and opens it through LedgerDocumentView with zero
             // amounts, passing the voucher's id and the kind "VOUCHER".
             try { var voucher = await AppServices.Get<IDocumentService>().GetVoucherByNumberAsync(row.Number); await LedgerDocumentView.OpenAsync(this, new Application.Finance.LedgerRow(voucher.Date, voucher.Number, voucher.Type, voucher.Description, 0, 0, 0, voucher.Id, "VOUCHER")); }
             catch (Exception exception) { MessageBox.Show(this, UiLanguage.Pick(exception.Message)); }
         };
-        menu.Items.Add(mailcet);
+        menu.Items.Add(viewVoucher);
         return menu;
     }
 }

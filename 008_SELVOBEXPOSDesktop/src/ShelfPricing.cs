@@ -21,8 +21,8 @@ internal sealed record ShelfPricing(bool TaxEnabled, bool PricesIncludeTax, deci
     {
         // The settings are read one after another, each with its own awaited call; the raw text is
         // handed to TaxInclusivePricing.TaxEnabled unchanged.
-        string? tri = await settings.GetAsync("Tax.Enabled");
-        bool enabled = TaxInclusivePricing.TaxEnabled(tri);
+        string? taxEnabledSetting = await settings.GetAsync("Tax.Enabled");
+        bool enabled = TaxInclusivePricing.TaxEnabled(taxEnabledSetting);
 
         string? inclusive = await settings.GetAsync("Tax.PricesIncludeTax");
         // Missing or non-boolean text yields false, so prices count as before tax and Price adds

@@ -119,7 +119,7 @@ internal static class TableAlignment
         bool resetting = false;
         DispatcherTimer? timer = null;
         // The maximized window keeps its own width profile.
-        string Prof() => windowProfiles && Window.GetWindow(grid) is { WindowState: WindowState.Maximized }
+        string ProfileSuffix() => windowProfiles && Window.GetWindow(grid) is { WindowState: WindowState.Maximized }
             ? "-maximized" : "";
         string profile = "";
         // Restore at setup sets profile and file again; Persist and the reset item always use
@@ -130,7 +130,7 @@ internal static class TableAlignment
             // Keeps width changes made here from restarting the save timer.
             resetting = true;
             timer?.Stop();
-            profile = Prof();
+            profile = ProfileSuffix();
             file = WidthsFile(key + profile);
             try
             {
@@ -217,7 +217,7 @@ internal static class TableAlignment
             Window? owner = null;
             // Saves to the old profile's file before Restore switches profile and file, otherwise
             // the old widths would be written under the new profile.
-            EventHandler changed = (_, _) => { if (Prof() != profile) { timer.Stop(); Persist(); Restore(restoreDefaults: true); } };
+            EventHandler changed = (_, _) => { if (ProfileSuffix() != profile) { timer.Stop(); Persist(); Restore(restoreDefaults: true); } };
             void Attach()
             {
                 // Attach runs both now and on every Loaded, and this check plus the null window
@@ -233,7 +233,7 @@ internal static class TableAlignment
                     if (timer.IsEnabled) { timer.Stop(); Persist(); }
                 };
                 // Covers a grid that first joins a window which is already maximised.
-                if (Prof() != profile) Restore(restoreDefaults: true);
+                if (ProfileSuffix() != profile) Restore(restoreDefaults: true);
             }
             grid.Loaded += (_, _) => Attach();
             Attach();

@@ -16,8 +16,8 @@ public sealed partial class FiscalAuditService
     {
         Authorize();
         if (to < from) (from, to) = (to, from);
-        var readiness = await new FiscalService(far, null, fat).GetReadinessAsync(ct);
-        var documents = await far.FiscalDocuments.AsNoTracking()
+        var readiness = await new FiscalService(_db, null, _units).GetReadinessAsync(ct);
+        var documents = await _db.FiscalDocuments.AsNoTracking()
             .Where(x => x.CreatedAtUtc >= from && x.CreatedAtUtc < to)
             .OrderBy(x => x.InvoiceCounter).ThenBy(x => x.CreatedAtUtc)
             .ToListAsync(ct);
@@ -38,18 +38,18 @@ public sealed partial class FiscalAuditService
             }
         }
         // Completed sales of the range without any fiscal document are listed as unarchived.
-        var missing = await far.SalesInvoices.AsNoTracking()
+        var missing = await _db.SalesInvoices.AsNoTracking()
             .Where(x => x.Status == SalesInvoiceStatus.Completed && x.InvoiceDateUtc >= from && x.InvoiceDateUtc < to
-                && !far.FiscalDocuments.Any(d => d.SalesInvoiceId == x.Id))
+                && !_db.FiscalDocuments.Any(d => d.SalesInvoiceId == x.Id))
             .OrderBy(x => x.InvoiceDateUtc)
             .Select(x => new { x.Id, x.InvoiceNumber, x.InvoiceDateUtc, x.GrandTotal, x.TaxTotal })
             .ToListAsync(ct);
         result.AddRange(missing.Select(x => new FiscalAuditDocument(x.Id, "Invoice", x.InvoiceNumber, x.InvoiceDateUtc,
             x.GrandTotal, x.TaxTotal, false,
             [new FiscalIssue("ARCHIVE", "Warning", "الفاتورة بلا أرشيف ضريبي / The invoice has no fiscal archive")])));
-        var products = await far.Products.AsNoTracking()
+        var products = await _db.Products.AsNoTracking()
             .CountAsync(x => x.IsActive && (!x.IsTaxable || x.TaxRate == 0m) && (x.TaxReasonCode == null || x.TaxReasonCode == ""), ct);
-        var units = await far.Units.AsNoTracking()
+        var units = await _db.Units.AsNoTracking()
             .CountAsync(x => x.IsActive && (x.StandardCode == null || x.StandardCode == ""), ct);
         return new FiscalAuditReport(DateTime.UtcNow, readiness, result, products, units);
     }

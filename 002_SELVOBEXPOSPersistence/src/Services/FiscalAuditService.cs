@@ -19,17 +19,17 @@ using SELVOBEX.POS.Zatca;
 namespace SELVOBEX.POS.Persistence.Services;
 public sealed partial class FiscalAuditService : IFiscalAuditService
 {
-    private PosDbContext far;
-    private Application.Abstractions.ICurrentUser fas;
-    private IFiscalUnitSource fat;
+    private PosDbContext _db;
+    private Application.Abstractions.ICurrentUser _currentUser;
+    private IFiscalUnitSource _units;
     public FiscalAuditService(PosDbContext db, Application.Abstractions.ICurrentUser currentUser, IFiscalUnitSource? units = null)
-    { far = db; fas = currentUser; fat = units; }
+    { _db = db; _currentUser = currentUser; _units = units; }
     /// <summary>
     /// Either permission is enough; a user holding only settings.manage passes.
     /// </summary>
     private void Authorize()
     {
-        if (!fas.HasPermission("reports.view") && !fas.HasPermission("settings.manage")) throw new UnauthorizedAccessException("Fiscal audit requires report/settings permission / ليست لديك صلاحية الفحص الضريبي");
+        if (!_currentUser.HasPermission("reports.view") && !_currentUser.HasPermission("settings.manage")) throw new UnauthorizedAccessException("Fiscal audit requires report/settings permission / ليست لديك صلاحية الفحص الضريبي");
     }
     /// <summary>
     /// The fingerprint is compared as uppercase hex from Convert.ToHexString using ordinal string
@@ -82,20 +82,20 @@ public sealed partial class FiscalAuditService : IFiscalAuditService
             // Only the first document for the sale is wanted. Rows tied to a credit or debit note,
             // or replacing another document, are excluded, and SingleOrDefault throws if more than
             // one remains.
-            var document = await far.FiscalDocuments.AsNoTracking().SingleOrDefaultAsync(x => x.SalesInvoiceId == id && x.SalesCreditNoteId == null && x.SalesDebitNoteId == null && x.ReplacesDocumentId == null, ct) ?? throw new InvalidOperationException("Historical invoice has no fiscal snapshot / الفاتورة لا تحتوي على لقطة ضريبية أصلية");
+            var document = await _db.FiscalDocuments.AsNoTracking().SingleOrDefaultAsync(x => x.SalesInvoiceId == id && x.SalesCreditNoteId == null && x.SalesDebitNoteId == null && x.ReplacesDocumentId == null, ct) ?? throw new InvalidOperationException("Historical invoice has no fiscal snapshot / الفاتورة لا تحتوي على لقطة ضريبية أصلية");
             return FiscalXmlBuilder.BuildDraft(ReadSnapshot(document.ReceiptSnapshotJson, document.SnapshotSha256), document.InvoiceCounter, document.PreviousInvoiceHash);
         }
         if (kind == "CreditNote")
         {
-            var document = await far.FiscalDocuments.AsNoTracking().Where(x => x.SalesCreditNoteId == id && x.ReplacesDocumentId == null).SingleOrDefaultAsync(ct);
+            var document = await _db.FiscalDocuments.AsNoTracking().Where(x => x.SalesCreditNoteId == id && x.ReplacesDocumentId == null).SingleOrDefaultAsync(ct);
             // Without a fiscal row, the credit note's own ReceiptJson is used with no fingerprint
             // check and no counter or previous hash.
             return document is null
-                ? FiscalXmlBuilder.BuildDraft(ReadSnapshot((await far.SalesCreditNotes.AsNoTracking().SingleAsync(x => x.Id == id, ct)).ReceiptJson), null, null)
+                ? FiscalXmlBuilder.BuildDraft(ReadSnapshot((await _db.SalesCreditNotes.AsNoTracking().SingleAsync(x => x.Id == id, ct)).ReceiptJson), null, null)
                 : FiscalXmlBuilder.BuildDraft(ReadSnapshot(document.ReceiptSnapshotJson, document.SnapshotSha256), document.InvoiceCounter, document.PreviousInvoiceHash);
         }
         if (kind == "DebitNote")
-        { var document = await far.FiscalDocuments.AsNoTracking().Where(x => x.SalesDebitNoteId == id && x.ReplacesDocumentId == null).SingleAsync(ct); return FiscalXmlBuilder.BuildDraft(ReadSnapshot(document.ReceiptSnapshotJson, document.SnapshotSha256), document.InvoiceCounter, document.PreviousInvoiceHash); }
+        { var document = await _db.FiscalDocuments.AsNoTracking().Where(x => x.SalesDebitNoteId == id && x.ReplacesDocumentId == null).SingleAsync(ct); return FiscalXmlBuilder.BuildDraft(ReadSnapshot(document.ReceiptSnapshotJson, document.SnapshotSha256), document.InvoiceCounter, document.PreviousInvoiceHash); }
         throw new ArgumentException("Unknown document kind");
     }
 }
