@@ -2,7 +2,7 @@
  * Builds the running summary of an open cash shift, while a closed shift is mapped as it stands.
  * For an open shift it collects takings per payment method, voucher totals for the shift's account
  * net of reversals, and manual journal entries from opening until now. It then works out the
- * expected cash, bank and payable balances. When the shift has a saved account policy, those three
+ * expected cash, card and transfer balances. When the shift has a saved account policy, those three
  * balances are replaced by the balances that policy yields. All queries go through the shared
  * context `db`, with `to` fixed once so every query sees the same cut-off.
  */
@@ -39,9 +39,9 @@ public sealed partial class ShiftService : IShiftService
             .SelectMany(p => System.Text.Json.JsonSerializer.Deserialize<List<SalePaymentInput>>(p) ?? new())
             .ToList();
         var movement = ShiftMovement.Query(db, x, to, central);
-        var cash = await TenderSplitAsync(PaymentMethod.Cash);
-        var visa = await TenderSplitAsync(PaymentMethod.Card);
-        var check = await TenderSplitAsync(PaymentMethod.Transfer);
+        var cashSales = await TenderSplitAsync(PaymentMethod.Cash);
+        var cardSales = await TenderSplitAsync(PaymentMethod.Card);
+        var transferSales = await TenderSplitAsync(PaymentMethod.Transfer);
         _ = await AccountIdAsync(AccountType.Card, ct);
         _ = await AccountIdAsync(AccountType.Bank, ct);
         var vouchers = await ShiftVoucherScope.QueryAsync(db, x, to, ct);
@@ -51,9 +51,9 @@ public sealed partial class ShiftService : IShiftService
             .ToListAsync(ct);
         // Only vouchers on the shift's own account are totalled, split by type; any other type is
         // ignored.
-        var vIn = vouchersList.Where(v => v.Type == VoucherType.Receipt).Sum(v => v.Amount);
-        var vOut = vouchersList.Where(v => v.Type == VoucherType.Payment).Sum(v => v.Amount);
-        var vDn = vouchersList.Where(v => v.Type == VoucherType.Expense).Sum(v => v.Amount);
+        var receipts = vouchersList.Where(v => v.Type == VoucherType.Receipt).Sum(v => v.Amount);
+        var payments = vouchersList.Where(v => v.Type == VoucherType.Payment).Sum(v => v.Amount);
+        var expenses = vouchersList.Where(v => v.Type == VoucherType.Expense).Sum(v => v.Amount);
         var manual = await db.AccountEntries
             .Where(e => (central || e.CreatedById == x.UserId) && e.AccountId == x.AccountId
                 && e.EntryDateUtc >= from && e.EntryDateUtc <= to
@@ -78,9 +78,9 @@ public sealed partial class ShiftService : IShiftService
             .ToListAsync(ct);
         // Each reversed voucher is taken off the total of its own type, so receipts of 500 with a
         // reversed 200 receipt leave 300.
-        vIn -= revSplit.Where(r => r.Type == VoucherType.Receipt).Sum(r => r.Amount);
-        vOut -= revSplit.Where(r => r.Type == VoucherType.Payment).Sum(r => r.Amount);
-        vDn -= revSplit.Where(r => r.Type == VoucherType.Expense).Sum(r => r.Amount);
+        receipts -= revSplit.Where(r => r.Type == VoucherType.Receipt).Sum(r => r.Amount);
+        payments -= revSplit.Where(r => r.Type == VoucherType.Payment).Sum(r => r.Amount);
+        expenses -= revSplit.Where(r => r.Type == VoucherType.Expense).Sum(r => r.Amount);
         // SingleOrDefaultAsync throws if one shift has more than one opening count; with no count
         // or a null book balance, OpeningCash is used.
         var closeBal = await db.ShiftOpeningCounts
@@ -104,22 +104,22 @@ public sealed partial class ShiftService : IShiftService
         async Task<decimal> BalanceForAsync(AccountType type) =>
             (await movement.Where(e => e.Account.Type == type && e.Account.IsActive).Select(e => e.Amount).ToListAsync(ct)).Sum();
 
-        var pCash = bookAtClose + await AccountMovementAsync(x.AccountId);
-        var pBank = await BalanceForAsync(AccountType.Card);
-        var pPay = await BalanceForAsync(AccountType.Bank);
+        var expectedCash = bookAtClose + await AccountMovementAsync(x.AccountId);
+        var expectedCard = await BalanceForAsync(AccountType.Card);
+        var expectedTransfer = await BalanceForAsync(AccountType.Bank);
 
         var savedPolicy = await db.ShiftAccountPolicies.AsNoTracking()
             .SingleOrDefaultAsync(p => p.ShiftId == x.Id, ct);
-        // Single needs exactly one cash balance in the policy or it throws; bank and vendor
+        // Single needs exactly one cash balance in the policy or it throws; card and transfer
         // balances may span several accounts and sum to 0 when there are none.
         if (savedPolicy is not null)
         {
             var balances = await PolicyBalancesAsync(x, savedPolicy, ct);
-            pCash = balances.Single(b => b.Type == AccountType.Cash).Expected;
-            var bank = balances.Where(b => b.Type == AccountType.Card);
-            pBank = bank.Sum(b => b.Expected);
-            var vendor = balances.Where(b => b.Type == AccountType.Bank);
-            pPay = vendor.Sum(b => b.Expected);
+            expectedCash = balances.Single(b => b.Type == AccountType.Cash).Expected;
+            var cardBalances = balances.Where(b => b.Type == AccountType.Card);
+            expectedCard = cardBalances.Sum(b => b.Expected);
+            var transferBalances = balances.Where(b => b.Type == AccountType.Bank);
+            expectedTransfer = transferBalances.Sum(b => b.Expected);
         }
 
         // The summary is always built as open, with no close time and zeros in the slots that are
@@ -131,20 +131,20 @@ public sealed partial class ShiftService : IShiftService
             null,
             true,
             x.OpeningCash,
-            cash,
-            visa,
-            check,
-            vIn,
-            vOut,
-            vDn,
+            cashSales,
+            cardSales,
+            transferSales,
+            receipts,
+            payments,
+            expenses,
             manualTotal,
-            pCash,
+            expectedCash,
             0m,
             0m,
-            pBank,
+            expectedCard,
             0m,
             0m,
-            pPay,
+            expectedTransfer,
             0m,
             0m,
             false,
