@@ -75,20 +75,20 @@ public partial class SettingsWindow
                 {
                     // The lookup service comes from the AppServices container at this point; if
                     // the lookup throws, the whole warehouse block is skipped by the catch below.
-                    var wcust = AppServices.Get<global::SELVOBEX.POS.Application.Catalog.IWarehouseLookupService>();
-                    var rawWh = await wcust.ListAsync(userId.Value);
-                    var activeWh = rawWh.Where(x => x.IsActive).ToList();
-                    var whChoices = activeWh.Select(x => new WarehouseOption(x.Id, UiLanguage.Name(x.NameAr, x.NameEn))).ToList();
-                    DefaultWarehouseBox.ItemsSource = whChoices;
+                    var warehouseLookup = AppServices.Get<global::SELVOBEX.POS.Application.Catalog.IWarehouseLookupService>();
+                    var warehouses = await warehouseLookup.ListAsync(userId.Value);
+                    var activeWarehouses = warehouses.Where(x => x.IsActive).ToList();
+                    var choices = activeWarehouses.Select(x => new WarehouseOption(x.Id, UiLanguage.Name(x.NameAr, x.NameEn))).ToList();
+                    DefaultWarehouseBox.ItemsSource = choices;
                     // A missing or unparsable stored id falls back to Warehouse.MainId.
-                    var savedWh = Guid.TryParse(await _appSettings.GetAsync("POS.DefaultWarehouseId"), out var wid) ? wid : Warehouse.MainId;
+                    var savedWh = Guid.TryParse(await _appSettings.GetAsync("POS.DefaultWarehouseId"), out var parsedId) ? parsedId : Warehouse.MainId;
                     // If the chosen id is not among the active warehouses, the first active one is
                     // selected. For example, a saved id for a warehouse that has since been
                     // deactivated picks the first entry in the list. With no active warehouses the
                     // value is null and nothing is selected.
-                    DefaultWarehouseBox.SelectedValue = whChoices.Any(o => o.Id == savedWh)
+                    DefaultWarehouseBox.SelectedValue = choices.Any(o => o.Id == savedWh)
                         ? savedWh
-                        : whChoices.FirstOrDefault()?.Id;
+                        : choices.FirstOrDefault()?.Id;
                 }
             }
             catch { /* تجاهل أخطاء قراءة المخزن */ }

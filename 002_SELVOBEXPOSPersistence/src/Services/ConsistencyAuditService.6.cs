@@ -52,7 +52,7 @@ public sealed partial class ConsistencyAuditService
         await CompareWithAccount(result, "RECEIVABLES", "ذمم العملاء / Customer receivables",
             "مجموع (رصيد العميل − افتتاحيه) = رصيد 1201 / Sum of customer balances less openings = account 1201", "1201",
             1m, customers.Select(c => (c.CurrentBalance, adopted.TryGetValue(
-                new { Kind = "Customer", TargetId = c.Id }, out var ocust) ? ocust : c.OpeningBalance)).ToList(), ct);
+                new { Kind = "Customer", TargetId = c.Id }, out var customerOpening) ? customerOpening : c.OpeningBalance)).ToList(), ct);
 
         // Suppliers are looked up with their own "Supplier" kind. A factor of −1 is
         // passed because the label equates the supplier sum with the negated 2101 balance.
@@ -63,7 +63,7 @@ public sealed partial class ConsistencyAuditService
         await CompareWithAccount(result, "PAYABLES", "ذمم الموردين / Supplier payables",
             "مجموع (رصيد المورد − افتتاحيه) = سالب رصيد 2101 / Sum of supplier balances less openings = −account 2101", "2101",
             -1m, suppliers.Select(s => (s.CurrentBalance, adopted.TryGetValue(
-                new { Kind = "Supplier", TargetId = s.Id }, out var osup) ? osup : s.OpeningBalance)).ToList(), ct);
+                new { Kind = "Supplier", TargetId = s.Id }, out var supplierOpening) ? supplierOpening : s.OpeningBalance)).ToList(), ct);
 
         // inventory control: total perpetual stock value = the inventory account. The
         // ACCOUNT (1301) is a queryable entity while the VALUE is a raw SUM, so they can
