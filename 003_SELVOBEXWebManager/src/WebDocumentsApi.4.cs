@@ -92,8 +92,8 @@ internal static partial class WebDocumentsApi
         var revisions = db.DocumentRevisions.AsNoTracking();
         // Takes the earliest revision of this purchase by creation time, with Id breaking ties, so
         // the lines come from ReadBefore on that first revision.
-        var revision2 = await revisions.Where(x => x.Purchase && x.DocumentId == id).OrderBy(x => x.CreatedAtUtc).ThenBy(x => x.Id).FirstOrDefaultAsync(context.RequestAborted);
-        if (revision2 is not null) return Microsoft.AspNetCore.Http.Results.Json(ReadBefore(revision2).Lines.Select(ToLine).ToList());
+        var firstRevision = await revisions.Where(x => x.Purchase && x.DocumentId == id).OrderBy(x => x.CreatedAtUtc).ThenBy(x => x.Id).FirstOrDefaultAsync(context.RequestAborted);
+        if (firstRevision is not null) return Microsoft.AspNetCore.Http.Results.Json(ReadBefore(firstRevision).Lines.Select(ToLine).ToList());
         // Answers 404 only when neither a revision nor the purchase invoice exists.
         if (!await db.PurchaseInvoices.AnyAsync(x => x.Id == id, context.RequestAborted)) return Microsoft.AspNetCore.Http.Results.NotFound();
         var purchase = await new DocumentService(db, user, null).GetAsync(true, id);

@@ -132,8 +132,8 @@ internal static class CompanyBackupRecovery
                 // It is recorded before copying, so a partial copy is still removed in finally.
                 journals.Add(candidate);
                 File.Copy(source, candidate);
-                using (var out0 = File.OpenRead(source)) using (var copy = File.OpenRead(candidate))
-                    if (!System.Security.Cryptography.SHA256.HashData(out0).AsSpan().SequenceEqual(System.Security.Cryptography.SHA256.HashData(copy))) throw new IOException("Recovery copy verification failed");
+                using (var original = File.OpenRead(source)) using (var copy = File.OpenRead(candidate))
+                    if (!System.Security.Cryptography.SHA256.HashData(original).AsSpan().SequenceEqual(System.Security.Cryptography.SHA256.HashData(copy))) throw new IOException("Recovery copy verification failed");
                 // Move does not overwrite and throws if the destination already exists.
                 File.Move(candidate, destination);
                 committed.Add(destination);

@@ -183,7 +183,7 @@ internal sealed class ConsistencyCheckWindow : Window
         });
         // Fill columns get star width and wrapping; numeric columns size to their content and do
         // not wrap.
-        foreach (var (header, path, fill) in new global::System.ValueTuple<string, string, bool>[4]
+        foreach (var (header, path, fill) in new (string, string, bool)[]
         {
             (T("الفحص", "Check"), "Title", true),
             (T("القاعدة", "Rule"), "Rule", true),
@@ -200,7 +200,7 @@ internal sealed class ConsistencyCheckWindow : Window
             });
         }
         // Unlike the checks grid, every findings column wraps, including the auto-width ones.
-        foreach (var (header2, path2, fill2) in new global::System.ValueTuple<string, string, bool>[5]
+        foreach (var (header, path, fill) in new (string, string, bool)[]
         {
             (T("الدرجة", "Severity"), "Severity", false),
             (T("النوع", "Kind"), "Kind", false),
@@ -211,9 +211,9 @@ internal sealed class ConsistencyCheckWindow : Window
         {
             _findings.Columns.Add(new DataGridTextColumn
             {
-                Header = header2,
-                Binding = new Binding(path2),
-                Width = (fill2 ? new DataGridLength(1.0, DataGridLengthUnitType.Star) : DataGridLength.Auto),
+                Header = header,
+                Binding = new Binding(path),
+                Width = (fill ? new DataGridLength(1.0, DataGridLengthUnitType.Star) : DataGridLength.Auto),
                 ElementStyle = Wrap()
             });
         }

@@ -203,23 +203,23 @@ internal sealed class PasswordRecoveryWindow : Window
         };
         panel.Children.Add(code);
 
-        var grid2 = new Grid { Margin = new Thickness(0, 0, 0, 14) };
-        grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
-        grid2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var passwordGrid = new Grid { Margin = new Thickness(0, 0, 0, 14) };
+        passwordGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        passwordGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
+        passwordGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         var stackPass = new StackPanel();
         stackPass.Children.Add(new TextBlock { Text = UiLanguage.T("كلمة المرور / الرقم السري الجديد:", "New password / PIN:"), Margin = new Thickness(0, 0, 0, 4) });
         var password = new PasswordBox { FlowDirection = FlowDirection.LeftToRight };
         stackPass.Children.Add(password);
-        grid2.Children.Add(stackPass);
+        passwordGrid.Children.Add(stackPass);
 
         var stackConf = new StackPanel();
         Grid.SetColumn(stackConf, 2);
         stackConf.Children.Add(new TextBlock { Text = UiLanguage.T("تأكيد كلمة المرور الجديدة:", "Confirm new password:"), Margin = new Thickness(0, 0, 0, 4) });
         var confirm = new PasswordBox { FlowDirection = FlowDirection.LeftToRight };
         stackConf.Children.Add(confirm);
-        grid2.Children.Add(stackConf);
-        panel.Children.Add(grid2);
+        passwordGrid.Children.Add(stackConf);
+        panel.Children.Add(passwordGrid);
 
         // Starts disabled; GenerateRequestAsync enables it once a request exists.
         save = new Button

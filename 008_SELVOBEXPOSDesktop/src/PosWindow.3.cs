@@ -591,11 +591,11 @@ public partial class PosWindow : Window, IComponentConnector, IStyleConnector
             }
             else
             {
-                RoutedCommand command2 = new RoutedCommand(item.ActionCode, typeof(PosWindow));
-                base.InputBindings.Add(new KeyBinding(command2, gesture));
+                RoutedCommand command = new RoutedCommand(item.ActionCode, typeof(PosWindow));
+                base.InputBindings.Add(new KeyBinding(command, gesture));
                 // Only Search and NewInvoice act here; other codes get a binding whose handler
                 // does nothing and leaves the key unhandled.
-                base.CommandBindings.Add(new CommandBinding(command2, delegate (object sender, ExecutedRoutedEventArgs args)
+                base.CommandBindings.Add(new CommandBinding(command, delegate (object sender, ExecutedRoutedEventArgs args)
                 {
                     string actionCode = item.ActionCode;
                     if (!(actionCode == "POS.Search"))

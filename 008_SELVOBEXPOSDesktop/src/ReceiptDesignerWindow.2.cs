@@ -198,13 +198,13 @@ internal sealed partial class ReceiptDesignerWindow : Window
                 (e, v) => e with { Invert = v });
             card.Children.Add(Pair(Field(T("اللغة", "Language"), languageBox), flags));
             if (element.Kind is "FIELD" or "SOURCE"
-                && ReceiptFreeDesign.Field(element.Field) is { } fieldInfo2
-                && !string.IsNullOrEmpty(fieldInfo2.LabelAr))
+                && ReceiptFreeDesign.Field(element.Field) is { } labelField
+                && !string.IsNullOrEmpty(labelField.LabelAr))
             {
                 var label = new TextBox
                 {
                     Name = "FreeLabelTextBox",
-                    Text = element.LabelOverride ?? (UiLanguage.English ? fieldInfo2.LabelEn : fieldInfo2.LabelAr),
+                    Text = element.LabelOverride ?? (UiLanguage.English ? labelField.LabelEn : labelField.LabelAr),
                     MaxLength = 100
                 };
                 label.TextChanged += (_, _) =>

@@ -1197,18 +1197,18 @@ internal static class ReceiptFreeDesign
         // one.
         if (!data.Placeholder && PlainThermalSale(data))
         {
-            var band2 = elements.Select(r => (
+            var spans = elements.Select(r => (
                 Start: Math.Clamp(r.Element.Y, 0, height), End: Math.Clamp(r.Element.Y + r.Element.Height, 0, height),
                 HasMaterial: r.View is not null,
                 TaxOnly: BoundFields(r.Element).Where(f => f.Length > 0).ToList() is { Count: > 0 } fields
                     && fields.All(TaxField))).ToList();
             // Elements at 0–5 with text and at 5–10 holding only a hidden VAT_TOTAL give edges 0,
             // 5 and 10. Only 5–10 is removed, so a 10 mm band shrinks to 5 mm.
-            var edges = band2.SelectMany(r => new[] { r.Start, r.End }).Distinct().Order().ToArray();
+            var edges = spans.SelectMany(r => new[] { r.Start, r.End }).Distinct().Order().ToArray();
             for (var i = 1; i < edges.Length; i++)
             {
                 var (from, to) = (edges[i - 1], edges[i]);
-                var overlapping = band2.Where(r => r.Start < to && r.End > from).ToList();
+                var overlapping = spans.Where(r => r.Start < to && r.End > from).ToList();
                 if (overlapping.Any(x => !x.HasMaterial && x.TaxOnly) && !overlapping.Any(x => x.HasMaterial))
                     intervals.Add((from, to));
             }

@@ -796,7 +796,7 @@ public partial class SalesHistoryWindow : Window
                 "حدّث الرئيسي لتفعيل فلاتر الموظف والإرسال.",
                 "Update the primary to enable employee and sending filters.");
         }
-        var root2 = (Grid)filters.Parent;
+        var rootGrid = (Grid)filters.Parent;
         // Fields are captured in column order before the grid is emptied. With the inserted
         // columns, the order is search, employee, payment, from date, to date, refresh.
         var rows = filters.Children.Cast<FrameworkElement>().OrderBy(Grid.GetColumn).ToList();
@@ -833,8 +833,8 @@ public partial class SalesHistoryWindow : Window
             wrap.Children.Add(field);
         }
         Grid.SetRow(wrap, Grid.GetRow(filters));
-        root2.Children.Remove(filters);
-        root2.Children.Add(wrap);
+        rootGrid.Children.Remove(filters);
+        rootGrid.Children.Add(wrap);
         AlignFilters(wrap);
         // The plain number column is replaced by a template column, which can show the sending
         // status and fiscal number under the invoice number.

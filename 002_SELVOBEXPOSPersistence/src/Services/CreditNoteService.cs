@@ -366,13 +366,13 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
             var actor = await db.Users.Where(x => x.Id == userId).Select(x => x.DisplayName).SingleAsync(ct);
             // The subtotal adds each line's discount back to its net amount, so it is the amount
             // before discount.
-            var receipt2 = new SaleReceipt(note.Number, documentDate, customerName, actor, receiptLines, receiptLines.Sum(x => x.Total - x.Tax + x.Discount), receiptLines.Sum(x => x.Discount), note.TaxTotal, note.GrandTotal, payments,
+            var noteReceipt = new SaleReceipt(note.Number, documentDate, customerName, actor, receiptLines, receiptLines.Sum(x => x.Total - x.Tax + x.Discount), receiptLines.Sum(x => x.Discount), note.TaxTotal, note.GrandTotal, payments,
                 $"إشعار دائن / Credit note — {invoice.InvoiceNumber}: {reason}", DocumentKind: "CreditNote", OriginalInvoiceNumber: invoice.InvoiceNumber,
                 Fiscal: fiscalSnapshot);
             // Under Phase2 the stored receipt is the sealed snapshot returned by the signer, not
             // the plain serialization.
-            note.ReceiptJson = fiscalSigner == null ? JsonSerializer.Serialize(receipt2)
-                : (await FiscalPhaseTwo.SealAsync(db, fiscalSigner, receipt2, invoiceId, note.Id, userId, ct)).ReceiptSnapshotJson;
+            note.ReceiptJson = fiscalSigner == null ? JsonSerializer.Serialize(noteReceipt)
+                : (await FiscalPhaseTwo.SealAsync(db, fiscalSigner, noteReceipt, invoiceId, note.Id, userId, ct)).ReceiptSnapshotJson;
             // A Phase1 note is archived locally. The shared FiscalCounter sequence is created if
             // absent and then incremented, and the state is set to the phase-one archive with a
             // SHA-256 of the receipt JSON.

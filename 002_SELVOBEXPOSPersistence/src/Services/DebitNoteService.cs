@@ -232,5 +232,5 @@ public sealed class DebitNoteService : IDebitNoteService
         if(Hash(snapshot)!=(archive?.SnapshotSha256??note.ReceiptSha256))throw new InvalidOperationException("بصمة الإشعار غير صحيحة. / Note integrity failed.");
         // Archived snapshots are merged with their archive record through WithClearance; a note
         // without an archive returns its receipt unchanged.
-        var base0=JsonSerializer.Deserialize<SaleReceipt>(snapshot)??throw new InvalidOperationException("Invalid note archive"); return archive==null?base0:SalesService.WithClearance(base0,archive);}
+        var receipt=JsonSerializer.Deserialize<SaleReceipt>(snapshot)??throw new InvalidOperationException("Invalid note archive"); return archive==null?receipt:SalesService.WithClearance(receipt,archive);}
 }

@@ -220,10 +220,10 @@ public sealed partial class FinancialControlService : IFinancialControlService
         const int matchCandidateLimit = 2000;
         // Ordering by date then id keeps the candidate list stable between calls.
         var entries = await db.AccountEntries.AsNoTracking().Where(x => x.AccountId == statement.AccountId && x.EntryDateUtc >= fromUtc && x.EntryDateUtc < toUtc).OrderBy(x => x.EntryDateUtc).ThenBy(x => x.Id).ToListAsync(ct);
-        var search0 = search?.Trim();
+        var term = search?.Trim();
         // Search applies only when the trimmed text is 1 to 200 characters; other lengths show all
         // candidates.
-        if (search0?.Length is >= 1 and <= 200) entries = entries.Where(x => (x.Description ?? "").Contains(search0, StringComparison.OrdinalIgnoreCase) || x.ReferenceType.Contains(search0, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (term?.Length is >= 1 and <= 200) entries = entries.Where(x => (x.Description ?? "").Contains(term, StringComparison.OrdinalIgnoreCase) || x.ReferenceType.Contains(term, StringComparison.OrdinalIgnoreCase)).ToList();
         // The 2000 limit is checked after the search filter, so a search can bring a busy period
         // under it.
         if (entries.Count > matchCandidateLimit) throw new ArgumentException("القيود المتاحة للمطابقة أكثر من 2000 في هذه الفترة؛ ضيّق الفترة أو البحث / More than 2000 match candidates; narrow period or search");

@@ -37,7 +37,7 @@ public sealed class PartnerService : IPartnerService
 
         // Page numbers below 1 count as 1 and the size is clamped to 10–200; for example page 3
         // with size 5 becomes skip 20, take 10.
-        List<PartnerListItem> page2 = await source
+        List<PartnerListItem> pageRows = await source
             .OrderBy(x => x.Number)
             .Skip((Math.Max(page, 1) - 1) * Math.Clamp(pageSize, 10, 200))
             .Take(Math.Clamp(pageSize, 10, 200))
@@ -55,7 +55,7 @@ public sealed class PartnerService : IPartnerService
 
         // The cash flag is set in memory on the fetched page, using the cash id looked up for
         // customers.
-        PartnerListItem[] rows = page2
+        PartnerListItem[] rows = pageRows
             .Select(x => x with { IsSystemCash = SystemCashParties.Matches(true, x.Id, x.Number, x.Name, cashId) })
             .ToArray();
 
@@ -71,11 +71,11 @@ public sealed class PartnerService : IPartnerService
 
         IReadOnlyList<PartnerListItem> rows = await SearchAsync(Db.Suppliers.AsNoTracking(), query, page, pageSize, cancellationToken, cashId);
 
-        PartnerListItem[] page2 = rows
+        PartnerListItem[] flaggedRows = rows
             .Select(x => x with { IsSystemCash = SystemCashParties.Matches(false, x.Id, x.Number, x.Name, cashId) })
             .ToArray();
 
-        return await PresentOpeningsAsync(page2, customer: false, cancellationToken);
+        return await PresentOpeningsAsync(flaggedRows, customer: false, cancellationToken);
     }
 
     public async Task<PartnerInput?> GetAsync(bool customer, Guid id, CancellationToken cancellationToken = default)

@@ -186,8 +186,8 @@ public sealed partial class ReportService : IReportService
         // This second pass loads every revision of the loaded sales and purchase documents, with
         // no date or source filter.
         var documentIds = invoices.Select(x => x.Id).Concat(purchases.Select(x => x.Id)).ToList();
-        var revisions2 = await db.DocumentRevisions.AsNoTracking().Where(x => documentIds.Contains(x.DocumentId)).ToListAsync(ct);
-        foreach (var revision in revisions2)
+        var documentRevisions = await db.DocumentRevisions.AsNoTracking().Where(x => documentIds.Contains(x.DocumentId)).ToListAsync(ct);
+        foreach (var revision in documentRevisions)
         {
             var revisionTax = RevisionTax(revision);
             // Single requires the revision's document to be among the loaded invoices of the kind

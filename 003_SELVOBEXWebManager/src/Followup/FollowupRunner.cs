@@ -212,11 +212,11 @@ public sealed partial class FollowupRunner
             // Takes the latest Replace event that names the current company as the replacement.
             // For a chain where A was replaced by B and B by C, starting at C finds B; if B's link
             // has no source, the next step starts at B and finds A.
-            var event0 = history.LastOrDefault(x => x.Action == "Replace" && x.ReplacementId == company);
-            if (event0 == null) return null;
+            var replacement = history.LastOrDefault(x => x.Action == "Replace" && x.ReplacementId == company);
+            if (replacement == null) return null;
             try
             {
-                FollowupConfiguration old = FollowupFiles.Read(catalog.Root(catalog.Get(event0.CompanyId)));
+                FollowupConfiguration old = FollowupFiles.Read(catalog.Root(catalog.Get(replacement.CompanyId)));
                 // Only a non-empty SourceId counts; a null or empty one moves the walk on to the
                 // older company.
                 if (old?.SourceId is { Length: > 0 }) return old;
@@ -227,7 +227,7 @@ public sealed partial class FollowupRunner
             {
                 // An unreadable accepted predecessor must not shadow an older active one.
             }
-            company = event0.CompanyId;
+            company = replacement.CompanyId;
         }
         return null;
     }
