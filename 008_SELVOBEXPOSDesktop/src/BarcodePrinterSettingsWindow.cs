@@ -161,7 +161,7 @@ System.Collections.Generic.IReadOnlyList<string>? printerNames=null)
         // width and height boxes keep the saved values and stay editable.
         size.SelectedIndex=10;
         // The two-column grid places the four dimension boxes as two rows of two.
-        var dims=new UniformGridCompat();media.Children.Add(dims);
+        var dims=new TwoColumnGrid();media.Children.Add(dims);
         void Compact(string title,TextBox box,string name){
             var p=new StackPanel();p.Children.Add(new TextBlock{Text=title,Margin=new Thickness(4)});
             p.Children.Add(box);box.Margin=new Thickness(4);box.FlowDirection=System.Windows.FlowDirection.LeftToRight;
@@ -293,11 +293,11 @@ System.Collections.Generic.IReadOnlyList<string>? printerNames=null)
     /// Width and Height are in millimetres; zero marks the custom entry.
     /// </summary>
     private sealed record Media(string Name,double Width,double Height);
-    private sealed class UniformGridCompat : System.Windows.Controls.Primitives.UniformGrid
+    private sealed class TwoColumnGrid : System.Windows.Controls.Primitives.UniformGrid
     {
         /// <summary>
         /// Fixes the grid at two columns.
         /// </summary>
-        public UniformGridCompat(){Columns=2;}
+        public TwoColumnGrid(){Columns=2;}
     }
 }

@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using SELVOBEX.POS.Application.Settings;
-using ApplicationSettings = SELVOBEX.POS.Domain.Settings.AppSetting;
 using System.Net.Http;
 using SELVOBEX.POS.Application.Identity;
 using System.Text.Json;

@@ -7,11 +7,11 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Domain.Finance;
-using AppFinancialControlService = SELVOBEX.POS.Application.Finance.IFinancialControlService;
+using SELVOBEX.POS.Application.Finance;
 
 namespace SELVOBEX.POS.Persistence.Services;
 
-public sealed partial class FinancialControlService : AppFinancialControlService
+public sealed partial class FinancialControlService : IFinancialControlService
 {
     /// <summary>Imports a bank or card statement unless its period overlaps an active one; reimporting a cancelled identical file restores it.</summary>
     private async Task<Guid> ImportStatementCoreAsync(Guid accountId, DateTime start, DateTime end, decimal opening, decimal closing, string sourceSha, string sha, List<BankStatementLine> lines, Guid actor, CancellationToken ct)
