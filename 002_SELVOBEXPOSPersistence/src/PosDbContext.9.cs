@@ -73,7 +73,7 @@ public sealed partial class PosDbContext : DbContext
             // line with serials A and B gives two grants of quantity 1 each, whatever the line's
             // quantity.
             var rows = serials.Count == 0
-                ? [(Serial: (string?)null, Quantity: line.Quantity)]
+                ? [(Serial: null, Quantity: line.Quantity)]
                 : serials.Select(serial => (Serial: (string?)serial, Quantity: 1m));
             foreach (var row in rows)
             {

@@ -32,7 +32,7 @@ public static class OperationalHealth
     /// Returns null when the file is missing, 128 bytes or longer, not a parsable date, or
     /// unreadable.
     /// </summary>
-    static DateTime? ReadDate(string path) { try { return File.Exists(path) && new FileInfo(path).Length < 128 && DateTime.TryParse(File.ReadAllText(path), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var value) ? value : (DateTime?)null; } catch (IOException) { return default; } catch (UnauthorizedAccessException) { return default; } }
+    static DateTime? ReadDate(string path) { try { return File.Exists(path) && new FileInfo(path).Length < 128 && DateTime.TryParse(File.ReadAllText(path), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var value) ? value : null; } catch (IOException) { return default; } catch (UnauthorizedAccessException) { return default; } }
     /// <summary>
     /// Counting stops at 10000; a missing folder counts as 0, while other IO or access errors give
     /// null.

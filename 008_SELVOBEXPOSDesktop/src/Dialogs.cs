@@ -69,7 +69,7 @@ internal static class PurchaseResultTable
         // cells that set LeftToRight still render digits normally.
         var border = new Border { Child = stack, Background = Brushes.White, BorderBrush = new SolidColorBrush(Color.FromRgb(211, 221, 215)), BorderThickness = new Thickness(1), FlowDirection = flow };
         border.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush"); border.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
-        return ((FrameworkElement)border, list);
+        return (border, list);
     }
 
     /// <summary>

@@ -86,7 +86,7 @@ internal static class GridPresentation
             }
             // Apply runs now and again at Loaded priority, so headers that load later still get
             // their grips.
-            Apply(); header.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, (Action)Apply);
+            Apply(); header.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, Apply);
         }), true);
         EventManager.RegisterClassHandler(typeof(DataGrid), FrameworkElement.SizeChangedEvent, new SizeChangedEventHandler((sender,e) =>
         {

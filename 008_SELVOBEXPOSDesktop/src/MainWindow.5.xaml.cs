@@ -390,7 +390,7 @@ namespace SELVOBEX.POS.Desktop
 
 		private void ApplyEmployeeActivityNavText()
 		{
-			((ContentControl)_employeeActivityNav).Content = UiLanguage.T("حركات الموظفين", "Employee activity");
+			_employeeActivityNav.Content = UiLanguage.T("حركات الموظفين", "Employee activity");
 		}
 		
 		/// <summary>
@@ -446,14 +446,14 @@ namespace SELVOBEX.POS.Desktop
 
 		private void ApplyFitmentNavText()
 		{
-			((ContentControl)_fitmentNav).Content = UiLanguage.T("بحث قطع الغيار بالسيارة", "Find parts by vehicle");
+			_fitmentNav.Content = UiLanguage.T("بحث قطع الغيار بالسيارة", "Find parts by vehicle");
 		}
 
 		private void FitmentNav_Unloaded(object _, EventArgs __) => UiLanguage.Changed -= ApplyFitmentNavText;
 
 		private void ApplyModelsNavText()
 		{
-			((ContentControl)_modelsNav).Content = UiLanguage.T("الموديلات والمقاسات", "Models and sizes");
+			_modelsNav.Content = UiLanguage.T("الموديلات والمقاسات", "Models and sizes");
 		}
 
 		/// <summary>
@@ -472,31 +472,31 @@ namespace SELVOBEX.POS.Desktop
 				{
 					continue;
 				}
-				if (((FrameworkElement)button).Parent is Panel previous)
+				if (button.Parent is Panel previous)
 				{
-					previous.Children.Remove((UIElement)button);
+					previous.Children.Remove(button);
 				}
-				panel.Children.Insert(index++, (UIElement)button);
+				panel.Children.Insert(index++, button);
 			}
 		}
 
 		private void ApplyRetailNavText()
 		{
-			((ContentControl)_priceCheckNav).Content = UiLanguage.T("فحص السعر", "Price check");
-			((ContentControl)_shelfLabelsNav).Content = UiLanguage.T("ملصقات الرفوف", "Shelf labels");
+			_priceCheckNav.Content = UiLanguage.T("فحص السعر", "Price check");
+			_shelfLabelsNav.Content = UiLanguage.T("ملصقات الرفوف", "Shelf labels");
 		}
 
 		private void ApplyServiceNavText()
 		{
-			((ContentControl)_repairsNav).Content = UiLanguage.T("الصيانة", "Repairs");
-			((ContentControl)_warrantyNav).Content = UiLanguage.T("الضمان", "Warranty");
+			_repairsNav.Content = UiLanguage.T("الصيانة", "Repairs");
+			_warrantyNav.Content = UiLanguage.T("الضمان", "Warranty");
 		}
 
 		/// <summary>
 		/// Walks value to StackPanel to Border, the nesting Tile builds, and returns null when the
 		/// grandparent is not a Border.
 		/// </summary>
-		internal static Border? TileBorder(TextBlock value) => ((FrameworkElement)((FrameworkElement)value).Parent).Parent as Border;
+		internal static Border? TileBorder(TextBlock value) => ((FrameworkElement)value.Parent).Parent as Border;
 
 		/// <summary>
 		/// The allowed check runs on every click or key press, so permission changes take effect

@@ -117,7 +117,7 @@ public partial class MainWindow
         {
             // Finds the grid row that contains the clicked element; a click outside any row yields
             // null and is ignored.
-            DataGridRow r = ItemsControl.ContainerFromElement((ItemsControl)owner.ProductsGrid, (DependencyObject)sender) as DataGridRow;
+            DataGridRow r = ItemsControl.ContainerFromElement(owner.ProductsGrid, (DependencyObject)sender) as DataGridRow;
             if (r != null)
             {
                 r.IsSelected = !r.IsSelected;
@@ -228,7 +228,7 @@ public partial class MainWindow
         internal void ApplyTexts()
         {
             label.Text = UiLanguage.T("ابحث أو اكتب أمرًا…", "Search or run a command…");
-            ((TextBlock)((Decorator)this.keys).Child).Text = CommandPalette.GestureText;
+            ((TextBlock)this.keys.Child).Text = CommandPalette.GestureText;
             keys.Visibility = ((CommandPalette.Gesture == null) ? Visibility.Collapsed : Visibility.Visible);
             // The shortcut is appended in parentheses only when a gesture is set, matching the
             // hidden key badge.
@@ -274,7 +274,7 @@ public partial class MainWindow
 
         internal void ApplyText()
         {
-            ((ContentControl)button).Content = (object)UiLanguage.T("السجل الزمني", "Operation timeline");
+            button.Content = UiLanguage.T("السجل الزمني", "Operation timeline");
         }
 
         internal void OpenTimeline(object a, RoutedEventArgs b)
@@ -283,7 +283,7 @@ public partial class MainWindow
             if (owner._currentUser.HasPermission("reports.operations.timeline"))
             {
                 // Show is non-modal, so the main window stays usable.
-                new OperationTimelineWindow() { Owner = (Window)owner }.Show();
+                new OperationTimelineWindow() { Owner = owner }.Show();
             }
         }
 

@@ -181,7 +181,7 @@ public partial class MainWindow
     /// </summary>
     private async Task ShowPanelWindowAsync(FrameworkElement panel, string name, string title, Func<Task> load)
     {
-        (_panelHost as Window)?.Close();                  // نافذة واحدة لكل لوحة
+        _panelHost?.Close();                  // نافذة واحدة لكل لوحة
 
         // اللوحة تُنقل إلى نافذة الدمج ثم تُعاد إلى موقعها عند الإغلاق.
         var parent = (Panel)panel.Parent;

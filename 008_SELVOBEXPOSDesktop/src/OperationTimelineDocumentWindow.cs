@@ -60,7 +60,7 @@ internal sealed class OperationTimelineDocumentWindow : Window
             grid.SetResourceReference(Control.FontSizeProperty, "Ui.TableSize");
             foreach (var (caption, path, format) in new[]
             {
-                (T("الصنف", "Item"), nameof(OperationTimelineLine.Name), (string?)null),
+                (T("الصنف", "Item"), nameof(OperationTimelineLine.Name), null),
                 (T("الكمية", "Quantity"), nameof(OperationTimelineLine.Quantity), "0.###"),
                 (T("السعر", "Price"), nameof(OperationTimelineLine.Price), "N2"),
                 (T("الخصم", "Discount"), nameof(OperationTimelineLine.Discount), "N2"),

@@ -104,7 +104,7 @@ public partial class PosWindow : Window, IComponentConnector, IStyleConnector
         // choices read below.
         if (requestedMethod != PaymentMethod.Installment && !SalePaymentPolicy.Allows(access, requestedMethod))
         {
-            MessageBox.Show((Window)this, UiLanguage.T("طريقة الدفع غير متاحة لهذا المستخدم أو لهذه المناوبة.", "This payment method is unavailable for this user or shift."));
+            MessageBox.Show(this, UiLanguage.T("طريقة الدفع غير متاحة لهذا المستخدم أو لهذه المناوبة.", "This payment method is unavailable for this user or shift."));
             return;
         }
         // The total is calculated once, and that same GrandTotal feeds the review, every tender
@@ -128,7 +128,7 @@ public partial class PosWindow : Window, IComponentConnector, IStyleConnector
                 IReadOnlyList<InstallmentProviderChoice> choices = await ReadInstallmentChoicesAsync();
                 if (choices.Count == 0)
                 {
-                    MessageBox.Show((Window)this, UiLanguage.T("التقسيط غير متاح لهذه الفاتورة.", "Installments are unavailable for this invoice."));
+                    MessageBox.Show(this, UiLanguage.T("التقسيط غير متاح لهذه الفاتورة.", "Installments are unavailable for this invoice."));
                     return;
                 }
                 InstallmentProviderChoiceWindow offer = new InstallmentProviderChoiceWindow(choices, total.GrandTotal, CentralClientRuntime.Supports("installments-optional-sale-reference"))
@@ -146,7 +146,7 @@ public partial class PosWindow : Window, IComponentConnector, IStyleConnector
                 // A failure while reading providers or showing the offer is logged and reported,
                 // and nothing is saved.
                 App.Log(ex);
-                MessageBox.Show((Window)this, UiLanguage.Pick(ex.Message));
+                MessageBox.Show(this, UiLanguage.Pick(ex.Message));
                 return;
             }
             payments = Array.Empty<SalePaymentInput>();
@@ -229,7 +229,7 @@ public partial class PosWindow : Window, IComponentConnector, IStyleConnector
         }
         // An earlier-dated invoice needs an explicit Yes; the default button is No, so Enter or
         // closing the box cancels.
-        if (earlier != null && MessageBox.Show((Window)this, UiLanguage.T($"تأكيد إصدار الفاتورة بتاريخ {earlier.Date:yyyy-MM-dd} وترحيل حركتها اليوم؟", $"Issue the invoice with sale date {earlier.Date:yyyy-MM-dd} and post its movements today?"), EarlierSaleBannerText.Text, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
+        if (earlier != null && MessageBox.Show(this, UiLanguage.T($"تأكيد إصدار الفاتورة بتاريخ {earlier.Date:yyyy-MM-dd} وترحيل حركتها اليوم؟", $"Issue the invoice with sale date {earlier.Date:yyyy-MM-dd} and post its movements today?"), EarlierSaleBannerText.Text, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
         {
             return;
         }
@@ -300,7 +300,7 @@ public partial class PosWindow : Window, IComponentConnector, IStyleConnector
                 if (_lastReceipt.Fiscal?.AwaitingClearance ?? false)
                 {
                     printAfter = false;
-                    MessageBox.Show((Window)this, UiLanguage.T("حُفظت الفاتورة " + result.InvoiceNumber + " وأُرسلت للاعتماد، ولم يصل اعتماد الهيئة بعد. لا تُسلّم للمشتري الآن؛ اطبعها من الفواتير السابقة بعد اعتمادها.", "Invoice " + result.InvoiceNumber + " is saved and sent for clearance, but the authority has not cleared it yet. Do not hand it over; print it from the invoice history once cleared."), UiLanguage.T("بانتظار اعتماد الهيئة", "Awaiting clearance"), MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(this, UiLanguage.T("حُفظت الفاتورة " + result.InvoiceNumber + " وأُرسلت للاعتماد، ولم يصل اعتماد الهيئة بعد. لا تُسلّم للمشتري الآن؛ اطبعها من الفواتير السابقة بعد اعتمادها.", "Invoice " + result.InvoiceNumber + " is saved and sent for clearance, but the authority has not cleared it yet. Do not hand it over; print it from the invoice history once cleared."), UiLanguage.T("بانتظار اعتماد الهيئة", "Awaiting clearance"), MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
             // Kept locally so the completion window shows this sale's receipt whatever later code
@@ -461,7 +461,7 @@ public partial class PosWindow : Window, IComponentConnector, IStyleConnector
             {
                 if (IsLoaded)
                 {
-                    MessageBox.Show((Window)this, message, UiLanguage.T("المناوبة", "Shift"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    MessageBox.Show(this, message, UiLanguage.T("المناوبة", "Shift"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
             }, DispatcherPriority.ApplicationIdle);
         }
@@ -527,7 +527,7 @@ public partial class PosWindow : Window, IComponentConnector, IStyleConnector
 
         // After a table payment, routes with the kitchen role are filtered out; otherwise no
         // filter is passed.
-        await PrinterRoutes.PrintAsync(receipt, options, _settings, automatic, allowPreviewPrint, initialSale, _tablePaid ? ((Func<PrinterRoute, bool>)((PrinterRoute x) => x.Role != "kitchen")) : null);
+        await PrinterRoutes.PrintAsync(receipt, options, _settings, automatic, allowPreviewPrint, initialSale, _tablePaid ? ((PrinterRoute x) => x.Role != "kitchen") : null);
     }
 
     /// <summary>

@@ -79,13 +79,13 @@ public partial class PosWindow
             // With no element given, as on the keyboard path, it finds the row's own enabled and
             // visible button in whichever view is showing. If none is found, the menu is anchored
             // to that view itself.
-            targetElement ??= CartVisuals<Button>(CartTable.IsVisible ? (DependencyObject)CartTable : CartGrid)
+            targetElement ??= CartVisuals<Button>(CartTable.IsVisible ? CartTable : CartGrid)
                 .FirstOrDefault(b => ReferenceEquals(b.Tag, row) &&
                     b.IsEnabled && b.IsVisible);
 
             var menu = new ContextMenu
             {
-                PlacementTarget = targetElement ?? (CartTable.IsVisible ? (UIElement)CartTable : CartGrid),
+                PlacementTarget = targetElement ?? (CartTable.IsVisible ? CartTable : CartGrid),
                 Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom,
                 FlowDirection = FlowDirection
             };

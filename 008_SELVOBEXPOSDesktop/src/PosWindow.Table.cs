@@ -72,11 +72,11 @@ public partial class PosWindow
     /// </summary>
     private string[] BarcodeEditableFields(CartRow row) => new[]
     {
-        ("Quantity", (DataGridColumn)TableQuantityColumn),
-        ("UnitPrice", (DataGridColumn)TablePriceColumn),
-        ("GrossAmount", (DataGridColumn)TableAmountColumn),
-        ("Discount", (DataGridColumn)TableDiscountColumn),
-        ("LineNote", (DataGridColumn)TableNoteColumn)
+        ("Quantity", TableQuantityColumn),
+        ("UnitPrice", TablePriceColumn),
+        ("GrossAmount", TableAmountColumn),
+        ("Discount", TableDiscountColumn),
+        ("LineNote", TableNoteColumn)
     }.Where(x => x.Item2.Visibility == Visibility.Visible
         && (row.ScaleBarcode == null || x.Item1 is not ("Quantity" or "UnitPrice" or "GrossAmount"))
         && (x.Item1 is not ("UnitPrice" or "GrossAmount") || _currentUser.HasPermission("sales.changePrice"))

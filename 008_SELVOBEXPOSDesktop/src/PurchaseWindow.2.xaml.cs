@@ -247,7 +247,7 @@ namespace SELVOBEX.POS.Desktop
                     "هذا طلب محفوظ مفتوح للاستلام؛ احفظ الفاتورة لاستلامه أو ابدأ من جديد. لتعديل الطلب افتحه بـ«تعديل الطلب».",
                     "This saved request is open for receiving; save the invoice to receive it or start again. To change the request, open it with «Edit request»."));
                 // The supplier is optional: if no `Guid` is selected, null is stored.
-                var input = new DraftInput(SupplierBox.SelectedValue is Guid supplierId ? supplierId : (Guid?)null,
+                var input = new DraftInput(SupplierBox.SelectedValue is Guid supplierId ? supplierId : null,
                     CurrentPurchaseDraftLines(), NotesBox.Text);
                 if (_editingRequestId is { } editId)
                 {

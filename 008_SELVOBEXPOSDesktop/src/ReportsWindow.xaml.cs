@@ -991,14 +991,14 @@ public partial class ReportsWindow : Window
         var gridRow = Grid.GetRow(ResultsGrid);
         gridHost.Children.Remove(ResultsGrid);
         // The grid and its column headers take their font size from the table size setting.
-        ((FrameworkElement)ResultsGrid).SetResourceReference(Control.FontSizeProperty, "Ui.TableSize");
+        ResultsGrid.SetResourceReference(Control.FontSizeProperty, "Ui.TableSize");
         // Based on the current column header style, with only the font size added, so the other
         // header setters still apply.
         var headers = new Style(typeof(DataGridColumnHeader), (Style)FindResource(typeof(DataGridColumnHeader)));
         headers.Setters.Add(new Setter(Control.FontSizeProperty, new DynamicResourceExtension("Ui.TableSize")));
-        ((FrameworkElement)ResultsGrid).Resources[typeof(DataGridColumnHeader)] = headers;
+        ResultsGrid.Resources[typeof(DataGridColumnHeader)] = headers;
         _totalsBar = new GridTotalsBar(ResultsGrid);
-        ((FrameworkElement)_drillHint).SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
+        _drillHint.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
         _drillHint.Text = UiLanguage.T("اضغط مرتين على السطر أو Enter لفتح مستنده.", "Double-click a row or press Enter to open its document.");
         var stack = new DockPanel { LastChildFill = true };
         DockPanel.SetDock(_drillHint, Dock.Bottom); stack.Children.Add(_drillHint);

@@ -390,7 +390,7 @@ public partial class SettingsWindow
         // Search stays null and a later call tries again. The cast throws if SettingsWorkspace is
         // not a Panel.
         if (Search != null) return;
-        var list = ((Panel)SettingsWorkspace).Children.OfType<StackPanel>().FirstOrDefault();
+        var list = SettingsWorkspace.Children.OfType<StackPanel>().FirstOrDefault();
         if (list == null) return;
         Search = new SettingsSearch(this);
         list.Children.Add(Search.Box);

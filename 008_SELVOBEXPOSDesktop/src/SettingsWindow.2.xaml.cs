@@ -358,7 +358,7 @@ public partial class SettingsWindow : Window
         if (!_currentUser.HasPermission("settings.manage")) return;
         // The FindName lookup works only because InstallFollowupSettings registered the button
         // name. If that page was not built, the result is null and the fallback below is used.
-        var target = section == "backup" ? BackupFolderBox as System.Windows.FrameworkElement
+        var target = section == "backup" ? BackupFolderBox
             : section == "followup" ? FindName("FollowupPairButton") as System.Windows.FrameworkElement : null;
         if (target is not null)
         {

@@ -384,7 +384,7 @@ public partial class SettingsWindow : Window
         foreach (var control in controls)
         {
             ((Panel)control.Parent!).Children.Remove(control);
-            ((FrameworkElement)control).Margin = new Thickness(0, 2, 12, 2);
+            control.Margin = new Thickness(0, 2, 12, 2);
             // A smaller font and a 12-pixel right margin keep the checkboxes compact and spaced
             // apart when they wrap. The returned panel is not yet placed anywhere; the caller must
             // insert it.

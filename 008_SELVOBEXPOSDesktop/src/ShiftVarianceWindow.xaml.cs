@@ -198,9 +198,9 @@ public partial class ShiftVarianceWindow : Window
         var approvalTime = HistoryGrid.Columns.OfType<DataGridTextColumn>().Single(c => (c.Binding as Binding)?.Path?.Path == "ApprovedText");
         // Based on the existing element style so its setters carry over. Left-to-right keeps the
         // date and time in order inside the right-to-left window.
-        var timeStyle = new Style(typeof(TextBlock), ((DataGridBoundColumn)approvalTime).ElementStyle);
+        var timeStyle = new Style(typeof(TextBlock), approvalTime.ElementStyle);
         timeStyle.Setters.Add(new Setter(FlowDirectionProperty, FlowDirection.LeftToRight));
-        ((DataGridBoundColumn)approvalTime).ElementStyle = timeStyle;
+        approvalTime.ElementStyle = timeStyle;
 
         var root = new DockPanel { Margin = new Thickness(14) };
         var header = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };

@@ -363,7 +363,7 @@ using SELVOBEX.POS.Application.Abstractions; using SELVOBEX.POS.Application.Cata
         // products.serial.view; without it stock stays null and the dialog is built without a list
         // of numbers.
         var stock=_user.HasPermission("products.serial.view")?await AppServices.Get<ISerialInventoryService>().GetStockAsync(row.ProductId,w,_user.UserId!.Value):null;
-        var dialog=new SerialNumbersWindow(row.Name,(int)row.Quantity,stock?.Items.Select(x=>x.Number).ToArray(),row.SerialNumbers,stock is null?0:(int)stock.Unregistered,stock is null?(int?)null:(int)row.Quantity,stock is null,0){Owner=this};
+        var dialog=new SerialNumbersWindow(row.Name,(int)row.Quantity,stock?.Items.Select(x=>x.Number).ToArray(),row.SerialNumbers,stock is null?0:(int)stock.Unregistered,stock is null?null:(int)row.Quantity,stock is null,0){Owner=this};
         // Cancelling keeps the earlier picks; on OK the row takes the dialog's numbers and the
         // grid redraws the count.
         if(dialog.ShowDialog()==true){row.SerialNumbers=dialog.Numbers;_rows.Items.Refresh();}

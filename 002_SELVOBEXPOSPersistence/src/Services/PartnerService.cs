@@ -82,7 +82,7 @@ public sealed class PartnerService : IPartnerService
     {
         BusinessPartner? value = customer
             ? await Db.Customers.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id, cancellationToken)
-            : (BusinessPartner?)await Db.Suppliers.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id, cancellationToken);
+            : await Db.Suppliers.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id, cancellationToken);
 
         // Returns null when no row has this id; the opening is the approved value rather than the
         // stored column, and suppliers always get a credit limit of 0.

@@ -43,7 +43,7 @@ namespace SELVOBEX.POS.Persistence.Services;
                     x.CreatedAtUtc,
                     x.CreditNoteId == null ? x.Invoice.InvoiceNumber : db.SalesCreditNotes.Where(n => n.Id == x.CreditNoteId).Select(n => n.Number).First(),
                     x.ProviderReference,
-                    (decimal?)x.Gross,
+                    x.Gross,
                     null,
                     x.CreditNoteId == null ? "Invoice" : "CreditNote",
                     x.CreditNoteId ?? x.InvoiceId)).ToListAsync(ct));
@@ -51,7 +51,7 @@ namespace SELVOBEX.POS.Persistence.Services;
                 // only from settlements that have an allocation pointing at one of this provider's
                 // movements.
                 var settlements = db.InstallmentAllocations.Where(a => movements.Any(m => m.Id == a.ReceivableId)).Select(a => a.SettlementId);
-                events.AddRange(await db.InstallmentSettlements.Where(x => settlements.Contains(x.Id)).Select(x => new ClosingEvent(x.CreatedAtUtc, x.StatementReference, "رسوم كشف التسوية المرتبط / Linked settlement fee", (decimal?)x.Fee, null, "Fee", x.Id)).ToListAsync(ct));
+                events.AddRange(await db.InstallmentSettlements.Where(x => settlements.Contains(x.Id)).Select(x => new ClosingEvent(x.CreatedAtUtc, x.StatementReference, "رسوم كشف التسوية المرتبط / Linked settlement fee", x.Fee, null, "Fee", x.Id)).ToListAsync(ct));
             }
             else
             {
@@ -77,12 +77,12 @@ namespace SELVOBEX.POS.Persistence.Services;
                         ?? db.PurchaseInvoices.Where(i => i.Id == e.ReferenceId).Select(i => i.InvoiceNumber).FirstOrDefault()
                         ?? e.ReferenceType,
                     e.Description ?? e.ReferenceType,
-                    (decimal?)e.Amount,
+                    e.Amount,
                     null,
                     db.Vouchers.Any(v => v.Id == e.ReferenceId) ? "VOUCHER" : (e.ReferenceType == "SalesInvoice" ? "Invoice" : (e.ReferenceType == "SalesCreditNote" ? "CreditNote" : (e.ReferenceType == "PurchaseInvoice" ? "Purchase" : e.ReferenceType))),
                     e.ReferenceId)).ToListAsync(ct));
                 var feeQuery = db.CardFeeCharges.Where(f => f.ShiftId == shiftId && f.AccountId == lineId);
-                events.AddRange(await feeQuery.Select(f => new ClosingEvent(f.CreatedAtUtc, f.DocumentType, "رسوم الشبكة / Card fee", (decimal?)f.Fee, null, "Fee", f.DocumentId)).ToListAsync(ct));
+                events.AddRange(await feeQuery.Select(f => new ClosingEvent(f.CreatedAtUtc, f.DocumentType, "رسوم الشبكة / Card fee", f.Fee, null, "Fee", f.DocumentId)).ToListAsync(ct));
             }
 
             // رصيد المناوبة حسب ذاتها: الافتتاح ثم الحركة. لا يُدمَج رصيد أي مناوبة أخرى هنا،

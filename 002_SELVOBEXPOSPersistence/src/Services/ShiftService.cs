@@ -213,7 +213,7 @@ public sealed partial class ShiftService : IShiftService
         // The account type name becomes the Channel, for example "Cash"; Actual stays null while
         // the shift is open.
         var rows = balances.Select(a => new ClosingLine(a.Id, a.Name,
-            a.Type.ToString(), (decimal?)a.Expected, closed ? a.Actual : null)).ToList();
+            a.Type.ToString(), a.Expected, closed ? a.Actual : null)).ToList();
         if (closed)
         {
             // A closed shift's provider lines are read back from the stored setting.

@@ -166,7 +166,7 @@ public sealed partial class VoucherCorrectionService(PosDbContext db, ICurrentUs
         // -1500, which is below zero, and 30 ≤ 50, so it is true. A payment of 30 gives a positive
         // product, so it is false.
         var oppositeOnlyIfSafe = !alreadyReturned && custodyKnown && variance * impact < 0 && Math.Abs(impact) <= Math.Abs(variance);
-        return (shift, channel, effective, post ? (Guid?)null : account.Id, expected, actual, variance, oppositeOnlyIfSafe);
+        return (shift, channel, effective, post ? null : account.Id, expected, actual, variance, oppositeOnlyIfSafe);
     }
 
     private async Task<ClosingPlan> ClosingPlanAsync(Voucher voucher, string? treatment, Guid actor, CancellationToken ct)

@@ -233,7 +233,7 @@ public sealed class WarrantyService(PosDbContext db, ICurrentUser user) : IWarra
                 var opportunities = serials.Count > 0
                     ? serials.Where(x => wanted.Count == 0 || wanted.Contains(SerialNumber.Normalize(x)))
                         .Select(x => (Serial: x, Quantity: 1m))
-                    : [((string?)null, line.Quantity)];
+                    : [(null, line.Quantity)];
 
                 // For example, a line with serials A, B and C and wanted {B} yields one
                 // opportunity, (B, 1), while a serial-less line of quantity 4 yields (null, 4).
