@@ -565,8 +565,7 @@ internal static class BackupManager
         }
         // The first accepted database entry is used. An archive without one fails even when every
         // file checked out.
-        var requiredDatabase = safe.FirstOrDefault(x => x.Name is "data/smcopos.db" or "data/bayanpos.db")?.Name ?? throw new InvalidOperationException("Missing backup database");
-        var databaseName = requiredDatabase;
+        var databaseName = safe.FirstOrDefault(x => x.Name is "data/smcopos.db" or "data/bayanpos.db")?.Name ?? throw new InvalidOperationException("Missing backup database");
         // With a drill callback, the database entry, the manifest's company id and its creation
         // time are handed over, and staging never happens.
         if (drill is not null) { drill(zip.GetEntry(databaseName)!, parsed.CompanyId, parsed.CreatedUtc); return; }

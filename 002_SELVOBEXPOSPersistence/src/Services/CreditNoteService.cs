@@ -361,12 +361,11 @@ public sealed class CreditNoteService(PosDbContext db, SELVOBEX.POS.Licensing.Se
             var fiscalSnapshot = fiscalSigner == null
                 ? receipt.Fiscal is null ? null : receipt.Fiscal with { Uuid = Guid.NewGuid(), QrPayload = PhaseOneQr.Encode(receipt.Fiscal.Seller.NameAr, receipt.Fiscal.Seller.VatNumber, createdAt, note.GrandTotal, note.TaxTotal) }
                 : new FiscalReceipt(receipt.Fiscal!.Type, "", FiscalPhaseTwo.Seller(fiscalSigner.Seller, runtime), receipt.Fiscal?.BuyerVatNumber, receipt.Fiscal?.BuyerAddress, Guid.NewGuid(), receipt.Fiscal?.Buyer, null, receipt.Fiscal?.IsExport ?? false);
-            var documentDate = createdAt;
             var customerName = receipt.CustomerName;
             var actor = await db.Users.Where(x => x.Id == userId).Select(x => x.DisplayName).SingleAsync(ct);
             // The subtotal adds each line's discount back to its net amount, so it is the amount
             // before discount.
-            var noteReceipt = new SaleReceipt(note.Number, documentDate, customerName, actor, receiptLines, receiptLines.Sum(x => x.Total - x.Tax + x.Discount), receiptLines.Sum(x => x.Discount), note.TaxTotal, note.GrandTotal, payments,
+            var noteReceipt = new SaleReceipt(note.Number, createdAt, customerName, actor, receiptLines, receiptLines.Sum(x => x.Total - x.Tax + x.Discount), receiptLines.Sum(x => x.Discount), note.TaxTotal, note.GrandTotal, payments,
                 $"إشعار دائن / Credit note — {invoice.InvoiceNumber}: {reason}", DocumentKind: "CreditNote", OriginalInvoiceNumber: invoice.InvoiceNumber,
                 Fiscal: fiscalSnapshot);
             // Under Phase2 the stored receipt is the sealed snapshot returned by the signer, not

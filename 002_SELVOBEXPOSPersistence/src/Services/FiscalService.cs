@@ -285,14 +285,13 @@ public sealed class FiscalService : IFiscalSettingsService
             customer.OtherId ?? customer.CommercialRegistration);
         // The scheme is trimmed and upper-cased, defaulting to "CRN"; indexing settings is reached
         // only when GetValueOrDefault found a non-blank value, so the key exists.
-        var seller2 = seller with { IdentifierScheme = string.IsNullOrWhiteSpace(
+        seller = seller with { IdentifierScheme = string.IsNullOrWhiteSpace(
             settings.GetValueOrDefault("Company.IdentifierScheme")) ? "CRN" :
             settings["Company.IdentifierScheme"].Trim().ToUpperInvariant() };
         // A blank Company.Identifier falls back to the seller's commercial registration number.
-        var seller3 = seller2 with { Identifier = string.IsNullOrWhiteSpace(
-            settings.GetValueOrDefault("Company.Identifier")) ? seller2.CommercialRegistration :
+        seller = seller with { Identifier = string.IsNullOrWhiteSpace(
+            settings.GetValueOrDefault("Company.Identifier")) ? seller.CommercialRegistration :
             settings["Company.Identifier"].Trim() };
-        seller = seller3;
         // No-tax education/healthcare must be blocked when the buyer lacks a verifiable national ID.
         if (invoice.Lines.Any(x => x.TaxReasonCode is "VATEX-SA-EDU" or "VATEX-SA-HEA") &&
             (buyer?.OtherIdType != "NAT" || string.IsNullOrWhiteSpace(buyer?.OtherId)))

@@ -297,8 +297,7 @@ public sealed partial class SalesService : ISalesService, IEarlierSaleService, I
             // product was loaded.
             var product = products[item.ProductId];
             // مستودع الخط من مواصفاته؛ الموظف المحصور يُجبر على مستودعه.
-            var scope = await EmployeeWarehouseScope.ResolveAsync(db, userId, item.WarehouseId, cancellationToken);
-            var warehouseId = scope;
+            var warehouseId = await EmployeeWarehouseScope.ResolveAsync(db, userId, item.WarehouseId, cancellationToken);
             var warehouseOpen = await db.Warehouses.AsNoTracking().AnyAsync(
                 x => x.Id == warehouseId && x.IsActive, cancellationToken);
             if (!warehouseOpen)

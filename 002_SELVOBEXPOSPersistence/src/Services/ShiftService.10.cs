@@ -57,7 +57,7 @@ public sealed partial class ShiftService : IShiftService
         // An open shift is read up to the current UTC time. The card filter is the card account
         // only when it differs from the settlement account; equal accounts, or no policy (null
         // equals null), pass null.
-        var rawEntries = await ShiftMovement.Query(db, evidenceShift, evidenceShift.ClosedAtUtc ?? DateTime.UtcNow,
+        var evidence = await ShiftMovement.Query(db, evidenceShift, evidenceShift.ClosedAtUtc ?? DateTime.UtcNow,
             includeCompleted: evidenceIncludeCompleted,
             cardTransferFilter: evidenceZone?.CardAccountId != evidenceZone?.CardSettlementAccountId ? evidenceZone?.CardAccountId : null)
             .Where(e => e.AccountId == lineId && e.ReferenceType != nameof(CashShiftReconciliation))
@@ -73,9 +73,6 @@ public sealed partial class ShiftService : IShiftService
                     : e.ReferenceType == nameof(SalesCreditNote) ? "CreditNote"
                     : e.ReferenceType == nameof(SalesInvoice) ? "Invoice" : e.ReferenceType,
                 e.ReferenceId)).ToListAsync(ct);
-        // Both names refer to the same list, so the card fees below are appended to the ledger
-        // entries.
-        var evidence = rawEntries;
         // Card-network fees charged on this shift are quoted against the card line they were taken from.
         evidence.AddRange(await db.CardFeeCharges.Where(f => f.ShiftId == shiftId && f.AccountId == lineId)
             .Select(f => new ClosingEvidence(

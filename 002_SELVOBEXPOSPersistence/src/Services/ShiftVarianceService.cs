@@ -343,10 +343,9 @@ public sealed class ShiftVarianceService(PosDbContext db) : IShiftVarianceServic
             "BANK" => shift.TransferDifference,
             _ => throw new ArgumentException("قناة دفع غير صحيحة."),
         };
-        var sourceAmount = shiftAmount;
         // Adds the same COUNT_CORRECTION total that the pending queue uses, so the settled amount
         // matches the amount shown in the queue.
-        var difference = sourceAmount + await CorrectionAsync(db, shiftId, channel, cancellationToken);
+        var difference = shiftAmount + await CorrectionAsync(db, shiftId, channel, cancellationToken);
         // A difference already cancelled by corrections cannot be settled.
         if (difference == 0) throw new InvalidOperationException("لا يوجد فرق للتسوية.");
         var target = await db.FinancialAccounts.SingleOrDefaultAsync(a => a.Id == accountId, cancellationToken)
