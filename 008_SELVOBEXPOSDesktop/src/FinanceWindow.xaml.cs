@@ -527,7 +527,7 @@ public partial class FinanceWindow : Window
     /// </summary>
     public void ConfigureVoucherType(VoucherType type)
     {
-        FinanceTabs.SelectedIndex = 0;
+        FinanceTabs.SelectedIndex = VouchersPage;
         VoucherTypeBox.SelectedValue = type;
         ApplyVoucherDefaults();
     }

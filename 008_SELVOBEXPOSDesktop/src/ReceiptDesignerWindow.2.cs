@@ -287,7 +287,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
             if (current == null || layout == null) return;
             // One duplicate is allowed while fewer than 150 elements exist, so 149 can grow to 150
             // but no further.
-            if (layout.Elements.Count >= 150) { Fail(T("الحد 150 عنصرًا", "Maximum 150 elements")); return; }
+            if (layout.Elements.Count >= ReceiptFreeDesign.MaxElements) { Fail(T("الحد 150 عنصرًا", "Maximum 150 elements")); return; }
             // The copy is shifted 2 mm right and down but clamped inside the page and band; for
             // example with a width of 80, X 70 and element width 12, it lands at min(72, 68) = 68.
             var copy = element with
@@ -361,7 +361,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
             var layout = current?.Free;
             // The whole batch is refused when it would pass 150; for example 140 elements plus 12
             // selected gives 152, so nothing is copied.
-            if (current == null || layout == null || layout.Elements.Count + ids.Count > 150) { Fail(T("الحد 150 عنصرًا", "Maximum 150 elements")); return; }
+            if (current == null || layout == null || layout.Elements.Count + ids.Count > ReceiptFreeDesign.MaxElements) { Fail(T("الحد 150 عنصرًا", "Maximum 150 elements")); return; }
             var next = layout.Elements.Count == 0 ? 0 : layout.Elements.Max(e => e.ZOrder);
             // Copies keep the order of the layout's element list, and ++next gives them
             // consecutive ZOrders above the old maximum, so they stack on top in that order.
@@ -434,7 +434,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
         if (pasted.Count == 0) return;
         // Like multi-duplicate, a paste that would pass 150 elements is refused as a whole rather
         // than cut short.
-        if (layout.Elements.Count + pasted.Count > 150) { Fail(T("الحد 150 عنصرًا", "Maximum 150 elements")); return; }
+        if (layout.Elements.Count + pasted.Count > ReceiptFreeDesign.MaxElements) { Fail(T("الحد 150 عنصرًا", "Maximum 150 elements")); return; }
         Update(d => d with { Free = d.Free with { Elements = d.Free.Elements.Concat(pasted).ToList() } }, false);
         // Keeping the pasted copies as the clipboard makes repeated pastes cascade; for example an
         // element at X 10 pastes to 12, then 14, and each paste gets new ids.

@@ -346,7 +346,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
         if (name == null) return false;
         // The limit is checked after naming against the count before adding, so the list never
         // exceeds 40. Cancelling the prompt returns false before this check.
-        if (_designs.Count >= 40) { Fail(T("الحد 40 نموذجًا", "Maximum 40 designs")); return false; }
+        if (_designs.Count >= ReceiptDesigns.MaxDesigns) { Fail(T("الحد 40 نموذجًا", "Maximum 40 designs")); return false; }
         AddDesign(design with { Name = name });
         await EnsureFreeAsync();
         // The whole list is saved, and the result reflects that save, so a failed check on any

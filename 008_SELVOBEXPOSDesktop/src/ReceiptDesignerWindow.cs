@@ -276,7 +276,7 @@ internal sealed partial class ReceiptDesignerWindow : Window
         if (element is null || Current?.Free is not { } layout) return;
         // The cap is checked against the count before appending, so a layout stops at exactly 150
         // elements.
-        if (layout.Elements.Count >= 150)
+        if (layout.Elements.Count >= ReceiptFreeDesign.MaxElements)
         {
             Fail(T("الحد 150 عنصرًا", "Maximum 150 elements"));
             return;
