@@ -25,7 +25,7 @@ using SELVOBEX.POS.Licensing.Services;
 namespace SELVOBEX.POS.Desktop;
 
 /// <summary>
-/// Orchestration-only companion dashboard (Phase 7A.3): no sale, inventory
+/// Orchestration-only companion dashboard: no sale, inventory
 /// or money change is authored here. Keeps the existing shell presentation.
 /// </summary>
 internal sealed class CentralCashierWindow : Window
@@ -56,10 +56,10 @@ internal sealed class CentralCashierWindow : Window
     /// including sales, shifts, products, vouchers and remote support.
     /// </summary>
     private readonly WrapPanel actions = new() { Margin = new Thickness(10) };
-    // Phase 7D.2: the rotating notices banner is intentionally NOT rendered
+    // The rotating notices banner is intentionally NOT rendered
     // here. Its rendered position/height differ by window (this window has
     // no notice container), which measurably shifted every action button
-    // between the dashboard and subordinate windows (Finding A / 7D.3b). A
+    // between the dashboard and subordinate windows. A
     // future phase may add a block that is present on every client window.
 
     internal CentralCashierWindow(CentralSession session)
@@ -78,7 +78,7 @@ internal sealed class CentralCashierWindow : Window
         Add<ShiftWindow>("مناوبة الكاشير", "Cashier shift", "shifts.manage");
         Add<ReportsWindow>("التقارير", "Reports", "reports.view");
         // The chart is detected from the business host, never the endpoint
-        // version (Findings 2 + 5): the central host advertises the ledger
+        // version: the central host advertises the ledger
         // openings, so no downgrade (which would throw before sign-in) is
         // needed and the button review can still run.
         if (CentralClientRuntime.Supports("account-chart-v1"))
@@ -118,7 +118,7 @@ internal sealed class CentralCashierWindow : Window
                 return Task.CompletedTask;
             });
         }
-        // Phase 7A.4: repairs are on the dedicated read-only central
+        // Repairs are on the dedicated read-only central
         // host; repair payment is completed on the primary device.
         if (RepairOrdersWindow.Allowed(AppServices.Get<ICurrentUser>()))
         {
@@ -130,8 +130,8 @@ internal sealed class CentralCashierWindow : Window
                 new RepairOrdersWindow { Owner = this }.ShowDialog();
             });
         }
-        // Phase 7A.7: supervised expense vouchers over the central host,
-        // gated by the capability negotiated with it (Findings 2 + 5).
+        // Supervised expense vouchers over the central host,
+        // gated by the capability negotiated with it.
         if (CentralClientRuntime.Supports("cashier-vouchers-v1"))
         {
             // Each tuple pairs a voucher type with its own create permission and labels. A user
@@ -156,8 +156,8 @@ internal sealed class CentralCashierWindow : Window
                     AddAction(ar, en, "", async () =>
                     {
                         // Vouchers create the business' card financial
-                        // records: only a trusted client may reach them
-                        // (Finding 2). Center routing resolved first.
+                        // records: only a trusted client may reach them.
+                        // Center routing resolved first.
                         await CentralClientRuntime.SignedInAsync();
                         // FinanceWindow is resolved from the service container and configured for
                         // voucher-only use with the chosen type before ShowDialog blocks on it.
@@ -170,7 +170,7 @@ internal sealed class CentralCashierWindow : Window
                 }
             }
         }
-        // Phase 7A.11: read-only diagnostic timeline for admins and Accounting.
+        // Read-only diagnostic timeline for admins and Accounting.
         if (CentralClientRuntime.Supports("operations-timeline-v1"))
         {
             // Non-modal, like the price check, so the timeline can stay open while the dashboard
@@ -196,7 +196,7 @@ internal sealed class CentralCashierWindow : Window
             };
             win.ShowDialog();
         });
-        // Phase 7B.1 — local device printer, owned by itself (each PC saves
+        // Local device printer, owned by itself (each PC saves
         // its own printer); configurable even while the primary is remote.
         AddAction("طابعة هذا الكاشير", "This cashier's printer", "settings.manage", async () =>
         {
@@ -208,7 +208,7 @@ internal sealed class CentralCashierWindow : Window
                 await AppSettingsCache.LoadAsync(service);
             }
         });
-        // Phase 7A.18 — barcode-label printer is device-owned too (it powers
+        // The barcode-label printer is device-owned too (it powers
         // the hidden barcode search during a sale), so it is reachable here
         // while the primary is remote.
         AddAction("طابعة الباركود لهذا الجهاز", "This device's barcode printer", "settings.manage", async () =>
@@ -223,10 +223,10 @@ internal sealed class CentralCashierWindow : Window
             await CentralClientRuntime.SignedInAsync();
             await DeviceShortcuts.ShowEditorAsync(this);
         });
-        // Phase 7D: per-workstation binary updates. The primary's badge is for
+        // Per-workstation binary updates. The primary's badge is for
         // ITS own client; each cashier checks its own PC (manifest pin).
         AddAction("التحقق من التحديثات", "Check for updates", "settings.manage", CheckUpdatesAsync);
-        // Phase 7B.1 made the primary's dashboard the Workstation Settings hub
+        // The primary's dashboard is the Workstation Settings hub
         // (themes and shortcuts live in its sidebar), so connection management
         // must be reachable by company administrators here too. It stays
         // unavailable on a permission snapshot, behind the verified pin.
@@ -276,7 +276,7 @@ internal sealed class CentralCashierWindow : Window
                 // Leaving is a definitive action like a sale: if its
                 // delivery is not yet known, concluding it would let the
                 // host keep a session this device can no longer drive.
-                // Resolve the pending operation first (Findings 3 + 6).
+                // Resolve the pending operation first.
                 if (client.Pending is not null)
                 {
                     // Throwing stops sign-out before any logout call. AddAction's handler shows
@@ -321,9 +321,9 @@ internal sealed class CentralCashierWindow : Window
                     System.Windows.Threading.DispatcherPriority.ApplicationIdle);
             }
             // A reconciliation gate takes precedence over every entry route
-            // here, including the automatic sale open (Findings 1 + 3), and
+            // here, including the automatic sale open, and
             // is resolved through the same shared state the POS window's
-            // own LoadedAsync gate does (Finding 6).
+            // own LoadedAsync gate does.
             if (client.Pending is not null)
             {
                 // A pending operation takes priority: the pending UI is shown and the sale window
@@ -417,7 +417,7 @@ internal sealed class CentralCashierWindow : Window
         Grid.SetColumn(toolbar, 1);
         topGrid.Children.Add(toolbar);
         // Manual reminders stay on the primary; this companion window
-        // only consumes them and can never publish (Findings 1 + 6).
+        // only consumes them and can never publish.
         var bell = new ReminderBell(this, AppServices.Provider, false);
         // The bell docks right, and the time panel added after it fills the toolbar's remaining
         // space.
@@ -636,7 +636,7 @@ internal sealed class CentralCashierWindow : Window
             try
             {
                 // A pending reconciliation gate precedes every dashboard
-                // entry route, including the automatic sale open (Finding 3).
+                // entry route, including the automatic sale open.
                 if (CentralClientRuntime.Client?.Pending is not null)
                 {
                     CentralPendingUi.Show(this);
@@ -660,9 +660,8 @@ internal sealed class CentralCashierWindow : Window
     private async Task OpenAsync<T>() where T : Window
     {
         // Transparent sync + reconcile BEFORE the operational window opens
-        // (Phase 7A.6; no cashier logout). Layout preferences are resolved
-        // from the primary here, after sync, not from the pre-sync cache
-        // (Finding R).
+        // (no cashier logout). Layout preferences are resolved
+        // from the primary here, after sync, not from the pre-sync cache.
         await CentralClientRuntime.SignedInAsync();
         // Request the barcode panel when the PRIMARY computer has a scanner
         // installed — never on a null/remote value (UX review).

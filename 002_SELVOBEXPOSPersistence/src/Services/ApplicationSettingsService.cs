@@ -93,7 +93,7 @@ public sealed class ApplicationSettingsService(PosDbContext db) : IApplicationSe
             throw new UnauthorizedAccessException("استخدم إدارة أجهزة الموظف / Use employee device administration");
         }
 
-        // Review correction (2026-06): the idle timeout is a security
+        // The idle timeout is a security
         // setting. It used to save under the settings.manage umbrella, so
         // any settings manager could silently disable another user's lock.
         // It now needs the specific users.manage permission, and the value
@@ -134,7 +134,7 @@ public sealed class ApplicationSettingsService(PosDbContext db) : IApplicationSe
             throw new InvalidOperationException("هوية المنشأة لا تعدل من الإعدادات / Company identity is immutable");
         }
 
-        // Review correction (2026-11): card fees have their own setup with
+        // Card fees have their own setup with
         // its own permissions. The generic path used to save them for any
         // settings manager and skip the independent setup rights.
         if (key is "Finance.CardFees.Enabled" or "Finance.CardFees.Rate")
@@ -452,7 +452,7 @@ public sealed class ApplicationSettingsService(PosDbContext db) : IApplicationSe
             ? await SELVOBEX.POS.Persistence.AtomicWrite.BeginAtomicAsync(db, cancellationToken)
             : null;
 
-        // Review hardening (2026-06): one transaction, every boundary.
+        // One transaction, every boundary.
         if (key == "Fiscal.Mode")
         {
             // The transition is checked after the lease is taken, so the current state it reads
@@ -506,7 +506,7 @@ public sealed class ApplicationSettingsService(PosDbContext db) : IApplicationSe
                 ?? throw new ArgumentException("إعداد طابعة غير صالح.")).Validate();
         }
 
-        // Audit round 6 (2026-12): the product-search visibility is validated at
+        // The product-search visibility is validated at
         // the write point — boolean string and a dedicated permission.
         if (key == "POS.ShowProductSearch")
         {
@@ -522,7 +522,7 @@ public sealed class ApplicationSettingsService(PosDbContext db) : IApplicationSe
             }
         }
 
-        // Audit round 6 (2026-12): the cashier screen layout ("Touch"/"Barcode")
+        // The cashier screen layout ("Touch"/"Barcode")
         // needs the dedicated screen-layout permission or the settings-manage
         // right.
         if (key == "POS.ScreenLayout")

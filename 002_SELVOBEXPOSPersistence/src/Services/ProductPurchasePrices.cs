@@ -15,9 +15,9 @@ namespace SELVOBEX.POS.Persistence.Services;
 /// <summary>
 /// The products' PURCHASE PRICE — the capability the purchasing catalogue consumes.
 ///
-/// It exists so that the deliberate, governed act of breaching the Augustus Law stays
-/// attributable: <c>IgnoreQueryFilters</c> here is <em>named</em> (it already is — <b>C3</b>),
-/// and the breach is not silent (the Augustus audit row, <b>L3a</b>).
+/// It exists so that the deliberate, governed act of reading past the query filters stays
+/// attributable: <c>IgnoreQueryFilters</c> here is <em>named</em>,
+/// and the read is not silent (it writes an audit row first).
 ///
 /// Audited, policy-free.
 ///</summary>

@@ -187,7 +187,7 @@ public sealed class ProductSpreadsheetService : IProductSpreadsheetService
                 // purchase price.
                 var cost = explicitStockCost ? N(map, row, "تكلفة المخزون")
                     : (isNew || oldQty == 0) ? purchase : p.Cost;
-                // BR-STK SCR-016: unit derivation from a purchase must never invent cost provenance.
+                // Unit derivation from a purchase must never invent cost provenance.
                 if (isNew || p.PurchasePrice != purchase || p.UnitId != unit.Id)
                     p.CostSourcePurchaseLineId = null;
                 // Navigation properties are set rather than ids, so a category or unit added above
@@ -267,7 +267,7 @@ public sealed class ProductSpreadsheetService : IProductSpreadsheetService
         bool allowNegative = await db.AppSettings.AnyAsync(x => x.Key == "Inventory.AllowNegativeStock" && x.Value.ToLower() == "true", ct);
         if (!allowNegative && db.ChangeTracker.Entries<Product>().Any(x => x.Entity.CurrentQuantity < 0))
             throw new InvalidOperationException("الملف يحتوي كميات سالبة غير مسموحة. / Negative stock is not allowed.");
-        // BR-STK-B: enforce the editing switch at the persistence boundary as well.
+        // Enforce the editing switch at the persistence boundary as well.
         var changedProductIds = db.ChangeTracker.Entries<Product>()
             .Where(x => x.State == EntityState.Added).Select(x => x.Entity.Id).ToHashSet();
         // Opening balances are part of product creation, not ad-hoc adjustments.
@@ -391,7 +391,7 @@ public sealed class ProductSpreadsheetService : IProductSpreadsheetService
         }
     }
 
-    /// <summary>BR-STK-G3 — pre-mutation export of the canonical unit-of-measure model (SCR-014B).</summary>
+    /// <summary>Pre-mutation export of the canonical unit-of-measure model.</summary>
     private async Task ExportWithUnitsAsync(string path, CancellationToken ct)
     {
         // Products are exported by Arabic name, and their options and units are loaded in two
@@ -576,7 +576,7 @@ public sealed class ProductSpreadsheetService : IProductSpreadsheetService
     /// </summary>
     private static string? Empty(string value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
-    // BR-STK-C5 SCR-035: optional trailing import-only headers keep the baseline
+    // Optional trailing import-only headers keep the baseline
     // workbook importable by earlier installations (stale extra headers are ignored).
     private void ImportTaxProfiles(string path)
     {
@@ -636,7 +636,7 @@ public sealed class ProductSpreadsheetService : IProductSpreadsheetService
         return "xl/" + target;
     }
 
-    /// <summary>BR-NF-07/NF-11: bounded package scan before the XML readers materialise content.</summary>
+    /// <summary>Bounded package scan before the XML readers materialise content.</summary>
     private static ZipArchive OpenInputWorkbook(string path)
     {
         // Limits are checked on the declared uncompressed sizes before anything is extracted: at

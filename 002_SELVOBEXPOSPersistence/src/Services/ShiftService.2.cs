@@ -23,7 +23,7 @@ public sealed partial class ShiftService : IShiftService
         // while employee accounts are enabled, or was created from this terminal.
         if (source is { Remote: true, UserId: { } actor })
             // الموظف يرى مناوبات صندوقه الحالي وأي مناوبة مفتوحة/سابقة له حتى لو تغيّر الصندوق.
-            // مستخدم الجهاز الرئيسي المستقل يبقى عند صندوقه الحالي فقط (SD-100).
+            // مستخدم الجهاز الرئيسي المستقل يبقى عند صندوقه الحالي فقط.
             query = query.Where(x => x.UserId == actor && (x.AccountId == source.CashAccountId
                 || (db.AppSettings.Any(s => s.Key == "Finance.EmployeeAccounts.Enabled" && s.Value == "true")
                     && db.EmployeeAccountBindings.Any(b => b.UserId == actor && b.CashAccountId == x.AccountId))

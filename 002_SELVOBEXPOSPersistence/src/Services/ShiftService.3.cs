@@ -107,7 +107,7 @@ public sealed partial class ShiftService : IShiftService
             {
                 var initialBook = openingBook.Value;
                 shift.ExpectedCash = initialBook;
-                // SD-25: record this as an opening count, not as a discovered closing shortage/overage.
+                // Record this as an opening count, not as a discovered closing shortage/overage.
                 db.ShiftOpeningCounts.Add(new ShiftOpeningCount
                 {
                     ShiftId = shift.Id,
@@ -153,7 +153,7 @@ public sealed partial class ShiftService : IShiftService
     public Task<ShiftSummary> CloseAsync(Guid shiftId, decimal actualCash, decimal actualCard, decimal actualTransfer, string notes, CancellationToken ct = default, IReadOnlyDictionary<Guid, decimal>? actualAccounts = null)
         => CloseCoreAsync(shiftId, actualCash, actualCard, actualTransfer, notes, ct, actualAccounts, null);
 
-    // تسوية إدارية لمناوبة موظف آخر: ندوّر أولًا صلاحية إقفالها قبل قراءة المناوبة/قيودها (SD-100).
+    // تسوية إدارية لمناوبة موظف آخر: ندوّر أولًا صلاحية إقفالها قبل قراءة المناوبة/قيودها.
     public async Task<ShiftSummary> CloseAsManagerAsync(Guid shiftId, Guid actor, IReadOnlyDictionary<Guid, decimal> actualAccounts, string notes, CancellationToken ct = default, IReadOnlyDictionary<Guid, decimal>? providers = null)
     {
         // A remote source is refused before any permission or shift read. The manager must then

@@ -46,7 +46,7 @@ public sealed partial class ShiftService : IShiftService
     public async Task<IReadOnlyDictionary<Guid, string[]>> GetHistoryLabelsAsync(
         Guid userId, int count = 50, CancellationToken ct = default)
     {
-        // 004D-R9: الرقم داخل سياج الإدارة لكل قارئ.
+        // الرقم داخل سياج الإدارة لكل قارئ.
         await PermissionQueries.RequirePermissionAsync(db, userId, "shifts.manage", ct);
         // Ordering and taking happen before labels are read, so the labels cover the same clamped
         // window of newest shifts.
@@ -56,7 +56,7 @@ public sealed partial class ShiftService : IShiftService
         return await ReadHistoryLabelsAsync(source, ct);
     }
 
-    /// <summary>004D-R2: شاشة العهدة — مجلوبة مباشرة بالمعرّفات، لا تعتمد على
+    /// <summary>شاشة العهدة — مجلوبة مباشرة بالمعرّفات، لا تعتمد على
     /// أي صفحة أو حجم سجل.</summary>
     public async Task<IReadOnlyDictionary<Guid, string[]>> GetRegisterLabelsAsync(
         Guid userId, Guid[] shiftIds, CancellationToken ct = default)

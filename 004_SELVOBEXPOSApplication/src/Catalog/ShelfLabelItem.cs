@@ -3,8 +3,8 @@ using System;
 namespace SELVOBEX.POS.Application.Catalog;
 
 /// <summary>
-/// One product lifted off the products table for the shelf-label printer (spec
-/// 4-2-1 §4). The catalog read is the read model here, so no Domain crosses this
+/// One product lifted off the products table for the shelf-label printer. The
+/// catalog read is the read model here, so no Domain crosses this
 /// port.
 /// </summary>
 public sealed record ShelfLabelItem(

@@ -2,7 +2,7 @@ using System;
 
 namespace SELVOBEX.POS.Application.Catalog;
 
-/// <summary>One dated lot to write into <c>stock_expiry</c> (spec 4-2-1 §9).</summary>
+/// <summary>One dated lot to write into <c>stock_expiry</c>.</summary>
 public sealed record StockExpiryInput(
     Guid ProductId,
     DateTime ExpiryDate,

@@ -8,7 +8,7 @@ namespace SELVOBEX.POS.Application.Reminders;
 public interface IReminderService
 {
     /// <summary>Machine-readable contract; absence means an older service and must not be treated
-    /// as a silently failing call (§21.2.18).</summary>
+    /// as a silently failing call.</summary>
     public const string Capability = "reminders-v1";
 
     Task<IReadOnlyList<ReminderItem>> ListAsync(CancellationToken ct = default);

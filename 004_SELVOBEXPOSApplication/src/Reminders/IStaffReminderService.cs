@@ -5,11 +5,11 @@
 namespace SELVOBEX.POS.Application.Reminders;
 
 /// <summary>Branch-backed staff reminders — the Manager's to author, addressed to other users and
-/// checked from the portal (§21.2.25.4.12). Deliberately separate from <see cref="IReminderService"/>:
+/// checked from the portal. Deliberately separate from <see cref="IReminderService"/>:
 /// those are one workstation's memory aids and exist offline.</summary>
 public interface IStaffReminderService
 {
-    /// <summary>Capability negotiation (§21.2.18): the connector and cashier client must agree.</summary>
+    /// <summary>Capability negotiation: the connector and cashier client must agree.</summary>
     public const string Capability = "staff-reminders-v1";
 
     Task<IReadOnlyList<StaffReminderItem>> InboxAsync(CancellationToken ct = default);

@@ -4,7 +4,7 @@
  */
 namespace SELVOBEX.POS.Application.Reports;
 
-/// <summary>Read-only operational documents (§21.2.7). New rows are never inserted here.</summary>
+/// <summary>Read-only operational documents. New rows are never inserted here.</summary>
 public interface IOperationTimeline
 {
     public const string Capability = "operations-timeline-v1";

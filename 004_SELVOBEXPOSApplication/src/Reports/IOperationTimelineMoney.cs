@@ -4,8 +4,8 @@
  */
 namespace SELVOBEX.POS.Application.Reports;
 
-/// <summary>Every money document (§21.2.7.15) — sales, purchases, returns, staff finance, and the
-/// three-system treasury (§21.2.7.10), each over one account with cross-system continuity.</summary>
+/// <summary>Every money document — sales, purchases, returns, staff finance, and the
+/// three-system treasury, each over one account with cross-system continuity.</summary>
 public interface IOperationTimelineMoney
 {
     public const string Capability = "operations-timeline-money-v1";

@@ -13,13 +13,13 @@ public sealed record DraftLine(
     decimal TaxRate, decimal Tax, decimal Total, string? LineNote = null, IReadOnlyList<Guid>? ModifierIds = null)
 {
     /// <summary>Set by CreateDraftAsync when the line was stocked in Big — the frontend shows
-    /// "Qty Big". Omitted when the line was stocked in Small (009 FR-2.4).</summary>
+    /// "Qty Big". Omitted when the line was stocked in Small.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public ProductUnitSnapshot? UnitSnapshot { get; init; }
 
     /// <summary>Serial / IMEI numbers a tracking product's cashier captured (exactly
     /// <see cref="Quantity"/> codes). Carried into <see cref="LineItemSnapshot.SerialCodes"/> at
-    /// post. Omitted when empty (004 FR-S5).</summary>
+    /// post. Omitted when empty.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<string>? SerialNumbers { get; init; }
 }

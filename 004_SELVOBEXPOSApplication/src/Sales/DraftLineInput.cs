@@ -19,19 +19,19 @@ public sealed record DraftLineInput(
     IReadOnlyList<Guid>? ModifierIds = null)
 {
     /// <summary>Which unit the cashier sold the line in — <see cref="ProductUnits.BigUnitId"/> for
-    /// Big; omitted/Small otherwise. Must be an active unit of <see cref="ProductId"/> (009 FR-2.2).</summary>
+    /// Big; omitted/Small otherwise. Must be an active unit of <see cref="ProductId"/>.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public Guid? UnitId { get; init; }
 
     /// <summary>The Big-per-Small factor the cashier's cart snapshot carried, echoed so the server
-    /// can detect a PriceList gap committed between cart display and save (009 FR-2.5). Omitted when
+    /// can detect a PriceList gap committed between cart display and save. Omitted when
     /// the line has no Big unit, or the cashier had none to echo.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public decimal? ExpectedUnitFactor { get; init; }
 
     /// <summary>Serial / IMEI numbers the cashier scanned for this line — must be exactly
     /// <see cref="Quantity"/> long when the product has <see cref="Domain.Catalog.ProductDto.TrackSerialNumber"/>.
-    /// Omitted (or empty) otherwise. Each becomes an <c>InventorySerialNumber</c> (004 FR-S5). Excluded
+    /// Omitted (or empty) otherwise. Each becomes an <c>InventorySerialNumber</c>. Excluded
     /// from the hold hash (the cashier re-scans per device, never carried around).</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<string>? SerialNumbers { get; init; }

@@ -4,7 +4,7 @@
  */
 namespace SELVOBEX.POS.Application.Sales;
 
-/// <summary>Approved post-invoice debit memos (§5.7.8). Never edits the sale.</summary>
+/// <summary>Approved post-invoice debit memos. Never edits the sale.</summary>
 public interface IDebitNoteService
 {
     /// <summary>
@@ -19,7 +19,7 @@ public interface IDebitNoteService
         CancellationToken ct = default);
     Task<SaleReceipt> GetReceiptAsync(Guid id, CancellationToken ct = default);
 
-    /// <summary>Full authorized reversal (§5.7.8.13): a grouped credit that re-opens the source lines.
+    /// <summary>Full authorized reversal: a grouped credit that re-opens the source lines.
     /// A debit already allocated against a return must be unwound by the customer's consolidated
     /// difference settlement instead, so reversal then fails with ERR_DEBIT_NOTE_SETTLEMENT_INCOMPLETE.
     /// The recovery cash-out account is required because every rule-compliant plan carries a cash-out

@@ -4,7 +4,7 @@
  */
 namespace SELVOBEX.POS.Application.Sales;
 
-/// <summary>Provider-backed sale workflow (§5.7.9.4, §14.4).</summary>
+/// <summary>Provider-backed sale workflow.</summary>
 public interface IInstallmentSales
 {
     Task<IReadOnlyList<InstallmentProviderChoice>> AvailableProvidersAsync(Guid actor,

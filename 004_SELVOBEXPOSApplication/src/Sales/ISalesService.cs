@@ -7,7 +7,7 @@ using SELVOBEX.POS.Application.Finance;
 
 namespace SELVOBEX.POS.Application.Sales;
 
-/// <summary>Employees shown on the cart (§21.2.7.11) and their default-sales-account lookup.</summary>
+/// <summary>Employees shown on the cart and their default-sales-account lookup.</summary>
 public interface ISalesService
 {
     Task<IReadOnlyList<SalesEmployeeOption>> GetEmployeesAsync(Guid actorId,
@@ -38,7 +38,7 @@ public interface ISalesService
     Task<IReadOnlyList<SaleHistoryItem>> SearchHistoryFilteredAsync(SaleHistoryFilter filter,
         CancellationToken cancellationToken = default);
 
-    /// <summary>The fiscal transition log (section 30.5), filtered, newest first, one page at a
+    /// <summary>The fiscal transition log, filtered, newest first, one page at a
     /// time.</summary>
     Task<FiscalLogPage> GetFiscalLogAsync(FiscalLogFilter filter,
         CancellationToken cancellationToken = default);

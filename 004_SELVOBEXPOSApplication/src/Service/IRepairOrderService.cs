@@ -24,7 +24,7 @@ public interface IRepairOrderService
     Task<RepairOrderView> ChangeStatusAsync(Guid id, Domain.Service.RepairStatus status,
         string? note, string? salesInvoiceNumber, Guid actor, CancellationToken ct = default);
 
-    /// <summary>Always receiving; ready-unpaid ones get a second attention treatment (§13.1).</summary>
+    /// <summary>Always receiving; ready-unpaid ones get a second attention treatment.</summary>
     Task<IReadOnlyList<RepairOrderView>> ListAsync(string? query, bool includeClosed,
         CancellationToken ct = default);
 
@@ -40,7 +40,7 @@ public interface IRepairOrderService
     Task<RepairPolicy> PolicyAsync(CancellationToken ct = default);
     Task SavePolicyAsync(RepairPolicy policy, Guid actor, CancellationToken ct = default);
 
-    /// <summary>Part-line category filter plus the cost column (§13.3).</summary>
+    /// <summary>Part-line category filter plus the cost column.</summary>
     Task SaveDisplayPolicyAsync(string categoryIds, bool showPartCost, Guid actor,
         CancellationToken ct = default);
 

@@ -5,9 +5,9 @@
 namespace SELVOBEX.POS.Application.Settings;
 
 /// <summary>Keys under which shared Settings <i>defaults</i> persist. Remembered operator choices
-/// deliberately do <b>not</b> live here: they are device-local (§5.12.1) and read/written through
-/// <see cref="DevicePreferences"/>, which satisfies the per-device, per-user requirement §A.4.5
-/// states. An operator's view must never change because another workstation ran them too.</summary>
+/// deliberately do <b>not</b> live here: they are device-local and read/written through
+/// <see cref="DevicePreferences"/>, which keeps them per device and per user.
+/// An operator's view must never change because another workstation ran them too.</summary>
 public static class ScreenLayoutPreferences
 {
     public const string PurchaseSettingKey = "Purchases.ScreenLayout";

@@ -3,7 +3,7 @@
  */
 namespace SELVOBEX.POS.Application.Shifts;
 
-/// <summary>The current shift's close evidence (§7.12.1, §A.6.1 Z-report).</summary>
+/// <summary>The current shift's close evidence (the Z-report).</summary>
 public interface IShiftClosingReportService
 {
     Task<ShiftClosingSnapshot> ReadAsync(Guid shiftId, bool showBalances, Guid actor,
