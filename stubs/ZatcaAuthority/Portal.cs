@@ -1,6 +1,6 @@
 /*
  * STAND-IN for the tax authority's e-invoicing portal, which cannot be reached here: a small server
- * on this machine answering the calls the program's client (005: ZatcaUnitLink, and 002's
+ * on this machine answering the calls the program's client (Zatca: ZatcaUnitLink, and Persistence's
  * FiscalDispatcher through the reporting transport) makes under an environment's base address,
  * /e-invoicing/simulation or /e-invoicing/production. Every answer is computed from the request:
  * - POST {base}/otp?vat=...: what the portal's page gives a taxpayer, a fresh six-digit one-time

@@ -8,7 +8,7 @@ using SELVOBEX.WebManager;
 namespace SELVOBEX.Tests.Web;
 
 /// <summary>
-/// The web service executable (006, SELVOBEX.WebService.dll) run as a console process over a
+/// The web service executable (SELVOBEX.WebService.dll) run as a console process over a
 /// temporary data root on the device trial, with its service folders under a temporary
 /// SELVOBEX_SERVICE_DATA and the follow-up origin on loopback; each run is killed once its status
 /// file shows the expected state (at most 30 seconds).
@@ -19,8 +19,8 @@ public sealed class WebServiceProcessTests : IDisposable
     private string ServiceData => Path.Combine(_temp, "service-data");
     private string Root => Path.Combine(_temp, "company");
 
-    /// <summary>tests/SELVOBEX.Tests/bin/{configuration}/{tfm} mirrors 006_SELVOBEX/bin/{configuration}/{tfm}.</summary>
-    private static readonly string Executable = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../006_SELVOBEX/bin",
+    /// <summary>tests/SELVOBEX.Tests/bin/{configuration}/{tfm} mirrors SELVOBEX.WebService/bin/{configuration}/{tfm}.</summary>
+    private static readonly string Executable = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../SELVOBEX.WebService/bin",
         Directory.GetParent(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory))!.Name, "net10.0", "SELVOBEX.WebService.dll"));
 
     /// <summary>Standard output is drained and dropped; standard error is kept for the assertions.</summary>

@@ -158,7 +158,7 @@ void InstallCompanyOptions()
         // Loaded can fire each time the page is shown again, so the grid and summary are read
         // again on every visit.
         companiesPage.Loaded += async (_,_)=>{ try { await Refresh(); } catch (Exception ex) { error.Text = UiLanguage.Pick(ex.Message); } };
-#if false // duplicate: written against the server host's company API (HostDatabasePaths, PosDatabaseMigrator, DeviceIdentityRegistration, ICompanyCapabilityPolicy, ICompanyCatalog), which exists nowhere; the handler below adds the company through the company catalog (001 CompanyCatalog.Create)
+#if false // duplicate: written against the server host's company API (HostDatabasePaths, PosDatabaseMigrator, DeviceIdentityRegistration, ICompanyCapabilityPolicy, ICompanyCatalog), which exists nowhere; the handler below adds the company through the company catalog (Licensing CompanyCatalog.Create)
         // Order of steps: resolve database paths, verify the license, and ask the capability
         // policy whether another company fits, passing zero seats when there are no claims. Next,
         // create the database with InitializeAsync, where false means the name is already used.
