@@ -449,7 +449,7 @@ public sealed partial class WebManagerHost : IAsyncDisposable
                     SELVOBEX.POS.Application.Reports.BusinessPeriod.Local(shift.OpenedAtUtc).Date,
                     SELVOBEX.POS.Application.Reports.BusinessPeriod.Local(DateTime.UtcNow).Date,
                     SELVOBEX.POS.Application.Reports.AnalyticsGroup.Employee,
-                    SELVOBEX.POS.Application.Reports.AnalyticsSort.HighestProfit,
+                    user.HasPermission("reports.profit") ? SELVOBEX.POS.Application.Reports.AnalyticsSort.HighestProfit : SELVOBEX.POS.Application.Reports.AnalyticsSort.HighestSales,
                     null, null, null,
                     SELVOBEX.POS.Application.Reports.EmployeeAttribution.Cashier,
                     null,

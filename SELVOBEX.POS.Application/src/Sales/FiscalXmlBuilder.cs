@@ -51,8 +51,9 @@ public static class FiscalXmlBuilder { static string Amount(decimal value)=>valu
   if(fiscal.Buyer is { } b)root.Add(Party("AccountingCustomerParty",b.Name,fiscal.IsExport?null:b.VatNumber,b.OtherIdType,b.OtherId,Address(b.Street,b.Building,b.City,b.PostalCode,b.District,b.Country))); else root.Add(new XElement(Cac+"AccountingCustomerParty",new XElement(Cac+"Party"))); if(fiscal.SupplyDate is { } supply)root.Add(new XElement(Cac+"Delivery",Text("ActualDeliveryDate",supply.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture))));
   // Each payment is mapped to a code and duplicates are removed, so two cash payments count as one
   // method.
-  var paymentMeans=receipt.Payments.Select(x=>x.Method switch{PaymentMethod.Cash=>"10",PaymentMethod.Wallet=>"48",PaymentMethod.Transfer=>"42",PaymentMethod.Card=>"30",PaymentMethod.Credit=>"1",_=>"1"}).Distinct().ToList();
-  // Exactly one distinct method keeps its code; mixed methods or no payments fall back to "1".
+  var paymentMeans=receipt.Payments.Select(x=>x.Method switch{PaymentMethod.Cash=>"10",PaymentMethod.Wallet=>"48",PaymentMethod.Transfer=>"42",PaymentMethod.Card=>"48",PaymentMethod.Credit=>"1",_=>"1"}).Distinct().ToList();
+  // Exactly one distinct code is kept (card and wallet share "48"); other mixes or no payments
+  // fall back to "1".
   root.Add(new XElement(Cac+"PaymentMeans",Text("PaymentMeansCode",paymentMeans.Count==1?paymentMeans[0]:"1"),receipt.DocumentKind=="Invoice"?null:Text("InstructionNote",receipt.Notes)));
   root.Add(new XElement(Cac+"TaxTotal",Money("TaxAmount",receipt.TaxTotal)));
   // VAT subtotals group the breakdown by category and rate, summing net and tax within each group.

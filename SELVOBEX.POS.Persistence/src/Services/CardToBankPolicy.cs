@@ -74,13 +74,14 @@ public static class CardToBankPolicy
     internal static async Task ApplyAsync(PosDbContext db, CashShift shift, Guid cardAccountId,
         decimal amount, CancellationToken ct)
     {
-        // A zero or negative amount, a disabled policy or no chosen bank returns with no transfer.
-        // An inactive or missing card or bank account throws below instead.
+        // A zero or negative amount, a disabled policy, no chosen bank or a source that already is
+        // that bank returns with no transfer. An inactive or missing card or bank account throws
+        // below instead.
         if (amount <= 0) return;
         var policy = await ReadAsync(db, ct);
-        if (!policy.Enabled || policy.BankAccountId is not { } bankId) return;
+        if (!policy.Enabled || policy.BankAccountId is not { } bankId || bankId == cardAccountId) return;
         var card = await db.FinancialAccounts.SingleOrDefaultAsync(a => a.Id == cardAccountId
-            && a.Type == AccountType.Card && a.IsActive && !a.IsDeleted, ct);
+            && (a.Type == AccountType.Card || a.Type == AccountType.Bank) && a.IsActive && !a.IsDeleted, ct);
         var bank = await db.FinancialAccounts.SingleOrDefaultAsync(a => a.Id == bankId
             && a.Type == AccountType.Bank && a.IsActive && !a.IsDeleted, ct);
         // لا يمكن ترك الشبكة غير مرحّلة بصمت: العنوان الصريح يمنع خسارة نقل الشبكة للبنك.

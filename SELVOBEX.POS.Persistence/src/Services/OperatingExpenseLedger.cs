@@ -30,13 +30,15 @@ public static class OperatingExpenseLedger
         // Both date bounds are inclusive. Each ledger entry on an expense account becomes its own
         // movement, so a document that posts to two expense accounts appears twice; the amount
         // keeps the entry's sign, so an expense of 50 gives 50 and its reversal -50.
-        var lines = await db.AccountEntries.AsNoTracking()
+        var query = db.AccountEntries.FromSource(db, source).AsNoTracking()
             .Where(l => l.Account.Type == AccountType.Expense
                         && l.EntryDateUtc >= from && l.EntryDateUtc <= to
                         && (l.ReferenceType == "Voucher"
                             || l.ReferenceType == "VoucherReversal"
                             || l.ReferenceType.StartsWith("CashShift")
-                            || l.ReferenceType.StartsWith("ShiftVariance")))
+                            || l.ReferenceType.StartsWith("ShiftVariance")));
+        if (employee is { } actor) query = query.Where(l => l.CreatedById == actor);
+        var lines = await query
             .Select(l => new
             {
                 l.EntryDateUtc, l.ReferenceType, l.ReferenceId,

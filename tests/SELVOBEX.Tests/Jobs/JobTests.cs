@@ -72,6 +72,22 @@ public class JobTests(ShopFixture shop) : IClassFixture<ShopFixture>
     }
 
     [Fact]
+    public async Task A_card_sale_is_written_in_the_e_invoice_draft_as_paid_by_bank_card()
+    {
+        await shop.ShiftAsync();
+        var sale = await shop.Get<ISalesService>().CompleteAsync(new CompleteSaleInput(null,
+            [new SaleLineInput(shop.Product, 1m, 115m, 0m)], [new SalePaymentInput(PaymentMethod.Card, 115m)], null), shop.Admin);
+
+        // On the trial no fiscal row is archived (phase 1 needs the tax licence), so the sale's own
+        // receipt gets the seller stamp an archived snapshot would carry.
+        var receipt = await shop.Get<ISalesService>().GetReceiptAsync(sale.Id);
+        var draft = FiscalXmlBuilder.BuildDraft(receipt with { Fiscal = new FiscalReceipt(TaxInvoiceType.Simplified, "",
+            new SellerSnapshot("متجر", "Shop", "300000000000003", "1010000000", "", "", "", "", "Riyadh", "12345", "SA"), "", "", Guid.NewGuid()) });
+
+        Assert.Contains("<cbc:PaymentMeansCode>48</cbc:PaymentMeansCode>", draft.Xml);
+    }
+
+    [Fact]
     public async Task A_warranty_chosen_at_the_sale_of_an_item_without_serials_is_found_by_the_invoice_number()
     {
         await shop.ShiftAsync();
@@ -181,5 +197,17 @@ public class JobTests(ShopFixture shop) : IClassFixture<ShopFixture>
         var report = await shop.Get<IReportService>().RunAsync(new ReportFilter(ReportKind.Sales, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), null, null));
 
         Assert.Contains(report.Rows, x => x.Number == sale.InvoiceNumber && x.Amount == 115m);
+    }
+
+    [Fact]
+    public async Task The_profit_and_loss_report_for_one_employee_leaves_out_an_expense_voucher_of_another()
+    {
+        var rent = await shop.Get<IFinanceService>().SaveAccountAsync(new AccountInput(null, "5101-7", "Rent", AccountType.Expense, 0m, false, true), shop.Admin);
+        await shop.Get<IFinanceService>().CreateVoucherAsync(new VoucherInput(VoucherType.Receipt, shop.Drawer, shop.Owner, 30m, "Owner", "capital", null), shop.Admin);
+        await shop.Get<IFinanceService>().CreateVoucherAsync(new VoucherInput(VoucherType.Expense, shop.Drawer, rent, 30m, "Landlord", "rent", null), shop.Admin);
+        Task<ReportResult> ReportAsync(Guid employee) => shop.Get<IReportService>().RunAsync(new ReportFilter(ReportKind.ProfitLoss, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), null, employee));
+
+        Assert.Contains((await ReportAsync(shop.Admin)).Rows, x => x.Type == "مصروفات / Expenses");
+        Assert.DoesNotContain((await ReportAsync(Guid.NewGuid())).Rows, x => x.Type == "مصروفات / Expenses");
     }
 }

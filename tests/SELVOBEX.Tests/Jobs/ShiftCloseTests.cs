@@ -1,6 +1,11 @@
+using Microsoft.EntityFrameworkCore;
 using SELVOBEX.POS.Application.Finance;
+using SELVOBEX.POS.Application.Sales;
 using SELVOBEX.POS.Application.Shifts;
 using SELVOBEX.POS.Domain.Finance;
+using SELVOBEX.POS.Domain.Sales;
+using SELVOBEX.POS.Persistence;
+using SELVOBEX.POS.Persistence.Services;
 
 namespace SELVOBEX.Tests.Jobs;
 
@@ -45,5 +50,27 @@ public class ShiftCloseTests(ShopFixture shop) : IClassFixture<ShopFixture>
             actualAccounts: accounts.ToDictionary(x => x.Id, x => x.Id == shop.Drawer ? x.Expected - 5m : x.Expected));
 
         Assert.Equal((shift.ExpectedCash - 5m, -5m), (closed.ActualCash, closed.Difference));
+    }
+
+    [Fact]
+    public async Task Card_takings_settled_into_a_bank_account_move_on_to_the_card_to_bank_account_when_the_shift_closes()
+    {
+        var finance = shop.Get<IFinanceService>();
+        var setup = shop.Get<IEmployeeAccountSetupService>();
+        var drawer = await finance.SaveAccountAsync(new AccountInput(null, "1001-6", "Till 2", AccountType.Cash, 0m, false, true), shop.Admin);
+        var card = await finance.SaveAccountAsync(new AccountInput(null, "1003-1", "Till 2 card", AccountType.Card, 0m, false, true), shop.Admin);
+        var settlement = await finance.SaveAccountAsync(new AccountInput(null, "1002-1", "Card settlement bank", AccountType.Bank, 0m, false, true), shop.Admin);
+        var bank = await shop.ReadAsync(db => db.FinancialAccounts.Where(x => x.Number == "1002").Select(x => x.Id).SingleAsync());
+        await setup.InitializeCashAsync(drawer, 0m, "new till", shop.Admin);
+        await setup.SaveBindingAsync(new EmployeeAccountInput(shop.Admin, drawer, card, settlement, null, null), shop.Admin);
+        await setup.SetEnabledAsync(true, shop.Admin);
+        await CardToBankPolicy.SaveAsync(shop.Get<PosDbContext>(), new CardToBankOptions(true, bank), shop.Admin);
+        var shift = await shop.Get<IShiftService>().OpenAsync(shop.Admin, drawer, 0m, "");
+        await shop.Get<ISalesService>().CompleteAsync(new CompleteSaleInput(null, [new SaleLineInput(shop.Product, 1m, 115m, 0m)], [new SalePaymentInput(PaymentMethod.Card, 115m, "ref")], null), shop.Admin);
+
+        await shop.Get<IShiftService>().CloseAsync(shift.Id, 0m, 115m, 0m, "");
+        await setup.SetEnabledAsync(false, shop.Admin);
+
+        Assert.Equal((0m, 0m, 115m), (await shop.BalanceAsync(card), await shop.BalanceAsync(settlement), await shop.BalanceAsync(bank)));
     }
 }
