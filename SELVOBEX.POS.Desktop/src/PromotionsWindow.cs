@@ -72,9 +72,9 @@ internal sealed class PromotionsWindow : Window
         product.SelectionChanged += (_, _) => { if (product.SelectedValue is Guid) category.SelectedIndex = -1; };
         category.SelectionChanged += (_, _) => { if (category.SelectedValue is Guid) product.SelectedIndex = -1; };
         // The stored end is exclusive, so one day is taken off to show the inclusive "Through"
-        // date. A product can only be selected if it is among the products currently loaded in the
-        // picker.
-        list.SelectionChanged += (_, _) => { if (list.SelectedItem is not PromotionItem item) return; id = item.Id; ar.Text = item.NameAr; en.Text = item.NameEn; product.SelectedValue = item.ProductId; category.SelectedValue = item.CategoryId; from.SelectedDate = BusinessPeriod.Local(item.StartsUtc).Date; to.SelectedDate = BusinessPeriod.Local(item.EndsUtc).AddDays(-1).Date; percent.IsChecked = item.Percent; amount.Text = item.Value.ToString(); active.IsChecked = item.IsActive; };
+        // date. A promotion's product that is not among the products loaded in the picker is
+        // loaded into it first, so it can be selected.
+        list.SelectionChanged += async (_, _) => { if (list.SelectedItem is not PromotionItem item) return; id = item.Id; ar.Text = item.NameAr; en.Text = item.NameEn; if (item.ProductId is Guid promoted && product.Items.OfType<ProductListItem>().All(x => x.Id != promoted)) try { product.ItemsSource = await AppServices.Get<IProductService>().SearchAsync(null, 1, 200, productId: promoted); } catch (Exception ex) { error.Text = ex.Message; } product.SelectedValue = item.ProductId; category.SelectedValue = item.CategoryId; from.SelectedDate = BusinessPeriod.Local(item.StartsUtc).Date; to.SelectedDate = BusinessPeriod.Local(item.EndsUtc).AddDays(-1).Date; percent.IsChecked = item.Percent; amount.Text = item.Value.ToString(); active.IsChecked = item.IsActive; };
         // Dates, the percentage box and the active box keep their current values.
         fresh.Click += (_, _) => { id = null; list.SelectedIndex = -1; ar.Clear(); en.Clear(); product.SelectedIndex = -1; category.SelectedIndex = -1; amount.Clear(); };
         save.Click += async (_, _) =>

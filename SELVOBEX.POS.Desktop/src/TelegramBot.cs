@@ -40,6 +40,8 @@ internal static class TelegramBot
             var rights = await TelegramAccess.PermissionsAsync(db, DeliveryConfiguration.Load().ReportUserId, ct);
             if (!rights.Contains("reports.view"))
                 return "ليست لديك صلاحية التقارير؛ راجع إعدادات تيليجرام.";
+            if (command.Code is "profit" or "productprofit" or "employeeprofit" or "losses" && !rights.Contains("reports.profit"))
+                return "ليست لديك صلاحية عرض الأرباح.";
             // Branch and cashier codes skip the employee and product lookup below, because
             // SourceReportAsync resolves its own search text against the workstation directory.
             if (command.Code is "cashiers" or "branches" or "cashier" or "branch" or "cashierbalances" or "branchbalances")
@@ -146,7 +148,7 @@ internal static class TelegramBot
             string.Join("\n", selected.Select((x, i) => code == "top"
                 ? $"{i + 1}. {x.ProductName} — {x.Quantity:0.##} • {M(x.Net)}"
                 : code is "profit" or "productprofit"
-                    ? $"{x.ProductName}: {M(x.Profit)} • {x.Profit / x.Quantity:0.##}/وحدة • هامش {(x.Net == 0 ? "غير محدد" : ((x.Profit / x.Net) * 100m).ToString("0.##") + "%")}"
+                    ? $"{x.ProductName}: {M(x.Profit)} • {(x.Quantity == 0 ? "غير محدد" : (x.Profit / x.Quantity).ToString("0.##"))}/وحدة • هامش {(x.Net == 0 ? "غير محدد" : ((x.Profit / x.Net) * 100m).ToString("0.##") + "%")}"
                     : $"{x.ProductName}: {M(x.Net)}"));
     }
     /// <summary>

@@ -1,5 +1,5 @@
 /*
- * Adds a required decimal discount limit to users and two optional, indexed Guid account links to
+ * Adds an optional decimal discount limit to users and two optional, indexed Guid account links to
  * cashier terminals; Down drops the indexes before the columns they cover.
  */
 using System;

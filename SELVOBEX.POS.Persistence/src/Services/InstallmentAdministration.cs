@@ -408,9 +408,9 @@ public sealed partial class InstallmentAdministration : IInstallmentAdministrati
             // The VAT account goes through the same target-account policy as the provider account.
             if (inputVatAccount is not null)
                 await StockReservations.EnsureTargetAccountPolicyAsync(_db, [inputVatAccount], ct);
-            // Four lines: debit the provider receivable with gross, debit the provider fee account
+            // Four lines: credit the provider receivable with gross, debit the provider fee account
             // with the fee, debit VAT-IN (or the cash account) with the recoverable VAT, which is
-            // 0 when null or not positive, and credit cash with net. For example, 1000 gross, 50
+            // 0 when null or not positive, and debit cash with net. For example, 1000 gross, 50
             // fee, 7.5 recoverable and 950 net.
             List<LedgerLine> lines =
             [
@@ -418,7 +418,7 @@ public sealed partial class InstallmentAdministration : IInstallmentAdministrati
                 {
                     Id = Guid.NewGuid(), LedgerEventId = eventId, LineNumber = 1,
                     FinancialAccountId = provider.ReceivableAccountId, Currency = CurrencyCatalog.Code,
-                    DebitAmount = input.Gross, Memo = "تصفية تقسيط " + number
+                    CreditAmount = input.Gross, Memo = "تصفية تقسيط " + number
                 },
                 new()
                 {
@@ -442,19 +442,19 @@ public sealed partial class InstallmentAdministration : IInstallmentAdministrati
                 new()
                 {
                     Id = Guid.NewGuid(), LedgerEventId = eventId, LineNumber = 4, FinancialAccountId = cash.Id,
-                    Currency = CurrencyCatalog.Code, CreditAmount = input.Net, Memo = "نقد التقسيط " + number
+                    Currency = CurrencyCatalog.Code, DebitAmount = input.Net, Memo = "نقد التقسيط " + number
                 }
             ];
             if (cardCharge is not null)
             {
-                // Index 3 is the fourth element, the cash credit; the appended replacement credits
+                // Index 3 is the fourth element, the cash debit; the appended replacement debits
                 // the same net to the card-charge account instead.
                 lines.RemoveAt(3);
                 lines.Add(new LedgerLine
                 {
-                    Id = Guid.NewGuid(), LedgerEventId = eventId, LineNumber = 3,
+                    Id = Guid.NewGuid(), LedgerEventId = eventId, LineNumber = 4,
                     FinancialAccountId = cardCharge.Id, Currency = CurrencyCatalog.Code,
-                    CreditAmount = input.Net, Memo = "مطالبة بوابة بطاقات " + number
+                    DebitAmount = input.Net, Memo = "مطالبة بوابة بطاقات " + number
                 });
             }
 
@@ -462,8 +462,9 @@ public sealed partial class InstallmentAdministration : IInstallmentAdministrati
             var feeVatDebit = input.RecoverableFeeVat ?? 0;
             _db.LedgerLines.AddRange(lines);
             // Balances change in memory only. With net 950, fee 50 and recoverable 7.5 but no VAT
-            // account, cash opening becomes 957.5 and the fee account 50.
-            cash.OpeningBalance += input.Net;
+            // account, cash opening becomes 957.5 and the fee account 50. With a card-charge
+            // account, the net goes to it instead of cash.
+            if (cardCharge is null) cash.OpeningBalance += input.Net;
             feeAccount.OpeningBalance += input.Fee;
             if (inputVatAccount is not null) inputVatAccount.OpeningBalance += feeVatDebit;
             else cash.OpeningBalance += feeVatDebit;
@@ -495,8 +496,8 @@ public sealed partial class InstallmentAdministration : IInstallmentAdministrati
             }
 
             // CurrentBalance is the captured opening plus net, so the recoverable VAT added to
-            // cash opening above is not included here.
-            cash.CurrentBalance = cash0 + input.Net;
+            // cash opening above is not included here; with a card-charge account the net is its.
+            cash.CurrentBalance = cash0 + (cardCharge is null ? input.Net : 0);
             feeAccount.CurrentBalance = fee0 + input.Fee;
             if (cardCharge is not null) cardCharge.CurrentBalance = older0 + input.Net;
             // The provenance is pinned to the journal just built above.

@@ -92,13 +92,13 @@ public sealed partial class SalesService
             .Where(x => input.Lines.Select(l => l.ProductId).Contains(x.Id));
         if (!hasImeiLines)
             productsQuery = productsQuery.Include(x => x.CommissionRule);
-        // Keyed by product id; later lookups like products[l.ProductId] throw when a line's
-        // product was not found.
+        // Keyed by product id; a description-only line has no entry and groups under no
+        // commission rule, while the later lookups by a stock or price-list product expect one.
         var products = await productsQuery.ToDictionaryAsync(x => x.Id, cancellationToken);
         // Precompute once inside the transaction — inside the grouping selectors
         // the EF translator embeds `input` as a constant and breaks.
         var inputLinesByCommissionRule = input.Lines
-            .GroupBy(l => products[l.ProductId].CommissionRuleId ?? Guid.Empty)
+            .GroupBy(l => products.GetValueOrDefault(l.ProductId)?.CommissionRuleId ?? Guid.Empty)
             .ToDictionary(g => g.Key, g => g.Count());
         // The placeholders carry Guid.Empty, so only real price lists remain.
         var spanPriceLists = spanList.Select(bridge => bridge.PriceListId).Where(id => id != Guid.Empty).Distinct();
@@ -314,7 +314,7 @@ public sealed partial class SalesService
                 var currentStockLine = currentStock.ContainsKey(productId) ? balance : (decimal?)null;
                 return !products[productId].NegativeStockAllowed && (currentStockLine.HasValue ? currentStockLine.Value < soldByProduct[productId] : soldByProduct[productId] > 0);
             }).ToList();
-            if (!BusinessClock.NegativeStockAllowed(negativeStockDenied.Count) && negativeStockDenied.Any(productId => products[productId].NegativeStockAllowed))
+            if (!BusinessClock.NegativeStockAllowed(negativeStockDenied.Count) && negativeStockDenied.Any())
             {
                 throw new OperationRejectedException(Errors.NegativeStockForbidden);
             }
@@ -376,13 +376,10 @@ public sealed partial class SalesService
 
             db.StockIssues.AddRange(issues);
 
-            // Stock, issues, movements and the invoice are committed before any journal posting.
-            await db.SaveChangesAsync(cancellationToken);
-            // Post journal using current credit policy and actual quantities sold.
+            // For a dated sale, line price lists are cleared and the earlier-sale validation runs
+            // before anything is saved, so a refused date or operator leaves nothing behind.
             if (earlier is not null)
             {
-                // For a dated sale, line price lists are cleared before the earlier-sale
-                // validation runs.
                 foreach (var l in invoice.Lines)
                 {
                     l.PriceListId = null;
@@ -390,6 +387,9 @@ public sealed partial class SalesService
 
                 await ValidateEarlierAsync(earlier, input, userId, cancellationToken);
             }
+            // Stock, issues, movements and the invoice are committed before any journal posting.
+            await db.SaveChangesAsync(cancellationToken);
+            // Post journal using current credit policy and actual quantities sold.
             // Promotions apply only to plain sales, and a second save happens only when
             // ApplyPromotions reports a positive count.
             if (earlier is null && ApplyPromotions(invoice, input) > 0)
